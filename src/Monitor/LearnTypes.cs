@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+
+namespace TeklaMcpServer.Monitor;
+
+/// <summary>
+/// Classification of a learn-scan run.
+/// </summary>
+internal enum LearnOutcomeKind
+{
+    /// <summary>
+    /// Completed is the first member, so it is the value 0 and a default-initialized
+    /// LearnOutcomeKind reads as Completed.
+    /// </summary>
+    Completed,
+    Refused,
+    Error,
+    Exception,
+}
+
+/// <summary>
+/// Count-only summary of the open model for a learn scan.
+/// </summary>
+internal sealed record LearnCounts(
+    string Model,
+    string ModelFolder,
+    int Parts,
+    int BoltGroups,
+    int Welds,
+    int Components,
+    IReadOnlyList<LearnPhaseInfo> Phases,
+    int SelectionParts,
+    IReadOnlyList<string> Filters,
+    int? MaxParts,
+    int? TimeBudgetSeconds,
+    double? EstimateSeconds);
+
+/// <summary>
+/// The result of a completed learn scan.
+/// </summary>
+internal sealed record LearnScanSummary(
+    string Model,
+    string Scope,
+    int PartsScanned,
+    double DurationSeconds,
+    bool Truncated,
+    IReadOnlyList<string> SectionsSkipped,
+    IReadOnlyList<string> Summary,
+    IReadOnlyList<System.Collections.Generic.KeyValuePair<string, int>> FindingCounts,
+    string ProfileFile,
+    string LibraryFile,
+    int? DrawingsTotal = null,
+    IReadOnlyList<string> Notes = null);
+
+/// <summary>
+/// The full outcome of a learn-scan invocation.
+/// </summary>
+internal sealed record LearnOutcome(
+    LearnOutcomeKind Kind,
+    string Message,
+    int ExitCode,
+    LearnCounts Counts,
+    LearnScanSummary Scan,
+    string StderrTail)
+{
+    /// <summary>
+    /// Set with an init accessor instead of a constructor parameter, so existing positional
+    /// constructions of the record still compile; stays null unless a caller assigns it.
+    /// </summary>
+    public int? RefusedParts { get; init; }
+}

@@ -1,0 +1,43 @@
+using System.Collections.Generic;
+using Tekla.Structures.Model;
+using TeklaMcpServer.Models;
+
+namespace TeklaMcpServer.Services {
+    /// <summary>
+    /// Immutable input for one gusset connection; defaulted members let callers omit them. Nullable
+    /// lengths let a caller leave a length unset instead of forcing a fixed number.
+    /// </summary>
+    public sealed record GussetConnectionSpec(
+        string Primary,
+        string Brace,
+        double GussetThickness,
+        double? BaseLength,
+        double BraceEdgeOffset,
+        double BraceEndFromFace,
+        double BraceEndClearance,
+        double BeyondSlot,
+        double? SlotLength,
+        double SlotClearance,
+        double SlotEndClearance,
+        double WeldSize,
+        bool BraceWeldShop,
+        string PlateMaterial,
+        bool AllowExisting,
+        double MaxEccentricity,
+        bool Preview = false,
+        bool Sketch = false,
+        string Face = "auto",
+        double? GussetEdge = null,
+        GussetKnifePlateSpec KnifePlate = null,
+        IReadOnlyList<string> Braces = null,
+        GussetCrossingSpec Crossing = null,
+        VectorDto KnifeSideToward = null,
+        bool EdgeOffsetDefault = false,
+        double? FaceAt = null);
+
+    /// <summary>
+    /// Settings for where two crossing braces overlap; LapLength is nullable, so it can be left
+    /// unset.
+    /// </summary>
+    public sealed record GussetCrossingSpec(double Gap, double? LapLength, double EdgeInset);
+}

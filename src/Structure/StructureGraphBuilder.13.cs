@@ -1,0 +1,5 @@
+namespace TeklaMcpServer.Structure;
+
+public static partial class StructureGraphBuilder
+{
+}

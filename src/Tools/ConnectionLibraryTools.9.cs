@@ -1,0 +1,826 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Microsoft.Extensions.Logging;
+using ModelContextProtocol.Server;
+using TeklaMcpServer.Models;
+using TeklaMcpServer.Services;
+using T = Tekla.Structures.Model;
+
+namespace TeklaMcpServer.Tools
+{
+    /// <summary>
+    /// The library of saved connection definitions: recall a tested connection by name instead of
+    /// redesigning it. Every entry is a tool name and the Arguments object for that tool.
+    /// </summary>
+    public sealed partial class ConnectionLibraryTools
+    {
+        /// <summary>
+        /// The save in Tekla's operation.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private SaveConnectionResultDto ExecuteSave(
+            ConnectionLibraryEntry entry,
+            bool overwrite,
+            bool useSelection,
+            SavedFromComponentDto from,
+            IReadOnlyList<string> portableNotes = null,
+            SavedFromJointDto fromJoint = null,
+            SaveTarget target = null)
+        {
+            // With no target given the save goes to the project library with no base revision, so
+            // no revision is checked against what is already stored.
+            target = target ?? new SaveTarget("project", null);
+            // Everything in the lambda runs inside Tekla's operation; the returned SavePlan is the
+            // only thing carried out of it, so the note text below is built outside.
+            SavePlan plan = this.fva.Execute("obdedor_save_connection", raw =>
+            {
+                var scopes = ConnectionLibraryOperations.Scopes(raw, this.fvc);
+                var where = scopes.Get(target.Scope);
+                var ruleForNotes = ConnectionLibrary.RuleFor(entry.Tool);
+                // Scope notes come first so profile text is appended after them, each piece
+                // starting with a space.
+                var stateNote = scopes.Notes(where);
+                string profileNote = stateNote == null ? String.Empty : " " + stateNote;
+                var component = entry.Component;
+                // Which branch runs decides where profiles come from: a hand-made joint and a
+                // placed component bring their own, while builder entries may take them from the
+                // selection only when none were given.
+                if (fromJoint != null)
+                {
+                    profileNote += " Profiles: " + entry.PrimaryProfile + " / " + entry.SecondaryProfile + "."
+                        + (fromJoint.WorkPointRule == null ? String.Empty : " Work point: " + fromJoint.WorkPointRule + ".");
+                }
+                else if (from != null && component != null && component.Kind == "detail")
+                {
+                    // A detail is placed on one member only; no second profile is recorded.
+                    profileNote = profileNote + " Member profile: " + (entry.PrimaryProfile
+                        ?? "not recorded (apply does not check it)") + ".";
+                }
+                else if (from != null)
+                {
+                    // A component entry keeps whichever profiles were recorded; the note says
+                    // apply skips the check for a missing one.
+                    profileNote += " Profiles: " + (entry.PrimaryProfile ?? "not recorded")
+                        + " / " + (entry.SecondaryProfile ?? "not recorded")
+                        + (entry.PrimaryProfile == null || entry.SecondaryProfile == null
+                            ? " (apply does not check a profile that is not recorded)."
+                            : ".");
+                }
+                else if (ruleForNotes.SingleMember)
+                {
+                    // A single-member tool checks only the column profile, so a secondary profile
+                    // given here is refused rather than silently stored.
+                    if (entry.SecondaryProfile != null)
+                    {
+                        throw new ArgumentException(
+                            ruleForNotes.Tool + " takes one member (the column): give its profile as primaryProfile and leave secondaryProfile out.");
+                    }
+
+                    // The selection is read only when asked for and no column profile was given; a
+                    // given profile is never replaced by the selection.
+                    var picked = useSelection && entry.PrimaryProfile == null
+                        ? ConnectionLibraryOperations.TryResolveSelection(raw, ruleForNotes.MaxSecondaries)
+                        : null;
+                    if (picked != null)
+                    {
+                        // The entry is changed in place before it is stored, so the saved record
+                        // and the returned DTO both carry the profile taken from the selection.
+                        entry.PrimaryProfile = picked.Primary.Profile;
+                        profileNote += " Column profile taken from the selection: " + entry.PrimaryProfile + ".";
+                    }
+                    else if (entry.PrimaryProfile == null)
+                    {
+                        // With no recorded column profile, every later apply accepts any column.
+                        profileNote += " No column profile recorded (none given, and the selection is not one vertical column), so apply will not check it.";
+                    }
+                }
+                else if (useSelection)
+                {
+                    // The selection is consulted when either profile is missing; only the missing
+                    // ones are filled below.
+                    var picked = entry.PrimaryProfile == null || entry.SecondaryProfile == null
+                        ? ConnectionLibraryOperations.TryResolveSelection(raw, ruleForNotes.MaxSecondaries)
+                        : null;
+                    if (picked != null)
+                    {
+                        // A profile given by the caller wins over the selection; for example a
+                        // given primary with no secondary keeps the primary and takes only the
+                        // first selected secondary's profile.
+                        entry.PrimaryProfile = entry.PrimaryProfile ?? picked.Primary.Profile;
+                        // Only the first secondary of the selection is recorded, even when the
+                        // tool allows more.
+                        entry.SecondaryProfile = entry.SecondaryProfile ?? picked.Secondaries[0].Profile;
+                        profileNote += " Profiles taken from the selection: "
+                            + entry.PrimaryProfile + " / " + entry.SecondaryProfile + ".";
+                    }
+                    else if (entry.PrimaryProfile == null || entry.SecondaryProfile == null)
+                    {
+                        // Reached when the selection does not resolve to one joint; a partly given
+                        // pair stays partly recorded.
+                        profileNote += " No profiles recorded (none given, and the selection is not one joint), so apply will not check them.";
+                    }
+                }
+
+                // Save is given the base revision so a store that tracks revisions can refuse a
+                // write over a newer entry.
+                var result = ConnectionStore.Save(where, entry, overwrite, target.BaseRevision);
+                // Only entries that carry a revision have an owner to report.
+                if (result.Entry.Revision != null)
+                {
+                    profileNote += " In the " + where.Scope + " library, " + ConnectionStore.Owned(result.Entry) + ".";
+                }
+
+                this.fve.LogInformation(
+                    "Connection library {Path}: saved '{Name}' ({Tool}), replaced={Replaced}, {Bytes} bytes, read back OK.",
+                    result.Path, result.Entry.Name, result.Entry.Tool, result.Replaced, result.Bytes);
+                // The note collected here travels out of the operation inside the plan and is
+                // added to the message after the saved-from note.
+                return new SavePlan(result.Entry, result.Replaced, result.Path, profileNote, result.Bytes, result.WrittenUtc);
+            });
+
+            // A component note states the reference children that every apply compares with;
+            // without them the sentence ends at the source id.
+            string savedFromNote = from == null
+                ? String.Empty
+                : " It inserts '" + from.Name + "' (number "
+                    + from.Number.ToString(CultureInfo.InvariantCulture)
+                    + ") with " + from.AttributeCount
+                    + " attribute(s) read from "
+                    + (from.Kind ?? "connection") + " "
+                    + from.Id.ToString(CultureInfo.InvariantCulture)
+                    + (from.ReferenceChildren == null
+                        ? "."
+                        : "; reference: " + from.ReferenceChildren + ", which every apply compares with.");
+            // A hand-made joint replaces the component note completely, since fromJoint and from
+            // describe different sources.
+            if (fromJoint != null)
+            {
+                // Extra secondaries are numbered from 1 in the note, so the joint's first
+                // secondary is reference 0.
+                var secondaries = fromJoint.OtherSecondaries ?? Array.Empty<AppliedMemberDto>();
+                savedFromNote = " It rebuilds the hand-made joint of the " + fromJoint.Secondary.Profile
+                    + " (" + fromJoint.Secondary.Id + ")"
+                    + String.Concat(secondaries.Select((o, i) =>
+                        " and the " + o.Profile + " (" + o.Id.ToString(CultureInfo.InvariantCulture)
+                        + ", " + JointPlans.SecondaryRef(i + 1) + ")"))
+                    + " into the " + fromJoint.Primary.Profile + " " + "(" + fromJoint.Primary.Id + ") with "
+                        + fromJoint.Steps.Count + " obdedor_run_plan step(s) ("
+                        + String.Join(", ", fromJoint.Steps) + "), measured in the "
+                        + "secondary's frame from its " + fromJoint.SecondaryEnd + " at the primary: "
+                        + fromJoint.Captured + ", which every apply compares with."
+                    + (fromJoint.NotCaptured.Count > 0
+                        ? " NOT saved, add by hand after apply: "
+                            + String.Join("; ", fromJoint.NotCaptured.Take(6))
+                            + (fromJoint.NotCaptured.Count > 6 ? "; ..." : String.Empty) + "."
+                        : String.Empty)
+                    + (fromJoint.Notes.Count > 0
+                        ? " " + String.Join(" ", fromJoint.Notes)
+                        : String.Empty);
+            }
+
+            // The message order is: saved, source, profiles and scope, apply hint, mirror hint,
+            // several-secondaries hint, then portable notes.
+            return new SaveConnectionResultDto(
+                plan.LibraryPath,
+                ToDto(plan.Entry, includeArguments: false, includeBuilderArguments: false),
+                plan.Replaced,
+                plan.Bytes,
+                plan.WrittenUtc,
+                "Saved and read back from disk '" + plan.Entry.Name + "'." + savedFromNote + plan.ProfileNote + " " +
+                ApplyHint(
+                    plan.Entry.Name,
+                    ConnectionLibrary.RuleFor(plan.Entry).SingleMember) +
+                (fromJoint != null ? " side=mirror builds its mirror image (the joint on the opposite wall)." : String.Empty) +
+                (fromJoint?.OtherSecondaries is { Count: > 0 } ext
+                    ? " " + JointPlanSecondaries.ApplyHint(plan.Entry.Name, ext.Count + 1)
+                    : String.Empty) +
+                (portableNotes is { Count: > 0 } ? " " + String.Join(" ", portableNotes) : String.Empty),
+                from,
+                fromJoint);
+        }
+
+        /// <summary>
+        /// The apply read, in Tekla's operation.
+        /// </summary>
+        /// <remarks>
+        /// Resolves the joint in the transaction and checks the entry against it: member
+        /// count, profiles, the side asked for, the attribute overrides resolved against
+        /// the component's actual fields, and a detail's placement point.
+        /// </remarks>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private ApplyPlan ExecutePlanApply(
+            string name,
+            string primary,
+            IReadOnlyList<string> secondaries,
+            bool ignoreProfiles,
+            IReadOnlyList<AttributeOverrideDto> overrides,
+            string side,
+            bool allowExisting)
+        {
+            // All checks run inside one Tekla operation, and each refusal returns a failed plan
+            // instead of throwing, so nothing is applied when any check fails.
+            return this.fva.Execute("obdedor_apply_connection", raw =>
+            {
+                var found = Lookup(ConnectionLibraryOperations.Scopes(raw, this.fvc), name, this.fvc);
+                var recorded = found.Path;
+                var where = found.Saved;
+                var entry = found.Entry;
+                if (entry == null)
+                {
+                    return Fail(found.Missing, recorded, where);
+                }
+
+                var rule = ConnectionLibrary.RuleFor(entry);
+                var problem = ConnectionLibrary.ApplyProblem(entry);
+                if (problem != null)
+                {
+                    return Fail(problem, recorded, where);
+                }
+
+                // Overrides only make sense for a saved component; builder entries are refused
+                // before the joint is read.
+                if (overrides.Count > 0 && rule.Tool != "obdedor_insert_component")
+                {
+                    return Fail(OverridesForBuilder(entry), recorded, where);
+                }
+
+                // The side is checked before the joint is resolved, so a wrong side is reported
+                // even when the members cannot be found.
+                var sideProblem = SideProblem(entry, side);
+                if (sideProblem != null)
+                {
+                    return Fail(sideProblem, recorded, where);
+                }
+
+                var sideProblem2 = SidePlateAtPrimaryEnd.ApplyProblem(
+                    entry.Name, entry.Tool, entry.Arguments, ApplyRunOptions.AtPrimaryEnd);
+                if (sideProblem2 != null)
+                {
+                    return Fail(sideProblem2, recorded, where);
+                }
+
+                LibraryJoint joint;
+                try
+                {
+                    // ResolveJoint signals bad member ids or selections by ArgumentException; that
+                    // message becomes the refusal.
+                    joint = ConnectionLibraryOperations.ResolveJoint(raw, primary, secondaries, rule.MaxSecondaries);
+                }
+                catch (ArgumentException ex)
+                {
+                    return Fail(ex.Message, recorded, where);
+                }
+
+                // This is checked again here because the resolved joint can hold more secondaries
+                // than the entry's tool takes.
+                if (joint.Secondaries.Count > rule.MaxSecondaries)
+                {
+                    return Fail(
+                        entry.Tool + " connects the main member to at most " + rule.MaxSecondaries
+                        + " member(s); " + joint.Secondaries.Count + " given.",
+                        recorded,
+                        where);
+                }
+
+                var component = entry.Component;
+                // A placed component needs exactly its saved member count, not at most; for
+                // example a three-member component refuses a joint of two members.
+                if (component != null && component.Kind == "component"
+                    && joint.Secondaries.Count != rule.MaxSecondaries)
+                {
+                    return Fail(
+                        "'" + entry.Name + "' is a component placed on " + (rule.MaxSecondaries + 1)
+                        + " member(s) in order (primary, then the rest); " + (joint.Secondaries.Count + 1) + " given.",
+                        recorded,
+                        where);
+                }
+
+                // A plan entry saved with other secondaries needs exactly that many given.
+                var jointPlanSeveral = rule.Tool == "obdedor_run_plan"
+                    && entry.Plan?.OtherSecondaries is { Count: > 0 };
+                // A plan saved with other secondaries is rebuilt against each of them by position,
+                // so a different count is refused.
+                if (jointPlanSeveral && joint.Secondaries.Count != rule.MaxSecondaries)
+                {
+                    return Fail(JointPlanSecondaries.CountRefusal(
+                        entry.Name, entry.SecondaryProfile, entry.Plan, joint.Secondaries.Count),
+                        recorded,
+                        where);
+                }
+
+                if (!ignoreProfiles)
+                {
+                    // For a several-secondary plan no secondary is compared here; the secondaries
+                    // are compared per position in PlanSeveral instead.
+                    var refusals = ProfileProblems(
+                        entry,
+                        joint.Primary.Profile,
+                        joint.Primary.Id,
+                        jointPlanSeveral
+                            ? Array.Empty<(string, int)>()
+                            : joint.Secondaries.Select(static s => (s.Profile, s.Id)));
+                    if (refusals.Count > 0)
+                    {
+                        // A profile not recorded is shown as "any", matching how the check skips
+                        // it.
+                        var recordedFor = rule.SingleMember
+                            ? (entry.PrimaryProfile ?? "any")
+                            : (entry.PrimaryProfile ?? "any") + " / " + (entry.SecondaryProfile ?? "any");
+                        return Fail(
+                            "'" + entry.Name + "' was saved for " + recordedFor + ", but "
+                            + String.Join("; ", refusals) + ". Its bolt rows and plate sizes were worked out for those "
+                            + "profiles: check the selection, pick another entry, or pass ignoreProfiles=true only if "
+                            + "the user confirms the same numbers apply.",
+                            recorded,
+                            where);
+                    }
+                }
+
+                // Resolve the attribute overrides against this component's actual
+                // fields before anything is applied: an unknown name or a bad value
+                // refuses the connection up front.
+                JointOverrides resolvedOverrides = null;
+                // Resolving runs only when overrides are given, so an apply without overrides
+                // never reads the component's exposed fields.
+                if (overrides.Count > 0)
+                {
+                    var exposed = ExposedOf(raw, entry);
+                    resolvedOverrides = OverridesFor(entry, exposed.Fields, exposed.Source, overrides, null, out var noFields);
+                    if (noFields != null)
+                    {
+                        return Fail(noFields, recorded, where);
+                    }
+                }
+
+                // A several-secondary plan goes its own way before the single-secondary plan
+                // checks below, which use only the first secondary.
+                if (jointPlanSeveral)
+                {
+                    return this.PlanSeveral(raw, entry, rule, joint, recorded, where, side, ignoreProfiles, allowExisting);
+                }
+
+                if (rule.Tool == "obdedor_run_plan")
+                {
+                    // Read once, here, so a failure says why before the apply.
+                    JointPlanTarget target;
+                    try
+                    {
+                        // The target frame is read once here so geometry and existing-joint
+                        // problems are reported before anything is built, and the same target is
+                        // handed to the apply.
+                        target = JointPlanCapture.Target(
+                            raw, joint.Primary.Guid, joint.Secondaries[0].Guid, null, JointPlanCapture.NewLinks());
+                    }
+                    catch (ArgumentException ex)
+                    {
+                        return Fail(ex.Message, recorded, where);
+                    }
+
+                    // ignoreProfiles also skips the geometry check, so a joint of another layout
+                    // can be built.
+                    var shape = ignoreProfiles
+                        ? new List<string>()
+                        : JointPlans.GeometryProblems(entry.Plan, target.Frame, side);
+                    if (shape.Count > 0)
+                    {
+                        return Fail(
+                            "'" + entry.Name + "' does not fit this joint: " + String.Join("; ", shape)
+                            + ". Pick the joint it was saved for" + (side == "same" ? ", try side=mirror" : String.Empty)
+                            + ", or pass ignoreProfiles=true only if the user confirms the same layout applies.",
+                            recorded,
+                            where);
+                    }
+
+                    // A joint whose welds and bolts could not be read in time is treated like an
+                    // already joined one unless allowExisting is set.
+                    if ((target.JoinedBy != null || target.Unchecked) && !allowExisting)
+                    {
+                        return Fail(
+                            "The " + joint.Secondaries[0].Profile + " (" + joint.Secondaries[0].Id + ") and the "
+                            + joint.Primary.Profile + " (" + joint.Primary.Id + ") are "
+                            + (target.JoinedBy != null ? "already joined (" + target.JoinedBy + ")" : "maybe already joined (their welds and bolts could not be read in time)")
+                            + ", so '" + entry.Name + "' could build a second joint on them. "
+                            + "Delete the old one first, or pass allowExisting=true.",
+                            recorded,
+                            where);
+                    }
+
+                    // Run-plan entries carry no overrides or detail point; the captured target
+                    // takes their place.
+                    return new ApplyPlan(entry, rule, joint, recorded, null, where, null, null, target);
+                }
+
+                // A detail is placed relative to the member it names.
+                PointDto detail = null;
+                // A detail entry saved without a placement gets no reference point and is applied
+                // like a component.
+                if (component != null && component.Kind == "detail" && component.Detail != null)
+                {
+                    var placement = component.Detail;
+                    try
+                    {
+                        detail = CustomComponentOperations.DetailReferencePoint(raw, joint.Primary.Guid, placement);
+                    }
+                    catch (ArgumentException ex)
+                    {
+                        return Fail(
+                            "'" + entry.Name + "' is a detail placed " + placement.Describe()
+                            + " of its member, and that place could not be found on "
+                            + joint.Primary.Profile + " (" + joint.Primary.Id + "): " + ex.Message,
+                            recorded,
+                            where);
+                    }
+                }
+
+                return new ApplyPlan(entry, rule, joint, recorded, null, where, resolvedOverrides, detail, null);
+            });
+        }
+
+        /// <summary>
+        /// Why the side asked for cannot be applied to the entry, or null when it can.
+        /// </summary>
+        /// <remarks>
+        /// side=same works for every entry; any other side is for obdedor_run_plan entries only.
+        /// </remarks>
+        internal static string SideProblem(ConnectionLibraryEntry entry, string side)
+        {
+            if (side != "same" && entry.Tool != "obdedor_run_plan")
+            {
+                return "side=" + side + " is for hand-made joints saved with obdedor_save_connection fromJoint; '"
+                    + entry.Name + "' is built by " + entry.Tool + ".";
+            }
+
+            if (side == "both")
+            {
+                if (entry.Plan?.OtherSecondaries is { Count: > 0 })
+                {
+                    return "'" + entry.Name + "': side=both builds the saved joint and its mirror image on the same two members; "
+                        + "a joint saved with several secondaries is built with side=same or side=mirror "
+                        + "(its mirror image has its own members).";
+                }
+            }
+
+            // The saved defaults would be applied to both copies without mirroring, so side=both
+            // refuses them.
+            if (side == "both" && entry.Arguments.ContainsKey("defaults"))
+            {
+                return "side=both does not work with '" + entry.Name
+                    + "''s saved defaults (they would apply to both copies unmirrored): "
+                    + "move them into the steps with obdedor_edit_connection.";
+            }
+
+            return null;
+        }
+
+        /// <summary>
+        /// Refusal for a builder entry that was given attribute overrides.
+        /// </summary>
+        private static string OverridesForBuilder(ConnectionLibraryEntry entry)
+        {
+            return "'" + entry.Name + "' is built by " + entry.Tool
+                + ": attributes override a saved COMPONENT's parameters (obdedor_insert_component entries). "
+                + "Change a builder entry's numbers with obdedor_edit_connection.";
+        }
+
+        /// <summary>
+        /// Every attribute a saved component exposes to an apply-time override, and
+        /// where that list came from.
+        /// </summary>
+        private static (IReadOnlyList<ExposedParameter> Fields, string Source) ExposedOf(
+            T.Model model, ConnectionLibraryEntry entry)
+        {
+            // A missing or non-string name gives an empty name and a missing or non-int number
+            // gives 0; ExposedParameters decides what those lookups return.
+            var name = entry.Arguments.TryGetValue("name", out var n) && n.ValueKind == JsonValueKind.String
+                ? n.GetString() ?? String.Empty
+                : String.Empty;
+            var number = entry.Arguments.TryGetValue("number", out var num) && num.ValueKind == JsonValueKind.Number &&
+                         num.TryGetInt32(out var numberValue)
+                ? numberValue
+                : 0;
+            var fields = CustomComponentOperations.ExposedParameters(model, name, number, out var source);
+            return (fields, source);
+        }
+
+        /// <summary>
+        /// The attribute overrides an entry is applied with, merged with the defaults it
+        /// was saved with.
+        /// </summary>
+        /// <remarks>
+        /// The merged count is held to the attribute cap.
+        /// </remarks>
+        internal static JointOverrides OverridesFor(
+            ConnectionLibraryEntry entry,
+            IReadOnlyList<ExposedParameter> fields,
+            string source,
+            IReadOnlyList<AttributeOverrideDto> overrides,
+            IReadOnlyList<AttributeOverrideDto> jointOverrides,
+            out string problem)
+        {
+            problem = null;
+            // With no overrides of either kind nothing is resolved and the component keeps its
+            // saved attributes.
+            if (overrides.Count == 0 && (jointOverrides == null || jointOverrides.Count <= 0))
+            {
+                return null;
+            }
+
+            // The component name falls back to the entry name, for the refusal and not-found
+            // texts.
+            var name = entry.Arguments.TryGetValue("name", out var n) && n.ValueKind == JsonValueKind.String
+                ? n.GetString() ?? entry.Name
+                : entry.Name;
+            var defaults = LibraryAttributeOverrides.FromArguments(entry.Arguments);
+            // Call-wide and per-joint overrides are resolved separately against the same fields
+            // and defaults; the first refusal found, call-wide first, is returned.
+            var (resolved, notFound, refusal) = LibraryAttributeOverrides.Resolve(overrides, fields, defaults, name, source);
+            var (joint, jointNotFound, jointRefusal) = LibraryAttributeOverrides.Resolve(
+                jointOverrides ?? Array.Empty<AttributeOverrideDto>(), fields, defaults, name, source);
+            problem = refusal ?? jointRefusal;
+            if (problem != null)
+            {
+                return null;
+            }
+
+            // Per-joint values are merged over the call-wide ones, then all over the saved
+            // defaults; the cap counts that full set, for example 990 defaults plus 20 new names
+            // gives 1010 and is refused.
+            var merged = LibraryAttributeOverrides.Merge(resolved, joint);
+            var toApply = LibraryAttributeOverrides.Merge(defaults, merged);
+            if (toApply.Count > 1000)
+            {
+                problem = "With the overrides '" + entry.Name + "' would set " + toApply.Count
+                    + " attributes; obdedor_insert_component takes at most " + 1000 + ".";
+                return null;
+            }
+
+            // Names not found are kept without duplicates and reported, not refused.
+            return new JointOverrides(
+                merged,
+                LibraryAttributeOverrides.ToJson(toApply),
+                notFound.Distinct().Concat(jointNotFound).Distinct().ToList());
+        }
+
+        /// <summary>
+        /// The apply read, in Tekla's operation.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private BulkPlan ExecutePlanBulk(
+            string name,
+            bool allJoints,
+            List<string> members,
+            List<(string, string)> pairs,
+            bool ignoreProfiles,
+            bool includeAlreadyConnected,
+            double tolerance,
+            bool dryRun,
+            IReadOnlyList<AttributeOverrideDto> overrides,
+            IReadOnlyList<List<AttributeOverrideDto>> pairOverrides,
+            string side,
+            int? limit,
+            ApplyTimeBox box,
+            string ambiguousMain,
+            bool allowExisting)
+        {
+            // A bulk apply plans every pair in one operation and refuses the whole batch on the
+            // first problem, so no pair is inserted while another is refused.
+            return this.fva.Execute("obdedor_apply_connection", raw =>
+            {
+                var found = Lookup(ConnectionLibraryOperations.Scopes(raw, this.fvc), name, this.fvc);
+                var recorded = found.Path;
+                var where = found.Saved;
+                var entry = found.Entry;
+                if (entry == null)
+                {
+                    return Bulk(null, recorded, null, found.Missing ?? MissingMessage(name, recorded), where);
+                }
+
+                // Entry, side and side-plate problems are checked in that order, and the first one
+                // found is reported.
+                var problem = ConnectionLibrary.ApplyProblem(entry)
+                              ?? SideProblem(entry, side)
+                              ?? SidePlateAtPrimaryEnd.ApplyProblem(
+                                  entry.Name, entry.Tool, entry.Arguments, ApplyRunOptions.AtPrimaryEnd);
+                if (problem != null)
+                {
+                    return Bulk(null, recorded, null, problem, where);
+                }
+
+                var rule = ConnectionLibrary.RuleFor(entry);
+                LibraryJoint main;
+                List<List<JointPair>> groups;
+                if (allJoints)
+                {
+                    try
+                    {
+                        var plan = ConnectionLibraryOperations.ResolveAllJoints(
+                                raw, rule.MaxSecondaries, tolerance, includeAlreadyConnected, ambiguousMain);
+                        main = plan.Main;
+                        groups = plan.Groups.Select(g => g.Pairs).ToList();
+                        // Group size limits are enforced only on a real run; a dry run lists
+                        // oversized groups so they can be seen.
+                        if (RefuseAllJoints(recorded, name, rule.Tool, main, groups, dryRun, limit, out var refuse))
+                        {
+                            return refuse;
+                        }
+                    }
+                    catch (ArgumentException ex)
+                    {
+                        return Bulk(null, recorded, null, ex.Message, where);
+                    }
+                }
+                else
+                {
+                    List<JointPair> explicitGroup;
+                    try
+                    {
+                        var resolved = ConnectionLibraryOperations.ResolvePairs(
+                            raw, members, pairs, rule.MaxSecondaries, ignoreProfiles);
+                        main = resolved.Main;
+                        explicitGroup = resolved.Pairs;
+                    }
+                    catch (ArgumentException ex)
+                    {
+                        return Bulk(null, recorded, null, ex.Message, where);
+                    }
+
+                    if (explicitGroup.Count > rule.MaxSecondaries)
+                    {
+                        return Bulk(
+                            null,
+                            recorded,
+                            null,
+                            name + " connects the main member to at most " + rule.MaxSecondaries + " member(s); " + explicitGroup.Count + " given.",
+                            where);
+                    }
+
+                    // Explicit pairs always form a single group around one main member.
+                    groups = [explicitGroup];
+                }
+
+                if (!ignoreProfiles)
+                {
+                    var refused = new List<string>();
+                    var pairCount = groups.Sum(static g => g.Count);
+                    foreach (var pair in groups.SelectMany(g => g))
+                    {
+                        // Each pair is checked on its own against the saved profiles so the
+                        // refusal names every pair that does not fit.
+                        foreach (var refusal in ProfileProblems(entry, main.Profile, main.Id, [(pair.Secondary.Profile, pair.Secondary.Id)]))
+                        {
+                            refused.Add(pair.Secondary.Profile + " (" + pair.Secondary.Id + "): " + refusal);
+                        }
+                    }
+
+                    if (refused.Count > 0)
+                    {
+                        var recordedFor = rule.SingleMember
+                            ? (entry.PrimaryProfile ?? "any")
+                            : (entry.PrimaryProfile ?? "any") + " / " + (entry.SecondaryProfile ?? "any");
+                        // Profile refusals are counted per message, so a pair with both profiles
+                        // wrong counts twice and the fitting count can come out low.
+                        var skippedCount = pairCount - refused.Count;
+                        return Bulk(
+                            null,
+                            recorded,
+                            null,
+                            refused.Count + " of " + pairCount + " pair(s) do not fit the '" + entry.Name + "' entry saved for " + recordedFor + ": "
+                            + String.Join("; ", refused)
+                            + (skippedCount > 0
+                                ? ". Nothing was inserted and " + skippedCount + " fitting pair(s) were not touched either: pass ignoreProfiles=true to leave the fitting pairs out, or list only the fitting ones after the user confirms the same numbers apply to every one."
+                                : ". Pick the joints this entry was saved for, or pass ignoreProfiles=true only if the user confirms the same numbers apply to all of them."),
+                            where);
+                    }
+                }
+
+                // Pairs are linked into rows by the entry's count parameter, with
+                // prm_count_endplate when none was saved.
+                var linked = LinkRows(groups, entry.CountParameter ?? "prm_count_endplate", entry.Component?.Backdrop);
+                var skipped = linked.Skipped.Select(o => new AppliedMemberDto(o.Id, o.Profile)).ToList();
+
+                JointOverrides resolvedOverrides = null;
+                if (overrides.Count > 0 || pairOverrides.Any(static o => o is { Count: > 0 }))
+                {
+                    var exposed = ExposedOf(raw, entry);
+                    // Per-pair overrides are matched to the groups before resolving, and a
+                    // mismatch refuses the batch.
+                    var (jointPairs, notFound, refusal) = PairOverrides(pairOverrides, groups);
+                    if (refusal != null)
+                    {
+                        return Bulk(null, recorded, null, refusal, where);
+                    }
+
+                    resolvedOverrides = OverridesFor(entry, exposed.Fields, exposed.Source, overrides, jointPairs, out var overrideProblem);
+                    if (overrideProblem != null)
+                    {
+                        return Bulk(null, recorded, null, overrideProblem, where);
+                    }
+
+                    // OverridesFor cannot return null here because at least one override list is
+                    // non-empty and no problem was set.
+                    resolvedOverrides!.NotFound = resolvedOverrides.NotFound.Concat(notFound).Distinct().ToList();
+                }
+
+                PointDto detail = null;
+                if (entry.Component?.Kind == "detail")
+                {
+                    var placement = entry.Component!.Detail!;
+                    try
+                    {
+                        // With several groups the reference point is only checked for each
+                        // distinct main profile and position, and not kept; only a single group
+                        // passes a point on to the apply.
+                        if (groups.Count > 1)
+                        {
+                            var reference = CustomComponentOperations.DetailReferencePoint(
+                                raw, main.Guid, placement);
+                            foreach (var other in groups.Skip(1))
+                            {
+                                var otherMain = other.Count == 0 ? null : other[0].Primary;
+                                if (otherMain != null
+                                    && (otherMain.Profile != main.Profile
+                                        || otherMain.Position != main.Position))
+                                {
+                                    CustomComponentOperations.DetailReferencePoint(
+                                        raw, otherMain.Guid, placement);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            detail = CustomComponentOperations.DetailReferencePoint(
+                                raw, main.Guid, placement);
+                        }
+                    }
+                    catch (ArgumentException ex)
+                    {
+                        // The error names the first main even when the failing place was on
+                        // another group's main.
+                        return Bulk(null, recorded, null, "'" + entry.Name + "' is a detail placed "
+                            + placement.Describe() + " of its member, and some of the pairs' main (main "
+                            + main.Profile + " " + main.Id + ") is not: " + ex.Message
+                            + ". Pick pairs whose main carries it.", where);
+                    }
+                }
+
+                return new BulkPlan(
+                    groups,
+                    recorded,
+                    linked.Rows,
+                    null,
+                    where,
+                    skipped,
+                    resolvedOverrides,
+                    main,
+                    detail);
+
+                // Runs only for allJoints, after grouping, so an oversized or mismatched group
+                // refuses the whole batch before any profile check.
+                bool RefuseAllJoints(string linkedFrom, string linkedName, string linkedTool, LibraryJoint linkedMain, List<List<JointPair>> linkedGroups, bool linkedDryRun, int? linkedLimit, out BulkPlan fail)
+                {
+                    fail = null;
+                    var largest = linkedGroups.Count > 0 ? linkedGroups.Max(g => g.Count) : 0;
+                    if (!linkedDryRun && largest > rule.MaxSecondaries)
+                    {
+                        fail = Bulk(
+                            null,
+                            linkedFrom,
+                            null,
+                            "'" + linkedName + "' connects the main member to at most " + rule.MaxSecondaries + " member(s), and the "
+                            + linkedMain.Profile + " (" + linkedMain.Id + ") has " + largest + " connected to form "
+                            + (largest == 1 ? "a pair" : linkedGroups.Count > 1 && linkedGroups.Max(static g => g.Count) == largest ? "a pair" : "a group-member pair")
+                            + ". Nothing was applied: raise maxJointDistance, or apply the entry to the members one pair at a time or separately for each main.",
+                            where);
+                        return true;
+                    }
+
+                    var jointPlanSeveral = linkedTool == "obdedor_run_plan"
+                        && entry.Plan?.OtherSecondaries is { Count: > 0 };
+                    if (!linkedDryRun && jointPlanSeveral)
+                    {
+                        // A several-secondary plan needs every group to have exactly its saved
+                        // count, one secondary plus each other secondary.
+                        var notPair = linkedGroups.FirstOrDefault(g => g.Count != 1 + (entry.Plan?.OtherSecondaries?.Count ?? 0));
+                        if (notPair != null)
+                        {
+                            fail = Bulk(null, linkedFrom, null, JointPlanSecondaries.CountRefusal(
+                                linkedName, entry.SecondaryProfile, entry.Plan, notPair.Count - 1), where);
+                            return true;
+                        }
+
+                        return false;
+                    }
+
+                    return false;
+                }
+            });
+        }
+    }
+}
