@@ -19,6 +19,8 @@ using TeklaMcpServer.Semantic;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Tools;
 
+namespace TeklaMcpServer;
+
 internal partial class Program
 {
     private sealed partial class ca

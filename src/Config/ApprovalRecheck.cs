@@ -11,6 +11,7 @@ using Microsoft.Extensions.Logging;
 using TeklaMcpServer.Logging;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Services.Sharing;
+using TeklaMcpServer.Services.Sharing;
 
 namespace TeklaMcpServer.Config
 {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 
 namespace TeklaMcpServer.Models
@@ -153,4 +154,47 @@ namespace TeklaMcpServer.Models
 
     public SelectionMembersDto? MembersUsed { get; init; }
     }
+
+    /// <summary>
+    /// One joint (or member) of a bulk connection apply: its members and end, what happened to it (built,
+    /// dry-run, failed, refused, or already connected), the builder's message and, where kept, the builder's
+    /// own result object.
+    /// </summary>
+    public sealed record BulkJointResultDto(
+        int Index,
+        AppliedMemberDto Primary,
+        AppliedMemberDto? Secondary,
+        string? End,
+        string Status,
+        bool Success,
+        string Message,
+        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] bool SpansTwoPrimaries,
+        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<string>? ExistingComponents,
+        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] JsonObject? Result,
+        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] IReadOnlyList<ComponentAttributeDto>? AttributeOverrides,
+        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] ComponentVerificationDto? Verification,
+        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? RunId)
+    {
+        /// <summary>How the main member was chosen, when the run chose it.</summary>
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public string? MainBy { get; init; }
+
+        /// <summary>The short reason of a failed or refused row.</summary>
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public string? Reason { get; init; }
+    }
+
+    /// <summary>A joint left unapplied, with the reason word (profile, unchecked, alreadyConnected, ...) and the text.</summary>
+    public sealed record BulkSkippedJointDto(
+        AppliedMemberDto Primary,
+        AppliedMemberDto? Secondary,
+        string? End,
+        string Reason,
+        string Message);
+
+    /// <summary>Selected or given objects the run did not take: by id, or counted by type when they came from the selection.</summary>
+    public sealed record IgnoredObjectDto(string? Id, string Type, int Count, string Reason);
+
+    /// <summary>One reason the failed rows share, how many rows gave it and the indexes of some of them.</summary>
+    public sealed record ApplyFailureReasonDto(string Reason, int Count, IReadOnlyList<int> Indexes);
 }

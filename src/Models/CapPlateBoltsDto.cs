@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using TeklaMcpServer.Host.Json;
-using TeklaMcpServer.Host.Tools.Modify;
 
 namespace TeklaMcpServer.Models;
 

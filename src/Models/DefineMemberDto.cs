@@ -11,4 +11,21 @@ public sealed record DefineMemberDto(
     string ModelObjectType,
     string? Profile,
     string? Role,
-    string? At);
+    string? At,
+    // The fields below are nullable with a null default, so a member can also be described by any
+    // subset of its attributes and the rest stay unset.
+    string? Name = null,
+    string? Class = null,
+    string? Grade = null,
+    string? Finish = null,
+    int? Percentage = null,
+    int? StubType = null,
+    string? SecPosType = null,
+    string? SecId = null,
+    string? Description = null,
+    string? Note = null,
+    string? Code = null,
+    string? Category = null,
+    double? ItemWeight = null,
+    bool? ByPeopleUnit = null,
+    int? PositionType = null);

@@ -19,4 +19,18 @@ public sealed record DefineObjectDto(
     string? Profile,
     string? Role,
     string? At,
-    string? JointRole);
+    string? JointRole,
+    // The fields below default to null, so one record can carry either start and end coordinates or a
+    // single X, Y, Z point, plus an optional address.
+    string? Prefix = null,
+    string? Identifier = null,
+    DefineComponentAddressDto? Address = null,
+    double? StartX = null,
+    double? StartY = null,
+    double? StartZ = null,
+    double? EndX = null,
+    double? EndY = null,
+    double? EndZ = null,
+    double? X = null,
+    double? Y = null,
+    double? Z = null);

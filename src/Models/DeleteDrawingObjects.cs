@@ -73,19 +73,6 @@ public sealed record DeleteDrawingObjectsRequest
 }
 
 /// <summary>
-/// Outcome row shared by the single-target and discovery arms
-/// (mirrors <c>ReplacedDrawingObjectOutcome</c>); Message carries operator-readable detail
-/// for Refused/Failed.
-/// </summary>
-public sealed record DeletedDrawingObjectDto(
-    string? Handle,
-    string? Kind,
-    string? Outcome,
-    string? Message,
-    [property: JsonIgnore] int? Id = null,
-    [property: JsonIgnore] int? Layer = null);
-
-/// <summary>
 /// Result of <c>delete_drawing_objects</c>. Counts are the authority; per-target rows
 /// share the same inner shape as add_graphic_to_drawing's "ReplacedDrawingObjects"
 /// ("Results" here). Saved is true only when a non-dry-run delete actually wrote AND the

@@ -20,12 +20,6 @@ public sealed record DrawingGraphicViewRequest(
 }
 
 /// <summary>
-/// Drawing-space annotation anchor for DrawingPointGraphicTarget. Coordinates are in the
-/// drawing/sheet coordinate system, matching Tekla's DrawingObject GraphicObject API.
-/// </summary>
-public sealed record DrawingSpacePointDto(double X, double Y);
-
-/// <summary>
 /// Side-by-side drawing-space NEW vs EXISTING geometry, shown in the picker preview card so
 /// the user can compare what is about to be placed against what is already there. Points are
 /// drawing/sheet coordinates (DrawingPoint); shape and model-radius mirror the node fields.

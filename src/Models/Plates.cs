@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using ModelContextProtocol.Server;
-using TeklaMcpServer.Extensions;
 using TeklaMcpServer.Models;
 using Ts = Tekla.Structures;
 using Tsc = Tekla.Structures.Catalogs;

@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
+using ModelObjectSelector = Tekla.Structures.Model.UI.ModelObjectSelector;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services.Sketch;
 

@@ -9,6 +9,7 @@ using TeklaMcpServer.Structure;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
+using ModelObjectSelector = Tekla.Structures.Model.UI.ModelObjectSelector;
 
 namespace TeklaMcpServer.Services;
 
@@ -777,29 +778,29 @@ public static class BeamToBeamConnectionOperations
         var firstAxis = new LocationDto(workPoint.X, workPoint.Y, workPoint.Z, null, null);
         var firstPoint = new LocationDto(firstBolt.X, firstBolt.Y, firstBolt.Z, null, null);
         var bspec = new BoltSpec(
-            TargetPartId: target,
+            PartToBeBolted: target,
             through,
-            SecondPartIds: second,
-            FirstPosition: firstAxis,
-            SecondPosition: firstPoint,
-            BoltStandard: spec.BoltStandard,
-            BoltSize: spec.BoltSize,
-            BoltSpacing: rowSpacings,
-            BoltDistance: new[] { spec.BoltGauge },
+            OtherParts: second,
+            FirstPoint: firstAxis,
+            SecondPoint: firstPoint,
+            Standard: spec.BoltStandard,
+            Size: spec.BoltSize,
+            SpacingX: rowSpacings,
+            SpacingY: new[] { spec.BoltGauge },
             BoltType: spec.BoltType,
             Tolerance: bolt.Tolerance,
             CutLength: bolt.CutLength,
             ExtraLength: bolt.ExtraLength,
-            Threads: true,
+            Bolt: true,
             Nut1: bolt.Nut1,
             Nut2: bolt.Nut2,
             Washer1: bolt.Washer1,
             Washer2: bolt.Washer2,
             Washer3: bolt.Washer3,
-            AnchorPoint: new PartPositionDto("MIDDLE", 0, "FRONT", 0, "MIDDLE", 0),
-            AxisX: j.E1.ToVector(),
-            BoltThreadInMaterial: bolt.ThreadInMaterial,
-            HoleTypeControl: false);
+            Position: new PartPositionDto("MIDDLE", 0, "FRONT", 0, "MIDDLE", 0),
+            BoltDirection: j.E1.ToVector(),
+            ThreadInMaterial: bolt.ThreadInMaterial,
+            RowsFromFirstPoint: false);
         var bolts = DetailOperations.CreateBoltGroup(model, bspec, false, false, "", logger);
         if (!bolts.Success || bolts.Guid is null)
             return "Bolt group failed: " + bolts.Message;
@@ -871,7 +872,7 @@ public static class BeamToBeamConnectionOperations
                 p.Points.Select(v => v.ToPoint()).ToList(), p.Guid,
                 PlateFacePlanes.Describe(p.Points, ConnectionSiteCheck.Thickness(p.Profile)))).ToList(),
             j.Rows, j.BoltGroupGuid, j.FittingGuid, j.Checks, j.Warnings, j.Problems,
-            rolledBack, message, Geometry: plannedGeometry, PreviewGraphicIds: previewGraphicIds);
+            rolledBack, message, PlannedGeometry: plannedGeometry, PreviewGraphicIds: previewGraphicIds);
 
     private static string Invariant(FormattableString text) => text.ToString(CultureInfo.InvariantCulture);
 

@@ -83,6 +83,51 @@ public static class BoltCatalogView
         // false.
         return new BoltCatalogQuery(name, size, kind, includeLengths, maxRows);
     }
+
+    /// <summary>
+    /// Answers the query from the catalog rows: a standard matches by its exact name (any case),
+    /// or, when no name is exact, every standard containing it; a size within SizeTolerance.
+    /// Lengths are listed when a standard or size is given, unless includeLengths says otherwise.
+    /// </summary>
+    public static BoltCatalogResultDto Build(List<BoltCatalogEntry> entries, BoltCatalogQuery query)
+    {
+        var allStandards = entries.Select(e => e.Standard).Distinct(StringComparer.OrdinalIgnoreCase)
+            .OrderBy(s => s, StringComparer.OrdinalIgnoreCase).ToList();
+        string? match = null;
+        IEnumerable<BoltCatalogEntry> rows = entries;
+        if (query.Standard is { } wanted)
+        {
+            bool exact = entries.Any(e => string.Equals(e.Standard, wanted, StringComparison.OrdinalIgnoreCase));
+            rows = rows.Where(e => exact
+                ? string.Equals(e.Standard, wanted, StringComparison.OrdinalIgnoreCase)
+                : e.Standard.IndexOf(wanted, StringComparison.OrdinalIgnoreCase) >= 0);
+            match = exact ? "exact" : rows.Any() ? "contains" : "none";
+        }
+
+        rows = rows.Where(e => query.Type == "all" || e.Type == query.Type);
+        if (query.Size is { } size) rows = rows.Where(e => Math.Abs(e.Size - size) <= SizeTolerance);
+        bool lengths = query.IncludeLengths ?? (query.Standard is not null || query.Size is not null);
+
+        // One row per standard, kind and size; a size listed twice has its lengths merged.
+        var sizes = rows.GroupBy(e => (e.Standard, e.Type, e.Size))
+            .OrderBy(g => g.Key.Standard, StringComparer.OrdinalIgnoreCase).ThenBy(g => g.Key.Type, StringComparer.Ordinal).ThenBy(g => g.Key.Size)
+            .Select(g => (g.Key, Lengths: g.SelectMany(e => e.Lengths).Distinct().OrderBy(l => l).ToList()))
+            .ToList();
+        var returned = sizes.Take(query.MaxRows).ToList();
+        var standards = returned.GroupBy(s => (s.Key.Standard, s.Key.Type))
+            .Select(g => new BoltCatalogStandardDto(g.Key.Standard, g.Key.Type, g.Select(s => new BoltCatalogSizeDto(
+                s.Key.Size, s.Lengths.Count, s.Lengths.Count > 0 ? s.Lengths[0] : null, s.Lengths.Count > 0 ? s.Lengths[s.Lengths.Count - 1] : null,
+                lengths ? s.Lengths : null)).ToList()))
+            .ToList();
+        bool truncated = returned.Count < sizes.Count;
+        string message = entries.Count == 0
+            ? "The bolt catalog is empty."
+            : match == "none"
+                ? $"No standard contains '{query.Standard}'; allStandards lists every standard in the catalog."
+                : $"{sizes.Count} size row(s) in {standards.Count} standard(s) matched"
+                  + (truncated ? $"; the first {returned.Count} are listed (raise maxRows or narrow standard, size or type)." : ".");
+        return new BoltCatalogResultDto(entries.Count, allStandards, sizes.Count, returned.Count, truncated, standards, match, message);
+    }
 }
 
 /// <summary>One standard in the bolt catalog, as Tekla reports it.</summary>

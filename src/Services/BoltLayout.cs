@@ -105,7 +105,7 @@ namespace TeklaMcpServer.Services
         /// </summary>
         /// <returns>The unit X axis and the length across the axis, or <c>null</c> for a
         /// line that runs along the axis.</returns>
-        public static (Vec3 XUnit, double SquaredLength)? SquareX(Vec3 first, Vec3 second, Vec3 axis)
+        public static (Vec3 X, double Length)? SquareX(Vec3 first, Vec3 second, Vec3 axis)
         {
             var a = axis.Normalized();
             var delta = second - first;
@@ -114,7 +114,6 @@ namespace TeklaMcpServer.Services
             // Returns null below 1e-6 across, since a line along the axis has no direction in the
             // plane.
             if (magnitude < 1e-6) return null;
-            // The second item is the plain length across the axis, despite its name.
             return (across * (1 / magnitude), magnitude);
         }
 
@@ -146,7 +145,7 @@ namespace TeklaMcpServer.Services
         /// <remarks>
         /// The returned worst separation is the largest pairing distance.
         /// </remarks>
-        public static (bool Matched, int Planned, int Actual, double WorstSeparation) Match(
+        public static (bool Ok, int Expected, int Count, double MaxDist) Match(
             IReadOnlyList<Vec3> planned, IReadOnlyList<Vec3> actual, double tolerance = MatchTolerance)
         {
             // One to one needs equal counts; a missing or extra bolt fails at once, with no
@@ -231,8 +230,8 @@ namespace TeklaMcpServer.Services
             // Builds the plan both ways round the normal, since the sign of a cross product says
             // nothing about which side the rows go. Both holding means the rows are symmetric, so
             // the side is undecided; neither holding keeps the normal unconfirmed.
-            bool firstHolds = Match(Positions(first, axis, YAxis(n2, axis), spacingX, spacingY), actual).Matched;
-            bool secondHolds = Match(Positions(first, axis, YAxis(-n2, axis), spacingX, spacingY), actual).Matched;
+            bool firstHolds = Match(Positions(first, axis, YAxis(n2, axis), spacingX, spacingY), actual).Ok;
+            bool secondHolds = Match(Positions(first, axis, YAxis(-n2, axis), spacingX, spacingY), actual).Ok;
             if (firstHolds && secondHolds) return new BoltFrame(n2, false, true, source);
             if (firstHolds) return new BoltFrame(n2, true, true, source);
             if (!secondHolds) return new BoltFrame(n2, false, false, source);

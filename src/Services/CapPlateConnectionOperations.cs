@@ -6,6 +6,7 @@ using Microsoft.Extensions.Logging;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
+using ModelObjectSelector = Tekla.Structures.Model.UI.ModelObjectSelector;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services.Sketch;
 
@@ -68,8 +69,8 @@ public static class CapPlateConnectionOperations
             // rollback.
             if (j.Problems.Count > 0)
                 return Result(j, ModelEditValidation.Summarize(
-                        changeCount: 1, changesPlanned: 0, dryRun, commit,
-                        committed: null, rollback: false, commitNote: null, budgetDelta: 0),
+                        requested: 1, succeeded: 0, dryRun, commit,
+                        commitResult: null, anyChanged: false, commitError: null, notRun: 0),
                     rolledBack: false, success: false,
                     message: "Refused: fix every item in problems and call again; nothing was changed.");
 
@@ -94,8 +95,8 @@ public static class CapPlateConnectionOperations
                     message += ConnectionPreview.Describe(drawn);
                 }
                 var dry = Result(j, ModelEditValidation.Summarize(
-                        changeCount: partsPlanned, changesPlanned: partsPlanned,
-                        dryRunMode: true, commit, committed: null, rollback: true, commitNote: null, budgetDelta: 0),
+                        requested: partsPlanned, succeeded: partsPlanned,
+                        dryRun: true, commit, commitResult: null, anyChanged: true, commitError: null, notRun: 0),
                     success: true, rolledBack: false, message, plannedGeometry, previewIds);
                 return spec.Sketch ? dry with { SketchInput = SketchInputFor(j, spec) } : dry;
             }
@@ -143,11 +144,11 @@ public static class CapPlateConnectionOperations
 
             // The commit runs only after Apply returned with no failure, so a failed build is
             // never committed.
-            var committed = ModelEditOperations.CommitIfRequested(model, dryRunMode: false, commit, outcomeValidated: true,
+            var committed = ModelEditOperations.CommitIfRequested(model, dryRun: false, commit, anyChanged: true,
                 commitMessage, "build_cap_plate_connection", logger, out var commitNote);
             return Result(j, ModelEditValidation.Summarize(
-                    changeCount: partsPlanned, changesPlanned: created.Count,
-                    dryRunMode: false, commit, committed, rollback: true, commitNote, budgetDelta: 0),
+                    requested: partsPlanned, succeeded: created.Count,
+                    dryRun: false, commit, committed, anyChanged: true, commitNote, notRun: 0),
                 rolledBack: false, success: true,
                 message: string.Format(CultureInfo.InvariantCulture,
                     "Built: {0} object(s) created. Read the warnings (bolt positions, which parts the bolts pass, the weld and the assembly were checked in the model).", created.Count));
@@ -308,8 +309,8 @@ public static class CapPlateConnectionOperations
         var wall = memberKind == "RHS" ? HollowWall(member) : 0;
 
         var memberBolt = new CapPlateMember(member.Profile, memberKind,
-            dpAlong: secHeight, dpAcross: secWidth, tf: member.FlangeThickness ?? 0, tw: member.WebThickness ?? 0, wall: wall, r: member.RootRadius ?? 0,
-            memberAxis, Math.Round(acrossMember, 3), Math.Min(alongValues), Math.Max(alongValues), memberBottom);
+            Depth: secHeight, Width: secWidth, Tf: member.FlangeThickness ?? 0, Tw: member.WebThickness ?? 0, Wall: wall, R: member.RootRadius ?? 0,
+            memberAxis, Math.Round(acrossMember, 3), alongValues.Min(), alongValues.Max(), memberBottom);
         j.Bearing = memberBolt;
 
         // The column's height, width and flange and web thicknesses are unwrapped with .Value;
@@ -380,7 +381,7 @@ public static class CapPlateConnectionOperations
                 var note = "existing " + string.Join("; ", connection) + " already in the space of the planned " + what +
                     ": this column top looks connected already. Delete the old plate or bolts first" +
                     (spec.AllowExisting ? " (building anyway: allowExisting=true)." : ", or pass allowExisting=true to build anyway.");
-                (spec.AllowExisting ? j.Warnings : j.Problems).Add(spec.AllowExisting ? "WARNING: " + note : ExistingConnectionSignal.Note(note, failed: false));
+                (spec.AllowExisting ? j.Warnings : j.Problems).Add(spec.AllowExisting ? "WARNING: " + note : ExistingConnectionSignal.Note(note, allowExisting: false));
             }
             // warnedMembers.Add both filters and records, so a member reaching into both plates is
             // warned about only once.
@@ -482,12 +483,12 @@ public static class CapPlateConnectionOperations
         var bs = plan.BoltSettings;
         var bp = spec.Bolts;
         var boltSpec = new BoltSpec(
-            PrimaryGuid: j.PlateGuid, SecondaryGuid: j.BearingGuid ?? j.Member.Guid, AbovePartGuids: Array.Empty<string>(),
-            FirstPosition: new LocationDto(first.X, first.Y, first.Z), SecondPosition: new LocationDto(second.X, second.Y, second.Z),
+            PartToBeBolted: j.PlateGuid, PartToBoltTo: j.BearingGuid ?? j.Member.Guid, OtherParts: Array.Empty<string>(),
+            FirstPoint: new LocationDto(first.X, first.Y, first.Z), SecondPoint: new LocationDto(second.X, second.Y, second.Z),
             Standard: bp.Standard, Size: bp.Size, SpacingX: plan.SpacingX, SpacingY: plan.SpacingY,
             BoltType: bp.BoltType, Tolerance: bs.Tolerance, CutLength: bs.CutLength, ExtraLength: bs.ExtraLength,
-            ThreadInMaterial: true, Nut1: bs.Nut1, Nut2: bs.Nut2, Washer1: bs.Washer1, Washer2: bs.Washer2, Washer3: bs.Washer3,
-            Position: new PartPositionDto("MIDDLE", 0, "FRONT", 0, "MIDDLE", 0), Normal: normal.ToVector(), HasThreadInMaterial: bs.ThreadInMaterial);
+            Bolt: true, Nut1: bs.Nut1, Nut2: bs.Nut2, Washer1: bs.Washer1, Washer2: bs.Washer2, Washer3: bs.Washer3,
+            Position: new PartPositionDto("MIDDLE", 0, "FRONT", 0, "MIDDLE", 0), BoltDirection: normal.ToVector(), ThreadInMaterial: bs.ThreadInMaterial);
         // The bolt group is created with commit=false, so only the commit after the whole build
         // can commit it.
         var bolts = DetailOperations.CreateBoltGroup(model, boltSpec, dryRun: false, commit: false, string.Empty, logger);

@@ -377,5 +377,9 @@ namespace TeklaMcpServer.Services
         /// selection is used.
         /// </summary>
         public string Scope => Guids != null ? "guids" : (WholeModel ? "wholeModel" : "selection");
+
+        /// <summary>True when any of the five clash check options is given.</summary>
+        public bool HasOptions => MinDistance != null || BetweenParts != null || BetweenReferenceModels != null
+            || ObjectsInsideReferenceModels != null || BetweenReferenceModelsAndComponents != null;
     }
 }

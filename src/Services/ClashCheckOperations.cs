@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using Tekla.Structures;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
+using ModelObjectSelector = Tekla.Structures.Model.UI.ModelObjectSelector;
 using TeklaMcpServer.Models;
 
 namespace TeklaMcpServer.Services

@@ -179,10 +179,10 @@ public static class ComponentInventory
                 Count: members.Count,
                 ExampleIds: members.Select(i => i.Id).OrderBy(i => i).Take(MaxExampleIds).ToList(),
                 ProfilePairs: pairLines,
-                Parameters: parameterCount,
-                ParameterNames: parameterNames,
+                ExposedParameters: parameterCount,
+                Parameters: parameterNames,
                 Problems: problems.Count > 0 ? problems : null,
-                Dialog: dialog));
+                Note: dialog));
         }
         // Larger groups come first. Ties break on name ignoring case, then on number, so the order
         // is stable between runs.

@@ -328,7 +328,7 @@ namespace TeklaMcpServer.Services
                 after.SavedUtc = DateTime.UtcNow;
                 changed.Add($"copyTo {after.Name}");
                 entries.Add(after);
-                return new ConnectionEditPlan(before, after, changed, false, warning, entries, IsNewEntry: true);
+                return new ConnectionEditPlan(before, after, changed, false, warning, entries, Copied: true);
             }
 
             // An in-place edit keeps the entry's position in the list; the clone replaces the
@@ -564,16 +564,4 @@ namespace TeklaMcpServer.Services
                 .OrderBy(p => p.Key, StringComparer.Ordinal)
                 .Select(p => p.Key + "=" + JsonNode.Parse(p.Value.GetRawText())?.ToJsonString()));
     }
-
-    /// <summary>The result of <see cref="ConnectionLibraryEdit.Plan"/>.</summary>
-    /// <param name="IsNewEntry">A save lands it as a NEW entry rather than overwriting one — the
-    /// write path, not the data, tells the two apart.</param>
-    internal sealed record ConnectionEditPlan(
-        ConnectionLibraryEntry? Before,
-        ConnectionLibraryEntry? After,
-        IReadOnlyList<string> Changed,
-        bool Noop,
-        string? DocAutoWarning,
-        IReadOnlyList<ConnectionLibraryEntry> Entries,
-        bool IsNewEntry = false);
 }

@@ -6,6 +6,7 @@ using System.Text.Json;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
+using ModelObjectSelector = Tekla.Structures.Model.UI.ModelObjectSelector;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Structure;
 

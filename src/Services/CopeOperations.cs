@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Diagnostics;
 using System.Globalization;
 using Microsoft.Extensions.Logging;
@@ -126,12 +129,12 @@ internal static class CopeOperations
                     row.Message = "Not cut: another entry was refused, and one refusal cuts nothing.";
                 }
                 // problemCount 0 because no row ran; the refusals themselves are in problems.
-                return Result(rows, ModelEditValidation.Summarize(total, problemCount: 0, dryRun, commit, committed: null, deletedCoupledObjects: false), false, false, warnings, problems,
+                return Result(rows, ModelEditValidation.Summarize(total, succeeded: 0, dryRun, commit, commitResult: null, anyChanged: false), false, false, warnings, problems,
                     "Refused: fix every item in problems and call again; nothing was changed.");
             }
             if (dryRun)
             {
-                return Result(rows, ModelEditValidation.Summarize(total, total, true, commit, committed: null, deletedCoupledObjects: false), true, false, warnings, problems,
+                return Result(rows, ModelEditValidation.Summarize(total, total, true, commit, commitResult: null, anyChanged: false), true, false, warnings, problems,
                     $"DRY RUN: {total} cope cut(s) planned. Check each cut's topDirection, cutterCorners and expected drop, then run again with dryRun=false" +
                     (total > 3 ? " and confirm=true." : "."));
             }
@@ -237,7 +240,7 @@ internal static class CopeOperations
 
         string description = $"members[{row.Entry.Entry}] {row.Flange}";
         CopeCutOutcome cut = CopeCutting.Cut(model, member, plan.CutterOutline, plan.CutterThickness, frame.Material, created, logger, description,
-            objectKind: "member", operation: "add cope",
+            targetRole: "member", logContext: "add cope",
             roundedCorner: plan.Radius > 0 ? plan.RoundedCorner : -1, radius: plan.Radius);
         row.VolumeBefore = cut.VolumeBefore;
         row.VolumeAfter = cut.VolumeAfter;

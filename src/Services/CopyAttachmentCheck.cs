@@ -82,7 +82,7 @@ namespace TeklaMcpServer.Services
                     foreach (var m in g.Where(m => copyToSource.ContainsKey(m.Weld.MainId) && copyToSource.ContainsKey(m.Weld.SecondaryId)))
                     {
                         surplus.Add(new SurplusWeld(m.Weld.WeldId, m.Weld.MainId, m.Weld.SecondaryId, g.Key.low, g.Key.high,
-                            OrientationDiffers: false, IsArtifact: false, IsCrossWeld: true));
+                            Swapped: false, Cross: false, Misbound: true));
                     }
 
                     // Welds on this joint that touch a part outside the copy are reported as an unexpected count.
@@ -110,7 +110,7 @@ namespace TeklaMcpServer.Services
                     bool dup = orientCount[(victim.Main, victim.Secondary)] >
                                 (sourceOrient.TryGetValue((victim.Main, victim.Secondary), out var at0) ? at0 : 0);
                     surplus.Add(new SurplusWeld(victim.Weld.WeldId, victim.Weld.MainId, victim.Weld.SecondaryId, g.Key.low, g.Key.high,
-                        OrientationDiffers: dup, IsArtifact: victim.Cross, IsCrossWeld: false));
+                        Swapped: dup, Cross: victim.Cross, Misbound: false));
                     pool.Remove(victim);
                     // The pool and orientation count shrink after each pick. Without this, the
                     // same weld or a stale orientation excess would decide the next pick.

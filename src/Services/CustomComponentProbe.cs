@@ -10,6 +10,7 @@ using System.Threading;
 using Tekla.Structures.Catalogs;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
+using ModelObjectSelector = Tekla.Structures.Model.UI.ModelObjectSelector;
 using TeklaMcpServer.Config;
 using Operation = Tekla.Structures.ModelInternal.Operation;
 

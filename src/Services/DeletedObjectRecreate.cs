@@ -398,7 +398,7 @@ public static class DeletedObjectRecreate
                 // Only "Weld" makes a plain Weld, and PolygonWeld is the only other case that
                 // reaches here.
                 BaseWeld living = record.Type == "Weld"
-                    ? new Weld()
+                    ? new Tekla.Structures.Model.Weld()
                     : new PolygonWeld();
 
                 notes.AddRange(ObjectProperties.Apply(living, record.Properties));

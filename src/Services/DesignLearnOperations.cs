@@ -14,6 +14,7 @@ using TeklaMcpServer.Learn;
 using TeklaMcpServer.Memory;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Structure;
+using TeklaMcpServer.Weld;
 
 namespace TeklaMcpServer.Services
 {

@@ -340,25 +340,10 @@ public static class DetailCreateBatchOperations
                     }
                     try
                     {
-                        // dryRun is passed as false even when the batch is a dry run; nothing here
-                        // decides by dryRun except the macro check and the commit.
-                        var result = DetailOperations.AddSingleFitting(
-                            model,
-                            planes[i].OriginX,
-                            planes[i].OriginY,
-                            planes[i].OriginZ,
-                            planes[i].AxisX,
-                            planes[i].AxisY,
-                            planes[i].AxisZ,
-                            dryRun: false,
-                            commit: false,
-                            commitMessage,
-                            logger
-                        );
-                        rows.Add(new FittingBatchRowDto(
-                            i, result.FittingGuid, result.Ok, result.PositionNumber, result.PositionCode,
-                            result.DistanceBetweenPolyBeamParts, result.Message
-                        ));
+                        // Each plane is fitted without its own commit; the batch commits once below.
+                        var result = DetailOperations.AddPlane(
+                            model, planes[i], fitting: true, dryRun, commit: false, commitMessage, logger);
+                        rows.AddRange(DetailSpecs.FittingRows(i, result));
                     }
                     catch (InvalidOperationException ex) when (ex.Message == MacroRunningMessage)
                     {
@@ -400,7 +385,7 @@ public static class DetailCreateBatchOperations
                     notRun
                 );
 
-                return new FittingBatchResultDto(summary, DetailSpecs.BatchMessage("fittings", rows, dryRun, summary.Status), rows);
+                return new FittingBatchResultDto(summary, DetailSpecs.FittingMessage(rows, planes.Count, dryRun, summary.Status), rows);
             }
         );
     }

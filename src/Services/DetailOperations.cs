@@ -284,12 +284,12 @@ public static class DetailOperations
     private static BoltLayoutDto MakeLayout(string rowsFrom, BoltSpec spec, Vec3 xUnit, Vec3 yUnit,
         IReadOnlyList<Vec3> positions, string source) => new(
             RowsFrom: rowsFrom,
-            RowExtent: Math.Round(BoltLayout.Extent(spec.SpacingY), 3),
-            RowOffsets: BoltLayout.RowOffsetsFromGivenLine(spec.SpacingY, rowsFrom).Select(o => Math.Round(o, 3)).ToList(),
-            XAxis: xUnit.ToVector(),
-            YAxis: yUnit.ToVector(),
-            Count: positions.Count,
-            Positions: positions.Select(p => p.ToPoint()).ToList(),
+            YExtent: Math.Round(BoltLayout.Extent(spec.SpacingY), 3),
+            RowOffsetsFromLine: BoltLayout.RowOffsetsFromGivenLine(spec.SpacingY, rowsFrom).Select(o => Math.Round(o, 3)).ToList(),
+            XDirection: xUnit.ToVector(),
+            YDirection: yUnit.ToVector(),
+            BoltCount: positions.Count,
+            BoltPositions: positions.Select(p => p.ToPoint()).ToList(),
             Source: source);
 
     /// <summary>

@@ -641,7 +641,7 @@ public static class DetailSpecs
     /// </summary>
     public static string BoltCount(int n) => Invariant($"{n} bolt") + (n == 1 ? string.Empty : "s");
 
-    public static string BoltWhat(BoltSpec spec, int? count) =>
+    public static string BoltWhat(BoltSpec spec, int? count = null) =>
         Invariant($"M{spec.Size:0.#} {spec.Standard}") + (count is { } n ? " " + BoltCount(n) : string.Empty);
 
     /// <summary>The checks a caller has to look at: warnings and anything that was not checked.</summary>

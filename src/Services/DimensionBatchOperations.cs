@@ -189,7 +189,7 @@ namespace TeklaMcpServer.Services
                 try
                 {
                     writes[i] = DimensionOperations.PlanOrCreateIn(
-                        drawing, drawingMessage, item.Request, item.Anchors, item.Ids?[0], dryRun);
+                        drawing, drawingMessage, item.Request, item.Anchors, item.Ids?[0], dryRun, workPlaneWarning);
                 }
                 catch (Exception ex) when (IsItemFailure(ex))
                 {

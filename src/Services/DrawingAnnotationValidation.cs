@@ -410,6 +410,16 @@ namespace TeklaMcpServer.Services
                 + (setId.HasValue ? ". To delete the whole set, give id " + setId.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) + " instead." : ".");
         }
 
+        public static string ViewMessage(bool dryRun, string view, string contents, IReadOnlyList<int> markIds, string name, IReadOnlyCollection<int> givenIds)
+        {
+            var head = (dryRun ? "DRY RUN: would delete" : "Deletes") + " the view " + view + " with everything in it (" + contents + ").";
+            if (markIds.Count == 0) return head + (string.IsNullOrWhiteSpace(name) ? string.Empty : " No section or detail mark of the same name was found.");
+            var unsent = markIds.Where(m => !givenIds.Contains(m)).ToList();
+            return head + (unsent.Count == 0
+                ? " Its mark " + IdList(markIds) + " is in ids and is deleted too."
+                : " Its mark " + IdList(unsent) + " of the same name in another view is NOT in ids and is not deleted by this call (the answer reads back whether Tekla kept it).");
+        }
+
         public static string ViewMarkMessage(bool dryRun, string type, string name, IReadOnlyList<int> viewIds, IReadOnlyCollection<int> givenIds)
         {
             var label = string.IsNullOrWhiteSpace(name) ? string.Empty : " '" + name.Trim() + "'";

@@ -12,6 +12,13 @@ namespace TeklaMcpServer.Services
     /// TruncatedReason is null only when every matching drawing was read; otherwise it says which
     /// cap or budget stopped the scan.
     /// </summary>
+    /// <summary>
+    /// A drawing and the ids of the model objects it points at; an id of 0 marks a list read incompletely.
+    /// </summary>
+    internal sealed record DrawingModelObjects(
+        string DrawingHandle, string Mark, string Name, string DrawingType, string UpToDateStatus,
+        bool IsIssued, bool IsLocked, List<int> ObjectIds);
+
     internal sealed record OrphanCollection(IReadOnlyList<DrawingModelObjects> Drawings, string? TruncatedReason);
 
     /// <summary>

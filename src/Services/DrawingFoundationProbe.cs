@@ -559,7 +559,7 @@ namespace TeklaMcpServer.Services
                 return lines;
             }
 
-            var commit = DrawingWrites.CommitAndSave(handler, drawing, "probe commit", saveFired: true);
+            var commit = DrawingWrites.CommitAndSave(handler, drawing, "probe commit", save: true);
             lines.Add($"CommitChanges('{commit.CommitMessage}') = {commit.Committed}{(commit.CommitError == null ? string.Empty : " - " + commit.CommitError)}; " +
                       $"SaveActiveDrawing = {commit.Saved}{(commit.SaveError == null ? string.Empty : " - " + commit.SaveError)}");
 
@@ -710,7 +710,7 @@ namespace TeklaMcpServer.Services
             // written back, the drawing is left uncommitted.
             if (restored > 0)
             {
-                var restoreCommit = DrawingWrites.CommitAndSave(handler, drawing, "probe commit restore", saveFired: true);
+                var restoreCommit = DrawingWrites.CommitAndSave(handler, drawing, "probe commit restore", save: true);
                 lines.Add($"restore: {restored} bolt(s) set back; {restoreCommit.Describe()}");
             }
 

@@ -949,7 +949,7 @@ namespace TeklaMcpServer.Services
             string verb,
             out string handleText,
             bool dryRun,
-            bool usesSelection)
+            bool usesSelection = false)
         {
             if (handle is ParsedDrawingHandle given)
             {
@@ -2349,7 +2349,7 @@ namespace TeklaMcpServer.Services
             if (selectedTexts.Count == 0)
             {
                 // Say plainly when nothing editable is selected and what IS selected instead.
-                var message = selection.Count == 0
+                var refusal = selection.Count == 0
                     ? "Nothing is selected in the drawing editor, so nothing was changed. Select one or more Text objects in Tekla first."
                     : string.Format(
                         "{0} object(s) are selected, but none is a Text object (obdedor_get_drawing_objects selected=true shows their types) - this tool only edits Text.TextString.",
@@ -2360,7 +2360,7 @@ namespace TeklaMcpServer.Services
                     dryRun,
                     false,
                     Array.Empty<DrawingTextChangeDto>(),
-                    message,
+                    refusal,
                     false);
             }
 

@@ -93,10 +93,10 @@ internal static class DrawingPropertyOperations {
             bool? committed = null;
             string commit;
             if (isOpen) {
-               // assumeSelected is true because the drawing is the one active in the editor, found
-               // at the start of the call.
+               // The drawing is the one active in the editor, found at the start of the call, so it
+               // is saved as well.
                DrawingCommitResult save = DrawingWrites.CommitAndSave(
-                  handler, drawing, DrawingPropertyOperations.ToolName, assumeSelected: true);
+                  handler, drawing, DrawingPropertyOperations.ToolName, save: true);
                committed = save.Committed;
                commit = save.Describe();
             }

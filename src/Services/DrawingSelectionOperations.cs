@@ -53,7 +53,7 @@ namespace TeklaMcpServer.Services
             var seen = new HashSet<int>();
             foreach (var input in identifiers)
             {
-                ModelObject? mo = ModelEditOperations.Resolve(model, input, out string? error);
+                Tekla.Structures.Model.ModelObject? mo = ModelEditOperations.Resolve(model, input, out string? error);
                 if (mo == null)
                 {
                     targets.Add(new DrawingSelectTarget(input, null, error ?? "not found in the model."));

@@ -118,10 +118,10 @@ internal static class DrawingSheetOperations
             }
 
             return new SetSheetSizeResultDto(
-                drawingHandle, mark, Success: true, Changed: true,
+                drawingHandle, mark, Success: true, DryRun: true,
                 request.Describe(), currentDescription, targetDescription, requestedText,
-                ActualAfter: null, SizeConfirmed: null, CommittedToModel: null, Saved: null,
-                ViewsPlaced: false, protruding.Count > 0 ? protruding : null,
+                ReadBack: null, Confirmed: null, Committed: null, Saved: null,
+                PlacedViews: false, protruding.Count > 0 ? protruding : null,
                 dryMessage, warnings.Count > 0 ? warnings : null);
         }
 
@@ -130,10 +130,10 @@ internal static class DrawingSheetOperations
         if (SheetSizes.Same(currentWidth, currentHeight, target.Width, target.Height) && !placeViews)
         {
             return new SetSheetSizeResultDto(
-                drawingHandle, mark, Success: true, Changed: false,
+                drawingHandle, mark, Success: true, DryRun: false,
                 request.Describe(), currentDescription, targetDescription, requestedText,
-                ActualAfter: currentDescription, SizeConfirmed: true, CommittedToModel: null, Saved: null,
-                ViewsPlaced: false, null,
+                ReadBack: currentDescription, Confirmed: true, Committed: null, Saved: null,
+                PlacedViews: false, null,
                 $"The sheet is already {currentDescription}; nothing was changed.",
                 warnings.Count > 0 ? warnings : null);
         }
@@ -144,10 +144,10 @@ internal static class DrawingSheetOperations
         if (!drawing.Modify())
         {
             return new SetSheetSizeResultDto(
-                drawingHandle, mark, Success: false, Changed: false,
+                drawingHandle, mark, Success: false, DryRun: false,
                 request.Describe(), currentDescription, targetDescription, requestedText,
-                ActualAfter: null, SizeConfirmed: false, CommittedToModel: null, Saved: null,
-                ViewsPlaced: false, null,
+                ReadBack: null, Confirmed: false, Committed: null, Saved: null,
+                PlacedViews: false, null,
                 $"{DrawingWrites.DescribeFailure(drawing, "Modify")} The sheet size is not confirmed as changed.",
                 warnings.Count > 0 ? warnings : null);
         }
@@ -245,7 +245,7 @@ internal static class DrawingSheetOperations
                 : string.Empty);
 
         return new SetSheetSizeResultDto(
-            drawingHandle, mark, Success: saveVerified, Changed: false,
+            drawingHandle, mark, Success: saveVerified, DryRun: false,
             request.Describe(), currentDescription, targetDescription, requestedText,
             actualAfter, confirmed, commit.Committed, commit.SaveRequested ? commit.Saved : null,
             viewsPlaced, protruding2.Count > 0 ? protruding2 : null,

@@ -119,7 +119,7 @@ internal static class DrawingTextBatchOperations
             drawingHandle, drawing.Mark, action, dryRun,
             Success: failed == 0,
             Items: rows.Count, Succeeded: succeeded, Failed: failed,
-            CommittedToModel: commit?.Committed ?? false,
+            Committed: commit?.Committed ?? false,
             Saved: commit?.Saved ?? false,
             Rows: rows,
             Message: Message(drawing.Mark, action, dryRun, rows.Count, succeeded, failed, commit, createdButFailed));

@@ -28,10 +28,10 @@ namespace TeklaMcpServer.Services
 
         public static DrawingViewEditResultDto Edit(Tekla.Structures.Drawing.DrawingHandler handler, string modelPath, ParsedDrawingHandle? handle, DrawingViewEditRequest request, IReadOnlyDictionary<string, List<DrawingSectionSettings.Candidate>>? sectionCandidates = null)
         {
-            // preferActive is false, so the drawing named by the handle is the one changed, not
+            // usesSelection is false, so the drawing named by the handle is the one changed, not
             // whichever drawing happens to be open; a dry run passes DryRun so resolving may leave
             // the drawing unopened.
-            var drawing = DrawingOperations.ResolveDrawingForModify(handler, modelPath, handle, "changed", out var handleText, dryRun: request.DryRun, preferActive: false);
+            var drawing = DrawingOperations.ResolveDrawingForModify(handler, modelPath, handle, "changed", out var handleText, dryRun: request.DryRun, usesSelection: false);
             // Building the context reads the sheet size and whether the drawing is open, and
             // throws for a real run on a drawing that is not open, so every action below may rely
             // on frames being readable when it writes.
@@ -94,7 +94,7 @@ namespace TeklaMcpServer.Services
                 // offered as its own twin; every other view gets its real Prints answer.
                 var rows = all.Select(v => (id: DrawingViews.TryGetId(v), label: DrawingViews.TryGetLabel(v),
                     name: DrawingViews.TryGetName(v), printed: v == view || DrawingViews.SameView(v, view)
-                        ? (bool?)false : DrawingViewOperations.Prints(v, c.Open, c.SheetWidth, c.SheetHeight, c.FramesUnknown).prints)).ToList();
+                        ? (bool?)false : DrawingViewOperations.Prints(v, c.Open, c.SheetWidth, c.SheetHeight, c.FramesUnknown).Prints)).ToList();
                 var twins = DrawingViewPlacement.SameLabelAs(rows);
                 int me = rows.FindIndex(r => r.id == DrawingViews.TryGetId(view));
                 // twins is indexed like rows, so the twin of row me is twins[me]; a view whose id
@@ -613,7 +613,7 @@ namespace TeklaMcpServer.Services
                 // more than 0.5 paper mm.
                 if (origin == null || after == null || Math.Abs(after.X - origin.X) > OriginTolerance || Math.Abs(after.Y - origin.Y) > OriginTolerance)
                 {
-                    bool? prints = DrawingViewOperations.Prints(view, c.Open, c.SheetWidth, c.SheetHeight, c.FramesUnknown).prints;
+                    bool? prints = DrawingViewOperations.Prints(view, c.Open, c.SheetWidth, c.SheetHeight, c.FramesUnknown).Prints;
                     rows.Add(new DrawingViewEditRowDto(DrawingViews.TryGetId(view), NameOf(view), true, prints,
                         DrawingViews.TryGetScale(view), DrawingViews.TryGetScale(view), origin, after, ToBox(TryFrame(view)),
                         new[] { "placed by Tekla" }, null));
@@ -815,7 +815,7 @@ namespace TeklaMcpServer.Services
             DrawingViewEditRowDto createdRow;
             if (DrawingWrites.TryReadBack(created, () => (scale: DrawingViews.TryGetScale(created), origin: TryOrigin(created), frame: TryFrame(created)), out var back, out var backNote))
             {
-                var prints = DrawingViewOperations.Prints(created, c.Open, c.SheetWidth, c.SheetHeight, c.FramesUnknown).prints;
+                var prints = DrawingViewOperations.Prints(created, c.Open, c.SheetWidth, c.SheetHeight, c.FramesUnknown).Prints;
                 var (parts, printed) = CountParts(created);
                 (blank, why) = DrawingViewLayout.NewViewVerdict(c.Open, back.frame, parts, printed);
                 createdRow = new DrawingViewEditRowDto(newId, NameOf(created), true, prints, null, back.scale, null, back.origin, ToBox(back.frame),
@@ -951,7 +951,7 @@ namespace TeklaMcpServer.Services
                         && !DrawingViews.SameView(candidate, parent)
                         && candidate.ViewType == wanted
                         && !DrawingProvenance.IsTagged(candidate)
-                        && DrawingViewOperations.Prints(candidate, c.Open, c.SheetWidth, c.SheetHeight, c.FramesUnknown).prints != false)
+                        && DrawingViewOperations.Prints(candidate, c.Open, c.SheetWidth, c.SheetHeight, c.FramesUnknown).Prints != false)
                         return candidate;
                 }
             }
@@ -1104,7 +1104,7 @@ namespace TeklaMcpServer.Services
                 // account.
                 FramesUnknown = Open && DrawingViews.EveryFrameUnknown(drawing);
                 var paper = DrawingViews.PaperSize(drawing);
-                var (sheetWidth, sheetHeight) = DrawingViewOperations.SheetDimensions(Sheet, paper == null ? null : new SheetSizeDto(paper.Value.width, paper.Value.height));
+                var (sheetWidth, sheetHeight) = DrawingViewOperations.SheetDimensions(Sheet, paper == null ? null : new SheetSizeDto(paper.Value.W, paper.Value.H));
                 SheetWidth = sheetWidth;
                 SheetHeight = sheetHeight;
                 // A dry run may look at a closed drawing; a real run refuses one, since writes and

@@ -119,12 +119,12 @@ internal static class DrawingViewOperations
             Name: null,
             ViewType: null,
             Scale: null,
-            Origin: DrawingViews.SheetPoint(new Tekla.Structures.Geometry3d.Point(0, 0, 0)),
-            PaperFrame: frame,
-            Width: sheetSize?.WidthPaperMm,
-            Height: sheetSize?.HeightPaperMm,
+            SheetOrigin: DrawingViews.SheetPoint(new Tekla.Structures.Geometry3d.Point(0, 0, 0)),
+            SheetFrame: frame,
+            WidthPaperMm: sheetSize?.WidthPaperMm,
+            HeightPaperMm: sheetSize?.HeightPaperMm,
             DisplayAxes: null,
-            Shortening: null,
+            Shortened: null,
             Notes: notes.Count == 0 ? null : notes,
             Label: null);
     }
@@ -190,7 +190,7 @@ internal static class DrawingViewOperations
             {
                 // On an open drawing the view's paper frame on the sheet is judged.
                 return DrawingViewPlacement.DecideOpen(
-                    viewBox: DrawingViews.SheetFrame(view) is { } frame
+                    frame: DrawingViews.SheetFrame(view) is { } frame
                         ? [frame.MinX, frame.MinY, frame.MaxX, frame.MaxY]
                         : null,
                     sheetWidth,
@@ -209,7 +209,7 @@ internal static class DrawingViewOperations
             var restriction = classic.RestrictionBox;
             var origin = DrawingViews.SheetOrigin(classic);
             return DrawingViewPlacement.Decide(
-                viewBox: restriction is null
+                box: restriction is null
                     ? null
                     : DrawingViewPlacement.PaperBox(
                         origin.X,
@@ -221,8 +221,8 @@ internal static class DrawingViewOperations
                         restriction.MaxPoint.Y),
                 sheetWidth,
                 sheetHeight,
-                combined: cutParts,
-                parked: null);
+                shortened: cutParts,
+                marks: null);
         }
         catch (Exception)
         {
@@ -338,16 +338,16 @@ internal static class DrawingViewOperations
             Name: DrawingViews.TryGetName(view),
             ViewType: DrawingViews.TryGetViewType(view),
             Scale: DrawingViews.TryGetScale(view),
-            Origin: origin,
-            PaperFrame: frame,
-            Width: width,
-            Height: height,
+            SheetOrigin: origin,
+            SheetFrame: frame,
+            WidthPaperMm: width,
+            HeightPaperMm: height,
             DisplayAxes: axes,
-            Shortening: shortening,
+            Shortened: shortening,
             Notes: notes.Count == 0 ? null : notes,
             Label: DrawingViews.TryGetLabel(view),
             Prints: prints,
-            Status: status);
+            PrintsBy: status);
     }
 
     public static ConvertDrawingPointsResultDto ConvertPoints(

@@ -36,6 +36,10 @@ namespace TeklaMcpServer.Services
 
         // Upper bound on container hops when summing origins up to the sheet.
         private const int MaxContainerDepth = 20;
+
+        /// <summary>The space of a point or box given on the sheet.</summary>
+        public const string SheetSpace = "sheet";
+
         public const string FrameUnknownNote =
             "the view's paper frame has no size (a closed drawing reports a zero box for every view; on an open drawing a zero box is a view Tekla does not print)";
 

@@ -132,9 +132,9 @@ namespace TeklaMcpServer.Services
             // target.
             DrawingSwitchGuard.Verdict verdict = DrawingSwitchGuard.Check(
                 active == null ? (int?)null : DrawingIndex.GetId(active), DrawingIndex.GetId(target));
-            // Every verdict except Proceed is a refusal. It is raised as ArgumentException so the
+            // Every verdict except Allowed is a refusal. It is raised as ArgumentException so the
             // tool reports a refusal to the engineer, not a crash.
-            if (verdict != DrawingSwitchGuard.Verdict.Proceed)
+            if (verdict != DrawingSwitchGuard.Verdict.Allowed)
                 throw new ArgumentException(DrawingSwitchGuard.Refusal(verdict,
                     active == null ? null : SafeMark(active), SafeMark(target), action));
         }
@@ -528,5 +528,34 @@ namespace TeklaMcpServer.Services
         public static string AlreadyThereLine(string role, string existing)
             => $"{role.Replace('_', ' ')}: not built, an equal part is there already ({existing}; " +
                $"same profile, material and contour within {DefaultTolerance:0} mm).";
+    }
+
+    /// <summary>
+    /// Finds a plate in the model equal to a planned one, as <see cref="DuplicatePartTest.SamePlate"/> judges it.
+    /// </summary>
+    internal static class ExistingEqualParts
+    {
+        /// <summary>The equal plate, described, or null when there is none.</summary>
+        public static string? Find(Tekla.Structures.Model.Model model, IReadOnlyList<Vec3> points, string profile, string material, ISet<int> exclude) =>
+            FindPlate(model, points, profile, material, exclude)?.Item2;
+
+        /// <summary>The id of the equal plate and its description, or null when there is none.</summary>
+        public static (int, string)? FindPlate(Tekla.Structures.Model.Model model, IReadOnlyList<Vec3> points, string profile, string material, ISet<int> exclude)
+        {
+            if (points.Count == 0) return null;
+            double t = DuplicatePartTest.DefaultTolerance;
+            var found = model.GetModelObjectSelector().GetObjectsByBoundingBox(
+                new Tekla.Structures.Geometry3d.Point(points.Min(p => p.X) - t, points.Min(p => p.Y) - t, points.Min(p => p.Z) - t),
+                new Tekla.Structures.Geometry3d.Point(points.Max(p => p.X) + t, points.Max(p => p.Y) + t, points.Max(p => p.Z) + t));
+            while (found.MoveNext())
+            {
+                if (found.Current is not Tekla.Structures.Model.ContourPlate plate || exclude.Contains(plate.Identifier.ID)) continue;
+                var outline = plate.Contour.ContourPoints.OfType<Tekla.Structures.Geometry3d.Point>().Select(Vec3.From).ToList();
+                if (DuplicatePartTest.SamePlate(profile, material, points,
+                        plate.Profile?.ProfileString ?? string.Empty, plate.Material?.MaterialString ?? string.Empty, outline))
+                    return (plate.Identifier.ID, "plate id " + plate.Identifier.ID.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            }
+            return null;
+        }
     }
 }

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Tekla.Structures.Geometry3d;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services.Sketch;
@@ -74,8 +77,8 @@ public static partial class EndPlateConnectionOperations
         if (spec.PlateHeight.HasValue && Math.Abs(spec.PlateHeight.Value - height) > 0.5)
         {
             j.Problems.Add(Invariant(
-                $"plateHeight {spec.PlateHeight.Value:0.#} does not match extensionAbove " +
-                $"{spec.ExtensionAbove:0.#} + beam depth {hb:0.#} + haunchDepth {haunch:0.#} + extensionBelow " +
+                $"plateHeight {spec.PlateHeight.Value:0.#} does not match extensionAbove ",
+                $"{spec.ExtensionAbove:0.#} + beam depth {hb:0.#} + haunchDepth {haunch:0.#} + extensionBelow ",
                 $"{spec.ExtensionBelow:0.#} = {height:0.#}. Re-read the drawing."));
         }
 

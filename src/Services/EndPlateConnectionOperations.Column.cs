@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Microsoft.Extensions.Logging;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
@@ -1370,7 +1373,7 @@ public static partial class EndPlateConnectionOperations
             PlateFacePlanes.Describe(p.Points, ConnectionSiteCheck.Thickness(p.Profile)), null);
 
     /// <summary>Formats an interpolated string with the invariant culture.</summary>
-    private static string Invariant(FormattableString text) => text.ToString(CultureInfo.InvariantCulture);
+    private static string Invariant(params FormattableString[] parts) => string.Concat(parts.Select(p => p.ToString(CultureInfo.InvariantCulture)));
 
     /// <summary>The horizontal direction of <paramref name="away"/>, and global up.</summary>
     private static (Vec3 Right, Vec3 Up) LevelFrame(Vec3 away)

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Microsoft.Extensions.Logging;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
@@ -495,8 +498,8 @@ public static partial class EndPlateConnectionOperations
         if (alreadyThere.Count > 0)
         {
             checks.Add(Invariant(
-                $"Column stiffeners: {alreadyThere.Count} of {totalStiffeners} are there already (an equal plate at " +
-                "the same place, the audit's duplicate test): not built again (partsAlreadyThere)."));
+                $"Column stiffeners: {alreadyThere.Count} of {totalStiffeners} are there already (an equal plate at ",
+                $"the same place, the audit's duplicate test): not built again (partsAlreadyThere)."));
         }
 
         var fullyBuilt = new HashSet<JointPlan>();

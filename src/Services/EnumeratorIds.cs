@@ -133,7 +133,7 @@ namespace TeklaMcpServer.Services
         /// they cannot be read this way.</summary>
         public static int[] Selection()
         {
-            return Scan(() => new ModelObjectSelector().GetSelectedObjects());
+            return Scan(() => new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects());
         }
 
         private static List<int> FromField(ModelObjectEnumerator enumerator)

@@ -148,7 +148,7 @@ public static class FinPlateConnectionOperations
         }
 
         var picked = new List<string>();
-        var selection = new ModelObjectSelector().GetSelectedObjects();
+        var selection = new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects();
         // Collection stops at three beams. That is enough to tell "exactly two" from "more", so
         // the loop does not walk a large selection.
         while (selection.MoveNext() && picked.Count < 3)

@@ -17,20 +17,20 @@ internal static class FittingEnds
     public static Fit Plan(Vec3 origin, Vec3 normal, Vec3 start, Vec3 end, double? startShift, double? endShift)
     {
         var trimmed = PartCutReadOperations.Trim(origin, normal.Normalized(), start, end);
-        if (trimmed.Note == "parallel")
+        if (trimmed.Trims == "parallel")
             return new Fit(null, null, null,
                 "The plane is parallel to the member's axis (" + F(trimmed.Angle) +
                 " degrees off square): it fits no end, and Tekla may reject the fitting.");
 
         // Any note other than "start" or "end", or a missing crossing parameter, means there is no
         // line to measure on.
-        if (trimmed.Note is not ("start" or "end") || trimmed.TParameter is not { } t)
+        if (trimmed.Trims is not ("start" or "end") || trimmed.TrimsBy is not { } t)
             return new Fit(null, null, null, "The member has no reference line to measure the fit on.");
 
         var length = (end - start).Length;
         var direction = (end - start).Normalized();
         var refPoint = start + direction * t;
-        var atStart = trimmed.Note == "start";
+        var atStart = trimmed.Trims == "start";
         var shift = atStart ? startShift : endShift;
         // The solid start sits at -shift and the solid end at length + shift, both measured along
         // the reference line from its start.
@@ -48,10 +48,10 @@ internal static class FittingEnds
               F(System.Math.Abs(delta)) + " mm against " + on;
 
         return new Fit(
-            trimmed.Note,
+            trimmed.Trims,
             refPoint,
             delta,
-            "Fits the " + trimmed.Note + " (the plane crosses the axis at " +
+            "Fits the " + trimmed.Trims + " (the plane crosses the axis at " +
             F(refPoint.X) + ", " + F(refPoint.Y) + ", " + F(refPoint.Z) + ", " + F(t) +
             " mm from the reference start, " + F(trimmed.Angle) + " degrees off square): " + effect + ".");
     }

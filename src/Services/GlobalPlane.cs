@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 using Microsoft.Extensions.Logging;
@@ -32,7 +34,7 @@ public static class GlobalPlane {
 	internal static IDisposable HoldCurrentPlane() {
 		// The lock stays held until PlaneHold is disposed; the caller must dispose it on the same
 		// thread, because Monitor.Exit requires the owning thread.
-		Monitor.Enter(PlaneSync);
+		System.Threading.Monitor.Enter(PlaneSync);
 		return new PlaneHold();
 	}
 
@@ -172,7 +174,7 @@ public static class GlobalPlane {
 			if (_done)
 				return;
 			_done = true;
-			Monitor.Exit(PlaneSync);
+			System.Threading.Monitor.Exit(PlaneSync);
 		}
 	}
 }

@@ -67,9 +67,11 @@ public static class GridOperations
             }
 
             Grid grid = GridSyntax.ToGrid(spec);
-            if (!grid.Insert())
+            bool inserted = spec.RotationDegrees is not double rotation ? grid.Insert()
+                : GlobalPlane.WithLocalPlane(model, TurnedPlane(spec.Origin, rotation), "the grid's turned plane", grid.Insert);
+            if (!inserted)
                 throw new ModelEditValidationException("Tekla rejected the grid; check the coordinate syntax.");
-            List<GridLineDto> built = ReadLines(grid);
+            List<GridLineDto> built = spec.RotationDegrees is double turned ? ReadLines(grid, spec.Origin, turned) : ReadLines(grid);
 
             // Old default grids are deleted only on commit. A preview inserts the new grid but
             // removes nothing.
@@ -79,19 +81,20 @@ public static class GridOperations
                     old.Delete();
             }
 
-            if (commit)
-                model.CommitChanges(commitMessage ?? $"ObdeDor: create grid {grid.Identifier.GUID}");
+            bool? committed = commit
+                ? model.CommitChanges(commitMessage ?? $"ObdeDor: create grid {grid.Identifier.GUID}")
+                : null;
 
             (List<string> warnings, string? geometryError) = WarningsAgainstModel(model, built, logger);
 
-            // The read-back follows the commit and warnings, so the returned list includes the new
-            // grid.
-            var grids = GetGrids(model).Grids ?? new List<GridDto>();
             string result = $"Created grid {grid.Identifier.GUID} ({built.Count} lines).";
             if (geometryError is not null)
                 result += " " + geometryError;
-            return new CreateGridResultDto(grid.Identifier.GUID.ToString(), built,
-                grids, model.GetConnectionStatus(), result, warnings);
+            return new CreateGridResultDto(ModelEditValidation.Summarize(1, 1, false, commit, committed, true),
+                true, result, grid.Identifier.GUID.ToString(), spec.PlannedLines, built,
+                spec.RotationDegrees is double angle ? GridRotation.Frame(spec.Origin, angle) : null,
+                warnings.Count > 0 ? warnings : null,
+                commit && defaultReplace is not null ? defaultReplace.Removals.Select(r => r.Item1.Id).ToList() : null);
         });
     }
 
@@ -1146,9 +1149,17 @@ public static class GridOperations
             // The origin is read only when a rotated plane needs it, and then only once for the
             // grid.
             origin ??= SafeOrigin(grid);
-            GridLineDto line = GridRotation.Classify(p.Label, p.Nx, p.Ny, p.Nz, p.D, origin, rotationDegrees: 0);
+            GridLineDto line = GridRotation.Classify(p.Label, p.Nx, p.Ny, p.Nz, p.D, origin, angleDegrees: 0);
             return new GridLineDto(p.Label, "other", null, line.Through, line.Along);
         }).ToList();
+    }
+
+    /// <summary>The plane turned about the vertical through the origin that a turned grid is inserted in.</summary>
+    private static TransformationPlane TurnedPlane(PointDto origin, double angleDegrees)
+    {
+        var (xx, xy) = GridRotation.AxisX(angleDegrees);
+        var (yx, yy) = GridRotation.AxisY(angleDegrees);
+        return new TransformationPlane(new Point(origin.X, origin.Y, origin.Z), new Vector(xx, xy, 0), new Vector(yx, yy, 0));
     }
 
     private static List<GridLineDto> ReadLines(Grid grid, PointDto origin, double rotationDegrees)
@@ -1203,4 +1214,45 @@ public static class GridOperations
     internal sealed record GridLinePlane(string Label, string Direction, double Nx, double Ny, double D, string? Grid = null);
 
     internal sealed record GridLevelPlane(string Label, double Z);
+}
+
+/// <summary>
+/// Refuses a grid the model already holds: every planned line and level already stands, with the same
+/// label at the same place, in one existing grid.
+/// </summary>
+internal static class DuplicateGridGuard
+{
+    // Millimetres within which two lines or levels are the same.
+    private const double Tolerance = 0.5;
+
+    /// <summary>Why the planned grid is a repeat of an existing one, or null when it is not.</summary>
+    public static string? Check(GridSpec spec, IReadOnlyList<GridOperations.GridLinePlane> lines,
+        IReadOnlyList<GridOperations.GridLevelPlane> levels)
+    {
+        var planned = GridSyntax.PlanLines(spec.PlannedLines);
+        if (planned.Count == 0)
+            return null;
+
+        var plannedLevels = spec.PlannedLines.Where(l => l.Direction == "level" && l.Position.HasValue).ToList();
+        if (!plannedLevels.All(p => levels.Any(l => string.Equals(l.Label, p.Label, StringComparison.OrdinalIgnoreCase)
+                && Math.Abs(l.Z - p.Position!.Value) <= Tolerance)))
+            return null;
+
+        foreach (var grid in lines.GroupBy(l => l.Grid ?? string.Empty, StringComparer.Ordinal))
+        {
+            bool all = planned.All(p => grid.Any(l =>
+            {
+                double dot = p.Nx * l.Nx + p.Ny * l.Ny;
+                return string.Equals(p.Label, l.Label, StringComparison.OrdinalIgnoreCase)
+                    && Math.Abs(Math.Abs(dot) - 1) < 1e-6
+                    && Math.Abs(l.D - Math.Sign(dot) * p.D) <= Tolerance;
+            }));
+            if (all)
+                return "The model already has this grid" + (grid.Key.Length > 0 ? " (" + grid.Key + ")" : string.Empty)
+                    + ": its lines " + string.Join(", ", planned.Select(p => p.Label).Distinct(StringComparer.OrdinalIgnoreCase))
+                    + " already stand at the same places, so nothing was created. Use the existing grid (obdedor_get_grids lists it).";
+        }
+
+        return null;
+    }
 }

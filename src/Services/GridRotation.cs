@@ -82,11 +82,11 @@ namespace TeklaMcpServer.Services
             var (xx, xy) = AxisX(angleDegrees);
             var (yx, yy) = AxisY(angleDegrees);
             return new GridFrameDto(
-                origin: origin,
-                x: new VectorDto(R6(xx), R6(xy), 0.0),
-                y: new VectorDto(R6(yx), R6(yy), 0.0),
-                rotationDegrees: angleDegrees,
-                note: "The grid is rotated about the vertical through its origin. x-line and y-line positions are distances from the origin along the grid's own X and Y axes (as coordinateX and coordinateY run); level positions are global Z. Each vertical line also gives 'through' (the point of the line nearest the origin, global) and 'along' (its direction in plan, global). Grid references such as \"A/1\" resolve against the lines Tekla built, so they work on the rotated grid as on any other.");
+                Origin: origin,
+                AxisX: new VectorDto(R6(xx), R6(xy), 0.0),
+                AxisY: new VectorDto(R6(yx), R6(yy), 0.0),
+                RotationDegrees: angleDegrees,
+                Note: "The grid is rotated about the vertical through its origin. x-line and y-line positions are distances from the origin along the grid's own X and Y axes (as coordinateX and coordinateY run); level positions are global Z. Each vertical line also gives 'through' (the point of the line nearest the origin, global) and 'along' (its direction in plan, global). Grid references such as \"A/1\" resolve against the lines Tekla built, so they work on the rotated grid as on any other.");
         }
 
         /// <summary>
@@ -105,15 +105,15 @@ namespace TeklaMcpServer.Services
 
             var lines = new List<GridLineDto>(xs.Count + ys.Count + zs.Count);
             lines.AddRange(xs.Select((x, i) => new GridLineDto(
-                label: xLabels[i], direction: "x-line", position: R3(x),
-                through: Point(origin.X + x * xx, origin.Y + x * xy, origin.Z),
-                along: new VectorDto(R6(yx), R6(yy), 0.0))));
+                Label: xLabels[i], Direction: "x-line", Position: R3(x),
+                Through: Point(origin.X + x * xx, origin.Y + x * xy, origin.Z),
+                Along: new VectorDto(R6(yx), R6(yy), 0.0))));
             lines.AddRange(ys.Select((y, i) => new GridLineDto(
-                label: yLabels[i], direction: "y-line", position: R3(y),
-                through: Point(origin.X + y * yx, origin.Y + y * yy, origin.Z),
-                along: new VectorDto(R6(xx), R6(xy), 0.0))));
+                Label: yLabels[i], Direction: "y-line", Position: R3(y),
+                Through: Point(origin.X + y * yx, origin.Y + y * yy, origin.Z),
+                Along: new VectorDto(R6(xx), R6(xy), 0.0))));
             lines.AddRange(zs.Select((z, i) => new GridLineDto(
-                label: zLabels[i], direction: "level", position: R3(origin.Z + z))));
+                Label: zLabels[i], Direction: "level", Position: R3(origin.Z + z))));
             return lines;
         }
 
@@ -130,7 +130,7 @@ namespace TeklaMcpServer.Services
             PointDto origin, double angleDegrees)
         {
             var magnitude = Math.Sqrt(nx * nx + ny * ny + nz * nz);
-            if (magnitude < 1e-12) return new GridLineDto(label: label, direction: "other");
+            if (magnitude < 1e-12) return new GridLineDto(Label: label, Direction: "other", Position: null);
             // Scaling d with the normal keeps the plane unchanged while making q and the level
             // height true distances in millimetres.
             nx /= magnitude; ny /= magnitude; nz /= magnitude; d /= magnitude;
@@ -138,7 +138,7 @@ namespace TeklaMcpServer.Services
             if (Math.Abs(nz) > AxisAlignment)
             {
                 // With a near-vertical normal the plane is a level, and d / nz is its global Z.
-                return new GridLineDto(label: label, direction: "level", position: R3(d / nz));
+                return new GridLineDto(Label: label, Direction: "level", Position: R3(d / nz));
             }
 
             // nearest point of the line to the origin, and its running direction in plan
@@ -158,14 +158,14 @@ namespace TeklaMcpServer.Services
             // position signed when the stored normal points the opposite way, e.g. q = -6000 with
             // dotX = -1 gives +6000.
             if (Math.Abs(dotX) > AxisAlignment)
-                return new GridLineDto(label: label, direction: "x-line",
-                    position: R3(q / dotX), through: through, along: along);
+                return new GridLineDto(Label: label, Direction: "x-line",
+                    Position: R3(q / dotX), Through: through, Along: along);
             if (Math.Abs(dotY) > AxisAlignment)
-                return new GridLineDto(label: label, direction: "y-line",
-                    position: R3(q / dotY), through: through, along: along);
+                return new GridLineDto(Label: label, Direction: "y-line",
+                    Position: R3(q / dotY), Through: through, Along: along);
             // A line turned away from both axes by more than the alignment tolerance is reported
             // without a position.
-            return new GridLineDto(label: label, direction: "other", through: through, along: along);
+            return new GridLineDto(Label: label, Direction: "other", Position: null, Through: through, Along: along);
         }
 
         private static PointDto Point(double x, double y, double z)

@@ -17,6 +17,23 @@ namespace TeklaMcpServer.Services
     /// </summary>
     public static class GridSyntax
     {
+        /// <summary>
+        /// The grid to insert: its coordinates and labels as given. A turned grid is inserted in its own
+        /// turned plane, where its origin is that plane's origin.
+        /// </summary>
+        public static Tekla.Structures.Model.Grid ToGrid(GridSpec spec) => new Tekla.Structures.Model.Grid
+        {
+            Origin = spec.RotationDegrees is null
+                ? new Tekla.Structures.Geometry3d.Point(spec.Origin.X, spec.Origin.Y, spec.Origin.Z)
+                : new Tekla.Structures.Geometry3d.Point(0, 0, 0),
+            CoordinateX = spec.CoordinateX,
+            CoordinateY = spec.CoordinateY,
+            CoordinateZ = spec.CoordinateZ,
+            LabelX = spec.LabelX,
+            LabelY = spec.LabelY,
+            LabelZ = spec.LabelZ,
+        };
+
         /// <summary>Most lines one axis may carry: an interactive model never has close to this,
         /// and it bounds the work a malformed dimension string can cause.</summary>
         public const int MaxLinesPerAxis = 200;
@@ -105,9 +122,9 @@ namespace TeklaMcpServer.Services
             List<double> zs, List<string> zLabels)
         {
             var lines = new List<GridLineDto>(xs.Count + ys.Count + zs.Count);
-            lines.AddRange(xs.Select((x, i) => new GridLineDto(label: xLabels[i], direction: "x-line", position: origin.X + x)));
-            lines.AddRange(ys.Select((y, i) => new GridLineDto(label: yLabels[i], direction: "y-line", position: origin.Y + y)));
-            lines.AddRange(zs.Select((z, i) => new GridLineDto(label: zLabels[i], direction: "level", position: origin.Z + z)));
+            lines.AddRange(xs.Select((x, i) => new GridLineDto(Label: xLabels[i], Direction: "x-line", Position: origin.X + x)));
+            lines.AddRange(ys.Select((y, i) => new GridLineDto(Label: yLabels[i], Direction: "y-line", Position: origin.Y + y)));
+            lines.AddRange(zs.Select((z, i) => new GridLineDto(Label: zLabels[i], Direction: "level", Position: origin.Z + z)));
             return lines;
         }
 

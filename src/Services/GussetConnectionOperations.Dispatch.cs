@@ -1,7 +1,14 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Microsoft.Extensions.Logging;
+using Tekla.Structures;
+using Tekla.Structures.Geometry3d;
+using Tekla.Structures.Model;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services.Sketch;
+using Model = Tekla.Structures.Model;
 
 namespace TeklaMcpServer.Services;
 

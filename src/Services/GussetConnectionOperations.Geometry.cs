@@ -1,5 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using Tekla.Structures;
+using Tekla.Structures.Geometry3d;
+using Tekla.Structures.Model;
 using TeklaMcpServer.Models;
+using Model = Tekla.Structures.Model;
 
 namespace TeklaMcpServer.Services;
 

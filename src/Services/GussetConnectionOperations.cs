@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using Microsoft.Extensions.Logging;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services.Sketch;

@@ -40,4 +40,19 @@ namespace TeklaMcpServer.Services {
     /// unset.
     /// </summary>
     public sealed record GussetCrossingSpec(double Gap, double? LapLength, double EdgeInset);
+
+    /// <summary>
+    /// The knife plate between the gusset and the brace, and its bolts: how many along the brace at
+    /// which pitch, and for an I/H brace how many rows at which gauge.
+    /// </summary>
+    public sealed record GussetKnifePlateSpec(
+        double Thickness,
+        int BoltCount,
+        double Pitch,
+        double BoltSize,
+        string BoltStandard,
+        string BoltType,
+        int Rows = 1,
+        double Gauge = 0,
+        BoltOptionsDto BoltOptions = null);
 }

@@ -313,3 +313,20 @@ internal sealed class GussetSharedPlan
         get; set;
     }
 }
+
+/// <summary>
+/// A member as the gusset planners see it: its section, the face point it starts at, its unit axes
+/// (along, up, side) and its length, in millimetres in global model coordinates.
+/// </summary>
+internal sealed record GussetMember(string Profile, string ProfileType, Vec3 StartFace, Vec3 Along, Vec3 Up, Vec3 Side,
+    double Length, double Depth, double Width)
+{
+    public double WebThickness { get; init; }
+    public double FlangeThickness { get; init; }
+    /// <summary>The beam's own start point, when it could be read.</summary>
+    public Vec3? RefStart { get; init; }
+    /// <summary>The beam's own end point, when it could be read.</summary>
+    public Vec3? RefEnd { get; init; }
+    public Vec3 Start => StartFace;
+    public double Height => Depth;
+}

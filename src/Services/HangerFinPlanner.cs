@@ -144,9 +144,9 @@ namespace TeklaMcpServer.Services
             // top plane, so the hanger does not come down onto the flange.
             if (sinTheta <= 0.0)
             {
-                plan.Problems.Add(Invariant($"The {j.HangerProfile} hangs BELOW the {j.SupportProfile}'s top plane " +
-                    "(its far end is lower): it does not land on the beam's top. The hanger mode builds the end " +
-                    "that lands on a beam's top flange."));
+                plan.Problems.Add(Invariant($"The {j.HangerProfile} hangs BELOW the {j.SupportProfile}'s top plane ",
+                    $"(its far end is lower): it does not land on the beam's top. The hanger mode builds the end ",
+                    $"that lands on a beam's top flange."));
                 return plan;
             }
             plan.AngleDegrees = Math.Asin(Math.Min(1.0, sinTheta)) * 180.0 / Math.PI;
@@ -184,8 +184,8 @@ namespace TeklaMcpServer.Services
             // rounding.
             if (Math.Abs(plan.LandingAcross) > j.Bs / 2.0 + 0.05)
             {
-                plan.Problems.Add(Invariant($"The {j.HangerProfile} does not land on the {j.SupportProfile}'s top: " +
-                    $"its axis meets the top plane {Math.Abs(plan.LandingAcross):0.#} mm off the web centre, " +
+                plan.Problems.Add(Invariant($"The {j.HangerProfile} does not land on the {j.SupportProfile}'s top: ",
+                    $"its axis meets the top plane {Math.Abs(plan.LandingAcross):0.#} mm off the web centre, ",
                     $"outside the {j.Bs:0.#} wide flange. Check which member it lands on."));
                 lands = false;
             }
@@ -193,7 +193,7 @@ namespace TeklaMcpServer.Services
             {
                 double past = plan.LandingAlong < 0.0 ? -plan.LandingAlong : plan.LandingAlong - j.SupportLength;
                 string beamEnd = plan.LandingAlong < 0.0 ? "start" : "end";
-                plan.Problems.Add(Invariant($"The {j.HangerProfile} does not land on the {j.SupportProfile}'s top: " +
+                plan.Problems.Add(Invariant($"The {j.HangerProfile} does not land on the {j.SupportProfile}'s top: ",
                     $"its axis meets the top plane {past:0.#} mm past the beam's {beamEnd}."));
                 lands = false;
             }
@@ -204,10 +204,10 @@ namespace TeklaMcpServer.Services
             if (plan.HangerEndNow > MaxEndAbove + 0.05 || plan.HangerEndNow < -(j.Hs + MaxEndBelowSupport) - 0.05)
             {
                 string side = plan.HangerEndNow > 0.0 ? "above" : "below";
-                plan.Problems.Add(Invariant($"The {j.HangerProfile} does not land on the {j.SupportProfile}'s top: " +
+                plan.Problems.Add(Invariant($"The {j.HangerProfile} does not land on the {j.SupportProfile}'s top: ",
                     $"its {plan.HangerEnd} is {Math.Abs(plan.HangerEndNow):0.#} mm {side} the top along its axis ") +
-                    Invariant($"(at most {MaxEndAbove:0.#} above, or down to {MaxEndBelowSupport:0.#} below the beam's bottom). " +
-                    "Check which member it lands on."));
+                    Invariant($"(at most {MaxEndAbove:0.#} above, or down to {MaxEndBelowSupport:0.#} below the beam's bottom). ",
+                    $"Check which member it lands on."));
                 lands = false;
             }
             if (!lands)
@@ -225,9 +225,9 @@ namespace TeklaMcpServer.Services
                     : Invariant($"skewed in plan: {planAngle:0.#} degrees to its axis");
             }
             plan.Checks.Add(
-                Invariant($"Hanger {j.HangerProfile}: its {plan.HangerEnd} lands on the {j.SupportProfile}'s top at " +
+                Invariant($"Hanger {j.HangerProfile}: its {plan.HangerEnd} lands on the {j.SupportProfile}'s top at ",
                     $"{plan.AngleDegrees:0.#} degrees to the horizontal, {planLabel}; ") +
-                Invariant($"its axis meets the top {plan.LandingAlong:0.#} mm along the beam from its start, " +
+                Invariant($"its axis meets the top {plan.LandingAlong:0.#} mm along the beam from its start, ",
                     $"{plan.LandingAcross:0.#} mm off its web centre. ") +
                 "Tab and fin stand in the vertical plane through the hanger axis" +
                 (!plan.PlanAngleDegrees.HasValue ? " (vertical hanger: the plane holding the beam axis)." : "."));
@@ -243,7 +243,7 @@ namespace TeklaMcpServer.Services
             // must be strictly longer than the span between them.
             if (ph <= span + 0.05)
             {
-                plan.Problems.Add(Invariant($"plateHeight {ph:0.#} (the tab length) does not hold the bolt span " +
+                plan.Problems.Add(Invariant($"plateHeight {ph:0.#} (the tab length) does not hold the bolt span ",
                     $"{span:0.#} (boltRows); lengthen the tab."));
                 return plan;
             }
@@ -264,7 +264,7 @@ namespace TeklaMcpServer.Services
             double tabEndDistance = first - plan.TabEnd;
             if (tabEndDistance <= 0.0)
             {
-                plan.Problems.Add(Invariant($"capToBolt {plan.CapToBolt:0.#} and the tab length {ph:0.#} put the tab end " +
+                plan.Problems.Add(Invariant($"capToBolt {plan.CapToBolt:0.#} and the tab length {ph:0.#} put the tab end ",
                     $"{-tabEndDistance:0.#} mm past the first bolt: the bolt is not on the tab. Lengthen the tab or lower capToBolt."));
                 return plan;
             }
@@ -294,18 +294,18 @@ namespace TeklaMcpServer.Services
             double reach = Math.Max(reachQ, reachN);
             if (reach > capHalf + 0.05)
             {
-                plan.Problems.Add(Invariant($"The cap {plan.CapSize:0.#} x {plan.CapSize:0.#} does not cover the {j.HangerProfile}: " +
+                plan.Problems.Add(Invariant($"The cap {plan.CapSize:0.#} x {plan.CapSize:0.#} does not cover the {j.HangerProfile}: ",
                     $"the section reaches {reach:0.#} mm from the axis, the cap only {capHalf:0.#}. Give a larger hanger.capSize."));
             }
             else if (capHalf - reach < spec.WeldSize - 0.05)
             {
-                plan.Warnings.Add(Invariant($"The cap stands out only {capHalf - reach:0.#} mm past the {j.HangerProfile}, " +
+                plan.Warnings.Add(Invariant($"The cap stands out only {capHalf - reach:0.#} mm past the {j.HangerProfile}, ",
                     $"less than the {spec.WeldSize:0.#} mm weld round it: the fillet has no ledge to sit on. Give a larger hanger.capSize."));
             }
             if (pw > plan.CapSize + 0.05)
             {
-                plan.Problems.Add(Invariant($"plateWidth {pw:0.#} (tab and fin) is wider than the cap {plan.CapSize:0.#}: " +
-                    "the tab would stand out past the cap. Narrow the plates or give a larger hanger.capSize."));
+                plan.Problems.Add(Invariant($"plateWidth {pw:0.#} (tab and fin) is wider than the cap {plan.CapSize:0.#}: ",
+                    $"the tab would stand out past the cap. Narrow the plates or give a larger hanger.capSize."));
             }
 
             plan.SideSign = spec.PlateSide == "left" ? 1 : -1;
@@ -341,8 +341,8 @@ namespace TeklaMcpServer.Services
             plan.FinSideLong = Math.Max(plan.FinTop - footLeft, plan.FinTop - footRight);
             if (plan.FinSideShort <= 0.0)
             {
-                plan.Problems.Add(Invariant($"The fin's top end ({plan.FinTop:0.#} along the axis) is below the flange on one side: " +
-                    "the cap sits too low over the beam. Move the bolts up the hanger (boltRows)."));
+                plan.Problems.Add(Invariant($"The fin's top end ({plan.FinTop:0.#} along the axis) is below the flange on one side: ",
+                    $"the cap sits too low over the beam. Move the bolts up the hanger (boltRows)."));
             }
 
             var footAcross = new List<double>();
@@ -359,13 +359,13 @@ namespace TeklaMcpServer.Services
             double footWidth = plan.FootAcrossMax - plan.FootAcrossMin;
             if (plan.FootAcrossMin < -j.Bs / 2.0 - 0.05 || plan.FootAcrossMax > j.Bs / 2.0 + 0.05)
             {
-                plan.Problems.Add(Invariant($"The fin is wider than the {j.SupportProfile}'s flange: its foot reaches " +
-                    $"{plan.FootAcrossMin:0.#} to {plan.FootAcrossMax:0.#} mm across the beam from its web centre, " +
+                plan.Problems.Add(Invariant($"The fin is wider than the {j.SupportProfile}'s flange: its foot reaches ",
+                    $"{plan.FootAcrossMin:0.#} to {plan.FootAcrossMax:0.#} mm across the beam from its web centre, ",
                     $"the flange only +/-{j.Bs / 2.0:0.#}. ") +
                     (Math.Abs(plan.LandingAcross) > 1.0
-                        ? Invariant($"The hanger axis meets the top {Math.Abs(plan.LandingAcross):0.#} mm off the web centre " +
-                            "(a hanger drawn axis to axis lands off centre): move its end so the axis lands on the web, " +
-                            "or narrow the plates (plateWidth); the fin is never cut to fit.")
+                        ? Invariant($"The hanger axis meets the top {Math.Abs(plan.LandingAcross):0.#} mm off the web centre ",
+                            $"(a hanger drawn axis to axis lands off centre): move its end so the axis lands on the web, ",
+                            $"or narrow the plates (plateWidth); the fin is never cut to fit.")
                         : "Narrow the plates (plateWidth), or detail the joint another way; the fin is never cut to fit."));
             }
             else
@@ -377,7 +377,7 @@ namespace TeklaMcpServer.Services
                 double inside = j.Bs / 2.0 - Math.Max(-plan.FootAcrossMin, plan.FootAcrossMax);
                 if (inside < weldAcross - 0.05)
                 {
-                    plan.Warnings.Add(Invariant($"The fin's foot is {inside:0.#} mm inside the flange tip; its " +
+                    plan.Warnings.Add(Invariant($"The fin's foot is {inside:0.#} mm inside the flange tip; its ",
                         $"{spec.WeldSize:0.#} mm weld runs off the flange there. Check the weld."));
                 }
             }
@@ -387,10 +387,10 @@ namespace TeklaMcpServer.Services
             string finSide = plan.SideSign > 0 ? "left" : "right";
             string weldSides = options.BothSides ? "both sides" : "one side only (check which face in the model)";
             plan.Checks.Add(
-                Invariant($"Fin PL{tb:0.#} {pw:0.#} wide on the {j.SupportProfile}'s top flange, {finSide} of the tab " +
+                Invariant($"Fin PL{tb:0.#} {pw:0.#} wide on the {j.SupportProfile}'s top flange, {finSide} of the tab ",
                     $"(looking down the hanger), from the flange to {plan.FinTop:0.#} mm along the axis ") +
-                Invariant($"({spec.Gap:0.#} below the cap); long sides {plan.FinSideShort:0.#} and {plan.FinSideLong:0.#}; " +
-                    $"its foot {footWidth:0.#} mm across the flange ({plan.FootAcrossMin:0.#} to {plan.FootAcrossMax:0.#} " +
+                Invariant($"({spec.Gap:0.#} below the cap); long sides {plan.FinSideShort:0.#} and {plan.FinSideLong:0.#}; ",
+                    $"its foot {footWidth:0.#} mm across the flange ({plan.FootAcrossMin:0.#} to {plan.FootAcrossMax:0.#} ",
                     $"from the web centre, flange {j.Bs:0.#}). ") +
                 Invariant($"Weld {spec.WeldSize:0.#} mm fillet to the flange, {weldSides}, shop."));
 
@@ -403,16 +403,16 @@ namespace TeklaMcpServer.Services
             plan.TabClearance = tabCorners.Min();
             if (plan.TabClearance <= 0.05)
             {
-                plan.Problems.Add(Invariant($"The hanger is too flat ({plan.AngleDegrees:0.#} degrees) for the tab to clear " +
-                    $"the flange: the tab end's lower corner would be {Math.Max(0.0, -plan.TabClearance):0.#} mm below the " +
+                plan.Problems.Add(Invariant($"The hanger is too flat ({plan.AngleDegrees:0.#} degrees) for the tab to clear ",
+                    $"the flange: the tab end's lower corner would be {Math.Max(0.0, -plan.TabClearance):0.#} mm below the ",
                     $"{j.SupportProfile}'s top. ") +
                     "Move the bolts up the hanger (boltRows), shorten the tab (plateHeight) or narrow it (plateWidth).");
             }
             else if (options.BothSides && plan.TabClearance < spec.WeldSize - 0.05)
             {
-                plan.Warnings.Add(Invariant($"The tab end's lower corner is {plan.TabClearance:0.#} mm above the flange, " +
-                    $"inside the {spec.WeldSize:0.#} mm fin weld on the tab side: stop that weld short of the tab, weld " +
-                    "the fin on one side only (hanger.bothSides=false), or move the bolts up."));
+                plan.Warnings.Add(Invariant($"The tab end's lower corner is {plan.TabClearance:0.#} mm above the flange, ",
+                    $"inside the {spec.WeldSize:0.#} mm fin weld on the tab side: stop that weld short of the tab, weld ",
+                    $"the fin on one side only (hanger.bothSides=false), or move the bolts up."));
             }
 
             // The four cap corners at its underside are tested against the top plane, starting
@@ -423,15 +423,15 @@ namespace TeklaMcpServer.Services
                     capLowest = Math.Min(capLowest, Height(plan.CapBottom, across, w));
             if (capLowest <= 0.05)
             {
-                plan.Problems.Add(Invariant($"The cap's lower corner would be {Math.Max(0.0, -capLowest):0.#} mm below the " +
+                plan.Problems.Add(Invariant($"The cap's lower corner would be {Math.Max(0.0, -capLowest):0.#} mm below the ",
                     $"{j.SupportProfile}'s top: move the bolts up the hanger (boltRows)."));
             }
 
             string fitted = plan.FitDistance > 0.0 ? "shorter" : "longer";
             plan.Checks.Add(
-                Invariant($"Tab PL{tb:0.#} {pw:0.#} x {ph:0.#} centred on the hanger axis, from {plan.TabEnd:0.#} to " +
+                Invariant($"Tab PL{tb:0.#} {pw:0.#} x {ph:0.#} centred on the hanger axis, from {plan.TabEnd:0.#} to ",
                     $"{plan.CapBottom:0.#} mm along it from the beam top; its lowest corner {plan.TabClearance:0.#} mm above the flange. ") +
-                Invariant($"Cap PL{plan.CapThickness:0.#} {plan.CapSize:0.#} x {plan.CapSize:0.#} square to the hanger from " +
+                Invariant($"Cap PL{plan.CapThickness:0.#} {plan.CapSize:0.#} x {plan.CapSize:0.#} square to the hanger from ",
                     $"{plan.CapBottom:0.#} to {plan.CapTop:0.#}; the {j.HangerProfile}'s {plan.HangerEnd} ") +
                 (Math.Abs(plan.FitDistance) < 0.05
                     ? "is already there."
@@ -451,12 +451,12 @@ namespace TeklaMcpServer.Services
 
             if (spec.WeldSize > tb + 0.05)
             {
-                plan.Warnings.Add(Invariant($"The weld size ({spec.WeldSize:0.#} mm) is larger than the plate thickness " +
+                plan.Warnings.Add(Invariant($"The weld size ({spec.WeldSize:0.#} mm) is larger than the plate thickness ",
                     $"({tb:0.#} mm); check the drawing."));
             }
             if (j.HangerWall > 0.0 && spec.WeldSize > j.HangerWall + 0.05)
             {
-                plan.Warnings.Add(Invariant($"The {spec.WeldSize:0.#} mm weld round the cap is larger than the " +
+                plan.Warnings.Add(Invariant($"The {spec.WeldSize:0.#} mm weld round the cap is larger than the ",
                     $"{j.HangerProfile}'s {j.HangerWall:0.#} mm wall; check the drawing."));
             }
             // The fit plane sits at the cap top on the axis, with axes q and N lying in the cap's
@@ -483,10 +483,10 @@ namespace TeklaMcpServer.Services
             {
                 double along = rows[i] - rows[i - 1];
                 if (along <= hole + 0.05)
-                    plan.Problems.Add(Invariant($"Bolts {i} and {i + 1} are {along:0.#} mm " +
+                    plan.Problems.Add(Invariant($"Bolts {i} and {i + 1} are {along:0.#} mm ",
                         $"apart along the axis: the {hole:0.#} mm holes overlap. Space the boltRows."));
                 else if (along < 2.5 * bs - 0.05)
-                    plan.Warnings.Add(Invariant($"Bolts {i} and {i + 1} are {along:0.#} mm apart, under 2.5 " +
+                    plan.Warnings.Add(Invariant($"Bolts {i} and {i + 1} are {along:0.#} mm apart, under 2.5 ",
                         $"x the bolt diameter ({2.5 * bs:0.#})."));
             }
             double z1 = rows[0], zn = rows[rows.Count - 1];
@@ -519,11 +519,11 @@ namespace TeklaMcpServer.Services
             }
             double fitHead = 0.9 * bs, fitWeld = spec.WeldSize;
             if (plan.BoltHeight.Count > 0 && plan.BoltHeight[0] < fitHead + fitWeld - 0.05)
-                plan.Warnings.Add(Invariant($"Bolt 1 is {plan.BoltHeight[0]:0.#} mm above the flange; its nut or head " +
-                    $"(about {fitHead:0.#} mm from the bolt centre) and the {fitWeld:0.#} mm fin weld need about " +
+                plan.Warnings.Add(Invariant($"Bolt 1 is {plan.BoltHeight[0]:0.#} mm above the flange; its nut or head ",
+                    $"(about {fitHead:0.#} mm from the bolt centre) and the {fitWeld:0.#} mm fin weld need about ",
                     $"{fitHead + fitWeld:0.#}: check it can be fitted."));
             if (plan.CapToBolt < fitHead + fitWeld - 0.05)
-                plan.Warnings.Add(Invariant($"Bolt {rows.Count} is {plan.CapToBolt:0.#} mm from the cap; its nut or head " +
+                plan.Warnings.Add(Invariant($"Bolt {rows.Count} is {plan.CapToBolt:0.#} mm from the cap; its nut or head ",
                     $"and the {fitWeld:0.#} mm cap weld need about {fitHead + fitWeld:0.#}: check it can be fitted."));
 
             plan.BoltFirst = plan.BoltCentres[0];
@@ -534,7 +534,7 @@ namespace TeklaMcpServer.Services
             // The bolt axis points from the fin side towards the tab, opposite SideSign.
             plan.BoltAxis = plan.N * -plan.SideSign;
             plan.Checks.Add(
-                Invariant($"Bolts: {rows.Count} x M{bs:0.#} {spec.BoltStandard} {spec.BoltType} on the hanger axis " +
+                Invariant($"Bolts: {rows.Count} x M{bs:0.#} {spec.BoltStandard} {spec.BoltType} on the hanger axis ",
                     $"through fin and tab (grip {2.0 * spec.PlateThickness:0.#} mm); heights above the flange ") +
                 string.Join(", ", plan.BoltHeight.Select(h => h.ToString("0.#", CultureInfo.InvariantCulture))) +
                 Invariant($" (sin {sinTheta:0.###}, cos {cosTheta:0.###})."));
@@ -551,11 +551,11 @@ namespace TeklaMcpServer.Services
             return pitches;
         }
 
-        static string Invariant(FormattableString text)
+        static string Invariant(params FormattableString[] parts)
         {
             // The invariant culture keeps '.' as the decimal separator in every message, whatever
             // the machine's locale.
-            return text.ToString(CultureInfo.InvariantCulture);
+            return string.Concat(parts.Select(p => p.ToString(CultureInfo.InvariantCulture)));
         }
     }
 }

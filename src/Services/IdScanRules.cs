@@ -1,4 +1,6 @@
 using System.Globalization;
+using System;
+using System.Collections.Generic;
 
 namespace TeklaMcpServer.Services;
 

@@ -1,5 +1,7 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using System;
+using System.Collections.Generic;
 
 namespace TeklaMcpServer.Services;
 

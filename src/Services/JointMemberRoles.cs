@@ -2,6 +2,8 @@ using System.Diagnostics;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using TeklaMcpServer.Structure;
+using System;
+using System.Collections.Generic;
 
 namespace TeklaMcpServer.Services;
 

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using TeklaMcpServer.Config;
-using TeklaMcpServer.Utils;
 
 namespace TeklaMcpServer.Services
 {

@@ -1,5 +1,6 @@
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
+using System.Collections.Generic;
 using Operation = Tekla.Structures.Model.Operations.Operation;
 
 namespace TeklaMcpServer.Services;

@@ -389,3 +389,16 @@ public static class LotsProbe
 
     private static string Q(string? s) => s == null ? "(null)" : "'" + s + "'";
 }
+
+/// <summary>The parts of a query as the key of its kept run: each part in invariant text.</summary>
+internal sealed class QueryKey<T> : IEnumerable<string>
+{
+    private readonly T[] _parts;
+
+    public QueryKey(params T[] parts) => _parts = parts;
+
+    public IEnumerator<string> GetEnumerator() =>
+        _parts.Select(p => Convert.ToString(p, CultureInfo.InvariantCulture) ?? string.Empty).GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}

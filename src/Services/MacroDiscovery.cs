@@ -17,7 +17,24 @@ namespace TeklaMcpServer.Services
         bool Truncated);
 
     /// <summary>A parsed allowlist entry.</summary>
-    public sealed record MacroAllowEntry(string? Sha256Placeholder_Unused = null)
+    public sealed record MacroAllowEntry(string MacroName, string? Sha256, bool IsWildcard)
     {
+        /// <summary>The entry as it is written: "*", "subfolder/name.cs" or "subfolder/name.cs#sha256=&lt;pin&gt;".</summary>
+        public override string ToString() =>
+            IsWildcard ? MacroCatalog.AllowAnyEntry : Sha256 == null ? MacroName : MacroName + MacroCatalog.HashPinMarker + Sha256;
+    }
+
+    /// <summary>An allowlist entry that was not taken, and why.</summary>
+    public sealed record MacroIgnoredAllowEntry(string Entry, string Reason);
+
+    /// <summary>The macro allowlist: its entries, the ones ignored, the warnings and where it was read from.</summary>
+    public sealed record MacroAllowList(
+        System.Collections.Generic.IReadOnlyList<MacroAllowEntry> Entries,
+        System.Collections.Generic.IReadOnlyList<MacroIgnoredAllowEntry> Ignored,
+        System.Collections.Generic.IReadOnlyList<string> Warnings,
+        string Source)
+    {
+        /// <summary>Running macros is enabled only when the list holds an entry.</summary>
+        public bool Enabled => Entries.Count > 0;
     }
 }

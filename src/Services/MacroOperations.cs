@@ -1,6 +1,5 @@
 using System;
 using Microsoft.Extensions.Logging;
-using TeklaDetailerProject.Core.Tekla;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.Operations;
 using TeklaMcpServer.Models;

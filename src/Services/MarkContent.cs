@@ -8,6 +8,9 @@ namespace TeklaMcpServer.Services
     /// <summary>One glyph of a mark's content: a field, literal text, a line break or a space.</summary>
     internal sealed record MarkElementSpec(MarkElementKind Kind, string Value = "");
 
+    /// <summary>The kinds of glyph; a separator between fields is a space.</summary>
+    internal enum MarkElementKind { Field, Text, NewLine, Space, Separator = Space }
+
     /// <summary>Validated form of the caller's exact glyph request; null properties mean "leave".</summary>
     internal sealed record MarkFontSpec(string Name, double? Height, string Color, bool? Bold, bool? Italic)
     {

@@ -1,3 +1,5 @@
+using System;
+
 namespace TeklaMcpServer.Services;
 
 /// <summary>
@@ -16,6 +18,9 @@ public sealed record RequestedValue(RequestedValueKind Kind, string? Text = null
         _ => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{{x: {0}, y: {1}, z: {2}}}", X, Y, Z),
     };
 }
+
+/// <summary>The kinds of value a request can present.</summary>
+public enum RequestedValueKind { String, Number, Bool, Point }
 
 /// <summary>
 /// A framework point type, together with the means to create one from X, Y and Z and to read those

@@ -15,6 +15,12 @@ internal sealed record MemberEndContact(
     double    DepthIntoMember
 );
 
+/// <summary>What touches a member end: another member overlapping it, or a plate.</summary>
+internal enum MemberEndContactKind { MemberOverlap, PlateContact }
+
+/// <summary>How a contact bears on the member end.</summary>
+internal enum MemberEndContactClass { EndBearing, FaceBearing, EdgeOn, Penetrating }
+
 internal sealed record ClassifiedMemberEndContact(
     MemberEndContact      Contact,
     MemberEndContactClass Class,
@@ -106,7 +112,7 @@ internal static class MemberEndClassifier
         }
 
         // Member contacts count as end-bearing whatever their direction.
-        if (contact.Kind == MemberEndContactKind.Member)
+        if (contact.Kind == MemberEndContactKind.MemberOverlap)
         {
             return new ClassifiedMemberEndContact(contact,
                 MemberEndContactClass.EndBearing, angleToAxis);

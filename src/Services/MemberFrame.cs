@@ -36,6 +36,8 @@ namespace TeklaMcpServer.Services
         public int? ToeSide { get; init; }
         /// <summary>A channel by its Tekla profile type 'U', or, when no profile type is known, by the shape parsed from its profile name.</summary>
         public bool IsChannelType => string.Equals(ProfileType?.Trim(), "U", StringComparison.OrdinalIgnoreCase) || (string.IsNullOrWhiteSpace(ProfileType) && SectionShape.Parse(Profile).Shape == "channel");
+        /// <summary>A channel whose sizes and web side are all read (<see cref="MissingForChannel"/> is empty).</summary>
+        public bool IsChannel => IsChannelType && MissingForChannel().Length == 0;
 
         /// <summary>
         /// The same section with its web turned relative to <paramref name="e3"/>. Requires the height, width,

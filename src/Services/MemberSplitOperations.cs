@@ -5,6 +5,9 @@ using Tekla.Structures.Model;
 using Operation = Tekla.Structures.Model.Operations.Operation;
 using Point = Tekla.Structures.Geometry3d.Point;
 using TeklaMcpServer.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace TeklaMcpServer.Services;
 
@@ -905,9 +908,9 @@ internal static class MemberSplitOperations
             }
         }
 
-        var ends = new[]
+        var ends = new (Vec3 a1, Vec3 e1, Vec3 s2, Vec3 e2)[]
         {
-            (a1: firstStart, e1: firstEnd, s2: secondStart, e2: secondEnd),
+            (firstStart, firstEnd, secondStart, secondEnd),
             (firstStart, firstEnd, secondEnd, secondStart),
             (firstEnd, firstStart, secondStart, secondEnd),
             (firstEnd, firstStart, secondEnd, secondStart),
@@ -1190,7 +1193,7 @@ internal static class MemberSplitOperations
     /// </summary>
     private static List<(ModelObject Object, string Relation)> AttachedOf(Part part, ILogger logger)
     {
-        List<(ModelObject Object, string Relation)> result = ModelEditOperations.AttachedTo(part, new(), logger);
+        List<(ModelObject Object, string Relation)> result = ModelEditOperations.AttachedTo(part, new HashSet<int>(), logger);
         try
         {
             var components = part.GetComponents();

@@ -20,4 +20,7 @@ namespace TeklaMcpServer.Services
 		/// </summary>
 		public bool IsAnswered => Outcome == ModelAnswerOutcome.Answered;
 	}
+
+	/// <summary>How a request to the model ended: answered, refused, timed out, or with a reply that could not be used.</summary>
+	public enum ModelAnswerOutcome { Answered, Refused, TimedOut, Unusable }
 }

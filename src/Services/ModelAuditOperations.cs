@@ -544,7 +544,7 @@ namespace TeklaMcpServer.Services
                 // and size are both known, and only then is the LENGTH report property read.
                 // Standards or sizes that are missing are reported without the cost of a length
                 // read.
-                if (index.Check(std, size) == null && index.HasStandard(std))
+                if (index.Check(std, size, null) == null && index.HasStandard(std))
                 {
                     // the length is only asked of a standard and size the catalog has
                     double real = 0;

@@ -1,6 +1,8 @@
 using Microsoft.Extensions.Logging;
 using Tekla.Structures.Model;
 using TeklaMcpServer.Logging;
+using System;
+using System.Collections.Generic;
 
 namespace TeklaMcpServer.Services;
 
@@ -113,7 +115,7 @@ internal static class ModelChangeEvents
     {
         // Release bounds its own wait for Sync by the timeout, so a caller on a disconnect is
         // never held behind a slow Ensure for longer than that.
-        if (!Monitor.TryEnter(Sync, timeout))
+        if (!System.Threading.Monitor.TryEnter(Sync, timeout))
         {
             // held by an Ensure in progress (the disconnect proceeds either way)
             return;
@@ -128,7 +130,7 @@ internal static class ModelChangeEvents
         }
         finally
         {
-            Monitor.Exit(Sync);
+            System.Threading.Monitor.Exit(Sync);
         }
     }
 
@@ -150,7 +152,7 @@ internal static class ModelChangeEvents
         {
             // UnRegister runs on a pool thread so that Wait can give up after the timeout; a hung
             // call is left running and is not awaited.
-            var unregistering = Task.Run(() =>
+            var unregistering = System.Threading.Tasks.Task.Run(() =>
             {
                 try
                 {

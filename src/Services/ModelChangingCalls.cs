@@ -1,6 +1,9 @@
 using System.Text.Json;
 using ModelContextProtocol.Server;
 using TeklaMcpServer.Tools;
+using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace TeklaMcpServer.Services;
 

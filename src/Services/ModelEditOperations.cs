@@ -87,7 +87,7 @@ namespace TeklaMcpServer.Services
             string parameterName = "guids", List<string> duplicates = null)
         {
             if (guids != null) return DistinctObjects(model, guids, duplicates);
-            ModelObjectEnumerator selected = new ModelObjectSelector().GetSelectedObjects();
+            ModelObjectEnumerator selected = new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects();
             List<string> ids = new List<string>();
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             while (selected.MoveNext())

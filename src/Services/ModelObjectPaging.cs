@@ -96,7 +96,7 @@ namespace TeklaMcpServer.Services
         {
             accepted = false;
             if (matches.Count == 0) return 0;
-            accepted = new ModelObjectSelector().Select(new System.Collections.ArrayList(matches));
+            accepted = new Tekla.Structures.Model.UI.ModelObjectSelector().Select(new System.Collections.ArrayList(matches));
             // When the selection is refused, the count is 0, so callers cannot tell a refusal from
             // no matches without checking accepted.
             return accepted ? matches.Count : 0;

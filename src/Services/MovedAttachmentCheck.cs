@@ -20,6 +20,10 @@ public static class MovedAttachmentCheck
     public const string Elsewhere = "elsewhere";
     public const string Ambiguous = "ambiguous";
 
+    /// <summary>Whether every part an attachment (a bolt group) joins is among the parts that move.</summary>
+    public static bool AllPartsMoved(IReadOnlyCollection<int> attachedParts, ISet<int> moved) =>
+        attachedParts.All(moved.Contains);
+
     /// <summary>
     /// Verdict for point-shaped attachments (weld end, bolt position).
     /// </summary>

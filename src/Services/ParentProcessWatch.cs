@@ -48,6 +48,8 @@ namespace TeklaMcpServer.Services
         // Why nothing is being watched. Null when the parent is being watched.
         public string Note { get; }
 
+        public bool Watching => Note == null;
+
         public static ParentProcessWatch Start(Action<string> log = null)
         {
             // Only false, off or 0 turn the watch off. Any other value, or no variable at all,

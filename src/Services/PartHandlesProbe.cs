@@ -365,7 +365,7 @@ namespace TeklaMcpServer.Services
                             detail += string.Format(" {0} {1}, {2} bolt(s)", group.BoltSize, group.BoltStandard, points.Count)
                                       + (points.Count > 0 ? ": " + string.Join(" ", points.Take(6).Select(P)) + (points.Count > 6 ? " ..." : string.Empty) : string.Empty);
                         }
-                        else if (child is Weld weld)
+                        else if (child is Tekla.Structures.Model.Weld weld)
                         {
                             detail += string.Format(CultureInfo.InvariantCulture, " main {0} secondary {1} ", weld.MainObject?.Identifier.ID, weld.SecondaryObject?.Identifier.ID)
                                       + string.Format(CultureInfo.InvariantCulture, "size above {0} type above {1} position {2} direction {3}",

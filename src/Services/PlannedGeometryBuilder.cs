@@ -1,3 +1,6 @@
+using System.Linq;
+using System;
+using System.Collections.Generic;
 namespace TeklaMcpServer.Services;
 
 /// <summary>A planned bolt group in PLAIN-C# form: a point list and a size.</summary>

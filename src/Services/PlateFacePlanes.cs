@@ -1,3 +1,6 @@
+using System.Linq;
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 
 namespace TeklaMcpServer.Services;

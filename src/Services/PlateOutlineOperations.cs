@@ -1,3 +1,6 @@
+using System.Linq;
+using System;
+using System.Collections.Generic;
 using TeklaMcpServer.Models;
 using T3D = Tekla.Structures.Geometry3d;
 using TM = Tekla.Structures.Model;

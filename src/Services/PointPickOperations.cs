@@ -1,3 +1,6 @@
+using System.Linq;
+using System;
+using System.Collections.Generic;
 using TeklaMcpServer.Models;
 using T3D = Tekla.Structures.Geometry3d;
 using TD = Tekla.Structures.Drawing;
@@ -21,22 +24,22 @@ internal static class PointPickOperations
             var global = active.TransformationMatrixToGlobal.Transform(local);
             return new PickPointResultDto(
                 Cancelled: false,
-                WogsX: global.X, WogsY: global.Y, WogsZ: global.Z,
+                X: global.X, Y: global.Y, Z: global.Z,
                 ViewType: null,
                 Message: "Point picked.",
-                DrawingId: null, DrawingName: null, DrawingScale: null,
-                SheetPoint: null, ViewLocalPoint: null,
+                ViewId: null, ViewName: null, ViewScale: null,
+                SheetPoint: null, Point: null,
                 PickedObject: null);
         }
         catch (ApplicationException ex) when (IsInterrupt(ex))
         {
             return new PickPointResultDto(
                 Cancelled: true,
-                WogsX: null, WogsY: null, WogsZ: null,
+                X: null, Y: null, Z: null,
                 ViewType: null,
                 Message: "Cancelled by the user (Escape).",
-                DrawingId: null, DrawingName: null, DrawingScale: null,
-                SheetPoint: null, ViewLocalPoint: null,
+                ViewId: null, ViewName: null, ViewScale: null,
+                SheetPoint: null, Point: null,
                 PickedObject: null);
         }
     }
@@ -73,11 +76,11 @@ internal static class PointPickOperations
         {
             return new PickPointResultDto(
                 Cancelled: true,
-                WogsX: null, WogsY: null, WogsZ: null,
+                X: null, Y: null, Z: null,
                 ViewType: null,
                 Message: "Cancelled by the user (Escape).",
-                DrawingId: null, DrawingName: null, DrawingScale: null,
-                SheetPoint: null, ViewLocalPoint: null,
+                ViewId: null, ViewName: null, ViewScale: null,
+                SheetPoint: null, Point: null,
                 PickedObject: null);
         }
     }
@@ -120,7 +123,7 @@ internal static class PointPickOperations
 
         DrawingObjectDto? pickedObject = picked is null
             ? null
-            : DrawingOperations.DescribeDrawingObject(picked, sheet, writeBack: false, view: null);
+            : DrawingOperations.DescribeDrawingObject(picked, sheet);
 
         // Example: a picked Part in a front view gives "Part picked in <view>." followed by any
         // notes.
@@ -131,14 +134,14 @@ internal static class PointPickOperations
         // PickerInterruptedException aborts the pick, so a returned result is by definition not a cancellation.
         return new PickPointResultDto(
             Cancelled: false,
-            WogsX: point.X, WogsY: point.Y, WogsZ: point.Z,
+            X: point.X, Y: point.Y, Z: point.Z,
             ViewType: view?.GetType().Name,
             Message: message,
-            DrawingId: drawingId,
-            DrawingName: view is null ? null : DrawingViews.TryGetName(view),
-            DrawingScale: view is null ? null : DrawingViews.TryGetScale(view),
+            ViewId: drawingId,
+            ViewName: view is null ? null : DrawingViews.TryGetName(view),
+            ViewScale: view is null ? null : DrawingViews.TryGetScale(view),
             SheetPoint: sheetPoint,
-            ViewLocalPoint: viewLocal,
+            Point: viewLocal,
             PickedObject: pickedObject);
     }
 

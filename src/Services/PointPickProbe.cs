@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using TeklaMcpServer.Config;
 using TD = Tekla.Structures.Drawing;

@@ -437,9 +437,9 @@ internal static class PostWriteReader
         int skipped;
         try
         {
-            // The catalog is read without seeding or saving, so tagging never changes the catalog
-            // itself.
-            definition = UdaCatalogOperations.Ensure(model, catalog, seed: false, logger, save: false).Find(udaName);
+            // The catalog is read without a refresh (a cached view is reused), and tagging never
+            // changes the catalog itself.
+            definition = UdaCatalogOperations.Ensure(model, catalog, refresh: false, logger, throttled: false).Find(udaName);
         }
         catch (Exception ex)
         {

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Threading;
 using Tekla.Structures.Drawing;
 using Tekla.Structures.Model;
+using ModelObject = Tekla.Structures.Model.ModelObject;
 
 namespace TeklaMcpServer.Services
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using TeklaMcpServer.Infrastructure;
 using TeklaMcpServer.Models;
 
 namespace TeklaMcpServer.Services;

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using TeklaMcpServer.Services.Conventions;
 
 namespace TeklaMcpServer.Services;
 
@@ -272,7 +271,7 @@ internal static class SurfaceTreatmentPlanner
 
     // The polygon wound so that its normal points along `outward`, always as a copy.
     internal static Vec3[] Outwards(Vec3[] polygon, Vec3 outward)
-        => SectionGeometry.Newell(polygon).Dot(outward) >= 0 ? polygon.ToArray() : polygon.Reverse().ToArray();
+        => SectionGeometry.Newell(polygon).Dot(outward) >= 0 ? polygon.ToArray() : Enumerable.Reverse(polygon).ToArray();
 
     // Whether a hole's outline lies in the plane of this face and inside it, as on the
     // open end of a hollow section.

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using TeklaMcpServer.Models;
 using DrawingHandlerType = Tekla.Structures.Drawing.DrawingHandler;

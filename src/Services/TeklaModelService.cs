@@ -17,6 +17,9 @@ using ModelObjectSelector = Tekla.Structures.Model.UI.ModelObjectSelector;
 
 namespace TeklaMcpServer.Services
 {
+    using Task = System.Threading.Tasks.Task;
+    using Weld = Tekla.Structures.Model.Weld;
+
     public sealed class TeklaModelService
     {
         public const int MaxSelectGuids = 20000;

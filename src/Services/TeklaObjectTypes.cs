@@ -4,6 +4,8 @@ using Tekla.Structures.Model;
 
 namespace TeklaMcpServer.Services
 {
+    using Weld = Tekla.Structures.Model.Weld;
+
     /// <summary>
     /// The keys here match TeklaObjectTypeNames.Known one for one. A name added there and not here
     /// has no Tekla class to map to, and the lookup is case-insensitive, like Known.

@@ -9,6 +9,7 @@ using System.Threading;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
+using ModelObjectSelector = Tekla.Structures.Model.UI.ModelObjectSelector;
 using TeklaMcpServer.Config;
 
 namespace TeklaMcpServer.Services;

@@ -4,7 +4,6 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Server;
 using Tekla.Structures.Model;
-using TeklaMcpServer.Helpers;
 using TeklaMcpServer.Models;
 
 namespace TeklaMcpServer.Services;

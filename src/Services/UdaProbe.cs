@@ -1,5 +1,9 @@
 namespace TeklaMcpServer.Services;
 
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Collections;
 using System.Globalization;
 using Tekla.Structures.Model;
@@ -60,7 +64,7 @@ public static class UdaProbe
         return modelService.Execute(
             "probe-udas",
             model => UdaCatalogOperations.Ensure(
-                model, catalog, refreshDescriptions: true, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance));
+                model, catalog, refresh: true, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance));
     }
 
     private static List<string> Describe(UdaCatalogView view, UdaCatalog catalog, string? filter)
@@ -109,7 +113,7 @@ public static class UdaProbe
         {
             try
             {
-                var hits = catalog.Search(view, query, topCount: 3);
+                var hits = catalog.Search(view, query, limit: 3);
                 lines.Add($"  '{query}' -> " + (hits.Count == 0 ? "(no hits)" : string.Join("; ", hits.Select(h => $"{h.Item.Name} {h.Score:0.00}"))));
             }
             catch (Exception ex)
@@ -168,7 +172,7 @@ public static class UdaProbe
             {
                 "WRITES to the open model. Nothing is committed, but SetUserProperty writes by identifier immediately, so use a scratch model.",
             };
-            var view = UdaCatalogOperations.Ensure(model, catalog, refreshDescriptions: true, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+            var view = UdaCatalogOperations.Ensure(model, catalog, refresh: true, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
             foreach (var (guid, name, includeUndefined) in targets)
             {
                 ProbeTarget(model, view, guid, name, includeUndefined, lines);

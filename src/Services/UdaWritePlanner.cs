@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PropertyExtValidation;
+using static TeklaMcpServer.Services.PropertyExtValidation;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Semantic;
 

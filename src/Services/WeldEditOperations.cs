@@ -7,6 +7,7 @@ using Tekla.Structures.Model;
 using TeklaMcpServer.Models;
 
 namespace TeklaMcpServer.Services;
+using Weld = Tekla.Structures.Model.Weld;
 
 /// <summary>
 /// Key-by-key modification of existing welds: sizes, weld types and angles per side, whether

@@ -1,9 +1,9 @@
+using System.Collections.Generic;
 using System.Collections.Concurrent;
 using Tekla.Structures;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
-using TeklaMcpServer.Core;
 
 namespace TeklaMcpServer.Services;
 

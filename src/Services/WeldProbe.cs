@@ -12,6 +12,8 @@ using Tekla.Structures.Model;
 
 namespace TeklaMcpServer.Services
 {
+    using Weld = Tekla.Structures.Model.Weld;
+
     /// <summary>
     /// <c>--probe-weld=&lt;mainGuid&gt;,&lt;secondaryGuid&gt;[;…]</c> on a scratch model: build a weld between each
     /// pair with the plain Tekla API under each setting and report what Tekla reads back. Every trial weld is

@@ -8,6 +8,8 @@ using Tekla.Structures.Model;
 using TsModel = Tekla.Structures.Model;
 
 namespace TeklaMcpServer.Services {
+    using Weld = Tekla.Structures.Model.Weld;
+
     public static class WeldReadOperations {
         public const int MaxObjects = 50;
 

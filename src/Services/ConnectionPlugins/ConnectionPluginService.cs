@@ -11,7 +11,6 @@ using TeklaMcpServer.Config;
 using TeklaMcpServer.Logging;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services.Sharing;
-using TeklaMcpServer.Settings;
 using TeklaMcpServer.Tools;
 
 namespace TeklaMcpServer.Services.ConnectionPlugins

@@ -23,9 +23,9 @@ public static class AccountKey
             .ToUpperInvariant();
         string body = new(upper.Where(c => !char.IsWhiteSpace(c) && c != '-').ToArray());
         if (body.StartsWith("OBDEDOR", StringComparison.Ordinal)
-            && (body.Length == Length + 3 || upper.StartsWith("OBDEDOR-", StringComparison.Ordinal)
+            && (body.Length == Length + 7 || upper.StartsWith("OBDEDOR-", StringComparison.Ordinal)
                 || upper.StartsWith("OBDEDOR ", StringComparison.Ordinal)))
-            body = body[3..];
+            body = body[7..];
 
         // After whitespace and dashes are dropped, an empty or blank input ends here.
         if (body.Length == 0)
@@ -63,5 +63,5 @@ public static class AccountKey
 
     /// <summary>Same key with all but its last four characters hidden, for text that goes to a support package.</summary>
     public static string Masked(string normalised) =>
-        normalised.Length == 27 ? "OBDEDOR-*****-*****-*****-*" + normalised[23..] : "OBDEDOR-*****";
+        normalised.Length == 31 ? "OBDEDOR-*****-*****-*****-*" + normalised[27..] : "OBDEDOR-*****";
 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ModelContextProtocol.Server;
 using TeklaMcpServer.Models;
-using TeklaMcpServer.Runtime;
 
 namespace TeklaMcpServer.Services.Licensing;
 

@@ -5,8 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security;
 using TeklaMcpServer.Config;
-using TeklaMcpServer.Runtime;
-using TeklaMcpServer.Services.Heartbeat;
 
 namespace TeklaMcpServer.Services.Licensing;
 

@@ -10,8 +10,7 @@ using Tekla.Structures.Model;
 using Tekla.Structures.Solid;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
-using TeklaMcpServer.Services.Analysis;
-using PartOps = TeklaMcpServer.Services.Section.PartSectionOperations;
+using PartOps = TeklaMcpServer.Services.PartSectionOperations;
 
 namespace TeklaMcpServer.Services.Sketch
 {

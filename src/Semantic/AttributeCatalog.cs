@@ -1,0 +1,5 @@
+namespace TeklaMcpServer.Semantic
+{
+    public sealed class AttributeCatalog { }
+    public sealed class AttributeCatalogResult { }
+}

@@ -1,0 +1,46 @@
+using System;
+using Tekla.Structures.Geometry3d;
+
+namespace TeklaMcpServer.Services;
+
+/// <summary>An axis-aligned box in model coordinates (mm), as <see cref="SolidProbe.BoxOf(Tekla.Structures.Model.Solid)"/> reads it from a solid.</summary>
+internal readonly struct Box
+{
+    public Box(double minX, double minY, double minZ, double maxX, double maxY, double maxZ)
+    {
+        MinX = minX;
+        MinY = minY;
+        MinZ = minZ;
+        MaxX = maxX;
+        MaxY = maxY;
+        MaxZ = maxZ;
+    }
+
+    public double MinX { get; }
+
+    public double MinY { get; }
+
+    public double MinZ { get; }
+
+    public double MaxX { get; }
+
+    public double MaxY { get; }
+
+    public double MaxZ { get; }
+
+    public Point Centre => new Point((MinX + MaxX) / 2, (MinY + MaxY) / 2, (MinZ + MaxZ) / 2);
+
+    /// <summary>The box grown by the margin on every side.</summary>
+    public Box Expand(double margin)
+    {
+        return new Box(MinX - margin, MinY - margin, MinZ - margin, MaxX + margin, MaxY + margin, MaxZ + margin);
+    }
+
+    /// <summary>The common part of the two boxes; boxes that only touch give a flat box, boxes apart give null.</summary>
+    public Box? Intersect(Box other)
+    {
+        var common = new Box(Math.Max(MinX, other.MinX), Math.Max(MinY, other.MinY), Math.Max(MinZ, other.MinZ),
+            Math.Min(MaxX, other.MaxX), Math.Min(MaxY, other.MaxY), Math.Min(MaxZ, other.MaxZ));
+        return common.MinX <= common.MaxX && common.MinY <= common.MaxY && common.MinZ <= common.MaxZ ? common : null;
+    }
+}

@@ -1,0 +1,244 @@
+// Stand-in for the CAD host's Open API (drawing assembly), written from the callers in src, not the
+// host's own code: a drawing of the in-memory drawing database, with its sheet, views and objects.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Tekla.Structures.Geometry3d;
+
+namespace Tekla.Structures.Drawing
+{
+    /// <summary>Whether a drawing still matches the model it was made from.</summary>
+    public enum DrawingUpToDateStatus
+    {
+        DrawingIsUpToDate,
+        PartsWereModified,
+        NumberOfPartsInNumberingChanged,
+        DrawingWasCloned,
+        DrawingWasSplitted,
+        PartsWereDeleted,
+        AllPartsDeleted,
+    }
+
+    /// <summary>The sheet layout of a drawing.</summary>
+    public class DrawingLayout
+    {
+        public Size SheetSize { get; set; } = new Size(594, 420);
+    }
+
+    public class Drawing : DatabaseObject
+    {
+        private static int nextNumber = 1;
+        private readonly ContainerView sheet;
+
+        public Drawing()
+        {
+            sheet = new ContainerView(this);
+        }
+
+        public string Name { get; set; } = string.Empty;
+        public string Mark { get; internal set; } = string.Empty;
+        public string Title1 { get; set; } = string.Empty;
+        public string Title2 { get; set; } = string.Empty;
+        public string Title3 { get; set; } = string.Empty;
+        public virtual string DrawingTypeStr => "M";
+        public DrawingUpToDateStatus UpToDateStatus { get; internal set; } = DrawingUpToDateStatus.DrawingIsUpToDate;
+        public bool IsIssued { get; internal set; }
+        public bool IsIssuedButModified { get; internal set; }
+        public bool IsFrozen { get; set; }
+        public bool IsLocked { get; set; }
+        public string IsLockedBy { get; internal set; } = string.Empty;
+        public bool IsReadyForIssue { get; set; }
+        public string IsReadyForIssueBy { get; internal set; } = string.Empty;
+        public DateTime CreationDate { get; internal set; }
+        public DateTime ModificationDate { get; internal set; }
+        public DateTime IssuingDate { get; internal set; }
+        public DateTime OutputDate { get; internal set; }
+        public string CommitMessage { get; internal set; } = string.Empty;
+        public DrawingLayout Layout { get; } = new DrawingLayout();
+
+        /// <summary>The settings file the drawing was made with.</summary>
+        internal string Settings { get; set; } = "standard";
+        internal bool HasUncommittedChanges;
+
+        public ContainerView GetSheet() => sheet;
+
+        internal virtual string MarkPrefix => "M";
+
+        /// <summary>The model object a part, assembly or cast unit drawing is made of.</summary>
+        internal virtual Identifier Subject => null;
+
+        /// <summary>The sheet number among the drawings of the same object; 0 before insert takes the next free one.</summary>
+        public int SheetNumber { get; protected set; } = 1;
+
+        internal override bool DoInsert()
+        {
+            if (IsStored) return false;
+            Id = new Identifier(DrawingStore.NextId()) { GUID = Guid.NewGuid() };
+            Deleted = false;
+            CreationDate = DateTime.Now;
+            ModificationDate = default;
+            if (string.IsNullOrEmpty(Mark)) Mark = NewMark();
+            if (SheetNumber <= 0)
+                SheetNumber = DrawingStore.Snapshot().Where(d => d.GetType() == GetType() && d.Subject != null && Subject != null && d.Subject.ID == Subject.ID)
+                    .Select(d => d.SheetNumber).DefaultIfEmpty(0).Max() + 1;
+            sheet.InsertAsSheet();
+            CreateViews();
+            DrawingStore.Add(this);
+            return true;
+        }
+
+        internal override bool DoModify()
+        {
+            sheet.Resize(Layout.SheetSize.Width, Layout.SheetSize.Height);
+            DrawingStore.Touch(this);
+            return true;
+        }
+
+        internal override bool DoDelete()
+        {
+            Deleted = true;
+            DrawingStore.Remove(this);
+            return true;
+        }
+
+        internal string NewMark()
+        {
+            lock (DrawingStore.Sync)
+                return "[" + MarkPrefix + "." + (nextNumber++).ToString(CultureInfo.InvariantCulture) + "]";
+        }
+
+        /// <summary>The views a new drawing starts with; a GA drawing starts empty.</summary>
+        internal virtual void CreateViews() { }
+
+        /// <summary>Adds one front view of the given model objects, scaled to fit the sheet.</summary>
+        internal void CreateModelView(IEnumerable<Identifier> modelObjects)
+        {
+            var ids = new ArrayList(modelObjects.Where(i => i != null).ToList());
+            var view = new View(sheet, new CoordinateSystem(), new CoordinateSystem(), ids) { Name = "Front view" };
+            view.Origin = new Point(Layout.SheetSize.Width / 2, Layout.SheetSize.Height / 2, 0);
+            view.Insert();
+        }
+
+        /// <summary>Places the views of the sheet in a row from its lower left corner, each beside the last.</summary>
+        public bool PlaceViews()
+        {
+            if (!IsStored) return false;
+            double x = 10;
+            foreach (var view in sheet.Children.OfType<ViewBase>())
+            {
+                view.Origin = new Point(x + view.Width / 2, Layout.SheetSize.Height / 2, 0);
+                x += view.Width + 10;
+            }
+            DrawingStore.Touch(this);
+            return true;
+        }
+
+        /// <summary>Commits the pending changes of the drawing as one named step.</summary>
+        public bool CommitChanges(string message)
+        {
+            if (!IsStored) return Answer(false, QueryReturnValue.NotInserted);
+            CommitMessage = message ?? string.Empty;
+            HasUncommittedChanges = false;
+            return Answer(true, QueryReturnValue.Refused);
+        }
+
+        /// <summary>The file name a plot of the drawing gets: its type and mark, optionally with its revision.</summary>
+        public string GetPlotFileName(bool withRevision)
+        {
+            string stem = DrawingTypeStr + " - " + Mark.Trim('[', ']');
+            return withRevision ? stem + " - 0" : stem;
+        }
+
+        /// <summary>The ids of those drawings whose mark was never given (not inserted yet).</summary>
+        public static List<Identifier> GetIdsOfUnnumberedDrawings(List<Drawing> drawings) =>
+            (drawings ?? new List<Drawing>()).Where(d => d != null && string.IsNullOrEmpty(d.Mark)).Select(d => d.GetIdentifier()).ToList();
+
+        /// <summary>Every model object shown in the drawing, once.</summary>
+        internal IEnumerable<Identifier> ModelObjectIdentifiers() =>
+            sheet.AllDescendants().OfType<ModelObject>().Select(m => m.ModelIdentifier).Where(i => i != null)
+                .GroupBy(i => i.ID).Select(g => g.First());
+    }
+
+    public class GADrawing : Drawing
+    {
+        public GADrawing() { }
+        public GADrawing(string name, string attributes) { Name = name ?? string.Empty; Settings = attributes; }
+        public override string DrawingTypeStr => "G";
+        internal override string MarkPrefix => "G";
+    }
+
+    public class SinglePartDrawing : Drawing
+    {
+        public SinglePartDrawing(Identifier partIdentifier, string attributes) : this(partIdentifier, 0, attributes) { }
+        public SinglePartDrawing(Identifier partIdentifier, int sheetNumber, string attributes)
+        {
+            PartIdentifier = partIdentifier;
+            SheetNumber = sheetNumber;
+            Settings = attributes;
+        }
+        public Identifier PartIdentifier { get; }
+        internal override Identifier Subject => PartIdentifier;
+        public override string DrawingTypeStr => "W";
+        internal override string MarkPrefix => "W";
+        internal override void CreateViews() => CreateModelView(new[] { PartIdentifier });
+    }
+
+    public class AssemblyDrawing : Drawing
+    {
+        public AssemblyDrawing(Identifier assemblyIdentifier, string attributes) : this(assemblyIdentifier, 0, attributes) { }
+        public AssemblyDrawing(Identifier assemblyIdentifier, int sheetNumber, string attributes)
+        {
+            AssemblyIdentifier = assemblyIdentifier;
+            SheetNumber = sheetNumber;
+            Settings = attributes;
+        }
+        public Identifier AssemblyIdentifier { get; }
+        internal override Identifier Subject => AssemblyIdentifier;
+        public override string DrawingTypeStr => "A";
+        internal override string MarkPrefix => "A";
+        internal override void CreateViews() => CreateModelView(ModelLink.AssemblyMembers(AssemblyIdentifier));
+    }
+
+    public class CastUnitDrawing : Drawing
+    {
+        public enum CastUnitDrawingCreationType { ByCastUnitIdentifier, ByCastUnitPositionNumber }
+
+        public CastUnitDrawing(Identifier castUnitIdentifier, CastUnitDrawingCreationType creationType, string attributes)
+            : this(castUnitIdentifier, creationType, 0, attributes) { }
+        public CastUnitDrawing(Identifier castUnitIdentifier, CastUnitDrawingCreationType creationType, int sheetNumber, string attributes)
+        {
+            CastUnitIdentifier = castUnitIdentifier;
+            SheetNumber = sheetNumber;
+            Settings = attributes;
+        }
+        public Identifier CastUnitIdentifier { get; }
+        internal override Identifier Subject => CastUnitIdentifier;
+        public override string DrawingTypeStr => "C";
+        internal override string MarkPrefix => "C";
+        internal override void CreateViews() => CreateModelView(ModelLink.AssemblyMembers(CastUnitIdentifier));
+    }
+
+    public class MultiDrawing : Drawing
+    {
+        public MultiDrawing(string name, string attributes) { Name = name ?? string.Empty; Settings = attributes; }
+        public override string DrawingTypeStr => "M";
+    }
+
+    /// <summary>Walks a snapshot of drawings.</summary>
+    public class DrawingEnumerator : DrawingEnumeratorBase, IEnumerator, IEnumerable
+    {
+        private readonly List<Drawing> items;
+        private int index = -1;
+
+        internal DrawingEnumerator(List<Drawing> items) { this.items = items; }
+
+        public Drawing Current => index >= 0 && index < items.Count ? items[index] : null;
+        object IEnumerator.Current => Current;
+        public bool MoveNext() => ++index < items.Count;
+        public void Reset() => index = -1;
+        public int GetSize() => items.Count;
+        public IEnumerator GetEnumerator() => this;
+    }
+}

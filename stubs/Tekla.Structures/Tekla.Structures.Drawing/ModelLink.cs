@@ -1,0 +1,101 @@
+// Stand-in for the CAD host's Open API (drawing assembly), written from the callers in src, not the
+// host's own code: how the drawings read the model they show, and the settings files they load.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Tekla.Structures.Geometry3d;
+
+namespace Tekla.Structures.Drawing
+{
+    internal static class ModelLink
+    {
+        private static Tekla.Structures.Model.ModelObject Find(Identifier id)
+        {
+            if (id == null) return null;
+            try { return new Tekla.Structures.Model.Model().SelectModelObject(id); }
+            catch (Exception) { return null; }
+        }
+
+        /// <summary>The drawing object that shows a model object in a view: a bolt for a bolt group, a grid for a grid, else a part.</summary>
+        internal static ModelObject CreateDrawingObject(View view, Identifier id)
+        {
+            if (id == null) return null;
+            var found = Find(id);
+            var modelId = found?.Identifier ?? id;
+            if (found is Tekla.Structures.Model.BoltGroup) return new Bolt(view, modelId);
+            if (found is Tekla.Structures.Model.Grid) return new Grid(view, modelId);
+            return new Part(view, modelId);
+        }
+
+        /// <summary>The model objects an assembly (or cast unit) drawing shows: the parts of the assembly, or the object itself.</summary>
+        internal static IEnumerable<Identifier> AssemblyMembers(Identifier assembly)
+        {
+            var found = Find(assembly);
+            if (found == null) return new[] { assembly };
+            var members = new List<Identifier>();
+            try
+            {
+                var children = found.GetChildren();
+                while (children != null && children.MoveNext())
+                    if (children.Current is Tekla.Structures.Model.Part part) members.Add(part.Identifier);
+            }
+            catch (Exception) { }
+            return members.Count > 0 ? members : new List<Identifier> { found.Identifier };
+        }
+
+        /// <summary>The model points of an object in global coordinates: a beam's ends, else its own origin.</summary>
+        internal static IEnumerable<Point> Points(Identifier id)
+        {
+            var found = Find(id);
+            if (found is Tekla.Structures.Model.Beam beam) return new[] { beam.StartPoint, beam.EndPoint };
+            try
+            {
+                var origin = found?.GetCoordinateSystem()?.Origin;
+                return origin == null ? Enumerable.Empty<Point>() : new[] { origin };
+            }
+            catch (Exception) { return Enumerable.Empty<Point>(); }
+        }
+
+        /// <summary>A report property of a model object as text, empty when it has none.</summary>
+        internal static string ReportProperty(Identifier id, string name)
+        {
+            var found = Find(id);
+            if (found == null || string.IsNullOrEmpty(name)) return string.Empty;
+            string text = string.Empty;
+            if (found.GetReportProperty(name, ref text)) return text;
+            double number = 0;
+            if (found.GetReportProperty(name, ref number)) return number.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+            int whole = 0;
+            return found.GetReportProperty(name, ref whole) ? whole.ToString(System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
+        }
+
+        /// <summary>The folder of the open model, or null.</summary>
+        internal static string ModelPath()
+        {
+            try
+            {
+                var path = new Tekla.Structures.Model.Model().GetInfo()?.ModelPath;
+                return string.IsNullOrEmpty(path) ? null : path;
+            }
+            catch (Exception) { return null; }
+        }
+    }
+
+    internal static class DrawingSettings
+    {
+        /// <summary>
+        /// Whether a settings file of that name can be loaded: "standard" always can, any other
+        /// name when a file of that name lies in the attributes folder of the open model.
+        /// </summary>
+        internal static bool Exists(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name)) return false;
+            if (string.Equals(name, "standard", StringComparison.OrdinalIgnoreCase)) return true;
+            var folder = ModelLink.ModelPath();
+            if (folder == null) return false;
+            var attributes = Path.Combine(folder, "attributes");
+            return Directory.Exists(attributes) && Directory.EnumerateFiles(attributes, name + ".*").Any();
+        }
+    }
+}

@@ -1,0 +1,248 @@
+// Stand-in for the CAD host's Open API (drawing assembly), written from the callers in src, not the
+// host's own code: the sheet of a drawing and its views. A view's (0,0) lies at its Origin on the
+// sheet, and a view point maps to the sheet as Origin + point / Scale.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Tekla.Structures.Geometry3d;
+
+namespace Tekla.Structures.Drawing
+{
+    public abstract class ViewBase : DrawingObject, IAxisAlignedBoundingBox
+    {
+        protected ViewBase() { }
+        internal ViewBase(ViewBase owner) : base(owner) { }
+
+        public Point Origin { get; set; } = new Point();
+        public virtual Vector FrameOrigin => new Vector(0, 0, 0);
+        public virtual double Width { get; set; }
+        public virtual double Height { get; set; }
+        public virtual bool IsSheet => false;
+        internal virtual double PaperScale => 1.0;
+
+        public DrawingObjectEnumerator GetAllObjects() => new DrawingObjectEnumerator(AllDescendants().ToList());
+
+        public DrawingObjectEnumerator GetAllObjects(Type type) => GetAllObjects(new[] { type });
+
+        public DrawingObjectEnumerator GetAllObjects(Type[] types) =>
+            new DrawingObjectEnumerator(AllDescendants().Where(o => types.Any(t => t.IsInstanceOfType(o))).ToList());
+
+        public DrawingObjectEnumerator GetModelObjects() =>
+            new DrawingObjectEnumerator(AllDescendants().OfType<ModelObject>().Cast<DrawingObject>().ToList());
+
+        public DrawingObjectEnumerator GetModelObjects(Identifier modelIdentifier) =>
+            new DrawingObjectEnumerator(AllDescendants().OfType<ModelObject>()
+                .Where(m => modelIdentifier != null && m.ModelIdentifier != null && m.ModelIdentifier.ID == modelIdentifier.ID)
+                .Cast<DrawingObject>().ToList());
+
+        internal override IEnumerable<Point> Outline()
+        {
+            var lowerLeft = new Point(Origin.X + FrameOrigin.X, Origin.Y + FrameOrigin.Y, 0);
+            return new[] { lowerLeft, new Point(lowerLeft.X + Width, lowerLeft.Y + Height, 0) };
+        }
+
+        internal override void Translate(Vector vector) => Origin = new Point(Origin.X + vector.X, Origin.Y + vector.Y, Origin.Z);
+    }
+
+    /// <summary>The sheet of a drawing (or a container of views on it).</summary>
+    public class ContainerView : ViewBase
+    {
+        private readonly Drawing drawing;
+
+        internal ContainerView(Drawing drawing) { this.drawing = drawing; }
+
+        internal override Drawing OwnerDrawing => drawing ?? OwnerView?.OwnerDrawing;
+        public override bool IsSheet => drawing != null;
+        public override double Width
+        {
+            get => drawing != null ? drawing.Layout.SheetSize.Width : base.Width;
+            set { if (drawing != null) drawing.Layout.SheetSize.Width = value; else base.Width = value; }
+        }
+        public override double Height
+        {
+            get => drawing != null ? drawing.Layout.SheetSize.Height : base.Height;
+            set { if (drawing != null) drawing.Layout.SheetSize.Height = value; else base.Height = value; }
+        }
+
+        internal void InsertAsSheet()
+        {
+            Id = new Identifier(DrawingStore.NextId()) { GUID = Guid.NewGuid() };
+            Deleted = false;
+        }
+
+        internal void Resize(double width, double height)
+        {
+            Width = width;
+            Height = height;
+        }
+
+        internal override bool DoDelete() => false;
+    }
+
+    public class View : ViewBase, IObjectAlignedBoundingBox
+    {
+        public enum ViewTypes
+        {
+            UnknownViewType, FrontView, TopView, BackView, BottomView, EndView, SectionView, DetailView, _3DView, ModelView,
+        }
+        public enum ShorteningCutPartType { X_Direction, Y_Direction, BothDirections }
+        public enum VerticalLabelPosition { Top, Bottom }
+        public enum HorizontalLabelPosition { LeftAlignedByViewFrame, CenteredByViewFrame, RightAlignedByViewFrame }
+
+        /// <summary>How the parts of a view are shortened.</summary>
+        public class ShorteningAttributes
+        {
+            public bool CutParts { get; set; }
+            public ShorteningCutPartType CutPartType { get; set; } = ShorteningCutPartType.X_Direction;
+            public double MinimumLength { get; set; } = 500;
+            public double Offset { get; set; } = 10;
+            public bool CutSkewParts { get; set; }
+        }
+
+        public class TagAttributes
+        {
+            public ContainerElement TagContent { get; set; } = new ContainerElement();
+        }
+
+        public class TagsAttributes
+        {
+            public TagAttributes TagA1 { get; set; } = new TagAttributes();
+        }
+
+        /// <summary>The settings of a view, loaded from a named settings file or set one by one.</summary>
+        public class ViewAttributes
+        {
+            public ViewAttributes() { }
+            public ViewAttributes(string attributesFile) { LoadAttributes(attributesFile); }
+
+            public double Scale { get; set; } = 1.0;
+            public ShorteningAttributes Shortening { get; set; } = new ShorteningAttributes();
+            public bool FixedViewPlacing { get; set; }
+            public VerticalLabelPosition LabelPositionVertical { get; set; } = VerticalLabelPosition.Bottom;
+            public HorizontalLabelPosition LabelPositionHorizontal { get; set; } = HorizontalLabelPosition.CenteredByViewFrame;
+            public TagsAttributes TagsAttributes { get; set; } = new TagsAttributes();
+            public bool ReflectedView { get; set; }
+            public bool UndeformedView { get; set; }
+            public double ViewExtensionForNeighbourParts { get; set; }
+
+            /// <summary>Loads a settings file by name; the stand-in knows only its standard settings.</summary>
+            public bool LoadAttributes(string attributesFile) => DrawingSettings.Exists(attributesFile);
+        }
+
+        private readonly List<Identifier> shownObjects = new List<Identifier>();
+
+        public View(ContainerView sheet, CoordinateSystem viewCoordinateSystem, CoordinateSystem displayCoordinateSystem, AABB restrictionBox)
+            : base(sheet)
+        {
+            ViewCoordinateSystem = viewCoordinateSystem ?? new CoordinateSystem();
+            DisplayCoordinateSystem = displayCoordinateSystem ?? new CoordinateSystem();
+            RestrictionBox = restrictionBox;
+        }
+
+        public View(ContainerView sheet, CoordinateSystem viewCoordinateSystem, CoordinateSystem displayCoordinateSystem, ArrayList modelObjectIdentifiers)
+            : this(sheet, viewCoordinateSystem, displayCoordinateSystem, (AABB)null)
+        {
+            foreach (var item in modelObjectIdentifiers ?? new ArrayList())
+                if (item is Identifier id) shownObjects.Add(id);
+        }
+
+        internal View(ViewBase parent, ViewTypes type, ViewAttributes attributes) : base(parent)
+        {
+            ViewType = type;
+            Attributes = attributes ?? new ViewAttributes();
+        }
+
+        public string Name { get; set; } = string.Empty;
+        public ViewTypes ViewType { get; internal set; } = ViewTypes.FrontView;
+        public ViewAttributes Attributes { get; set; } = new ViewAttributes();
+        public CoordinateSystem ViewCoordinateSystem { get; internal set; } = new CoordinateSystem();
+        public CoordinateSystem DisplayCoordinateSystem { get; internal set; } = new CoordinateSystem();
+        public AABB RestrictionBox { get; set; }
+        internal override double PaperScale => Attributes.Scale > 0 ? Attributes.Scale : 1.0;
+
+        /// <summary>The content of the view in its own coordinates, or a small square when it is empty.</summary>
+        private RectangleBoundingBox Content()
+        {
+            var points = Children.Where(c => c.IsStored && !(c is ViewBase)).SelectMany(c => c.Outline()).ToList();
+            if (points.Count == 0 && RestrictionBox != null)
+                points.AddRange(new[] { ToView(RestrictionBox.MinPoint), ToView(RestrictionBox.MaxPoint) });
+            if (points.Count == 0) points.AddRange(new[] { new Point(-50, -50, 0), new Point(50, 50, 0) });
+            return RectangleBoundingBox.Around(points);
+        }
+
+        private const double FrameMargin = 5.0;
+
+        public override Vector FrameOrigin
+        {
+            get
+            {
+                var content = Content();
+                return new Vector(content.MinPoint.X / PaperScale - FrameMargin, content.MinPoint.Y / PaperScale - FrameMargin, 0);
+            }
+        }
+
+        public override double Width { get => Content().Width / PaperScale + 2 * FrameMargin; set { } }
+        public override double Height { get => Content().Height / PaperScale + 2 * FrameMargin; set { } }
+
+        /// <summary>A model point in the view's own coordinates.</summary>
+        internal Point ToView(Point global) => MatrixFactory.ToCoordinateSystem(DisplayCoordinateSystem).Transform(new Point(global));
+
+        /// <summary>Turns the view on the sheet about the view's z axis.</summary>
+        public bool RotateViewOnDrawingPlane(double degrees)
+        {
+            if (!IsStored) return false;
+            var turn = MatrixFactory.Rotate(degrees * Math.PI / 180.0, Vector.Cross(DisplayCoordinateSystem.AxisX, DisplayCoordinateSystem.AxisY));
+            var cs = DisplayCoordinateSystem;
+            DisplayCoordinateSystem = new CoordinateSystem(cs.Origin, new Vector(turn.Transform(cs.AxisX)), new Vector(turn.Transform(cs.AxisY)));
+            DrawingStore.Touch(this);
+            return true;
+        }
+
+        internal override void OnInserted()
+        {
+            foreach (var id in shownObjects)
+                ModelLink.CreateDrawingObject(this, id)?.Insert();
+        }
+
+        public static bool CreateSectionView(View view, Point startPoint, Point endPoint, Point insertionPoint, double depthUp, double depthDown,
+            ViewAttributes viewAttributes, SectionMarkBase.SectionMarkAttributes markAttributes, out View sectionView, out SectionMark sectionMark)
+        {
+            sectionMark = null;
+            sectionView = Child(view, ViewTypes.SectionView, viewAttributes, insertionPoint);
+            if (sectionView == null) return false;
+            sectionMark = new SectionMark(view, startPoint, endPoint, markAttributes);
+            return sectionMark.Insert();
+        }
+
+        public static bool CreateCurvedSectionView(View view, Point startPoint, Point middlePoint, Point endPoint, Point insertionPoint,
+            double depthUp, double depthDown, ViewAttributes viewAttributes, SectionMarkBase.SectionMarkAttributes markAttributes,
+            out View sectionView, out SectionMark sectionMark)
+            => CreateSectionView(view, startPoint, endPoint, insertionPoint, depthUp, depthDown, viewAttributes, markAttributes, out sectionView, out sectionMark);
+
+        public static bool CreateDetailView(View view, Point centerPoint, Point boundaryPoint, Point labelPoint, Point insertionPoint,
+            ViewAttributes viewAttributes, DetailMark.DetailMarkAttributes markAttributes, out View detailView, out DetailMark detailMark)
+        {
+            detailMark = null;
+            detailView = Child(view, ViewTypes.DetailView, viewAttributes, insertionPoint);
+            if (detailView == null) return false;
+            detailMark = new DetailMark(view, centerPoint, boundaryPoint, labelPoint, markAttributes);
+            return detailMark.Insert();
+        }
+
+        /// <summary>A new view on the sheet of the parent, showing the parent's model objects.</summary>
+        private static View Child(View parent, ViewTypes type, ViewAttributes attributes, Point insertionPoint)
+        {
+            var sheet = parent?.OwnerDrawing?.GetSheet();
+            if (sheet == null || !parent.IsStored) return null;
+            var child = new View(sheet, type, attributes)
+            {
+                ViewCoordinateSystem = parent.ViewCoordinateSystem,
+                DisplayCoordinateSystem = parent.DisplayCoordinateSystem,
+                Origin = insertionPoint != null ? new Point(insertionPoint) : new Point(parent.Origin),
+            };
+            child.shownObjects.AddRange(parent.AllDescendants().OfType<ModelObject>().Select(m => m.ModelIdentifier));
+            return child.Insert() ? child : null;
+        }
+    }
+}

@@ -1,0 +1,127 @@
+// Stand-in for the CAD host's Open API (Tekla.Structures.Model): written from the callers in src, not the
+// host's own code. Grids: coordinate strings ("0 4*6000 3000", each value a spacing from the one before)
+// and labels, with the grid planes worked out from them.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Tekla.Structures.Geometry3d;
+
+namespace Tekla.Structures.Model
+{
+    public class Grid : ModelObject
+    {
+        public string Name { get; set; } = string.Empty;
+        public Point Origin { get; set; } = new Point();
+        public string CoordinateX { get; set; } = "0.00";
+        public string CoordinateY { get; set; } = "0.00";
+        public string CoordinateZ { get; set; } = "0.00";
+        public string LabelX { get; set; } = string.Empty;
+        public string LabelY { get; set; } = string.Empty;
+        public string LabelZ { get; set; } = string.Empty;
+        public double ExtensionLeftX { get; set; } = 2000;
+        public double ExtensionLeftY { get; set; } = 2000;
+        public double ExtensionLeftZ { get; set; } = 2000;
+        public double ExtensionRightX { get; set; } = 2000;
+        public double ExtensionRightY { get; set; } = 2000;
+        public double ExtensionRightZ { get; set; } = 2000;
+        public bool IsMagnetic { get; set; } = true;
+        public double FontSize { get; set; } = 2.5;
+
+        /// <summary>The absolute positions a coordinate string gives: spacings summed, "n*d" for n spacings of d.</summary>
+        internal static List<double> Positions(string coordinates)
+        {
+            var at = new List<double>();
+            double current = 0;
+            foreach (string token in (coordinates ?? string.Empty).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] parts = token.Split('*');
+                int count = 1;
+                double step;
+                if (parts.Length == 2 && int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out count)
+                    && double.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out step)) { }
+                else if (!double.TryParse(token, NumberStyles.Float, CultureInfo.InvariantCulture, out step)) continue;
+                for (int i = 0; i < Math.Max(1, count); i++)
+                {
+                    current = at.Count == 0 ? step : current + step;
+                    at.Add(current);
+                }
+            }
+            return at;
+        }
+
+        internal static string[] Labels(string labels) => (labels ?? string.Empty).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+
+        /// <summary>One grid plane a coordinate: x lines, y lines and levels.</summary>
+        public override ModelObjectEnumerator GetChildren()
+        {
+            var planes = new List<ModelObject>();
+            void Add(string coordinates, string labels, Func<double, Point> origin, Vector x, Vector y)
+            {
+                var positions = Positions(coordinates);
+                var names = Labels(labels);
+                for (int i = 0; i < positions.Count; i++)
+                {
+                    Point o = origin(positions[i]);
+                    planes.Add(new GridPlane
+                    {
+                        Identifier = new Identifier(Identifier.ID) { GUID = Identifier.GUID },
+                        Label = i < names.Length ? names[i] : string.Empty,
+                        Plane = new Plane { Origin = new Point(Origin.X + o.X, Origin.Y + o.Y, Origin.Z + o.Z), AxisX = x, AxisY = y }
+                    });
+                }
+            }
+            Add(CoordinateX, LabelX, v => new Point(v, 0, 0), new Vector(0, 1, 0), new Vector(0, 0, 1));
+            Add(CoordinateY, LabelY, v => new Point(0, v, 0), new Vector(1, 0, 0), new Vector(0, 0, 1));
+            Add(CoordinateZ, LabelZ, v => new Point(0, 0, v), new Vector(1, 0, 0), new Vector(0, 1, 0));
+            return new ModelObjectEnumerator(planes);
+        }
+    }
+
+    /// <summary>One plane of a grid.</summary>
+    public class GridPlane : ModelObject
+    {
+        public string Label { get; set; } = string.Empty;
+        public Plane Plane { get; set; } = new Plane();
+    }
+
+    /// <summary>A radial grid: radii and angles about an origin, and levels.</summary>
+    public class RadialGrid : ModelObject
+    {
+        public Point Origin { get; set; } = new Point();
+        public string RadialCoordinates { get; set; } = string.Empty;
+        public string AngularCoordinates { get; set; } = string.Empty;
+        public string CoordinateZ { get; set; } = "0.00";
+        public string RadialLabels { get; set; } = string.Empty;
+        public string AngularLabels { get; set; } = string.Empty;
+        public string LabelZ { get; set; } = string.Empty;
+
+        /// <summary>The angular lines as vertical planes through the origin; and the levels.</summary>
+        public override ModelObjectEnumerator GetChildren()
+        {
+            var planes = new List<ModelObject>();
+            var angles = Grid.Positions(AngularCoordinates);
+            var names = Grid.Labels(AngularLabels);
+            for (int i = 0; i < angles.Count; i++)
+            {
+                double a = angles[i] * Math.PI / 180;
+                planes.Add(new GridPlane
+                {
+                    Identifier = new Identifier(Identifier.ID) { GUID = Identifier.GUID },
+                    Label = i < names.Length ? names[i] : string.Empty,
+                    Plane = new Plane { Origin = new Point(Origin), AxisX = new Vector(Math.Cos(a), Math.Sin(a), 0), AxisY = new Vector(0, 0, 1) }
+                });
+            }
+            var levels = Grid.Positions(CoordinateZ);
+            var levelNames = Grid.Labels(LabelZ);
+            for (int i = 0; i < levels.Count; i++)
+                planes.Add(new GridPlane
+                {
+                    Identifier = new Identifier(Identifier.ID) { GUID = Identifier.GUID },
+                    Label = i < levelNames.Length ? levelNames[i] : string.Empty,
+                    Plane = new Plane { Origin = new Point(Origin.X, Origin.Y, Origin.Z + levels[i]), AxisX = new Vector(1, 0, 0), AxisY = new Vector(0, 1, 0) }
+                });
+            return new ModelObjectEnumerator(planes);
+        }
+    }
+}

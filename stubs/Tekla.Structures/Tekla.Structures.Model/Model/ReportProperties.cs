@@ -1,0 +1,328 @@
+// Stand-in for the CAD host's Open API (Tekla.Structures.Model): written from the callers in src, not the
+// host's own code. Report properties read from an object's own values: sizes from its geometry and its
+// profile string, weight from volume and a density by material kind; other names fall back to user properties.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using Tekla.Structures.Filtering;
+using Tekla.Structures.Geometry3d;
+
+namespace Tekla.Structures.Model
+{
+    internal static class ReportProperties
+    {
+        public static bool TryRead<T>(ModelObject obj, string name, ref T value)
+        {
+            object v = Read(obj, name);
+            if (v is T t) { value = t; return true; }
+            if (typeof(T) == typeof(double) && v is int i) { value = (T)(object)(double)i; return true; }
+            return false;
+        }
+
+        /// <summary>The value of a report property: a double, an int or a string; null when the object has none.</summary>
+        public static object Read(ModelObject obj, string name)
+        {
+            if (obj == null || string.IsNullOrEmpty(name)) return null;
+            string key = name.ToUpperInvariant();
+            object common = key switch
+            {
+                "ID" => obj.Identifier.ID,
+                "GUID" => obj.Identifier.GUID.ToString().ToUpperInvariant(),
+                "PHASE" => obj.PhaseNumber,
+                _ => null
+            };
+            if (common != null) return common;
+            object own = obj switch
+            {
+                Part part => OfPart(part, key),
+                Assembly assembly => OfAssembly(assembly, key),
+                BoltGroup bolts => OfBolts(bolts, key),
+                BaseWeld weld => OfWeld(weld, key),
+                BaseComponent component => key == "NAME" ? component.Name : null,
+                _ => null
+            };
+            if (own != null) return own;
+            return obj.UserPropertiesForReport.TryGetValue(name, out object uda) ? uda : null;
+        }
+
+        private static object OfPart(Part part, string key)
+        {
+            ProfileShape shape = ProfileShape.Parse(part.Profile.ProfileString);
+            Solid solid = part.GetSolid();
+            switch (key)
+            {
+                case "NAME": return part.Name;
+                case "PROFILE": return part.Profile.ProfileString;
+                case "MATERIAL": return part.Material.MaterialString;
+                case "FINISH": return part.Finish;
+                case "CLASS": return part.Class;
+                case "PROFILE_TYPE": return shape.Family;
+                case "MATERIAL_TYPE": return ProfileShape.IsConcrete(part.Material.MaterialString) ? "CONCRETE" : ProfileShape.IsTimber(part.Material.MaterialString) ? "TIMBER" : "STEEL";
+                case "LENGTH": return Length(part);
+                case "HEIGHT": return part is ContourPlate p ? PartGeometry.Thickness(p) : shape.Height;
+                case "WIDTH": return part is ContourPlate plate ? Extents(plate).Width : shape.Width;
+                case "PROFILE.HEIGHT": return shape.Height;
+                case "PROFILE.WIDTH": return shape.Width;
+                case "VOLUME": return Volume(part);
+                case "WEIGHT": case "WEIGHT_NET": case "WEIGHT_GROSS": case "MASS": return Volume(part) * ProfileShape.Density(part.Material.MaterialString);
+                case "WEIGHT_PER_LENGTH": return shape.Area() * ProfileShape.Density(part.Material.MaterialString) * 1000;
+                case "AREA": return Area(solid);
+                case "CROSS_SECTION_AREA": return shape.Area();
+                case "COG_X": return Centre(solid).X;
+                case "COG_Y": return Centre(solid).Y;
+                case "COG_Z": return Centre(solid).Z;
+                case "TOP_LEVEL_GLOBAL_UNFORMATTED": case "TOP_LEVEL_UNFORMATTED": return Global(solid.MaximumPoint).Z;
+                case "BOTTOM_LEVEL_GLOBAL_UNFORMATTED": case "BOTTOM_LEVEL_UNFORMATTED": return Global(solid.MinimumPoint).Z;
+                case "TOP_LEVEL": return Global(solid.MaximumPoint).Z.ToString("+0.000;-0.000", CultureInfo.InvariantCulture);
+                case "BOTTOM_LEVEL": return Global(solid.MinimumPoint).Z.ToString("+0.000;-0.000", CultureInfo.InvariantCulture);
+                case "PART_POS": return Numbering.PartPosition(part);
+                case "PART_PREFIX": return part.PartNumber.Prefix;
+                case "ASSEMBLY_POS": return part.GetAssembly() is Assembly a ? Numbering.AssemblyPosition(a) : null;
+                case "ASSEMBLY_PREFIX": return part.AssemblyNumber.Prefix;
+                default: return null;
+            }
+        }
+
+        private static object OfAssembly(Assembly assembly, string key)
+        {
+            var parts = new[] { assembly.GetMainPart() }.Concat(assembly.GetSecondaries().OfType<ModelObject>()).OfType<Part>().ToList();
+            Part main = parts.FirstOrDefault();
+            switch (key)
+            {
+                case "NAME": return assembly.Name;
+                case "ASSEMBLY_POS": return Numbering.AssemblyPosition(assembly);
+                case "ASSEMBLY_PREFIX": return assembly.AssemblyNumber.Prefix;
+                case "MAIN_PART": return main?.Identifier.ID;
+                case "WEIGHT": case "WEIGHT_NET": case "WEIGHT_GROSS": case "MASS":
+                    return parts.Sum(p => Volume(p) * ProfileShape.Density(p.Material.MaterialString));
+                case "VOLUME": return parts.Sum(Volume);
+                case "LENGTH": case "PROFILE": case "MATERIAL": case "HEIGHT": case "WIDTH": case "TOP_LEVEL_GLOBAL_UNFORMATTED": case "BOTTOM_LEVEL_GLOBAL_UNFORMATTED":
+                    return main == null ? null : OfPart(main, key);
+                default: return null;
+            }
+        }
+
+        private static object OfBolts(BoltGroup bolts, string key)
+        {
+            switch (key)
+            {
+                case "NUMBER": return bolts.BoltPositions.Count;
+                case "SIZE": case "DIAMETER": return bolts.BoltSize;
+                case "LENGTH": return bolts.Length;
+                case "STANDARD": return bolts.BoltStandard;
+                case "TOLERANCE": return bolts.Tolerance;
+                case "SITE_WORKSHOP": return bolts.BoltType == BoltGroup.BoltTypeEnum.BOLT_TYPE_SITE ? "Site" : "Workshop";
+                case "WEIGHT": return bolts.BoltPositions.Count * Math.PI * bolts.BoltSize * bolts.BoltSize / 4 * bolts.Length * 7.85e-6;
+                default: return null;
+            }
+        }
+
+        private static object OfWeld(BaseWeld weld, string key)
+        {
+            switch (key)
+            {
+                case "SIZE": case "SIZE_ABOVE": return weld.SizeAbove;
+                case "SIZE_BELOW": return weld.SizeBelow;
+                case "TYPE": case "TYPE_ABOVE": return (int)weld.TypeAbove;
+                case "WELD_NUMBER": return weld.WeldNumber;
+                case "LENGTH":
+                    if (weld is PolygonWeld pw)
+                    {
+                        var pts = pw.Polygon.Points.OfType<Point>().ToList();
+                        return pts.Zip(pts.Skip(1), Distance.PointToPoint).Sum();
+                    }
+                    Solid s = weld.GetSolid();
+                    if (!s.IsValid()) return null;
+                    var d = new Vector(s.MaximumPoint - s.MinimumPoint);
+                    return Math.Max(d.X, Math.Max(d.Y, d.Z));
+                default: return null;
+            }
+        }
+
+        private static double Length(Part part)
+        {
+            var line = PartGeometry.CenterLine(part);
+            if (part is ContourPlate plate) return Extents(plate).Length;
+            return line.Zip(line.Skip(1), Distance.PointToPoint).Sum();
+        }
+
+        // A plate's length and width: the sides of the smallest box along its first edge.
+        private static (double Length, double Width) Extents(ContourPlate plate)
+        {
+            var pts = PartGeometry.ReferenceLine(plate);
+            if (pts.Count < 3) return (0, 0);
+            Vector n = PartGeometry.Normal(pts);
+            var x = new Vector(pts[1] - pts[0]).GetNormal();
+            Vector y = n.Cross(x);
+            double[] u = pts.Select(p => x.Dot(new Vector(p - pts[0]))).ToArray();
+            double[] v = pts.Select(p => y.Dot(new Vector(p - pts[0]))).ToArray();
+            double a = u.Max() - u.Min(), b = v.Max() - v.Min();
+            return (Math.Max(a, b), Math.Min(a, b));
+        }
+
+        private static double Volume(Part part)
+        {
+            if (part is ContourPlate plate)
+            {
+                var pts = PartGeometry.ReferenceLine(plate);
+                if (pts.Count < 3) return 0;
+                Vector n = PartGeometry.Normal(pts);
+                var sum = new Vector();
+                for (int i = 0; i < pts.Count; i++) sum = sum + new Vector(pts[i]).Cross(new Vector(pts[(i + 1) % pts.Count]));
+                return Math.Abs(sum.Dot(n)) / 2 * PartGeometry.Thickness(plate);
+            }
+            return ProfileShape.Parse(part.Profile.ProfileString).Area() * Length(part);
+        }
+
+        private static double Area(Solid solid)
+        {
+            double total = 0;
+            var faces = solid.GetFaceEnumerator();
+            while (faces.MoveNext())
+            {
+                var loops = faces.Current.GetLoopEnumerator();
+                if (!loops.MoveNext()) continue;
+                var pts = new List<Point>();
+                var v = loops.Current.GetVertexEnumerator();
+                while (v.MoveNext()) pts.Add(v.Current);
+                var sum = new Vector();
+                for (int i = 0; i < pts.Count; i++) sum = sum + new Vector(pts[i]).Cross(new Vector(pts[(i + 1) % pts.Count]));
+                total += sum.GetLength() / 2;
+            }
+            return total;
+        }
+
+        private static Point Centre(Solid solid)
+        {
+            Point a = solid.MinimumPoint, b = solid.MaximumPoint;
+            return new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2, (a.Z + b.Z) / 2);
+        }
+
+        private static Point Global(Point local) => ModelStore.CurrentPlane.TransformationMatrixToGlobal.Transform(local);
+    }
+
+    /// <summary>Positions as numbering gives them: equal parts (same profile, material, name and length) share a number.</summary>
+    internal static class Numbering
+    {
+        private static string Key(Part p) =>
+            string.Join("|", p.GetType().Name, p.Profile.ProfileString, p.Material.MaterialString, p.Name, p.Finish,
+                Math.Round(Convert.ToDouble(ReportProperties.Read(p, "LENGTH") ?? 0.0, CultureInfo.InvariantCulture), 1).ToString(CultureInfo.InvariantCulture));
+
+        public static string PartPosition(Part part)
+        {
+            var same = ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>()
+                .Where(p => p.PartNumber.Prefix == part.PartNumber.Prefix).ToList();
+            var keys = same.Select(Key).Distinct().ToList();
+            int at = keys.IndexOf(Key(part));
+            return part.PartNumber.Prefix + (part.PartNumber.StartNumber + Math.Max(0, at)).ToString(CultureInfo.InvariantCulture);
+        }
+
+        public static string AssemblyPosition(Assembly assembly)
+        {
+            Part main = assembly.GetMainPart() as Part;
+            if (main == null) return assembly.AssemblyNumber.Prefix;
+            string MainKey(Assembly a) => a.GetMainPart() is Part p ? Key(p) + "#" + a.GetSecondaries().Count : string.Empty;
+            var keys = ModelStore.Where(t => t == typeof(Assembly)).OfType<Assembly>()
+                .Where(a => a.AssemblyNumber.Prefix == assembly.AssemblyNumber.Prefix).Select(MainKey).Distinct().ToList();
+            int at = keys.IndexOf(MainKey(assembly));
+            return assembly.AssemblyNumber.Prefix + (assembly.AssemblyNumber.StartNumber + Math.Max(0, at)).ToString(CultureInfo.InvariantCulture);
+        }
+    }
+
+    /// <summary>The kind names the selector lists objects by.</summary>
+    internal static class ModelObjectKinds
+    {
+        public static ModelObject.ModelObjectEnum Of(Type t)
+        {
+            if (t == typeof(Beam)) return ModelObject.ModelObjectEnum.BEAM;
+            if (t == typeof(PolyBeam)) return ModelObject.ModelObjectEnum.POLYBEAM;
+            if (t == typeof(ContourPlate)) return ModelObject.ModelObjectEnum.CONTOURPLATE;
+            if (t == typeof(BentPlate)) return ModelObject.ModelObjectEnum.BENT_PLATE;
+            if (t == typeof(LoftedPlate)) return ModelObject.ModelObjectEnum.LOFTED_PLATE;
+            if (t == typeof(BooleanPart)) return ModelObject.ModelObjectEnum.BOOLEANPART;
+            if (t == typeof(Fitting)) return ModelObject.ModelObjectEnum.FITTING;
+            if (t == typeof(CutPlane)) return ModelObject.ModelObjectEnum.CUTPLANE;
+            if (t == typeof(Weld)) return ModelObject.ModelObjectEnum.WELD;
+            if (t == typeof(PolygonWeld)) return ModelObject.ModelObjectEnum.POLYGON_WELD;
+            if (t == typeof(Assembly)) return ModelObject.ModelObjectEnum.ASSEMBLY;
+            if (t == typeof(SingleRebar)) return ModelObject.ModelObjectEnum.SINGLEREBAR;
+            if (t == typeof(RebarGroup)) return ModelObject.ModelObjectEnum.REBARGROUP;
+            if (t == typeof(RebarMesh)) return ModelObject.ModelObjectEnum.REBARMESH;
+            if (t == typeof(Connection)) return ModelObject.ModelObjectEnum.CONNECTION;
+            if (t == typeof(Component)) return ModelObject.ModelObjectEnum.COMPONENT;
+            if (t == typeof(Seam)) return ModelObject.ModelObjectEnum.SEAM;
+            if (t == typeof(Detail)) return ModelObject.ModelObjectEnum.DETAIL;
+            if (t == typeof(ReferenceModel)) return ModelObject.ModelObjectEnum.REFERENCE_MODEL;
+            if (t == typeof(BoltArray)) return ModelObject.ModelObjectEnum.BOLT_ARRAY;
+            if (t == typeof(BoltCircle)) return ModelObject.ModelObjectEnum.BOLT_CIRCLE;
+            if (t == typeof(BoltXYList)) return ModelObject.ModelObjectEnum.BOLT_XYLIST;
+            if (t == typeof(Grid)) return ModelObject.ModelObjectEnum.GRID;
+            if (t == typeof(RadialGrid)) return ModelObject.ModelObjectEnum.RADIAL_GRID;
+            if (t == typeof(Task)) return ModelObject.ModelObjectEnum.TASK;
+            if (t == typeof(HierarchicDefinition)) return ModelObject.ModelObjectEnum.HIERARCHICDEFINITION;
+            if (t == typeof(HierarchicObject)) return ModelObject.ModelObjectEnum.HIERARCHICOBJECT;
+            if (t == typeof(ModelInternal.BuildingHierarchy.Site)) return ModelObject.ModelObjectEnum.LOCATION_BREAKDOWN_SITE;
+            return ModelObject.ModelObjectEnum.UNKNOWN;
+        }
+
+        public static TeklaStructuresDatabaseTypeEnum Database(ModelObject o) => o switch
+        {
+            BentPlate _ => TeklaStructuresDatabaseTypeEnum.BENT_PLATE,
+            Part _ => TeklaStructuresDatabaseTypeEnum.PART,
+            Assembly _ => TeklaStructuresDatabaseTypeEnum.ASSEMBLY,
+            Connection _ => TeklaStructuresDatabaseTypeEnum.CONNECTION,
+            BaseComponent _ => TeklaStructuresDatabaseTypeEnum.COMPONENT,
+            BoltGroup _ => TeklaStructuresDatabaseTypeEnum.BOLT,
+            BaseWeld _ => TeklaStructuresDatabaseTypeEnum.WELD,
+            Reinforcement _ => TeklaStructuresDatabaseTypeEnum.REBAR,
+            _ => TeklaStructuresDatabaseTypeEnum.UNKNOWN
+        };
+    }
+
+    /// <summary>Filters evaluated on the objects' own values, as the filter expressions ask for them.</summary>
+    internal static class ObjectFilter
+    {
+        public static bool Matches(FilterExpression filter, ModelObject obj) => filter == null || filter.Matches((category, name) => Value(obj, category, name));
+
+        private static object Value(ModelObject obj, string category, string name)
+        {
+            string c = (category ?? string.Empty).ToUpperInvariant(), n = (name ?? string.Empty).ToUpperInvariant();
+            if (c == "OBJECT" && n == "TYPE") return ModelObjectKinds.Database(obj);
+            if (c == "TEMPLATE") return ReportProperties.Read(obj, name);
+            bool ofCategory = c switch
+            {
+                "PART" => obj is Part,
+                "ASSEMBLY" => obj is Assembly || obj is Part,
+                "COMPONENT" => obj is BaseComponent,
+                "BOLT" => obj is BoltGroup,
+                "WELD" => obj is BaseWeld,
+                "REBAR" => obj is Reinforcement,
+                _ => true
+            };
+            if (!ofCategory) return null;
+            if (c == "ASSEMBLY" && obj is Part part) return part.GetAssembly() is Assembly a ? ReportProperties.Read(a, n == "POSITION" ? "ASSEMBLY_POS" : name) : null;
+            return ReportProperties.Read(obj, n == "POSITION" ? (c == "ASSEMBLY" ? "ASSEMBLY_POS" : "PART_POS") : name);
+        }
+
+        /// <summary>
+        /// A named selection filter: a file name.SObjGrp in the model folder, one "category name value" row a line;
+        /// an object matches when every row's value equals its own. No file, no match.
+        /// </summary>
+        public static bool MatchesNamed(string filterName, ModelObject obj)
+        {
+            string folder = ModelStore.Folder;
+            if (folder == null || string.IsNullOrEmpty(filterName)) return false;
+            string file = System.IO.Path.Combine(folder, filterName + ".SObjGrp");
+            if (!System.IO.File.Exists(file)) return false;
+            foreach (string line in System.IO.File.ReadAllLines(file))
+            {
+                string[] row = line.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries);
+                if (row.Length < 3) continue;
+                object v = Value(obj, row[0], row[1]);
+                if (v == null || !string.Equals(Convert.ToString(v, CultureInfo.InvariantCulture), row[2].Trim(), StringComparison.OrdinalIgnoreCase)) return false;
+            }
+            return true;
+        }
+    }
+}
