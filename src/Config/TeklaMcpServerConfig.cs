@@ -89,7 +89,7 @@ namespace TeklaMcpServer.Config
             public string Level { get; set; } = "Debug";
             public string FilePath { get; set; }
             public double MaxFileSizeMb { get; set; } = 10;
-            public int RetainDays { get; set; } = 14;
+            public int RetainDays { get; set; }
             public bool ErrorLog { get; set; } = true;
             public bool DebugMode { get; set; }
         }
@@ -131,7 +131,7 @@ namespace TeklaMcpServer.Config
         {
             public bool Dynamic { get; set; }
             public List<string> Groups { get; set; } = new List<string>();
-            public double RestoreMaxAgeHours { get; set; } = 24;
+            public double RestoreMaxAgeHours { get; set; } = 12;
         }
 
         public sealed class ScriptsConfig
@@ -222,7 +222,7 @@ namespace TeklaMcpServer.Config
         public sealed class ViewsConfig
         {
             public string AutoFitWorkArea { get; set; } = "grow";
-            public double AutoFitMargin { get; set; } = 1000;
+            public double AutoFitMargin { get; set; } = 500;
         }
 
         public sealed class ActivityConfig

@@ -181,8 +181,8 @@ namespace TeklaMcpServer.Dxf
                     // ACadSharp gives arc angles in radians; they are converted to degrees in [0,
                     // 360) and then moved from the arc's object coordinate system to world.
                     item.Geometry = new GArc(Vec(arc.Center), arc.Radius,
-                        DxfMath.NormalizeDegrees(arc.StartAngle / DxfMath.DegToRad),
-                        DxfMath.NormalizeDegrees(arc.EndAngle / DxfMath.DegToRad))
+                        DxfMath.NormalizeDegrees(arc.StartAngle / DxfMath.Deg),
+                        DxfMath.NormalizeDegrees(arc.EndAngle / DxfMath.Deg), false)
                         .Transform(Ocs(arc.Normal, arc.Center.Z));
                     break;
                 case Circle circle:
@@ -233,8 +233,8 @@ namespace TeklaMcpServer.Dxf
                     // zero, the stored rotation in radians is used instead.
                     var direction = multi.AlignmentPoint;
                     var rotation = Math.Abs(direction.X) > 1e-12 || Math.Abs(direction.Y) > 1e-12
-                        ? Math.Atan2(direction.Y, direction.X) / DxfMath.DegToRad
-                        : multi.Rotation / DxfMath.DegToRad;
+                        ? Math.Atan2(direction.Y, direction.X) / DxfMath.Deg
+                        : multi.Rotation / DxfMath.Deg;
                     item.Geometry = new GText(Vec(multi.InsertPoint), DxfText.PlainMText(multi.Value), multi.Height,
                         DxfMath.NormalizeDegrees(rotation));
                     break;
@@ -277,7 +277,7 @@ namespace TeklaMcpServer.Dxf
             // is where the text's anchor actually sits.
             var align = text.HorizontalAlignment != TextHorizontalAlignment.Left || text.VerticalAlignment != TextVerticalAlignment.Baseline
                 ? text.AlignmentPoint : text.InsertPoint;
-            return (GText)new GText(Vec(align), value, text.Height, text.Rotation / DxfMath.DegToRad)
+            return (GText)new GText(Vec(align), value, text.Height, text.Rotation / DxfMath.Deg)
                 .Transform(Ocs(text.Normal, text.InsertPoint.Z));
         }
 
@@ -326,7 +326,7 @@ namespace TeklaMcpServer.Dxf
         /// <summary> Radians to degrees in [0, 360); a value just below 360 becomes 0. </summary>
         private static double Degrees(double radians)
         {
-            var value = DxfMath.NormalizeDegrees(radians / DxfMath.DegToRad);
+            var value = DxfMath.NormalizeDegrees(radians / DxfMath.Deg);
             // Rounding can leave a full turn as, for example, 359.99999999. That reads as 0 so it
             // compares equal to an unrotated insert.
             return value > 359.9999999 ? 0 : value;

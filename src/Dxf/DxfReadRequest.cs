@@ -7,7 +7,7 @@ namespace TeklaMcpServer.Dxf;
 /// <param name="Path">The DXF file to read.</param>
 /// <param name="What">Entity kind names, or empty for every kind.</param>
 /// <param name="Origin">The Origin read values are expressed in (the `origin` clause), or
-/// null to keep the drawing frame unshifted.</param>
+/// (0, 0) to keep the drawing frame unshifted.</param>
 /// <param name="Scale">Multiplies read coordinates (the `scale` clause).</param>
 /// <param name="Region">An XY rectangle to filter entities into or out of, or null for no
 /// spatial filter.</param>
@@ -25,7 +25,7 @@ namespace TeklaMcpServer.Dxf;
 internal sealed record DxfReadRequest(
     string Path,
     IReadOnlyCollection<string> What,
-    DxfVec? Origin,
+    DxfVec Origin,
     double Scale,
     Box2? Region,
     bool RegionInside,

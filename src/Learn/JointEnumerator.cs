@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TeklaMcpServer.Infrastructure;
-using TeklaMcpServer.Infrastructure.BuiltInMath;
 
 namespace TeklaMcpServer.Learn
 {

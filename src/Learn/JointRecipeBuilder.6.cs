@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using TeklaMcpServer.Infrastructure;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Tools;
 using DP = TeklaMcpServer.Learn.DesignRules;

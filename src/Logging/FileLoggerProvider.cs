@@ -172,6 +172,9 @@ namespace TeklaMcpServer.Logging
                     using (var fs = new FileStream(filePath, FileMode.OpenOrCreate, FileSystemRights.AppendData,
                         FileShare.ReadWrite | FileShare.Delete, 4096, FileOptions.None))
                     {
+                        // Mono opens an AppendData handle at the start of the file; the seek keeps the
+                        // write at the end there too.
+                        fs.Seek(0, SeekOrigin.End);
                         fs.Write(bytes, 0, bytes.Length);
                         return;
                     }

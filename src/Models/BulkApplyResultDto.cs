@@ -182,6 +182,10 @@ namespace TeklaMcpServer.Models
         /// <summary>The short reason of a failed or refused row.</summary>
         [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
         public string? Reason { get; init; }
+
+        /// <summary>The plan variant the joint belongs to, when the entry's plan has several.</summary>
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public string? Variant { get; init; }
     }
 
     /// <summary>A joint left unapplied, with the reason word (profile, unchecked, alreadyConnected, ...) and the text.</summary>

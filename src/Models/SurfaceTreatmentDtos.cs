@@ -22,13 +22,13 @@ namespace TeklaMcpServer.Models
         double AreaM2);
 
     /// <summary>The section factor of a profile (fire protection): heated perimeter (mm), section area (mm2)
-    /// and Am/V (1/m), measured on the end face of the first part of that profile; Note says why one is
-    /// missing.</summary>
+    /// and Am/V (1/m, written amV), measured on the end face of the first part of that profile; Note says why
+    /// one is missing.</summary>
     public sealed record SectionFactorDto(
         string Profile,
         int Parts,
-        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] double? PerimeterMm,
-        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] double? AreaMm2,
-        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] double? AmV,
+        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] double? Perimeter,
+        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] double? Area,
+        [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull), JsonPropertyName("amV")] double? Amv,
         [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Note);
 }

@@ -10,7 +10,7 @@ namespace TeklaMcpServer.Services;
 /// company (and the pack's revision), its folders hold the company's knowledge, saved tools, connection
 /// plug-ins, office catalog and standards, all read-only.
 /// </summary>
-public sealed record CompanyPack(string Company, int? Revision, string DisplayName)
+public sealed partial record CompanyPack(string Company, int? Revision, string DisplayName)
 {
     /// <summary>The scope the entries of the pack are listed under.</summary>
     public const string EntryScopeValue = "company";

@@ -39,7 +39,7 @@ namespace TeklaMcpServer.Services
             {
                 // Local project libraries are read-only here, and the read and write paths are
                 // both the file itself.
-                var scope = new ConnectionStoreLocation("project", writable: false, file, file, shared: false, offline: false);
+                var scope = new ConnectionStoreLocation("project", PerEntry: false, file, file, ReadPerEntry: false, Offline: false);
                 try
                 {
                     foreach (var entry in LoadCached(file))
@@ -63,8 +63,8 @@ namespace TeklaMcpServer.Services
             {
                 foreach (SharedProjectInfo shared in SharedCatalog.SharedProjects())
                 {
-                    var scope = new ConnectionStoreLocation("project", writable: true, Path.Combine(shared.Folder, "connections"),
-                        Path.Combine(shared.ReadFolder, "connections"), shared: true, offline: shared.Offline);
+                    var scope = new ConnectionStoreLocation("project", PerEntry: true, Path.Combine(shared.Folder, "connections"),
+                        Path.Combine(shared.ReadFolder, "connections"), ReadPerEntry: true, Offline: shared.Offline);
                     // A shared project without a name falls back to its key; the suffix keeps it
                     // apart from a local project of the same name.
                     string label = (string.IsNullOrWhiteSpace(shared.ProjectName) ? shared.Key : shared.ProjectName) + " (shared)";
@@ -237,7 +237,7 @@ namespace TeklaMcpServer.Services
             // only once it has succeeded.
             StoredConnection stored = ConnectionStore.Save(target, copy, overwrite, baseRevision);
             // Pictures are written under the saved entry, whose name may differ from the source's.
-            ConnectionPictures.CopyAlong(source.Location, source.Entry, target, stored.Entry, overwrite: true);
+            ConnectionPictures.CopyAlong(source.Location, source.Entry, target, stored.Entry, sameBuild: true);
             return stored;
         }
 
@@ -397,7 +397,7 @@ namespace TeklaMcpServer.Services
                         string label = LabelOf(folder, out _);
                         // Listed for every project folder, whether or not it already holds a
                         // connections.json, since a copy may create it.
-                        writable.Add((label, new ConnectionStoreLocation("project", writable: false, file, file, shared: false, offline: false)));
+                        writable.Add((label, new ConnectionStoreLocation("project", PerEntry: false, file, file, ReadPerEntry: false, Offline: false)));
                     }
                 }
 

@@ -41,7 +41,7 @@ namespace TeklaMcpServer.Services
             var path      = ConnectionLibrary.PathFor(settings, modelName, modelPath);
             // Migration runs on every lookup, so it has to be a no-op when there is nothing legacy
             // left to move.
-            var legacy    = ConnectionLibrary.MigrateLegacy(settings, modelName, modelPath);
+            var legacy    = ConnectionLibrary.MigrateLegacy(settings, modelName, modelPath, "connections.json");
             return new LibraryLocation(path, modelName, legacy);
         }
 
@@ -101,7 +101,7 @@ namespace TeklaMcpServer.Services
                     if (namedFraming.Any(f => f.Id == mainMember.Id))
                         throw new ModelEditValidationException("The primary is also listed as a secondary.");
                     return new LibraryJoint(Member(mainMember),
-                        namedFraming.Select(Member).ToList(), fromSelection: false);
+                        namedFraming.Select(Member).ToList(), FromSelection: false);
                 }
 
                 // From the selection: keep every member, then read the joint from them.
@@ -159,7 +159,7 @@ namespace TeklaMcpServer.Services
                         ". Select only the members that meet at one joint, or pass primary and secondaries.");
 
                 return new LibraryJoint(Member(primaryFrame),
-                    framing.Select(Member).ToList(), fromSelection: true);
+                    framing.Select(Member).ToList(), FromSelection: true);
             });
         }
 
@@ -177,7 +177,7 @@ namespace TeklaMcpServer.Services
             var column = BasePlateConnectionOperations.ResolveColumn(model, primary);
             // An explicit primary counts as named even though the column lookup could have come
             // from the selection.
-            return new LibraryJoint(Member(column), Array.Empty<LibraryMember>(), fromSelection: primary == null);
+            return new LibraryJoint(Member(column), Array.Empty<LibraryMember>(), FromSelection: primary == null);
         }
 
         /// <summary>
@@ -355,7 +355,7 @@ namespace TeklaMcpServer.Services
                     var end = point == null
                         ? null
                         : DetailPlacementMath.From(frame.StartFace, frame.Along, frame.Up, frame.Side,
-                            frame.Length, new Vec3(point.X, point.Y, point.Z)).End;
+                            frame.Length, new Vec3(point.X, point.Y, point.Z), null).End;
                     found.Add(new ExistingDetail(component.Name, component.Number, component.Identifier.ID, end));
                 }
 

@@ -14,5 +14,5 @@ namespace TeklaMcpServer.Services
     /// actually read from and in which layout, whether it is offline, and an optional note
     /// on what that location means.
     /// </summary>
-    internal sealed record ConnectionStoreLocation(string Scope, bool PerEntry, string Path, string ReadPath, bool ReadPerEntry, bool Offline, string Note);
+    internal sealed record ConnectionStoreLocation(string Scope, bool PerEntry, string Path, string ReadPath, bool ReadPerEntry, bool Offline, string Note = null);
 }

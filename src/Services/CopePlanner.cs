@@ -6,7 +6,6 @@ using Tekla.Structures;
 using Tekla.Structures.Catalogs;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
-using TeklaMcpServer.Core;
 
 namespace TeklaMcpServer.Services;
 

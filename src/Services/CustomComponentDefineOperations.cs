@@ -86,7 +86,7 @@ public static class CustomComponentDefineOperations
             // The roles come from the collector, which is given the CollectBudget time limit.
             collected.AddRange(new JointObjectCollector(model, CollectBudget)
                 .Collect(primary, secondaries, false)
-                .Select(c => (c.Object, c.Role)));
+                .Select(c => (c.Object, c.Kind)));
         }
         else
         {
@@ -177,7 +177,7 @@ public static class CustomComponentDefineOperations
             secondaries.Select((s, i) => MemberRow(s, $"secondary {(i + 1).ToString(CultureInfo.InvariantCulture)}")).ToList();
         IReadOnlyList<string> warnings = CustomComponentDefineText.Warnings(rows.Count);
         
-        DefineCustomComponentResultDto prepared = new(Success: true, DryRun: true, input.Name, CatalogType: "connection",
+        DefineCustomComponentResultDto prepared = new(Success: true, DryRun: true, input.Name, Type: "connection",
             primaryRow, secondaryRows, source, rows, notInComponent, warnings,
             CustomComponentDefineText.DryRunMessage(input.Name, modelName, primaryRow, secondaryRows, rows));
         // The plan keeps id and GUID references, not live objects, so Run and Verify look every

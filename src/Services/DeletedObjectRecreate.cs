@@ -1090,3 +1090,23 @@ public static class DeletedObjectRecreate
         (a[1] - b[1]) * (a[1] - b[1]) +
         (a[2] - b[2]) * (a[2] - b[2]));
 }
+
+/// <summary>
+/// Compares two extents in min-X, min-Y, min-Z, max-X, max-Y, max-Z order, as a plate's record keeps it.
+/// </summary>
+internal static class PlateExtent
+{
+    private static readonly string[] Names = ["min X", "min Y", "min Z", "max X", "max Y", "max Z"];
+
+    /// <summary>The first bound that moved by more than the tolerance, in words, or null when none did.</summary>
+    public static string? Differs(double[] recorded, double[] now, double tolerance)
+    {
+        for (var i = 0; i < 6; i++)
+        {
+            if (Math.Abs(recorded[i] - now[i]) > tolerance)
+                return string.Format(CultureInfo.InvariantCulture, "{0} {1:0.#} instead of {2:0.#}", Names[i], now[i], recorded[i]);
+        }
+
+        return null;
+    }
+}

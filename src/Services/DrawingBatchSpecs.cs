@@ -97,6 +97,23 @@ namespace TeklaMcpServer.Services
                 item => ValidateGraphicItem(MergeGraphic(item, callValues), dryRun, save), MaxTextItems);
         }
 
+        public static DrawingGraphicItemDto MergeGraphic(DrawingGraphicItemDto item, DrawingGraphicItemDto callValues)
+        {
+            var m = DetailSpecs.Merge(item, callValues);
+            var shape = Canonical(m.Shape, string.Empty);
+            var isSymbol = shape == DrawingGraphicValidation.Symbol;
+            // As for dimensions, a call-level default reaches an item only where its shape uses it:
+            // a fill only a closed shape, a line type anything but a symbol, the symbol settings a symbol.
+            return m with
+            {
+                LineType = Keep(item.LineType, m.LineType, !isSymbol),
+                Fill = Keep(item.Fill, m.Fill, Array.IndexOf(DrawingGraphicValidation.ClosedShapes, shape) >= 0),
+                Symbol = Keep(item.Symbol, m.Symbol, isSymbol),
+                TextHeightPaperMm = item.TextHeightPaperMm.HasValue || isSymbol ? m.TextHeightPaperMm : null,
+                AngleDeg = item.AngleDeg.HasValue || isSymbol ? m.AngleDeg : null,
+            };
+        }
+
         public static AddGraphicRequest ValidateGraphicItem(DrawingGraphicItemDto item, bool dryRun, bool save)
             => DrawingGraphicValidation.Validate(
                 item.Shape, item.Points, item.Color, item.LineType, item.Fill,

@@ -293,7 +293,7 @@ namespace TeklaMcpServer.Services
             if (boxSaysOutside || !deep && !boxSaysNothing || spent)
             {
                 (bool? boxOnSheet, string boxOnSheetBy) = DrawingViewPlacement.Decide(
-                    row.PaperBox, sheetWidth, sheetHeight, row.Shortened, points: null);
+                    row.PaperBox, sheetWidth, sheetHeight, row.Shortened, marks: null);
                 row.OnSheet = boxOnSheet;
                 row.OnSheetBy = boxOnSheetBy;
 

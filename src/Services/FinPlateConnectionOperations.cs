@@ -61,7 +61,7 @@ public static class FinPlateConnectionOperations
             // plate, profile and material.
             if (joint.Problems.Count == 0)
             {
-                var stock = CatalogChecks.Refusal( CatalogChecks.Run( joint.Profile, joint.Material ) );
+                var stock = CatalogChecks.Refusal( CatalogChecks.Run( [joint.Profile], [joint.Material] ) );
                 if (stock != null) joint.Problems.Add( stock );
             }
             if (joint.Problems.Count == 0)
@@ -102,7 +102,7 @@ public static class FinPlateConnectionOperations
                 "Build the fin plate connection (PL" + MemberFrameOperations.Format( spec.PlateThickness ) + ") of the " + ConnectionBuildConfirm.Member( joint.Secondary )
                     + " into the " + ConnectionBuildConfirm.Member( joint.Primary ),
                 ConnectionBuildConfirm.EndOf( joint.Secondary, joint.End ), "Creates " + shape + "; the secondary is fitted" + (copeCount > 0 ? " and coped" : ""),
-                writes: 1 );
+                count: 1 );
             MacroGuard.ThrowIfMacroRunning();
 
             // Every inserted object is recorded in created as it is made, so a failure at any step

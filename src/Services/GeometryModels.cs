@@ -220,4 +220,9 @@ public static partial class GeometryValidation {
 
 	private static string Keys(IEnumerable<string> keys) =>
 		string.Join(", ", keys.Select(k => $"'{k}'"));
+
+	/// <summary>A location given as literal X, Y and Z only: no grid, level or member frame to resolve.</summary>
+	private static bool IsPlainCoordinate(LocationDto location) =>
+		location.X.HasValue && location.Y.HasValue && location.Z.HasValue
+		&& location.Grid is null && location.Level is null && location.Frame is null;
 }

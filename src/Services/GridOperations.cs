@@ -107,7 +107,7 @@ public static class GridOperations
     /// The warnings a created grid is reported with: the checks of its lines against the lines the model
     /// already holds.
     /// </summary>
-    internal static (List<string> Warnings, string? Error) WarningsAgainstModel(Model model,
+    internal static (List<string> Warnings, string? ModelWarning) WarningsAgainstModel(Model model,
         IReadOnlyList<GridLineDto> planned, ILogger logger,
         IReadOnlyCollection<string>? leaveOutGrids = null)
     {

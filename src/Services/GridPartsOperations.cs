@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Structure;
+using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 
 namespace TeklaMcpServer.Services
@@ -47,84 +48,94 @@ namespace TeklaMcpServer.Services
             return (start, count, next);
         }
 
-        /// <summary>One page of the parts at a grid intersection, for one wire request.</summary>
+        /// <summary>
+        /// One page of the parts at a grid intersection, nearest the vertical grid line first: each with its
+        /// profile, bottom and top height and plan distance from the line. Without a level or height the
+        /// whole height is searched.
+        /// </summary>
         public static GridPartsResultDto Find(
             Model model, string grid, string level, double? z, double radius, int maxResults, int offset = 0)
         {
             return GlobalPlane.Run(model, () =>
             {
-                var p = new PartsSearch(grid, level, z);
-                var candidates = model.GetPhysicalObjects().OfType<Part>()
-                    .Where(part => p.Reaches(part, radius));
+                bool fullHeight = level == null && z == null && PlaceReference.Parse(grid, "grid").LevelZ == null;
+                var (point, error) = GridOperations.Resolve(model, new[] { new LocationDto(Z: fullHeight ? 0 : z, Grid: grid, Level: level) })[0];
+                if (point is null)
+                    throw new ModelEditValidationException(error ?? "grid \"" + grid + "\" could not be resolved.");
 
-                var matches = new List<(Part part, double along, double offset, double length)>();
-                var partial = new List<string>();
+                double low = fullHeight ? -FullHeight : point.Z - radius;
+                double high = fullHeight ? FullHeight : point.Z + radius;
+                ModelObjectEnumerator found = model.GetModelObjectSelector().GetObjectsByBoundingBox(
+                    new Point(point.X - radius, point.Y - radius, low), new Point(point.X + radius, point.Y + radius, high));
+
+                var parts = new List<GridPartDto>();
                 var truncated = false;
+                var inspected = 0;
                 var budget = Stopwatch.StartNew();
-
-                foreach (var part in candidates)
+                while (found.MoveNext())
                 {
-                    // Both limits stop the walk early and mark the result truncated, so
-                    // totalMatching then counts only the parts seen so far.
-                    if (p.Inspected >= MaxCandidates) { truncated = true; break; }
-                    if (budget.Elapsed > SearchBudget) { truncated = true; break; }
-
+                    // Both limits stop the walk early and mark the result truncated.
+                    if (++inspected > MaxCandidates || budget.Elapsed > SearchBudget) { truncated = true; break; }
+                    if (found.Current is not Part part) continue;
                     try
                     {
-                        // primary only - a plate, rebar, weld or bolt is not a single "what".
-                        if (!(part is Beam)) continue;
-
-                        string cross;
-                        double along;
-                        if (!p.Cross(part, out cross, out along, partial)) continue;
-                        // Only parts whose crossing lies within the radius of the requested height
-                        // count as at this intersection.
-                        if (Math.Abs(along - p.Height) > radius) continue;
-
-                        matches.Add((part, along, 0, p.PartLength(part)));
+                        Solid solid = part.GetSolid();
+                        double distance = PlanDistance(part, solid, point.X, point.Y);
+                        if (distance > radius) continue;
+                        parts.Add(new GridPartDto(part.Identifier.GUID.ToString(), part.Identifier.ID, part.GetType().Name,
+                            Kind(part), part.Name ?? string.Empty, part.Profile?.ProfileString ?? string.Empty,
+                            part.Material?.MaterialString ?? string.Empty, Math.Round(distance, 1),
+                            Math.Round(solid.MinimumPoint.Z, 1), Math.Round(solid.MaximumPoint.Z, 1)));
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        // One bad part is logged and skipped so it cannot abort the whole search.
-                        ObdedorLog.WarnExceptionOncePerDay("grid_parts.part",
-                            "skipping an unreadable part (ID " + part.Identifier.ID + ")", ex);
+                        // One unreadable part is skipped so it cannot abort the whole search.
                     }
                 }
 
-                // Ordering by height, then offset, then ID gives a stable order, so successive
-                // offsets page through the same sequence without repeats or gaps.
-                var ordered = matches
-                    .OrderBy(m => m.along)
-                    .ThenBy(m => m.offset)
-                    .ThenBy(m => m.part.Identifier.ID)
-                    .ToList();
-
-                var totalMatching = ordered.Count;
-                var (start, count, _) = PageOf(totalMatching, offset, maxResults);
-                var sample = new List<PartNearPointDto>(count);
-                for (var i = start; i < start + count; i++)
-                {
-                    var m = ordered[i];
-                    sample.Add(new PartNearPointDto(
-                        modelObjectId: m.part.Identifier.ID,
-                        guid: m.part.Identifier.GUID.ToString(),
-                        position: "Z=" + Math.Round(m.along, 3),
-                        offset: Math.Round(m.offset, 3),
-                        name: m.part.Name ?? "",
-                        @class: m.part.Class ?? ""));
-                }
-
-                return new GridPartsResultDto(
-                    radius: p.Radius,
-                    totalMatching: totalMatching,
-                    results: sample,
-                    truncated: truncated,
-                    point: p.Plane.Describe(),
-                    line: p.Line.Describe(),
-                    height: Math.Round(p.Height, 3),
-                    xCrossing: Math.Round(p.X, 3),
-                    yCrossing: Math.Round(p.Y, 3));
+                // Nearest first, then by id, so successive offsets page through the same order.
+                var ordered = parts.OrderBy(p => p.Distance).ThenBy(p => p.Id).ToList();
+                var (start, count, next) = PageOf(ordered.Count, offset, maxResults);
+                string message = ordered.Count == 0
+                    ? $"No part within {radius:0.#} mm of grid {grid}" + (fullHeight ? "." : " at that height.")
+                    : $"{ordered.Count} part(s) within {radius:0.#} mm of grid {grid}, nearest first; {count} listed."
+                        + (next.HasValue ? $" Call again with offset {next} for more." : string.Empty);
+                if (truncated)
+                    message += " The search stopped early, so more parts may be there: narrow it with level or z.";
+                return new GridPartsResultDto(grid, level, point, radius, ordered.GetRange(start, count), message,
+                    truncated, ordered.Count, next);
             });
+        }
+
+        /// <summary>A beam's axis direction in words; any other part by its kind.</summary>
+        private static string Kind(Part part)
+        {
+            if (part is not Beam beam) return part is ContourPlate ? "plate" : part.GetType().Name.ToLowerInvariant();
+            double dx = beam.EndPoint.X - beam.StartPoint.X, dy = beam.EndPoint.Y - beam.StartPoint.Y, dz = beam.EndPoint.Z - beam.StartPoint.Z;
+            double length = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+            if (length < 1e-9) return "beam";
+            double rise = Math.Abs(dz) / length;
+            return rise > 0.99 ? "vertical" : rise < 0.01 ? "horizontal" : "inclined";
+        }
+
+        /// <summary>
+        /// How far the vertical line at (x, y) passes from a beam's axis in plan (0 where a vertical member
+        /// stands on it), or from any other part's plan box.
+        /// </summary>
+        private static double PlanDistance(Part part, Solid solid, double x, double y)
+        {
+            if (part is Beam beam)
+            {
+                double ax = beam.StartPoint.X, ay = beam.StartPoint.Y;
+                double dx = beam.EndPoint.X - ax, dy = beam.EndPoint.Y - ay;
+                double lengthSquared = dx * dx + dy * dy;
+                double t = lengthSquared < 1e-9 ? 0 : Math.Max(0, Math.Min(1, ((x - ax) * dx + (y - ay) * dy) / lengthSquared));
+                double px = ax + t * dx - x, py = ay + t * dy - y;
+                return Math.Sqrt(px * px + py * py);
+            }
+            double outX = Math.Max(0, Math.Max(solid.MinimumPoint.X - x, x - solid.MaximumPoint.X));
+            double outY = Math.Max(0, Math.Max(solid.MinimumPoint.Y - y, y - solid.MaximumPoint.Y));
+            return Math.Sqrt(outX * outX + outY * outY);
         }
     }
 }

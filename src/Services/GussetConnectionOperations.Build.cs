@@ -87,9 +87,9 @@ public static partial class GussetConnectionOperations
             var weldType = DetailValidation.ParseWeldType("fillet", "fillet", "weld type");
             var weld = DetailOperations.CreateWeld(model, new WeldSpec(
                 // Welded to the plate the gussets stand on when there is one, else to the primary.
-                MainPartGuid: j.FacePlate?.Guid ?? j.Primary.Guid, SecondaryPartGuid: j.GussetGuid, WeldType: weldType,
-                Size: spec.WeldSize, AdditionalType: weldType, AdditionalSize: spec.WeldSize,
-                Shop: true
+                MainPart: j.FacePlate?.Guid ?? j.Primary.Guid, SecondaryPart: j.GussetGuid, TypeAbove: weldType,
+                SizeAbove: spec.WeldSize, TypeBelow: weldType, SizeBelow: spec.WeldSize,
+                ShopWeld: true
             ), false, false, string.Empty, logger);
             if (!weld.Success || weld.Guid is null) return "weld primary to gusset failed: " + weld.Message;
             EndPlateConnectionOperations.TrackByGuid(model, weld.Guid, weld.Id, created);
@@ -135,9 +135,9 @@ public static partial class GussetConnectionOperations
         foreach (var (main, secondary, text, face) in welds)
         {
             var weld = DetailOperations.CreateWeld(model, new WeldSpec(
-                MainPartGuid: main, SecondaryPartGuid: secondary, WeldType: weldType,
-                Size: spec.WeldSize, AdditionalType: weldType, AdditionalSize: spec.WeldSize,
-                Shop: true), false, false, string.Empty, logger);
+                MainPart: main, SecondaryPart: secondary, TypeAbove: weldType,
+                SizeAbove: spec.WeldSize, TypeBelow: weldType, SizeBelow: spec.WeldSize,
+                ShopWeld: true), false, false, string.Empty, logger);
             if (!weld.Success || weld.Guid is null) return "weld " + text + " failed: " + weld.Message;
             EndPlateConnectionOperations.TrackByGuid(model, weld.Guid, weld.Id, created);
             j.Welds.Add(new GussetWeldDto(text, "plain", spec.WeldSize, true, null, Describe(weld, face), weld.Guid));
@@ -160,9 +160,9 @@ public static partial class GussetConnectionOperations
             try
             {
                 weld = DetailOperations.CreateWeld(model, new WeldSpec(
-                    MainPartGuid: mainGuid, SecondaryPartGuid: secondaryGuid, WeldType: weldType,
-                    Size: spec.WeldSize, AdditionalType: none, AdditionalSize: 0,
-                    Shop: shop, null, null, [Location(w.A), Location(w.B)], null, clearance
+                    MainPart: mainGuid, SecondaryPart: secondaryGuid, TypeAbove: weldType,
+                    SizeAbove: spec.WeldSize, TypeBelow: none, SizeBelow: 0,
+                    ShopWeld: shop, null, null, [Location(w.A), Location(w.B)], null, clearance
                 ), false, false, string.Empty, logger);
             }
             catch (ModelEditValidationException ex) when (first)
@@ -187,9 +187,9 @@ public static partial class GussetConnectionOperations
     {
         var weldType = DetailValidation.ParseWeldType("fillet", "fillet", "weld type");
         var weld = DetailOperations.CreateWeld(model, new WeldSpec(
-            MainPartGuid: mainGuid, SecondaryPartGuid: secondaryGuid, WeldType: weldType,
-            Size: spec.WeldSize, AdditionalType: weldType, AdditionalSize: spec.WeldSize,
-            Shop: shop
+            MainPart: mainGuid, SecondaryPart: secondaryGuid, TypeAbove: weldType,
+            SizeAbove: spec.WeldSize, TypeBelow: weldType, SizeBelow: spec.WeldSize,
+            ShopWeld: shop
         ), false, false, string.Empty, logger);
         if (!weld.Success || weld.Guid is null) return "weld " + what + " failed: " + weld.Message;
         EndPlateConnectionOperations.TrackByGuid(model, weld.Guid, weld.Id, created);

@@ -618,8 +618,8 @@ public static partial class GussetConnectionOperations
                 })
                 {
                     var weld = DetailOperations.CreateWeld(model, new WeldSpec(
-                        MainPartGuid: secondary, SecondaryPartGuid: guid, WeldType: weldType,
-                        Size: spec.WeldSize, AdditionalType: none, AdditionalSize: 0, Shop: shop, true), false, false, string.Empty, logger);
+                        MainPart: secondary, SecondaryPart: guid, TypeAbove: weldType,
+                        SizeAbove: spec.WeldSize, TypeBelow: none, SizeBelow: 0, ShopWeld: shop, true), false, false, string.Empty, logger);
                     if (!weld.Success || weld.Guid is null)
                         return "weld " + label + " failed: " + weld.Message;
                     EndPlateConnectionOperations.TrackByGuid(model, weld.Guid, weld.Id, created);

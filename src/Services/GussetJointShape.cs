@@ -234,4 +234,43 @@ namespace TeklaMcpServer.Services
                 : string.Empty;
         }
     }
+
+    /// <summary>
+    /// The gusset planner's reading of members: the section class a member's profile type or name gives,
+    /// and millimetres as the messages print them. Its planning members (Plan, PlanClearOf, OutlineBox ...),
+    /// which GussetConnectionOperations calls, are not written yet.
+    /// </summary>
+    internal static class GussetPlanner
+    {
+        /// <summary>
+        /// "I", "channel", "rectangular" (hollow), "round" (hollow) or "other": from the Tekla profile type
+        /// (I, U, M, RO) when it is known, else from the profile name.
+        /// </summary>
+        public static string Classify(string? profileType, string? profile)
+        {
+            switch ((profileType ?? string.Empty).Trim().ToUpperInvariant())
+            {
+                case "I": return "I";
+                case "U": return "channel";
+                case "M": return "rectangular";
+                case "RO": return "round";
+                case "": break;
+                default: return "other";
+            }
+            return Learn.SectionShape.Parse(profile ?? string.Empty).Shape switch
+            {
+                Learn.SectionShape.ShapeI => "I",
+                Learn.SectionShape.ShapeChannel => "channel",
+                Learn.SectionShape.ShapeRhs => "rectangular",
+                Learn.SectionShape.ShapeChs => "round",
+                _ => "other",
+            };
+        }
+
+        /// <summary>Whether the section is an I/H section, the brace an I/H connection takes.</summary>
+        public static bool IsIhBrace(string? profileType, string profile) => Classify(profileType, profile) == "I";
+
+        /// <summary>A size in millimetres as messages print it: at most one decimal, a point for the decimal.</summary>
+        public static string Format(double millimetres) => millimetres.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+    }
 }

@@ -66,8 +66,7 @@ public static class HangerFinConnectionOperations
             // On refusal the summary reports one object and zero impacted, and success and
             // rolledBack are both false, because nothing was inserted.
             return Result(j, spec,
-                ModelEditValidation.Summarize(currentObjectCount: 1, impactedObjectCount: 0,
-                    simulated: dryRun, commitRequested: commit),
+                ModelEditValidation.Summarize(1, 0, dryRun, commit, null, false),
                 false, false,
                 "Refused: fix every item in problems and call again; nothing was changed.");
         }
@@ -146,8 +145,7 @@ public static class HangerFinConnectionOperations
             }
 
             return Result(j, spec,
-                EndPlateConnectionOperations.FailureSummary(currentObjectCount: 8,
-                    commit, left),
+                EndPlateConnectionOperations.FailureSummary(8, commit, left),
                     false, left == 0,
                     "Failed; everything this call created was deleted again" + (left > 0 ? " except what is listed in problems." : "."));
         }
@@ -155,8 +153,8 @@ public static class HangerFinConnectionOperations
         // This commit happens only after the whole joint is built. The weld and bolt calls in
         // Apply pass commit: false, so a partial joint is never committed.
         var commitSkipped = ModelEditOperations.CommitIfRequested(
-            model, simulated: false, commitRequested: commit, success: true,
-            commitMessage: commitMessage, operation: "build_fin_plate_connection",
+            model, dryRun: false, commit: commit, anyChanged: true,
+            message: commitMessage, operation: "build_fin_plate_connection",
             logger: logger, commitError: out var commitError);
         return Result(j, spec,
             ModelEditValidation.Summarize(8, created.Count, false, commit, commitSkipped, true, commitError),
@@ -367,8 +365,7 @@ public static class HangerFinConnectionOperations
             PartFactory.Apply(plate, profile, j.Material,
                 // The fin takes the beam's class, the cap and the tab the hanger's.
                 name == "fin_plate" ? j.Support.Class : j.Hanger.Class, descriptor,
-                null, new PartPositionDto(MiddlePart: "MIDDLE", MiddleShift: 0, FrontPart: "TOP",
-                    FrontShift: 0, EndPart: "MIDDLE", EndShift: 0));
+                null, new PartPositionDto("MIDDLE", 0, "TOP", 0, "MIDDLE", 0));
             // Returning on the first refused plate leaves the plates inserted so far in created,
             // so they are rolled back.
             if (!plate.Insert()) return "Tekla rejected the " + descriptor.ToLowerInvariant() + ".";
@@ -396,21 +393,19 @@ public static class HangerFinConnectionOperations
         var spec0 = new BoltSpec(
             PartToBoltTo: j.PlateGuids["fin_plate"],
             PartToBeBolted: j.PlateGuids["tab_plate"],
-            AdditionalParts: Array.Empty<string>(),
-            FirstPosition: new LocationDto(plan.BoltFirst.X, plan.BoltFirst.Y, plan.BoltFirst.Z),
-            SecondPosition: new LocationDto(plan.BoltSecond.X, plan.BoltSecond.Y, plan.BoltSecond.Z),
-            BoltStandard: spec.BoltStandard, BoltSize: spec.BoltSize,
+            OtherParts: Array.Empty<string>(),
+            FirstPoint: new LocationDto(plan.BoltFirst.X, plan.BoltFirst.Y, plan.BoltFirst.Z),
+            SecondPoint: new LocationDto(plan.BoltSecond.X, plan.BoltSecond.Y, plan.BoltSecond.Z),
+            Standard: spec.BoltStandard, Size: spec.BoltSize,
             SpacingX: plan.SpacingX, SpacingY: new List<double> { 0 }, BoltType: spec.BoltType,
-            HoleTolerance: bolts.Tolerance, CutLength: bolts.CutLength, ExtraBoltLength: bolts.ExtraLength,
+            Tolerance: bolts.Tolerance, CutLength: bolts.CutLength, ExtraLength: bolts.ExtraLength,
             Bolt: true, Nut1: bolts.Nut1, Nut2: bolts.Nut2, Washer1: bolts.Washer1, Washer2: bolts.Washer2,
             Washer3: bolts.Washer3,
-            Position: new PartPositionDto(MiddlePart: "MIDDLE", MiddleShift: 0, FrontPart: "FRONT", FrontShift: 0,
-                EndPart: "MIDDLE", EndShift: 0),
-            Direction: plan.BoltAxis.ToVector(),
-            InstallThreadedInMaterial: bolts.ThreadInMaterial,
-            BeyondBack: false);
+            Position: new PartPositionDto("MIDDLE", 0, "FRONT", 0, "MIDDLE", 0),
+            BoltDirection: plan.BoltAxis.ToVector(),
+            ThreadInMaterial: bolts.ThreadInMaterial);
         // commit is false here; the commit is left to Build, after the whole joint has succeeded.
-        var bolt = DetailOperations.CreateBoltGroup(model, spec0, commit: false, dryRun: false, requestNonce: string.Empty, logger);
+        var bolt = DetailOperations.CreateBoltGroup(model, spec0, dryRun: false, commit: false, commitMessage: string.Empty, logger);
         // A missing GUID counts as a failure even when Success is reported, because the bolt group
         // could not be tracked for rollback.
         if (!bolt.Success || bolt.Guid == null) return "Bolt group failed: " + bolt.Message;
@@ -437,11 +432,11 @@ public static class HangerFinConnectionOperations
         var none = DetailValidation.ParseWeldType("none", "none", "weld type");
         var result = DetailOperations.CreateWeld(model, new WeldSpec(
             MainPart: main, SecondaryPart: secondary,
-            WeldType: fillet, Size: size,
-            WeldTypeBelow: bothSides ? fillet : none, SizeBelow: bothSides ? size : 0,
-            AllAround: true, AroundPart: around, LineOffset: null,
-            Locations: null, Location: null, WeldLength: 5, Snap: false),
-            commit: false, dryRun: false, requestNonce: string.Empty, logger);
+            TypeAbove: fillet, SizeAbove: size,
+            TypeBelow: bothSides ? fillet : none, SizeBelow: bothSides ? size : 0,
+            ShopWeld: true, AroundWeld: around, Position: null,
+            Along: null, NearPoint: null, MaxDistance: 5, ListContactFaces: false),
+            dryRun: false, commit: false, commitMessage: string.Empty, logger);
         if (!result.Success || result.Guid == null) return "weld " + what + " failed: " + result.Message;
         EndPlateConnectionOperations.TrackByGuid(model, result.Guid, result.Id, created);
         // The weld GUID is used when it is present and not the empty GUID, otherwise the numeric
@@ -543,15 +538,15 @@ public static class HangerFinConnectionOperations
         return result with
         {
             Hanger = new HangerFinSummaryDto(
-                Angle: Math.Round(plan!.AngleDegrees, 2), PlanAngle: plan.PlanAngleDegrees is { } pa ? Math.Round(pa, 2) : null,
+                AngleDegrees: Math.Round(plan!.AngleDegrees, 2), PlanAngleDegrees: plan.PlanAngleDegrees is { } pa ? Math.Round(pa, 2) : null,
                 LandingAlong: Math.Round(plan.LandingAlong, 1), LandingAcross: Math.Round(plan.LandingAcross, 1),
                 HangerEnd: plan.HangerEnd,
-                BoltAlongs: plan.BoltA.Select(a => Math.Round(a, 1)).ToList(),
+                BoltsFromTop: plan.BoltA.Select(a => Math.Round(a, 1)).ToList(),
                 TabEnd: Math.Round(plan.TabEnd, 1), CapBottom: Math.Round(plan.CapBottom, 1), CapTop: Math.Round(plan.CapTop, 1),
                 FinTop: Math.Round(plan.FinTop, 1), FitDistance: Math.Round(plan.FitDistance, 1),
                 TabClearance: Math.Round(plan.TabClearance, 1),
-                FootWidth: Math.Round(plan.FootAcrossMax - plan.FootAcrossMin, 1),
-                BothSides: spec.Hanger?.BothSides ?? true),
+                FinFootAcross: Math.Round(plan.FootAcrossMax - plan.FootAcrossMin, 1),
+                FinWeldBothSides: spec.Hanger?.BothSides ?? true),
         };
     }
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
-using TeklaMcpServer.Tools.Core;
 
 namespace TeklaMcpServer.Services
 {

@@ -77,9 +77,9 @@ namespace TeklaMcpServer.Services
         /// <summary>The number of Tekla Structures processes running, for the status file.</summary>
         public static int LiveInstanceCount() => InstanceSelector.RunningCount(Snapshot().Instances);
 
-        /// <summary>Tools that never reach Tekla: the open tools and the instance tools that let a refused session choose.</summary>
+        /// <summary>Tools that never reach Tekla: the hub's and the open tools, and the instance tools that let a refused session choose.</summary>
         public static bool IsTeklaFree(string? tool) =>
-            tool is null || TermsAcceptance.OpenTools.Contains(tool, StringComparer.Ordinal)
+            tool is null || HubRouting.AlwaysPrimaryTools.Contains(tool) || TermsAcceptance.OpenTools.Contains(tool, StringComparer.Ordinal)
             || tool == HubRouting.BindTool || tool == HubRouting.StatusTool;
 
         /// <summary>The choice this server works by, made on first use.</summary>
@@ -168,6 +168,21 @@ namespace TeklaMcpServer.Services
             string? refusal;
             lock (Sync) refusal = choice.Refusal ?? _stale;
             if (refusal is not null) throw new InstanceRefusedException(refusal);
+            if (_startedUnbound)
+            {
+                // Started before any instance ran: the first call after one appears restarts the server bound to it.
+                UnboundVerdict unbound = UnboundStart.Decide(new UnboundFacts
+                {
+                    StartedUnbound = true,
+                    HasRelay = RelayPid is not null,
+                    Instances = Snapshot().Instances,
+                    WhenSeveral = _whenSeveral ?? InstanceSelector.Ask,
+                });
+                if (unbound.Kind == UnboundVerdict.Restart && unbound.Likely is { } likely
+                    && !RequestRebind(likely, null, "the unbound start", unbound.Reason ?? string.Empty, out string restartError))
+                    throw new InstanceRefusedException(unbound.Message + " (the restart could not be asked for: " + restartError + ")");
+                if (unbound.Applies) throw new InstanceRefusedException(unbound.Message!);
+            }
             BoundTekla bound = TeklaVersionBinding.Bound;
             if (bound?.HostPid is null) return;
             ClosedVerdict closed = InstanceSelector.EvaluateClosed(bound.HostPid, bound.HostStartUtc, _modelName ?? _modelPath,

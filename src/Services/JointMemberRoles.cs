@@ -4,6 +4,7 @@ using Tekla.Structures.Model;
 using TeklaMcpServer.Structure;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace TeklaMcpServer.Services;
 

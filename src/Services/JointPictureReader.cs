@@ -259,12 +259,12 @@ internal static class JointPictureReader
                 {
                     // Detail-like beams go in with no distance, since Pick does not need one for
                     // them.
-                    candidates.Add(new JointNodeMembers.Candidate(beam.Identifier.ID, IsDetailLike: true, null));
+                    candidates.Add(new JointNodeMembers.Candidate(beam.Identifier.ID, DetailLike: true, null));
                     continue;
                 }
 
                 var box = SolidProbe.BoxOf(beam);
-                candidates.Add(new JointNodeMembers.Candidate(beam.Identifier.ID, IsDetailLike: false,
+                candidates.Add(new JointNodeMembers.Candidate(beam.Identifier.ID, DetailLike: false,
                     box is null ? null : MemberFrameOperations.DistanceToBox(centre, box.Value)));
             }
         }

@@ -71,7 +71,7 @@ namespace TeklaMcpServer.Services
             if (key is null || !ResumableRuns.Enabled)
                 return;
 
-            var entry = new ResumableRuns.Entry(key, scan, began, force: false);
+            var entry = new ResumableRuns.Entry(key, scan, began, changingCall: false);
             lock (Sync)
             {
                 // At most one entry per key. The compare is ordinal, so keys that differ only in
@@ -110,7 +110,7 @@ namespace TeklaMcpServer.Services
 
                 // A stale entry is removed, so the next call scans afresh, and miss tells the
                 // caller why this one was not served.
-                miss = ResumableRuns.WhyStale(entry, now, force: false, window);
+                miss = ResumableRuns.WhyStale(entry, now, currentCallChangesModel: false, window);
                 if (miss is not null)
                 {
                     Entries.Remove(entry);

@@ -106,7 +106,7 @@ internal static class LevelMarkOperations
         // selection; its return value is unused here.
         DrawingOperations.ResolveDrawingForModify(
             handler, modelPath, handle, "given level marks", out _, dryRun,
-            allowForeignModel: true);
+            usesSelection: true);
 
         var targets = new List<LevelMarkTarget>();
         var seen = new HashSet<(int Part, int View)>();
@@ -274,7 +274,7 @@ internal static class LevelMarkOperations
         var drawing = DrawingOperations.ResolveDrawingForModify(
             handler, modelPath, handle, "given level marks",
             out var drawingText, dryRun,
-            allowForeignModel: request.Parts is null);
+            usesSelection: request.Parts is null);
         var sheet = drawing.GetSheet();
         var warnings = new List<string>();
 

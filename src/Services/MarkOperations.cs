@@ -68,7 +68,7 @@ internal static class MarkOperations
                 drawing.Mark,
                 dryRun,
                 Saved: false,
-                Changes: Array.Empty<MarkContentChangeDto>(),
+                Results: Array.Empty<MarkContentChangeDto>(),
                 Message: "Unknown field name(s) for a part mark: " + string.Join(", ", unknownFields) +
                          ". Use obdedor_describe_mark_fields to see valid names. Nothing was changed.");
         }
@@ -81,7 +81,7 @@ internal static class MarkOperations
                 ? "Nothing is selected in the drawing editor, so nothing was changed. Select one or more part marks in Tekla first."
                 : $"{selection.Count} object(s) are selected, but none is a Mark (obdedor_get_drawing_objects selected=true shows their " +
                   "types) - this tool only edits Mark content, and only for part marks.";
-            return new SetMarkContentResultDto(source, drawing.Mark, dryRun, Saved: false, Changes: Array.Empty<MarkContentChangeDto>(), message);
+            return new SetMarkContentResultDto(source, drawing.Mark, dryRun, Saved: false, Results: Array.Empty<MarkContentChangeDto>(), message);
         }
 
         string specDescription = spec.Describe() + (spec.Font == null ? string.Empty : $" (font: {spec.Font.Describe()})");
@@ -387,7 +387,7 @@ internal static class MarkOperations
     {
         // A mark must be selected only when working from the selection. A whole-drawing scan needs
         // no selection.
-        Drawing drawing = DrawingOperations.ResolveDrawingForModify(handler, modelPath, handle, "changed", out string source, dryRun, requireMark: !scanWholeDrawing);
+        Drawing drawing = DrawingOperations.ResolveDrawingForModify(handler, modelPath, handle, "changed", out string source, dryRun, usesSelection: !scanWholeDrawing);
 
         List<Mark> candidateMarks;
         bool scanTruncated = false;
@@ -426,7 +426,7 @@ internal static class MarkOperations
                 : candidateMarks.Count == 0
                     ? "Nothing is selected in the drawing editor, so nothing was checked. Select two or more part marks in Tekla first, or pass scanWholeDrawing=true."
                     : "Only one Mark is selected; there is nothing to check overlap against. Select two or more marks, or pass scanWholeDrawing=true.";
-            return new ResolveMarkOverlapsResultDto(source, drawing.Mark, dryRun, Saved: false, Checked: 0, Overlapping: 0, Moves: Array.Empty<MarkOverlapMoveDto>(), Message: message + skipNote, ScannedWholeDrawing: scanWholeDrawing, MarksConsidered: candidateMarks.Count, ScanTruncated: scanTruncated);
+            return new ResolveMarkOverlapsResultDto(source, drawing.Mark, dryRun, Saved: false, PairsChecked: 0, OverlapsFound: 0, Results: Array.Empty<MarkOverlapMoveDto>(), Message: message + skipNote, ScanWholeDrawing: scanWholeDrawing, MarksConsidered: candidateMarks.Count, Truncated: scanTruncated);
         }
 
         var items = new List<MarkItem>();
@@ -528,7 +528,7 @@ internal static class MarkOperations
 
                 if (dryRun)
                 {
-                    moves.Add(new MarkOverlapMoveDto(markK.Id, markJ.Id, Success: true, DX: dx, DY: dy, Message: FormattableString.Invariant($"DRY RUN: would move mark id={markK.Id} by ({dx:F1}, {dy:F1}) to clear mark id={markJ.Id} (overlap {overlapX:F1} x {overlapY:F1})."), ViewId: markJ.ViewId));
+                    moves.Add(new MarkOverlapMoveDto(markK.Id, markJ.Id, Success: true, MoveX: dx, MoveY: dy, Message: FormattableString.Invariant($"DRY RUN: would move mark id={markK.Id} by ({dx:F1}, {dy:F1}) to clear mark id={markJ.Id} (overlap {overlapX:F1} x {overlapY:F1})."), ViewId: markJ.ViewId));
                     continue;
                 }
 
@@ -543,14 +543,14 @@ internal static class MarkOperations
                     {
                         // BoxMinXReadBack holds the unchanged pre-move corner here, because
                         // nothing was moved.
-                        moves.Add(new MarkOverlapMoveDto(markK.Id, markJ.Id, Success: false, DX: dx, DY: dy, Message: DrawingWrites.DescribeFailure(markK.Mark, "MoveObjectRelative"), BoxMinXReadBack: beforeMinX, BoxMinYReadBack: beforeMinY, ViewId: markJ.ViewId));
+                        moves.Add(new MarkOverlapMoveDto(markK.Id, markJ.Id, Success: false, MoveX: dx, MoveY: dy, Message: DrawingWrites.DescribeFailure(markK.Mark, "MoveObjectRelative"), BoxMinXReadBack: beforeMinX, BoxMinYReadBack: beforeMinY, ViewId: markJ.ViewId));
                         continue;
                     }
 
                     // The move is only stored once Modify() succeeds.
                     if (!markK.Mark.Modify())
                     {
-                        moves.Add(new MarkOverlapMoveDto(markK.Id, markJ.Id, Success: false, DX: dx, DY: dy, Message: "MoveObjectRelative succeeded but " + DrawingWrites.DescribeFailure(markK.Mark, "Modify") + " The move was not stored.", BoxMinXReadBack: beforeMinX, BoxMinYReadBack: beforeMinY, ViewId: markJ.ViewId));
+                        moves.Add(new MarkOverlapMoveDto(markK.Id, markJ.Id, Success: false, MoveX: dx, MoveY: dy, Message: "MoveObjectRelative succeeded but " + DrawingWrites.DescribeFailure(markK.Mark, "Modify") + " The move was not stored.", BoxMinXReadBack: beforeMinX, BoxMinYReadBack: beforeMinY, ViewId: markJ.ViewId));
                         continue;
                     }
 
@@ -572,18 +572,18 @@ internal static class MarkOperations
                         markK.Id,
                         markJ.Id,
                         Success: true,
-                        DX: dx,
-                        DY: dy,
+                        MoveX: dx,
+                        MoveY: dy,
                         Message: FormattableString.Invariant($"Moved mark id={markK.Id} by ({dx:F1}, {dy:F1}) to clear mark id={markJ.Id}."),
                         BoxMinXReadBack: beforeMinX,
                         BoxMinYReadBack: beforeMinY,
-                        AfterBoxMinX: newBoundingBox.MinPoint.X,
-                        AfterBoxMinY: newBoundingBox.MinPoint.Y,
+                        BoxMinXAfterImmediate: newBoundingBox.MinPoint.X,
+                        BoxMinYAfterImmediate: newBoundingBox.MinPoint.Y,
                         ViewId: markJ.ViewId));
                 }
                 catch (Exception ex)
                 {
-                    moves.Add(new MarkOverlapMoveDto(markK.Id, markJ.Id, Success: false, DX: dx, DY: dy, Message: "Threw: " + ex.Message, BoxMinXReadBack: beforeMinX, BoxMinYReadBack: beforeMinY, ViewId: markJ.ViewId));
+                    moves.Add(new MarkOverlapMoveDto(markK.Id, markJ.Id, Success: false, MoveX: dx, MoveY: dy, Message: "Threw: " + ex.Message, BoxMinXReadBack: beforeMinX, BoxMinYReadBack: beforeMinY, ViewId: markJ.ViewId));
                 }
             }
         }
@@ -611,7 +611,7 @@ internal static class MarkOperations
         endMessage += skipNote;
 
         // MarksConsidered counts only marks whose view and box were read, not all candidates.
-        return new ResolveMarkOverlapsResultDto(source, drawing.Mark, dryRun, Saved: commit?.Saved ?? false, Checked: pairsChecked, Overlapping: pairsOverlapping, Moves: moves, Message: endMessage, ScannedWholeDrawing: scanWholeDrawing, MarksConsidered: items.Count, ScanTruncated: scanTruncated, Committed: commit?.Committed ?? false);
+        return new ResolveMarkOverlapsResultDto(source, drawing.Mark, dryRun, Saved: commit?.Saved ?? false, PairsChecked: pairsChecked, OverlapsFound: pairsOverlapping, Results: moves, Message: endMessage, ScanWholeDrawing: scanWholeDrawing, MarksConsidered: items.Count, Truncated: scanTruncated, Committed: commit?.Committed ?? false);
     }
 
     // Re-reads the box of each moved mark from the drawing database after the commit and compares it with the box recorded

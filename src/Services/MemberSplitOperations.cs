@@ -228,7 +228,7 @@ internal static class MemberSplitOperations
         var unresolved = resolved
             .Select((r, i) => (r, i))
             .Where(x => x.r.Point is null)
-            .Select(x => $"at[{x.i}]: {x.r.Problem}")
+            .Select(x => $"at[{x.i}]: {x.r.Error}")
             .ToList();
         // One unresolved point refuses the whole call before any member is read.
         if (unresolved.Count > 0)

@@ -483,9 +483,9 @@ namespace TeklaMcpServer.Services
             // returned true. A commit that threw or returned false is never reported as committed.
             return new EditSummaryDto(
                 requested, succeeded, failed, dryRun,
-                committed: !dryRun && commitRequested && anyChanged && commitResult == true,
-                summary: summary,
-                notRun: notRun);
+                Committed: !dryRun && commitRequested && anyChanged && commitResult == true,
+                Status: summary,
+                NotRun: notRun);
         }
 
         /// <summary>Allowed position-plane values.</summary>

@@ -95,6 +95,6 @@ namespace TeklaMcpServer.Services
         public int Blocks { get; set; }
         public List<NumberingLogBlock> Last { get; } = new();
         /// <summary>Every transition, tagged with the run it was written in.</summary>
-        public List<(NumberingLogBlock Block, NumberingLogTransition Transition)> ObjectTransitions { get; } = new();
+        public List<(NumberingLogBlock Run, NumberingLogTransition Tran)> ObjectTransitions { get; } = new();
     }
 }

@@ -269,7 +269,7 @@ namespace TeklaMcpServer.Services
             if (!hasA && !hasB)
             {
                 var selectedObjects = new List<ModelObject>();
-                ModelObjectEnumerator enumerator = new ModelObjectSelector().GetSelectedObjects();
+                ModelObjectEnumerator enumerator = new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects();
                 while (enumerator.MoveNext() && selectedObjects.Count <= 2) selectedObjects.Add(enumerator.Current);
                 if (selectedObjects.Count != 2) throw new ArgumentException($"Pass guidA and guidB, or select exactly two objects in the model first (found {selectedObjects.Count} currently selected).");
                 return (selectedObjects[0], selectedObjects[1]);

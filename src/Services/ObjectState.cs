@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
-using TeklaMcpServer.Services.ConnectionAssistant;
 
 namespace TeklaMcpServer.Services
 {

@@ -326,7 +326,7 @@ internal static class PartHandleOperations
                 if (!string.IsNullOrEmpty(profile) &&
                     part.GetReportProperty("PROFILE_TYPE", ref profileType) &&
                     profileType == "I")
-                    rootRadius = MemberFrameOperations.CatalogDimensions(profile!).RootRadius;
+                    rootRadius = MemberFrameOperations.CatalogDimensions(profile!).FilletRadius;
             }
             catch (Exception) { /* no catalog entry: no root radius */ }
             targets[edit.Edit] = new ClearTarget(

@@ -92,6 +92,64 @@ namespace TeklaMcpServer.Services
             return validated;
         }
 
+        private static ValidatedHandleEdit ValidatePoint(PartHandleEditDto edit, int i, string name)
+        {
+            var (index, near) = ValidateRef(edit.Point!, $"{name}.point", "contour point");
+            RefuseFields(name, "point", ("offset", edit.Offset != null), ("extend", edit.Extend != null));
+            var (moveTo, moveBy) = ValidateMove(edit, name, allowExtend: false);
+            return new ValidatedHandleEdit(i, "point", index, near, moveTo, moveBy, null, null, 0, 0, null, null);
+        }
+
+        private static ValidatedHandleEdit ValidateEdge(PartHandleEditDto edit, int i, string name)
+        {
+            var (index, near) = ValidateRef(edit.Edge!, $"{name}.edge", "edge");
+            RefuseFields(name, "edge", ("moveTo", edit.MoveTo != null), ("moveBy", edit.MoveBy != null), ("extend", edit.Extend != null));
+            if (edit.Offset is not { } offset)
+                throw new ModelEditValidationException(
+                    $"{name}: an edge edit needs offset (mm; positive moves the edge inward and shrinks the plate, negative outward).");
+            RequireMove(offset, $"{name}.offset");
+            if (Math.Abs(offset) < 1e-6)
+                throw new ModelEditValidationException($"{name}.offset is zero: nothing would change.");
+            return new ValidatedHandleEdit(i, "edge", index, near, null, null, offset, null, 0, 0, null, null);
+        }
+
+        private static ValidatedHandleEdit ValidateClearFrom(PartHandleEditDto edit, int i, string name)
+        {
+            var clear = edit.ClearFrom!;
+            ModelEditValidation.RejectUnknownKeys(clear.UnknownKeys, $"{name}.clearFrom", "part, gap, searchDistance");
+            RefuseFields(name, "clearFrom", ("moveTo", edit.MoveTo != null), ("moveBy", edit.MoveBy != null),
+                ("offset", edit.Offset != null), ("extend", edit.Extend != null));
+            if (string.IsNullOrWhiteSpace(clear.Part))
+                throw new ModelEditValidationException($"{name}.clearFrom.part is required: the GUID or id of the part to keep clear of.");
+            if (clear.Gap is not { } gap)
+                throw new ModelEditValidationException($"{name}.clearFrom.gap is required: the clearance to leave, 0 to {MaxGap} mm.");
+            ModelEditValidation.RequireFinite(gap, $"{name}.clearFrom.gap");
+            if (gap < 0 || gap > MaxGap)
+                throw new ModelEditValidationException($"{name}.clearFrom.gap must be 0 to {MaxGap} mm (got {gap}).");
+            double search = clear.SearchDistance ?? DefaultSearchDistance;
+            ModelEditValidation.RequireFinite(search, $"{name}.clearFrom.searchDistance");
+            if (search <= 0 || search > MaxSearchDistance)
+                throw new ModelEditValidationException(
+                    $"{name}.clearFrom.searchDistance must be over 0 and at most {MaxSearchDistance} mm (got {search}).");
+            return new ValidatedHandleEdit(i, "clearFrom", null, null, null, null, null, clear.Part!.Trim(), gap, search, null, null);
+        }
+
+        private static ValidatedHandleEdit ValidateEnd(PartHandleEditDto edit, int i, string name)
+        {
+            string end = edit.End!.Trim().ToLowerInvariant();
+            if (end is not ("start" or "end"))
+                throw new ModelEditValidationException($"{name}.end must be \"start\" or \"end\" (got \"{edit.End}\").");
+            RefuseFields(name, "end", ("offset", edit.Offset != null));
+            var (moveTo, moveBy) = ValidateMove(edit, name, allowExtend: true);
+            if (edit.Extend is { } extend)
+            {
+                RequireMove(extend, $"{name}.extend");
+                if (Math.Abs(extend) < 1e-6)
+                    throw new ModelEditValidationException($"{name}.extend is zero: nothing would change.");
+            }
+            return new ValidatedHandleEdit(i, "end", null, null, moveTo, moveBy, null, null, 0, 0, end, edit.Extend);
+        }
+
         private static (int? Index, LocationDto? Near) ValidateRef(
             PartHandleRefDto reference, string name, string what)
         {

@@ -79,7 +79,7 @@ public static class PartSectionOperations
             .Select(l => new SectionPolygonDto(l.Role, l.Region, R1(l.Area), R1(l.Perimeter),
                 R1(l.UMin), R1(l.UMax), R1(l.VMin), R1(l.VMax),
                 l.Points2.Count,
-                truncated ? null : l.Points2.Select(p => new[] { R1(p.U), R1(p.V) }).ToList()))
+                truncated ? null : l.Points2.Select(p => new[] { R1(p.u), R1(p.v) }).ToList()))
             .ToList();
 
         string? reading = null;
@@ -339,8 +339,8 @@ public static class PartSectionOperations
             var extent = SolidProbe.ExtentAlong(solid, SolidProbe.ToPoint(start), new TsVector(normal.X, normal.Y, normal.Z), 10000);
             // A hit thinner than 0.1 mm is treated as grazing an edge and the next cast point is
             // tried.
-            if (extent is null || extent.Value.max - extent.Value.min <= 0.1) continue;
-            return new PlateThickness(centre, normal, extent.Value.min, extent.Value.max, outline);
+            if (extent is null || extent.Value.Far - extent.Value.Near <= 0.1) continue;
+            return new PlateThickness(centre, normal, extent.Value.Near, extent.Value.Far, outline);
         }
 
         return null;

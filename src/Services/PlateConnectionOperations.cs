@@ -5,7 +5,6 @@ using System.Linq;
 using Microsoft.Extensions.Logging;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services.Sketch;
-using TeklaMcpServer.Services.SpatialQuery;
 using TS = Tekla.Structures.Model;
 using TSD = Tekla.Structures.Drawing;
 using TSG = Tekla.Structures.Geometry3d;

@@ -211,7 +211,7 @@ internal static class PlateDxfOperations
         if (outline.Exact && cut.Count == 1)
         {
             var loop = cut[0];
-            double edgeDist = loop.Points2.Max(q => BulgePolyline.Distance(outline.Vertices, new P2(q.X, q.Y)));
+            double edgeDist = loop.Points2.Max(q => BulgePolyline.Distance(outline.Vertices, new P2(q.u, q.v)));
             // The area tolerance covers the faceting of arcs in the section plus the larger of 2
             // mm2 and 0.1 % of the contour area. For example, 500 000 mm2 allows 500 mm2 plus the
             // facet bound.
@@ -219,9 +219,9 @@ internal static class PlateDxfOperations
             int n = outline.Vertices.Count;
             // Only corners with straight edges on both sides must reappear as section vertices. A
             // corner next to an arc may be faceted away in the section.
-            int missed = outline.Vertices.Count(
+            int missed = outline.Vertices.Where(
                 (v, i) => Math.Abs(v.Bulge) < 1e-12 && Math.Abs(outline.Vertices[(i - 1 + n) % n].Bulge) < 1e-12 &&
-                          !loop.Points2.Any(q => (new P2(q.X, q.Y) - v.P).Length <= OnOutlineMm));
+                          !loop.Points2.Any(q => (new P2(q.u, q.v) - v.P).Length <= OnOutlineMm)).Count();
             contourTrusted = edgeDist <= OnOutlineMm && missed == 0 && Math.Abs(loop.Area - contourArea!.Value) <= tol;
             if (missed > 0) notes.Add($"{missed} corner(s) of the contour outline have no matching corner in the as-built section.");
             if (!contourTrusted)
@@ -505,7 +505,7 @@ internal static class PlateDxfOperations
 
     /// <summary>A section loop as vertices with no bulge: the section cut is straight everywhere.</summary>
     private static List<BulgeVertex> Straight(SectionLoop loop)
-        => loop.Points2.Select(q => new BulgeVertex(new P2(q.X, q.Y), 0)).ToList();
+        => loop.Points2.Select(q => new BulgeVertex(new P2(q.u, q.v), 0)).ToList();
 
     private static string? Safe(Func<string?> read)
     {

@@ -187,7 +187,7 @@ internal static class PurlinCleatOperations
         }
 
         var selected = new List<ModelObject>();
-        var enumerator = new ModelObjectSelector().GetSelectedObjects();
+        var enumerator = new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects();
         // Reading stops at three members, which is enough to tell a selection of more than two
         // apart from exactly two.
         while (enumerator.MoveNext() && selected.Count < 3)

@@ -84,7 +84,7 @@ internal sealed class QueuedPipeWriter
                 _queuedBytes += line.Length + NewLine.Length;
             }
             // Wakes the worker, and any WaitEmpty, in either case.
-            Monitor.PulseAll(_sync);
+            System.Threading.Monitor.PulseAll(_sync);
         }
         if (overflowed != null)
         {
@@ -103,7 +103,7 @@ internal sealed class QueuedPipeWriter
             // The stream is disposed here only if the worker has already finished; otherwise Run
             // disposes it once it sees _closing.
             finished = _ended;
-            Monitor.PulseAll(_sync);
+            System.Threading.Monitor.PulseAll(_sync);
         }
         // The worker disposes it when it is the one winding down: it may be writing to it this instant.
         if (finished && _disposeAtClose)
@@ -140,7 +140,7 @@ internal sealed class QueuedPipeWriter
                     return false;
                 }
                 // Woken early by the PulseAll that follows each write and each change of state.
-                Monitor.Wait(_sync, left);
+                System.Threading.Monitor.Wait(_sync, left);
             }
             return true;
         }
@@ -156,7 +156,7 @@ internal sealed class QueuedPipeWriter
             {
                 while (_queue.Count == 0 && !_closing && !_broken)
                 {
-                    Monitor.Wait(_sync);
+                    System.Threading.Monitor.Wait(_sync);
                 }
                 // When closing, the queue is drained first; a broken writer drops the rest.
                 if (_broken || _queue.Count == 0)
@@ -191,7 +191,7 @@ internal sealed class QueuedPipeWriter
                     _queue.Clear();
                     _queuedBytes = 0;
                 }
-                Monitor.PulseAll(_sync);
+                System.Threading.Monitor.PulseAll(_sync);
             }
             if (problem != null)
             {
@@ -205,7 +205,7 @@ internal sealed class QueuedPipeWriter
             // Disposes only if Close came first; otherwise Close sees _ended and disposes it
             // itself.
             finish = _disposeAtClose && _closing;
-            Monitor.PulseAll(_sync);
+            System.Threading.Monitor.PulseAll(_sync);
         }
         if (finish)
         {

@@ -84,7 +84,7 @@ internal static class SolidProbe
     /// <paramref name="target"/>'s surface over the six axis directions.
     /// Null when no side produced a measurement.
     /// </summary>
-    public static (string Direction, double Distance)? NearestContact(Box from, Solid target, double reach = 1000)
+    public static (string Side, double Distance)? NearestContact(Box from, Solid target, double reach = 1000)
     {
         (string, double)? best = null;
         foreach (var (tag, gap) in GapsPerSide(from, target, reach))

@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.Extensions.Logging;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
+using ModelObjectSelector = Tekla.Structures.Model.UI.ModelObjectSelector;
 using TeklaMcpServer.Models;
 namespace TeklaMcpServer.Services;
 

@@ -30,12 +30,12 @@ internal static class StructureOperations
             LearnReadOptions options = new LearnReadOptions(
                 Sections,
                 request.Scope,
-                maxPartsOverride: request.MaxParts,
-                budget: TimeSpan.FromSeconds(request.TimeBudgetSeconds),
-                includeJointLocation: false,
-                wholeModelJoints: true,
-                progress: (percent, text) => ToolProgress.Percent(percent * 80 / 100, "reading the structure: " + text),
-                joints: new JointScanOptions(request.Settings.JointsPerGroup, request.Settings.JointsMax));
+                MaxParts: request.MaxParts,
+                Budget: TimeSpan.FromSeconds(request.TimeBudgetSeconds),
+                ReadComponentAttributes: false,
+                ReadComponentChildren: true,
+                Progress: (percent, text) => ToolProgress.Percent(percent * 80 / 100, "reading the structure: " + text),
+                Joints: new JointScanOptions(request.Settings.JointsPerGroup, request.Settings.JointsMax));
             bool empty = false;
             DesignLearnOperations.ReadResult read;
             try
@@ -193,7 +193,7 @@ internal static class StructureOperations
     private static (Built Built, TimeSpan? Cached) ReadAndBuild(MdModel model, StructureRequest request, ILogger logger)
     {
         string? key = CacheKey(model, request);
-        if (!request.Refresh && key != null && StructureGraphCache.TryGet(key, out Built cached, out TimeSpan age, caseMarks: null))
+        if (!request.Refresh && key != null && StructureGraphCache.TryGet(key, out Built cached, out TimeSpan age))
         {
             return (cached, age);
         }
@@ -264,7 +264,7 @@ internal static class StructureOperations
                 // The storey classification is only a side result. A failure is logged at debug
                 // level and never fails the call.
                 var members = StoreyClassifier.FromGraph(built.graph.Members);
-                StoreyResult classification = StoreyClassifier.Classify(members, built.grid.Levels, built.grid.PlaceOf, asWritten: false);
+                StoreyResult classification = StoreyClassifier.Classify(members, built.grid.Levels, built.grid.PlaceOf);
                 StoreySuggestionCache.Store(StoreyModelKey(model), classification, token);
             }
             catch (Exception ex)
@@ -367,7 +367,7 @@ internal static class StructureOperations
         double seconds = cached == null ? read.Seconds : Math.Round(sw.Elapsed.TotalSeconds, 2);
 
         // The members' roles are remembered for later calls.
-        StructureRoleCache.Remember(read.Model, described.Graph.KnownRoles(), caseMarks: null, handChanges: built.HandChanges);
+        StructureRoleCache.Remember(read.Model, described.Graph.KnownRoles(), stampAtStart: built.HandChanges);
 
         StructureFacts facts = described.Structure;
         // The reuse note comes first, and then duplicate notes are dropped. The list is capped at
@@ -437,7 +437,7 @@ internal static class StructureOperations
             LogPhases(logger, built, narrate.Elapsed.TotalSeconds);
         }
 
-        StructureRoleCache.Remember(read.Model, described.Graph.KnownRoles(), caseMarks: null, handChanges: built.HandChanges);
+        StructureRoleCache.Remember(read.Model, described.Graph.KnownRoles(), stampAtStart: built.HandChanges);
         return described;
     }
 
@@ -451,9 +451,9 @@ internal static class StructureOperations
         LearnScope drawingScope = LearnScope.Whole;
         // These arguments match the request DescribeModel builds, giving the same key, so a graph
         // cached by a whole-model describe is found here.
-        StructureRequest cacheKey = new StructureRequest(drawingScope, settings.MaxParts, settings.TimeBudgetSeconds, settings, refresh: false);
+        StructureRequest cacheKey = new StructureRequest(drawingScope, settings.MaxParts, settings.TimeBudgetSeconds, settings, Refresh: false);
         string? key = CacheKey(model, cacheKey);
-        if (key != null && StructureGraphCache.TryGet(key, out Built cached, out TimeSpan age, caseMarks: null))
+        if (key != null && StructureGraphCache.TryGet(key, out Built cached, out TimeSpan age))
         {
             return (cached.Graph, cached.Grid, "the whole model's structure graph built " + Math.Round(age.TotalSeconds).ToString("0", CultureInfo.InvariantCulture) + " s ago (" + ReusedForCaller() + ")");
         }
@@ -470,7 +470,7 @@ internal static class StructureOperations
             settings.MaxParts,
             Math.Max(1, Math.Min(settings.TimeBudgetSeconds, timeBudgetSeconds)),
             settings,
-            refresh: false);
+            Refresh: false);
         (Built built, TimeSpan? builtCached) = ReadAndBuild(model, request, logger);
         string note = "a structure read of the drawing's " + guids.Count.ToString(CultureInfo.InvariantCulture) + " part(s)" +
                       (builtCached == null ? string.Empty : " made " + Math.Round(builtCached.Value.TotalSeconds).ToString("0", CultureInfo.InvariantCulture) + " s ago (" + ReusedForCaller() + ")") +
@@ -534,7 +534,7 @@ internal static class StructureOperations
             LogPhases(logger, built, null);
         }
 
-        StructureRoleCache.Remember(read.Model, graph.KnownRoles(), caseMarks: null, handChanges: built.HandChanges);
+        StructureRoleCache.Remember(read.Model, graph.KnownRoles(), stampAtStart: built.HandChanges);
         GraphQueryResult result;
         switch (query.Mode)
         {

@@ -42,5 +42,5 @@ namespace TeklaMcpServer.Services
     internal sealed record ChannelDiscoveryResult(
         IReadOnlyList<DiscoveredChannel> Channels,
         IReadOnlyList<string> TeklaObjectNames,
-        string Error);
+        string Error = null);
 }

@@ -419,6 +419,9 @@ namespace TeklaMcpServer.Services
             return process.Version == null || TeklaVersionBinding.SameBuild(process.Version, channel.ChannelVersion);
         }
 
+        /// <summary>Whether the instance's channel session name ends in a process id.</summary>
+        private static bool PidSuffixedSession(TeklaInstance instance) => SuffixPid(instance.ChannelSession) != null;
+
         /// <summary>
         /// The positive number a session name carries after its last '-', if any.
         /// </summary>

@@ -264,6 +264,49 @@ public static partial class TeklaSelfRestart
     /// </summary>
     public static bool IsRestarting(string outcome) => outcome == SettingsOutcome.Requested || outcome == SettingsOutcome.AlreadyRequested;
 
+    /// <summary>
+    /// Works out why Tekla cannot be reached: the running Tekla processes and published channels, what a
+    /// fresh start would bind to, the verdict on the bound version, and, for a version mismatch that a
+    /// restart would mend, the restart request to the relay (only when <paramref name="allowRestart"/>).
+    /// </summary>
+    static Diagnosis DiagnoseCore(Exception error, ILogger logger, bool allowRestart)
+    {
+        var running = TeklaVersionBinding.ReadRunningTekla();
+        var published = TeklaChannelDiscovery.Discover().Channels.Select(c => c.ChannelName).ToList();
+        var fresh = PredictFresh(running, published);
+        int session;
+        using (var self = System.Diagnostics.Process.GetCurrentProcess()) session = self.SessionId;
+        var verdict = TeklaVersionBinding.Evaluate(TeklaVersionBinding.Bound, running, published, fresh,
+            TeklaVersionBinding.MentionsUnsupportedVersion(error), session);
+        TeklaVersionBinding.Last = verdict;
+
+        var now = DateTime.UtcNow;
+        string? failure = null;
+        string outcome;
+        lock (Sync)
+        {
+            outcome = TeklaVersionBinding.DecideRestart(verdict, _relayPid, now, _lastSelfRestartUtc, _requestedUtc.HasValue, MinInterval);
+            if (outcome == TeklaVersionBinding.RestartOutcome.Requested)
+            {
+                if (!allowRestart)
+                    outcome = "none";
+                else if (ServerRelay.RequestSelfRestart(_relayPid!.Value, out failure))
+                {
+                    _requestedUtc = now;
+                    _requestedFor = "version";
+                }
+                else
+                    outcome = TeklaVersionBinding.RestartOutcome.Failed;
+            }
+        }
+
+        var message = TeklaVersionBinding.Compose(verdict, outcome, now, _lastSelfRestartUtc, failure);
+        if (message != null && LastOutcome != outcome)
+            logger?.LogWarning("{Message} (restart: {Outcome})", message, outcome);
+        LastOutcome = outcome;
+        return new Diagnosis { Verdict = verdict, Outcome = outcome, Message = message, Running = running, PublishedChannels = published, Fresh = fresh };
+    }
+
     static FreshBinding PredictFresh(IReadOnlyList<RunningTekla> running, IReadOnlyList<string> published)
     {
         var location = TeklaInstallLocator.Resolve(

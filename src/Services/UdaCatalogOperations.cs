@@ -204,22 +204,22 @@ namespace TeklaMcpServer.Services
             }
 
             return new UdaDefinition(
-                name: name,
-                type: type,
-                fieldType: item.FieldType.ToString().Replace("FIELDTYPE_", string.Empty).ToLowerInvariant(),
-                level: item.Level.ToString().Replace("LEVEL_", string.Empty).ToLowerInvariant(),
-                visibility: item.Visibility switch
+                Name: name,
+                DataType: type,
+                FieldType: item.FieldType.ToString().Replace("FIELDTYPE_", string.Empty).ToLowerInvariant(),
+                Level: item.Level.ToString().Replace("LEVEL_", string.Empty).ToLowerInvariant(),
+                Visibility: item.Visibility switch
                 {
                     UserPropertyVisibilityEnum.READONLY => "readonly",
                     UserPropertyVisibilityEnum.HIDDEN => "hidden",
                     _ => "normal"
                 },
-                affectsNumbering: item.AffectsNumbering,
-                unique: item.Unique,
-                label: ReadLabel(item, name, warnings),
-                objectTypes: objectTypes,
-                options: ReadOptions(item, item.Type, name, warnings),
-                defaultValue: ReadDefault(item, item.Type));
+                AffectsNumbering: item.AffectsNumbering,
+                Unique: item.Unique,
+                Label: ReadLabel(item, name, warnings),
+                ObjectTypes: objectTypes,
+                Options: ReadOptions(item, item.Type, name, warnings),
+                DefaultValue: ReadDefault(item, item.Type));
         }
 
         private static string ReadLabel(UserPropertyItem item, string name, List<string> warnings)

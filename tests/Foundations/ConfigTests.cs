@@ -76,5 +76,15 @@ namespace TeklaMcpServer.Tests.Foundations
             Assert.Equal(20, JointLimits.ResolveMinutes("-5", 20, 30, 240));
             Assert.Equal(30, JointLimits.ResolveMinutes(null, -1, 30, 240));
         }
+
+        [Fact]
+        public void AFolderSettingIsBlankRelativeOrBrokenAndOnlyAUsableOneIsTaken()
+        {
+            Assert.Equal("fallback", ServerPaths.ResolveAgainstHome("  ", "fallback"));
+            Assert.Equal(Path.GetFullPath(Path.Combine(ServerPaths.Home, "own")), ServerPaths.ResolveAgainstHome("own", "fallback"));
+            Assert.Equal(_dir, ServerPaths.ResolveAgainstHome(_dir, "fallback"));
+            Assert.Equal("fallback", ServerPaths.ResolveAgainstHome("bad\0path", "fallback"));
+            Assert.Contains(ServerPaths.PathWarnings, w => w.Contains("bad\0path"));
+        }
     }
 }

@@ -13,6 +13,7 @@ using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.Operations;
 using TeklaMcpServer.Models;
+using Assembly = System.Reflection.Assembly;
 using Math = System.Math;
 using Model = Tekla.Structures.Model.Model;
 using TeklaPoint = Tekla.Structures.Geometry3d.Point;

@@ -7,6 +7,6 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
     /// sidecar picture. <see cref="LoadError"/> is set instead of throwing when the definition,
     /// script or picture cannot be read.
     /// </summary>
-    public sealed record PluginEntry(PluginLocation Location, string Name, string Folder, PluginDefinition Definition, string Code, string PictureJson, string ContentHash, string LoadError);
+    public sealed record PluginEntry(PluginLocation Location, string Name, string Folder, PluginDefinition Definition, string Code, string PictureJson, string ContentHash, string LoadError = null);
 
 }

@@ -202,11 +202,11 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
             var (outerBottom, outerTop) = AddRing(outer);
             var innerRings = rings.Select(AddRing).ToList();
 
-            triangles.Add(outerBottom.Reverse().ToArray());
+            triangles.Add(Enumerable.Reverse(outerBottom).ToArray());
 
             if (innerRings.Count > 0)
             {
-                inner[0] = innerRings.Select(r => r.Bottom.Reverse().ToArray()).ToList();
+                inner[0] = innerRings.Select(r => Enumerable.Reverse(r.Bottom).ToArray()).ToList();
             }
 
             triangles.Add(outerTop);

@@ -48,7 +48,6 @@ namespace TeklaMcpServer.Services.Licensing
         {
             string? normalised = AccountKey.Normalise(key, out string? problem);
             if (normalised is null) return new LicenceCallResult(false, "badKey", problem ?? string.Empty);
-            if (BackendBase(out string? detail) is null) return new LicenceCallResult(false, "notAvailable", "Not available: " + detail);
             SeatIdentity seat = SeatIdentity.Current;
             (LicenceCallResult result, JsonElement answer) = Call("activate", new Dictionary<string, object?>
             {

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using TeklaMcpServer.Runtime;
-using TeklaMcpServer.Services.LocalCode;
-using TeklaMcpServer.Services.ModelUpdate;
 using model = Tekla.Structures.Model;
 using ts = Tekla.Structures;
 

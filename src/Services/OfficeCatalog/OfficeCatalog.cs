@@ -50,7 +50,7 @@ public sealed record OfficeCatalogEntry(
     /// </summary>
     public string Scope => Location.Scope;
 
-    public OfficeCatalogContentCheck? Content { get; init; }
+    public OfficeCatalogContentCheck? Content { get; set; }
 
     /// <summary>
     /// Where a person is sent to look at this entry: the entry's folder under the

@@ -122,7 +122,7 @@ public sealed class OfficeCatalogAutoEnsure
         try
         {
             var usable = OfficeCatalogService.Usable(
-                _settings, onNote: null, onSkipped: null, out List<(OfficeCatalogEntry entry, string reason)> skipped);
+                _settings, kind: null, name: null, out List<(OfficeCatalogEntry entry, string reason)> skipped);
 
             // Bolt standards are never added automatically.
             var tidy = OfficeCatalogService.WithoutBoltStandards(usable, out var ignoredBolts);

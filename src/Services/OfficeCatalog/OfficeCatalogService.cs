@@ -150,8 +150,8 @@ namespace TeklaMcpServer.Services.OfficeCatalog
 
                 // Who recorded the entry and who holds it.
                 Author = entry.File?.Author,
-                Owner = owner.Login,
-                OwnerName = owner.Name,
+                Owner = owner.Owner,
+                OwnerName = owner.OwnerName,
                 AuthorCheck = entry.File == null ? null : AuthorCheck.Word(OfficeCatalogApprovals.CheckOf(entry)),
                 State = StateWord(entry, state),
 

@@ -297,7 +297,7 @@ namespace TeklaMcpServer.Services.OfficeCatalog
         /// refused rather than replaced.</summary>
         public static OfficeCatalogEntry Create(OfficeCatalogLocation location, string kind, string name,
             OfficeCatalogProperties properties, string? source, OfficeCatalogNativeFile? native, string? recordedBy,
-            OfficeCatalogBasedOn? basedOn = null)
+            SharedBasedOn? basedOn = null)
         {
             RequireWritable(location);
             var folder = Path.Combine(KindFolder(location, kind), OfficeCatalogNames.FolderName(name));
@@ -455,7 +455,7 @@ namespace TeklaMcpServer.Services.OfficeCatalog
             // used there.
             return Create(target, source.Kind, newName, properties, file.Source,
                 nativeFile, "duplicate",
-                new OfficeCatalogBasedOn { Name = file.Name, Scope = source.Scope, Revision = file.Revision, Owner = OwnerOf(source).Owner, Hash = source.ContentHash });
+                new SharedBasedOn { Name = file.Name, Scope = source.Scope, Revision = file.Revision, Owner = OwnerOf(source).Owner, Hash = source.ContentHash });
         }
 
         /// <summary>Clear a bolt standard's nut and washer names: true when there was something

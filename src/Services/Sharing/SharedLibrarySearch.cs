@@ -353,8 +353,8 @@ namespace TeklaMcpServer.Services.Sharing
                 Scope = OfficeScope,
                 Name = entry.Name,
                 Description = Cut(summary == null ? entry.File?.Source : summary + (entry.File?.Source == null ? "" : "; " + entry.File.Source)),
-                Owner = owner.Account,
-                OwnerName = owner.DisplayName,
+                Owner = owner.Owner,
+                OwnerName = owner.OwnerName,
                 Revision = entry.File?.Revision,
                 Error = entry.LoadError,
             };

@@ -78,7 +78,7 @@ public static class ConnectionSketch
         double scale = double.MaxValue;
         foreach (var job in jobs)
         {
-            var (l, t, r, b) = job.MarginPx();
+            var (l, t, r, b) = job.MarginPx(false);
             // One common scale must fit every view: each view's content width has to fit half the
             // page minus its margins. The height has to fit 697 px, which keeps the grid's two
             // rows inside the 1600 px page.
@@ -91,7 +91,7 @@ public static class ConnectionSketch
         int scheduleHeight = ScheduleHeight(schedule, (int)scheduleTextWidth - 8);
 
         int stackedHeight = 266 + scheduleHeight
-            + jobs.Sum(j => { var (_, ts, _, bs) = j.MarginPx(); return ts + bs; });
+            + jobs.Sum(j => { var (_, ts, _, bs) = j.MarginPx(false); return ts + bs; });
         // Stacked, all views share the 1600 px page height. 266 px covers the title, the view
         // headings and the key band, and each view also takes its margins plus 2 px. For example,
         // two views of 400 mm and 300 mm content with a 500 px schedule and 100 px of margins give
@@ -99,7 +99,7 @@ public static class ConnectionSketch
         double stackScale = (1600 - stackedHeight - 2 * jobs.Count) / Math.Max(jobs.Sum(j => j.ContentHeightMm), 1);
         foreach (var job in jobs)
         {
-            var (ls, _, rs, _) = job.MarginPx();
+            var (ls, _, rs, _) = job.MarginPx(false);
             // Stacked views span the full text width, so their width limit is the page width less
             // 32 px and their own side margins.
             stackScale = Math.Min(stackScale, (scheduleTextWidth - ls - rs) / Math.Max(job.ContentWidthMm, 1));
@@ -111,7 +111,7 @@ public static class ConnectionSketch
 
         int ViewHeight(SketchJob job)
         {
-            var (_, top, _, bottom) = job.MarginPx();
+            var (_, top, _, bottom) = job.MarginPx(false);
             return (int)Math.Ceiling(job.ContentHeightMm * scale + top + bottom);
         }
 
@@ -180,7 +180,7 @@ public static class ConnectionSketch
             var rect = rects[i];
             g.DrawString(views[i].Item1, heading, ink, new RectangleF(rect.X, rect.Y - 22 + 2, rect.Width + 4, 22));
             g.DrawRectangle(rule, rect.X - 4, rect.Y - 2, rect.Width + 8, rect.Height + 4);
-            jobs[i].Draw(g, rect, scale, showTag: false);
+            jobs[i].Draw(g, rect, scale, false);
             foreach (var item in jobs[i].Items)
             {
                 item.View = views[i].Item1;

@@ -1817,6 +1817,81 @@ namespace TeklaMcpServer.Services.Sketch
             return true;
         }
 
+        /// <summary>
+        /// One legend item per drawn part and weld, each part labelled near its flag point where the label
+        /// covers the least ink and nothing placed before (a leader joins a moved label to its point);
+        /// welds get their symbol when weld symbols are on. Labels that find no room, or pass the label
+        /// cap, are named in a note instead.
+        /// </summary>
+        private void DrawLabels(Graphics g, Font footnote, Font font, Rectangle area, Dictionary<int, EdgeStats> stats)
+        {
+            var content = new RectangleF(area.X, area.Y, area.Width, area.Height);
+            var seen = new HashSet<string>(StringComparer.Ordinal);
+            var unlabelled = new List<string>();
+            int placed = 0;
+            using var ink = new SolidBrush(Ink);
+            using var leader = new Pen(Color.FromArgb(150, Ink), 1f);
+            using var back = new SolidBrush(Color.FromArgb(230, Color.White));
+            foreach (var ps in _parts.OrderBy(p => p.Source.LabelPriority ?? int.MaxValue).ThenBy(p => p.Index))
+            {
+                stats.TryGetValue(ps.Index, out var edges);
+                var at = P(ps.Anchor.U, ps.Anchor.V);
+                var item = new SketchLegendItem
+                {
+                    Id = ps.Source.Id, Guid = ps.Source.Guid, Label = ps.Source.Label, Kind = ps.Source.Kind,
+                    Role = ps.Source.Role, Profile = ps.Source.Profile,
+                    DrawnAs = ps.State == "cut" ? "cut" : edges != null && edges.Visible == 0 && edges.Hidden > 0 ? "hidden" : ps.State == "beyond" ? "beyond" : "visible",
+                    AnchorX = (int)Math.Round(at.X), AnchorY = (int)Math.Round(at.Y),
+                };
+                _items.Add(item);
+                if (!_options.Labels || string.IsNullOrWhiteSpace(item.Label) || (_options.LabelEachOnce && !seen.Add(item.Label))) continue;
+                if (_options.MaxLabels > 0 && placed >= _options.MaxLabels) { unlabelled.Add(item.Label); continue; }
+                var size = g.MeasureString(item.Label, font);
+                RectangleF? best = null;
+                double bestScore = double.MaxValue;
+                bool moved = false;
+                foreach (var (dx, dy) in Candidates(size.Width + 4, size.Height + 2, true))
+                {
+                    var rect = new RectangleF(at.X + dx - size.Width / 2 - 2, at.Y + dy - size.Height / 2 - 1, size.Width + 4, size.Height + 2);
+                    if (!content.Contains(rect) || _occupied.Any(o => o.IntersectsWith(rect))) continue;
+                    // A label on its own point is preferred; farther spots pay for their distance.
+                    double score = InkCost(rect) + Math.Sqrt(dx * dx + dy * dy) * 0.35;
+                    if (score < bestScore) { bestScore = score; best = rect; moved = dx != 0 || dy != 0; }
+                }
+                if (best is not RectangleF r) { unlabelled.Add(item.Label); continue; }
+                if (moved)
+                {
+                    var end = NearestOnRect(r, at);
+                    g.DrawLine(leader, at, end);
+                    InkLine(at, end, 4);
+                }
+                g.FillRectangle(back, r);
+                g.DrawString(item.Label, font, ink, r.X + 2, r.Y + 1);
+                _occupied.Add(r);
+                InkRect(r, 9);
+                item.LabelX = (int)Math.Round(r.X + r.Width / 2);
+                item.LabelY = (int)Math.Round(r.Y + r.Height / 2);
+                item.LabelMoved = moved;
+                placed++;
+            }
+            foreach (var w in _welds.Where(w => w.AnyVisible && w.Anchor != null))
+            {
+                var at = P(w.Anchor!.Value);
+                var item = new SketchLegendItem
+                {
+                    Id = w.Weld.Id, Guid = w.Weld.Guid, Label = w.Weld.Label ?? string.Empty, Kind = "weld",
+                    AnchorX = (int)Math.Round(at.X), AnchorY = (int)Math.Round(at.Y),
+                };
+                _items.Add(item);
+                if (_options.WeldSymbols && !w.Weld.SymbolOff && WeldSymbolSides(w.Weld) != null
+                    && !PlaceWeldSymbol(g, footnote, w.Weld, at, content, area.Top, area.Bottom, item))
+                    unlabelled.Add(string.IsNullOrEmpty(item.Label) ? "weld " + item.Id : item.Label);
+            }
+            if (unlabelled.Count > 0)
+                _notes.Add("Not labelled (no free space, or past the label cap): " + string.Join(", ", unlabelled.Distinct().Take(20))
+                    + (unlabelled.Count > 20 ? string.Format(CultureInfo.InvariantCulture, " and {0} more", unlabelled.Count - 20) : string.Empty) + ".");
+        }
+
         private static IEnumerable<(float, float)> Candidates(float w, float h, bool centre)
         {
             if (centre) yield return (0, 0);

@@ -29,7 +29,6 @@ namespace Tekla.Structures.Drawing
 
     public class Drawing : DatabaseObject
     {
-        private static int nextNumber = 1;
         private readonly ContainerView sheet;
 
         public Drawing()
@@ -93,6 +92,7 @@ namespace Tekla.Structures.Drawing
         {
             sheet.Resize(Layout.SheetSize.Width, Layout.SheetSize.Height);
             DrawingStore.Touch(this);
+            DrawingStore.Save();
             return true;
         }
 
@@ -103,22 +103,34 @@ namespace Tekla.Structures.Drawing
             return true;
         }
 
+        /// <summary>The next free mark of the drawing's kind: [prefix.n] after the highest n in use.</summary>
         internal string NewMark()
         {
-            lock (DrawingStore.Sync)
-                return "[" + MarkPrefix + "." + (nextNumber++).ToString(CultureInfo.InvariantCulture) + "]";
+            string head = "[" + MarkPrefix + ".";
+            int last = DrawingStore.Snapshot().Select(d => d.Mark ?? string.Empty).Where(m => m.StartsWith(head, StringComparison.Ordinal) && m.EndsWith("]", StringComparison.Ordinal))
+                .Select(m => int.TryParse(m.Substring(head.Length, m.Length - head.Length - 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n) ? n : 0)
+                .DefaultIfEmpty(0).Max();
+            return head + (last + 1).ToString(CultureInfo.InvariantCulture) + "]";
         }
 
         /// <summary>The views a new drawing starts with; a GA drawing starts empty.</summary>
         internal virtual void CreateViews() { }
 
-        /// <summary>Adds one front view of the given model objects, scaled to fit the sheet.</summary>
+        private static readonly double[] Scales = { 1, 2, 5, 10, 15, 20, 25, 50, 100, 200, 500 };
+
+        /// <summary>Adds one front view of the given model objects at the first common scale that fits 80% of the sheet, centred on it.</summary>
         internal void CreateModelView(IEnumerable<Identifier> modelObjects)
         {
             var ids = new ArrayList(modelObjects.Where(i => i != null).ToList());
             var view = new View(sheet, new CoordinateSystem(), new CoordinateSystem(), ids) { Name = "Front view" };
-            view.Origin = new Point(Layout.SheetSize.Width / 2, Layout.SheetSize.Height / 2, 0);
-            view.Insert();
+            if (!view.Insert()) return;
+            double w = Layout.SheetSize.Width, h = Layout.SheetSize.Height;
+            foreach (double scale in Scales)
+            {
+                view.Attributes.Scale = scale;
+                if (view.Width <= 0.8 * w && view.Height <= 0.8 * h) break;
+            }
+            view.Origin = new Point(w / 2 - view.FrameOrigin.X - view.Width / 2, h / 2 - view.FrameOrigin.Y - view.Height / 2, 0);
         }
 
         /// <summary>Places the views of the sheet in a row from its lower left corner, each beside the last.</summary>
@@ -141,6 +153,7 @@ namespace Tekla.Structures.Drawing
             if (!IsStored) return Answer(false, QueryReturnValue.NotInserted);
             CommitMessage = message ?? string.Empty;
             HasUncommittedChanges = false;
+            DrawingStore.Save();
             return Answer(true, QueryReturnValue.Refused);
         }
 

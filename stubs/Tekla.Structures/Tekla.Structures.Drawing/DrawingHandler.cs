@@ -26,7 +26,7 @@ namespace Tekla.Structures.Drawing
 
         public Drawing GetActiveDrawing()
         {
-            lock (DrawingStore.Sync) return DrawingStore.Active != null && DrawingStore.Active.IsStored ? DrawingStore.Active : null;
+            return DrawingStore.ActiveDrawing();
         }
 
         public bool SetActiveDrawing(Drawing drawing) => SetActiveDrawing(drawing, true);
@@ -34,9 +34,10 @@ namespace Tekla.Structures.Drawing
         public bool SetActiveDrawing(Drawing drawing, bool showDrawing)
         {
             if (drawing == null || !drawing.IsStored) return false;
+            var open = DrawingStore.ActiveDrawing();
             lock (DrawingStore.Sync)
             {
-                if (DrawingStore.Active != null && DrawingStore.Active != drawing) return false;
+                if (open != null && open != drawing) return false;
                 DrawingStore.Active = drawing;
                 return true;
             }
@@ -52,8 +53,9 @@ namespace Tekla.Structures.Drawing
                 if (DrawingStore.Active == null) return false;
                 if (save) DrawingStore.Active.HasUncommittedChanges = false;
                 DrawingStore.Active = null;
-                return true;
             }
+            if (save) DrawingStore.Save();
+            return true;
         }
 
         public bool SaveActiveDrawing()
@@ -61,6 +63,7 @@ namespace Tekla.Structures.Drawing
             var active = GetActiveDrawing();
             if (active == null) return false;
             active.HasUncommittedChanges = false;
+            DrawingStore.Save();
             return true;
         }
 
@@ -86,6 +89,7 @@ namespace Tekla.Structures.Drawing
             drawing.IsIssued = issued;
             drawing.IsIssuedButModified = false;
             drawing.IssuingDate = issued ? DateTime.Now : default;
+            DrawingStore.Save();
             return true;
         }
 
@@ -95,6 +99,7 @@ namespace Tekla.Structures.Drawing
             if (drawing == null || !drawing.IsStored) return false;
             drawing.UpToDateStatus = DrawingUpToDateStatus.DrawingIsUpToDate;
             DrawingStore.Touch(drawing);
+            DrawingStore.Save();
             return true;
         }
 

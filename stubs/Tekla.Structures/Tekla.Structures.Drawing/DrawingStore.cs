@@ -1,8 +1,10 @@
 // Stand-in for the CAD host's Open API (drawing assembly), written from the callers in src, not the
 // host's own code. The drawing database of the stand-in: the drawings of the open model, the active
-// one, the selections, and the ids given on insert, all held in memory by this process.
+// one, the selections, and the ids given on insert, held in memory and kept in the model folder
+// (DrawingFile) when a drawing is inserted, deleted, committed or saved.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 
 namespace Tekla.Structures.Drawing
@@ -16,11 +18,56 @@ namespace Tekla.Structures.Drawing
         internal static Drawing Active;
         private static int nextId = 1;
 
-        internal static int NextId() { lock (Sync) return nextId++; }
+        private static string loadedFrom;
+        private static DateTime loadedStamp;
+
+        internal static int NextId() { lock (Sync) { EnsureLoaded(); return nextId++; } }
+
+        private static string FilePath()
+        {
+            var folder = ModelLink.ModelPath();
+            return folder == null ? null : Path.Combine(folder, DrawingFile.FileName);
+        }
+
+        /// <summary>Reads the drawings of the open model when it changed, or when another process wrote its drawings file.</summary>
+        private static void EnsureLoaded()
+        {
+            string path = FilePath();
+            DateTime stamp = path != null && File.Exists(path) ? File.GetLastWriteTimeUtc(path) : default;
+            if (path == loadedFrom && stamp == loadedStamp) return;
+            int activeId = Active?.GetIdentifier().ID ?? 0;
+            Drawings.Clear();
+            SelectedObjects.Clear();
+            SelectedDrawings.Clear();
+            Active = null;
+            nextId = 1;
+            if (stamp != default)
+            {
+                var read = DrawingFile.Read(path, out int next);
+                if (read != null) { Drawings.AddRange(read); nextId = next; }
+                Active = Drawings.FirstOrDefault(d => activeId > 0 && d.GetIdentifier().ID == activeId);
+            }
+            loadedFrom = path;
+            loadedStamp = stamp;
+        }
+
+        /// <summary>Writes the drawings to the model folder, as the host saves them with the model.</summary>
+        internal static void Save()
+        {
+            lock (Sync)
+            {
+                string path = FilePath();
+                if (path == null || !Directory.Exists(Path.GetDirectoryName(path))) return;
+                DrawingFile.Write(path, Drawings.Where(d => d.IsStored).ToList(), nextId);
+                loadedFrom = path;
+                loadedStamp = File.GetLastWriteTimeUtc(path);
+            }
+        }
 
         internal static void Add(Drawing drawing)
         {
-            lock (Sync) Drawings.Add(drawing);
+            lock (Sync) { EnsureLoaded(); Drawings.Add(drawing); }
+            Save();
         }
 
         internal static void Remove(Drawing drawing)
@@ -32,9 +79,12 @@ namespace Tekla.Structures.Drawing
                 SelectedObjects.RemoveAll(o => o.OwnerDrawing == drawing);
                 if (Active == drawing) Active = null;
             }
+            Save();
         }
 
-        internal static List<Drawing> Snapshot() { lock (Sync) return Drawings.Where(d => d.IsStored).ToList(); }
+        internal static List<Drawing> Snapshot() { lock (Sync) { EnsureLoaded(); return Drawings.Where(d => d.IsStored).ToList(); } }
+
+        internal static Drawing ActiveDrawing() { lock (Sync) { EnsureLoaded(); return Active != null && Active.IsStored ? Active : null; } }
 
         /// <summary>Marks the drawing that holds the object as changed since it was created or issued.</summary>
         internal static void Touch(DatabaseObject obj)

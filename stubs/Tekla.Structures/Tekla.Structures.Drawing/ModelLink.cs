@@ -44,10 +44,20 @@ namespace Tekla.Structures.Drawing
             return members.Count > 0 ? members : new List<Identifier> { found.Identifier };
         }
 
-        /// <summary>The model points of an object in global coordinates: a beam's ends, else its own origin.</summary>
+        /// <summary>The model points of an object in global coordinates: the corners of a part's solid box, a beam's ends, else its own origin.</summary>
         internal static IEnumerable<Point> Points(Identifier id)
         {
             var found = Find(id);
+            try
+            {
+                var solid = (found as Tekla.Structures.Model.Part)?.GetSolid();
+                if (solid != null && solid.IsValid())
+                {
+                    Point min = solid.MinimumPoint, max = solid.MaximumPoint;
+                    return from x in new[] { min.X, max.X } from y in new[] { min.Y, max.Y } from z in new[] { min.Z, max.Z } select new Point(x, y, z);
+                }
+            }
+            catch (Exception) { }
             if (found is Tekla.Structures.Model.Beam beam) return new[] { beam.StartPoint, beam.EndPoint };
             try
             {

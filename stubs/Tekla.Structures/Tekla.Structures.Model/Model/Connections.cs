@@ -14,7 +14,7 @@ namespace Tekla.Structures.Model
         public enum BoltTypeEnum { BOLT_TYPE_SITE = 0, BOLT_TYPE_WORKSHOP = 1, BOLT_WORKSHOP = 1 }
         public enum BoltHoleTypeEnum { HOLE_TYPE_NONE, HOLE_TYPE_OVERSIZED, HOLE_TYPE_SLOTTED, HOLE_TYPE_TAPPED, HOLE_TYPE_TAP, HOLE_TYPE_NO_HOLE }
         public enum BoltRotateSlotsEnum { ROTATE_SLOTS_ODD, ROTATE_SLOTS_EVEN, ROTATE_SLOTS_PARALLEL, ROTATE_SLOTS_OFF }
-        public enum BoltThreadInMaterialEnum { THREAD_IN_MATERIAL_YES, THREAD_IN_MATERIAL_NO }
+        public enum BoltThreadInMaterialEnum { THREAD_IN_MATERIAL_YES = 0, THREAD_IN_MATERIAL_NO = 1, BOLT_THREAD_IN_MATERIAL_YES = 0, BOLT_THREAD_IN_MATERIAL_NO = 1 }
 
         public Point FirstPosition { get; set; } = new Point();
         public Point SecondPosition { get; set; } = new Point();
@@ -231,18 +231,8 @@ namespace Tekla.Structures.Model
 
         public WeldPositionEnum Position { get; set; } = WeldPositionEnum.WELD_POSITION_PLUS_Z;
 
-        /// <summary>The direction the weld runs: the longest side of its box.</summary>
-        [NotStored]
-        public Vector Direction
-        {
-            get
-            {
-                Solid s = GetSolid();
-                if (!s.IsValid()) return new Vector();
-                var d = new Vector(s.MaximumPoint - s.MinimumPoint);
-                return d.X >= d.Y && d.X >= d.Z ? new Vector(1, 0, 0) : d.Y >= d.Z ? new Vector(0, 1, 0) : new Vector(0, 0, 1);
-            }
-        }
+        /// <summary>The direction the weld runs, as given; when not given, the longest side of its box.</summary>
+        public Vector Direction { get; set; } = new Vector();
 
         /// <summary>The weld's line, as one segment along its direction through its box.</summary>
         public ArrayList GetWeldGeometries()
@@ -251,7 +241,9 @@ namespace Tekla.Structures.Model
             var list = new ArrayList();
             if (!s.IsValid()) return list;
             Point a = s.MinimumPoint, b = s.MaximumPoint;
-            Vector d = Direction;
+            var size = new Vector(b - a);
+            Vector d = Direction.GetLength() > 1e-9 ? Direction.GetNormal()
+                : size.X >= size.Y && size.X >= size.Z ? new Vector(1, 0, 0) : size.Y >= size.Z ? new Vector(0, 1, 0) : new Vector(0, 0, 1);
             var mid = new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2, (a.Z + b.Z) / 2);
             double half = Math.Abs(new Vector(b - a).Dot(d)) / 2;
             list.Add(new LineSegment(mid - d * half, mid + d * half));

@@ -85,6 +85,13 @@ namespace Tekla.Structures.Model
         public Plane Plane { get; set; } = new Plane();
     }
 
+    /// <summary>A circle of a radial grid: the arc it draws in plan.</summary>
+    public class GridCylindricalSurface : ModelObject
+    {
+        public string Label { get; set; } = string.Empty;
+        public Arc CylinderBase { get; set; }
+    }
+
     /// <summary>A radial grid: radii and angles about an origin, and levels.</summary>
     public class RadialGrid : ModelObject
     {
@@ -96,7 +103,7 @@ namespace Tekla.Structures.Model
         public string AngularLabels { get; set; } = string.Empty;
         public string LabelZ { get; set; } = string.Empty;
 
-        /// <summary>The angular lines as vertical planes through the origin; and the levels.</summary>
+        /// <summary>The angular lines as vertical planes through the origin, the circles as arcs over the angles, and the levels.</summary>
         public override ModelObjectEnumerator GetChildren()
         {
             var planes = new List<ModelObject>();
@@ -110,6 +117,20 @@ namespace Tekla.Structures.Model
                     Identifier = new Identifier(Identifier.ID) { GUID = Identifier.GUID },
                     Label = i < names.Length ? names[i] : string.Empty,
                     Plane = new Plane { Origin = new Point(Origin), AxisX = new Vector(Math.Cos(a), Math.Sin(a), 0), AxisY = new Vector(0, 0, 1) }
+                });
+            }
+            var radii = Grid.Positions(RadialCoordinates);
+            var radiusNames = Grid.Labels(RadialLabels);
+            double first = angles.Count > 0 ? angles[0] * Math.PI / 180 : 0, last = angles.Count > 1 ? angles[angles.Count - 1] * Math.PI / 180 : first + Math.PI;
+            Point At(double r, double a) => new Point(Origin.X + r * Math.Cos(a), Origin.Y + r * Math.Sin(a), Origin.Z);
+            for (int i = 0; i < radii.Count; i++)
+            {
+                if (radii[i] <= 0) continue;
+                planes.Add(new GridCylindricalSurface
+                {
+                    Identifier = new Identifier(Identifier.ID) { GUID = Identifier.GUID },
+                    Label = i < radiusNames.Length ? radiusNames[i] : string.Empty,
+                    CylinderBase = new Arc(At(radii[i], first), At(radii[i], last), At(radii[i], (first + last) / 2))
                 });
             }
             var levels = Grid.Positions(CoordinateZ);

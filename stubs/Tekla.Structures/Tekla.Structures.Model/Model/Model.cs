@@ -94,7 +94,7 @@ namespace Tekla.Structures.Model
 
         public bool Modify()
         {
-            lock (ModelStore.Sync) ModelStore.Project = Copy();
+            lock (ModelStore.Sync) { ModelStore.Project = Copy(); ModelStore.Dirty = true; }
             return true;
         }
     }
@@ -160,7 +160,7 @@ namespace Tekla.Structures.Model
 
         /// <summary>A saved selection filter of the model folder: the objects whose report values match its rows.</summary>
         public ModelObjectEnumerator GetObjectsByFilterName(string name) =>
-            new ModelObjectEnumerator(ModelStore.All().Where(o => ObjectFilter.MatchesNamed(name, o)));
+            new ModelObjectEnumerator(ModelStore.All().Where(ObjectFilter.Named(name)));
     }
 
     /// <summary>Gets and sets the work plane that the coordinates of this process are read and given in.</summary>
@@ -179,17 +179,17 @@ namespace Tekla.Structures.Model
     /// <summary>A work plane: a coordinate system and the matrices between it and the global one.</summary>
     public class TransformationPlane
     {
-        private readonly CoordinateSystem system;
+        internal readonly CoordinateSystem System;
 
         public TransformationPlane() : this(new CoordinateSystem()) { }
-        public TransformationPlane(CoordinateSystem coordinateSystem) { system = coordinateSystem; }
+        public TransformationPlane(CoordinateSystem coordinateSystem) { System = coordinateSystem; }
         public TransformationPlane(Point origin, Vector axisX, Vector axisY) : this(new CoordinateSystem(origin, axisX, axisY)) { }
 
         /// <summary>Local coordinates of the plane to global ones.</summary>
-        public Matrix TransformationMatrixToGlobal => MatrixFactory.FromCoordinateSystem(system);
+        public Matrix TransformationMatrixToGlobal => MatrixFactory.FromCoordinateSystem(System);
 
         /// <summary>Global coordinates to local ones of the plane.</summary>
-        public Matrix TransformationMatrixToLocal => MatrixFactory.ToCoordinateSystem(system);
+        public Matrix TransformationMatrixToLocal => MatrixFactory.ToCoordinateSystem(System);
     }
 
     /// <summary>A phase of the model.</summary>
@@ -214,6 +214,7 @@ namespace Tekla.Structures.Model
                 if (ModelStore.Phases.Any(p => p.PhaseNumber == PhaseNumber)) return false;
                 if (PhaseNumber <= 0) PhaseNumber = ModelStore.Phases.Count == 0 ? 1 : ModelStore.Phases.Max(p => p.PhaseNumber) + 1;
                 ModelStore.Phases.Add(Copy());
+                ModelStore.Dirty = true;
                 return true;
             }
         }
@@ -234,13 +235,18 @@ namespace Tekla.Structures.Model
                 if (at < 0) return false;
                 if (IsCurrentPhase != 0) foreach (Phase other in ModelStore.Phases) other.IsCurrentPhase = 0;
                 ModelStore.Phases[at] = Copy();
+                ModelStore.Dirty = true;
                 return true;
             }
         }
 
         public bool Delete()
         {
-            lock (ModelStore.Sync) return ModelStore.Phases.RemoveAll(x => x.PhaseNumber == PhaseNumber) > 0;
+            lock (ModelStore.Sync)
+            {
+                ModelStore.Dirty = true;
+                return ModelStore.Phases.RemoveAll(x => x.PhaseNumber == PhaseNumber) > 0;
+            }
         }
 
         private Phase Copy() => (Phase)MemberwiseClone();

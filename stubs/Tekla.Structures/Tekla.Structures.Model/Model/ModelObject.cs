@@ -54,6 +54,10 @@ namespace Tekla.Structures.Model
 
         public virtual bool Delete() => ModelStore.Delete(Identifier);
 
+        /// <summary>Called before the object is written to its text form, and after it is read from it.</summary>
+        internal virtual void BeforeWrite() { }
+        internal virtual void AfterRead() { }
+
         // ---- work plane: the store keeps global coordinates, callers see the current plane ----
         internal virtual void ToGlobal() => ModelStore.Transform(this, ModelStore.CurrentPlane.TransformationMatrixToGlobal);
         internal virtual void ToLocal() => ModelStore.Transform(this, ModelStore.CurrentPlane.TransformationMatrixToLocal);

@@ -31,12 +31,57 @@ namespace Tekla.Structures.Model
         internal static readonly object Sync = new object();
         private static readonly SortedDictionary<int, List<string>> records = new SortedDictionary<int, List<string>>();
         private static readonly Dictionary<int, Type> types = new Dictionary<int, Type>();
-        internal static readonly List<Phase> Phases = new List<Phase>();
-        internal static ProjectInfo Project = new ProjectInfo();
+        private static readonly List<Phase> phases = new List<Phase>();
+        private static ProjectInfo project = new ProjectInfo();
+
+        internal static List<Phase> Phases { get { lock (Sync) { EnsureLoaded(); return phases; } } }
+
+        internal static ProjectInfo Project
+        {
+            get { lock (Sync) { EnsureLoaded(); return project; } }
+            set { lock (Sync) project = value; }
+        }
         internal static readonly List<Identifier> Selection = new List<Identifier>();
-        internal static TransformationPlane CurrentPlane = new TransformationPlane();
+        private static TransformationPlane plane = new TransformationPlane();
+        private static DateTime planeRead;
+
+        /// <summary>
+        /// The work plane of the session: kept in the model folder's workplane.txt (origin, x axis, y axis), so
+        /// that a plane one process sets is the plane the others work in, as in one host session.
+        /// </summary>
+        internal static TransformationPlane CurrentPlane
+        {
+            get
+            {
+                string file = Folder == null ? null : Path.Combine(Folder, "workplane.txt");
+                if (file == null || !File.Exists(file)) return plane;
+                DateTime stamp = File.GetLastWriteTimeUtc(file);
+                if (stamp != planeRead)
+                {
+                    double[] n = File.ReadAllText(file).Split(new[] { ' ', ',', '\n', '\r', '\t' }, StringSplitOptions.RemoveEmptyEntries)
+                        .Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    if (n.Length == 9) plane = new TransformationPlane(new Point(n[0], n[1], n[2]), new Vector(n[3], n[4], n[5]), new Vector(n[6], n[7], n[8]));
+                    planeRead = stamp;
+                }
+                return plane;
+            }
+            set
+            {
+                plane = value;
+                if (Folder == null) return;
+                Directory.CreateDirectory(Folder);
+                CoordinateSystem cs = value.System;
+                string file = Path.Combine(Folder, "workplane.txt");
+                File.WriteAllText(file, string.Join(" ", new[] { cs.Origin.X, cs.Origin.Y, cs.Origin.Z, cs.AxisX.X, cs.AxisX.Y, cs.AxisX.Z, cs.AxisY.X, cs.AxisY.Y, cs.AxisY.Z }
+                    .Select(v => v.ToString("R", CultureInfo.InvariantCulture))));
+                planeRead = File.GetLastWriteTimeUtc(file);
+            }
+        }
         private static readonly List<ChangeData> pending = new List<ChangeData>();
         private static int nextId = 1;
+
+        /// <summary>Goes up with every change of the stored objects.</summary>
+        internal static int Version;
         private static bool loaded;
 
         public static string Folder
@@ -50,13 +95,34 @@ namespace Tekla.Structures.Model
 
         public static string FilePath => Folder == null ? null : Path.Combine(Folder, FileName);
 
+        private static DateTime fileStamp;
+
+        /// <summary>Set when the project data or the phases change, until the next commit.</summary>
+        internal static bool Dirty;
+
+        /// <summary>
+        /// Reads the model file on first use, and again when another process has committed to it since and this one
+        /// has nothing uncommitted: all processes then work on one model, as with one host.
+        /// </summary>
         private static void EnsureLoaded()
         {
-            if (loaded) return;
-            loaded = true;
             string file = FilePath;
-            if (file != null && File.Exists(file)) Load(File.ReadAllLines(file));
-            if (Phases.Count == 0) Phases.Add(new Phase(1, "Phase 1", "", 0) { IsCurrentPhase = 1 });
+            if (loaded && (file == null || pending.Count > 0 || Dirty || !File.Exists(file) || File.GetLastWriteTimeUtc(file) == fileStamp)) return;
+            if (loaded)
+            {
+                records.Clear();
+                types.Clear();
+                phases.Clear();
+                Version++;
+            }
+            loaded = true;
+            if (Folder != null) Directory.CreateDirectory(Folder);
+            if (file != null && File.Exists(file))
+            {
+                fileStamp = File.GetLastWriteTimeUtc(file);
+                Load(File.ReadAllLines(file));
+            }
+            if (phases.Count == 0) phases.Add(new Phase(1, "Phase 1", "", 0) { IsCurrentPhase = 1 });
         }
 
         // ---- objects ----
@@ -99,6 +165,7 @@ namespace Tekla.Structures.Model
                 pending.Add(new ChangeData { Object = Get(id, 0), Type = ChangeData.ChangeTypeEnum.OBJECT_DELETE });
                 records.Remove(id);
                 types.Remove(id);
+                Version++;
                 Selection.RemoveAll(s => s.ID == id);
                 // what hangs on the object goes with it: cuts, fittings, bolts, welds, its own assembly
                 foreach (int other in records.Keys.ToList())
@@ -196,6 +263,16 @@ namespace Tekla.Structures.Model
             }
         }
 
+        /// <summary>The stored objects of a kind whose text has a line.</summary>
+        internal static List<int> WithLine(Type kind, Func<string, bool> line)
+        {
+            lock (Sync)
+            {
+                EnsureLoaded();
+                return records.Where(r => types[r.Key] == kind && r.Value.Any(line)).Select(r => r.Key).ToList();
+            }
+        }
+
         internal static Type TypeOf(int id) => types.TryGetValue(id, out Type t) ? t : null;
 
         private static int Find(Guid guid)
@@ -221,6 +298,7 @@ namespace Tekla.Structures.Model
             copy.ToGlobal();
             records[obj.Identifier.ID] = Write(copy);
             types[obj.Identifier.ID] = obj.GetType();
+            Version++;
         }
 
         // ---- the model file ----
@@ -229,12 +307,14 @@ namespace Tekla.Structures.Model
         public static bool Save()
         {
             List<ChangeData> changes;
+            bool saved;
             lock (Sync)
             {
+                saved = Write();
                 changes = pending.ToList();
                 pending.Clear();
+                Dirty = false;
             }
-            bool saved = Write();
             Events.RaiseCommitted(changes);
             return saved;
         }
@@ -249,13 +329,14 @@ namespace Tekla.Structures.Model
                 Directory.CreateDirectory(Folder);
                 var text = new StringBuilder();
                 text.Append("next=").Append(nextId.ToString(CultureInfo.InvariantCulture)).Append('\n');
-                AppendRecord(text, "project", Write(Project));
-                foreach (Phase phase in Phases) AppendRecord(text, "phase", Write(phase));
+                AppendRecord(text, "project", Write(project));
+                foreach (Phase phase in phases) AppendRecord(text, "phase", Write(phase));
                 foreach (var r in records) AppendRecord(text, "object " + types[r.Key].FullName, r.Value);
                 string temp = file + ".tmp";
                 File.WriteAllText(temp, text.ToString(), new UTF8Encoding(false));
                 if (File.Exists(file)) File.Delete(file);
                 File.Move(temp, file);
+                fileStamp = File.GetLastWriteTimeUtc(file);
                 return true;
             }
         }
@@ -273,8 +354,8 @@ namespace Tekla.Structures.Model
             void Flush()
             {
                 if (header == null) return;
-                if (header == "project") { Project = new ProjectInfo(); Read(lines, Project, 3); }
-                else if (header == "phase") { var p = new Phase(); Read(lines, p, 3); Phases.Add(p); }
+                if (header == "project") { project = new ProjectInfo(); Read(lines, project, 3); }
+                else if (header == "phase") { var p = new Phase(); Read(lines, p, 3); phases.Add(p); }
                 else if (header.StartsWith("object ", StringComparison.Ordinal))
                 {
                     Type type = FindType(header.Substring(7));
@@ -312,7 +393,25 @@ namespace Tekla.Structures.Model
             return Type.GetType(name);
         }
 
-        private static IEnumerable<MemberInfo> Members(Type type)
+        private static readonly Dictionary<Type, MemberInfo[]> members = new Dictionary<Type, MemberInfo[]>();
+        private static readonly Dictionary<Type, Dictionary<string, MemberInfo>> membersByName = new Dictionary<Type, Dictionary<string, MemberInfo>>();
+
+        private static MemberInfo[] Members(Type type)
+        {
+            lock (members)
+            {
+                if (!members.TryGetValue(type, out MemberInfo[] found))
+                {
+                    members[type] = found = FindMembers(type).ToArray();
+                    var byName = new Dictionary<string, MemberInfo>();
+                    foreach (MemberInfo m in found) if (!byName.ContainsKey(m.Name)) byName[m.Name] = m;
+                    membersByName[type] = byName;
+                }
+                return found;
+            }
+        }
+
+        private static IEnumerable<MemberInfo> FindMembers(Type type)
         {
             const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             for (Type t = type; t != null && t != typeof(object); t = t.BaseType)
@@ -337,8 +436,17 @@ namespace Tekla.Structures.Model
         private static bool IsScalar(Type t) =>
             t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(Guid) || t == typeof(DateTime);
 
+        /// <summary>A copy of an object through its text form.</summary>
+        internal static object Copy(object obj)
+        {
+            object copy = Activator.CreateInstance(obj.GetType(), true);
+            Read(Write(obj), copy, 3);
+            return copy;
+        }
+
         internal static List<string> Write(object root)
         {
+            (root as ModelObject)?.BeforeWrite();
             var lines = new List<string>();
             WriteMembers(lines, "", root);
             return lines;
@@ -360,7 +468,7 @@ namespace Tekla.Structures.Model
             {
                 foreach (DictionaryEntry e in dict)
                     if (e.Value != null && IsScalar(e.Value.GetType()))
-                        lines.Add(path + "{" + Escape(e.Key.ToString()).Replace("}", "\\r") + "}=" + e.Value.GetType().FullName + ":" + Escape(Scalar(e.Value)));
+                        lines.Add(path + "{" + Uri.EscapeDataString(e.Key.ToString()) + "}=" + e.Value.GetType().FullName + ":" + Escape(Scalar(e.Value)));
             }
             else if (value is IList list)
             {
@@ -426,7 +534,7 @@ namespace Tekla.Structures.Model
                 int brace = path.IndexOf('{');
                 if (brace > 0 && path.EndsWith("}", StringComparison.Ordinal))
                 {
-                    key = Unescape(path.Substring(brace + 1, path.Length - brace - 2));
+                    key = Uri.UnescapeDataString(path.Substring(brace + 1, path.Length - brace - 2));
                     path = path.Substring(0, brace);
                 }
                 if (!Locate(objects, path, out object parent, out string name, out int index)) continue;
@@ -455,9 +563,14 @@ namespace Tekla.Structures.Model
                     // a line this version cannot read is left out
                 }
             }
+            (root as ModelObject)?.AfterRead();
         }
 
-        private static MemberInfo FindMember(Type type, string name) => Members(type).FirstOrDefault(m => m.Name == name);
+        private static MemberInfo FindMember(Type type, string name)
+        {
+            Members(type);
+            lock (members) return name != null && membersByName[type].TryGetValue(name, out MemberInfo m) ? m : null;
+        }
 
         // The object that holds the member a path names, creating nested objects on the way.
         private static bool Locate(Dictionary<string, object> objects, string path, out object parent, out string name, out int index)

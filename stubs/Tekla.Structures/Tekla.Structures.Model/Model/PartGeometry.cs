@@ -16,14 +16,25 @@ namespace Tekla.Structures.Model
         public string Family = "B";     // I, L, U, RO (round tube), D (round bar), M (rectangular tube), B (plate / block)
         public double Height, Width, Web, Flange;
 
-        private static readonly Regex Numbers = new Regex(@"\d+(?:[.,]\d+)?", RegexOptions.Compiled);
+        private static readonly Regex Numbers = new Regex(@"\d+(?:[.,]\d+)?(?:/\d+)?", RegexOptions.Compiled);
+
+        private static double Number(string text)
+        {
+            string[] f = text.Replace(',', '.').Split('/');
+            double v = double.Parse(f[0], CultureInfo.InvariantCulture);
+            return f.Length == 2 ? v / double.Parse(f[1], CultureInfo.InvariantCulture) : v;
+        }
 
         public static ProfileShape Parse(string profile)
         {
             string p = (profile ?? string.Empty).Trim().ToUpperInvariant();
-            var n = Numbers.Matches(p).Cast<Match>().Select(m => double.Parse(m.Value.Replace(',', '.'), CultureInfo.InvariantCulture)).ToList();
+            var n = Numbers.Matches(p).Cast<Match>().Select(m => Number(m.Value)).ToList();
             double N(int i, double fallback) => i < n.Count && n[i] > 0 ? n[i] : fallback;
             string head = new string(p.TakeWhile(char.IsLetter).ToArray());
+            // imperial sizes (W12X26, HSS8X4X1/2, L4X4X1/2): inches, the weight figure of a W shape aside
+            bool imperial = (head == "W" || head == "HSS" || head == "WT" || head == "HP" || head == "MC" || head == "S" || p.Contains("/"))
+                && p.Contains("X") && !p.Contains("*") && n.Count > 0 && n.Max() < 50;
+            if (imperial) n = n.Select(v => v * 25.4).ToList();
             var s = new ProfileShape();
             if (n.Count == 0) { s.Height = s.Width = s.Web = s.Flange = 10; return s; }
             switch (head)

@@ -129,8 +129,10 @@ namespace Tekla.Structures.Model
         public Assembly GetAssembly()
         {
             int id = ModelStore.Resolve(Identifier);
-            foreach (ModelObject o in ModelStore.Where(t => t == typeof(Assembly)))
-                if (o is Assembly a && a.Contains(id)) return a;
+            string text = id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            foreach (int candidate in ModelStore.WithLine(typeof(Assembly), l => l == "MainPartId@=" + text
+                || l.StartsWith("secondaryIds=", StringComparison.Ordinal) && l.Substring(13).Split(',').Contains(text)))
+                if (ModelStore.Get(candidate, 0) is Assembly a && a.Contains(id)) return a;
             return null;
         }
 
@@ -151,7 +153,7 @@ namespace Tekla.Structures.Model
         public ModelObjectEnumerator GetBooleans() => Related(o => o is Boolean b && b.Father?.Identifier.ID == ModelStore.Resolve(Identifier));
         public ModelObjectEnumerator GetComponents() => Related(o => o is BaseComponent c && c.Uses(ModelStore.Resolve(Identifier)));
         public ModelObjectEnumerator GetReinforcements() => Related(o => o is Reinforcement r && r.Father?.Identifier.ID == ModelStore.Resolve(Identifier));
-        public ModelObjectEnumerator GetSurfaceTreatments() => new ModelObjectEnumerator();
+        public ModelObjectEnumerator GetSurfaceTreatments() => Related(o => o is SurfaceTreatment t && t.Father?.Identifier.ID == ModelStore.Resolve(Identifier));
 
         private static ModelObjectEnumerator Related(Func<ModelObject, bool> match) => new ModelObjectEnumerator(ModelStore.All().Where(match));
 
@@ -210,6 +212,7 @@ namespace Tekla.Structures.Model
 
     public class BentPlate : Part
     {
+        public ConnectiveGeometry Geometry { get; set; } = new ConnectiveGeometry();
     }
 
     /// <summary>Something that changes the shape of the part it hangs on.</summary>
@@ -222,10 +225,31 @@ namespace Tekla.Structures.Model
     {
         public enum BooleanTypeEnum { BOOLEAN_ADD, BOOLEAN_CUT, BOOLEAN_WELDPREP }
 
-        public Part OperativePart { get; set; }
+        /// <summary>The cutting part: the boolean keeps its own copy of it.</summary>
+        [NotStored] public Part OperativePart { get; set; }
         public BooleanTypeEnum Type { get; set; } = BooleanTypeEnum.BOOLEAN_CUT;
 
-        public void SetOperativePart(Part part) => OperativePart = part;
+        [Stored] private string operativeType;
+        [Stored] private string operativeLines;
+
+        public void SetOperativePart(Part part) => OperativePart = part == null ? null : (Part)ModelStore.Copy(part);
+
+        internal override void BeforeWrite()
+        {
+            operativeType = OperativePart?.GetType().FullName;
+            operativeLines = OperativePart == null ? null : string.Join("\n", ModelStore.Write(OperativePart));
+        }
+
+        internal override void AfterRead()
+        {
+            if (operativeType == null || operativeLines == null) return;
+            var part = (Part)Activator.CreateInstance(ModelStore.FindType(operativeType), true);
+            ModelStore.Read(operativeLines.Split('\n').ToList(), part, 3);
+            OperativePart = part;
+        }
+
+        internal override void ToGlobal() { base.ToGlobal(); OperativePart?.ToGlobal(); }
+        internal override void ToLocal() { base.ToLocal(); OperativePart?.ToLocal(); }
     }
 
     public class Fitting : Boolean
@@ -236,6 +260,27 @@ namespace Tekla.Structures.Model
     public class CutPlane : Boolean
     {
         public Plane Plane { get; set; } = new Plane();
+    }
+
+    /// <summary>A finish on a face of a part: an outline on the face, a thickness and a kind.</summary>
+    public class SurfaceTreatment : ModelObject
+    {
+        public enum SurfaceTypeEnum { CONCRETE_FINISH, SPECIAL_MIX, TILE_SURFACE, STEEL_FINISH }
+        public enum SurfaceColorEnum { WHITE, RED, GREEN, BLUE, CYAN, YELLOW, MAGENTA }
+
+        public Part Father { get; set; }
+        public Contour Polygon { get; set; } = new Contour();
+        public Point StartPoint { get; set; } = new Point();
+        public Point EndPoint { get; set; } = new Point();
+        public double Thickness { get; set; }
+        public bool CutByFatherBooleans { get; set; }
+        public SurfaceTypeEnum Type { get; set; } = SurfaceTypeEnum.STEEL_FINISH;
+        public SurfaceColorEnum Color { get; set; }
+        public string Name { get; set; } = string.Empty;
+        public string Class { get; set; } = string.Empty;
+        public string TypeName { get; set; } = string.Empty;
+        public Material Material { get; set; } = new Material();
+        public Position Position { get; set; } = new Position();
     }
 
     /// <summary>A plane given by an origin and two axes.</summary>

@@ -49,7 +49,7 @@ namespace Tekla.Structures.Model
         private static object OfPart(Part part, string key)
         {
             ProfileShape shape = ProfileShape.Parse(part.Profile.ProfileString);
-            Solid solid = part.GetSolid();
+            var lazy = new Lazy<Solid>(part.GetSolid);
             switch (key)
             {
                 case "NAME": return part.Name;
@@ -64,18 +64,23 @@ namespace Tekla.Structures.Model
                 case "WIDTH": return part is ContourPlate plate ? Extents(plate).Width : shape.Width;
                 case "PROFILE.HEIGHT": return shape.Height;
                 case "PROFILE.WIDTH": return shape.Width;
-                case "VOLUME": return Volume(part);
+                case "WEB_THICKNESS": case "PROFILE.WEB_THICKNESS": return shape.Family == "I" || shape.Family == "U" || shape.Family == "L" ? shape.Web : (object)null;
+                case "FLANGE_THICKNESS": case "PROFILE.FLANGE_THICKNESS": return shape.Family == "I" || shape.Family == "U" || shape.Family == "L" ? shape.Flange : (object)null;
+                case "PLATE_THICKNESS": case "THICKNESS": case "WALL_THICKNESS":
+                    return part is ContourPlate || part is BentPlate ? PartGeometry.Thickness(part) : shape.Family == "B" ? shape.Width : shape.Family == "M" || shape.Family == "RO" ? shape.Web : (object)null;
+                case "DIAMETER": case "OUTER_DIAMETER": return shape.Family == "RO" || shape.Family == "D" ? shape.Height : (object)null;
+                case "VOLUME": case "VOLUME_NET": return Volume(part);
                 case "WEIGHT": case "WEIGHT_NET": case "WEIGHT_GROSS": case "MASS": return Volume(part) * ProfileShape.Density(part.Material.MaterialString);
                 case "WEIGHT_PER_LENGTH": return shape.Area() * ProfileShape.Density(part.Material.MaterialString) * 1000;
-                case "AREA": return Area(solid);
+                case "AREA": return Area(lazy.Value);
                 case "CROSS_SECTION_AREA": return shape.Area();
-                case "COG_X": return Centre(solid).X;
-                case "COG_Y": return Centre(solid).Y;
-                case "COG_Z": return Centre(solid).Z;
-                case "TOP_LEVEL_GLOBAL_UNFORMATTED": case "TOP_LEVEL_UNFORMATTED": return Global(solid.MaximumPoint).Z;
-                case "BOTTOM_LEVEL_GLOBAL_UNFORMATTED": case "BOTTOM_LEVEL_UNFORMATTED": return Global(solid.MinimumPoint).Z;
-                case "TOP_LEVEL": return Global(solid.MaximumPoint).Z.ToString("+0.000;-0.000", CultureInfo.InvariantCulture);
-                case "BOTTOM_LEVEL": return Global(solid.MinimumPoint).Z.ToString("+0.000;-0.000", CultureInfo.InvariantCulture);
+                case "COG_X": return Centre(lazy.Value).X;
+                case "COG_Y": return Centre(lazy.Value).Y;
+                case "COG_Z": return Centre(lazy.Value).Z;
+                case "TOP_LEVEL_GLOBAL_UNFORMATTED": case "TOP_LEVEL_UNFORMATTED": return Global(lazy.Value.MaximumPoint).Z;
+                case "BOTTOM_LEVEL_GLOBAL_UNFORMATTED": case "BOTTOM_LEVEL_UNFORMATTED": return Global(lazy.Value.MinimumPoint).Z;
+                case "TOP_LEVEL": return Global(lazy.Value.MaximumPoint).Z.ToString("+0.000;-0.000", CultureInfo.InvariantCulture);
+                case "BOTTOM_LEVEL": return Global(lazy.Value.MinimumPoint).Z.ToString("+0.000;-0.000", CultureInfo.InvariantCulture);
                 case "PART_POS": return Numbering.PartPosition(part);
                 case "PART_PREFIX": return part.PartNumber.Prefix;
                 case "ASSEMBLY_POS": return part.GetAssembly() is Assembly a ? Numbering.AssemblyPosition(a) : null;
@@ -202,31 +207,62 @@ namespace Tekla.Structures.Model
         private static Point Global(Point local) => ModelStore.CurrentPlane.TransformationMatrixToGlobal.Transform(local);
     }
 
-    /// <summary>Positions as numbering gives them: equal parts (same profile, material, name and length) share a number.</summary>
+    /// <summary>
+    /// Positions as numbering gives them: equal parts (same kind, profile, material, name, finish and length) share a
+    /// number, and equal assemblies (equal main parts, as many secondaries) too; worked out once for each state of the model.
+    /// </summary>
     internal static class Numbering
     {
+        private static int version = -1;
+        private static Dictionary<int, string> parts = new Dictionary<int, string>();
+        private static Dictionary<int, string> assemblies = new Dictionary<int, string>();
+
         private static string Key(Part p) =>
             string.Join("|", p.GetType().Name, p.Profile.ProfileString, p.Material.MaterialString, p.Name, p.Finish,
                 Math.Round(Convert.ToDouble(ReportProperties.Read(p, "LENGTH") ?? 0.0, CultureInfo.InvariantCulture), 1).ToString(CultureInfo.InvariantCulture));
 
+        private static void Refresh()
+        {
+            lock (ModelStore.Sync)
+            {
+                if (version == ModelStore.Version) return;
+                var all = ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>().ToList();
+                var keys = all.ToDictionary(p => p.Identifier.ID, Key);
+                parts = Number(all.Select(p => (p.Identifier.ID, p.PartNumber.Prefix, p.PartNumber.StartNumber, keys[p.Identifier.ID])));
+                var asms = ModelStore.Where(t => t == typeof(Assembly)).OfType<Assembly>().ToList();
+                assemblies = Number(asms.Select(a => (a.Identifier.ID, a.AssemblyNumber.Prefix, a.AssemblyNumber.StartNumber,
+                    (a.MainPartId != null && keys.TryGetValue(a.MainPartId.Identifier.ID, out string k) ? k : string.Empty) + "#" + a.GetSecondaries().Count)));
+                version = ModelStore.Version;
+            }
+        }
+
+        // within a prefix, each distinct key takes the next number in the order first met
+        private static Dictionary<int, string> Number(IEnumerable<(int Id, string Prefix, int Start, string Key)> items)
+        {
+            var result = new Dictionary<int, string>();
+            foreach (var prefix in items.GroupBy(i => i.Prefix ?? string.Empty))
+            {
+                var order = new List<string>();
+                foreach (var item in prefix.OrderBy(i => i.Id))
+                {
+                    int at = order.IndexOf(item.Key);
+                    if (at < 0) { order.Add(item.Key); at = order.Count - 1; }
+                    result[item.Id] = prefix.Key + (item.Start + at).ToString(CultureInfo.InvariantCulture);
+                }
+            }
+            return result;
+        }
+
         public static string PartPosition(Part part)
         {
-            var same = ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>()
-                .Where(p => p.PartNumber.Prefix == part.PartNumber.Prefix).ToList();
-            var keys = same.Select(Key).Distinct().ToList();
-            int at = keys.IndexOf(Key(part));
-            return part.PartNumber.Prefix + (part.PartNumber.StartNumber + Math.Max(0, at)).ToString(CultureInfo.InvariantCulture);
+            Refresh();
+            return parts.TryGetValue(ModelStore.Resolve(part.Identifier), out string pos) ? pos : part.PartNumber.Prefix;
         }
 
         public static string AssemblyPosition(Assembly assembly)
         {
-            Part main = assembly.GetMainPart() as Part;
-            if (main == null) return assembly.AssemblyNumber.Prefix;
-            string MainKey(Assembly a) => a.GetMainPart() is Part p ? Key(p) + "#" + a.GetSecondaries().Count : string.Empty;
-            var keys = ModelStore.Where(t => t == typeof(Assembly)).OfType<Assembly>()
-                .Where(a => a.AssemblyNumber.Prefix == assembly.AssemblyNumber.Prefix).Select(MainKey).Distinct().ToList();
-            int at = keys.IndexOf(MainKey(assembly));
-            return assembly.AssemblyNumber.Prefix + (assembly.AssemblyNumber.StartNumber + Math.Max(0, at)).ToString(CultureInfo.InvariantCulture);
+            Refresh();
+            return assemblies.TryGetValue(ModelStore.Resolve(assembly.Identifier), out string pos) ? pos : assembly.AssemblyNumber.Prefix;
         }
     }
 
@@ -243,6 +279,7 @@ namespace Tekla.Structures.Model
             if (t == typeof(BooleanPart)) return ModelObject.ModelObjectEnum.BOOLEANPART;
             if (t == typeof(Fitting)) return ModelObject.ModelObjectEnum.FITTING;
             if (t == typeof(CutPlane)) return ModelObject.ModelObjectEnum.CUTPLANE;
+            if (t == typeof(SurfaceTreatment)) return ModelObject.ModelObjectEnum.SURFACE_TREATMENT;
             if (t == typeof(Weld)) return ModelObject.ModelObjectEnum.WELD;
             if (t == typeof(PolygonWeld)) return ModelObject.ModelObjectEnum.POLYGON_WELD;
             if (t == typeof(Assembly)) return ModelObject.ModelObjectEnum.ASSEMBLY;
@@ -306,23 +343,19 @@ namespace Tekla.Structures.Model
         }
 
         /// <summary>
-        /// A named selection filter: a file name.SObjGrp in the model folder, one "category name value" row a line;
-        /// an object matches when every row's value equals its own. No file, no match.
+        /// A named selection filter: "standard" selects everything; any other is a file name.SObjGrp in the model's
+        /// attributes folder, one "category name value" row a line (e.g. "PART PROFILE HEA300"); an object matches
+        /// when every row's value equals its own. No file, no match.
         /// </summary>
-        public static bool MatchesNamed(string filterName, ModelObject obj)
+        public static Func<ModelObject, bool> Named(string filterName)
         {
+            if (string.Equals(filterName, "standard", StringComparison.OrdinalIgnoreCase)) return o => true;
             string folder = ModelStore.Folder;
-            if (folder == null || string.IsNullOrEmpty(filterName)) return false;
-            string file = System.IO.Path.Combine(folder, filterName + ".SObjGrp");
-            if (!System.IO.File.Exists(file)) return false;
-            foreach (string line in System.IO.File.ReadAllLines(file))
-            {
-                string[] row = line.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries);
-                if (row.Length < 3) continue;
-                object v = Value(obj, row[0], row[1]);
-                if (v == null || !string.Equals(Convert.ToString(v, CultureInfo.InvariantCulture), row[2].Trim(), StringComparison.OrdinalIgnoreCase)) return false;
-            }
-            return true;
+            string file = folder == null || string.IsNullOrEmpty(filterName) ? null : System.IO.Path.Combine(folder, "attributes", filterName + ".SObjGrp");
+            if (file == null || !System.IO.File.Exists(file)) return o => false;
+            var rows = System.IO.File.ReadAllLines(file).Select(l => l.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries)).Where(r => r.Length == 3).ToList();
+            return obj => rows.All(row => Value(obj, row[0], row[1]) is object v
+                && string.Equals(Convert.ToString(v, CultureInfo.InvariantCulture), row[2].Trim(), StringComparison.OrdinalIgnoreCase));
         }
     }
 }

@@ -166,13 +166,17 @@ namespace Tekla.Structures.Model
         {
             var solid = new Solid(part.Identifier);
             var line = PartGeometry.CenterLine(part);
-            if (part is ContourPlate plate)
+            if (part is ContourPlate || part is BentPlate)
             {
-                if (line.Count < 3) return solid;
-                Vector n = PartGeometry.Normal(line);
-                double t = PartGeometry.Thickness(plate);
-                var bottom = line.Select(p => new Point(p.X - n.X * t / 2, p.Y - n.Y * t / 2, p.Z - n.Z * t / 2)).ToList();
-                solid.Prism(bottom, n * t);
+                var legs = part is BentPlate bent
+                    ? bent.Geometry.Sections.Select(s => s.GeometryNode).OfType<PolygonNode>().Select(n => n.Contour.ContourPoints.OfType<Point>().ToList()).ToList()
+                    : new List<List<Point>> { line };
+                double t = PartGeometry.Thickness(part);
+                foreach (var leg in legs.Where(l => l.Count >= 3))
+                {
+                    Vector n = PartGeometry.Normal(leg);
+                    solid.Prism(leg.Select(p => new Point(p.X - n.X * t / 2, p.Y - n.Y * t / 2, p.Z - n.Z * t / 2)).ToList(), n * t);
+                }
                 return solid;
             }
             ProfileShape shape = ProfileShape.Parse(part.Profile.ProfileString);

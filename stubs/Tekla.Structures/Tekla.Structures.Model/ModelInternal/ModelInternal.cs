@@ -22,6 +22,9 @@ namespace Tekla.Structures.ModelInternal
     {
         private static bool previewPending;
 
+        /// <summary>Custom component creation is the host's own dialog; nothing starts here.</summary>
+        public static bool dotStartCustomComponentCreation(string name) => false;
+
         /// <summary>
         /// Numbering of this stand-in is worked out whenever a position is read (equal parts share a number),
         /// so a run only opens a preview to accept or reject.

@@ -44,9 +44,6 @@ namespace Tekla.Structures.Model.Operations
         /// <summary>Macros are the host's own scripts; this stand-in has no macro engine and refuses them.</summary>
         public static bool RunMacro(string fileName) => false;
 
-        /// <summary>Custom component creation is the host's own dialog; nothing starts here.</summary>
-        public static bool dotStartCustomComponentCreation(string name) => false;
-
         // numbering is worked out whenever a position is read, so it is never out of date
         public static bool IsNumberingUpToDate(ModelObject obj) => ModelStore.Resolve(obj?.Identifier) != 0;
         public static bool IsNumberingUpToDateAll() => true;

@@ -34,8 +34,6 @@ namespace Tekla.Structures.Model.UI
             }
             return true;
         }
-
-        public bool Select(ArrayList objects, bool showDimensions) => Select(objects);
     }
 
     /// <summary>Picks in the model view. Nobody clicks in this stand-in, so every pick is interrupted.</summary>
@@ -57,7 +55,7 @@ namespace Tekla.Structures.Model.UI
         public Color(double red, double green, double blue, double transparency) : this(red, green, blue) { Transparency = transparency; }
     }
 
-    public enum TemporaryTransparency { VISIBLE, SEMITRANSPARENT, TRANSPARENT, HIDDEN }
+    public enum TemporaryTransparency { VISIBLE, SEMIVISIBLE, SEMITRANSPARENT, TRANSPARENT, HIDDEN }
 
     /// <summary>Temporary colours and transparency of objects in the views, kept until cleared.</summary>
     public static class ModelObjectVisualization
@@ -101,12 +99,12 @@ namespace Tekla.Structures.Model.UI
                 foreach (var c in colours)
                 {
                     TemporaryTransparency t = transparency.TryGetValue(c.Key, out var own) ? own : all ?? TemporaryTransparency.VISIBLE;
-                    result[new Identifier(c.Key)] = new Color(c.Value.Red, c.Value.Green, c.Value.Blue, (int)t / 3.0);
+                    result[new Identifier(c.Key)] = new Color(c.Value.Red, c.Value.Green, c.Value.Blue, 1 - (int)t / 4.0);
                 }
             return result;
         }
 
-        /// <summary>The colour an object is shown in; its transparency as 0 (visible) to 1 (hidden).</summary>
+        /// <summary>The colour an object is shown in; its Transparency as how much of it shows: 1 visible to 0 hidden.</summary>
         public static bool GetRepresentation(ModelObject obj, ref Color color)
         {
             int id = ModelStore.Resolve(obj?.Identifier);
@@ -115,7 +113,7 @@ namespace Tekla.Structures.Model.UI
             {
                 Color c = colours.TryGetValue(id, out Color set) ? set : new Color(0.7, 0.7, 0.7);
                 TemporaryTransparency t = transparency.TryGetValue(id, out var own) ? own : all ?? TemporaryTransparency.VISIBLE;
-                color = new Color(c.Red, c.Green, c.Blue, (int)t / 3.0);
+                color = new Color(c.Red, c.Green, c.Blue, 1 - (int)t / 4.0);
             }
             return true;
         }
@@ -137,6 +135,21 @@ namespace Tekla.Structures.Model.UI
         }
     }
 
+    /// <summary>A surface of triangles over a list of points, for temporary graphics.</summary>
+    public class Mesh
+    {
+        public ArrayList Points { get; } = new ArrayList();
+        public ArrayList Triangles { get; } = new ArrayList();
+
+        public int AddPoint(Point point) { Points.Add(new Point(point)); return Points.Count - 1; }
+
+        public void AddTriangle(int a, int b, int c)
+        {
+            if (new[] { a, b, c }.Any(i => i < 0 || i >= Points.Count)) throw new ArgumentOutOfRangeException(nameof(a), "A triangle corner is not a point of the mesh.");
+            Triangles.Add(a); Triangles.Add(b); Triangles.Add(c);
+        }
+    }
+
     /// <summary>Temporary graphics: lines, meshes and texts, each with an id until removed.</summary>
     public class GraphicsDrawer
     {
@@ -154,6 +167,7 @@ namespace Tekla.Structures.Model.UI
 
         public bool DrawLineSegment(Point start, Point end, Color color) => Add(new LineSegment(start, end)) > 0;
         public int DrawPolyLine(GraphicPolyLine line) => line?.PolyLine == null || line.PolyLine.Points.Count < 2 ? 0 : Add(line);
+        public bool DrawMeshSurface(Mesh mesh, Color color) => mesh != null && mesh.Triangles.Count >= 3 && Add(mesh) > 0;
         public bool DrawText(Point location, string text, Color color) => Add(text) > 0;
 
         public bool RemoveTemporaryGraphicsObjects(IEnumerable ids)

@@ -1,5 +1,0 @@
-namespace TeklaMcpServer.Semantic
-{
-    public sealed class AttributeCatalog { }
-    public sealed class AttributeCatalogResult { }
-}
