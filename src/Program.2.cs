@@ -259,13 +259,13 @@ namespace TeklaMcpServer
         /// Builds the attribute probe context on demand from the attribute search and its
         /// evaluation pairs.
         /// </summary>
-        static Func<Services.SemanticProbe.AttributeProbeContext> AttributeProbeFactory(
+        static Func<SemanticProbe.AttributeProbeContext> AttributeProbeFactory(
             AttributeSearchService attributeSearch,
             (string, string)[] evaluation)
         {
             // The search is invoked lazily each time the context queries it, with no filter passed
             // as the third argument.
-            return () => new Services.SemanticProbe.AttributeProbeContext(
+            return () => new SemanticProbe.AttributeProbeContext(
                 attributeSearch.Catalog,
                 (query, limit) => attributeSearch.Search(query, limit, null),
                 evaluation);

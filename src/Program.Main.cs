@@ -1,22 +1,29 @@
 using System;
+using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using TeklaMcpServer.Services.ClientRegistration;
+using TeklaMcpServer.Services.Licensing;
+using TeklaMcpServer.Services.Updates;
 
 namespace TeklaMcpServer
 {
     internal partial class Program
     {
         /// <summary>
-        /// The start: a mode flag hands the arguments to the class that owns it; otherwise the MCP
-        /// server runs over stdio.
+        /// The start while the rest of the program comes into the build: the command-line modes
+        /// that are built run their class; otherwise the MCP server runs over stdio.
         /// </summary>
         static int Main(string[] args)
         {
+            if (ClientRegistrationCli.Handles(args)) return ClientRegistrationCli.Run(args);
+            if (LicenceCli.Handles(args)) return LicenceCli.Run(args);
+            if (args.Any(a => a == UpdateService.CheckFlag || a == UpdateService.InstallFlag || a == UpdateService.StatusFlag)) return UpdateService.Run(args);
             var builder = Host.CreateApplicationBuilder(args);
             // stdout carries the protocol, so every log line goes to stderr.
             builder.Logging.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace);
-            builder.Services.AddMcpServer().WithStdioServerTransport().WithToolsFromAssembly();
+            builder.Services.AddMcpServer().WithStdioServerTransport();
             builder.Build().Run();
             return 0;
         }

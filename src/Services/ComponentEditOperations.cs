@@ -848,3 +848,140 @@ namespace TeklaMcpServer.Services {
                 .ToList();
     }
 }
+
+namespace TeklaMcpServer.Services {
+    /// <summary>What a placed component carries: its inputs, a detail's place on its member, and the children it built.</summary>
+    internal static partial class CustomComponentOperations {
+        /// <summary>A component's inputs in order: each as a kind (object, objects, point, points, polygon), with the part of a single-object input.</summary>
+        public static List<(LibraryComponentInput Input, Part? Part)> ReadInputs(Component component) {
+            var inputs = new List<(LibraryComponentInput, Part?)>();
+            ComponentInput? read;
+            try { read = component.GetComponentInput(); } catch (Exception) { return inputs; }
+            if (read == null) {
+                return inputs;
+            }
+            foreach (object item in read) {
+                if (item is not InputItem input) {
+                    continue;
+                }
+                object data = input.GetData();
+                switch (input.GetInputType()) {
+                    case InputItem.InputTypeEnum.INPUT_1_OBJECT:
+                        var part = data as Part;
+                        inputs.Add((new LibraryComponentInput { Kind = "object", ObjectType = data?.GetType().Name, Profile = part?.Profile?.ProfileString }, part));
+                        break;
+                    case InputItem.InputTypeEnum.INPUT_N_OBJECTS:
+                        inputs.Add((new LibraryComponentInput { Kind = "objects", ObjectType = (data as ArrayList)?.Count.ToString(CultureInfo.InvariantCulture) + " objects" }, null));
+                        break;
+                    case InputItem.InputTypeEnum.INPUT_1_POINT:
+                        inputs.Add((new LibraryComponentInput { Kind = "point" }, null));
+                        break;
+                    case InputItem.InputTypeEnum.INPUT_2_POINTS:
+                        inputs.Add((new LibraryComponentInput { Kind = "points" }, null));
+                        break;
+                    default:
+                        inputs.Add((new LibraryComponentInput { Kind = "polygon" }, null));
+                        break;
+                }
+            }
+            return inputs;
+        }
+
+        /// <summary>Where a detail sits on its member (end, distance along, off the axis); null with a note when it cannot be read.</summary>
+        public static LibraryDetailPlacement? ReadDetailPlacement(Model model, Detail detail, out string? note) {
+            note = null;
+            ModelObject? primary = detail.GetPrimaryObject();
+            Point? point = detail.GetReferencePoint();
+            if (primary is not Part || point == null) {
+                note = "The detail's member or reference point could not be read, so its place on the member was not recorded.";
+                return null;
+            }
+            try {
+                MemberFrame frame = MemberFrameOperations.Measure(model, primary, "the detail's member");
+                return DetailPlacementMath.From(frame.StartFace, frame.Along, frame.Up, frame.Side, frame.Length,
+                    new Vec3(point.X, point.Y, point.Z), detail.DetailType.ToString());
+            } catch (ModelEditValidationException ex) {
+                note = "The detail's member could not be measured (" + ex.Message + "), so its place on the member was not recorded.";
+                return null;
+            }
+        }
+
+        /// <summary>The open model's name and folder.</summary>
+        public static (string Name, string Folder) ModelNameAndFolder(Model model) {
+            return (model.GetInfo()?.ModelName ?? string.Empty, ModelOutputOperations.GetModelPath(model));
+        }
+
+        /// <summary>Whether the folder holds the dialog file (name.inp) of a component of that name.</summary>
+        public static bool HasDialogFile(string folder, string name) {
+            try { return File.Exists(Path.Combine(folder, CustomComponentFiles.SafeFileName(name) + ".inp")); }
+            catch (ArgumentException) { return false; }
+        }
+
+        /// <summary>The point on a member where a detail saved with <paramref name="placement"/> goes; ArgumentException when the member has no such place.</summary>
+        public static PointDto DetailReferencePoint(Model model, string primaryGuid, LibraryDetailPlacement placement) {
+            ModelObject member = ModelEditOperations.Resolve(model, primaryGuid, out string? error)
+                ?? throw new ArgumentException(error ?? "the member " + primaryGuid + " was not found");
+            MemberFrame frame = MemberFrameOperations.Measure(model, member, "the detail's member");
+            if (placement.Along > frame.Length + 0.5) {
+                throw new ArgumentException(string.Format(CultureInfo.InvariantCulture,
+                    "the member is {0:0.#} mm long, shorter than the {1:0.#} mm the detail sits from its {2}", frame.Length, placement.Along, placement.End));
+            }
+            Vec3 point = DetailPlacementMath.PointOn(placement, frame.StartFace, frame.Along, frame.Up, frame.Side, frame.Length);
+            return new PointDto(point.X, point.Y, point.Z);
+        }
+
+        /// <summary>The parameters a component's dialog exposes (a custom component's own dialog file by name, a built-in one by number), with where they were read.</summary>
+        public static IReadOnlyList<ExposedParameter> ExposedParameters(Model model, string name, int number, out string source) {
+            string? root = ComponentDialogCatalog.RootFromBinPath(TeklaRuntimeDiagnostics.TeklaBinPath);
+            ComponentDialog? dialog;
+            if (number == -1) {
+                dialog = ComponentDialogCatalog.FindCustom(root, ComponentEditOperations.CustomDialogFolders(model), name, out source, true);
+            } else if (root == null || !Directory.Exists(root)) {
+                source = "the Tekla installation folder is unknown, so the component's dialog could not be read";
+                return Array.Empty<ExposedParameter>();
+            } else {
+                dialog = ComponentDialogCatalog.Find(root, number, name, out source);
+            }
+            return dialog?.Fields.Where(f => f.Attribute.Length > 0)
+                .Select(f => new ExposedParameter(f.Attribute, f.Label, f.Type ?? "string", f.Tab) { TypeWord = f.TypeWord })
+                .ToList() ?? (IReadOnlyList<ExposedParameter>)Array.Empty<ExposedParameter>();
+        }
+
+        /// <summary>The children a component built, counted by kind with the parts' profiles; null when they cannot be read.</summary>
+        public static ComponentChildrenSignature? ReadChildren(BaseComponent component) {
+            try {
+                var profiles = new List<string>();
+                var otherTypes = new List<string>();
+                int bolts = 0, welds = 0, cuts = 0, components = 0;
+                var children = ((ModelObject)component).GetChildren();
+                while (children.MoveNext()) {
+                    switch (children.Current) {
+                        case null:
+                            break;
+                        case BooleanPart or Fitting or CutPlane:
+                            cuts++;
+                            break;
+                        case Part part:
+                            profiles.Add(part.Profile?.ProfileString ?? string.Empty);
+                            break;
+                        case BoltGroup:
+                            bolts++;
+                            break;
+                        case BaseWeld:
+                            welds++;
+                            break;
+                        case BaseComponent:
+                            components++;
+                            break;
+                        default:
+                            otherTypes.Add(children.Current.GetType().Name);
+                            break;
+                    }
+                }
+                return ComponentChildrenCheck.Build(profiles, bolts, welds, cuts, components, otherTypes.Count, otherTypes);
+            } catch (Exception) {
+                return null;
+            }
+        }
+    }
+}

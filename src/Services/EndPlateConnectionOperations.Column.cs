@@ -645,7 +645,7 @@ public static partial class EndPlateConnectionOperations
                 false,
                 null);
             CreateDetailResultDto group = DetailOperations.CreateBoltGroup(
-                model, bolts, autoSelectPlates: false, fromSelection: false, templateProfile: string.Empty, logger);
+                model, bolts, dryRun: false, commit: false, commitMessage: string.Empty, logger);
             if (!group.Success || group.Guid == null)
             {
                 return $"Bolt group on beam {j.Beam.Guid} failed: {group.Message}";
@@ -795,16 +795,16 @@ public static partial class EndPlateConnectionOperations
                 size,
                 type,
                 size,
-                AutoSize: true,
-                TypeAbove: null,
-                Profile: null,
+                ShopWeld: true,
+                AroundWeld: null,
+                Position: null,
                 Along: along?.Select(p => new LocationDto(p.X, p.Y, p.Z)).ToList(),
-                FacePoint: null,
-                FacePointPreference: 5,
-                CreateOppositeSide: false),
-            createOppositeSide: false,
-            fromSelection: false,
-            templateProfile: string.Empty,
+                NearPoint: null,
+                MaxDistance: 5,
+                ListContactFaces: false),
+            dryRun: false,
+            commit: false,
+            commitMessage: string.Empty,
             logger);
         if (!weld.Success || weld.Guid == null)
         {
@@ -1253,7 +1253,7 @@ public static partial class EndPlateConnectionOperations
         List<Vec3[]>? faces;
         try
         {
-            faces = SolidFaceOutlines.Read(plate.GetSolid());
+            faces = SolidFaceOutlines.ReadLoops(plate.GetSolid())?.Faces.Select(f => f.Outer).ToList();
         }
         catch (Exception)
         {
@@ -1355,7 +1355,7 @@ public static partial class EndPlateConnectionOperations
         MemberFrame column, List<JointPlan> joints, List<PlannedPart> stiffeners,
         List<string> checks, List<string> problems, bool dryRun, bool commit) =>
         Result(column, joints, stiffeners, checks, problems,
-            ModelEditValidation.Summarize(joints.Count, 0, dryRun, commit, null), false, false,
+            ModelEditValidation.Summarize(joints.Count, 0, dryRun, commit, null, false), false, false,
             "Refused: fix every item in problems and call again; nothing was changed.");
 
     private static EndPlateConnectionResultDto Result(

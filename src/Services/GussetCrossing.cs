@@ -415,3 +415,58 @@ internal static class GussetCrossingPlanner
     private static string Invariant(params System.FormattableString[] parts)
         => string.Concat(parts.Select(p => p.ToString(CultureInfo.InvariantCulture)));
 }
+
+/// <summary>
+/// The shared gusset's plane geometry: polygon areas and the overlap of two convex outlines, in the
+/// plate's own (u, v) millimetres. Its planner (Plan), which GussetConnectionOperations calls, is not written yet.
+/// </summary>
+internal static class GussetSharedPlanner
+{
+    /// <summary>The area of a simple polygon (mm²), whichever way round its corners run.</summary>
+    public static double Area(IReadOnlyList<(double U, double V)> polygon) => System.Math.Abs(SignedArea(polygon));
+
+    /// <summary>
+    /// The part of <paramref name="subject"/> inside the convex <paramref name="clip"/> (Sutherland–Hodgman);
+    /// empty where they do not overlap.
+    /// </summary>
+    public static List<(double U, double V)> ClipConvex(IReadOnlyList<(double U, double V)> subject, IReadOnlyList<(double U, double V)> clip)
+    {
+        var output = subject.ToList();
+        if (clip.Count < 3) return new List<(double U, double V)>();
+        // Inside is left of each edge for a counter-clockwise clip, right of it for a clockwise one.
+        double turn = SignedArea(clip) >= 0 ? 1 : -1;
+        for (int i = 0; i < clip.Count && output.Count > 0; i++)
+        {
+            var a = clip[i];
+            var b = clip[(i + 1) % clip.Count];
+            double Side((double U, double V) p) => turn * ((b.U - a.U) * (p.V - a.V) - (b.V - a.V) * (p.U - a.U));
+            var input = output;
+            output = new List<(double U, double V)>();
+            for (int k = 0; k < input.Count; k++)
+            {
+                var p = input[k];
+                var q = input[(k + 1) % input.Count];
+                double sp = Side(p), sq = Side(q);
+                if (sp >= 0) output.Add(p);
+                if (sp >= 0 != sq >= 0)
+                {
+                    double t = sp / (sp - sq);
+                    output.Add((p.U + t * (q.U - p.U), p.V + t * (q.V - p.V)));
+                }
+            }
+        }
+        return output;
+    }
+
+    private static double SignedArea(IReadOnlyList<(double U, double V)> polygon)
+    {
+        double twice = 0;
+        for (int i = 0; i < polygon.Count; i++)
+        {
+            var p = polygon[i];
+            var q = polygon[(i + 1) % polygon.Count];
+            twice += p.U * q.V - q.U * p.V;
+        }
+        return twice / 2;
+    }
+}

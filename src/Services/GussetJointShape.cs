@@ -272,5 +272,8 @@ namespace TeklaMcpServer.Services
 
         /// <summary>A size in millimetres as messages print it: at most one decimal, a point for the decimal.</summary>
         public static string Format(double millimetres) => millimetres.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>A point as messages print it: its global X, Y and Z in millimetres.</summary>
+        public static string Format(Vec3 point) => Format(point.X) + ", " + Format(point.Y) + ", " + Format(point.Z);
     }
 }

@@ -75,7 +75,7 @@ public static class HollowSpliceConnectionOperations
             // Every refusal returns before anything touches the model. Summarize gets 1 planned
             // and 0 done, so a refused call reports nothing made.
             if (joint.Problems.Count > 0)
-                return Result(joint, spec, ModelEditValidation.Summarize(1, 0, dryRun, commit), false, false,
+                return Result(joint, spec, ModelEditValidation.Summarize(1, 0, dryRun, commit, null, false), false, false,
                     "Refused: fix every item in problems and call again; nothing was changed.");
 
             if (dryRun)
@@ -175,7 +175,7 @@ public static class HollowSpliceConnectionOperations
         else
         {
             var selected = new List<string>();
-            var selection = new ModelObjectSelector().GetSelectedObjects();
+            var selection = new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects();
             while (selection.MoveNext())
             {
                 var current = selection.Current;
@@ -298,23 +298,23 @@ public static class HollowSpliceConnectionOperations
         // With no plan (for example, when a refusal came before planning), no planned objects are
         // listed.
         if (m == null || m.Plates.Count == 0) return;
-        j.Objects.Add(new HollowSpliceObjectDto("fitting", "first member to its end plate"));
-        j.Objects.Add(new HollowSpliceObjectDto("fitting", "second member to its end plate"));
+        j.Objects.Add(new HollowSpliceObjectDto("fitting", "first member to its end plate", null, null));
+        j.Objects.Add(new HollowSpliceObjectDto("fitting", "second member to its end plate", null, null));
         foreach (var plate in m.Plates)
-            j.Objects.Add(new HollowSpliceObjectDto(plate.Kind == "haunch" ? "haunch" : "end plate", plate.Name));
+            j.Objects.Add(new HollowSpliceObjectDto(plate.Kind == "haunch" ? "haunch" : "end plate", plate.Name, null, null));
         foreach (var plate in m.Plates)
         {
             if (plate.Kind == "endPlate")
-                j.Objects.Add(new HollowSpliceObjectDto("weld", plate.Member + " member to its end plate"));
+                j.Objects.Add(new HollowSpliceObjectDto("weld", plate.Member + " member to its end plate", null, null));
             else
             {
-                j.Objects.Add(new HollowSpliceObjectDto("weld", plate.Member + " member to the " + plate.Name));
-                j.Objects.Add(new HollowSpliceObjectDto("weld", plate.Member + " end plate to the " + plate.Name));
+                j.Objects.Add(new HollowSpliceObjectDto("weld", plate.Member + " member to the " + plate.Name, null, null));
+                j.Objects.Add(new HollowSpliceObjectDto("weld", plate.Member + " end plate to the " + plate.Name, null, null));
             }
         }
         foreach (var group in m.BoltGroups)
             j.Objects.Add(new HollowSpliceObjectDto("bolt group",
-                $"{group.Name} ({group.Positions.Count} x M{spec.Bolts.Size.ToString("0.#", CultureInfo.InvariantCulture)})"));
+                $"{group.Name} ({group.Positions.Count} x M{spec.Bolts.Size.ToString("0.#", CultureInfo.InvariantCulture)})", null, null));
     }
 
     private static string? Apply(Model model, Joint j, HollowSpliceSpec spec, CreatedObjects created, ILogger logger)

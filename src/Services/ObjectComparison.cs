@@ -125,7 +125,7 @@ namespace TeklaMcpServer.Services
             // ignoreNumbering skips it.
             if (!ignoreNumbering && (!Operation.IsNumberingUpToDate(a) || !Operation.IsNumberingUpToDate(b)))
             {
-                return new CompareResultDto(status: "refused", message: "Numbering is not up-to-date for one or both objects. Run Tekla's numbering first, or pass ignoreNumbering=true to compare anyway (position marks may then be stale/misleading).", identical: null, diffs: null, diffCount: 0, diffsTruncated: false, truncationReason: null, readErrors: null, markNote: null, markFieldsA: null, markFieldsB: null);
+                return new CompareResultDto(Status: "refused", Message: "Numbering is not up-to-date for one or both objects. Run Tekla's numbering first, or pass ignoreNumbering=true to compare anyway (position marks may then be stale/misleading).", Identical: null, Differences: null, TotalDifferences: 0, Truncated: false, TruncatedReason: null, ReadErrors: null, NumberingNote: null, MarksA: null, MarksB: null);
             }
 
             var budget = new ItemTimeBudget(maxItems: MaxItemsPerSnapshot, maxDuration: MaxCompareDuration);
@@ -178,7 +178,7 @@ namespace TeklaMcpServer.Services
             if (diffs.Count == 0 && !budgetHitWhileSnapshotting && readErrorCount == 0)
             {
                 var (markNote, markFieldsA, markFieldsB) = MarkNote(model, a, b, onlyMarksDiffer: false, logger);
-                return new CompareResultDto(status: "ok", message: "The two objects are identical within tolerance." + (markNote == null ? string.Empty : " " + markNote), identical: true, diffs: Array.Empty<CompareDiffDto>(), diffCount: 0, diffsTruncated: false, truncationReason: null, readErrors: null, markNote: markNote, markFieldsA: markFieldsA, markFieldsB: markFieldsB);
+                return new CompareResultDto(Status: "ok", Message: "The two objects are identical within tolerance." + (markNote == null ? string.Empty : " " + markNote), Identical: true, Differences: Array.Empty<CompareDiffDto>(), TotalDifferences: 0, Truncated: false, TruncatedReason: null, ReadErrors: null, NumberingNote: markNote, MarksA: markFieldsA, MarksB: markFieldsB);
             }
 
             // The marks-only reading needs a complete, error-free list; a truncated list could
@@ -187,7 +187,7 @@ namespace TeklaMcpServer.Services
             {
                 var (markNote, markFieldsA, markFieldsB) = MarkNote(model, a, b, onlyMarksDiffer: true, logger);
                 string message = $"The two objects differ in {diffs.Count} place(s), all of them position marks." + (markNote == null ? string.Empty : " " + markNote);
-                return new CompareResultDto(status: "ok", message: message, identical: false, diffs: diffs, diffCount: diffs.Count, diffsTruncated: false, truncationReason: null, readErrors: null, markNote: markNote, markFieldsA: markFieldsA, markFieldsB: markFieldsB);
+                return new CompareResultDto(Status: "ok", Message: message, Identical: false, Differences: diffs, TotalDifferences: diffs.Count, Truncated: false, TruncatedReason: null, ReadErrors: null, NumberingNote: markNote, MarksA: markFieldsA, MarksB: markFieldsB);
             }
 
             // The "+" shows the count is a lower bound whenever anything was truncated.
@@ -221,16 +221,16 @@ namespace TeklaMcpServer.Services
                 string inconclusiveMessage = (diffs.Count == 0
                     ? "No differences found, but"
                     : $"The two objects differ in {diffs.Count}{truncatedSuffix} place(s); however") + " " + string.Join(" and ", reasons) + ". Identical is unknown.";
-                return new CompareResultDto(status: "ok", message: inconclusiveMessage, identical: inconclusiveIdentical, diffs: diffs, diffCount: diffs.Count, diffsTruncated: isTruncated, truncationReason: truncationReason, readErrors: readErrorCount > 0 ? readErrors : null, markNote: markNoteReal, markFieldsA: markFieldsAReal, markFieldsB: markFieldsBReal);
+                return new CompareResultDto(Status: "ok", Message: inconclusiveMessage, Identical: inconclusiveIdentical, Differences: diffs, TotalDifferences: diffs.Count, Truncated: isTruncated, TruncatedReason: truncationReason, ReadErrors: readErrorCount > 0 ? readErrors : null, NumberingNote: markNoteReal, MarksA: markFieldsAReal, MarksB: markFieldsBReal);
             }
 
             string differMessage = $"The two objects differ in {diffs.Count}{truncatedSuffix} place(s).";
             if (markNoteReal != null)
             {
-                return new CompareResultDto(status: "ok", message: differMessage + " " + markNoteReal, identical: false, diffs: diffs, diffCount: diffs.Count, diffsTruncated: isTruncated, truncationReason: truncationReason, readErrors: null, markNote: markNoteReal, markFieldsA: markFieldsAReal, markFieldsB: markFieldsBReal);
+                return new CompareResultDto(Status: "ok", Message: differMessage + " " + markNoteReal, Identical: false, Differences: diffs, TotalDifferences: diffs.Count, Truncated: isTruncated, TruncatedReason: truncationReason, ReadErrors: null, NumberingNote: markNoteReal, MarksA: markFieldsAReal, MarksB: markFieldsBReal);
             }
 
-            return new CompareResultDto(status: "ok", message: differMessage, identical: false, diffs: diffs, diffCount: diffs.Count, diffsTruncated: isTruncated, truncationReason: truncationReason, readErrors: readErrorCount > 0 ? readErrors : null, markNote: null, markFieldsA: null, markFieldsB: null);
+            return new CompareResultDto(Status: "ok", Message: differMessage, Identical: false, Differences: diffs, TotalDifferences: diffs.Count, Truncated: isTruncated, TruncatedReason: truncationReason, ReadErrors: readErrorCount > 0 ? readErrors : null, NumberingNote: null, MarksA: null, MarksB: null);
         }
 
         /// <summary>
@@ -251,7 +251,7 @@ namespace TeklaMcpServer.Services
             {
                 string modelFolder = NumberingOperations.ModelFolder(model, logger);
                 var (block, path, _) = NumberingLogFiles.LastBlock(modelFolder);
-                settings = NumberingSettingsView.Build(NumberingOperations.ReadRawSettings(logger), block, blockFound: true, logFile: path);
+                settings = NumberingSettingsView.Build(NumberingOperations.ReadRawSettings(logger), block, preferApi: true, logFile: path);
             }
             catch (Exception e)
             {

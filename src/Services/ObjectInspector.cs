@@ -5,7 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using Microsoft.Extensions.Logging;
 using TeklaMcpServer.Models;
-using MS = Tekla.Structures.Model;
+using TSM = Tekla.Structures.Model;
 
 namespace TeklaMcpServer.Services;
 
@@ -32,7 +32,7 @@ public static class ObjectInspector
     /// Runs entirely inside GlobalPlane.Run. Ids left out fall back to the current selection,
     /// limited to MaxObjects.
     /// </summary>
-    public static InspectObjectsResultDto Inspect(MS.Model model, InspectRequest request, ILogger logger)
+    public static InspectObjectsResultDto Inspect(TSM.Model model, InspectRequest request, ILogger logger)
     {
         return GlobalPlane.Run(model, () =>
         {
@@ -122,7 +122,7 @@ public static class ObjectInspector
         });
     }
 
-    private static InspectedObjectDto InspectOne(MS.ModelObject obj, string requestedId, InspectRequest request, InspectValueFormatter formatter)
+    private static InspectedObjectDto InspectOne(TSM.ModelObject obj, string requestedId, InspectRequest request, InspectValueFormatter formatter)
     {
         var clock = Stopwatch.StartNew();
         var type = obj.GetType();
@@ -137,7 +137,7 @@ public static class ObjectInspector
         // lists is ever non-null.
         if (request.Paths == null)
         {
-            defaultProperties = formatter.DescribeProperties(obj, depthUsed: 1);
+            defaultProperties = formatter.DescribeProperties(obj, level: 1);
         }
         else
         {
@@ -194,7 +194,7 @@ public static class ObjectInspector
     /// Type-tried: string first, then double, then int. "not available" means
     /// none of the three reads succeeded for this object.
     /// </summary>
-    private static Dictionary<string, object?> ReadReportProperty(MS.ModelObject obj, string name)
+    private static Dictionary<string, object?> ReadReportProperty(TSM.ModelObject obj, string name)
     {
         var entry = new Dictionary<string, object?> { ["name"] = name };
         string? firstError = null;
@@ -259,7 +259,7 @@ public static class ObjectInspector
     }
 
     private static List<Dictionary<string, object?>> ReadUserProperties(
-        MS.ModelObject obj, InspectValueFormatter formatter, List<string> warnings)
+        TSM.ModelObject obj, InspectValueFormatter formatter, List<string> warnings)
     {
         var list = new List<Dictionary<string, object?>>();
         try
@@ -301,7 +301,7 @@ public static class ObjectInspector
                 {
                     ["name"] = entry.Key,
                     ["type"] = type,
-                    ["value"] = formatter.FormatValue(entry.Value, depthUsed: 1),
+                    ["value"] = formatter.FormatValue(entry.Value, level: 1),
                 });
             }
         }

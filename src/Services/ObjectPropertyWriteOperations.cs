@@ -693,18 +693,20 @@ namespace TeklaMcpServer.Services
                 // The `with { }` copy lets the read-back and restore columns be filled in without
                 // touching the row that Field built. The same Field output serves unchanged paths
                 // and the dry run.
-                PropertyWriteFieldDto presented = Field(f) with { };
-                presented.ReadBack = readResult.HasValue
-                    ? PropertyValueConverter.ToJson(readResult.Value.Value, f.Resolution.Kind, TeklaPoint)
-                    : null;
-                presented.ReadBackMatches = readResult?.Matches;
-                presented.RestoredReadBack = restoreResult.HasValue
-                    ? PropertyValueConverter.ToJson(restoreResult.Value.Value, f.Resolution.Kind, TeklaPoint)
-                    : null;
-                // In a trial, a changed path with no restore result counts as not restored
-                // (false), never as unknown. A real write leaves this null.
-                presented.Restored = trial ? (bool?)(restoreResult?.Matches ?? false) : null;
-                presented.Note = notes.Any() ? string.Join(" ", notes) : null;
+                PropertyWriteFieldDto presented = Field(f) with
+                {
+                    ReadBack = readResult.HasValue
+                        ? PropertyValueConverter.ToJson(readResult.Value.Value, f.Resolution.Kind, TeklaPoint)
+                        : null,
+                    ReadBackMatches = readResult?.Matches,
+                    RestoredReadBack = restoreResult.HasValue
+                        ? PropertyValueConverter.ToJson(restoreResult.Value.Value, f.Resolution.Kind, TeklaPoint)
+                        : null,
+                    // In a trial, a changed path with no restore result counts as not restored
+                    // (false), never as unknown. A real write leaves this null.
+                    Restored = trial ? (bool?)(restoreResult?.Matches ?? false) : null,
+                    Note = notes.Any() ? string.Join(" ", notes) : null,
+                };
                 return presented;
             }
 

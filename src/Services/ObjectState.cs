@@ -292,7 +292,7 @@ namespace TeklaMcpServer.Services
                 if (collectionType == typeof(string)
                     || !typeof(IEnumerable).IsAssignableFrom(collectionType)
                     || rootProperty.GetGetMethod() == null
-                    || PropertyPathSyntax.DenyReason(new PropertyPath(rootProperty.Name)) != null)
+                    || PropertyPathSyntax.DenyReason(new[] { rootProperty.Name }) != null)
                     continue;
 
                 IList collection;

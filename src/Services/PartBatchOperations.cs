@@ -373,9 +373,9 @@ namespace TeklaMcpServer.Services
                 model,
                 dryRun: false,
                 commit: commit,
-                hasMutation: createdCount > 0,
-                commitMessage: commitMessage,
-                toolName: "create_parts",
+                anyChanged: createdCount > 0,
+                message: commitMessage,
+                operation: "create_parts",
                 logger: logger,
                 out var commitError);
 

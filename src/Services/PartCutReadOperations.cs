@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Microsoft.Extensions.Logging;
+using Tekla.Structures;
 using Tekla.Structures.Model;
 using TeklaMcpServer.Models;
 
@@ -19,7 +20,7 @@ namespace TeklaMcpServer.Services
             GlobalPlane.Run(model, () =>
             {
                 var ids = ModelEditOperations.ResolveGuidsOrSelection(model, guids?.ToList(), MaxParts, "list the cuts of",
-                    "guids", obdedorKnown: null);
+                    "guids");
                 var parts = new List<PartCutsDto>();
                 var cutCount = 0;
 

@@ -375,6 +375,58 @@ namespace TeklaMcpServer.Services
         }
 
         /// <summary>
+        /// The orient block of a part: null when none is given. A column takes its web angle; a beam or
+        /// polybeam its up direction, for an angle section also leg, face and gauge, for a channel the
+        /// toes. Any other kind refuses an orient.
+        /// </summary>
+        private static OrientSpec ValidateOrient(string type, string profile, PartItemDto item)
+        {
+            var o = item.Orient;
+            if (o == null) return null;
+            ModelEditValidation.RejectUnknownKeys(o.UnknownKeys, "orient",
+                "up, leg, face, gauge, toes, toesToward, webAlong, webAngle");
+            if (type == "column") return ValidateColumnOrient(o, item.Position);
+            if (type != "beam" && type != "polybeam")
+                throw new ModelEditValidationException($"orient is for beams, polybeams and columns; a {type} takes none.");
+            if (o.WebAlong != null || o.WebAngle != null)
+                throw new ModelEditValidationException("orient.webAlong and orient.webAngle are for a column; a beam takes orient.up.");
+            if (item.Position?.RotationOffset != null)
+                throw new ModelEditValidationException(
+                    "orient computes position.rotationOffset; leave rotationOffset out of position.");
+            double ux = 0, uy = 0, uz = 1;
+            if (o.Up is { } up)
+            {
+                ModelEditValidation.RejectUnknownKeys(up.UnknownKeys, "orient.up", "x, y, z");
+                foreach (var (value, key) in new[] { (up.X, "x"), (up.Y, "y"), (up.Z, "z") })
+                    ModelEditValidation.RequireFinite(value, $"orient.up.{key}");
+                if (Math.Abs(up.X) + Math.Abs(up.Y) + Math.Abs(up.Z) < 1e-9)
+                    throw new ModelEditValidationException("orient.up must not be the zero vector.");
+                (ux, uy, uz) = (up.X, up.Y, up.Z);
+            }
+            var angle = PartOrientation.TryParseAngle(profile);
+            bool wantsAngle = o.Leg != null || o.Face != null || o.Gauge != null;
+            if (wantsAngle && angle == null)
+                throw new ModelEditValidationException(
+                    $"orient.leg, face and gauge are for an angle section (L70*7); '{profile}' is not one.");
+            if (angle != null && item.Position?.Rotation != null)
+                throw new ModelEditValidationException(
+                    "orient sets position.rotation for an angle (leg down = BELOW, up = TOP); leave rotation out of position.");
+            string leg = o.Leg == null ? null
+                : ModelEditValidation.ParseEnum(o.Leg.Trim().ToLowerInvariant(), new[] { "up", "down" }, "up", "orient.leg");
+            string face = o.Face == null ? null
+                : ModelEditValidation.ParseEnum(o.Face.Trim().ToLowerInvariant(), new[] { "centre", "top", "bottom" }, "centre", "orient.face");
+            if (o.Gauge is double gauge)
+            {
+                ModelEditValidation.RequireFinite(gauge, "orient.gauge");
+                if (gauge <= 0 || gauge > angle!.Value.Leg)
+                    throw new ModelEditValidationException(
+                        $"orient.gauge must be over 0 and at most the leg, {angle.Value.Leg} mm (got {gauge}).");
+            }
+            var (toes, toesToward) = ValidateToes(o, profile, angle != null, item.Position);
+            return new OrientSpec(ux, uy, uz, angle, leg, face, o.Gauge, toes, toesToward, null);
+        }
+
+        /// <summary>
         /// Which way a channel's toes point: either a named direction (left, right, up, down) or a
         /// toesToward vector, never both. Only a channel section takes it, and only with position.rotation
         /// TOP (the default) or BELOW.

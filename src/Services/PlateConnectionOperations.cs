@@ -468,7 +468,7 @@ namespace TeklaMcpServer.Services
                     AnchorGuid(spec.Main), AnchorGuid(spec.Secondary),
                     spec.Type, spec.Size, spec.BothSides ? spec.Type : "WELD_TYPE_NONE", spec.BothSides ? spec.Size : 0,
                     spec.Shop),
-                    failOnWarnings: false, dryRun: false, commitMessage: string.Empty, logger: logger);
+                    dryRun: false, commit: false, commitMessage: string.Empty, logger: logger);
                 if (!result.Success || result.Guid == null)
                 {
                     return $"weld {label} failed: {result.Message}";
@@ -536,7 +536,7 @@ namespace TeklaMcpServer.Services
                 bolt.Spec.Standard, bolt.Spec.Size, dy, dx, bolt.Spec.Type, options.Tolerance, options.CutLength, options.ExtraLength, true, options.Nut1,
                 options.Nut2, options.Washer1, options.Washer2, options.Washer3, new PartPositionDto("MIDDLE", 0, "FRONT", 0, "MIDDLE", 0),
                 bolt.Axis.ToVector(), options.ThreadInMaterial);
-            var result = DetailOperations.CreateBoltGroup(model, spec, failOnWarnings: false, dryRun: false, commitMessage: string.Empty, logger: logger);
+            var result = DetailOperations.CreateBoltGroup(model, spec, dryRun: false, commit: false, commitMessage: string.Empty, logger: logger);
             if (!result.Success || result.Guid == null)
             {
                 return $"Bolt group {bolt.Spec.Name} failed: {result.Message}";

@@ -276,22 +276,22 @@ internal static class PlateDxfOperations
 
         var result = new PlateDxfFileDto(
             Mark: mark,
-            Path: path,
+            File: path,
             Quantity: quantity,
             Guid: plate.Identifier.GUID.ToString(),
-            ObjectId: plate.Identifier.ID,
+            Id: plate.Identifier.ID,
             Profile: profile,
             Material: material,
             Thickness: thickness,
-            WidthMm: Math.Round(Math.Max(sizeX, sizeY), 2),
-            HeightMm: Math.Round(Math.Min(sizeX, sizeY), 2),
+            Width: Math.Round(Math.Max(sizeX, sizeY), 2),
+            Length: Math.Round(Math.Min(sizeX, sizeY), 2),
             OutlineSource: outlineSource,
             Arcs: outlineSource == "contour" ? outline.Arcs : 0,
             Holes: holes,
             Slots: slots,
-            InnerCuts: drawing.Inner.Count,
-            ContourAreaMm2: contourArea == null ? null : Math.Round(contourArea.Value, 1),
-            AsBuiltAreaMm2: netArea == null ? null : Math.Round(netArea.Value, 1),
+            CutLoops: drawing.Inner.Count,
+            AreaExact: contourArea == null ? null : Math.Round(contourArea.Value, 1),
+            AreaSection: netArea == null ? null : Math.Round(netArea.Value, 1),
             Notes: notes.Count == 0 ? null : notes);
 
         return (result, PlateDxfWriter.Write(drawing, 5.0));

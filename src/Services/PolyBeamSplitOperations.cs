@@ -69,7 +69,7 @@ internal static class PolyBeamSplitOperations
         // Vertex-based splits are listed by source and contour point. A split that falls between
         // corners is only counted.
         var message = string.Format(CultureInfo.InvariantCulture, "Would be split into {0} piece(s) at {1} point(s){2}. {3}", pieces.Count, splits.Count, splits.Any(s => s.Vertex is not null) ? " (" + string.Join(", ", splits.Where(s => s.Vertex is not null).Select(s => s.Source + " at contour point " + s.Vertex)) + ")" : string.Empty, attached.Count == 0 ? "No weld or bolt group is attached to it." : string.Format(CultureInfo.InvariantCulture, "{0} attached weld(s) and bolt group(s) are put on the piece each lies on (see attachedByPiece){1}.", attached.Count, spanning > 0 ? string.Format(CultureInfo.InvariantCulture, "; {0} span a split point and stay where Tekla puts them", spanning) : string.Empty));
-        return new SplitMemberDto(guid, id, Outcome: "would_split", Message: message, Name: beam.Name, Profile: beam.Profile?.ProfileString, Start: path[0].ToPoint(), End: path[^1].ToPoint(), Length: Math.Round(PathSplitPlanner.Length(path), 1), Splits: Points(splits), Pieces: pieces.Select((p, i) => Piece(i, p)).ToList())
+        return new SplitMemberDto(guid, id, Outcome: "would_split", Message: message, Name: beam.Name, Profile: beam.Profile?.ProfileString, Start: path[0].ToPoint(), End: path[^1].ToPoint(), Length: Math.Round(PathSplitPlanner.Length(path), 1), SplitPoints: Points(splits), Pieces: pieces.Select((p, i) => Piece(i, p)).ToList())
         {
             // Empty collections become null so the row omits them.
             Notes = plan.Notes.Count > 0 ? plan.Notes : null,
@@ -99,7 +99,7 @@ internal static class PolyBeamSplitOperations
         var beam = ModelEditOperations.Resolve(model, guid, out var lookupFeature) as PolyBeam;
         if (beam is null)
         {
-            return new SplitMemberDto(guid, id, Outcome: "failed", Message: "The polybeam could no longer be selected: " + lookupFeature, Name: name, Profile: profile, Start: start.ToPoint(), End: end.ToPoint(), Length: Math.Round(PathSplitPlanner.Length(path), 1), Splits: splitDtos, Pieces: null)
+            return new SplitMemberDto(guid, id, Outcome: "failed", Message: "The polybeam could no longer be selected: " + lookupFeature, Name: name, Profile: profile, Start: start.ToPoint(), End: end.ToPoint(), Length: Math.Round(PathSplitPlanner.Length(path), 1), SplitPoints: splitDtos, Pieces: null)
             {
                 Notes = notes,
             };
@@ -213,7 +213,7 @@ internal static class PolyBeamSplitOperations
             message += string.Format(CultureInfo.InvariantCulture, " {0} weld(s) or bolt group(s) needed a look after the split (see reassigned).", reassigned.Count);
         }
 
-        return new SplitMemberDto(guid, id, Outcome: run.Outcome, Message: message, Name: name, Profile: profile, Start: start.ToPoint(), End: end.ToPoint(), Length: Math.Round(PathSplitPlanner.Length(path), 1), Splits: splitDtos, Pieces: pieceDtos, ByKind(attached), ByKind(pieceAttached), attachmentsCheck, geometry)
+        return new SplitMemberDto(guid, id, Outcome: run.Outcome, Message: message, Name: name, Profile: profile, Start: start.ToPoint(), End: end.ToPoint(), Length: Math.Round(PathSplitPlanner.Length(path), 1), SplitPoints: splitDtos, Pieces: pieceDtos, ByKind(attached), ByKind(pieceAttached), attachmentsCheck, geometry)
         {
             Notes = notes,
             AttachedByPiece = pieceAttached.Count > 0 ? ByPiece(pieceAttached) : null,
@@ -469,9 +469,9 @@ internal static class PolyBeamSplitOperations
 
     private static SplitPieceDto Piece(int index, List<Vec3> path, PolyBeam? read = null, Guid originalGuid = default)
     {
-        // ReusedOriginalGuid is false for an empty GUID, so an unset identifier never counts as a
+        // KeptOriginalGuid is false for an empty GUID, so an unset identifier never counts as a
         // match.
-        return new SplitPieceDto(index, path[0].ToPoint(), path[^1].ToPoint(), Math.Round(PathSplitPlanner.Length(path), 1), Identifiers: read is null ? null : GuidText(read.Identifier), Id: read?.Identifier.ID, ReusedOriginalGuid: read is not null && read.Identifier.GUID != Guid.Empty && read.Identifier.GUID == originalGuid)
+        return new SplitPieceDto(index, path[0].ToPoint(), path[^1].ToPoint(), Math.Round(PathSplitPlanner.Length(path), 1), Guid: read is null ? null : GuidText(read.Identifier), Id: read?.Identifier.ID, KeptOriginalGuid: read is not null && read.Identifier.GUID != Guid.Empty && read.Identifier.GUID == originalGuid)
         {
             Points = path.Select(p => p.ToPoint()).ToList(),
         };

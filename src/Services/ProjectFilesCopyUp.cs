@@ -202,7 +202,7 @@ public static class ProjectFilesCopyUp
                 // A fresh copy made through a JSON round trip.
                 SavedToolDefinition own = JsonSerializer.Deserialize<SavedToolDefinition>(
                     JsonSerializer.Serialize(definition, SavedToolStore.Json), SavedToolStore.Json)!;
-                SavedToolStore.Save(shared, own);
+                SavedToolStore.Save(shared, own, replace: false);
                 copied.Add(definition.Name);
             }
             catch (Exception ex) when (IsRefusal(ex))

@@ -185,7 +185,7 @@ internal static class ProjectInfoOperations
                 continue;
             }
 
-            changes.Add(new ProjectInfoChangeDto(key, before, after));
+            changes.Add(new ProjectInfoChangeDto(key, before, after, null));
             if (!dryRun)
             {
                 property.SetValue(projectInfo, after);

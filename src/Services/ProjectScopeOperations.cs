@@ -32,7 +32,7 @@ public static class ProjectScopeOperations
         // Project number and name are null when sharing is off or a key file sits beside the
         // model; ProjectFolders.Resolve receives them as they are.
         var (projectNumber, projectName) = ProjectNumberFor(model, modelFolder);
-        var folders = ProjectFolders.Resolve(settings, modelName, modelFolder, projectNumber, projectName, createAllowed: true);
+        var folders = ProjectFolders.Resolve(settings, modelName, modelFolder, projectNumber, projectName, migrate: true);
 
         // The stored connection choices are copied up into the project folder once:
         var forked = ConnectionStore.CopyUpOnce(folders);

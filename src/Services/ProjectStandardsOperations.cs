@@ -114,7 +114,7 @@ namespace TeklaMcpServer.Services
                         // saving other fields.
                         if (patch.Changes.Any(c => c.Item1 == "boltStandard"))
                         {
-                            standards.BoltStandard = BoltCatalogCheck.Require(standards.BoltStandard, what: "boltStandard");
+                            standards.BoltStandard = BoltCatalogCheck.Require(standards.BoltStandard, size: null, what: "boltStandard");
                         }
                     }
                 });
@@ -189,7 +189,7 @@ namespace TeklaMcpServer.Services
                         if (merged is null)
                         {
                             return new ProjectStandardsResultDto(
-                                action, true, modelName, location.Path, file: false, null, Array.Empty<string>(),
+                                action, true, modelName, location.Path, Exists: false, null, Array.Empty<string>(),
                                 note + "No standards set for " + scope + "; set them with action=set (e.g. standards {boltStandard, boltSize, notes}).",
                                 location.ProjectKey);
                         }
@@ -199,7 +199,7 @@ namespace TeklaMcpServer.Services
                         if (stored is null)
                         {
                             return new ProjectStandardsResultDto(
-                                action, true, modelName, location.Path, file: false, merged, Array.Empty<string>(),
+                                action, true, modelName, location.Path, Exists: false, merged, Array.Empty<string>(),
                                 note + "No project standards set for " + scope + "; the company standards apply." + sourceNote + " Apply the notes as written; the builders use boltStandard when theirs is omitted.",
                                 location.ProjectKey)
                             { FromCompany = fromCompany };
@@ -207,7 +207,7 @@ namespace TeklaMcpServer.Services
 
                         var how = owned.Length == 0 ? string.Empty : " (" + owned + ")";
                         return new ProjectStandardsResultDto(
-                            action, true, modelName, location.Path, file: true, merged, Array.Empty<string>(),
+                            action, true, modelName, location.Path, Exists: true, merged, Array.Empty<string>(),
                             note + "Project standards for " + scope + how + "." + sourceNote + " Apply the notes as written; the builders use boltStandard when theirs is omitted.",
                             location.ProjectKey)
                         { FromCompany = fromCompany.Count != 0 ? fromCompany : null };
@@ -230,7 +230,7 @@ namespace TeklaMcpServer.Services
                                 finish,
                                 selfOnly);
                             return new ProjectStandardsResultDto(
-                                action, true, modelName, location.Path, file: true, savedShared, selfOnly,
+                                action, true, modelName, location.Path, Exists: true, savedShared, selfOnly,
                                 note + $"Saved and read back from disk: project standards for {scope} ({selfOnly.Count} change(s), {ProjectStandards.Owned(savedShared)}). Everyone working on this project uses them.",
                                 location.ProjectKey);
                         }
@@ -244,7 +244,7 @@ namespace TeklaMcpServer.Services
                         // merge, so a change written in the meantime is not overwritten.
                         var saved = ProjectStandards.SaveIfUnchanged(location.Path, merged, fingerprint);
                         return new ProjectStandardsResultDto(
-                            action, true, modelName, location.Path, file: true, saved, changes,
+                            action, true, modelName, location.Path, Exists: true, saved, changes,
                             note + $"Saved and read back from disk: project standards for model {modelName} ({changes.Count} change(s)).",
                             null);
                     }
@@ -266,7 +266,7 @@ namespace TeklaMcpServer.Services
                         var company = ProjectStandards.LoadCompany();
                         var who = company is null ? string.Empty : " The company standards of " + CompanyPack.EditionWords + " still apply as defaults (they are read-only).";
                         return new ProjectStandardsResultDto(
-                            action, true, modelName, location.Path, file: false, null, Array.Empty<string>(),
+                            action, true, modelName, location.Path, Exists: false, null, Array.Empty<string>(),
                             note + (removed ? "Cleared the project standards for " + scope + "." : "There were no project standards for " + scope + "; nothing to clear.") + who,
                             location.ProjectKey);
                     }
@@ -308,7 +308,7 @@ namespace TeklaMcpServer.Services
             // no note because the caller chose it.
             if (!string.IsNullOrWhiteSpace(given))
             {
-                return new ResolvedBoltStandard(BoltCatalogCheck.Require(given!.Trim(), what: what), null);
+                return new ResolvedBoltStandard(BoltCatalogCheck.Require(given!.Trim(), size: null, what: what), null);
             }
 
             var standards = ProjectStandards.LoadWithCompany(FilePath(model, settings, out _), out var fromCompany);
@@ -320,7 +320,7 @@ namespace TeklaMcpServer.Services
                 var asked = AskedBoltStandard.Value;
                 if (asked is not null && !string.IsNullOrWhiteSpace(asked))
                 {
-                    var answer = BoltCatalogCheck.Require(asked!.Trim(), what: "The bolt standard chosen by the user (for " + what + ")");
+                    var answer = BoltCatalogCheck.Require(asked!.Trim(), size: null, what: "The bolt standard chosen by the user (for " + what + ")");
                     return new ResolvedBoltStandard(answer, what + " '" + answer + "' chosen by the user when asked (none was given and the project standards have none; set it once with obdedor_project_standards to skip the question)");
                 }
                 // designing without a bolt standard is refused, and the refusal
@@ -337,7 +337,7 @@ namespace TeklaMcpServer.Services
             // The source named in the reply and in a catalogue error follows where the value came
             // from: company defaults or project file.
             var source = fromCompany.Contains("boltStandard") ? "the company standards of " + CompanyPack.EditionWords : "the project standards";
-            var checkedValue = BoltCatalogCheck.Require(raw, what: "The boltStandard of " + source + " (used for " + what + ")");
+            var checkedValue = BoltCatalogCheck.Require(raw, size: null, what: "The boltStandard of " + source + " (used for " + what + ")");
             return new ResolvedBoltStandard(checkedValue, $"boltStandard '{checkedValue}' taken from {source}");
         }
 

@@ -10,19 +10,33 @@ using Xunit;
 
 namespace TeklaMcpServer.Tests.ServicesAC
 {
-    /// <summary>What the call filters learn from the connected client, read from a real MCP handshake over pipes.</summary>
+    /// <summary>
+    /// What the call filters learn from the connected client: a real MCP client and server over
+    /// pipes, observed from inside a tool call, where the filters observe context.Server.
+    /// </summary>
     public sealed class ClientFeaturesTests
     {
-        private static async Task<ClientFeatures> ObserveAfterHandshake(ElicitationCapability elicitation)
+        private static async Task<ClientFeatures> ObserveDuringACall(ElicitationCapability elicitation)
         {
             using var toServer = new AnonymousPipeServerStream(PipeDirection.Out);
             using var serverIn = new AnonymousPipeClientStream(PipeDirection.In, toServer.ClientSafePipeHandle);
             using var toClient = new AnonymousPipeServerStream(PipeDirection.Out);
             using var clientIn = new AnonymousPipeClientStream(PipeDirection.In, toClient.ClientSafePipeHandle);
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            var server = McpServer.Create(new StreamServerTransport(serverIn, toClient, "test"),
-                new McpServerOptions { ServerInfo = new Implementation { Name = "MibeTia", Version = "1" } });
-            var running = server.RunAsync(cts.Token);
+            var features = new ClientFeatures(true, null);
+            bool? first = null, second = null;
+            var tool = McpServerTool.Create((McpServer server) =>
+            {
+                first = features.Observe(server);
+                second = features.Observe(server);
+                return "observed";
+            }, new McpServerToolCreateOptions { Name = "observe" });
+            var host = McpServer.Create(new StreamServerTransport(serverIn, toClient, "test"), new McpServerOptions
+            {
+                ServerInfo = new Implementation { Name = "MibeTia", Version = "1" },
+                ToolCollection = new McpServerPrimitiveCollection<McpServerTool> { tool }
+            });
+            var running = host.RunAsync(cts.Token);
             var client = await McpClient.CreateAsync(new StreamClientTransport(toServer, clientIn), new McpClientOptions
             {
                 ClientInfo = new Implementation { Name = "Claude Code", Version = "2.1" },
@@ -30,9 +44,9 @@ namespace TeklaMcpServer.Tests.ServicesAC
                 Handlers = new McpClientHandlers { ElicitationHandler = (request, token) => new ValueTask<ElicitResult>(new ElicitResult { Action = "decline" }) }
             }, cancellationToken: cts.Token);
 
-            var features = new ClientFeatures(true, null);
-            Assert.True(features.Observe(server));
-            Assert.False(features.Observe(server));
+            await client.CallToolAsync("observe", cancellationToken: cts.Token);
+            Assert.True(first);
+            Assert.False(second);
             cts.Cancel();
             // Closing both pipes ends the two readers at once.
             toServer.Dispose();
@@ -44,7 +58,7 @@ namespace TeklaMcpServer.Tests.ServicesAC
         [Fact]
         public async Task AClientThatDeclaresFormElicitationIsAskedThroughIt()
         {
-            var features = await ObserveAfterHandshake(new ElicitationCapability { Form = new FormElicitationCapability() });
+            var features = await ObserveDuringACall(new ElicitationCapability { Form = new FormElicitationCapability() });
             Assert.Equal("Claude Code", features.Current.ClientName);
             Assert.True(features.CanElicit);
             Assert.False(features.CanSample);
@@ -53,7 +67,7 @@ namespace TeklaMcpServer.Tests.ServicesAC
         [Fact]
         public async Task AUrlOnlyElicitationIsLeftUnused()
         {
-            var features = await ObserveAfterHandshake(new ElicitationCapability { Url = new UrlElicitationCapability() });
+            var features = await ObserveDuringACall(new ElicitationCapability { Url = new UrlElicitationCapability() });
             Assert.True(features.Current.Elicitation);
             Assert.False(features.CanElicit);
         }

@@ -29,7 +29,7 @@ namespace Tekla.Structures.Drawing
 
     public class Drawing : DatabaseObject
     {
-        private readonly ContainerView sheet;
+        private ContainerView sheet;
 
         public Drawing()
         {
@@ -42,7 +42,24 @@ namespace Tekla.Structures.Drawing
         public string Title2 { get; set; } = string.Empty;
         public string Title3 { get; set; } = string.Empty;
         public virtual string DrawingTypeStr => "M";
-        public DrawingUpToDateStatus UpToDateStatus { get; internal set; } = DrawingUpToDateStatus.DrawingIsUpToDate;
+        /// <summary>
+        /// Read from the model: every model object shown is gone (AllPartsDeleted), some are gone
+        /// (PartsWereDeleted), or some changed since the drawing was made or last updated (PartsWereModified).
+        /// </summary>
+        public DrawingUpToDateStatus UpToDateStatus
+        {
+            get
+            {
+                var states = ModelObjectIdentifiers().Select(ModelLink.State).ToList();
+                if (states.Count > 0 && states.All(s => !s.Exists)) return DrawingUpToDateStatus.AllPartsDeleted;
+                if (states.Any(s => !s.Exists)) return DrawingUpToDateStatus.PartsWereDeleted;
+                if (states.Any(s => s.Modified > UpdatedAt)) return DrawingUpToDateStatus.PartsWereModified;
+                return DrawingUpToDateStatus.DrawingIsUpToDate;
+            }
+        }
+
+        /// <summary>When the drawing was last made from the model.</summary>
+        internal DateTime UpdatedAt;
         public bool IsIssued { get; internal set; }
         public bool IsIssuedButModified { get; internal set; }
         public bool IsFrozen { get; set; }
@@ -77,6 +94,7 @@ namespace Tekla.Structures.Drawing
             Id = new Identifier(DrawingStore.NextId()) { GUID = Guid.NewGuid() };
             Deleted = false;
             CreationDate = DateTime.Now;
+            UpdatedAt = CreationDate;
             ModificationDate = default;
             if (string.IsNullOrEmpty(Mark)) Mark = NewMark();
             if (SheetNumber <= 0)
@@ -86,6 +104,19 @@ namespace Tekla.Structures.Drawing
             CreateViews();
             DrawingStore.Add(this);
             return true;
+        }
+
+        /// <summary>Reads the drawing back from the drawing database; a copy read again from the model folder is taken over.</summary>
+        public override bool Select()
+        {
+            var stored = DrawingStore.Snapshot().FirstOrDefault(d => d.GetIdentifier().ID == Id.ID && Id.ID > 0);
+            if (stored != null && stored != this)
+            {
+                DrawingFile.CopyFields(stored, this);
+                sheet.MoveTo(this);
+                DrawingStore.Replace(stored, this);
+            }
+            return Answer(stored != null && IsStored, QueryReturnValue.NotFound);
         }
 
         internal override bool DoModify()

@@ -25,6 +25,12 @@ namespace Tekla.Structures.Drawing
                 foreach (var f in t.GetFields(Fields)) yield return f;
         }
 
+        /// <summary>Makes one object the same as another of its type, field by field.</summary>
+        internal static void CopyFields(object from, object to)
+        {
+            foreach (var f in AllFields(from.GetType())) f.SetValue(to, f.GetValue(from));
+        }
+
         private static string Escape(string s) => s.Replace("\\", "\\\\").Replace("\n", "\\n").Replace("\r", "\\r");
         private static string Unescape(string s) => s.Replace("\\r", "\r").Replace("\\n", "\n").Replace("\\\\", "\\");
 

@@ -34,10 +34,10 @@ namespace Tekla.Structures.Drawing
         public bool SetActiveDrawing(Drawing drawing, bool showDrawing)
         {
             if (drawing == null || !drawing.IsStored) return false;
-            var open = DrawingStore.ActiveDrawing();
+            if (drawing.UpToDateStatus != DrawingUpToDateStatus.DrawingIsUpToDate) throw new CannotPerformOperationDrawingNotUpToDateException();
             lock (DrawingStore.Sync)
             {
-                if (open != null && open != drawing) return false;
+                // Opening another drawing closes the open one; its uncommitted changes are dropped.
                 DrawingStore.Active = drawing;
                 return true;
             }
@@ -45,7 +45,7 @@ namespace Tekla.Structures.Drawing
 
         public bool CloseActiveDrawing() => CloseActiveDrawing(true);
 
-        /// <summary>Closes the open drawing; unsaved changes are dropped from the undo history when not saved.</summary>
+        /// <summary>Closes the open drawing, saving it, or dropping what changed since the drawings were last saved.</summary>
         public bool CloseActiveDrawing(bool save)
         {
             lock (DrawingStore.Sync)
@@ -54,7 +54,7 @@ namespace Tekla.Structures.Drawing
                 if (save) DrawingStore.Active.HasUncommittedChanges = false;
                 DrawingStore.Active = null;
             }
-            if (save) DrawingStore.Save();
+            if (save) DrawingStore.Save(); else DrawingStore.Discard();
             return true;
         }
 
@@ -93,11 +93,13 @@ namespace Tekla.Structures.Drawing
             return true;
         }
 
-        /// <summary>Brings the drawing up to date with the model: its model objects are drawn again.</summary>
+        /// <summary>Brings the drawing up to date with the model: objects whose model object is gone are removed, the rest are drawn from the model as it is.</summary>
         public bool UpdateDrawing(Drawing drawing)
         {
             if (drawing == null || !drawing.IsStored) return false;
-            drawing.UpToDateStatus = DrawingUpToDateStatus.DrawingIsUpToDate;
+            drawing.UpdatedAt = DateTime.Now;
+            foreach (var shown in drawing.GetSheet().AllDescendants().OfType<ModelObject>().ToList())
+                if (!ModelLink.State(shown.ModelIdentifier).Exists) shown.Remove();
             DrawingStore.Touch(drawing);
             DrawingStore.Save();
             return true;

@@ -51,6 +51,12 @@ namespace Tekla.Structures.Drawing
             loadedStamp = stamp;
         }
 
+        /// <summary>Drops the unsaved changes: the drawings are read again from the model folder on their next use.</summary>
+        internal static void Discard()
+        {
+            lock (Sync) loadedFrom = null;
+        }
+
         /// <summary>Writes the drawings to the model folder, as the host saves them with the model.</summary>
         internal static void Save()
         {
@@ -80,6 +86,16 @@ namespace Tekla.Structures.Drawing
                 if (Active == drawing) Active = null;
             }
             Save();
+        }
+
+        internal static void Replace(Drawing old, Drawing now)
+        {
+            lock (Sync)
+            {
+                int i = Drawings.IndexOf(old);
+                if (i >= 0) Drawings[i] = now;
+                if (Active == old) Active = now;
+            }
         }
 
         internal static List<Drawing> Snapshot() { lock (Sync) { EnsureLoaded(); return Drawings.Where(d => d.IsStored).ToList(); } }

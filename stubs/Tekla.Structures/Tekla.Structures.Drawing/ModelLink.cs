@@ -80,6 +80,37 @@ namespace Tekla.Structures.Drawing
             return found.GetReportProperty(name, ref whole) ? whole.ToString(System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
         }
 
+        /// <summary>The parts and bolt groups of the model with a point inside a box given in a coordinate system.</summary>
+        internal static List<Identifier> ObjectsIn(CoordinateSystem system, AABB box)
+        {
+            var found = new List<Identifier>();
+            var toLocal = MatrixFactory.ToCoordinateSystem(system);
+            bool Inside(Point g)
+            {
+                var p = toLocal.Transform(new Point(g));
+                return p.X >= box.MinPoint.X && p.X <= box.MaxPoint.X && p.Y >= box.MinPoint.Y && p.Y <= box.MaxPoint.Y && p.Z >= box.MinPoint.Z && p.Z <= box.MaxPoint.Z;
+            }
+            try
+            {
+                var all = new Tekla.Structures.Model.Model().GetModelObjectSelector().GetAllObjects();
+                while (all.MoveNext())
+                {
+                    var obj = all.Current;
+                    if ((obj is Tekla.Structures.Model.Part || obj is Tekla.Structures.Model.BoltGroup) && Points(obj.Identifier).Any(Inside))
+                        found.Add(obj.Identifier);
+                }
+            }
+            catch (Exception) { }
+            return found;
+        }
+
+        /// <summary>Whether the model object still exists, and when it was last changed.</summary>
+        internal static (bool Exists, DateTime? Modified) State(Identifier id)
+        {
+            var found = Find(id);
+            return (found != null, found?.ModificationTime);
+        }
+
         /// <summary>The folder of the open model, or null.</summary>
         internal static string ModelPath()
         {

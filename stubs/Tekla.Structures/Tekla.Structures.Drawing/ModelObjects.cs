@@ -21,6 +21,9 @@ namespace Tekla.Structures.Drawing
         }
 
         internal override bool DoDelete() => false;
+
+        /// <summary>Takes the object out of its view when its model object is gone.</summary>
+        internal void Remove() => base.DoDelete();
     }
 
     public class Part : ModelObject

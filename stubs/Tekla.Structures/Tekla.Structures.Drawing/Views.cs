@@ -48,9 +48,11 @@ namespace Tekla.Structures.Drawing
     /// <summary>The sheet of a drawing (or a container of views on it).</summary>
     public class ContainerView : ViewBase
     {
-        private readonly Drawing drawing;
+        private Drawing drawing;
 
         internal ContainerView(Drawing drawing) { this.drawing = drawing; }
+
+        internal void MoveTo(Drawing owner) => drawing = owner;
 
         internal override Drawing OwnerDrawing => drawing ?? OwnerView?.OwnerDrawing;
         public override bool IsSheet => drawing != null;
@@ -80,6 +82,7 @@ namespace Tekla.Structures.Drawing
         internal override bool DoDelete() => false;
     }
 
+    /// <summary>A view of model objects: those listed when it is made, or those inside its restriction box (given in the view coordinate system).</summary>
     public class View : ViewBase, IObjectAlignedBoundingBox
     {
         public enum ViewTypes
@@ -166,7 +169,10 @@ namespace Tekla.Structures.Drawing
         {
             var points = Children.Where(c => c.IsStored && !(c is ViewBase)).SelectMany(c => c.Outline()).ToList();
             if (points.Count == 0 && RestrictionBox != null)
-                points.AddRange(new[] { ToView(RestrictionBox.MinPoint), ToView(RestrictionBox.MaxPoint) });
+            {
+                var toGlobal = MatrixFactory.FromCoordinateSystem(ViewCoordinateSystem);
+                points.AddRange(new[] { RestrictionBox.MinPoint, RestrictionBox.MaxPoint }.Select(p => ToView(toGlobal.Transform(new Point(p)))));
+            }
             if (points.Count == 0) points.AddRange(new[] { new Point(-50, -50, 0), new Point(50, 50, 0) });
             return RectangleBoundingBox.Around(points);
         }
@@ -201,6 +207,8 @@ namespace Tekla.Structures.Drawing
 
         internal override void OnInserted()
         {
+            if (shownObjects.Count == 0 && RestrictionBox != null)
+                shownObjects.AddRange(ModelLink.ObjectsIn(ViewCoordinateSystem, RestrictionBox));
             foreach (var id in shownObjects)
                 ModelLink.CreateDrawingObject(this, id)?.Insert();
         }

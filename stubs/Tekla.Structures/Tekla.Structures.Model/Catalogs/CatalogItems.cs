@@ -403,7 +403,7 @@ namespace Tekla.Structures.Catalogs
         private static readonly List<ShapeItem> Shapes = new List<ShapeItem>();
 
         public string Name { get; set; } = string.Empty;
-        public object ShapeFacetedBrep { get; set; }
+        public Tekla.Structures.Model.FacetedBrep ShapeFacetedBrep { get; set; }
         public ShapeUpAxis UpAxis { get; set; } = ShapeUpAxis.PositiveZ;
 
         public bool Select()
@@ -427,13 +427,14 @@ namespace Tekla.Structures.Catalogs
             }
         }
 
-        /// <summary>Adds a shape for each file of a folder, named by the file; the stand-in keeps the file as its geometry.</summary>
+        /// <summary>Adds a shape named by each file of a folder; the stand-in cannot read the host's shape files, so their geometry stays unread.</summary>
         internal static bool Import(string folder, string pattern)
         {
             if (!Directory.Exists(folder)) return false;
             bool any = false;
-            foreach (var file in Directory.GetFiles(folder, pattern))
-                any |= new ShapeItem { Name = Path.GetFileNameWithoutExtension(file), ShapeFacetedBrep = File.ReadAllBytes(file) }.Insert();
+            lock (Shapes)
+                foreach (var name in Directory.GetFiles(folder, pattern).Select(Path.GetFileNameWithoutExtension))
+                    if (!Shapes.Any(s => s.Name == name)) { Shapes.Add(new ShapeItem { Name = name }); any = true; }
             return any;
         }
     }

@@ -11,6 +11,16 @@ using Tekla.Structures.Geometry3d;
 
 namespace Tekla.Structures.Model
 {
+    public enum PositionTypeEnum { MIDDLE_PLANE, BOX_PLANE, COLLISION_PLANE, END_END_PLANE, GUSSET_PLANE }
+
+    public enum AutoDirectionTypeEnum
+    {
+        AUTODIR_NA, AUTODIR_BASIC, AUTODIR_DIAGONAL, AUTODIR_SPLICE, AUTODIR_DETAIL, AUTODIR_GLOBAL_Z, AUTODIR_SEATING,
+        AUTODIR_PRIMARY_X, AUTODIR_FROM_ATTRIBUTE_FILE
+    }
+
+    public enum DetailTypeEnum { END, INTERMEDIATE, INTERMEDIATE_REVERSE }
+
     public abstract class BaseComponent : ModelObject
     {
         public string Name { get; set; } = string.Empty;
@@ -89,9 +99,8 @@ namespace Tekla.Structures.Model
     {
         public Vector UpVector { get; set; } = new Vector();
         public int Status { get; internal set; }
-        public int PositionType { get; set; }
-        public int AutoDirectionType { get; set; }
-        public string Code { get; set; } = string.Empty;
+        public PositionTypeEnum PositionType { get; set; }
+        public AutoDirectionTypeEnum AutoDirectionType { get; set; }
 
         [Stored] private ModelObject primary;
         [Stored] private List<ModelObject> secondaries = new List<ModelObject>();
@@ -114,11 +123,11 @@ namespace Tekla.Structures.Model
     /// <summary>A detail on one part at a reference point.</summary>
     public class Detail : BaseComponent
     {
+        public DetailTypeEnum DetailType { get; set; }
         public Vector UpVector { get; set; } = new Vector();
         public int Status { get; internal set; }
-        public int PositionType { get; set; }
-        public int AutoDirectionType { get; set; }
-        public string Code { get; set; } = string.Empty;
+        public PositionTypeEnum PositionType { get; set; }
+        public AutoDirectionTypeEnum AutoDirectionType { get; set; }
 
         [Stored] private ModelObject primary;
         [Stored] private Point referencePoint = new Point();
@@ -140,14 +149,8 @@ namespace Tekla.Structures.Model
     /// <summary>A seam along a line between a primary part and its secondaries.</summary>
     public class Seam : BaseComponent
     {
-        public Vector UpVector { get; set; } = new Vector();
-        public int Status { get; internal set; }
-
         [Stored] private ModelObject primary;
         [Stored] private List<ModelObject> secondaries = new List<ModelObject>();
-
-        public bool SetPrimaryObject(ModelObject obj) { primary = obj; return obj != null; }
-        public bool SetSecondaryObjects(ArrayList objects) { secondaries = objects.OfType<ModelObject>().ToList(); return true; }
 
         public ModelObject GetPrimaryObject() => primary == null ? null : ModelStore.Get(primary.Identifier) ?? primary;
         public ArrayList GetSecondaryObjects() => new ArrayList(secondaries.Select(s => ModelStore.Get(s.Identifier) ?? s).ToArray());

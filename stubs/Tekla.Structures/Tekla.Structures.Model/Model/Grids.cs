@@ -89,7 +89,35 @@ namespace Tekla.Structures.Model
     public class GridCylindricalSurface : ModelObject
     {
         public string Label { get; set; } = string.Empty;
-        public Arc CylinderBase { get; set; }
+        public CylinderArc CylinderBase { get; set; }
+    }
+
+    /// <summary>An arc through three points, with its circle worked out: centre, radius, plane and sweep (radians).</summary>
+    public class CylinderArc : Arc
+    {
+        public CylinderArc(Point startPoint, Point endPoint, Point pointOnArc) : base(startPoint, endPoint, pointOnArc)
+        {
+            Vector a = new Vector(pointOnArc - startPoint), b = new Vector(endPoint - startPoint);
+            Vector n = a.Cross(b);
+            double nn = n.Dot(n);
+            Normal = n.GetNormal();
+            // the circumcentre of the three points
+            Vector toCentre = (b.Cross(n) * a.Dot(a) + n.Cross(a) * b.Dot(b)) * (1.0 / (2 * nn));
+            CenterPoint = startPoint + toCentre;
+            Radius = toCentre.GetLength();
+            StartDirection = new Vector(startPoint - CenterPoint).GetNormal();
+            StartTangent = Normal.Cross(StartDirection);
+            Vector e = new Vector(endPoint - CenterPoint);
+            double angle = Math.Atan2(e.Dot(StartTangent), e.Dot(StartDirection));
+            Angle = angle < 0 ? angle + 2 * Math.PI : angle;
+        }
+
+        public Vector Normal { get; }
+        public Point CenterPoint { get; }
+        public double Radius { get; }
+        public Vector StartDirection { get; }
+        public Vector StartTangent { get; }
+        public double Angle { get; }
     }
 
     /// <summary>A radial grid: radii and angles about an origin, and levels.</summary>
@@ -130,7 +158,7 @@ namespace Tekla.Structures.Model
                 {
                     Identifier = new Identifier(Identifier.ID) { GUID = Identifier.GUID },
                     Label = i < radiusNames.Length ? radiusNames[i] : string.Empty,
-                    CylinderBase = new Arc(At(radii[i], first), At(radii[i], last), At(radii[i], (first + last) / 2))
+                    CylinderBase = new CylinderArc(At(radii[i], first), At(radii[i], last), At(radii[i], (first + last) / 2))
                 });
             }
             var levels = Grid.Positions(CoordinateZ);

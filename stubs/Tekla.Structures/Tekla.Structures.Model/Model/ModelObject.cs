@@ -59,8 +59,11 @@ namespace Tekla.Structures.Model
         internal virtual void AfterRead() { }
 
         // ---- work plane: the store keeps global coordinates, callers see the current plane ----
-        internal virtual void ToGlobal() => ModelStore.Transform(this, ModelStore.CurrentPlane.TransformationMatrixToGlobal);
-        internal virtual void ToLocal() => ModelStore.Transform(this, ModelStore.CurrentPlane.TransformationMatrixToLocal);
+        internal void ToGlobal() => TransformBy(ModelStore.CurrentPlane.TransformationMatrixToGlobal);
+        internal void ToLocal() => TransformBy(ModelStore.CurrentPlane.TransformationMatrixToLocal);
+
+        /// <summary>Moves every point and vector the object is placed by.</summary>
+        internal virtual void TransformBy(Matrix matrix) => ModelStore.Transform(this, matrix);
 
         /// <summary>The object's own coordinate system; the global one, in the current work plane, unless the kind has one.</summary>
         public virtual CoordinateSystem GetCoordinateSystem()
@@ -72,9 +75,9 @@ namespace Tekla.Structures.Model
             return new CoordinateSystem(o, new Vector(x - o), new Vector(y - o));
         }
 
-        /// <summary>The objects that hang on this one (cuts, fittings, bolts, welds ...).</summary>
+        /// <summary>The objects that hang on this one (cuts, fittings, bolts, welds ...); a part's assembly is not one.</summary>
         public virtual ModelObjectEnumerator GetChildren() =>
-            new ModelObjectEnumerator(ModelStore.IdsOwnedBy(ModelStore.Resolve(Identifier)).Select(id => ModelStore.Get(id, 0)));
+            new ModelObjectEnumerator(ModelStore.IdsOwnedBy(ModelStore.Resolve(Identifier)).Where(id => ModelStore.TypeOf(id) != typeof(Assembly)).Select(id => ModelStore.Get(id, 0)));
 
         /// <summary>The component that created the object; objects inserted through the API have none.</summary>
         public BaseComponent GetFatherComponent()

@@ -552,7 +552,7 @@ namespace Tekla.Structures.Model
                     else if (mark == '#' || mark == '!') value = Activator.CreateInstance(FindType(text), true);
                     else
                     {
-                        Type t = index >= 0 ? typeof(string) : TypeOfMember(FindMember(parent.GetType(), name));
+                        Type t = index >= 0 ? ElementType(parent) : TypeOfMember(FindMember(parent.GetType(), name));
                         value = Parse(Unescape(text), Nullable.GetUnderlyingType(t) ?? t);
                     }
                     Assign(parent, name, index, value);
@@ -565,6 +565,10 @@ namespace Tekla.Structures.Model
             }
             (root as ModelObject)?.AfterRead();
         }
+
+        // The items' type of a typed list; text for an untyped one.
+        private static Type ElementType(object list) =>
+            list.GetType().IsGenericType ? list.GetType().GetGenericArguments()[0] : typeof(string);
 
         private static MemberInfo FindMember(Type type, string name)
         {
@@ -618,14 +622,13 @@ namespace Tekla.Structures.Model
             if (index >= 0)
             {
                 var list = (IList)parent;
-                while (list.Count <= index) list.Add(null);
+                Type element = ElementType(parent);
+                while (list.Count <= index) list.Add(element.IsValueType ? Activator.CreateInstance(element) : null);
                 list[index] = value;
                 return;
             }
             MemberInfo m = FindMember(parent.GetType(), name);
             if (m == null) return;
-            if (value is IList && GetValue(m, parent) is IList existing && !existing.IsReadOnly && !existing.IsFixedSize && TypeOfMember(m).IsInstanceOfType(value))
-                existing.Clear();
             SetValue(m, parent, value);
         }
 

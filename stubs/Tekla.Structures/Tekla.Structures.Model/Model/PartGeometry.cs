@@ -27,6 +27,20 @@ namespace Tekla.Structures.Model
 
         public static ProfileShape Parse(string profile)
         {
+            // a profile of the library catalog gives its own sizes
+            if (Tekla.Structures.Catalogs.ProfileCatalog.Library((profile ?? string.Empty).Trim()) is Tekla.Structures.Catalogs.LibraryProfileItem item)
+            {
+                string code = item.ProfileItemType.ToString().Replace("PROFILE_", string.Empty);
+                var parameters = item.aProfileItemParameters.OfType<Tekla.Structures.Catalogs.ProfileItemParameter>().ToList();
+                double V(string symbol) => parameters.FirstOrDefault(x => x.Symbol == symbol)?.Value ?? 0;
+                if ((code == "I" || code == "U" || code == "L") && V("h") > 0)
+                {
+                    var shape = new ProfileShape { Family = code, Height = V("h"), Width = V("b") > 0 ? V("b") : V("h") };
+                    shape.Flange = V("t");
+                    shape.Web = code == "L" ? V("t") : V("s");
+                    return shape;
+                }
+            }
             string p = (profile ?? string.Empty).Trim().ToUpperInvariant();
             var n = Numbers.Matches(p).Cast<Match>().Select(m => Number(m.Value)).ToList();
             double N(int i, double fallback) => i < n.Count && n[i] > 0 ? n[i] : fallback;

@@ -126,6 +126,19 @@ namespace Tekla.Structures.Model
             return true;
         }
 
+        /// <summary>Deletes the part with what hangs on it; its assembly goes too, unless another part of it becomes the main part.</summary>
+        public override bool Delete()
+        {
+            if (GetAssembly() is Assembly assembly && assembly.GetMainPart()?.Identifier.ID == ModelStore.Resolve(Identifier)
+                && assembly.GetSecondaries().OfType<Part>().FirstOrDefault() is Part next)
+            {
+                assembly.SetMainPart(next);
+                assembly.Remove(this);
+                assembly.Modify();
+            }
+            return base.Delete();
+        }
+
         public Assembly GetAssembly()
         {
             int id = ModelStore.Resolve(Identifier);
@@ -248,8 +261,11 @@ namespace Tekla.Structures.Model
             OperativePart = part;
         }
 
-        internal override void ToGlobal() { base.ToGlobal(); OperativePart?.ToGlobal(); }
-        internal override void ToLocal() { base.ToLocal(); OperativePart?.ToLocal(); }
+        internal override void TransformBy(Matrix matrix)
+        {
+            base.TransformBy(matrix);
+            OperativePart?.TransformBy(matrix);
+        }
     }
 
     public class Fitting : Boolean

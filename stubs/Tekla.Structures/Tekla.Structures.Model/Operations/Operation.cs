@@ -51,31 +51,31 @@ namespace Tekla.Structures.Model.Operations
 
         // ---- moving and copying ----
 
-        public static bool MoveObject(ModelObject obj, Vector translation) =>
-            Move(obj, MatrixFactory.FromCoordinateSystem(new CoordinateSystem(new Point(translation), new Vector(1, 0, 0), new Vector(0, 1, 0))));
+        private static Matrix Shift(Vector translation) =>
+            MatrixFactory.FromCoordinateSystem(new CoordinateSystem(new Point(translation), new Vector(1, 0, 0), new Vector(0, 1, 0)));
 
-        public static bool MoveObject(ModelObject obj, CoordinateSystem from, CoordinateSystem to) =>
-            Move(obj, MatrixFactory.FromCoordinateSystem(to) * MatrixFactory.ToCoordinateSystem(from));
+        private static Matrix Between(CoordinateSystem from, CoordinateSystem to) =>
+            MatrixFactory.FromCoordinateSystem(to) * MatrixFactory.ToCoordinateSystem(from);
+
+        public static bool MoveObject(ModelObject obj, Vector translation) => Move(obj, Shift(translation));
+        public static bool MoveObject(ModelObject obj, CoordinateSystem from, CoordinateSystem to) => Move(obj, Between(from, to));
 
         private static bool Move(ModelObject obj, Matrix matrix)
         {
             ModelObject stored = ModelStore.Get(obj?.Identifier);
             if (stored == null) return false;
-            ModelStore.Transform(stored, matrix);
+            stored.TransformBy(matrix);
             return stored.Modify();
         }
 
-        public static ModelObject CopyObject(ModelObject obj, Vector translation) =>
-            Copy(obj, MatrixFactory.FromCoordinateSystem(new CoordinateSystem(new Point(translation), new Vector(1, 0, 0), new Vector(0, 1, 0))));
-
-        public static ModelObject CopyObject(ModelObject obj, CoordinateSystem from, CoordinateSystem to) =>
-            Copy(obj, MatrixFactory.FromCoordinateSystem(to) * MatrixFactory.ToCoordinateSystem(from));
+        public static ModelObject CopyObject(ModelObject obj, Vector translation) => Copy(obj, Shift(translation));
+        public static ModelObject CopyObject(ModelObject obj, CoordinateSystem from, CoordinateSystem to) => Copy(obj, Between(from, to));
 
         private static ModelObject Copy(ModelObject obj, Matrix matrix)
         {
             ModelObject copy = ModelStore.Get(obj?.Identifier);
             if (copy == null) return null;
-            ModelStore.Transform(copy, matrix);
+            copy.TransformBy(matrix);
             copy.Identifier = new Identifier();
             return copy.Insert() ? copy : null;
         }

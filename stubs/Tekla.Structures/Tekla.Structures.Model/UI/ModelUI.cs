@@ -203,7 +203,7 @@ namespace Tekla.Structures.Model.UI
         public CoordinateSystem DisplayCoordinateSystem { get; set; } = new CoordinateSystem();
         public double ViewDepthUp { get; set; } = 1e6;
         public double ViewDepthDown { get; set; } = 1e6;
-        public AABB WorkArea { get; set; } = new AABB(new Point(-1e5, -1e5, -1e5), new Point(1e5, 1e5, 1e5));
+        public AABB WorkArea { get; set; } = new AABB(new Point(-1e9, -1e9, -1e9), new Point(1e9, 1e9, 1e9));
         public string ViewFilter { get; set; } = string.Empty;
         public ViewProjectionType ViewProjection { get; set; }
         public ViewRenderingType ViewRendering { get; set; }
@@ -237,8 +237,8 @@ namespace Tekla.Structures.Model.UI
             new Model().GetModelObjectSelector().GetObjectsByBoundingBox(WorkArea.MinPoint, WorkArea.MaxPoint);
 
         /// <summary>
-        /// Draws the edges of the parts, seen along the view's z axis, into a PNG file: the stand-in's picture
-        /// of the view. The picture is Width pixels wide (800 when not given).
+        /// Draws the edges of the parts in the work area, seen along the view's z axis, into a PNG file: the
+        /// stand-in's picture of the view. The picture is Width pixels wide (800 when not given).
         /// </summary>
         public bool CreateSnapshot(string fileName, SnapshotSettings settings, bool overwrite)
         {
@@ -246,9 +246,13 @@ namespace Tekla.Structures.Model.UI
             settings ??= new SnapshotSettings();
             Matrix toView = MatrixFactory.ToCoordinateSystem(ViewCoordinateSystem);
             var edges = new List<(Point A, Point B)>();
+            Point lo = WorkArea.MinPoint, hi = WorkArea.MaxPoint;
             foreach (Part part in ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>())
             {
-                var faces = part.GetSolid().GetFaceEnumerator();
+                Solid solid = part.GetSolid();
+                Point a = solid.MinimumPoint, b = solid.MaximumPoint;
+                if (a.X > hi.X || b.X < lo.X || a.Y > hi.Y || b.Y < lo.Y || a.Z > hi.Z || b.Z < lo.Z) continue;
+                var faces = solid.GetFaceEnumerator();
                 while (faces.MoveNext())
                 {
                     var loops = faces.Current.GetLoopEnumerator();
