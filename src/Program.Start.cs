@@ -1,12 +1,271 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using ModelContextProtocol.Protocol;
+using ModelContextProtocol.Server;
+using TeklaMcpServer.Config;
+using TeklaMcpServer.Learn;
+using TeklaMcpServer.Logging;
+using TeklaMcpServer.Memory;
+using TeklaMcpServer.Monitor;
+using TeklaMcpServer.Resources;
+using TeklaMcpServer.Prompts;
+using TeklaMcpServer.Semantic;
+using TeklaMcpServer.Services;
+using TeklaMcpServer.Services.ClientRegistration;
+using TeklaMcpServer.Services.ConnectionPlugins;
+using TeklaMcpServer.Services.Licensing;
+using TeklaMcpServer.Services.OfficeCatalog;
+using TeklaMcpServer.Services.Sharing;
+using TeklaMcpServer.Services.Updates;
+using TeklaMcpServer.Tools;
 
 namespace TeklaMcpServer
 {
     internal partial class Program
     {
+        /// <summary>
+        /// The start: reads the configuration, finds the CAD host's bin folder and resolves its
+        /// assemblies from there; a mode flag hands the arguments to the class that owns it,
+        /// otherwise the MCP server runs over stdio.
+        /// </summary>
+        static int Main(string[] args)
+        {
+            var state = new cc();
+            string configPath = TeklaMcpServerConfig.ResolveConfigFilePath();
+            var config = TeklaMcpServerConfig.Load(configPath, out string configError);
+            var bin = TeklaInstallLocator.Resolve(EnvVars.Get("TEKLA_MCP_TEKLA_BIN_PATH"), config.TeklaBinPath);
+            state.teklaBinPath = bin.Path;
+            AppDomain.CurrentDomain.AssemblyResolve += state.vso;
+            state.logLevel = Enum.TryParse(config.Logging.Level, true, out LogLevel level) ? level : LogLevel.Debug;
+            return RunMode(args, state, config, configPath) ?? RunServer(args, state, config, configPath, configError, bin);
+        }
+
+        private static bool Has(string[] args, string flag) => args.Any(a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase));
+
+        private static string Starting(string[] args, string flag) => args.FirstOrDefault(a => a.StartsWith(flag, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>Runs the mode a flag names, or null when the arguments name none.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int? RunMode(string[] args, cc state, TeklaMcpServerConfig config, string configPath)
+        {
+            string logFile = config.ResolveLogFilePath(EnvVars.Get("TEKLA_MCP_LOG_FILE_PATH"));
+            if (MonitorApp.ShouldRun(args)) return MonitorApp.Run(logFile, configPath, args, config.Logging.Enabled);
+            if (Has(args, LicenceWindowOpener.WindowFlag)) return LicenceWindow.RunProcess();
+            if (Has(args, TermsAcceptance.WindowFlag)) return TermsWindow.RunProcess();
+            if (Has(args, UpdatesWindow.WindowFlag)) return UpdatesWindow.RunProcess(configPath);
+            if (ClientRegistrationCli.Handles(args)) return ClientRegistrationCli.Run(args);
+            if (LicenceCli.Handles(args)) return LicenceCli.Run(args);
+            if (Has(args, UpdateService.CheckFlag) || Has(args, UpdateService.InstallFlag) || Has(args, UpdateService.StatusFlag)) return UpdateService.Run(args);
+            if (Starting(args, ScriptHost.Flag) is { } script) return ScriptHost.Run(script);
+            if (Starting(args, ConnectionPreviewHost.Flag) is { } preview) return ConnectionPreviewHost.Run(preview, state.teklaBinPath);
+            if (Starting(args, InstanceProbe.ListFlag) is { } listing) return InstanceProbe.RunListing(listing, state.teklaBinPath);
+            if (Starting(args, InstanceProbe.ChildFlag) is { } child)
+            {
+                string value = child.Substring(InstanceProbe.ChildFlag.Length).Trim('"');
+                int colon = value.LastIndexOf(':');
+                return InstanceProbeChild.Run(value.Substring(0, colon), value.Substring(colon + 1));
+            }
+            var probes = new ca();
+            if (args.Any(probes.vsh)) return ParallelCallsProbe.Run(args.First(probes.vsi));
+
+            bool withModel = DesignLearnCli.ShouldRun(args) || DrawingLearnCli.ShouldRun(args)
+                || args.Any(a => a.StartsWith("--probe-", StringComparison.OrdinalIgnoreCase) || a.StartsWith(WorkPlaneSetter.Flag, StringComparison.OrdinalIgnoreCase));
+            if (!withModel)
+            {
+                return null;
+            }
+            var services = new ServiceCollection();
+            services.AddLogging(b => b.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace).AddFilter(state.vsp));
+            AddServices(services, state, config, configPath);
+            using (var provider = services.BuildServiceProvider())
+            {
+                var logger = provider.GetRequiredService<ILoggerFactory>().CreateLogger("Program");
+                var model = provider.GetRequiredService<TeklaModelService>();
+                var drawings = provider.GetRequiredService<TeklaDrawingService>();
+                var udas = provider.GetRequiredService<UdaCatalog>();
+                if (DesignLearnCli.ShouldRun(args)) return DesignLearnCli.Run(args, provider.GetRequiredService<LearnSettings>(), model, logger);
+                if (DrawingLearnCli.ShouldRun(args)) return DrawingLearnCli.Run(args, provider, logger);
+                if (Starting(args, WorkPlaneSetter.Flag) is { } plane) return WorkPlaneSetter.Run(model, plane);
+                if (args.Any(probes.vqy)) return SolidGeometryProbe.Run(model, args.First(probes.vqz));
+                if (args.Any(probes.vra)) return AnalysisProbe.Run(model, args.First(probes.vrb));
+                if (args.Any(probes.vrc)) return LotsProbe.Run(model, args.First(probes.vrd));
+                if (args.Any(probes.vre)) return PartHandlesProbe.Run(model, args.First(probes.vrf));
+                if (args.Any(probes.vrg)) return CustomComponentProbe.Run(model, args.First(probes.vrh));
+                if (args.Any(probes.vri)) return UdaProbe.RunCatalog(model, udas, args.First(probes.vrj));
+                if (args.Any(probes.vrk)) return UdaProbe.RunWrite(model, udas, args.First(probes.vrl));
+                if (args.Any(probes.vrm)) return DrawingProbe.RunUdas(model, drawings, udas, args.First(probes.vrn));
+                if (args.Any(probes.vro)) return DrawingProbe.RunSelection(drawings);
+                if (args.Any(probes.vrp)) return DrawingProbe.RunContentEdit(drawings);
+                if (args.Any(probes.vrq)) return DrawingProbe.RunGeometry(drawings);
+                if (args.Any(probes.vrr)) return DrawingProbe.RunMarkEdit(drawings);
+                if (args.Any(probes.vrs)) return DrawingProbe.RunMarkMove(drawings);
+                if (args.Any(probes.vrt)) return DrawingFoundationProbe.RunCoordinates(model, drawings, args.First(probes.vru));
+                if (args.Any(probes.vrv)) return DrawingFoundationProbe.RunCommit(drawings);
+                if (args.Any(probes.vrw)) return DrawingCreateProbe.Run(model, drawings, args.First(probes.vrx));
+                if (args.Any(probes.vry)) return GaDrawingProbe.Run(model, drawings, args.First(probes.vrz));
+                if (args.Any(probes.vsa)) return PointPickProbe.Run(model, drawings);
+                if (args.Any(probes.vsd)) return TemporaryGraphicsProbe.Run(model, args.First(probes.vse));
+                if (args.Any(probes.vsf)) return ViewSnapshotProbe.Run(model, args.First(probes.vsg));
+                if (args.Any(probes.vsj)) return DrawingImageProbe.Run(drawings, args.First(probes.vsk));
+                if (Starting(args, WeldProbe.Flag) is { } weld) return WeldProbe.Run(model, weld);
+                if (Starting(args, SemanticProbe.AttributeFlag) is { } attributes)
+                {
+                    var search = provider.GetRequiredService<AttributeSearchService>();
+                    return SemanticProbe.RunAttributes(state.teklaBinPath, AttributeProbeFactory(search, Array.Empty<(string, string)>()),
+                        attributes.Length > SemanticProbe.AttributeFlag.Length + 1 ? attributes.Substring(SemanticProbe.AttributeFlag.Length + 1) : null);
+                }
+                if (Has(args, SemanticProbe.Flag))
+                {
+                    state.host = null;
+                    return SemanticProbe.Run(true, state.teklaBinPath != null, provider.GetRequiredService<SemanticConfigSnapshot>(),
+                        () => "Tekla assemblies loaded and answered: " + model.GetModelInfo());
+                }
+            }
+            return null;
+        }
+
+        /// <summary>The services that the tools, resources, prompts and modes take in their constructors.</summary>
+        private static void AddServices(IServiceCollection services, cc state, TeklaMcpServerConfig config, string configPath)
+        {
+            string projects = config.ResolveProjectsFolder();
+            services.AddSingleton(config);
+            services.AddSingleton<TeklaGate>();
+            services.AddSingleton<TeklaModelService>();
+            services.AddSingleton<TeklaDrawingService>();
+            services.AddSingleton<ToolGroupRegistry>();
+            services.AddSingleton<UserQuestions>();
+            services.AddSingleton(state.clientFeatures ??= new ClientFeatures(config.Output.Images, EnvVars.Get(ClientFeatures.ImagesVariable)));
+            services.AddSingleton(new SketchStore());
+            services.AddSingleton(new ConnectionLibrarySettings(config.Connections.Location, projects));
+            services.AddSingleton(LearnSettings.From(config.Learn.Enabled, config.Learn.MaxParts, config.Learn.TimeBudgetSeconds, configPath));
+            services.AddSingleton(new ScriptSettings(config.Scripts.Enabled, config.Scripts.AllowWrites, Path.Combine(ServerPaths.Home, "scripts"), configPath));
+            services.AddSingleton(new ViewAutoFitSettings(!string.Equals(config.Views.AutoFitWorkArea, "off", StringComparison.OrdinalIgnoreCase), config.Views.AutoFitMargin));
+            services.AddSingleton<ViewAutoFit>();
+            services.AddSingleton(new HistorySettings(true));
+            services.AddSingleton(OfficeCatalogSettings.Resolve(config.OfficeCatalog, state.teklaBinPath, configPath, EnvVars.Get));
+            services.AddSingleton(ConnectionPluginSettings.Resolve(config.ConnectionPlugins, state.teklaBinPath, configPath, EnvVars.Get));
+            services.AddSingleton<OfficeCatalogAutoEnsure>();
+            services.AddSingleton<SharedLibrarySources>();
+            services.AddSingleton(new SemanticConfigSnapshot(
+                Path.Combine(ServerPaths.InstallFolder, "models", "model.onnx"),
+                Path.Combine(ServerPaths.InstallFolder, "models", "vocab.txt"),
+                Array.Empty<string>()));
+            services.AddSingleton<TextEmbedder>();
+            services.AddSingleton<AttributeCatalog>();
+            services.AddSingleton<AttributeSearchService>();
+            services.AddSingleton<ToolSearchService>();
+            services.AddSingleton<ComponentTypeSearchService>();
+            services.AddSingleton<UdaCatalog>();
+            services.AddSingleton<Warmup>();
+            services.AddSingleton(state.vsq);
+            services.AddSingleton<SavedToolService>();
+            services.AddSingleton<SavedToolRegistry>();
+            var problems = new List<string>();
+            services.AddSingleton(PostWriteSettings.From(null, null, null, null, null, EnvVars.Get, problems));
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int RunServer(string[] args, cc state, TeklaMcpServerConfig config, string configPath, string configError, TeklaInstallLocator.Result bin)
+        {
+            var builder = Host.CreateApplicationBuilder(args);
+            builder.Logging.ClearProviders();
+            // stdout carries the protocol, so every log line goes to stderr and the file log.
+            builder.Logging.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace);
+            builder.Logging.AddFilter(state.vsp);
+            FileLoggerProvider fileLog = null;
+            if (config.Logging.Enabled)
+            {
+                string logFile = config.ResolveLogFilePath(EnvVars.Get("TEKLA_MCP_LOG_FILE_PATH"));
+                FileLoggerProvider.NoteFile = logFile;
+                fileLog = new FileLoggerProvider(logFile, (long)(config.Logging.MaxFileSizeMb * 1048576), state.logLevel, config.Logging.RetainDays);
+                builder.Logging.AddProvider(fileLog);
+            }
+            state.errorLogWriter = config.Logging.ErrorLog ? new ErrorLogWriter(fileLog) : null;
+            if (config.Logging.DebugMode)
+            {
+                DebugRecorder.DeleteOld(ServerPaths.Debug);
+                state.debugRecorder = new DebugRecorder(ServerPaths.Debug);
+            }
+            state.memorySettings = MemorySettings.From(config.Memory, EnvVars.Get("TEKLA_MCP_MEMORY"), EnvVars.Get("TEKLA_MCP_MEMORY_LESSONS"), out string memoryWarning);
+            ParallelCalls.Configure(config.Calls.Parallel, EnvVars.Get(ParallelCalls.EnvironmentVariable), out string parallelProblem);
+            ModelChangeWatcher.Configure(config.Calls.WatchModelChanges, EnvVars.Get(ModelChangeWatcher.EnvironmentVariable), out string watchProblem);
+            JointLimits.Configure(config);
+            SharingSettings.Follow(configPath);
+            LicenceWindowOpener.EnableForServer();
+            state.instanceStatus = new InstanceStatus(ServerPaths.Instances, new InstanceStatusDto
+            {
+                Pid = Process.GetCurrentProcess().Id,
+                ProcessStartUtc = Process.GetCurrentProcess().StartTime.ToUniversalTime(),
+                HeartbeatUtc = DateTime.UtcNow,
+                Version = BuildInfo.Stamp,
+                ExePath = ProgramNames.CurrentExePath,
+                Home = ServerPaths.Home,
+                ConfigFile = configPath,
+                LogFile = FileLoggerProvider.NoteFile,
+                ErrorLog = ServerPaths.ErrorLogFile,
+                RelayPid = InstanceGuard.RelayPid,
+                TeklaBinPath = state.teklaBinPath,
+            }, TeklaChannelDiscovery.ChannelExists);
+
+            AddServices(builder.Services, state, config, configPath);
+            builder.Services.AddSingleton(state.instanceStatus);
+            var journal = new ActivityJournal(ServerPaths.Activity, ClientFeatures.ParseSwitch(EnvVars.Get(ActivityJournal.EnabledVariable)) ?? config.Activity.Enabled, state.instanceStatus);
+            journal.DeleteOld(config.Activity.KeepDays);
+            builder.Services.AddSingleton(journal);
+
+            var mcp = builder.Services.AddMcpServer(o => o.ServerInfo = new Implementation { Name = ProgramNames.ProcessName, Version = BuildInfo.Stamp })
+                .WithStdioServerTransport()
+                .WithRequestFilters(state.vsr)
+                .WithRequestFilters(f => f.AddListToolsFilter(next => new cg { next = next }.vte));
+            foreach (var register in ToolGroups.All().Registrations)
+            {
+                register(mcp);
+            }
+            foreach (var type in typeof(Program).Assembly.GetTypes())
+            {
+                if (type.IsDefined(typeof(McpServerResourceTypeAttribute), false)) mcp.WithResources(type);
+                if (type.IsDefined(typeof(McpServerPromptTypeAttribute), false)) mcp.WithPrompts(type);
+            }
+
+            state.host = builder.Build();
+            state.startupLogger = state.host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Program");
+            foreach (string problem in new[] { configError, memoryWarning, parallelProblem, watchProblem }.Concat(bin.Notes))
+            {
+                if (problem != null) state.startupLogger.LogWarning("{Problem}", problem);
+            }
+            state.startupLogger.LogInformation("{Licence}", Licence.StartupLine());
+            state.startupLogger.LogInformation("CAD host bin folder: {Bin} ({Source}).", state.teklaBinPath ?? "(none)", bin.Source);
+            AppDomain.CurrentDomain.UnhandledException += state.vst;
+            TaskScheduler.UnobservedTaskException += state.vsu;
+            AppDomain.CurrentDomain.ProcessExit += state.vsy;
+
+            var tools = state.host.Services.GetRequiredService<IOptions<McpServerOptions>>().Value.ToolCollection;
+            FeatureGates.Initialize(tools);
+            var registry = state.host.Services.GetRequiredService<ToolGroupRegistry>();
+            registry.ConfigurePersistence(TimeSpan.FromHours(config.Tools.RestoreMaxAgeHours));
+            var selection = ToolGroups.Resolve(config.Tools.Groups, EnvVars.Get(ToolGroups.EnvironmentVariable), config.Tools.Dynamic);
+            registry.Initialize(tools, ToolGroups.ToolNameToGroup(), selection.EnabledGroups, config.Tools.Dynamic, ToolGroups.ToolNameToExtraGroups());
+            state.clientFeatures.Changed += state.vsw;
+            state.instanceStatus.Start();
+            LicenceRefresher.StartInBackground();
+            state.parentWatch = ParentProcessWatch.Start(m => state.startupLogger.LogWarning("{Watch}", m));
+            if (state.parentWatch.Watching) state.parentWatch.OnGone(state.vsz);
+            else state.startupLogger.LogInformation("{Watch}", state.parentWatch.Note);
+            MonitorStartup.Start(config.Monitor.OpenOnServerStart, true, state.startupLogger);
+            state.host.Run();
+            return 0;
+        }
+
         /// <summary>
         /// Clients of the hosted assistants run models with a large context, so the small-context
         /// advice is not given to them.

@@ -243,13 +243,13 @@ namespace TeklaMcpServer.Learn
             return sorted[low] + (sorted[high] - sorted[low]) * (position - low);
         }
 
-        public static List<ValueCount> Counts(IEnumerable<string> values, int max = 20, bool skipEmpty = true)
+        public static List<ValueCount> Counts(IEnumerable<string> values, int max = 20, bool ignoreBlank = true)
         {
             var counts = new Dictionary<string, int>(StringComparer.Ordinal);
             foreach (var raw in values)
             {
                 var key = (raw ?? string.Empty).Trim();
-                if (skipEmpty && key.Length == 0)
+                if (ignoreBlank && key.Length == 0)
                     continue;
                 int current;
                 counts[key] = counts.TryGetValue(key, out current) ? current + 1 : 1;

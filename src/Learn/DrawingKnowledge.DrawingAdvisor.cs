@@ -353,7 +353,7 @@ namespace TeklaMcpServer.Learn
         {
             // Only printed plans with both ends of their depth range known are usable. Without any
             // such plan, the level check says nothing.
-            var plans = printed.Where(p => p.Scope == "Plan" && p.FromZ != null && p.ToZ != null).ToList();
+            var plans = printed.Where(p => p.Facing == "plan" && p.FromZ != null && p.ToZ != null).ToList();
             if (plans.Count == 0) return;
             foreach (double level in LevelsInName(drawing.Name))
                 if (!plans.Any(p => level >= p.FromZ - LevelToleranceMm && level <= p.ToZ + LevelToleranceMm))

@@ -96,7 +96,7 @@ namespace TeklaMcpServer.Learn
     /// <summary>The object a drawing is of: its part (or the main part of its assembly).</summary>
     public sealed class DrawingMainPart
     {
-        public int ModelId { get; set; }
+        public int? ModelId { get; set; }
         public string Name { get; set; }
         public string Assembly { get; set; }
         /// <summary>The parts of the assembly, for an assembly drawing.</summary>

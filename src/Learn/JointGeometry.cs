@@ -13,6 +13,8 @@ namespace TeklaMcpServer.Learn
 
         public static double[] A(Vec3 v) => new[] { v.X, v.Y, v.Z };
 
+        public static double Dot(this Vec3 v, double[] a) => v.Dot(V(a));
+
         /// <summary>Rounds to the nearest 5 mm: 412 gives 410.</summary>
         public static double Round5(double v) => Math.Round(v / 5.0, MidpointRounding.AwayFromZero) * 5.0;
 

@@ -329,7 +329,7 @@ namespace TeklaMcpServer.Learn
                         args["typeBelow"] = "fillet";
                     }
 
-                    steps.Add(new BuildDraftDto("obdedor_create_weld", args, "Step " + (steps.Count + 1) + ": weld " + pair[0] + " to " + pair[1] + " (" + w.Type + ")."));
+                    steps.Add(new BuildDraftDto("obdedor_create_weld", args, "Step " + (steps.Count + 1) + ": weld " + pair[0] + " to " + pair[1] + " (" + w.Type + ").", Array.Empty<string>()));
                 }
 
                 // a stay end made by another joint in the reference is left to that joint's own draft

@@ -175,7 +175,7 @@ namespace TeklaMcpServer.Learn
                 : "level " + nearest.Label.Trim() + " (z " + height + ")";
         }
 
-        public void Find(string kind, string sentence, IEnumerable<int> ids, int count)
+        public void Find(string kind, string sentence, IEnumerable<int> ids, int count = 1)
         {
             int prior;
             // Every call is counted, even past the cap, so FindingCounts holds the true total for

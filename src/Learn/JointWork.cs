@@ -43,7 +43,8 @@ namespace TeklaMcpServer.Learn
         public bool Has(int id) => MemberIds.Contains(id);
     }
 
-    /// <summary>A stay (a brace or strut) of a joint: its id, the joint, the main member its one end
-    /// bears on (From) and the member its other end reaches (To), with both end points.</summary>
-    internal sealed record StayLink(int Id, JointWork Main, string FromEnd, int FromMember, string ToEnd, int ToMember, Vec3 From, Vec3 To);
+    /// <summary>A stay (a brace or strut) of a joint: its id, the joint, which member its one end
+    /// bears on (From: "primary" or "secondary") and which its other end reaches (To), with the
+    /// ids of those members and both end points.</summary>
+    internal sealed record StayLink(int Id, JointWork Main, string From, int FromMember, string To, int ToMember, Vec3 FromEnd, Vec3 ToEnd);
 }

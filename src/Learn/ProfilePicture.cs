@@ -1,4 +1,3 @@
-using TeklaMcpServer.Learn.Inputs;
 using TeklaMcpServer.Services.Sketch;
 
 namespace TeklaMcpServer.Learn

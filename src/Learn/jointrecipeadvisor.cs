@@ -98,7 +98,7 @@ public static class JointRecipeAdvisor
                 // The target is passed on only when its primary profile equals the group's.
                 // Otherwise the group is planned without a placement target.
                 var rebuildTarget = target != null && DesignRules.ProfileDistance(target.PrimaryProfile, x.Group.PrimaryProfile) == 0 ? target : null;
-                return new SuggestedJointGroupDto(x.Group, JointGroupRebuild.Plan(x.Group, mainRecipe, rebuildTarget, undesigned), x.Similar);
+                return new SuggestedJointGroupDto(x.Group, JointGroupRebuild.Plan(x.Group, mainRecipe, rebuildTarget, undesigned), x.Swapped);
             }).ToList();
 
         List<string> notes = ["Each recipe is how this office made that joint, counted over the analysed joints; examples name member and detail ids to look at in Tekla.",

@@ -821,7 +821,7 @@ namespace TeklaMcpServer.Services {
         /// <summary>
         /// Only connections and details carry a status; other components give null.
         /// </summary>
-        private static string? StatusOf(BaseComponent component) => component switch {
+        internal static string? StatusOf(BaseComponent component) => component switch {
             Connection connection => connection.Status.ToString(),
             Detail detail => detail.Status.ToString(),
             _ => null
@@ -917,6 +917,159 @@ namespace TeklaMcpServer.Services {
             catch (ArgumentException) { return false; }
         }
 
+        /// <summary>The open model's catalog entry of a custom component (number -1) by name; Found false when it has none.</summary>
+        public static CustomCatalogRead ReadCatalogItem(string name) {
+            try {
+                var items = new CatalogHandler().GetComponentItems();
+                while (items.MoveNext()) {
+                    var item = items.Current;
+                    if (item != null && item.Number == -1 && string.Equals(item.Name, name?.Trim(), StringComparison.OrdinalIgnoreCase)) {
+                        return new CustomCatalogRead(item.Name, true, item.UIName, item.Type.ToString(), null, item.AttributeFileExtension, null);
+                    }
+                }
+                return new CustomCatalogRead(name ?? string.Empty, false, null, null, null, null, null);
+            } catch (Exception ex) {
+                return new CustomCatalogRead(name ?? string.Empty, false, null, null, null, null, "the catalog could not be read: " + ex.Message);
+            }
+        }
+
+        /// <summary>What the open model knows of a custom component: its dialog folders, catalog entry and settings files.</summary>
+        public static CustomDefinitionRead ReadDefinition(Model model, string name) {
+            var (modelName, folder) = ModelNameAndFolder(model);
+            CustomCatalogRead catalog = ReadCatalogItem(name);
+            return new CustomDefinitionRead(ComponentEditOperations.CustomDialogFolders(model), catalog,
+                ComponentSettingsOperations.List(model, -1, name, catalog.AttributeFileExtension), modelName, folder);
+        }
+
+        /// <summary>
+        /// Exports a custom component's catalog entry through the host to
+        /// &lt;project folder&gt;/components/&lt;name&gt;.uel, with the model's dialog file (.inp) beside it.
+        /// An existing export is replaced only with overwrite; a dry run writes nothing.
+        /// </summary>
+        public static ExportCustomComponentResultDto Export(Model model, string name, ConnectionLibrarySettings settings, bool overwrite, ILogger logger, bool dryRun) {
+            var (modelName, modelFolder) = ModelNameAndFolder(model);
+            CustomCatalogRead catalog = ReadCatalogItem(name);
+            if (!catalog.Found) {
+                throw new ModelEditValidationException("'" + name + "' is not a custom component in the open model's catalog"
+                    + (catalog.Error == null ? string.Empty : " (" + catalog.Error + ")") + ": obdedor_find_component_types query '*' lists the ones it has.");
+            }
+            string folder = CustomComponentFiles.ExportFolder(settings, modelName, modelFolder);
+            string safe = CustomComponentFiles.SafeFileName(catalog.Name);
+            string uel = Path.Combine(folder, safe + ".uel");
+            bool replaced = File.Exists(uel);
+            string? inpSource = ComponentEditOperations.CustomDialogFolders(model).Select(f => Path.Combine(f, safe + ".inp")).FirstOrDefault(File.Exists);
+            string? inp = inpSource == null ? null : Path.Combine(folder, safe + ".inp");
+            ExportCustomComponentResultDto Result(bool ok, string file, string message) =>
+                new ExportCustomComponentResultDto(ok, catalog.Name, catalog.CatalogType, catalog.Version, file,
+                    File.Exists(file) ? new FileInfo(file).Length : null, replaced && ok && !dryRun, inp, inpSource, message);
+            if (replaced && !overwrite) {
+                return Result(false, uel, uel + " exists already; nothing was written. Pass overwrite=true to replace it.");
+            }
+            string dialogNote = inp == null
+                ? " No dialog file (" + safe + ".inp) was found in the model's dialog folders, so only the definition is exported."
+                : " Its dialog file " + inpSource + " goes beside it.";
+            if (dryRun) {
+                return Result(true, uel, "Dry run: would export '" + catalog.Name + "' to " + uel + "." + dialogNote + " Nothing was written.");
+            }
+            Directory.CreateDirectory(folder);
+            var item = new ComponentItem();
+            if (!item.Select(catalog.Name, -1)) {
+                return Result(false, uel, "Tekla could not select '" + catalog.Name + "' in the component catalog; nothing was exported.");
+            }
+            string target = uel;
+            if (!item.Export(ref target) || !File.Exists(target)) {
+                return Result(false, target, "Tekla did not write the export of '" + catalog.Name + "' to " + target + ".");
+            }
+            if (inpSource != null && !string.Equals(Path.GetFullPath(inpSource), Path.GetFullPath(inp!), StringComparison.OrdinalIgnoreCase)) {
+                File.Copy(inpSource, inp!, true);
+            }
+            logger.LogInformation("Exported custom component {Name} to {File}.", catalog.Name, target);
+            return Result(true, target, "Exported '" + catalog.Name + "' to " + target + "." + dialogNote);
+        }
+
+        /// <summary>
+        /// Imports a custom component export (.uel) into the open model's catalog. The host's import
+        /// replaces a component of the same name without a warning, so a name the catalog already has
+        /// comes in renamed (&lt;name&gt;_import) from a renamed copy of the file. A real run needs confirm.
+        /// </summary>
+        public static ImportCustomComponentResultDto Import(Model model, string path, bool dryRun, bool confirm, ILogger logger) {
+            if (!File.Exists(path)) {
+                throw new ModelEditValidationException("There is no file " + path + " to import.");
+            }
+            CustomComponentPackage package = CustomComponentPackage.ReadExport(path);
+            IReadOnlyList<string> names = package.ComponentNames;
+            if (names.Count != 1) {
+                throw new ModelEditValidationException(path + " defines " + (names.Count == 0 ? "no component" : names.Count + " components (" + string.Join(", ", names) + ")") + "; an import takes a file of one.");
+            }
+            string name = names[0];
+            List<CustomCatalogItemDto> before = CustomCatalogItems();
+            CustomCatalogItemDto? existing = before.FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase));
+            string importedAs = name;
+            CustomComponentRename? rename = null;
+            if (existing != null) {
+                importedAs = CustomComponentPackage.FreeImportName(name, n => before.Any(i => string.Equals(i.Name, n, StringComparison.OrdinalIgnoreCase)))
+                    ?? throw new ModelEditValidationException("'" + name + "' is in the catalog and every free import name (" + name + "_import to _import99) is taken too; nothing was imported.");
+                rename = package.Rename(name, importedAs);
+            }
+            string? sideInp = Path.ChangeExtension(path, ".inp");
+            sideInp = File.Exists(sideInp) ? sideInp : null;
+            string dialogTarget = Path.Combine(ComponentEditOperations.CustomDialogFolders(model).FirstOrDefault() ?? Path.GetDirectoryName(path)!, importedAs + ".inp");
+            string renamedNote = rename == null ? string.Empty : "'" + name + "' is in the catalog already, so it comes in as '" + importedAs + "'. ";
+            ImportCustomComponentResultDto Result(bool ok, IReadOnlyList<CustomCatalogItemDto> arrived, string? inModel, string? copiedTo, string message) =>
+                new ImportCustomComponentResultDto(ok, dryRun, path, name, importedAs, existing != null, existing, arrived, inModel, copiedTo, message) {
+                    Renamed = rename == null ? null : true,
+                    RenamedParts = rename?.Changes,
+                    LeftAlone = rename == null || rename.LeftAlone.Count == 0 ? null : rename.LeftAlone,
+                };
+            if (dryRun || !confirm) {
+                return Result(dryRun, Array.Empty<CustomCatalogItemDto>(), null, null, (dryRun ? "Dry run: " : "Nothing was imported: a real import needs confirm=true. ")
+                    + renamedNote + "It would import '" + importedAs + "' from " + path + ". " + CustomComponentImportText.DialogPlan(sideInp, dialogTarget));
+            }
+
+            string importFile = path;
+            if (rename != null) {
+                importFile = Path.Combine(Path.GetTempPath(), "mibetia-import-" + Guid.NewGuid().ToString("N"), CustomComponentFiles.SafeFileName(importedAs) + ".uel");
+                Directory.CreateDirectory(Path.GetDirectoryName(importFile)!);
+                File.WriteAllBytes(importFile, rename.Package.ToFile());
+            }
+            bool imported = new CatalogHandler().ImportCustomComponentItems(importFile);
+            ModelComponentCatalog.Invalidate();
+            List<CustomCatalogItemDto> after = CustomCatalogItems();
+            var arrivedNow = after.Where(a => !before.Contains(a)).ToList();
+            CustomCatalogItemDto? existingAfter = existing == null ? null : after.FirstOrDefault(i => string.Equals(i.Name, name, StringComparison.OrdinalIgnoreCase));
+            bool came = after.Any(i => string.Equals(i.Name, importedAs, StringComparison.OrdinalIgnoreCase));
+            bool arrivedWithImport = File.Exists(dialogTarget);
+            string? copiedTo = null;
+            if (!arrivedWithImport && sideInp != null && came) {
+                Directory.CreateDirectory(Path.GetDirectoryName(dialogTarget)!);
+                File.Copy(sideInp, dialogTarget, false);
+                copiedTo = dialogTarget;
+            }
+            string? inModel = File.Exists(dialogTarget) ? dialogTarget : null;
+            logger.LogInformation("MUTATION import custom component {Name} as {ImportedAs} from {File}: {Result}.", name, importedAs, path, imported && came);
+            string message = imported && came
+                ? renamedNote + "Imported '" + importedAs + "' into the catalog. " + CustomComponentImportText.DialogOutcome(inModel, copiedTo, arrivedWithImport, sideInp != null)
+                  + " Save the model in Tekla to keep it."
+                : "Tekla did not import " + importFile + (imported ? " ('" + importedAs + "' is not in the catalog afterwards)." : ".");
+            return Result(imported && came, arrivedNow, inModel, copiedTo, message) with {
+                RenamedFile = rename == null ? null : importFile,
+                ExistingAfter = existingAfter,
+                ExistingUnchanged = existing == null ? null : existing == existingAfter,
+            };
+        }
+
+        /// <summary>The custom components (number -1) of the open model's catalog.</summary>
+        private static List<CustomCatalogItemDto> CustomCatalogItems() {
+            var items = new List<CustomCatalogItemDto>();
+            var all = new CatalogHandler().GetComponentItems();
+            while (all.MoveNext()) {
+                if (all.Current is { Number: -1 } item) {
+                    items.Add(new CustomCatalogItemDto(item.Name, item.UIName, item.Type.ToString(), null));
+                }
+            }
+            return items;
+        }
+
         /// <summary>The point on a member where a detail saved with <paramref name="placement"/> goes; ArgumentException when the member has no such place.</summary>
         public static PointDto DetailReferencePoint(Model model, string primaryGuid, LibraryDetailPlacement placement) {
             ModelObject member = ModelEditOperations.Resolve(model, primaryGuid, out string? error)
@@ -945,6 +1098,21 @@ namespace TeklaMcpServer.Services {
             return dialog?.Fields.Where(f => f.Attribute.Length > 0)
                 .Select(f => new ExposedParameter(f.Attribute, f.Label, f.Type ?? "string", f.Tab) { TypeWord = f.TypeWord })
                 .ToList() ?? (IReadOnlyList<ExposedParameter>)Array.Empty<ExposedParameter>();
+        }
+
+        /// <summary>Reads a built component back and compares its children with the reference instance's.</summary>
+        public static ComponentVerificationDto Verify(Model model, int? id, string guid, ComponentChildrenSignature reference,
+            string targetProfiles, string referenceProfiles, IReadOnlyList<string> overrides) {
+            ModelObject? found = id is int known ? model.SelectModelObject(new Tekla.Structures.Identifier(known)) : ModelEditOperations.Resolve(model, guid, out _);
+            if (found is not BaseComponent component) {
+                var missing = new List<string> { "the built component could not be read back" };
+                return new ComponentVerificationDto(guid, id, null, null, reference, false, missing, ComponentChildrenCheck.Summary(false, missing, null, reference != null));
+            }
+            string? status = ComponentEditOperations.StatusOf(component);
+            ComponentChildrenSignature? children = ReadChildren(component);
+            var (matches, differences) = ComponentChildrenCheck.Compare(reference, children, status, targetProfiles, referenceProfiles, overrides);
+            return new ComponentVerificationDto(guid, component.Identifier.ID, status, children, reference, matches, differences,
+                ComponentChildrenCheck.Summary(matches, differences, children, reference != null));
         }
 
         /// <summary>The children a component built, counted by kind with the parts' profiles; null when they cannot be read.</summary>

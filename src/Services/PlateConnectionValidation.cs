@@ -794,6 +794,69 @@ namespace TeklaMcpServer.Services
             return items;
         }
 
+        // The fitting of the secondary's end: against a plate (to, with an optional gap) or at a
+        // distance out from the primary's face; null when none is asked.
+        private static FittingItemSpec ReadFitting(PlateConnectionFittingDto fitting,
+            Dictionary<string, string> names, List<string> problems)
+        {
+            if (fitting == null)
+            {
+                return null;
+            }
+            Unknown(fitting.UnknownKeys, "fitting", "to, gap, distance", problems);
+            bool hasTo = !string.IsNullOrWhiteSpace(fitting.To);
+            if (hasTo == fitting.Distance.HasValue)
+            {
+                problems.Add("fitting: give to (a plate name, with gap?) or distance (mm out from the primary's face), " +
+                    "exactly one of them.");
+                return null;
+            }
+            if (!hasTo)
+            {
+                if (fitting.Gap.HasValue)
+                {
+                    problems.Add("fitting.gap goes with fitting.to; a distance fitting takes none.");
+                }
+                return new FittingItemSpec(null, 0, Number(fitting.Distance.Value, "fitting.distance", 0, MaxSize, problems));
+            }
+            if (!names.TryGetValue(fitting.To.Trim(), out string plate))
+            {
+                problems.Add("fitting.to '" + fitting.To.Trim() + "' is not one of the plates (" +
+                    string.Join(", ", names.Values) + ").");
+                return null;
+            }
+            double gap = fitting.Gap.HasValue ? Number(fitting.Gap.Value, "fitting.gap", 0, 1000, problems) : 0;
+            return new FittingItemSpec(plate, gap, null);
+        }
+
+        // The sizes a plate's face needs, unless an outline gives its shape: a plate facing out is
+        // width x height, one across the joint length x height, one lying up length x width.
+        private static void CheckSizes(RawPlate r, JointAxis axis, List<string> problems)
+        {
+            if (r.Outline != null)
+            {
+                return;
+            }
+            var (needed, extra) = axis switch
+            {
+                JointAxis.Out => (new[] { ("width", r.Width), ("height", r.Height) }, ("length", r.Length)),
+                JointAxis.Across => (new[] { ("length", r.Length), ("height", r.Height) }, ("width", r.Width)),
+                _ => (new[] { ("length", r.Length), ("width", r.Width) }, ("height", r.Height)),
+            };
+            string sizes = needed[0].Item1 + " and " + needed[1].Item1;
+            foreach (var (word, value) in needed)
+            {
+                if (value == null)
+                {
+                    problems.Add("plate " + r.Name + ": " + word + " is required; on its face a plate takes " + sizes + " (or an outline).");
+                }
+            }
+            if (extra.Item2 != null)
+            {
+                problems.Add("plate " + r.Name + ": on its face a plate takes " + sizes + ", not " + extra.Item1 + ".");
+            }
+        }
+
         private static void Unknown(Dictionary<string, JsonElement> unknown, string name, string allowed,
             List<string> problems)
         {

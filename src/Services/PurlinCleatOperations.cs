@@ -517,26 +517,26 @@ internal static class PurlinCleatOperations
         return new PlateConnectionResultDto(
             Summary: summary,
             Success: success,
-            Primary: plan.Primary?.Guid,
+            PrimaryGuid: plan.Primary?.Guid,
             PrimaryProfile: plan.Primary?.Profile,
-            Secondary: plan.Secondary?.Guid,
+            SecondaryGuid: plan.Secondary?.Guid,
             SecondaryProfile: plan.Secondary?.Profile,
             SecondaryEnd: plan.SecondaryEnd,
-            FittingKind: "cleat",
-            Frame: plan.FrameReady ? new PlateJointFrameDto(plan.Origin.ToPoint(), plan.X.ToVector(), plan.Y.ToVector(), plan.Z.ToVector()) : null,
-            Decomposition: Array.Empty<string>(),
+            JointType: "cleat",
+            JointFrame: plan.FrameReady ? new PlateJointFrameDto(plan.Origin.ToPoint(), plan.X.ToVector(), plan.Y.ToVector(), plan.Z.ToVector()) : null,
+            Faces: Array.Empty<string>(),
             Plates: Array.Empty<PlateConnectionPlateResultDto>(),
-            Bolts: Array.Empty<PlateConnectionBoltResultDto>(),
+            BoltGroups: Array.Empty<PlateConnectionBoltResultDto>(),
             Welds: welds,
-            Ancestor: null,
-            Contact: null,
+            Fitting: null,
+            FittingGuid: null,
             Checks: plan.Checks,
             Warnings: plan.Warnings,
             Problems: plan.Problems,
             RolledBack: rolledBack,
             Message: message,
-            Geometry: geometry,
-            PreviewIds: previewIds)
+            PlannedGeometry: geometry,
+            PreviewGraphicIds: previewIds)
         {
             // Null, not an empty list, when the plan has no cleats, and the same for the bolts
             // below.

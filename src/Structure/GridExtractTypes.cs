@@ -22,7 +22,7 @@ namespace TeklaMcpServer.Structure
     {
         public double Nx { get; set; }                           // unit normal
         public double Ny { get; set; }
-        public List<(string Label, double D)> Lines { get; } = new();
+        public List<(string Label, double Pos)> Lines { get; } = new();
 
         // true when every label's last letter-or-digit is a letter
         public bool Lettered => Lines.Count > 0 && Lines.All(l =>
@@ -56,7 +56,7 @@ namespace TeklaMcpServer.Structure
             // The gaps are signed and are positive only when Lines is ordered by ascending D. They
             // are rounded to 0.1. For example, D values 0, 6000 and 12500 give 6000 and 6500.
             // Fewer than two lines give an empty list.
-            for (int i = 1; i < Lines.Count; i++) g.Add(Math.Round(Lines[i].D - Lines[i - 1].D, 1));
+            for (int i = 1; i < Lines.Count; i++) g.Add(Math.Round(Lines[i].Pos - Lines[i - 1].Pos, 1));
             return g;
         }
     }

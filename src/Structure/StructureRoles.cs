@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
-using TeklaMcpServer.Catalogs;
 using TeklaMcpServer.Services;
 
 namespace TeklaMcpServer.Structure

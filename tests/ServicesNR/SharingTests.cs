@@ -61,6 +61,33 @@ namespace TeklaMcpServer.Tests.ServicesNR
         }
 
         [Fact]
+        public void AModelFindsItsSharedProjectByKeyFileOrProjectNumber()
+        {
+            SharingSettings.Configure(new SharingSettings(_shared, null, 120, true));
+            string model = Path.Combine(_shared, "..", Path.GetFileName(_shared) + "-model");
+            Directory.CreateDirectory(model);
+            try
+            {
+                var byNumber = SharedProject.Resolve("Hall", model, " 2024/17 A ", null);
+                Assert.Equal("2024-17-A", byNumber.Key);
+                Assert.Equal(Path.Combine(_shared, SharingSettings.ProjectsKind, "2024-17-A"), byNumber.Folder);
+                Assert.Contains("Hall", SharedProject.ReadFile(byNumber.Folder!)!.ModelNamesSeen);
+
+                File.WriteAllText(Path.Combine(model, ProjectKey.FileName), "site.north\n");
+                Assert.Equal("site.north", SharedProject.Resolve("Hall", model, "2024/17", null).Key);
+
+                File.Delete(Path.Combine(model, ProjectKey.FileName));
+                var none = SharedProject.Resolve("Hall", model, "  ", null);
+                Assert.Null(none.Folder);
+                Assert.NotNull(none.Note);
+            }
+            finally
+            {
+                Directory.Delete(model, true);
+            }
+        }
+
+        [Fact]
         public void WhileTheFolderIsOfflineTheLocalCopyIsRead()
         {
             var settings = new SharingSettings(_shared, null, 120, true);

@@ -108,28 +108,28 @@ namespace TeklaMcpServer.Services.Sharing
             var ids = OpenModelMemory.Known();
             // The open model comes from memory only, so this never calls Tekla; with no path yet
             // there is no project to resolve.
-            if (ids == null || string.IsNullOrWhiteSpace(ids.Value.Path)) {
+            if (ids == null || string.IsNullOrWhiteSpace(ids.Value.ModelPath)) {
                 note = "No open model is known yet (this tool does not call Tekla), so the shared project " +
                        "is left out; call any model tool, then ask again.";
                 return null;
             }
             try {
-                var project = ProjectFolders.FromCache(library, ids.Value.Name, ids.Value.Path);
+                var project = ProjectFolders.FromCache(library, ids.Value.ModelName, ids.Value.ModelPath);
                 if (!project.IsShared) {
                     // A note the shared folder gives wins. Otherwise the missing project number is
                     // mentioned only when the cache lacks it, since then the project key could not
                     // have been worked out yet.
                     note = project.Shared.Note ?? (ProjectNumberCache.TryGet(
-                            ids.Value.Path, ProjectNumberCache.KnownFor, out _, out _)
+                            ids.Value.ModelPath, ProjectNumberCache.KnownFor, out _, out _)
                         ? null
-                        : "The project number of " + ids.Value.Name + " was not read from Tekla yet, so " +
+                        : "The project number of " + ids.Value.ModelName + " was not read from Tekla yet, so " +
                           "its shared project is not known; call any model tool, then ask again.");
                 }
                 // A project that is not shared is still returned, so the status can report its key
                 // and the reason it is not shared.
                 return project;
             } catch (Exception ex) {
-                note = "The project of " + ids.Value.Name + " could not be resolved: " + ex.Message;
+                note = "The project of " + ids.Value.ModelName + " could not be resolved: " + ex.Message;
                 return null;
             }
         }
@@ -662,10 +662,10 @@ namespace TeklaMcpServer.Services.Sharing
             var ids = OpenModelMemory.Known();
             // The key is worked out from cached ids only. A missing project number is passed on as
             // null, and ProjectKey.Resolve decides whether the path alone is enough for a key.
-            if (!sharing.Projects || ids == null || string.IsNullOrWhiteSpace(ids.Value.Path))
+            if (!sharing.Projects || ids == null || string.IsNullOrWhiteSpace(ids.Value.ModelPath))
                 return null;
-            ProjectNumberCache.TryGet(ids.Value.Path, ProjectNumberCache.KnownFor, out string number, out _);
-            string key = ProjectKey.Resolve(ids.Value.Path, number).Key;
+            ProjectNumberCache.TryGet(ids.Value.ModelPath, ProjectNumberCache.KnownFor, out string number, out _);
+            string key = ProjectKey.Resolve(ids.Value.ModelPath, number).Key;
             return key == null ? null : sharing.ProjectFolder(key);
         }
 

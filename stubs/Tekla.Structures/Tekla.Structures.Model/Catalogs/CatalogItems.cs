@@ -364,6 +364,8 @@ namespace Tekla.Structures.Catalogs
         public string UIName { get; set; } = string.Empty;
         public int Number { get; set; }
         public ComponentTypeEnum Type { get; set; }
+        /// <summary>The extension of the component's settings files: j and its number.</summary>
+        public string AttributeFileExtension => "j" + Number.ToString(CultureInfo.InvariantCulture);
 
         internal static List<ComponentItem> All() => CatalogData.Components.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Select(l =>
         {

@@ -82,6 +82,9 @@ namespace Tekla.Structures.Model
         public Component() { }
         public Component(ComponentInput input) { this.input = input ?? new ComponentInput(); }
 
+        /// <summary>Refused without input.</summary>
+        public override bool Insert() => input.Items.Count > 0 && base.Insert();
+
         public ComponentInput GetComponentInput() => input;
         public bool SetComponentInput(ComponentInput componentInput)
         {
@@ -111,9 +114,11 @@ namespace Tekla.Structures.Model
         public ModelObject GetPrimaryObject() => primary == null ? null : ModelStore.Get(primary.Identifier) ?? primary;
         public ArrayList GetSecondaryObjects() => new ArrayList(secondaries.Select(s => ModelStore.Get(s.Identifier) ?? s).ToArray());
 
+        /// <summary>Refused without a primary object to work on.</summary>
         public override bool Insert()
         {
-            Status = primary != null ? 1 : 0;
+            if (primary == null || ModelStore.Resolve(primary.Identifier) == 0) return false;
+            Status = 1;
             return base.Insert();
         }
 
@@ -137,9 +142,11 @@ namespace Tekla.Structures.Model
         public bool SetReferencePoint(Point point) { referencePoint = new Point(point); return true; }
         public Point GetReferencePoint() => new Point(referencePoint);
 
+        /// <summary>Refused without a primary object to work on.</summary>
         public override bool Insert()
         {
-            Status = primary != null ? 1 : 0;
+            if (primary == null || ModelStore.Resolve(primary.Identifier) == 0) return false;
+            Status = 1;
             return base.Insert();
         }
 

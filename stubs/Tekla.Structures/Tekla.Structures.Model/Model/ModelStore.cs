@@ -41,7 +41,43 @@ namespace Tekla.Structures.Model
             get { lock (Sync) { EnsureLoaded(); return project; } }
             set { lock (Sync) project = value; }
         }
-        internal static readonly List<Identifier> Selection = new List<Identifier>();
+        private static List<int> selection = new List<int>();
+        private static DateTime selectionRead;
+
+        /// <summary>
+        /// The objects selected in the model views: kept in the model folder's selection.txt (one id a line), so
+        /// that what one process selects is the selection the others read, as in one host session.
+        /// </summary>
+        internal static List<Identifier> Selection
+        {
+            get
+            {
+                lock (Sync)
+                {
+                    string file = Folder == null ? null : Path.Combine(Folder, "selection.txt");
+                    if (file != null && File.Exists(file) && File.GetLastWriteTimeUtc(file) != selectionRead)
+                    {
+                        selection = File.ReadAllLines(file).Where(l => int.TryParse(l, out _)).Select(l => int.Parse(l, CultureInfo.InvariantCulture)).ToList();
+                        selectionRead = File.GetLastWriteTimeUtc(file);
+                    }
+                    EnsureLoaded();
+                    return selection.Where(id => records.ContainsKey(id)).Select(id => new Identifier(id) { GUID = GuidOf(id) }).ToList();
+                }
+            }
+        }
+
+        internal static void Select(IEnumerable<int> ids)
+        {
+            lock (Sync)
+            {
+                selection = ids.Distinct().ToList();
+                if (Folder == null) return;
+                Directory.CreateDirectory(Folder);
+                string file = Path.Combine(Folder, "selection.txt");
+                File.WriteAllLines(file, selection.Select(id => id.ToString(CultureInfo.InvariantCulture)));
+                selectionRead = File.GetLastWriteTimeUtc(file);
+            }
+        }
         private static TransformationPlane plane = new TransformationPlane();
         private static DateTime planeRead;
 
@@ -166,7 +202,6 @@ namespace Tekla.Structures.Model
                 records.Remove(id);
                 types.Remove(id);
                 Version++;
-                Selection.RemoveAll(s => s.ID == id);
                 // what hangs on the object goes with it: cuts, fittings, bolts, welds, its own assembly
                 foreach (int other in records.Keys.ToList())
                     if (records.ContainsKey(other) && OwnerIds(other).Contains(id)) Delete(new Identifier(other));

@@ -211,6 +211,16 @@ namespace Tekla.Structures.Model
                 if (x.GetLength() > 1e-9) x.Normalize();
                 line[0] = line[0] + x * beam.StartPointOffset.Dx;
                 line[1] = line[1] + x * beam.EndPointOffset.Dx;
+                // a fitting or cut plane across the beam takes off the end beyond it
+                foreach (Plane plane in EndPlanes(beam))
+                {
+                    Vector n = plane.AxisX.Cross(plane.AxisY);
+                    double da = n.Dot(new Vector(line[0] - plane.Origin)), db = n.Dot(new Vector(line[1] - plane.Origin));
+                    if (da * db >= 0) continue;
+                    double t = da / (da - db);
+                    Point at = line[0] + (line[1] - line[0]) * t;
+                    if (t < 0.5) line[0] = at; else line[1] = at;
+                }
             }
             var result = new List<Point>();
             for (int i = 0; i < line.Count; i++)
@@ -237,6 +247,15 @@ namespace Tekla.Structures.Model
             dy += part.Position.DepthOffset;
             dz += part.Position.PlaneOffset;
             return (y * dy, z * dz);
+        }
+
+        private static IEnumerable<Plane> EndPlanes(Beam beam)
+        {
+            int id = beam.Identifier?.ID ?? 0;
+            if (id == 0) return Enumerable.Empty<Plane>();
+            string father = "Father@=" + id.ToString(CultureInfo.InvariantCulture);
+            return ModelStore.WithLine(typeof(Fitting), l => l == father).Concat(ModelStore.WithLine(typeof(CutPlane), l => l == father))
+                .Select(i => ModelStore.Get(i, 1)).Select(o => o is Fitting f ? f.Plane : (o as CutPlane)?.Plane).Where(p => p != null).ToList();
         }
 
         public static CoordinateSystem PartSystem(Part part)

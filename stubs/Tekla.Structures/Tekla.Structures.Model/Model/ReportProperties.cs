@@ -85,6 +85,7 @@ namespace Tekla.Structures.Model
                 case "PART_PREFIX": return part.PartNumber.Prefix;
                 case "ASSEMBLY_POS": return part.GetAssembly() is Assembly a ? Numbering.AssemblyPosition(a) : null;
                 case "ASSEMBLY_PREFIX": return part.AssemblyNumber.Prefix;
+                case "CAST_UNIT_POS": return ProfileShape.IsConcrete(part.Material.MaterialString) && part.GetAssembly() is Assembly cast ? Numbering.AssemblyPosition(cast) : null;
                 default: return null;
             }
         }
@@ -112,7 +113,7 @@ namespace Tekla.Structures.Model
         {
             switch (key)
             {
-                case "NUMBER": return bolts.BoltPositions.Count;
+                case "NUMBER": case "NUMBER_OF_BOLTS": return bolts.BoltPositions.Count;
                 case "SIZE": case "DIAMETER": return bolts.BoltSize;
                 case "LENGTH": return bolts.Length;
                 case "STANDARD": return bolts.BoltStandard;
@@ -127,11 +128,12 @@ namespace Tekla.Structures.Model
         {
             switch (key)
             {
-                case "SIZE": case "SIZE_ABOVE": return weld.SizeAbove;
-                case "SIZE_BELOW": return weld.SizeBelow;
+                case "SIZE": case "SIZE_ABOVE": case "WELD_SIZE1": return weld.SizeAbove;
+                case "SIZE_BELOW": case "WELD_SIZE2": return weld.SizeBelow;
+                case "WELD_EFFECTIVE_THROAT": return weld.TypeAbove == BaseWeld.WeldTypeEnum.WELD_TYPE_FILLET ? weld.SizeAbove * Math.Sqrt(0.5) : weld.SizeAbove;
                 case "TYPE": case "TYPE_ABOVE": return (int)weld.TypeAbove;
                 case "WELD_NUMBER": return weld.WeldNumber;
-                case "LENGTH":
+                case "LENGTH": case "WELD_LENGTH1":
                     if (weld is PolygonWeld pw)
                     {
                         var pts = pw.Polygon.Points.OfType<Point>().ToList();

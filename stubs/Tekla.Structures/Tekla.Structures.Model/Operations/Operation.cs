@@ -155,7 +155,7 @@ namespace Tekla.Structures.Model.Operations
         private static IEnumerable<Part> Parts(bool selected)
         {
             IEnumerable<ModelObject> all = selected
-                ? ModelStore.Selection.ToList().Select(ModelStore.Get)
+                ? ModelStore.Selection.Select(ModelStore.Get)
                 : ModelStore.Where(t => typeof(Part).IsAssignableFrom(t));
             return all.OfType<Part>();
         }

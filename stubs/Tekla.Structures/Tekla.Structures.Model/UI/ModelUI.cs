@@ -18,20 +18,13 @@ namespace Tekla.Structures.Model.UI
     {
         public ModelObjectEnumerator GetSelectedObjects()
         {
-            lock (ModelStore.Sync)
-                return new ModelObjectEnumerator(ModelStore.Selection.ToList().Select(ModelStore.Get));
+            return new ModelObjectEnumerator(ModelStore.Selection.Select(ModelStore.Get));
         }
 
         /// <summary>Makes the given objects the selection; objects not in the model are left out.</summary>
         public bool Select(ArrayList objects)
         {
-            lock (ModelStore.Sync)
-            {
-                ModelStore.Selection.Clear();
-                foreach (ModelObject o in objects.OfType<ModelObject>())
-                    if (ModelStore.Resolve(o.Identifier) is int id && id != 0 && !ModelStore.Selection.Any(s => s.ID == id))
-                        ModelStore.Selection.Add(new Identifier(id));
-            }
+            ModelStore.Select(objects.OfType<ModelObject>().Select(o => ModelStore.Resolve(o.Identifier)).Where(id => id != 0));
             return true;
         }
     }
