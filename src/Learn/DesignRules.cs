@@ -323,6 +323,14 @@ namespace TeklaMcpServer.Learn
             return s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s.Substring(1);
         }
 
+        /// <summary>Whether a component's name says it welds or anchors its part to whatever it
+        /// meets, so that part counts as joined at once.</summary>
+        public static bool OneFixing(string name)
+        {
+            var n = (name ?? string.Empty).ToUpperInvariant();
+            return n.Contains("WELD") || n.Contains("ANCHOR");
+        }
+
         public static string ComponentLabel(string name, int number)
         {
             return number <= 0 ? name : name + " " + number.ToString(CultureInfo.InvariantCulture);

@@ -628,7 +628,7 @@ namespace TeklaMcpServer.Learn
                 ? g.PrimaryProfile : member.StartsWith("secondary", StringComparison.Ordinal) ? g.SecondaryProfile : member;
             return string.Join(" + ", g.Stays.GroupBy(
                 s => (s.Profile, s.Name, s.From, s.To, s.ToProfile, s.AtFrom, s.AtTo),
-                x => { var s = x.First(); var from = End(s.From); var to = s.To is "primary" or "secondary"
+                (k, x) => { var s = x.First(); var from = End(s.From); var to = s.To is "primary" or "secondary"
                         ? End(s.To) : $"{s.ToProfile} ({s.To})";
                     // Identical stays are merged into one "n x" phrase. Split(' ')[0] keeps only
                     // the first word of the "to" text in the end clause.

@@ -338,7 +338,7 @@ public static class JointRebuild {
                 // start is this part's index in the parts list, recorded in looseIndex only if a
                 // part was added.
                 var start = parts.Count;
-                var material = p.Material ?? "S235JR";
+                var material = d.Material ?? "S235JR";
                 // A bent plate: one polybeam along its mid-thickness path (leg end, bend, leg end);
                 // Tekla's FRONT frame is the first leg's.
                 if (p.Path is { Count: >= 3 } && d.Thickness is > 0) {

@@ -359,6 +359,9 @@ namespace TeklaMcpServer.Learn
         /// looked through, since an assembly joint's chain reaches a bolted detail under the main
         /// part's face the way the record's own does. Three hops follow.
         /// </summary>
+        /// <summary>Whether a chain reaches at least two members, a pair the detail may join.</summary>
+        private static bool AnyPair(HashSet<int> members) => members.Count >= 2;
+
         private static HashSet<int> ChainedMembers(JointRecipeContext ctx, int id, bool withAssembly)
         {
             var set = new HashSet<int>();
@@ -496,9 +499,9 @@ namespace TeklaMcpServer.Learn
                 WeldedToOther = other != null && ctx.IsWelded(id, other.Id),
                 Welded = ctx.WeldsOf.ContainsKey(id),
                 BoltedToOther = other != null && ctx.IsBolted(id, other.Id),
-                BoltedToOtherSide = bolts.Any(b => other != null && ctx.Scan.OtherSideOf(other, b.Point)),
+                BoltedToOtherSide = bolts.Any(b => other != null && ctx.Scan.OtherSideOf(other, b.Centre)),
                 BoltedToHost = ctx.IsBolted(id, host.Id),
-                Bolted = bolts.Any(b => ctx.Scan.OtherSideOf(host, b.Point) == false),
+                Bolted = bolts.Any(b => ctx.Scan.OtherSideOf(host, b.Centre) == false),
                 AnchorBolts = bolts.Any(b => b.TypeCode == 100),
                 AnchorHoles = bolts.Any(b => b.TypeCode == 101),
                 WeldedToOtherSide = other != null && ctx.WeldedTo(id).Any(p => ctx.Scan.OtherSideOf(other, ctx.Details[p].Centre)),

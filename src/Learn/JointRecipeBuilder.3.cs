@@ -185,7 +185,7 @@ namespace TeklaMcpServer.Learn
         {
             var both = new Dictionary<int, string>();
             foreach (var g in ids.Where(i => ctx.Class[i].Role is ("web stiffener" or "diaphragm" or "base plate stiffener"))
-                                 .GroupBy(i => (ctx.Class[i].Role, ctx.Class[i].Status)))
+                                 .GroupBy(i => (ctx.Class[i].Role, ctx.Class[i].Station)))
             {
                 // A group counts as both sides only when its members have more than one distinct
                 // thickness. A missing thickness counts as 0.
@@ -193,7 +193,7 @@ namespace TeklaMcpServer.Learn
                 foreach (var i in g) both[i] = n > 1 ? "both sides" : "one side";
             }
             foreach (var g in ids.Where(i => ctx.Class[i].Role is ("seat plate" or "doubler plate" or "haunch flange"))
-                                 .GroupBy(i => ctx.Class[i].HostId))
+                                 .GroupBy(i => ctx.HostOf[i]))
             {
                 var cluster = new List<int>();
                 foreach (var i in g.OrderBy(x => ctx.Class[x].Station).ToList())
@@ -206,6 +206,16 @@ namespace TeklaMcpServer.Learn
                 Flush(ctx, both, cluster);
             }
             return both;
+        }
+
+        /// <summary>Marks a cluster of details at one station as on both sides of the host's web when
+        /// they lie on both, else on one side, and empties the cluster.</summary>
+        private static void Flush(JointRecipeContext ctx, Dictionary<int, string> both, List<int> cluster)
+        {
+            var sides = cluster.Select(i => ctx.Class[i].Side).Distinct(StringComparer.Ordinal).ToList();
+            bool two = sides.Contains("both") || (sides.Contains("+side") && sides.Contains("-side"));
+            foreach (var i in cluster) both[i] = two ? "both sides" : "one side";
+            cluster.Clear();
         }
 
         /// <summary>

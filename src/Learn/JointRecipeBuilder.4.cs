@@ -13,7 +13,7 @@ namespace TeklaMcpServer.Learn
     {
         #region Details as words
 
-        private static (string Recipe, string Pattern) CleatText(
+        private static (string rel, string key) CleatText(
             JointRecipeContext ctx, JointWork w, int id, ScanDetail d, Dictionary<string, double> numbers)
         {
             var legs = d.Legs; var centre = JointGeometry.V(d.Centre);
@@ -83,7 +83,7 @@ namespace TeklaMcpServer.Learn
             return free;
         }
 
-        private static (string Words, string Pattern) StationRelation(JointRecipeContext ctx, JointWork w,
+        private static (string rel, string key) StationRelation(JointRecipeContext ctx, JointWork w,
             ScanMember host, ScanMember? other, DetailClass c, double t)
         {
             var hostAx = ctx.Axes[host.Id];

@@ -253,7 +253,7 @@ namespace TeklaMcpServer.Learn
 
         /// <summary>Adds a component's id to the joint's component ids,
         /// once.</summary>
-        internal static void AddComponent(JointWork w, LearnComponent c)
+        internal static void Add(JointWork w, LearnComponent c)
         {
             // Ids are kept unique in insertion order; the Contains check is linear in the list
             // length.

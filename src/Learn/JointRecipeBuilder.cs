@@ -346,7 +346,7 @@ namespace TeklaMcpServer.Learn
                 var pid = c.PrimaryId.Value;
                 detailsByComponent.TryGetValue(c.Id, out var details);
                 var centroid = details != null && details.Count > 0
-                    ? (Vec3?)JointGeometry.Centroid(details.Select(d => d.Position).ToList()) : null;
+                    ? (Vec3?)JointGeometry.Centroid(details.Select(d => d.Centre).ToList()) : null;
                 var inputs = c.SecondaryIds.Where(ctx.Members.ContainsKey).Distinct().ToList();
                 foreach (var s in inputs)
                 {

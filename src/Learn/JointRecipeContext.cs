@@ -83,6 +83,17 @@ namespace TeklaMcpServer.Learn
         /// <summary>The most frequent trimmed name for each component key.</summary>
         public Dictionary<string, string> TypeNames { get; }
 
+        /// <summary>Each component's label, by component id.</summary>
+        public Dictionary<int, string> ComponentNames =>
+            _componentNames ??= Components.ToDictionary(kv => kv.Key, kv => ComponentLabel(kv.Value));
+        private Dictionary<int, string> _componentNames;
+
+        /// <summary>The group key of a joint made for a component, in the scan's form:
+        /// kind, the primary's role and profile, then the secondary's role or "end".</summary>
+        public static string JointGroupKey(int primaryId, int? secondaryId, MemberAxes primary, string secondaryRole) =>
+            string.Join("|", "component", primary.Member.Role, DesignRules.Squash(primary.Member.Profile).ToUpperInvariant(),
+                secondaryId.HasValue ? secondaryRole ?? "member" : "end");
+
         public string ComponentLabel(LearnComponent c)
         {
             string typeName;

@@ -1,5 +1,4 @@
 using System.IO;
-using TeklaMcpServer.QA;
 
 namespace TeklaMcpServer.Monitor
 {

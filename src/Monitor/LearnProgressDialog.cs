@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using TeklaMcpServer.Services;
-using TeklaMcpServer.Templates;
 
 namespace TeklaMcpServer.Monitor
 {

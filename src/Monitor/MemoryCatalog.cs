@@ -454,6 +454,26 @@ namespace TeklaMcpServer.Monitor
                 : utc.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
         }
 
+        /// <summary>
+        /// The text as it can be shown: control and format characters (zero-width, direction marks)
+        /// are written as [U+XXXX], so nothing in a stored note stays hidden from the reader; line
+        /// breaks and tabs stay only when <paramref name="keepLines"/> is set.
+        /// </summary>
+        public static string Visible(string text, bool keepLines = true)
+        {
+            if (string.IsNullOrEmpty(text)) return string.Empty;
+            var result = new StringBuilder(text.Length);
+            foreach (char c in text)
+            {
+                UnicodeCategory category = char.GetUnicodeCategory(c);
+                if (keepLines && (c == '\r' || c == '\n' || c == '\t')) result.Append(c);
+                else if (category == UnicodeCategory.Control || category == UnicodeCategory.Format)
+                    result.Append("[U+").Append(((int)c).ToString("X4", CultureInfo.InvariantCulture)).Append(']');
+                else result.Append(c);
+            }
+            return result.ToString();
+        }
+
         public static string OneLine(string text, int max = 220)
         {
             // Line breaks and tabs become spaces before Visible, so a multi-line note fits a

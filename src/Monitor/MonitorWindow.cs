@@ -5,17 +5,8 @@ using System.Globalization;
 using System.IO;
 using System.Text.Json;
 using System.Windows.Forms;
-using TeklaMcpServer.Jobs;
 using TeklaMcpServer.Learn;
-using TeklaMcpServer.Research;
-using TeklaMcpServer.Runners;
-using TeklaMcpServer.Modeling;
-using TeklaMcpServer.Review;
 using TeklaMcpServer.Tools;
-using TeklaMcpServer.Standards;
-using TeklaMcpServer.Sync;
-using TeklaMcpServer.ToolCatalog;
-using TeklaMcpServer.Tools.Modeling;
 
 namespace TeklaMcpServer.Monitor
 {

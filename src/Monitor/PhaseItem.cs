@@ -1,6 +1,5 @@
 using System.Globalization;
 using TeklaMcpServer.Services;
-using TeklaMcpServer.Templates;
 
 namespace TeklaMcpServer.Monitor
 {

@@ -12,7 +12,7 @@ namespace TeklaMcpServer.Monitor
     /// One picture a design profile carries, with its title, caption and the number
     /// of joints the part holds; Source names the library part it comes from.
     /// </summary>
-    internal sealed record GalleryItem(string Path, string Title, string Caption, int? Joints, string Source = null)
+    internal sealed record GalleryItem(string Path, string Title, string Caption, int? Joints = null, string Source = null)
     {
         /// <summary>The label under the picture and the prefix of its tooltip.</summary>
         public string Label => (Source == null ? string.Empty : Source + ": ")

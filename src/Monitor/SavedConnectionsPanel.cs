@@ -723,9 +723,9 @@ namespace TeklaMcpServer.Monitor
         {
             try
             {
-                // replace: false, so a copy does not overwrite an entry of the same name in the
+                // overwrite: false, so a copy does not overwrite an entry of the same name in the
                 // target. Such a clash comes back as an exception message.
-                ConnectionLibraryIndex.CopyEntry(row, target, newName, replace: false);
+                ConnectionLibraryIndex.CopyEntry(row, target, newName, overwrite: false, baseRevision: null);
                 return null;
             }
             catch (Exception e)
@@ -776,7 +776,7 @@ namespace TeklaMcpServer.Monitor
                 ConnectionStore.WriteEdit(row.Location, plan, expectedLastChanged: null, replaceFingerprint: expected);
                 // The sketch is handled only after the write succeeded. An exception from the
                 // write skips it and returns the message instead.
-                ConnectionPictures.AfterEdit(row.Location, row.Entry.Name, pngBytes: null);
+                ConnectionPictures.AfterEdit(row.Location, row.Entry.Name, newName: null);
                 return null;
             }
             catch (Exception e)

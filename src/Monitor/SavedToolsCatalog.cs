@@ -151,7 +151,7 @@ namespace TeklaMcpServer.Monitor
             }
 
             // Every shared project's Tools folder.
-            foreach (var project in SharedCatalog.SharedProjects(onlyMine: false))
+            foreach (var project in SharedCatalog.SharedProjects())
                 add(SharedCatalog.SavedToolLocationOf(project));
 
             // The tools folder beside each model a bridge reports, when it exists.
@@ -189,7 +189,7 @@ namespace TeklaMcpServer.Monitor
                 {
                     add(SavedToolStore.ProjectLocation(
                         ConnectionLibrary.ProjectFolderFor(
-                            connections, status.ModelName ?? string.Empty, status.ModelPath, forTool: false),
+                            connections, status.ModelName ?? string.Empty, status.ModelPath, migrate: false),
                         ModelName(status)));
                 }
                 catch (Exception)
@@ -296,6 +296,9 @@ namespace TeklaMcpServer.Monitor
             // without it, the next scan would read stale share contents and could miss the change.
             _remote.Clear();
         }
+
+        /// <summary>Loads and reads every tool in one place.</summary>
+        public static List<SavedToolRow> Load(SavedToolLocation location) => Load(new[] { location });
 
         /// <summary>
         /// Loads and reads every tool in the given places. A place that cannot be listed is skipped —

@@ -296,7 +296,7 @@ namespace TeklaMcpServer.Monitor
                 {
                     string author = PluginStore.AuthorOf(entry);
                     waiting.Add(new SharedWaiting(SharedKind.Plugin, entry.Name, ScopeOf(entry.Location), entry.Definition.Revision,
-                        author, ConnectionPluginsPanel.AuthorName(entry), AuthorCheck.Word(PluginStore.CheckAuthor(entry)), TrustedAuthors.IsTrusted(author), author != null, entry));
+                        author, ConnectionPluginService.AuthorWords(entry), AuthorCheck.Word(PluginStore.CheckAuthor(entry)), TrustedAuthors.IsTrusted(author), author != null, entry));
                 }
             }
         }

@@ -49,7 +49,7 @@ namespace TeklaMcpServer.Monitor
             {
                 // Order matters: an explicit kind wins, then being the form's accept button, then
                 // a "Delete" label prefix; anything else is Secondary.
-                if (Kind != ButtonKind.Default) return Kind;
+                if (Kind != ButtonKind.Auto) return Kind;
                 Form owner = FindForm();
                 if (owner != null && ReferenceEquals(owner.AcceptButton, this)) return ButtonKind.Primary;
                 return Text.StartsWith("Delete", StringComparison.OrdinalIgnoreCase) ? ButtonKind.Danger : ButtonKind.Secondary;

@@ -118,7 +118,7 @@ public sealed class ProjectResources
         ProjectFolders folders = ProjectFolders.FromCache(_settings, name, modelPath, true);
         // resolved: null is passed as is; only the read path is used, because this resource never
         // writes.
-        return !folders.IsShared ? null : ProjectStandardsOperations.LocateIn(folders, resolved: null).ReadPath;
+        return !folders.IsShared ? null : ProjectStandardsOperations.LocateIn(folders, note: null).ReadPath;
     }
 
     /// <summary>A model's saved connections, so the client can see what a designer has already built here by name.</summary>
@@ -310,6 +310,6 @@ public sealed class ProjectResources
         }
 
         // The model is not open: its saved project files are found by the bare folder name, without a model path.
-        return (name, ConnectionLibrary.ProjectFolderFor(_settings, name, modelPath: string.Empty), string.Empty);
+        return (name, ConnectionLibrary.ProjectFolderFor(_settings, name, modelFolder: string.Empty), string.Empty);
     }
 }

@@ -1,5 +1,8 @@
 namespace TeklaMcpServer.Semantic;
 
+using System;
+using System.Collections.Generic;
+
 /// <summary>
 /// Plain-English glosses for the standard Tekla attribute keys, which are terse by design
 /// (<c>BOLT_EDGE_DISTANCE_MIN</c>, <c>ASSEMBLY_POS</c>). On their own such keys embed to almost

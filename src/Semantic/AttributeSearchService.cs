@@ -1,5 +1,10 @@
 namespace TeklaMcpServer.Semantic;
 
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
 using TeklaMcpServer.Services;

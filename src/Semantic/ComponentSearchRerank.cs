@@ -1,5 +1,9 @@
 namespace TeklaMcpServer.Semantic;
 
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
 using System.Text;
 
 /// <summary>

@@ -1,5 +1,8 @@
 namespace TeklaMcpServer.Semantic;
 
+using System;
+using System.Collections.Generic;
+
 using TeklaMcpServer.Services;
 
 /// <summary>

@@ -88,8 +88,9 @@ internal static class ClashReport
         var warnings = input.Warnings;
         // A clash whose objects straddle the checked set (one inside, one outside) is not about it.
         bool Inside(int id) => input.ScopeIds.Count == 0 || input.ScopeIds.Contains(id);
-        var outside = input.Records.Where(r => r.Id1 > 0 && r.Id2 > 0 && Inside(r.Id1) != Inside(r.Id2)).ToList();
-        var records = input.Records.Except(outside).ToList();
+        bool Straddles(ClashRecord r) => r.Id1 > 0 && r.Id2 > 0 && Inside(r.Id1) != Inside(r.Id2);
+        var outside = input.Records.Where(Straddles).ToList();
+        var records = input.Records.Where(r => !Straddles(r)).ToList();
 
         ModelObject Read(int id)
         {

@@ -81,7 +81,7 @@ namespace TeklaMcpServer.Structure
                 foreach (KeyValuePair<int, int> pair in scan.AssemblyMain.Where(kv => kv.Key != kv.Value))
                     Add(_assemblyParts, pair.Value, pair.Key);
                 // With several details for one object, the first detail's centre is kept.
-                _centres = scan.Details.GroupBy(d => d.ModelObjectId).ToDictionary(g => g.Key, g => g.First().Centre);
+                _centres = scan.Details.GroupBy(d => d.Id).ToDictionary(g => g.Key, g => g.First().Centre);
                 // A part with no detail has no centre; fall back to its geometry.
                 foreach (LearnPart p in input.Parts.Where(p => !_centres.ContainsKey(p.Id)))
                     if (!_centres.ContainsKey(p.Id))

@@ -120,6 +120,17 @@ namespace TeklaMcpServer.Structure
                     if (!byMember.TryGetValue(id, out List<ScanJoint> list)) byMember[id] = list = new List<ScanJoint>();
                     list.Add(j);
                 }
+            bool IsColumn(int id) => parts.TryGetValue(id, out var p) && DesignRules.RoleOf(p) == "column";
+            // A pair where either member is a column is a joint with that column, not a pair across one.
+            bool InCohort(int id) => IsColumn(id);
+            // The columns a member's end meets, by the joints recorded for that end.
+            HashSet<int> AnchorSpaces(int id, string end) => new HashSet<int>(
+                (byMember.TryGetValue(id, out var own) ? own : new List<ScanJoint>())
+                .Where(k => (k.SecondaryId == id ? k.End : k.PrimaryId == id && k.Kind == "endToEnd" ? k.PrimaryEnd : null) == end)
+                .Select(k => k.PrimaryId == id ? k.SecondaryId ?? 0 : k.PrimaryId)
+                .Where(IsColumn));
+            // Two beams joined to each other besides the column are a splice past it, not a pair across it.
+            bool LiesOnAColumn(ScanJoint j) => links.Joined(j.PrimaryId, j.SecondaryId.Value, j.Point);
 
             var across = new HashSet<ScanJoint>();
             foreach (ScanJoint j in scan.Joints.Where(j => j.Kind != "component"))
@@ -128,8 +139,8 @@ namespace TeklaMcpServer.Structure
                 if (InCohort(primaryId) || InCohort(secondaryId)) continue;
                 var joinedOfBoth = AnchorSpaces(primaryId, j.PrimaryEnd);
                 joinedOfBoth.IntersectWith(AnchorSpaces(secondaryId, j.End));
-                // An anchor space whose snapped part has a parent does not count as shared.
-                joinedOfBoth.RemoveWhere(s => parts[TopLink.Snap(s)].ParentId != null);
+                // A column a component made (a part with a parent component) does not count as shared.
+                joinedOfBoth.RemoveWhere(s => parts[s].ComponentId != null);
                 if (joinedOfBoth.Count > 0 && !LiesOnAColumn(j))
                     across.Add(j);
             }

@@ -118,7 +118,7 @@ namespace TeklaMcpServer.Structure
 
         /// <summary>Fill an edge with what is known about its joint: fixings, details, components,
         /// recipe, connection text and fixity</summary>
-        private static void Fill(StructureEdge e, JointOutcome outcome, Links links, int a, int? b)
+        private static void Fill(StructureEdge e, JointOutcome outcome, Links links, int a, int? b = null)
         {
             // Without an outcome, the detail list comes from what Between finds through the joint
             // band instead.

@@ -101,7 +101,7 @@ namespace TeklaMcpServer.Structure {
                 // to the tally reported in the note. Each part found outside adds its own entry,
                 // so one end can be recorded more than once.
                 unchecked_ += QueryOutsideScope(probe, at[0], at[1], at[2], 1, (other, _) =>
-                    graph.EndsOutsideScope.Add(new OutsideScopeEnd { MemberId = memberId, End = end, At = at, OtherModelId = other.ModelId }));
+                    graph.EndsOutsideScope.Add((memberId, end)));
             }
         }
 

@@ -118,7 +118,7 @@ namespace TeklaMcpServer.Structure
             // Edges are handled in ordinal id order, which keeps the crossing counts and the edge
             // rewrites repeatable from run to run.
             foreach (var e in graph.Edges.Where(e => e.SecondaryId.HasValue)
-                                          .OrderBy(e => e.Id, StringComparer.Ordinal))
+                                          .OrderBy(e => e.Key, StringComparer.Ordinal))
             {
                 if (!graph.Nodes.TryGetValue(e.PrimaryId, out var p)) continue;
                 if (!graph.Nodes.TryGetValue(e.SecondaryId.Value, out var s)) continue;
@@ -488,7 +488,7 @@ namespace TeklaMcpServer.Structure
             // under the cap runs out.
             for (int i = 0; i < found.Count; i++) found[i].Analysed = i < used;
             scan.Joints.AddRange(found);
-            int contact = found.Count(j => j.CrossSeparated);
+            int contact = found.Count(j => j.Type == "resting on");
             notes.Add(found.Count.ToString(CultureInfo.InvariantCulture) +
                       " place(s) where a member crosses another away from their ends were taken as joints" +
                       (contact > 0

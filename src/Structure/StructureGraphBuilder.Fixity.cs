@@ -14,7 +14,7 @@ namespace TeklaMcpServer.Structure
     private static void MarkCantilevers(StructureGraph graph, Links links)
     {
       // every free beam end the joints did not take a support for, in a fixed order
-      var ends = graph.FreeEnds.Where(f => f.Support == null)
+      var ends = graph.FreeEnds.Where(f => f.SupportId == null)
         .OrderBy(f => f.MemberId).ThenBy(f => f.End, StringComparer.Ordinal).ToList();
       if (ends.Count == 0) return;
 
@@ -150,7 +150,7 @@ namespace TeklaMcpServer.Structure
       }
 
       // the recipe object's own identity: the same object met at another joint is the same detail
-      static string Object(StructureEdge e) => e.RecipeObject ?? string.Empty;
+      static string Object(StructureEdge e) => e.RecipeObject?.Signature ?? string.Empty;
 
       // the analysed joints grouped by their recipe object, scanned once up front
       var analysedLinear = graph.Edges.Where(e => e.Analysed && e.RecipeObject != null && e.Kind != "free" && e.Fixity != null).GroupBy(Object, StringComparer.Ordinal)
@@ -289,7 +289,7 @@ namespace TeklaMcpServer.Structure
     private static (string fixity, string reason) JudgeDirectWeld(JointRecipe recipe, string web, string hint)
     {
       var detailRoles = recipe?.Details.Select(d => d.Role).ToList() ?? new List<string>();
-      var welds = recipe?.Welds.Where(w => w.Role == "beam to column").ToList() ?? new List<RecipeWeld> { };
+      var welds = recipe?.Welds.Where(w => (w.From + "|" + w.To).Contains("column") && (w.From + "|" + w.To).Contains("beam")).ToList() ?? new List<RecipeWeld> { };
       // One butt weld among the beam-to-column welds is enough for moment, whatever the other
       // welds are.
       if (welds.Any(w => IsButtWeld(w.Type)))

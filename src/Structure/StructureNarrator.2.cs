@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using TeklaMcpServer.Geometry;
 using TeklaMcpServer.Learn;
 
 namespace TeklaMcpServer.Structure

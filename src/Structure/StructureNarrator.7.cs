@@ -116,7 +116,7 @@ namespace TeklaMcpServer.Structure
             var found = MembersTouchingOthers(graph);
             // Members with an end outside scope are treated as referenced, so they are never
             // reported as isolated.
-            found.Listed.UnionWith(graph.EndsOutsideScope.Select(x => x.MemberId));
+            found.Listed.UnionWith(graph.EndsOutsideScope.Select(x => x.Node));
 
             var items = new List<UnfinishedItem>();
             var isolated = new SortedDictionary<int, UnfinishedItem>();

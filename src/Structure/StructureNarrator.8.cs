@@ -13,8 +13,6 @@ namespace TeklaMcpServer.Structure
     /// </summary>
     public static partial class StructureNarrator
     {
-        // How long the Text paragraph may be.
-        public const int MaxTextChars = 2000;
 
         /// <summary>
         /// The whole message as one readable paragraph, the most useful pieces first and kept

@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Text.Json;

@@ -110,7 +110,7 @@ public sealed class ConnectionEditTools
                 var request = new ConnectionEditRequest(
                     ConnectionLibrary.NormalizeName(name),
                     set, remove, rename, description, profiles, delete,
-                    confirm || ConfirmedByUser.Covers("deleteConnection"), dryRun,
+                    confirm || ConfirmedByUser.Covers("deleteConnection", 1), dryRun,
                     copyName, baseRevision);
                 // The request is validated before the model service runs, so a malformed request
                 // fails without Tekla being touched. CanAsk is passed in because what the

@@ -14,6 +14,7 @@ using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
 using Tekla.Structures.Model;
+using Task = System.Threading.Tasks.Task;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Structure;
@@ -114,7 +115,7 @@ namespace TeklaMcpServer.Tools
         [MethodImpl(MethodImplOptions.NoInlining)]
         private ComponentVerificationDto ExecuteVerify(int? id, string guid, ComponentChildrenSignature reference,
             string targetProfiles, string referenceProfiles, IReadOnlyList<string> overrides) =>
-            fva.Execute("obdedor_apply_connection", model =>
+            _modelService.Execute("obdedor_apply_connection", model =>
                 CustomComponentOperations.Verify(model, id, guid, reference, targetProfiles, referenceProfiles, overrides));
 
         /// <summary>
@@ -123,10 +124,10 @@ namespace TeklaMcpServer.Tools
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private (bool?, string) ExecuteCommit(string message) =>
-            fva.Execute("obdedor_apply_connection", model =>
+            _modelService.Execute("obdedor_apply_connection", model =>
             {
                 var committed = ModelEditOperations.CommitIfRequested(model, false, true, true, message,
-                    "apply_connection", fve, out var note);
+                    "apply_connection", _logger, out var note);
                 return (committed, note);
             });
 
@@ -140,7 +141,7 @@ namespace TeklaMcpServer.Tools
             if (point == null) return null;
             try
             {
-                return fva.Execute("obdedor_apply_connection", model => GlobalPlane.Run(model, () =>
+                return _modelService.Execute("obdedor_apply_connection", model => GlobalPlane.Run(model, () =>
                 {
                     var locator = StructureLocation.TryLocator(model);
                     // The place is only read when the model has a grid or at least one level;
@@ -154,7 +155,7 @@ namespace TeklaMcpServer.Tools
             {
                 // A failure to read the place only drops it from the question; it never fails the
                 // apply.
-                fve.LogInformation("obdedor_apply_connection: the joint's grid place was not read for the question: {Message}", ex.Message);
+                _logger.LogInformation("obdedor_apply_connection: the joint's grid place was not read for the question: {Message}", ex.Message);
                 return null;
             }
         }
@@ -229,7 +230,7 @@ namespace TeklaMcpServer.Tools
             // The pending list is read once so the question text and the asked decisions cover the
             // same joints.
             var pending = scope.Pending;
-            return DecisionQuestions.AskAsync(fvd, fve, "obdedor_apply_connection", scope, pending,
+            return DecisionQuestions.AskAsync(_questions, _logger, "obdedor_apply_connection", scope, pending,
                 OtherProfilesQuestion(entry.Name, entry.PrimaryProfile, entry.SecondaryProfile, pending),
                 ["yes", "no"], ["apply it to them too", "skip them"], "Other profiles", null);
         }
@@ -259,16 +260,16 @@ namespace TeklaMcpServer.Tools
             {
                 // Any failure only skips the sketch for this apply and is logged; the apply itself
                 // carries on.
-                fve.LogInformation("The sketch of {Name} is not drawn in this apply: {Message}", name, ex.Message);
+                _logger.LogInformation("The sketch of {Name} is not drawn in this apply: {Message}", name, ex.Message);
                 return null;
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private (ConnectionLibraryEntry Entry, ConnectionStoreLocation Location, string Model)? ExecuteFindForPicture(string name) =>
-            fva.Execute<(ConnectionLibraryEntry Entry, ConnectionStoreLocation Location, string Model)?>("connection sketch", model =>
+            _modelService.Execute<(ConnectionLibraryEntry Entry, ConnectionStoreLocation Location, string Model)?>("connection sketch", model =>
             {
-                var scope = ConnectionLibraryOperations.Scopes(model, fvc);
+                var scope = ConnectionLibraryOperations.Scopes(model, _settings);
                 var entry = Lookup(scope, name).Entry;
                 return entry == null
                     ? null
@@ -357,7 +358,7 @@ namespace TeklaMcpServer.Tools
             var entry = found.Entry;
             // The refusal from the tool lookup is overwritten below; only whether a tool was found
             // matters here.
-            fvb.TryGetTool(entry.Tool, out var target, out var refusal, out _);
+            _registry.TryGetTool(entry.Tool, out var target, out var refusal, out _);
             if (target is { } tool && ConnectionPictureCapture.TakesSketch(tool) &&
                 found.Joint is { } joint)
             {
@@ -372,22 +373,22 @@ namespace TeklaMcpServer.Tools
                 // The fallback to the joint itself needs the builder to have reported an existing
                 // connection and at least one secondary member.
                 if (refusal != null && watch.Lines.Count > 0 && joint.Secondaries.Count > 0)
-                    refusal = ConnectionPictureCapture.FromJoint(fva, found.Location, entry, joint.Primary.Guid,
-                        joint.Secondaries[0].Guid, found.Model, fve);
+                    refusal = ConnectionPictureCapture.FromJoint(_modelService, found.Location, entry, joint.Primary.Guid,
+                        joint.Secondaries[0].Guid, found.Model, _logger);
             }
             else if (primary == null || secondary == null)
                 refusal = "no joint to draw it from";
             else
-                refusal = ConnectionPictureCapture.FromJoint(fva, found.Location, entry, primary, secondary, found.Model, fve);
+                refusal = ConnectionPictureCapture.FromJoint(_modelService, found.Location, entry, primary, secondary, found.Model, _logger);
             // Null means the sketch was drawn; otherwise it is the reason none was.
             return refusal;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private FoundSaved ExecuteFindSaved(string name, string scope, bool useSelection) =>
-            fva.Execute("connection sketch", model =>
+            _modelService.Execute("connection sketch", model =>
             {
-                var project = ConnectionLibraryOperations.Scopes(model, fvc);
+                var project = ConnectionLibraryOperations.Scopes(model, _settings);
                 var location = project.Get(scope);
                 var saved = ConnectionLibrary.Find(ConnectionStore.Load(location), name);
                 LibraryJoint joint = null;
@@ -450,13 +451,13 @@ namespace TeklaMcpServer.Tools
         {
             // All libraries are read outside the model call; only the write into the target scope
             // runs against the model.
-            var found = ConnectionLibraryIndex.ReadAll(fvc);
+            var found = ConnectionLibraryIndex.ReadAll(_settings);
             var source = ConnectionLibraryIndex.Find(found, reference);
             var filled = new List<string>();
             // CopyEntry adds to filled the values it wrote into the copy from the source project's
             // standards, which the message then lists.
-            var saved = fva.Execute("obdedor_save_connection", model =>
-                ConnectionLibraryIndex.CopyEntry(source, ConnectionLibraryOperations.Scopes(model, fvc).Get(target.Scope),
+            var saved = _modelService.Execute("obdedor_save_connection", model =>
+                ConnectionLibraryIndex.CopyEntry(source, ConnectionLibraryOperations.Scopes(model, _settings).Get(target.Scope),
                     name, overwrite, target.BaseRevision, filled));
             return new SaveConnectionResultDto(saved.Path, ToDto(saved.Entry, false, false), saved.Replaced, saved.Bytes, saved.WrittenUtc,
                 $"Copied '{source.Entry.Name}' from {source.Project} to '{saved.Entry.Name}' in the {target.Scope} library, " +

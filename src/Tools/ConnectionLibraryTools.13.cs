@@ -7,7 +7,6 @@ using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Server;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
-using TeklaMcpServer.Tools.InputSchemas;
 
 namespace TeklaMcpServer.Tools
 {

@@ -2,16 +2,11 @@ using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Server;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
-using static TeklaMcpServer.Services.ConnectionLibraryService;
 
 namespace TeklaMcpServer.Tools;
 
-[McpServerToolType]
 public sealed partial class ConnectionLibraryTools
 {
-    internal sealed partial record LibraryLookup(ConnectionLibraryEntry Entry, string Path,
-        System.Collections.Generic.IReadOnlyList<string> Saved, string Missing, string Note);
-
     private sealed partial record BulkPlan;
 
     /// <summary>

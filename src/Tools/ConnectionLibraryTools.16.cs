@@ -13,7 +13,6 @@ using ModelContextProtocol.Server;
 using Tekla.Structures;
 using Tekla.Structures.Model;
 using Tekla.Structures.Model.UI;
-using TeklaMcpServer.Mcp;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
 using TMO = Tekla.Structures.Model.Operations.Operation;
@@ -22,6 +21,12 @@ namespace TeklaMcpServer.Tools
 {
     public sealed partial class ConnectionLibraryTools
     {
+        /// <summary>The time box of one planning call, shared with the scopes its lambdas use.</summary>
+        private sealed class PlanScope
+        {
+            public ApplyTimeBox box;
+        }
+
         /// <summary>
         /// Carries the state of one bulk planning call, so the lambdas it hands out share one set
         /// of fields instead of closures.
@@ -72,7 +77,7 @@ namespace TeklaMcpServer.Tools
             /// </summary>
             internal BulkPlan Refuse(string why, int found = 0)
             {
-                return new BulkPlan(null, null, path, why, saved, mode, fromSelection, found, Array.Empty<FoundJointDto>(), Array.Empty<BulkSkippedJointDto>(), Array.Empty<AmbiguousJointDto>(), Array.Empty<IgnoredObjectDto>(), null, null, null, 0, stoppedByBudget: false, null, false, null, null, 0, null, 0, 0, 0, 0);
+                return new BulkPlan(null, null, path, why, saved, mode, fromSelection, found, Array.Empty<FoundJointDto>(), Array.Empty<BulkSkippedJointDto>(), Array.Empty<AmbiguousJointDto>(), Array.Empty<IgnoredObjectDto>(), null, null, null, 0, LeftByTime: false, null, false, null, null, 0, null, 0, 0, 0, 0);
             }
 
             /// <summary>
@@ -188,7 +193,7 @@ namespace TeklaMcpServer.Tools
 
             internal BulkPlan Refuse(string why, int found = 0)
             {
-                return new BulkPlan(null, null, path, why, saved, "members", fromSelection, found, Array.Empty<FoundJointDto>(), Array.Empty<BulkSkippedJointDto>(), Array.Empty<AmbiguousJointDto>(), Array.Empty<IgnoredObjectDto>(), null, null, null, 0, stoppedByBudget: false, null, false, null, null, 0, null, 0, 0, 0, 0);
+                return new BulkPlan(null, null, path, why, saved, "members", fromSelection, found, Array.Empty<FoundJointDto>(), Array.Empty<BulkSkippedJointDto>(), Array.Empty<AmbiguousJointDto>(), Array.Empty<IgnoredObjectDto>(), null, null, null, 0, LeftByTime: false, null, false, null, null, 0, null, 0, 0, 0, 0);
             }
 
             /// <summary>
@@ -376,7 +381,7 @@ namespace TeklaMcpServer.Tools
 
             internal (BulkPlan, McpServerTool) RunPlan()
             {
-                return OutputToolRunner.Run(tools.logger, "obdedor_apply_connection", Plan);
+                return OutputToolRunner.Run(tools._logger, "obdedor_apply_connection", Plan);
             }
 
             /// <summary>
@@ -426,7 +431,7 @@ namespace TeklaMcpServer.Tools
                 CheckRows(rowsListed);
                 // A call that is not a dry run needs confirm=true unless the client can be asked
                 // to confirm.
-                ConnectionLibraryTools.RequireConfirm(dryRun, confirm || tools.elicitation.CanAsk);
+                ConnectionLibraryTools.RequireConfirm(dryRun, confirm || tools._questions.CanAsk);
                 List<string> allGuids = (allJoints ? ModelEditValidation.NormalizeGuidsOrSelection(guids, JointFinderOperations.MaxMembers) : null);
                 List<(string, string)> pairs = ((joints == null) ? null : ConnectionLibraryTools.NormalizePairs(joints));
                 List<AttributeOverrideDto> superimposed = LibraryAttributeOverrides.CheckShape(attributes, "attributes");
@@ -438,7 +443,7 @@ namespace TeklaMcpServer.Tools
                 McpServerTool runner = null;
                 // The rule's tool is looked up only when planning was not refused, since a refusal
                 // has no rule.
-                if (bulkPlan.Refusal == null && !tools.toolRegistry.TryGetTool(bulkPlan.Rule.Tool, out runner, out _, out _))
+                if (bulkPlan.Refusal == null && !tools._registry.TryGetTool(bulkPlan.Rule.Tool, out runner, out _, out _))
                 {
                     throw new InvalidOperationException(bulkPlan.Rule.Tool + " is not registered on this server.");
                 }

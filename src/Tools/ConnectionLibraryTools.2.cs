@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
@@ -11,6 +16,7 @@ using TeklaMcpServer.Config;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
 using Tekla.Structures.Model;
+using Task = System.Threading.Tasks.Task;
 
 namespace TeklaMcpServer.Tools;
 
@@ -44,11 +50,11 @@ public sealed partial class ConnectionLibraryTools
     {
         // The normalised side-plate option stays in effect until this method returns, when the
         // using disposes it.
-        using var runOptions = ApplyRunOptions.Begin(OutputToolRunner.Run(fve, "obdedor_apply_connection",
+        using var runOptions = ApplyRunOptions.Begin(OutputToolRunner.Run(_logger, "obdedor_apply_connection",
             () => SidePlateAtPrimaryEnd.Normalize(atPrimaryEnd)));
 
         // Build the plan and look the target tool up on the registry inside one run.
-        var (plan, target) = OutputToolRunner.Run(fve, "obdedor_apply_connection", () =>
+        var (plan, target) = OutputToolRunner.Run(_logger, "obdedor_apply_connection", () =>
         {
             var key = ConnectionLibrary.NormalizeName(name);
             side = JointPlans.NormalizeSide(side);
@@ -65,7 +71,7 @@ public sealed partial class ConnectionLibraryTools
             // leaving out the primary means using the Tekla selection.
             if (primary == null && secondaries != null)
                 throw new ArgumentException("Give both primary and secondaries, or omit both to use the members selected in Tekla.");
-            RequireConfirm(dryRun, confirm || fvd.CanAsk);
+            RequireConfirm(dryRun, confirm || _questions.CanAsk);
 
             var primaryGuid = primary == null
                 ? null
@@ -76,7 +82,7 @@ public sealed partial class ConnectionLibraryTools
             ModelContextProtocol.Server.McpServerTool? tool = null;
             // The tool is looked up only for a plan that was not refused. A refused plan returns
             // with a null tool, and both cases end as a refusal below.
-            if (entryPlan.Refusal == null && !fvb.TryGetTool(entryPlan.Rule.Tool, out tool, out _, out _))
+            if (entryPlan.Refusal == null && !_registry.TryGetTool(entryPlan.Rule.Tool, out tool, out _, out _))
             {
                 throw new InvalidOperationException(
                     $"{entryPlan.Rule.Tool} is not registered on this server.");
@@ -88,7 +94,7 @@ public sealed partial class ConnectionLibraryTools
         // reason.
         if (plan.Refusal != null || target == null)
         {
-            fve.LogWarning("obdedor_apply_connection '{Name}' refused: {Refusal}", name, plan.Refusal);
+            _logger.LogWarning("obdedor_apply_connection '{Name}' refused: {Refusal}", name, plan.Refusal);
             return Structured(Info(plan, dryRun, false, plan.Refusal ?? "Refused."), isError: true);
         }
 
@@ -128,16 +134,16 @@ public sealed partial class ConnectionLibraryTools
         {
             // This trial is always a dry run with confirmed and commit off, and its notes are not
             // collected, so the real run's planNotes are not doubled.
-            var probe = BuildArguments(plan.Entry, plan.Rule, joint, target, dryRun: true, confirmed: false, commit: false,
+            var probe = BuildArguments(plan.Entry, plan.Rule, joint, target, dryRun: true, confirm: false, commit: false,
                 commitMessage: null, allowExisting, preview: false, plan.Overrides, plan.ReferencePoint, plan.PlanTarget,
-                side, planNoteSink: null);
+                side, notes: null);
             var (probeResult, reason) = await InvokeExplained(context, target, probe, plan.Rule.Tool, cancellationToken).ConfigureAwait(false);
             var probeInner = probeResult == null ? null : FirstObject(probeResult);
             // A missing result, an error flag or an inner success of false all end the call
             // without a question, since the real run would be refused too.
             if (probeResult == null || probeResult.IsError == true || InnerSuccess(probeInner) == false)
             {
-                fve.LogWarning("obdedor_apply_connection '{Name}': the dry run before the question was refused.", plan.Entry.Name);
+                _logger.LogWarning("obdedor_apply_connection '{Name}': the dry run before the question was refused.", plan.Entry.Name);
                 return probeResult == null
                     ? Structured(Info(plan, dryRun: true, false, $"Not built and nothing asked: the dry run of this joint was refused, so a real run would be too. {reason}"), isError: true)
                     : Merge(probeResult, Info(plan, dryRun: true, false,
@@ -160,7 +166,7 @@ public sealed partial class ConnectionLibraryTools
                 $"Build the saved connection '{plan.Entry.Name}' ({plan.Rule.Tool}) on {building}{(place == null ? string.Empty : $" at {place}")}? Dry run: {PlannedText(InnerMessage(probeInner))}.", targets);
         }
 
-        fve.LogInformation("obdedor_apply_connection {Name} -> {Tool}, dryRun={DryRun}, primary {Primary}, secondaries {Secondaries}.",
+        _logger.LogInformation("obdedor_apply_connection {Name} -> {Tool}, dryRun={DryRun}, primary {Primary}, secondaries {Secondaries}.",
             plan.Entry.Name, plan.Rule.Tool, dryRun, joint.Primary.Guid, string.Join(",", joint.Secondaries.Select(s => s.Guid)));
         try
         {
@@ -207,10 +213,10 @@ public sealed partial class ConnectionLibraryTools
             // can read. Any other failure is logged and raised as an McpException.
             if (text != null)
             {
-                fve.LogWarning("obdedor_apply_connection '{Name}': {Tool} refused: {Message}", plan.Entry.Name, plan.Rule.Tool, text);
+                _logger.LogWarning("obdedor_apply_connection '{Name}': {Tool} refused: {Message}", plan.Entry.Name, plan.Rule.Tool, text);
                 return Structured(Info(plan, dryRun, false, text), isError: true);
             }
-            fve.LogError(ex, "obdedor_apply_connection: {Tool} failed.", plan.Rule.Tool);
+            _logger.LogError(ex, "obdedor_apply_connection: {Tool} failed.", plan.Rule.Tool);
             throw new McpException($"obdedor_apply_connection: {plan.Rule.Tool} failed: {ex.Message}", ex);
         }
     }
@@ -244,7 +250,7 @@ public sealed partial class ConnectionLibraryTools
         string? atPrimaryEnd,
         CancellationToken cancellationToken)
     {
-        using var runOptions = ApplyRunOptions.Begin(OutputToolRunner.Run(fve, "obdedor_apply_connection",
+        using var runOptions = ApplyRunOptions.Begin(OutputToolRunner.Run(_logger, "obdedor_apply_connection",
             () => SidePlateAtPrimaryEnd.Normalize(atPrimaryEnd)));
         var box = ApplyTimeBox.Start();
         // When rows is not given, the default row count is used. The finally closes the progress
@@ -261,7 +267,7 @@ public sealed partial class ConnectionLibraryTools
     {
         try
         {
-            return fva.Execute("obdedor_apply_connection selection", _ =>
+            return _modelService.Execute("obdedor_apply_connection selection", _ =>
             {
                 var picked = JointFinderOperations.ReadSelection();
                 // Plate-profile beams are left out of the named list, but picked.Count still
@@ -276,7 +282,7 @@ public sealed partial class ConnectionLibraryTools
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // A failure must not end an apply the caller did not ask to inspect.
-            fve.LogInformation("obdedor_apply_connection: the selection was not read for the dry run's hand-back: {Message}", ex.Message);
+            _logger.LogInformation("obdedor_apply_connection: the selection was not read for the dry run's hand-back: {Message}", ex.Message);
             // A null result lets the apply go on without the selection hand-back.
             return null;
         }
@@ -404,7 +410,7 @@ public sealed partial class ConnectionLibraryTools
             var overrides = plan.Overrides != null && i < plan.Overrides.Count ? plan.Overrides[i] : null;
             // Side is always "same" here: per-member builds are never mirrored.
             var arguments = BuildArguments(plan.Entry, plan.Rule, memberJoint, target, dryRun, confirm, false, null,
-                allowExisting, preview, overrides, member.ReferencePoint, null, "same", planNoteSink: null);
+                allowExisting, preview, overrides, member.ReferencePoint, null, "same", notes: null);
             // The check is made only on the first member's arguments. A misspelling ends the run
             // with no rows and names the field once.
             if (i == 0)
@@ -418,7 +424,7 @@ public sealed partial class ConnectionLibraryTools
             // Progress shows i of total before the build and i+1 after, so member 0 of 5 reads
             // "building member 1 of 5" and then "built member 1 of 5".
             box.Progress(i, members.Count, ProgressText(dryRun, "member", i, members.Count));
-            var row = await RunTarget(context, target, arguments, index: i, primaryMember: Applied(member.Member),
+            var row = await RunTarget(context, target, arguments, index: i, primary: Applied(member.Member),
                 secondaryMembers: null, end: member.End, chamfer: false, targetChamfer: null, dryRun: dryRun, toolName: plan.Rule.Tool,
                 preview: MemberName(member), cancellationToken).ConfigureAwait(false);
             // Verified on work actually done, never on the dry run.

@@ -256,12 +256,12 @@ public sealed partial class ConnectionLibraryTools
         // Only non-cancel failures are caught, so a cancel still ends the call.
         try
         {
-            return fva.Execute("obdedor_apply_connection selection", _ =>
+            return _modelService.Execute("obdedor_apply_connection selection", _ =>
                 JointFinderOperations.ReadSelection().Select(o => o.Identifier.ID.ToString(CultureInfo.InvariantCulture)).ToList());
         }
         catch (Exception ex) when (IsNotCancel(ex))
         {
-            fve.LogInformation("obdedor_apply_connection: the selection was not read for the question's targets: {Message}", ex.Message);
+            _logger.LogInformation("obdedor_apply_connection: the selection was not read for the question's targets: {Message}", ex.Message);
             // The question still lists a target line when the selection cannot be read.
             return new[] { "(selection unread)" };
         }
@@ -371,7 +371,7 @@ public sealed partial class ConnectionLibraryTools
                 return (null, explained);
             }
 
-            fve.LogError(ex, "obdedor_apply_connection: {Tool} failed.", tool);
+            _logger.LogError(ex, "obdedor_apply_connection: {Tool} failed.", tool);
             // Any other failure ends the call, unlike in RunTarget, where it lands on a row.
             throw new McpException($"obdedor_apply_connection: {tool} failed: {ex.Message}", ex);
         }
@@ -496,7 +496,7 @@ public sealed partial class ConnectionLibraryTools
             string? explained = Explained(ex);
             if (explained != null)
             {
-                fve.LogWarning("obdedor_apply_connection {What}: {Tool} refused: {Message}", what, tool, explained);
+                _logger.LogWarning("obdedor_apply_connection {What}: {Tool} refused: {Message}", what, tool, explained);
                 return new BulkJointResultDto(index, primary, secondary, end, "refused", false, explained,
                     spansTwoPrimaries, existingComponents, null, null, null, null)
                 {
@@ -505,7 +505,7 @@ public sealed partial class ConnectionLibraryTools
                 };
             }
 
-            fve.LogError(ex, "obdedor_apply_connection {What}: {Tool} failed.", what, tool);
+            _logger.LogError(ex, "obdedor_apply_connection {What}: {Tool} failed.", what, tool);
             string failure = tool + " failed: " + ex.Message;
             return new BulkJointResultDto(index, primary, secondary, end, "failed", false, failure,
                 spansTwoPrimaries, existingComponents, null, null, null, null)

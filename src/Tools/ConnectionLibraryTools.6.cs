@@ -207,7 +207,7 @@ public sealed partial class ConnectionLibraryTools
     /// </summary>
     private Dictionary<string, JsonElement> CheckArguments(LibraryToolRule rule, JsonElement arguments)
     {
-        return CheckArguments(fvb, rule, arguments);
+        return CheckArguments(_registry, rule, arguments);
     }
 
     /// <summary>
@@ -569,7 +569,7 @@ public sealed partial class ConnectionLibraryTools
         // no report is returned.
         if (id is null && guid is null)
         {
-            fve.LogWarning("obdedor_apply_connection: the insert result names no component ({IdField}/{GuidField}), so it was not verified.",
+            _logger.LogWarning("obdedor_apply_connection: the insert result names no component ({IdField}/{GuidField}), so it was not verified.",
                 InsertedIdField, InsertedGuidField);
             return null;
         }
@@ -580,7 +580,7 @@ public sealed partial class ConnectionLibraryTools
         }
         catch (Exception ex)
         {
-            fve.LogInformation("obdedor_apply_connection: the inserted component was not read back: {Message}", ex.Message);
+            _logger.LogInformation("obdedor_apply_connection: the inserted component was not read back: {Message}", ex.Message);
             // A read-back failure becomes a failed report with the message instead of an
             // exception, so the apply result is still returned.
             return new ComponentVerificationDto(guid, id, null, null, entry.Component?.ReferenceChildren, false,

@@ -46,7 +46,7 @@ namespace TeklaMcpServer.Tools
             {
                 // A failed read-back is logged and reported as a failed check rather than thrown,
                 // so the apply result still reaches the caller.
-                fve.LogInformation("obdedor_apply_connection: what the plan built was not read back: {Message}", ex.Message);
+                _logger.LogInformation("obdedor_apply_connection: what the plan built was not read back: {Message}", ex.Message);
                 return new ComponentVerificationDto(null, null, null, null, expected, false, new[] { "reading it back failed: " + ex.Message }, "CHECK IT: what the plan built could not be read back.");
             }
         }
@@ -56,7 +56,7 @@ namespace TeklaMcpServer.Tools
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private (ComponentChildrenSignature Signature, int Unread) ExecutePlanSignature(IReadOnlyList<string> ids) =>
-            fva.Execute("obdedor_apply_connection", model => JointPlanCapture.Signature(model, ids));
+            _modelService.Execute("obdedor_apply_connection", model => JointPlanCapture.Signature(model, ids));
 
         internal static string ApplyHint(string name, bool singleMember)
         {
@@ -137,7 +137,7 @@ namespace TeklaMcpServer.Tools
             e is null ? null
             : new ConnectionOriginDto(e.Scope ?? "project", SharedOwnership.EffectiveOwner(e.Owner, e.Author), e.OwnerName, e.Revision);
 
-        private string Location => fvc.InModelFolder ? "model" : "server";
+        private string Location => _settings.InModelFolder ? "model" : "server";
         private static int? CheckBaseRevision(int? baseRevision, bool overwrite)
         {
             // No base revision means no revision check.

@@ -19,11 +19,11 @@ namespace TeklaMcpServer.Tools
         [MethodImpl(MethodImplOptions.NoInlining)]
         private ConnectionListResultDto ExecuteList(string? query, string? scope, string? owner, bool details)
         {
-            return fva.Execute("obdedor_list_connections", model =>
+            return _modelService.Execute("obdedor_list_connections", model =>
             {
-                LibraryScopes scopes = ConnectionLibraryOperations.Scopes(model, fvc);
+                LibraryScopes scopes = ConnectionLibraryOperations.Scopes(model, _settings);
                 return scope == EverywhereScope
-                    ? ListEverywhere(scopes, fvc, query, owner, Location)
+                    ? ListEverywhere(scopes, _settings, query, owner, Location)
                     : ListIn(scopes, query, scope, owner, Location, details);
             });
         }
@@ -114,7 +114,7 @@ namespace TeklaMcpServer.Tools
                 capture.Secondary.Profile, capture.Secondary.Id, extraNote, capture.Primary.Profile, capture.Primary.Id);
             entry.Description ??= "Hand-made joint, " + capture.Secondary.Profile + string.Concat(extras.Select(o => " + " + o.Profile)) + " into " + capture.Primary.Profile + ": " + protectionsNote;
             // The check throws on an invalid plan, so nothing is saved unless the plan passes.
-            CheckPlanEntry(fvb, entry);
+            CheckPlanEntry(_registry, entry);
             List<string> stepIds = steps.OfType<JsonObject>().Select(s => JointPlans.Text(s["id"]) + " (" + JointPlans.Text(s["tool"]) + ")").ToList();
             SavedFromJointDto saved = new SavedFromJointDto(
                 new AppliedMemberDto(capture.Primary.Guid, capture.Primary.Id, capture.Primary.Profile),
@@ -129,7 +129,7 @@ namespace TeklaMcpServer.Tools
         [MethodImpl(MethodImplOptions.NoInlining)]
         private JointCapture ExecuteCapture(string primary, IReadOnlyList<string> secondaries)
         {
-            return fva.Execute("obdedor_save_connection", model => JointPlanCapture.Capture(model, primary, secondaries));
+            return _modelService.Execute("obdedor_save_connection", model => JointPlanCapture.Capture(model, primary, secondaries));
         }
 
         /// <summary>Checks the structure, then every step against the coordinate frame built from the
@@ -180,7 +180,7 @@ namespace TeklaMcpServer.Tools
         [MethodImpl(MethodImplOptions.NoInlining)]
         private ComponentLibrarySnapshot ExecuteReadComponent(string id)
         {
-            return fva.Execute("obdedor_save_connection", model => ComponentEditOperations.ReadForLibrary(model, id));
+            return _modelService.Execute("obdedor_save_connection", model => ComponentEditOperations.ReadForLibrary(model, id));
         }
 
         /// <summary>Drops arguments that would not carry over to other members (a base plate's

@@ -39,9 +39,9 @@ namespace TeklaMcpServer.Tools
             target = target ?? new SaveTarget("project", null);
             // Everything in the lambda runs inside Tekla's operation; the returned SavePlan is the
             // only thing carried out of it, so the note text below is built outside.
-            SavePlan plan = this.fva.Execute("obdedor_save_connection", raw =>
+            SavePlan plan = this._modelService.Execute("obdedor_save_connection", raw =>
             {
-                var scopes = ConnectionLibraryOperations.Scopes(raw, this.fvc);
+                var scopes = ConnectionLibraryOperations.Scopes(raw, this._settings);
                 var where = scopes.Get(target.Scope);
                 var ruleForNotes = ConnectionLibrary.RuleFor(entry.Tool);
                 // Scope notes come first so profile text is appended after them, each piece
@@ -137,7 +137,7 @@ namespace TeklaMcpServer.Tools
                     profileNote += " In the " + where.Scope + " library, " + ConnectionStore.Owned(result.Entry) + ".";
                 }
 
-                this.fve.LogInformation(
+                this._logger.LogInformation(
                     "Connection library {Path}: saved '{Name}' ({Tool}), replaced={Replaced}, {Bytes} bytes, read back OK.",
                     result.Path, result.Entry.Name, result.Entry.Tool, result.Replaced, result.Bytes);
                 // The note collected here travels out of the operation inside the plan and is
@@ -226,9 +226,9 @@ namespace TeklaMcpServer.Tools
         {
             // All checks run inside one Tekla operation, and each refusal returns a failed plan
             // instead of throwing, so nothing is applied when any check fails.
-            return this.fva.Execute("obdedor_apply_connection", raw =>
+            return this._modelService.Execute("obdedor_apply_connection", raw =>
             {
-                var found = Lookup(ConnectionLibraryOperations.Scopes(raw, this.fvc), name, this.fvc);
+                var found = Lookup(ConnectionLibraryOperations.Scopes(raw, this._settings), name, this._settings);
                 var recorded = found.Path;
                 var where = found.Saved;
                 var entry = found.Entry;
@@ -591,9 +591,9 @@ namespace TeklaMcpServer.Tools
         {
             // A bulk apply plans every pair in one operation and refuses the whole batch on the
             // first problem, so no pair is inserted while another is refused.
-            return this.fva.Execute("obdedor_apply_connection", raw =>
+            return this._modelService.Execute("obdedor_apply_connection", raw =>
             {
-                var found = Lookup(ConnectionLibraryOperations.Scopes(raw, this.fvc), name, this.fvc);
+                var found = Lookup(ConnectionLibraryOperations.Scopes(raw, this._settings), name, this._settings);
                 var recorded = found.Path;
                 var where = found.Saved;
                 var entry = found.Entry;

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Server;
 using Microsoft.Extensions.Logging;
-using TeklaMcpServer.Mcp;
 using TeklaMcpServer.Services;
 using Sketch = TeklaMcpServer.Services.Sketch;
 

@@ -112,7 +112,7 @@ namespace TeklaMcpServer.Tools
             // With no toScope, a company-library source goes to the default scope, because the
             // copy becomes a new editable definition. Any other source stays in its own scope.
             string scope = toScope ??
-                (PluginStore.IsCompany(source.Location) ? fvp.DefaultScope : source.Location.Scope);
+                (PluginStore.IsCompany(source.Location) ? settings.DefaultScope : source.Location.Scope);
             // When the scope is unchanged, the source's own location is reused, so the folder
             // comparison below compares like with like.
             PluginLocation target = scope == source.Location.Scope ? source.Location : ScopeLocation(scope);
@@ -128,7 +128,7 @@ namespace TeklaMcpServer.Tools
             List<string> notes = CheckAll(copy, source.Code ?? string.Empty, source.PictureJson);
             // replace is always true here, unlike ImportExample, where it depends on the name.
             PluginEntry entry = PluginStore.Duplicate(source, target, copyName, replace: true);
-            fvz.LogInformation("{Tool} duplicate: {Source} ({Scope}) revision {Revision} -> {Name} in the {Target} library ({Folder}).",
+            logger.LogInformation("{Tool} duplicate: {Source} ({Scope}) revision {Revision} -> {Name} in the {Target} library ({Folder}).",
                 ToolName, source.Name, source.Location.Scope, from.Revision, copyName, scope, entry.Folder);
             notes.Add("A copy is a new plug-in with its own catalog name (" + copyName +
                 "); it needs its own approval, build and install. Change it with action=update.");
@@ -176,7 +176,7 @@ namespace TeklaMcpServer.Tools
                     " problem(s)); nothing was written: " + string.Join(" ", problems.Take(30)));
 
             // Warnings the save still allows.
-            List<string> notes = PluginDefinitionRules.Notes(definition, fvp.NamePrefix);
+            List<string> notes = PluginDefinitionRules.Notes(definition, settings.NamePrefix);
             if (picture != null)
             {
                 // Except compares ordinally and also removes duplicates. A tag that appears twice
@@ -239,7 +239,7 @@ namespace TeklaMcpServer.Tools
             result.Message = message + (compiled == null ? string.Empty :
                 compiled.Success ? " It compiles and passes the review." :
                 " " + compiled.Message + " Fix it with action=update (codeEdits).") + " " +
-                ConnectionPluginService.ApprovalSentence(entry, fvp);
+                ConnectionPluginService.ApprovalSentence(entry, settings);
             return WithPicture(result, entry);
         }
 
@@ -273,7 +273,7 @@ namespace TeklaMcpServer.Tools
                 // definition.
                 result.Dialog = PluginGenerator.DialogText(entry.Definition,
                     ConnectionPluginService.PictureOf(entry, out _));
-                result.Status = ConnectionPluginService.Status(entry, fvp);
+                result.Status = ConnectionPluginService.Status(entry, settings);
                 // The source files the definition lists, full paths.
                 List<string> sourcePaths = (entry.Definition.Sources ?? new List<PluginSource>())
                     .Select(s => Path.Combine(entry.Folder, s.File.Replace('/', Path.DirectorySeparatorChar)))
@@ -292,7 +292,7 @@ namespace TeklaMcpServer.Tools
                 ? entry.Folder + " cannot be read: " + entry.LoadError
                 : entry.Name + " revision " + entry.Definition.Revision.ToString(CultureInfo.InvariantCulture) +
                   " (" + entry.Definition.Kind + ") in the " + entry.Location.Scope + " library. " +
-                  ConnectionPluginService.ApprovalSentence(entry, fvp) +
+                  ConnectionPluginService.ApprovalSentence(entry, settings) +
                   (result.SourceFiles != null && result.SourceFiles.Count > 0
                       ? " " + result.SourceFiles.Count + " source file(s): read them (sourceFiles) before " +
                         "changing the joint." : string.Empty);
@@ -317,7 +317,7 @@ namespace TeklaMcpServer.Tools
                         "(scope=project reads it from Tekla).");
             }
 
-            List<ConnectionPluginRowDto> rows = ConnectionPluginService.Rows(locations, fvp, owner);
+            List<ConnectionPluginRowDto> rows = ConnectionPluginService.Rows(locations, settings, owner);
             // The examples are listed once for the whole catalogue, never per scope, and only
             // with the full list (not with scope or owner filters).
             List<ConnectionPluginExampleDto> examples = scope == null && owner == null
@@ -328,8 +328,8 @@ namespace TeklaMcpServer.Tools
                     Description = e.Definition?.Description
                 }).ToList() : null;
             // A null install folder means Tekla was not found, so a note explains that.
-            if (fvp.InstallFolder == null)
-                notes.Add(fvp.NoTeklaNote);
+            if (settings.InstallFolder == null)
+                notes.Add(settings.NoTeklaNote);
             // Offline notes are de-duplicated, so two locations with the same scope and note add
             // it only once.
             foreach (string note in locations.Where(l => l.Offline && l.OfflineNote != null)
@@ -363,8 +363,8 @@ namespace TeklaMcpServer.Tools
                 // Nothing of that name in the libraries: still report whether a plug-in by that
                 // name is sitting in Tekla (stale or hand-built content).
                 InstalledPlugin installed = PluginInstaller.Installed(wanted);
-                string teklaTarget = fvp.InstallFolder == null ? null :
-                    PluginInstaller.TargetDll(fvp.InstallFolder, wanted);
+                string teklaTarget = settings.InstallFolder == null ? null :
+                    PluginInstaller.TargetDll(settings.InstallFolder, wanted);
                 // The target DLL is only checked when an install folder is known. Otherwise the
                 // plug-in counts as not present.
                 bool teklaPresent = teklaTarget != null && File.Exists(teklaTarget);
@@ -375,8 +375,8 @@ namespace TeklaMcpServer.Tools
                     InstalledRevision = installed?.Revision,
                     InstalledHash = installed?.ContentHash,
                     InstalledUtc = installed?.InstalledUtc,
-                    InstallFolder = fvp.InstallFolder,
-                    BitmapsFolder = fvp.BitmapsFolder
+                    InstallFolder = settings.InstallFolder,
+                    BitmapsFolder = settings.BitmapsFolder
                 };
                 if (teklaPresent)
                     ConnectionPluginService.ReadInstall(stale, wanted, teklaTarget, null);
@@ -389,7 +389,7 @@ namespace TeklaMcpServer.Tools
                     Message = "No definition named " + wanted + " in the libraries; " +
                         (teklaPresent ? "a plug-in of that name is installed at " + teklaTarget + "."
                                       : "nothing of that name is installed here."),
-                    Notes = fvp.InstallFolder == null ? new List<string> { fvp.NoTeklaNote } : null
+                    Notes = settings.InstallFolder == null ? new List<string> { settings.NoTeklaNote } : null
                 }, Array.Empty<ToolImage>());
             }
 
@@ -398,13 +398,13 @@ namespace TeklaMcpServer.Tools
             // message carries its load error.
             result.Success = entry.Definition != null;
             if (entry.Definition != null)
-                result.Status = ConnectionPluginService.Status(entry, fvp);
+                result.Status = ConnectionPluginService.Status(entry, settings);
             // The joint's last test result.
             result.LastTest = ConnectionPluginService.LastTestLine(entry);
             result.Message = entry.Definition == null
                 ? entry.Folder + " cannot be read: " + entry.LoadError
-                : ConnectionPluginService.ApprovalSentence(entry, fvp) + StatusSentence(result.Status);
-            result.Notes = fvp.InstallFolder == null ? new List<string> { fvp.NoTeklaNote } : null;
+                : ConnectionPluginService.ApprovalSentence(entry, settings) + StatusSentence(result.Status);
+            result.Notes = settings.InstallFolder == null ? new List<string> { settings.NoTeklaNote } : null;
             return new ImageToolResult(result, Array.Empty<ToolImage>());
         }
 
@@ -460,7 +460,7 @@ namespace TeklaMcpServer.Tools
                 Author = entry.Definition?.Author,
                 AuthorCheck = entry.Definition == null ? null :
                     AuthorCheck.Word(PluginStore.CheckAuthor(entry)),
-                State = entry.Definition == null ? null : ConnectionPluginService.StateWord(entry, fvp)
+                State = entry.Definition == null ? null : ConnectionPluginService.StateWord(entry, settings)
             };
         }
 

@@ -233,7 +233,7 @@ public sealed partial class ConnectionPluginTools
             // anything is saved.
             var notes = CheckAll(restored, old.Code, old.Picture);
             var changed = PluginStore.Update(entry, restored, old.Code, old.Picture, files, sources, baseRevision);
-            fvz.LogInformation("{Tool} restore: {Name} revision {Old} as revision {New}.", ToolName, entry.Name, revision.Value, changed.Definition?.Revision);
+            logger.LogInformation("{Tool} restore: {Name} revision {Old} as revision {New}.", ToolName, entry.Name, revision.Value, changed.Definition?.Revision);
 
             return Saved("restore", changed, notes, "Restored revision " + revision.Value.ToString(CultureInfo.InvariantCulture) + " of " + entry.Name + " as revision " + changed.Definition?.Revision.ToString(CultureInfo.InvariantCulture) + " (revision " + definition.Revision.ToString(CultureInfo.InvariantCulture) + " kept in revisions).");
         }
@@ -266,7 +266,7 @@ public sealed partial class ConnectionPluginTools
         result.Success = true;
         result.Written = [renamed.Folder];
         result.Notes = notes;
-        result.Message = "Renamed " + old + " to " + name + " (revision " + renamed.Definition?.Revision.ToString(CultureInfo.InvariantCulture) + ", " + renamed.Folder + "). " + ConnectionPluginService.ApprovalSentence(renamed, fvp);
+        result.Message = "Renamed " + old + " to " + name + " (revision " + renamed.Definition?.Revision.ToString(CultureInfo.InvariantCulture) + ", " + renamed.Folder + "). " + ConnectionPluginService.ApprovalSentence(renamed, settings);
         return new ImageToolResult(result, []);
     }
 
@@ -333,7 +333,7 @@ public sealed partial class ConnectionPluginTools
         result.Written = compile.Folder is not null && !alreadyBuilt ? [compile.Folder] : null;
         result.Message = (compile.Success
             ? alreadyBuilt ? "Already built from this content: " + compile.DllPath + "." : "Built " + compile.DllPath + "."
-            : compile.Message) + " " + ConnectionPluginService.ApprovalSentence(entry, fvp);
+            : compile.Message) + " " + ConnectionPluginService.ApprovalSentence(entry, settings);
         return new ImageToolResult(result, []);
     }
 
@@ -341,14 +341,14 @@ public sealed partial class ConnectionPluginTools
     ImageToolResult Install(PluginEntry entry)
     {
         var definition = Readable(entry);
-        if (fvp.InstallFolder is null)
+        if (settings.InstallFolder is null)
         {
-            throw new ArgumentException(fvp.NoTeklaNote);
+            throw new ArgumentException(settings.NoTeklaNote);
         }
 
         // When RequireApproval is false, the approval state does not stop an install.
         var approval = PluginApprovals.State(entry);
-        if (fvp.RequireApproval && approval != PluginApprovalState.Approved)
+        if (settings.RequireApproval && approval != PluginApprovalState.Approved)
         {
             throw new ArgumentException(
                 entry.Name + " revision " + definition.Revision.ToString(CultureInfo.InvariantCulture) + " is not approved (" + ConnectionPluginService.ApprovalText(approval) + "): the user must approve it in the monitor (Connection plug-ins tab) first (approvals.autoApprove is off, or the user revoked it). The code runs inside Tekla, so only the user can approve it; nothing was installed.");
@@ -373,8 +373,8 @@ public sealed partial class ConnectionPluginTools
         }
 
         var picture = ConnectionPluginService.PictureOf(entry, out var pictureWarnings);
-        var result = PluginInstaller.Install(entry, compile.DllPath, compile.BodyPath, picture, fvp);
-        fvz.LogInformation("{Tool} install: {Name} revision {Revision} -> {Dll}: {Message}", ToolName, entry.Name, definition.Revision, result.Dll, result.Message);
+        var result = PluginInstaller.Install(entry, compile.DllPath, compile.BodyPath, picture, settings);
+        logger.LogInformation("{Tool} install: {Name} revision {Revision} -> {Dll}: {Message}", ToolName, entry.Name, definition.Revision, result.Dll, result.Message);
 
         var response = Describe("install", entry);
         response.Success = result.Success;
@@ -382,7 +382,7 @@ public sealed partial class ConnectionPluginTools
         // Only files the installer reports as written are listed. The DLL counts only when the
         // shim was written.
         response.Written = new string?[] { result.ShimWritten ? result.Dll : null, result.Body, result.Pointer, result.Bitmap }.Where(p => p is not null).Cast<string>().ToList();
-        response.Message = result.Message + (fvp.RequireApproval ? string.Empty : " (Installed without approval: connectionPlugins.requireApproval is false.)");
+        response.Message = result.Message + (settings.RequireApproval ? string.Empty : " (Installed without approval: connectionPlugins.requireApproval is false.)");
         return new ImageToolResult(response, []);
     }
 
@@ -392,9 +392,9 @@ public sealed partial class ConnectionPluginTools
     ImageToolResult Uninstall(string? name, bool confirm)
     {
         var plugin = RequireName(name, "name");
-        if (fvp.InstallFolder is null)
+        if (settings.InstallFolder is null)
         {
-            throw new ArgumentException(fvp.NoTeklaNote);
+            throw new ArgumentException(settings.NoTeklaNote);
         }
 
         // The same confirmation rule applies as for delete: confirm=true, or one confirmation from
@@ -405,10 +405,10 @@ public sealed partial class ConnectionPluginTools
                 "Uninstalling " + plugin + " needs confirm=true: joints in models that use it cannot run again until it is installed.",
                 UninstallKind, 1,
                 "Uninstall a connection plug-in",
-                "Uninstall the connection plug-in " + plugin + " from " + PluginInstaller.TargetFolder(fvp.InstallFolder, plugin) + "? Joints already in models that use it stay in the models but cannot run (rebuild) until it is installed again. Tekla notices at its next start.");
+                "Uninstall the connection plug-in " + plugin + " from " + PluginInstaller.TargetFolder(settings.InstallFolder, plugin) + "? Joints already in models that use it stay in the models but cannot run (rebuild) until it is installed again. Tekla notices at its next start.");
         }
 
-        var result = PluginInstaller.Uninstall(plugin, fvp);
+        var result = PluginInstaller.Uninstall(plugin, settings);
         return new ImageToolResult(new ConnectionPluginResultDto { Action = "uninstall", Success = result.Success, Name = plugin, Install = result, Message = result.Message }, []);
     }
 }

@@ -118,7 +118,7 @@ public sealed partial class ConnectionPluginTools
                         .ToList() : null,
                     Reason = PluginRunRecords.Text(record, "reason"),
                     ValuesChangedSince = record.TryGetProperty("given", out var given) ? !SameValues(given, placed.Values) : null,
-                    File = last.File
+                    File = last.Path
                 };
             }
 
@@ -138,7 +138,7 @@ public sealed partial class ConnectionPluginTools
                 // Approval is needed only for the real run; the range checks above run for
                 // unapproved plug-ins too.
                 var state = PluginApprovals.State(entry);
-                if (fvp.RequireApproval && state != PluginApprovalState.Approved)
+                if (settings.RequireApproval && state != PluginApprovalState.Approved)
                 {
                     throw new ArgumentException(
                         $"check with dryRun=false runs the joint code of {definition.Name} revision {definition.Revision.ToString(CultureInfo.InvariantCulture)} in Tekla, and it is not approved ({ConnectionPluginService.ApprovalText(state)}): the user approves it in the monitor (Connection plug-ins tab). dryRun=true (the default) needs no approval.");
@@ -162,7 +162,7 @@ public sealed partial class ConnectionPluginTools
     private PlacedPluginJoint ReadPlaced(string? joint, string? scope)
     {
         var locations = SearchLocations(scope);
-        return fvu.Execute("obdedor_connection_plugin check", model => PluginJointReader.Read(
+        return modelService.Execute("obdedor_connection_plugin check", model => PluginJointReader.Read(
             model,
             joint,
             n => PluginStore.Find(locations, n)?.Definition));
@@ -214,7 +214,7 @@ public sealed partial class ConnectionPluginTools
             return null;
         }
 
-        var checkAudit = ScriptAudit.PathFor(fvq.AuditFolder, entry.ContentHash);
+        var checkAudit = ScriptAudit.PathFor(scripts.AuditFolder, entry.ContentHash);
         var auditEntry = new
         {
             Utc = DateTime.UtcNow,
@@ -229,14 +229,14 @@ public sealed partial class ConnectionPluginTools
         // The audit entry is written before the run, so every run that reaches the host has a
         // record naming the content hash and input.
         WriteAuditOrRefuse(checkAudit, auditEntry, folder, "check");
-        fvz.LogInformation(
+        logger.LogInformation(
             "{Tool} check: {Name} revision {Revision} on joint {Joint}, check only, audit {Audit}.",
             ToolName,
             entry.Name,
             definition.Revision,
             placed.Guid,
             checkAudit);
-        var run = fvt.Run(() => RunHost(entry, definition, input, compiled.Item1, cancellationToken));
+        var run = gate.Run(() => RunHost(entry, definition, input, compiled.Item1, cancellationToken));
         var outcome = run.Item1;
         var host = run.Item2;
         // The compiled folder is removed once the run has returned, whatever its outcome.
@@ -389,10 +389,10 @@ public sealed partial class ConnectionPluginTools
     private void RequireScripts(string what)
     {
         // Both switches must be on; either one off refuses.
-        if (!fvq.Enabled || !fvq.AllowWrites)
+        if (!scripts.Enabled || !scripts.AllowWrites)
         {
             throw new ArgumentException(
-                $"{what} runs the joint code against the model, so it needs scripts.enabled AND scripts.allowWrites in {fvq.ConfigFilePath} (TEKLA_MCP_SCRIPTS_ENABLED, TEKLA_MCP_SCRIPTS_ALLOW_WRITES); only the user can turn them on. dryRun=true still compiles.");
+                $"{what} runs the joint code against the model, so it needs scripts.enabled AND scripts.allowWrites in {scripts.ConfigFilePath} (TEKLA_MCP_SCRIPTS_ENABLED, TEKLA_MCP_SCRIPTS_ALLOW_WRITES); only the user can turn them on. dryRun=true still compiles.");
         }
     }
 

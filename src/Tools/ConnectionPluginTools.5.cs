@@ -98,21 +98,21 @@ namespace TeklaMcpServer.Tools
             // The audit record is written before anything runs and after the confirm check, so a
             // refused or unconfirmed preview leaves no record; if the write fails the scratch
             // folder is removed and the run is refused.
-            string auditPath = ScriptAudit.PathFor(fvq.AuditFolder, entry.ContentHash);
+            string auditPath = ScriptAudit.PathFor(scripts.AuditFolder, entry.ContentHash);
             var workingRecord = new
             {
                 startedUtc = DateTime.UtcNow, tool = ToolName, action = "preview", plugin = entry.Name, folder = entry.Folder,
                 revision = definition.Revision, contentHash = entry.ContentHash, input, code = entry.Code
             };
             WriteAuditOrRefuse(auditPath, workingRecord, scratch, "preview");
-            fvz.LogInformation("{Tool} preview: {Name} revision {Revision} on {Members}, cleanup={Cleanup}, audit {Audit}.",
+            logger.LogInformation("{Tool} preview: {Name} revision {Revision} on {Members}, cleanup={Cleanup}, audit {Audit}.",
                 ToolName, entry.Name, definition.Revision, members, input.Cleanup, auditPath);
 
             var notes = new List<string>();
             // Catalog needs are added before the host starts, because the joint code may depend on
             // them.
             string needsNote = EnsureNeeds(definition, notes);
-            (ConnectionPreviewOutcome outcome, ScriptHostOutcome host) = fvt.Run(() =>
+            (ConnectionPreviewOutcome outcome, ScriptHostOutcome host) = gate.Run(() =>
                 RunHost(entry, definition, input, compiled, cancellationToken));
             // The compiled DLL is no longer needed once the host has returned, whatever the
             // outcome.
@@ -214,7 +214,7 @@ namespace TeklaMcpServer.Tools
                 ArgumentsJson = JsonSerializer.Serialize(input, ToolJson.Options)
             };
             ScriptHostOutcome host = ScriptRunner.Run(request, typeof(ConnectionPluginTools).Assembly.Location, entry.ContentHash,
-                cancellationToken, fvz, "--run-connection-preview=");
+                cancellationToken, logger, "--run-connection-preview=");
             ConnectionPreviewOutcome outcome = null;
             string wire = host.Result?.ResultJson;
             // A missing or unparsable result leaves outcome null; the caller then reports the host

@@ -164,7 +164,7 @@ namespace TeklaMcpServer.Tools
             try
             {
                 var names = Needs(definition);
-                return OfficeCatalogService.ForNames(fvy, names.Materials, names.Profiles, names.Bolts, names.Shapes);
+                return OfficeCatalogService.ForNames(officeCatalog, names.Materials, names.Profiles, names.Bolts, names.Shapes);
             }
             catch (Exception failure) when (failure is ArgumentException or IOException or UnauthorizedAccessException)
             {
@@ -179,7 +179,7 @@ namespace TeklaMcpServer.Tools
             // The deadline is fixed here, before Execute, so time spent waiting inside Execute
             // also counts toward the 45 seconds.
             var deadline = DateTime.UtcNow.AddSeconds(45);
-            return fvu.Execute<OfficeCatalogEnsureOutcome>(
+            return modelService.Execute<OfficeCatalogEnsureOutcome>(
                 "obdedor_connection_plugin office catalog",
                 model => OfficeCatalogTekla.Ensure(model, entries, write, deadline)
             );
@@ -193,7 +193,7 @@ namespace TeklaMcpServer.Tools
         private List<string> RecordAdditions(PluginCatalogRequest request, ConnectionPluginCatalogDto answer, JsonElement? item, string scope)
         {
             var recorded = new List<string>();
-            if (!fvy.RecordAdditions)
+            if (!officeCatalog.RecordAdditions)
             {
                 return recorded;
             }
@@ -205,7 +205,7 @@ namespace TeklaMcpServer.Tools
                 {
                     case "addMaterial":
                     {
-                        recorded.Add(OfficeCatalogService.Record(fvy, scope, "materials", line.Name, MaterialProperties(request, answer.Template), null, source));
+                        recorded.Add(OfficeCatalogService.Record(officeCatalog, scope, "materials", line.Name, MaterialProperties(request, answer.Template), null, source));
                         break;
                     }
                     case "addShape":
@@ -217,12 +217,12 @@ namespace TeklaMcpServer.Tools
                         {
                             solid = JsonSerializer.Deserialize<PluginShapeSolid>(solidElement.GetRawText(), OfficeCatalogJson.Options);
                         }
-                        recorded.Add(OfficeCatalogService.Record(fvy, scope, "shapes", line.Name, new OfficeCatalogProperties { Solid = solid }, null, source));
+                        recorded.Add(OfficeCatalogService.Record(officeCatalog, scope, "shapes", line.Name, new OfficeCatalogProperties { Solid = solid }, null, source));
                         break;
                     }
                     case "addProfile":
                     {
-                        recorded.Add(OfficeCatalogService.Record(fvy, scope, "profiles", line.Name, new OfficeCatalogProperties
+                        recorded.Add(OfficeCatalogService.Record(officeCatalog, scope, "profiles", line.Name, new OfficeCatalogProperties
                         {
                             From = request.From,
                             Values = request.ProfileValues.Count == 0 ? null : new Dictionary<string, double>(request.ProfileValues),
@@ -243,7 +243,7 @@ namespace TeklaMcpServer.Tools
                         var importFile = answer.ImportFile;
                         // The import file is attached only if it still exists on disk; otherwise
                         // the standard is recorded from its properties alone.
-                        recorded.Add(OfficeCatalogService.Record(fvy, scope, "boltStandards", line.Name, properties, importFile != null && File.Exists(importFile) ? importFile : null, source));
+                        recorded.Add(OfficeCatalogService.Record(officeCatalog, scope, "boltStandards", line.Name, properties, importFile != null && File.Exists(importFile) ? importFile : null, source));
                         break;
                     }
                     case "importShapes":
@@ -253,7 +253,7 @@ namespace TeklaMcpServer.Tools
                         var file = request.Files.FirstOrDefault(f => string.Equals(Path.GetFileNameWithoutExtension(f), line.Name, StringComparison.OrdinalIgnoreCase));
                         if (file != null)
                         {
-                            recorded.Add(OfficeCatalogService.Record(fvy, scope, "shapes", line.Name, new OfficeCatalogProperties(), file, source));
+                            recorded.Add(OfficeCatalogService.Record(officeCatalog, scope, "shapes", line.Name, new OfficeCatalogProperties(), file, source));
                         }
                         break;
                     }
@@ -403,9 +403,9 @@ namespace TeklaMcpServer.Tools
         [MethodImpl(MethodImplOptions.NoInlining)]
         private ConnectionPluginCatalogDto RunCatalog(PluginCatalogRequest request, bool write)
         {
-            return fvu.Execute<ConnectionPluginCatalogDto>(
+            return modelService.Execute<ConnectionPluginCatalogDto>(
                 "obdedor_connection_plugin catalog",
-                model => PluginCatalogTekla.Run(model, request, write, fvp.NamePrefix)
+                model => PluginCatalogTekla.Run(model, request, write, settings.NamePrefix)
             );
         }
     }

@@ -19,7 +19,7 @@ namespace TeklaMcpServer.Tools
                 var files = new List<PluginStore.SourceFile>();
                 // When addSources is not given, the result is an empty list, not an error.
                 if (!Given(addSources)) return files;
-                NestedKeys.Objects(addSources.Value, "addSources", "path", "kind", "note");
+                NestedKeys.Objects(addSources.Value, "addSources", ["path", "kind", "note"]);
                 int index = 0;
                 foreach (var each in addSources.Value.EnumerateArray()) {
                     string where = "addSources[" + index++ + "]";

@@ -22,13 +22,6 @@ namespace TeklaMcpServer.Tools
         // The cases are split by the per-call time budget: a call with the same arguments continues where the last one stopped,
         // and the run's report file beside the plug-in is rewritten after every call.
 
-        private sealed class TestRun
-        {
-            public ConnectionPluginTestReportDto? Report;
-            public List<ToolImage> Images = new List<ToolImage>();
-            public string? Stamp;
-        }
-
         private ImageToolResult Test(PluginEntry entry, JsonElement? testsJson, bool dryRun, bool confirm, CancellationToken cancellationToken)
         {
             PluginDefinition definition = Readable(entry);
@@ -73,7 +66,7 @@ namespace TeklaMcpServer.Tools
             // The key hashes the tool, the plug-in folder, its content hash and the serialized
             // cases. A call continues an earlier run only when the code and every case are
             // unchanged. Any edit starts the cases again from the first one.
-            string key = ResumableRuns.KeyOf(ToolName, entry.Folder, "test", entry.ContentHash, caseJson);
+            string key = ResumableRuns.KeyOf(ToolName, entry.Folder, new[] { "test", entry.ContentHash, caseJson });
             bool ownCall = ParallelCalls.CurrentCallChangesModel.GetValueOrDefault();
             ResumableRuns.Entry? resumed = ResumableRuns.TryGet(key, ownCall, out string? runWarning);
             TestRun? run = resumed?.State as TestRun;
@@ -97,7 +90,7 @@ namespace TeklaMcpServer.Tools
             string reportFile = Path.Combine(testsFolder, run!.Stamp + ".json");
             ConnectionPluginTestReportDto report = run.Report!;
             report.ReportFile = reportFile;
-            string auditPath = ScriptAudit.PathFor(scriptSettings.AuditFolder, entry.ContentHash);
+            string auditPath = ScriptAudit.PathFor(scripts.AuditFolder, entry.ContentHash);
             // The audit is written before any case runs. FromCase records the case this call
             // starts at, which is 0 on a fresh run. If the audit cannot be written, the call is
             // refused before anything is built.
@@ -260,13 +253,13 @@ namespace TeklaMcpServer.Tools
         private (byte[] Png, string? Reason) DrawCase(List<string> guids, List<string> builtGuids)
         {
             SketchRequest request = SketchValidation.Validate(guids, null, null, null, "iso", null, null, null, null, null, null, null, null, 900, null);
-            SketchRead read = teklaModelService.Execute("obdedor_connection_plugin test sketch", model => SketchGeometryReader.Read(model, request, logger));
+            SketchRead read = modelService.Execute("obdedor_connection_plugin test sketch", model => SketchGeometryReader.Read(model, request, logger));
             (SketchScene scene, string? reason) = ConnectionTestPicture.Frame(read.Scene, builtGuids, 400.0);
             return (SketchRenderer.Render(scene, read.View, request.Options).Png, reason);
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private List<string> DeleteCase(List<string> guids) =>
-            teklaModelService.Execute("obdedor_connection_plugin test cleanup", model => ConnectionTestCleanup.Delete(model, guids));
+            modelService.Execute("obdedor_connection_plugin test cleanup", model => ConnectionTestCleanup.Delete(model, guids));
     }
 }

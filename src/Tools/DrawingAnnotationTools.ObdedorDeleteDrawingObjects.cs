@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using ModelContextProtocol.Server;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
+using DeleteDrawingObjectsRequest = TeklaMcpServer.Services.DeleteDrawingObjectsRequest;
 
 namespace TeklaMcpServer.Tools;
 

@@ -6,6 +6,7 @@ using System.Text.Json;
 using ModelContextProtocol.Server;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
+using AddGraphicRequest = TeklaMcpServer.Services.AddGraphicRequest;
 
 namespace TeklaMcpServer.Tools;
 

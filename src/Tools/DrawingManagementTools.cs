@@ -8,7 +8,6 @@ using Tekla.Structures.Model;
 using Tekla.Structures.Model.Operations;
 using ModelContextProtocol.Server;
 using TeklaMcpServer.Models;
-using TeklaMcpServer.Models.ToolResults;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Structure;
 
@@ -378,7 +377,7 @@ namespace TeklaMcpServer.Tools
                     var (pickValues, pickLabels) = AssemblyMainPart.Choices(issue);
                     var choice = _questions.AskChoiceAsync(AssemblyMainPart.Question(issue, assemblyLabel),
                         pickValues, pickLabels, "Main part", "asIs").GetAwaiter().GetResult();
-                    if (choice.Outcome == QuestionOutcome.Success)
+                    if (choice.Outcome == QuestionOutcome.Accepted)
                         answer.Choice = choice.Value;
                     else if (choice.Outcome != QuestionOutcome.Unavailable)
                     {
@@ -392,7 +391,7 @@ namespace TeklaMcpServer.Tools
                 if (answer.Choice == "cancel")
                 {
                     return new CreateDrawingResultDto(false, null, null, null,
-                        "Not created: " + (answer.Why ?? "the user chose to cancel") + " at the main part question. " + AssemblyMainPart.Reason(issue) + " Nothing was changed.")
+                        "Not created: " + (answer.Why ?? "the user chose to cancel") + " at the main part question. " + AssemblyMainPart.Reason(issue) + " Nothing was changed.", null)
                     { Assembly = AssemblyMainPart.Line(issue) };
                 }
 
@@ -408,7 +407,7 @@ namespace TeklaMcpServer.Tools
                     {
                         // The change did not hold: the drawing is not created either.
                         return new CreateDrawingResultDto(false, null, null, null,
-                            "Not created: the main part could not be changed (" + (whyNot ?? changed?.Message ?? "no answer") + "). Nothing was created.")
+                            "Not created: the main part could not be changed (" + (whyNot ?? changed?.Message ?? "no answer") + "). Nothing was created.", null)
                         { Assembly = AssemblyMainPart.Line(issue), MainPartChange = changed?.MainPartChange };
                     }
 
@@ -436,7 +435,7 @@ namespace TeklaMcpServer.Tools
                             "Made " + AssemblyMainPart.Describe(issue.Candidate) + " the main part (was " + AssemblyMainPart.Describe(issue.Main) + "), committed" + (undoId == null ? string.Empty : "; obdedor_undo_plan runId=" + undoId + " puts it back") + ". "
                             + "The " + assemblyLabel + " numbering is now out of date, so Tekla cannot make its drawing yet: "
                             + "with the user's yes run obdedor_run_numbering (the assembly mark may change), then call obdedor_create_drawing again. "
-                            + "Nothing was created.")
+                            + "Nothing was created.", null)
                         { Assembly = answer.ChangeLine, MainPartChange = answer.Change };
                     }
                 }

@@ -214,7 +214,7 @@ namespace TeklaMcpServer.Tools
             var modelFile = Path.Combine(MemoryPaths.ProjectFolder(model, projectFolder), "drawing-profile.json");
             return new DrawingProfileResultDto(true, "list",
                 $"Open model '{DesignLearnOperations.StripDb1(model)}': {(File.Exists(modelFile) ? "has a drawing profile" : "no drawing profile yet")}. Library: {libraryNames.Count} copy(ies).",
-                Files: File.Exists(modelFile) ? modelFile : null, Names: libraryNames);
+                ProfileFile: File.Exists(modelFile) ? modelFile : null, Library: libraryNames);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -233,7 +233,7 @@ namespace TeklaMcpServer.Tools
             var parked = readout.Views.Count(v => v.OnSheet == false);
             return new DrawingProfileResultDto(true, "read",
                 $"{readout.Type} {readout.Mark} '{readout.Name}': {readout.Sheet}, {readout.Views.Count} view(s), {parked} parked off the sheet."
-                + (readout.Main is { } main ? $" Main part: {main.Role} {main.Profile}." : string.Empty) + " obdedor_snapshot_drawing shows it.", Readout: readout);
+                + (readout.Main is { } main ? $" Main part: {main.Role} {main.Profile}." : string.Empty) + " obdedor_snapshot_drawing shows it.", Drawing: readout);
         }
 
         /// <summary>What past practice of this model did for the same sort of part: an option to consider for the drawing of a part, never a rule.</summary>
@@ -249,7 +249,7 @@ namespace TeklaMcpServer.Tools
             if (matches.Count == 0)
                 return new DrawingProfileResultDto(true, "suggest", what + $"nothing in the practice of '{profile.Model}' ({origin}) matches. It holds: "
                     + string.Join(", ", profile.Families.Select(f => $"{f.Type} {f.Name} ({f.Count})")) + ". Ask with family, or look at a similar drawing.");
-            var suggestions = matches.Select(f => DrawingAdvisor.Suggest(profile, f.Family, f.Kind, main)).ToList();
+            var suggestions = matches.Select(f => DrawingAdvisor.Suggest(profile, f.Family, f.MatchedBy, main)).ToList();
             return new DrawingProfileResultDto(true, "suggest", $"{what}{suggestions.Count} family(ies) in the practice of '{profile.Model}' ({origin}), best match first. This is what was done, not a rule: settle it with the people who drew them. obdedor_snapshot_drawing shows an example.",
                 Suggestions: suggestions);
         }
@@ -289,7 +289,7 @@ namespace TeklaMcpServer.Tools
             var kept = DrawingProfileStore.LoadReadouts(readoutsPath);
             // A single-drawing check asks for a full reading, so a kept shallow reading of that
             // drawing is read again.
-            var pending = selected.Where(r => !DrawingLearnPlan.StillGood(kept.Items.TryGetValue(r.Guid, out var got) ? got : null, r.ModifiedUtc, deep: handle != null || mark != null)).ToList();
+            var pending = selected.Where(r => !DrawingLearnPlan.StillGood(kept.Items.TryGetValue(r.Guid, out var got) ? got : null, r.ModifiedUtc, wantDeep: handle != null || mark != null)).ToList();
             var deep = handle != null || mark != null
                 ? new HashSet<string>(selected.Select(r => r.Guid), StringComparer.OrdinalIgnoreCase)
                 : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -302,7 +302,7 @@ namespace TeklaMcpServer.Tools
             var unread = pending.Count - read0;
             if (unread > 0)
                 return new DrawingProfileResultDto(true, "check", $"READING: {wanted.Count - unread} of {wanted.Count} drawings ready, {unread} to go ({read0} in this call). Call again with the SAME arguments to continue; what was read is kept.",
-                    Status: "reading", Total: wanted.Count, Done: wanted.Count - unread, Read: read0, Notes: skipped0.Count > 0 ? skipped0 : null);
+                    Status: "reading", DrawingsTotal: wanted.Count, DrawingsRead: wanted.Count - unread, ReadThisCall: read0, Notes: skipped0.Count > 0 ? skipped0 : null);
 
             // A drawing that failed to read has no kept entry and is left out here; its message is
             // in skipped0.
@@ -329,7 +329,7 @@ namespace TeklaMcpServer.Tools
             notes.Add("Not read, so not checked: the title block, notes and part list, and whether a mark or dimension is the right one.");
             var severities = string.Join(", ", new[] { "problem", "differs", "note" }.Select(s => $"{findings.Count(f => f.Severity == s)} {s}"));
             return new DrawingProfileResultDto(true, "check", $"Checked {readouts.Count} drawing(s): {severities}." + (cut > 0 ? $" {cut} of {findings.Count} finding(s) cut to stay under maxChars {maxChars}, the least serious first; narrow with marks or family." : string.Empty),
-                Status: "complete", Total: wanted.Count, Done: readouts.Count, Read: read0, Findings: fitted, RemainingCount: cut > 0 ? cut : null, Notes: notes);
+                Status: "complete", DrawingsTotal: wanted.Count, DrawingsRead: readouts.Count, ReadThisCall: read0, Findings: fitted, FindingsLeftOut: cut > 0 ? cut : null, Notes: notes);
         }
 
         /// <summary>Counts the shop welds of the drawings that need them, capped and time-boxed; what is not counted stays uncompared and is named in the notes.</summary>
@@ -555,7 +555,7 @@ namespace TeklaMcpServer.Tools
             var readCount = eligible.Count - pending.Count + read - unreadable;
             if (unread > 0)
                 return new DrawingProfileResultDto(true, "learn", $"READING: {readCount} of {eligible.Count} drawings read, {unread} to go ({read} in this call, {clock.Elapsed.TotalSeconds.ToString("0", CultureInfo.InvariantCulture)} s). Call again with the SAME arguments to continue; what was read is kept.",
-                    Status: "reading", Total: eligible.Count, Done: readCount, Read: read, Notes: skipped.Count > 0 ? skipped : null);
+                    Status: "reading", DrawingsTotal: eligible.Count, DrawingsRead: readCount, ReadThisCall: read, Notes: skipped.Count > 0 ? skipped : null);
 
             // Unreadable drawings have no kept entry and are left out of the profile; they remain
             // in the notes.
@@ -566,7 +566,7 @@ namespace TeklaMcpServer.Tools
             DrawingProfileStore.Save(saved, profile);
             if (saveAs != null) DrawingProfileStore.Save(DrawingProfileStore.LibraryPath(LibraryFolder, saveAs), profile);
             return new DrawingProfileResultDto(true, "learn", $"Learned the drawing practice of '{model}' from {readouts.Count} drawing(s), {profile.DrawingsReadDeep} read in full" + (notes.Count > 0 ? $", {notes.Count} left out" : string.Empty) + (saveAs != null ? $", kept in the library as {saveAs}" : string.Empty) + ". obdedor_drawing_profile action=get gives it all; family narrows it.",
-                Status: "complete", Total: eligible.Count, Done: readouts.Count, Read: read, Files: saved, Summary: DrawingProfileBuilder.Summary(profile), Notes: [.. profile.Notes, .. skipped]);
+                Status: "complete", DrawingsTotal: eligible.Count, DrawingsRead: readouts.Count, ReadThisCall: read, ProfileFile: saved, Summary: DrawingProfileBuilder.Summary(profile), Notes: [.. profile.Notes, .. skipped]);
         }
 
         private static bool IsDrawingProblem(Exception ex)

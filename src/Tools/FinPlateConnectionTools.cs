@@ -92,7 +92,7 @@ namespace TeklaMcpServer.Tools
             // Any outcome other than Answered, for example when the client cannot ask or the user
             // dismisses the question, returns no answer with the question's own note. Nothing is
             // recorded in that case.
-            if (ask_result.Outcome != UserQuestions.Outcome.Answered)
+            if (ask_result.Outcome != DecisionOutcome.Answered)
             {
                 return (null, ask_result.Note);
             }

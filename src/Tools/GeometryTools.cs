@@ -62,7 +62,7 @@ public sealed class GeometryTools
         string? solid = null,
         [Description("Most points returned over all polygons (1-2000, default 300). Over it, polygons are summarised without points.")]
         int maxPoints = 300)
-        => OutputToolRunner.Run(_logger, "obdedor_get_part_section", () =>
+        => OutputToolRunner.Run<object>(_logger, "obdedor_get_part_section", () =>
         {
             // Runs before any mode check, so giving both guid and guids, or neither, is reported
             // first whatever other options are set.
@@ -119,7 +119,7 @@ public sealed class GeometryTools
         bool? includeCuts = null,
         [Description("outline with includeCuts: most asBuilt points over all loops (1-2000, default 300); over it the point lists are left out.")]
         int? maxPoints = null)
-        => OutputToolRunner.Run(_logger, "obdedor_get_part_geometry", () =>
+        => OutputToolRunner.Run<object>(_logger, "obdedor_get_part_geometry", () =>
         {
             var pairProblem = PartRows.PairProblem(guid, guids, "part");
             if (pairProblem is not null)

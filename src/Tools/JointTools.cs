@@ -68,7 +68,7 @@ public sealed class JointTools
     {
         return OutputToolRunner.RunWithImages(_logger, "obdedor_describe_joint", _features, _sketches, () =>
         {
-            var ids = members is null ? null : ModelEditValidation.NormalizeGuids(members, maxCount: 2);
+            var ids = members is null ? null : ModelEditValidation.NormalizeGuids(members, cap: 2);
             // Without an explicit picture flag, a picture is drawn only when the client accepts
             // images.
             var (description, input) = ExecuteDescribe(ids, picture ?? _features.Images);
@@ -139,7 +139,7 @@ public sealed class JointTools
                 .Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()).ToList();
             var memberIds = members is null || members.Count == 0
                 ? null
-                : ModelEditValidation.NormalizeGuids(members, maxCount: 4);
+                : ModelEditValidation.NormalizeGuids(members, cap: 4);
             var scope = DecisionScope.ForCall("boltLines");
             return AskBoltLines(
                 () =>
@@ -209,7 +209,7 @@ public sealed class JointTools
                     "': several bolt-line readings fit the printed numbers equally well. Which points are the bolt lines?",
                     options,
                     labels);
-                if (asking.Outcome == DecisionOutcome.Chosen)
+                if (asking.Outcome == DecisionOutcome.Answered)
                 {
                     asked = true;
                     // Answering "none" keeps the question open; the ask callback passed in treats
@@ -315,7 +315,7 @@ public sealed class JointTools
                 var asking = DecisionQuestions.Ask(
                     _questions, _logger, "obdedor_find_joints", scope, scope.Pending, AmbiguousMainRule.Question(scope.Pending),
                     AmbiguousMainRule.Options, AmbiguousMainRule.Labels, "Main member");
-                if (asking.Outcome == DecisionOutcome.Chosen)
+                if (asking.Outcome == DecisionOutcome.Answered)
                 {
                     notes.Add(AmbiguousAnswerText(asking.Answer) + " " + DecisionQuestions.KeptText(asking));
                     // Only the "rule" answer changes which pairs count as joints, so only that

@@ -46,13 +46,13 @@ namespace TeklaMcpServer.Tools
                 // description, case-insensitively.
                 List<MarkFieldGroupDto> groups = MarkFieldCatalog.Kinds
                     .Where(k => filter == null
-                        || k.TypeName.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0
+                        || k.Kind.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0
                         || k.Description.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
                     .Select(k => new MarkFieldGroupDto(
-                        k.TypeName,
+                        k.Kind,
                         k.Description,
                         MarkFieldCatalog.Definitions
-                            .Where(d => d.MarkKind == k.TypeName)
+                            .Where(d => d.MarkKind == k.Kind)
                             .Select(d => d.Field)
                             .ToList()))
                     .ToList();
@@ -62,7 +62,7 @@ namespace TeklaMcpServer.Tools
                 string summary = groups.Count == 0
                     ? filter == null
                         ? "No mark kinds are known."
-                        : "No mark kind matched '" + filter + "'. Known kinds: " + string.Join(", ", MarkFieldCatalog.Kinds.Select(k => k.TypeName)) + "."
+                        : "No mark kind matched '" + filter + "'. Known kinds: " + string.Join(", ", MarkFieldCatalog.Kinds.Select(k => k.Kind)) + "."
                     : string.Format(
                         "{0} mark kind(s), {1} field(s) total.",
                         groups.Count,

@@ -414,7 +414,7 @@ public sealed class OfficeCatalogTools
                 Entry = previewFile, NativeText = native?.Text,
                 BoltTable = BoltTableOf(kind, trimmed, parsed.Properties, out List<string>? previewNotes),
                 Notes = previewNotes,
-                Message = $"Dry run: would add {OfficeCatalogKinds.Singular(kind)} {trimmed} to the {scope} catalog ({OfficeCatalogService.Summary(kind, parsed.Properties)}). Nothing was written.",
+                Message = $"Dry run: would add {OfficeCatalogKinds.Singular(kind)} {trimmed} to the {scope} catalog ({OfficeCatalogService.Summary(kind, parsed.Properties, previewFile.Files)}). Nothing was written.",
             };
         }
 

@@ -18,6 +18,9 @@ namespace TeklaMcpServer.Tools {
             return parameter;
         }
 
+        /// <summary>Whether the tool's input schema has the parameter <paramref name="name"/>.</summary>
+        public bool Has(string name) => Parameter(name) != null;
+
         /// <summary>
         /// The default is true, so a tool built without setting Destructive counts as destructive.
         /// </summary>

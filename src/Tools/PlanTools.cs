@@ -233,7 +233,7 @@ public sealed class PlanTools
             // The confirm-required exception is the signal ConfirmQuestion.RunAsync turns into the
             // client's question. On a yes, RunCore runs again with the same approval object.
             throw new McpException(ToolName + ": " + ConfirmRefusal, new ConfirmRequiredException(
-                ConfirmRefusal, ConfirmKind, writes, toolName: "Run plan",
+                ConfirmRefusal, ConfirmKind, writes, title: "Run plan",
                 question: PlanSteps.Question(toRun, dry.Count(o => o.Status == "dry-run"), dry.Count(o => o.Status == "schema-only"), options.Commit,
                     dryMessage == null ? null : ConnectionLibraryTools.PlannedText(dryMessage), approval.Steps)));
         }
@@ -433,7 +433,7 @@ public sealed class PlanTools
     {
         try
         {
-            return _savedTools.Find(SavedToolService.RequireName(name), SavedToolService.NormalizeScope(scope, nonNull: false), ToolName, out _)?.Definition.Writes;
+            return _savedTools.Find(SavedToolService.RequireName(name), SavedToolService.NormalizeScope(scope, allowAll: false), ToolName, out _)?.Definition.Writes;
         }
         catch (Exception)
         {
@@ -1016,7 +1016,7 @@ public sealed class PlanTools
         try
         {
             return (name, path,
-                PlanHistoryOperations.Fingerprints(model, ids, udas, maxObjects: 20000, timeLimit: TimeSpan.FromSeconds(60)),
+                PlanHistoryOperations.Fingerprints(model, ids, udas, max: 20000, budget: TimeSpan.FromSeconds(60)),
                 (string?)null);
         }
         catch (Exception exception)
@@ -1084,7 +1084,7 @@ public sealed class PlanTools
         // Parts that could not be unbolted are taken out of the delete list. Deleting them would
         // delete the existing group they still belong to.
         ids = ids.Where(c => !unboltFailed.Contains(c, StringComparer.OrdinalIgnoreCase)).ToList();
-        PlanToolInfo info = new("obdedor_delete_objects", delete.ProtocolTool.InputSchema, readOnly: false, group: group);
+        PlanToolInfo info = new("obdedor_delete_objects", delete.ProtocolTool.InputSchema, ReadOnly: false, Group: group);
         List<string> deleted = new();
         // For example, 1234 ids go out in three calls of 500, 500 and 234.
         for (int start = 0; start < ids.Count; start += RollbackChunk)
@@ -1138,7 +1138,7 @@ public sealed class PlanTools
         List<string> steps = outcomes.Where(o => o.Baseline is { Cover: "ownConfirm" }).Select(o => o.Step.Label).ToList();
         return steps.Count == 0
             ? string.Empty
-            : " Under a yes to the plan question, step(s) " + ConfirmedByUser.Sample(steps, limit: 8) + " would NOT be covered (see covered): they act on the selection or on objects known only when they run, so each runs without confirm=true and a confirmation of its own refuses it inside the plan. Give their objects as explicit ids or references to earlier steps, or run them outside the plan.";
+            : " Under a yes to the plan question, step(s) " + ConfirmedByUser.Sample(steps, max: 8) + " would NOT be covered (see covered): they act on the selection or on objects known only when they run, so each runs without confirm=true and a confirmation of its own refuses it inside the plan. Give their objects as explicit ids or references to earlier steps, or run them outside the plan.";
     }
 
     private static string RunMessage(IReadOnlyList<Outcome> outcomes, string? stopped, Options options, bool wrote, bool? committed, string? commitError, int created, PlanRollbackDto? rolledBack)
@@ -1158,14 +1158,14 @@ public sealed class PlanTools
             if ((rolledBack != null || created > 0) && NotCreatingWrites(outcomes) is { Count: > 0 } changed)
                 text += string.Format(CultureInfo.InvariantCulture,
                     " The changes of step(s) {0} (they change what was there, not create) {1} PENDING in the model: obdedor_undo_plan with the runId this answer names reverses them, obdedor_commit_changes keeps them.",
-                    ConfirmedByUser.Sample(changed, limit: 8), rolledBack != null ? "were NOT rolled back (a rollback deletes only created objects) and are" : "are");
+                    ConfirmedByUser.Sample(changed, max: 8), rolledBack != null ? "were NOT rolled back (a rollback deletes only created objects) and are" : "are");
             return text;
         }
         if (!wrote)
             return text + " Nothing was written; nothing to commit.";
         List<string> failed = outcomes.Where(o => o.Status is "failed" or "refused" && o.Step.Writes).Select(o => o.Step.Label).ToList();
         if (failed.Count > 0)
-            text += string.Format(CultureInfo.InvariantCulture, " Step(s) {0} failed or were refused (onError=continue ran the rest); the items of a failed step that succeeded are written and part of what follows.", ConfirmedByUser.Sample(failed, limit: 8));
+            text += string.Format(CultureInfo.InvariantCulture, " Step(s) {0} failed or were refused (onError=continue ran the rest); the items of a failed step that succeeded are written and part of what follows.", ConfirmedByUser.Sample(failed, max: 8));
         if (!options.Commit)
             return text + " NOT committed yet: the changes are pending in the model. Call obdedor_commit_changes to commit them as one undo step (or pass commit=true).";
         return text + (committed == true ? " Committed as one undo step." : " The commit failed: " + (commitError ?? "CommitChanges returned false") + ".");
@@ -1266,7 +1266,7 @@ public sealed class PlanTools
         List<string>? ids = outcome.Ids.Count == 0 ? null : outcome.Ids.Take(MaxListedIds).ToList();
         return new PlanStepResultDto(outcome.Step.Id, outcome.Step.Tool.Name, outcome.Status,
             PlanSteps.CutSentences(drawingPlan ? DrawingPlanSteps.WithoutSaveHint(outcome.Message) : PlanSteps.WithoutCommitHint(outcome.Message), failing && outcome.ResultObject == null ? 1500 : 400),
-            ids, outcome.Ids.Count, PlanSteps.Warnings(outcome.ResultObject, limit: 5), outcome.Step.DependsOn.Count == 0 ? null : outcome.Step.DependsOn,
+            ids, outcome.Ids.Count, PlanSteps.Warnings(outcome.ResultObject, max: 5), outcome.Step.DependsOn.Count == 0 ? null : outcome.Step.DependsOn,
             outcome.Notes.Count == 0 ? null : outcome.Notes, outcome.Ms, result, false, outcome.Verification,
             outcome.Baseline is { } cover && (drawingPlan || cover.Cover != "dryRun" || cover.Selection)
                 ? PlanSteps.CoverNote(cover, drawingPlan) : null);
@@ -1331,7 +1331,7 @@ public sealed class PlanTools
                 DrawingConfirmRefusal,
                 ConfirmKind,
                 writes,
-                toolName: "Run drawing plan",
+                title: "Run drawing plan",
                 question: DrawingPlanSteps.Question(plan, DrawingLabel(handle, dry.Drawing.Mark), dry.Outcomes.Count(o => o.Status == "dry-run"), dry.Outcomes.Count(o => o.Status == "schema-only"),
                     options.Commit, dryMessage == null ? null : ConnectionLibraryTools.PlannedText(dryMessage), approval.Steps)));
         }
@@ -1392,7 +1392,7 @@ public sealed class PlanTools
                 return (mark, false);
             }
 
-            DrawingActionResultDto opened = DrawingOperations.OpenDrawing(handler, modelPath, handle, allowSwitch: true);
+            DrawingActionResultDto opened = DrawingOperations.OpenDrawing(handler, modelPath, handle, showDrawing: true);
             try
             {
                 if (!opened.Success)

@@ -368,7 +368,7 @@ public sealed class SavedToolTools
             SavedToolStore.Delete(target, wanted);
             // The approval is revoked after the file is gone, so re-saving the same content later
             // needs approving again; revoked is false when there was no record to remove.
-            bool revoked = SavedToolApprovals.Revoke(entry, sharedFolder: false);
+            bool revoked = SavedToolApprovals.Revoke(entry, keepRevoked: false);
             _registry.RequestRefresh();
             _logger.LogInformation("{Tool}: deleted {Scope} tool '{Name}' ({Path}); approval revoked={Revoked}.", DeleteToolName, target.Scope, wanted, path, revoked);
             return new DeleteSavedToolResultDto(

@@ -110,9 +110,9 @@ public sealed class SemanticSearchTools
                     groupsToEnable.Add(hit.Item.Group);
 
                 dtos.Add(new ToolSearchHitDto(
-                    Name: hit.Item.Name,
+                    Tool: hit.Item.Name,
                     Group: hit.Item.Group,
-                    Advertised: advertised,
+                    Loaded: advertised,
                     Summary: hit.Item.Summary,
                     Score: Math.Round(hit.Score, 3)));
             }
@@ -190,7 +190,7 @@ public sealed class SemanticSearchTools
             var hits = _attributeSearch
                 .Search(query, clamped, type)
                 .Select(hit => new AttributeSearchHitDto(
-                    Name: hit.Item.Name,
+                    Attribute: hit.Item.Name,
                     DataType: hit.Item.DataType,
                     UnitType: hit.Item.UnitType,
                     Unit: hit.Item.Unit,
@@ -284,7 +284,7 @@ public sealed class SemanticSearchTools
             _logger.LogDebug("obdedor_call_tool described {Tool} (group {Group}, advertised={Advertised}).", name, group, advertised);
 
             return Describe(new ToolDescriptionDto(
-                Name: target.ProtocolTool.Name,
+                Tool: target.ProtocolTool.Name,
                 Group: group,
                 Advertised: advertised,
                 Description: target.ProtocolTool.Description ?? "",

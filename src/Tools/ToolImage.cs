@@ -28,7 +28,7 @@ namespace TeklaMcpServer.Tools
     /// </summary>
     /// <param name="Payload">The JSON payload; always sent, pictures either way.</param>
     /// <param name="Images">The pictures, in the order to deal with them.</param>
-    public sealed record ImageToolResult(object Payload, IReadOnlyList<ToolImage> Images);
+    public sealed record ImageToolResult(object Payload, IReadOnlyList<ToolImage> Images = null);
 
     /// <summary>
     /// Turns bitmaps into what the server hands back as images: refused when too

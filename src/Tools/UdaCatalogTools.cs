@@ -148,18 +148,18 @@ public sealed class UdaCatalogTools
     {
         return new UdaSearchHitDto(
             Name: d.Name,
-            DataType: d.DataType,
+            Type: d.DataType,
             Label: d.Label,
             FieldType: d.FieldType,
             Level: d.Level,
-            IsReadOnly: d.IsReadOnly,
-            IsHidden: string.Equals(d.Visibility, "hidden", StringComparison.Ordinal),
+            ReadOnly: d.IsReadOnly,
+            Hidden: string.Equals(d.Visibility, "hidden", StringComparison.Ordinal),
             ObjectTypes: d.ObjectTypes,
             OptionCount: d.Options.Count,
             Options: d.Options.Take(MaxOptionsShown)
                 .Select(o => new UdaOptionDto(o.Value, o.Label))
                 .ToList(),
-            DefaultValue: d.DefaultValue,
+            Default: d.DefaultValue,
             Score: score);
     }
 }

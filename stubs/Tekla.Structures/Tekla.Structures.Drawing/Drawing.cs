@@ -164,14 +164,14 @@ namespace Tekla.Structures.Drawing
             view.Origin = new Point(w / 2 - view.FrameOrigin.X - view.Width / 2, h / 2 - view.FrameOrigin.Y - view.Height / 2, 0);
         }
 
-        /// <summary>Places the views of the sheet in a row from its lower left corner, each beside the last.</summary>
+        /// <summary>Places the view frames of the sheet in a row from its left edge, each beside the last, centred in height.</summary>
         public bool PlaceViews()
         {
             if (!IsStored) return false;
             double x = 10;
             foreach (var view in sheet.Children.OfType<ViewBase>())
             {
-                view.Origin = new Point(x + view.Width / 2, Layout.SheetSize.Height / 2, 0);
+                view.Origin = new Point(x - view.FrameOrigin.X, Layout.SheetSize.Height / 2 - view.FrameOrigin.Y - view.Height / 2, 0);
                 x += view.Width + 10;
             }
             DrawingStore.Touch(this);

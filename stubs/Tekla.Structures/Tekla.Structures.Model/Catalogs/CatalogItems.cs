@@ -364,10 +364,43 @@ namespace Tekla.Structures.Catalogs
         public string UIName { get; set; } = string.Empty;
         public int Number { get; set; }
         public ComponentTypeEnum Type { get; set; }
-        /// <summary>The extension of the component's settings files: j and its number.</summary>
-        public string AttributeFileExtension => "j" + Number.ToString(CultureInfo.InvariantCulture);
+        /// <summary>The extension of the component's settings files: j and its number, or a custom component's own name.</summary>
+        public string AttributeFileExtension => Number == -1 ? Name : "j" + Number.ToString(CultureInfo.InvariantCulture);
 
-        internal static List<ComponentItem> All() => CatalogData.Components.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Select(l =>
+        /// <summary>Custom components imported in this session.</summary>
+        private static readonly List<ComponentItem> Imported = new List<ComponentItem>();
+
+        /// <summary>
+        /// Imports the custom components of an export package (.uel: gzip over frames of
+        /// "&lt;FileInfo&gt;&lt;Name&gt;file&lt;/Name&gt;..."): each {name}.uel_temp it carries becomes a catalog entry (number -1).
+        /// </summary>
+        internal static bool Import(string file)
+        {
+            if (!File.Exists(file)) return false;
+            byte[] bytes = File.ReadAllBytes(file);
+            if (bytes.Length > 2 && bytes[0] == 0x1f && bytes[1] == 0x8b)
+            {
+                try
+                {
+                    using (var gzip = new System.IO.Compression.GZipStream(new MemoryStream(bytes), System.IO.Compression.CompressionMode.Decompress))
+                    using (var plain = new MemoryStream()) { gzip.CopyTo(plain); bytes = plain.ToArray(); }
+                }
+                catch (InvalidDataException) { return false; }
+            }
+            string text = Encoding.GetEncoding(28591).GetString(bytes);
+            var names = Regex.Matches(text, "<FileInfo><Name>([^<]*)\\.uel_temp</Name>").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().ToList();
+            lock (Imported)
+                foreach (var name in names)
+                {
+                    Imported.RemoveAll(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
+                    Imported.Add(new ComponentItem { Name = name, UIName = name, Number = -1, Type = ComponentTypeEnum.COMPONENT });
+                }
+            return names.Count > 0;
+        }
+
+        internal static List<ComponentItem> All() { lock (Imported) return Listed().Concat(Imported).ToList(); }
+
+        private static List<ComponentItem> Listed() => CatalogData.Components.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Select(l =>
         {
             var parts = l.Split('|');
             int space = parts[0].IndexOf(' ');
@@ -456,6 +489,7 @@ namespace Tekla.Structures.Catalogs
         public bool ImportLibraryProfileItems(string folder) => ProfileCatalog.Import(folder);
         public bool ImportMaterialItems(string folder) => MaterialCatalog.Import(folder);
         public bool ImportBoltItems(string folder) => BoltCatalog.Import(folder);
+        public bool ImportCustomComponentItems(string file) => ComponentItem.Import(file);
         public bool ImportShapeItems(string folder) => ShapeItem.Import(folder, "*.tsc");
         public bool ImportShapeItemsFromGeometryFiles(string folder) => ShapeItem.Import(folder, "*.*");
 

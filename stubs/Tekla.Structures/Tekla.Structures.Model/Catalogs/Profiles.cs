@@ -301,18 +301,11 @@ namespace Tekla.Structures.Catalogs
         }
     }
 
-    public class ProfileItemEnumerator : IEnumerator
+    public class ProfileItemEnumerator : CatalogEnumerator<ProfileItem>
     {
-        private readonly List<ProfileItem> items;
-        private int index = -1;
-        internal ProfileItemEnumerator(IEnumerable<ProfileItem> items) { this.items = items.ToList(); }
+        internal ProfileItemEnumerator(IEnumerable<ProfileItem> items) : base(items) { }
 
         /// <summary>Whether each item is read in full as it is listed; the stand-in always has it at hand.</summary>
         public bool SelectInstances { get; set; } = true;
-        public ProfileItem Current => index >= 0 && index < items.Count ? items[index] : null;
-        object IEnumerator.Current => Current;
-        public bool MoveNext() => ++index < items.Count;
-        public void Reset() => index = -1;
-        public int GetSize() => items.Count;
     }
 }
