@@ -63,11 +63,13 @@ namespace TeklaMcpServer
             if (Has(args, LicenceWindowOpener.WindowFlag)) return LicenceWindow.RunProcess();
             if (Has(args, TermsAcceptance.WindowFlag)) return TermsWindow.RunProcess();
             if (Has(args, UpdatesWindow.WindowFlag)) return UpdatesWindow.RunProcess(configPath);
+            if (Has(args, SetupProgress.WindowFlag)) return SetupWindow.RunProcess(configPath);
             if (ClientRegistrationCli.Handles(args)) return ClientRegistrationCli.Run(args);
             if (LicenceCli.Handles(args)) return LicenceCli.Run(args);
             if (Has(args, UpdateService.CheckFlag) || Has(args, UpdateService.InstallFlag) || Has(args, UpdateService.StatusFlag)) return UpdateService.Run(args);
-            if (Starting(args, ScriptHost.Flag) is { } script) return ScriptHost.Run(script);
-            if (Starting(args, ConnectionPreviewHost.Flag) is { } preview) return ConnectionPreviewHost.Run(preview, state.teklaBinPath);
+            // A switched process runs only on a running server's hand-off, behind the terms and licence gate.
+            if (Starting(args, ScriptHost.Flag) is { } script) return Refused(script) ?? ScriptHost.Run(script);
+            if (Starting(args, ConnectionPreviewHost.Flag) is { } preview) return Refused(preview) ?? ConnectionPreviewHost.Run(preview, state.teklaBinPath);
             if (Starting(args, InstanceProbe.ListFlag) is { } listing) return InstanceProbe.RunListing(listing, state.teklaBinPath);
             if (Starting(args, InstanceProbe.ChildFlag) is { } child)
             {
@@ -134,6 +136,17 @@ namespace TeklaMcpServer
             return null;
         }
 
+        private static int? Refused(string argument)
+        {
+            string refusal = HostLaunch.Refusal(argument);
+            if (refusal == null)
+            {
+                return null;
+            }
+            Console.Error.WriteLine(refusal);
+            return HostLaunch.ExitRefused;
+        }
+
         /// <summary>The services that the tools, resources, prompts and modes take in their constructors.</summary>
         private static void AddServices(IServiceCollection services, cc state, TeklaMcpServerConfig config, string configPath)
         {
@@ -156,6 +169,7 @@ namespace TeklaMcpServer
             services.AddSingleton(ConnectionPluginSettings.Resolve(config.ConnectionPlugins, state.teklaBinPath, configPath, EnvVars.Get));
             services.AddSingleton<OfficeCatalogAutoEnsure>();
             services.AddSingleton<SharedLibrarySources>();
+            services.AddSingleton<OpenModelResolver>();
             services.AddSingleton(new SemanticConfigSnapshot(
                 Path.Combine(ServerPaths.InstallFolder, "models", "model.onnx"),
                 Path.Combine(ServerPaths.InstallFolder, "models", "vocab.txt"),

@@ -118,7 +118,8 @@ namespace TeklaMcpServer.Config
 
         public sealed class LearnConfig
         {
-            public bool Enabled { get; set; } = true;
+            // The learn tools are off until the user turns them on in config.json (LearnSettings).
+            public bool Enabled { get; set; }
             public int MaxParts { get; set; } = 50000;
             public int TimeBudgetSeconds { get; set; } = 120;
             public int JointsPerGroup { get; set; } = 40;

@@ -331,6 +331,10 @@ namespace TeklaMcpServer.Learn
             return n.Contains("WELD") || n.Contains("ANCHOR");
         }
 
+        /// <summary>Words joined as a list: "a", "a and b", "a, b and c".</summary>
+        public static string Join(List<string> items) => items.Count <= 1 ? string.Concat(items)
+            : string.Join(", ", items.Take(items.Count - 1)) + " and " + items[items.Count - 1];
+
         public static string ComponentLabel(string name, int number)
         {
             return number <= 0 ? name : name + " " + number.ToString(CultureInfo.InvariantCulture);

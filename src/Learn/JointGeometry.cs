@@ -15,6 +15,8 @@ namespace TeklaMcpServer.Learn
 
         public static double Dot(this Vec3 v, double[] a) => v.Dot(V(a));
 
+        public static double AbsDot(this Vec3 a, Vec3 b) => Math.Abs(a.Dot(b));
+
         /// <summary>Rounds to the nearest 5 mm: 412 gives 410.</summary>
         public static double Round5(double v) => Math.Round(v / 5.0, MidpointRounding.AwayFromZero) * 5.0;
 

@@ -94,6 +94,25 @@ namespace TeklaMcpServer.Learn
             string.Join("|", "component", primary.Member.Role, DesignRules.Squash(primary.Member.Profile).ToUpperInvariant(),
                 secondaryId.HasValue ? secondaryRole ?? "member" : "end");
 
+        /// <summary>Whether a part a detail is fixed to is a member or another detail (not a loose part).</summary>
+        public bool IsPack(int partId) => Members.ContainsKey(partId) || Class.ContainsKey(partId);
+
+        /// <summary>The name of a part a detail is fixed to: a member's role, a detail's role, else "part".</summary>
+        public string PackName(int partId) =>
+            Members.TryGetValue(partId, out var m) ? RoleName(m) : Class.TryGetValue(partId, out var c) ? c.Role : "part";
+
+        /// <summary>The name of what a weld fixes a detail to: its member end when it has one.</summary>
+        public string PackName(LearnWeld weld)
+        {
+            int main = weld.MainId ?? 0, secondary = weld.SecondaryId ?? 0;
+            return PackName(Members.ContainsKey(main) || !Members.ContainsKey(secondary) ? main : secondary);
+        }
+
+        /// <summary>A member as a joint names it: its primary or secondary name, else its role.</summary>
+        public string NameMember(int memberId, JointWork w) =>
+            memberId == w.P.Id ? w.PrimaryName : w.S != null && memberId == w.S.Id ? w.SecondaryName
+            : Members.TryGetValue(memberId, out var m) ? RoleName(m) : Describe(memberId);
+
         public string ComponentLabel(LearnComponent c)
         {
             string typeName;

@@ -45,4 +45,12 @@ public sealed class JointScan
     public PhaseClock SearchPhases { get; } = new PhaseClock();
     public List<string> Notes { get; set; } = new List<string>();
     public bool Complete { get; set; } = true;
+
+    /// <summary>Whether a point lies outside a member's section, more than 1 mm past its faces:
+    /// a part or bolt there is on the member's other side, not in or against its section.</summary>
+    public bool OtherSideOf(ScanMember member, double[] point)
+    {
+        var (_, up, side) = new MemberAxes(member).ToFrame(JointGeometry.V(point));
+        return Math.Abs(up) > member.Height / 2 + 1 || Math.Abs(side) > member.Width / 2 + 1;
+    }
 }

@@ -139,6 +139,12 @@ namespace TeklaMcpServer.Learn
 
         public bool HolesOnly { get; set; }
 
+        /// <summary>The bolts' axis, x, y, z; zero when it was not read.</summary>
+        public double[] Direction { get; set; } = new double[3];
+
+        /// <summary>The group's type code: 100 an anchor bolt, 101 an anchor hole; 0 when not read.</summary>
+        public int TypeCode { get; set; }
+
         public int Bolts { get; set; }
 
         public int? ComponentId { get; set; }
@@ -172,6 +178,9 @@ namespace TeklaMcpServer.Learn
         public int? SecondaryId { get; set; }
 
         public int? ComponentId { get; set; }
+
+        /// <summary>The weld's direction, x, y, z; zero when it was not read.</summary>
+        public double[] Direction { get; set; } = new double[3];
     }
 
     /// <summary>One component on the inputs side.</summary>

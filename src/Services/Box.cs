@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Tekla.Structures.Geometry3d;
 
 namespace TeklaMcpServer.Services;
@@ -42,5 +43,11 @@ internal readonly struct Box
         var common = new Box(Math.Max(MinX, other.MinX), Math.Max(MinY, other.MinY), Math.Max(MinZ, other.MinZ),
             Math.Min(MaxX, other.MaxX), Math.Min(MaxY, other.MaxY), Math.Min(MaxZ, other.MaxZ));
         return common.MinX <= common.MaxX && common.MinY <= common.MaxY && common.MinZ <= common.MaxZ ? common : null;
+    }
+
+    /// <summary>How far, in mm, this box reaches outside the region at most; 0 when it lies inside.</summary>
+    public double Overflow(Box region)
+    {
+        return Math.Max(0, new[] { region.MinX - MinX, region.MinY - MinY, region.MinZ - MinZ, MaxX - region.MaxX, MaxY - region.MaxY, MaxZ - region.MaxZ }.Max());
     }
 }

@@ -57,7 +57,7 @@ public static class DecisionMemory
     /// <summary>Memory's own knowledge of the open model, else the test variable.</summary>
     private static (string name, string folder)? DefaultProject()
     {
-        if (OpenModelMemory.Known() is var known && known.HasValue) return (known.Value.ModelName, known.Value.ModelFolder);
+        if (OpenModelMemory.Known() is var known && known.HasValue) return (known.Value.ModelName, known.Value.ModelPath);
         var test = EnvVars.Get(TestModelVariable);
         // A test model has no folder, so the memory path is built from its name alone.
         return string.IsNullOrWhiteSpace(test) ? null : (test.Trim(), string.Empty);

@@ -211,6 +211,12 @@ public sealed partial class ConnectionLibraryTools
             overrides, pairOverrides, null);
 
     /// <summary>
+    /// The overrides' part of the search key: each name (lowercased), type and value in the order given; null without overrides.
+    /// </summary>
+    private static string? OverridesPart(IEnumerable<AttributeOverrideDto>? overrides) =>
+        overrides is null ? null : string.Join(";", overrides.Select(o => (o.Name ?? string.Empty).ToLowerInvariant() + ":" + o.Type + "=" + o.Value));
+
+    /// <summary>
     /// The order of the parts is part of the key. The null parts keep each later part at the same
     /// position, so two calls differ only where their arguments differ.
     /// </summary>
@@ -315,8 +321,8 @@ public sealed partial class ConnectionLibraryTools
 
             // The first member is the primary unless only it fails the entry's
             // profiles; with ignoreProfiles it always is.
-            (JointMemberRefDto primary, JointMemberRefDto secondary, string? secondaryEnd) = !ignoreProfiles && ProfileProblems(entry, pair.A.Profile, pair.A.Id, (pair.B.Profile, pair.B.Id)).Count > 0 &&
-                ProfileProblems(entry, pair.B.Profile, pair.B.Id, (pair.A.Profile, pair.A.Id)).Count == 0
+            (JointMemberRefDto primary, JointMemberRefDto secondary, string? secondaryEnd) = !ignoreProfiles && ProfileProblems(entry, pair.A.Profile, pair.A.Id, [(pair.B.Profile, pair.B.Id)]).Count > 0 &&
+                ProfileProblems(entry, pair.B.Profile, pair.B.Id, [(pair.A.Profile, pair.A.Id)]).Count == 0
                 ? (pair.B, pair.A, pair.EndOfA)
                 : (pair.A, pair.B, pair.EndOfB);
             built.Add(new FoundJointDto(primary, secondary, secondaryEnd, "axial", "end", 0,

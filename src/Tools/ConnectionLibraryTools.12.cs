@@ -26,8 +26,8 @@ namespace TeklaMcpServer.Tools
             PropertyNameCaseInsensitive = true
         };
 
-        internal static readonly string InsertedIdField = JsonNamingPolicy.CamelCase.ConvertName(nameof(LibraryInsertedSummary.ComponentId));
-        internal static readonly string InsertedGuidField = JsonNamingPolicy.CamelCase.ConvertName(nameof(LibraryInsertedSummary.ComponentGuid));
+        internal static readonly string InsertedIdField = JsonNamingPolicy.CamelCase.ConvertName(nameof(InsertComponentItemResultDto.ComponentId));
+        internal static readonly string InsertedGuidField = JsonNamingPolicy.CamelCase.ConvertName(nameof(InsertComponentItemResultDto.ComponentGuid));
 
         private static readonly JsonSerializerOptions PlanStepJson = new JsonSerializerOptions
         {
@@ -305,6 +305,25 @@ namespace TeklaMcpServer.Tools
             }
             return null;
         }
+
+        /// <summary>Whether a given secondary can be the saved first secondary: its profile is the saved one, or profiles are ignored (or none was saved).</summary>
+        private static bool IsSavedSecondary(ConnectionLibraryEntry entry, bool ignoreProfiles, LibraryMember secondary) =>
+            ignoreProfiles || entry.SecondaryProfile == null || ConnectionLibrary.SameProfile(entry.SecondaryProfile, secondary.Profile);
+
+        /// <summary>An assigned other secondary as a member of the joint: the given member it was measured from, else one made of its id and profile.</summary>
+        private static LibraryMember AsMember(LibraryJoint joint, PlanExtra extra) =>
+            joint.Secondaries.FirstOrDefault(s => s.Id == extra.NumericId) ?? new LibraryMember(extra.Id, extra.NumericId, extra.Profile);
+
+        /// <summary>Another found joint on the same primary whose secondary is neither taken by a joint there nor planned as a first secondary there.</summary>
+        private static bool IsNeighbourJoint(FoundJointDto joint, IDictionary<(int, int), string> taken, ICollection<(int, int)> firstsPlanned, FoundJointDto other) =>
+            other.Primary.Id == joint.Primary.Id && other.Secondary.Id != joint.Secondary.Id
+            && !taken.ContainsKey((other.Primary.Id, other.Secondary.Id)) && !firstsPlanned.Contains((other.Primary.Id, other.Secondary.Id));
+
+        /// <summary>Whether a taken (primary, member) pair is on this joint's primary.</summary>
+        private static bool IsTakenOnPrimary(FoundJointDto joint, (int, int) key) => key.Item1 == joint.Primary.Id;
+
+        /// <summary>Whether a planned first (primary, secondary) pair is on this joint's primary.</summary>
+        private static bool IsPlannedOnPrimary(FoundJointDto joint, (int, int) key) => key.Item1 == joint.Primary.Id;
 
         private static ApplyPlan RefusedPlan(string why, string path, IReadOnlyList<string> saved)
         {

@@ -80,12 +80,11 @@ public sealed partial class ConnectionLibraryTools
         };
         // PlanTargets line up with ToRun by position. They are joined only when both rounds have
         // them; otherwise the later round's list, which may be null, stands.
-        plan.PlanTargets = first.PlanTargets != null && more.PlanTargets != null
+        plan = plan with { PlanTargets = first.PlanTargets != null && more.PlanTargets != null
             ? first.PlanTargets.Concat(more.PlanTargets).ToList()
-            : more.PlanTargets;
+            : more.PlanTargets };
         // The search counts stay those of the first round, which did the search.
-        plan.SearchReused = first.SearchReused;
-        plan.SearchMiss = first.SearchMiss;
+        plan = plan with { SearchReused = first.SearchReused, SearchMiss = first.SearchMiss };
         return (plan, mergedRows);
     }
 

@@ -103,6 +103,10 @@ namespace TeklaMcpServer.Tools
                 ApplySearchCache.ForgetMeasured(searchEntry);
         }
 
+        /// <summary>A row's joint as the search cache keys it (<see cref="ApplySearchCache.JointKey"/>); empty without a secondary.</summary>
+        private static string RowKey(BulkJointResultDto row)
+            => row.Secondary == null ? string.Empty : ApplySearchCache.JointKey(row.Primary.Id, row.Secondary.Id, row.End);
+
         /// <summary>
         /// The sentence on the joint list: reused from the previous call, not
         /// reused with the reason, or empty when there is nothing to say.

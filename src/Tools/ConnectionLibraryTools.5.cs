@@ -202,9 +202,9 @@ namespace TeklaMcpServer.Tools
             var wait = Math.Min((double)JointLimits.FindMeasureSeconds, SearchSeconds(box.BudgetSeconds, 1d));
             // A guid back-fill that is still running is reported as such rather than as measuring joints.
             var done = measuring.GuidsTotal is { } total && measuring.GuidsResolved is { } resolved && measuring.GuidsThisCall is { } thisCall
-                ? JointMeasureCache.CollectingText(resolved, total, thisCall, measuring.SecondsThisCall, wait, measuring: true, dryRun,
+                ? JointMeasureCache.CollectingText(resolved, total, thisCall, measuring.SecondsThisCall, wait, forApply: true, dryRun,
                     ModelChangeWatcher.Active, ApplySearchCache.Minutes())
-                : JointMeasureCache.MeasuringText(step, wait, measuring.JointsSoFar, withPairStep: true, dryRun, ModelChangeWatcher.Active, ApplySearchCache.Minutes());
+                : JointMeasureCache.MeasuringText(step, wait, measuring.JointsSoFar, forApply: true, dryRun, ModelChangeWatcher.Active, ApplySearchCache.Minutes());
             var prefix = plan.SearchMiss != null ? $" (The joint list of an earlier call was not reused: {plan.SearchMiss}.)" : string.Empty;
             return (dryRun ? "DRY RUN: " : string.Empty) + $"'{plan.Entry.Name}' ({plan.Rule.Tool}) on every joint among the {(plan.FromSelection ? "selected" : "given")} members: {done}{prefix}";
         }
@@ -374,16 +374,16 @@ namespace TeklaMcpServer.Tools
 
         private static AppliedConnectionDto Info(ApplyPlan plan, bool dryRun, bool success, string? message) => new(
             Success: success,
-            Entry: plan.Entry?.Name,
+            Name: plan.Entry?.Name,
             Tool: plan.Rule?.Tool,
             DryRun: dryRun,
-            Library: plan.LibraryPath,
+            LibraryPath: plan.LibraryPath,
             Primary: plan.Joint is { } j ? new AppliedMemberDto(j.Primary.Guid, j.Primary.Id, j.Primary.Profile) : null,
             Secondaries: plan.Joint?.Secondaries.Select(m => new AppliedMemberDto(m.Guid, m.Id, m.Profile)).ToList(),
             FromSelection: plan.Joint?.FromSelection ?? false,
-            Saved: plan.Refusal is null ? null : plan.Saved,
+            SavedConnections: plan.Refusal is null ? null : plan.Saved,
             Message: message,
-            Overrides: plan.Overrides?.Overrides,
+            AttributeOverrides: plan.Overrides?.Overrides,
             null,
             Origin(plan.Entry));
 

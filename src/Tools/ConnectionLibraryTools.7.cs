@@ -75,7 +75,7 @@ namespace TeklaMcpServer.Tools
         }
 
         internal static (int? Id, string Guid) InsertedComponent(JsonObject item) =>
-            (IdOf(Prop(item, InsertedIdField)), GuidOf(Prop(item, InsertedGuidField)));
+            (IntOf(Prop(item, InsertedIdField)), TextOf(Prop(item, InsertedGuidField)));
 
         private static JsonElement Json<T>(T value)
         {

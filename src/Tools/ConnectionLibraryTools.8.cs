@@ -169,11 +169,11 @@ namespace TeklaMcpServer.Tools
         {
             // A missing tool is reported as a problem text rather than an exception; the info half
             // is then null and must not be used.
-            if (!registry.TryGetTool(name, out McpServerTool? instance, out _, out _))
+            if (!registry.TryGetTool(name, out McpServerTool? instance, out string? group, out _))
                 return (null!, "no tool named '" + name + "'.");
             // The read-only flag is true only when the tool's annotations explicitly set
             // ReadOnlyHint to true; absent annotations count as not read-only.
-            return (new PlanToolInfo(instance.ProtocolTool.Name, instance.ProtocolTool.InputSchema, instance.ProtocolTool.Annotations?.ReadOnlyHint == true), null);
+            return (new PlanToolInfo(instance.ProtocolTool.Name, instance.ProtocolTool.InputSchema, instance.ProtocolTool.Annotations?.ReadOnlyHint == true, group), null);
         }
 
         /// <summary>Reads a component's parameters for the library in one helper call.</summary>

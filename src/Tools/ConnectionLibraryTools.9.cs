@@ -234,21 +234,21 @@ namespace TeklaMcpServer.Tools
                 var entry = found.Entry;
                 if (entry == null)
                 {
-                    return Fail(found.Missing, recorded, where);
+                    return RefusedPlan(found.Missing, recorded, where);
                 }
 
                 var rule = ConnectionLibrary.RuleFor(entry);
                 var problem = ConnectionLibrary.ApplyProblem(entry);
                 if (problem != null)
                 {
-                    return Fail(problem, recorded, where);
+                    return RefusedPlan(problem, recorded, where);
                 }
 
                 // Overrides only make sense for a saved component; builder entries are refused
                 // before the joint is read.
                 if (overrides.Count > 0 && rule.Tool != "obdedor_insert_component")
                 {
-                    return Fail(OverridesForBuilder(entry), recorded, where);
+                    return RefusedPlan(OverridesForBuilder(entry), recorded, where);
                 }
 
                 // The side is checked before the joint is resolved, so a wrong side is reported
@@ -256,14 +256,14 @@ namespace TeklaMcpServer.Tools
                 var sideProblem = SideProblem(entry, side);
                 if (sideProblem != null)
                 {
-                    return Fail(sideProblem, recorded, where);
+                    return RefusedPlan(sideProblem, recorded, where);
                 }
 
                 var sideProblem2 = SidePlateAtPrimaryEnd.ApplyProblem(
                     entry.Name, entry.Tool, entry.Arguments, ApplyRunOptions.AtPrimaryEnd);
                 if (sideProblem2 != null)
                 {
-                    return Fail(sideProblem2, recorded, where);
+                    return RefusedPlan(sideProblem2, recorded, where);
                 }
 
                 LibraryJoint joint;
@@ -275,14 +275,14 @@ namespace TeklaMcpServer.Tools
                 }
                 catch (ArgumentException ex)
                 {
-                    return Fail(ex.Message, recorded, where);
+                    return RefusedPlan(ex.Message, recorded, where);
                 }
 
                 // This is checked again here because the resolved joint can hold more secondaries
                 // than the entry's tool takes.
                 if (joint.Secondaries.Count > rule.MaxSecondaries)
                 {
-                    return Fail(
+                    return RefusedPlan(
                         entry.Tool + " connects the main member to at most " + rule.MaxSecondaries
                         + " member(s); " + joint.Secondaries.Count + " given.",
                         recorded,
@@ -295,7 +295,7 @@ namespace TeklaMcpServer.Tools
                 if (component != null && component.Kind == "component"
                     && joint.Secondaries.Count != rule.MaxSecondaries)
                 {
-                    return Fail(
+                    return RefusedPlan(
                         "'" + entry.Name + "' is a component placed on " + (rule.MaxSecondaries + 1)
                         + " member(s) in order (primary, then the rest); " + (joint.Secondaries.Count + 1) + " given.",
                         recorded,
@@ -309,7 +309,7 @@ namespace TeklaMcpServer.Tools
                 // so a different count is refused.
                 if (jointPlanSeveral && joint.Secondaries.Count != rule.MaxSecondaries)
                 {
-                    return Fail(JointPlanSecondaries.CountRefusal(
+                    return RefusedPlan(JointPlanSecondaries.CountRefusal(
                         entry.Name, entry.SecondaryProfile, entry.Plan, joint.Secondaries.Count),
                         recorded,
                         where);
@@ -333,7 +333,7 @@ namespace TeklaMcpServer.Tools
                         var recordedFor = rule.SingleMember
                             ? (entry.PrimaryProfile ?? "any")
                             : (entry.PrimaryProfile ?? "any") + " / " + (entry.SecondaryProfile ?? "any");
-                        return Fail(
+                        return RefusedPlan(
                             "'" + entry.Name + "' was saved for " + recordedFor + ", but "
                             + String.Join("; ", refusals) + ". Its bolt rows and plate sizes were worked out for those "
                             + "profiles: check the selection, pick another entry, or pass ignoreProfiles=true only if "
@@ -355,7 +355,7 @@ namespace TeklaMcpServer.Tools
                     resolvedOverrides = OverridesFor(entry, exposed.Fields, exposed.Source, overrides, null, out var noFields);
                     if (noFields != null)
                     {
-                        return Fail(noFields, recorded, where);
+                        return RefusedPlan(noFields, recorded, where);
                     }
                 }
 
@@ -380,7 +380,7 @@ namespace TeklaMcpServer.Tools
                     }
                     catch (ArgumentException ex)
                     {
-                        return Fail(ex.Message, recorded, where);
+                        return RefusedPlan(ex.Message, recorded, where);
                     }
 
                     // ignoreProfiles also skips the geometry check, so a joint of another layout
@@ -390,7 +390,7 @@ namespace TeklaMcpServer.Tools
                         : JointPlans.GeometryProblems(entry.Plan, target.Frame, side);
                     if (shape.Count > 0)
                     {
-                        return Fail(
+                        return RefusedPlan(
                             "'" + entry.Name + "' does not fit this joint: " + String.Join("; ", shape)
                             + ". Pick the joint it was saved for" + (side == "same" ? ", try side=mirror" : String.Empty)
                             + ", or pass ignoreProfiles=true only if the user confirms the same layout applies.",
@@ -402,7 +402,7 @@ namespace TeklaMcpServer.Tools
                     // already joined one unless allowExisting is set.
                     if ((target.JoinedBy != null || target.Unchecked) && !allowExisting)
                     {
-                        return Fail(
+                        return RefusedPlan(
                             "The " + joint.Secondaries[0].Profile + " (" + joint.Secondaries[0].Id + ") and the "
                             + joint.Primary.Profile + " (" + joint.Primary.Id + ") are "
                             + (target.JoinedBy != null ? "already joined (" + target.JoinedBy + ")" : "maybe already joined (their welds and bolts could not be read in time)")
@@ -430,7 +430,7 @@ namespace TeklaMcpServer.Tools
                     }
                     catch (ArgumentException ex)
                     {
-                        return Fail(
+                        return RefusedPlan(
                             "'" + entry.Name + "' is a detail placed " + placement.Describe()
                             + " of its member, and that place could not be found on "
                             + joint.Primary.Profile + " (" + joint.Primary.Id + "): " + ex.Message,
@@ -821,6 +821,12 @@ namespace TeklaMcpServer.Tools
                     return false;
                 }
             });
+        }
+
+        /// <summary>A bulk plan that refuses the whole run with <paramref name="why"/>: nothing to run, skip or report.</summary>
+        private static BulkPlan Bulk(ConnectionLibraryEntry entry, string path, LibraryToolRule rule, string why, IReadOnlyList<string> saved)
+        {
+            return new BulkPlan(entry, rule, path, why, saved, "members", false, 0, Array.Empty<FoundJointDto>(), Array.Empty<BulkSkippedJointDto>(), Array.Empty<AmbiguousJointDto>(), Array.Empty<IgnoredObjectDto>());
         }
     }
 }

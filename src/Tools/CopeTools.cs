@@ -117,7 +117,7 @@ public sealed class CopeTools
         [Description("Counts per object instead of rows.")]
         bool summary = false)
     {
-        return Run("obdedor_get_part_cuts", () =>
+        return Run<object>("obdedor_get_part_cuts", () =>
         {
             // Checked before summary and normal mode alike: an empty list must never fall through
             // to the current Tekla selection.

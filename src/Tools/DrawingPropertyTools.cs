@@ -115,7 +115,7 @@ public sealed class DrawingPropertyTools
         [Description("Only report what would change.")] bool dryRun = false,
         [Description("set properties or sheetSize: save the drawing afterwards.")] bool? save = null) =>
         ConfirmQuestion.Run(questions, logger, ToolName, () =>
-            OutputToolRunner.Run(logger, ToolName, () =>
+            OutputToolRunner.Run<object>(logger, ToolName, () =>
             {
                 // The action is trimmed and lowered before the check, so " Set " and "GET" pass; a
                 // null action becomes an empty string and is refused here, before any Tekla call.

@@ -118,7 +118,7 @@ public sealed class GaDrawingTools
         string settings, bool openAfterCreate, bool dryRun, string? orientation, bool confirm)
     {
         var clock = Stopwatch.StartNew();
-        return gab.Run(() =>
+        return gab.Run<object>(() =>
         {
             var sheets = gaa.Execute("obdedor_create_ga_drawing.plan",
                 model =>

@@ -116,14 +116,11 @@ public sealed partial class GussetConnectionTools
         return ConnectionSketchResults.Build(result, result.PlannedGeometry, result.SketchInput, (r, note, legend) =>
         {
             // with-expression copy: the given result stays unchanged.
-            GussetConnectionResultDto copy = r with { };
-            copy.Checks = [.. r.Checks, note];
-            copy.SketchLegend = legend;
+            GussetConnectionResultDto copy = r with { Checks = [.. r.Checks, note], SketchLegend = legend };
             return copy;
         }, (r, warning) =>
         {
-            GussetConnectionResultDto copy = r with { };   // see the note above
-            copy.Warnings = [.. r.Warnings, warning];
+            GussetConnectionResultDto copy = r with { Warnings = [.. r.Warnings, warning] };   // see the note above
             return copy;
         }, ToolName, features, sketches, logger);
     }

@@ -438,7 +438,7 @@ public sealed class JointTools
         var apart = result.Counts?.Apart;
         return new JointCountsDto(
             jointCount, filteredOut, through, ambiguous, unjoined, ignored,
-            unrecognized, recognized, completeness, ByProfilePair: null, Profiles: null, Apart: apart, ProfilePairs: null);
+            unrecognized, recognized, completeness, ByProfilePair: null, Apart: apart, ProfilePairs: null);
     }
 
     /// <summary>

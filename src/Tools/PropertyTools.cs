@@ -100,7 +100,7 @@ namespace TeklaMcpServer.Tools
             [Description("Numbering and phase.")]
             bool numbering = false)
         {
-            return OutputToolRunner.Run(_logger, "obdedor_get_object_properties", () =>
+            return OutputToolRunner.Run<object>(_logger, "obdedor_get_object_properties", () =>
             {
                 if (numbering)
                 {

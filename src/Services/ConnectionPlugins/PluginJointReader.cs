@@ -145,7 +145,7 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
             }
             List<BaseComponent> selected = new List<BaseComponent>();
             int parts = 0;
-            ModelObjectEnumerator all = new ModelObjectSelector().GetSelectedObjects();
+            ModelObjectEnumerator all = new Tekla.Structures.Model.UI.ModelObjectSelector().GetSelectedObjects();
             while (all.MoveNext())
             {
                 ModelObject current = all.Current;
