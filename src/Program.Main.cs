@@ -3,6 +3,8 @@ using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using TeklaMcpServer.Monitor;
+using TeklaMcpServer.Services;
 using TeklaMcpServer.Services.ClientRegistration;
 using TeklaMcpServer.Services.Licensing;
 using TeklaMcpServer.Services.Updates;
@@ -17,6 +19,8 @@ namespace TeklaMcpServer
         /// </summary>
         static int Main(string[] args)
         {
+            if (args.Contains(TermsAcceptance.WindowFlag)) return TermsWindow.RunProcess();
+            if (args.Contains(LicenceWindowOpener.WindowFlag)) return LicenceWindow.RunProcess();
             if (ClientRegistrationCli.Handles(args)) return ClientRegistrationCli.Run(args);
             if (LicenceCli.Handles(args)) return LicenceCli.Run(args);
             if (args.Any(a => a == UpdateService.CheckFlag || a == UpdateService.InstallFlag || a == UpdateService.StatusFlag)) return UpdateService.Run(args);
