@@ -128,7 +128,6 @@ namespace TeklaMcpServer
                 }
                 if (Has(args, SemanticProbe.Flag))
                 {
-                    state.host = null;
                     return SemanticProbe.Run(true, state.teklaBinPath != null, provider.GetRequiredService<SemanticConfigSnapshot>(),
                         () => "Tekla assemblies loaded and answered: " + model.GetModelInfo());
                 }
@@ -216,10 +215,11 @@ namespace TeklaMcpServer
             JointLimits.Configure(config);
             SharingSettings.Follow(configPath);
             LicenceWindowOpener.EnableForServer();
+            using var self = Process.GetCurrentProcess();
             state.instanceStatus = new InstanceStatus(ServerPaths.Instances, new InstanceStatusDto
             {
-                Pid = Process.GetCurrentProcess().Id,
-                ProcessStartUtc = Process.GetCurrentProcess().StartTime.ToUniversalTime(),
+                Pid = self.Id,
+                ProcessStartUtc = self.StartTime.ToUniversalTime(),
                 HeartbeatUtc = DateTime.UtcNow,
                 Version = BuildInfo.Stamp,
                 ExePath = ProgramNames.CurrentExePath,
