@@ -79,7 +79,7 @@ namespace TeklaMcpServer.Monitor
         /// </summary>
         public static string State(TeklaInstance instance)
         {
-            (string reason, string)? why = InstanceSelector.WhyNotBindable(instance, new SnapshotHandle<TeklaInstance>(instance), DateTime.UtcNow);
+            (string reason, string)? why = InstanceSelector.WhyNotBindable(instance, [instance], DateTime.UtcNow);
             if (why is { } reason)
             {
                 // A stale or supported instance gets the reason alone; a live unsupported one also
@@ -122,7 +122,7 @@ namespace TeklaMcpServer.Monitor
             // "(none matched)" only when a live instance is refused for a reason other than still
             // starting; a starting instance has no channel yet.
             if (instance.Live
-                && InstanceSelector.WhyNotBindable(instance, new SnapshotHandle<TeklaInstance>(instance), DateTime.UtcNow) is ({ } reason, _)
+                && InstanceSelector.WhyNotBindable(instance, [instance], DateTime.UtcNow) is ({ } reason, _)
                 && !reason.StartsWith("starting", StringComparison.Ordinal))
             {
                 return "(none matched)";

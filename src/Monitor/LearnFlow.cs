@@ -55,7 +55,7 @@ namespace TeklaMcpServer.Monitor
             // A cancelled count ends the flow with no dialog; any other failure, or a success
             // without counts, is shown as a result.
             if (count.Kind == LearnOutcomeKind.Cancelled) return null;
-            if (count.Kind != LearnOutcomeKind.Succeeded || count.Counts == null)
+            if (count.Kind != LearnOutcomeKind.Done || count.Counts == null)
             {
                 LearnResultDialog fail = new(count, null);
                 ShowForm(fail, owner);

@@ -7,17 +7,6 @@ using TeklaMcpServer.Learn;
 
 namespace TeklaMcpServer.Monitor
 {
-    /// <summary>Everything the dialog hands back: where to learn, and with which limits.</summary>
-    internal sealed class LearnRequest
-    {
-        public LearnScopeChoice Scope { get; set; }
-        public string Library { get; set; }
-        public string Part { get; set; }
-        public bool Replace { get; set; }
-        public int? MaxParts { get; set; }
-        public int? TimeBudgetSeconds { get; set; }
-    }
-
     /// <summary>
     /// Asks, before a design learning scan reads a single part, where the scan will work and with
     /// what limits. The accounting is refreshed every time a choice changes.

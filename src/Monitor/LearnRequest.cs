@@ -4,8 +4,6 @@ using System.Linq;
 
 namespace TeklaMcpServer.Monitor
 {
-    internal enum LearnScopeKind { Whole, Selection, Phases, Filter, Grid }
-
     /// <summary>Which part of the open model the scan reads.</summary>
     internal sealed record LearnScopeChoice(
         LearnScopeKind Kind,

@@ -28,8 +28,8 @@ namespace TeklaMcpServer.Monitor
 
         public LearnResultDialog(LearnOutcome outcome, string model, bool drawings = false)
             : base(drawings
-                ? outcome.Kind == LearnOutcomeKind.Succeeded ? "Drawing practice learned" : "Drawing practice not learned"
-                : outcome.Kind == LearnOutcomeKind.Succeeded ? "Design learned" : "Design not learned")
+                ? outcome.Kind == LearnOutcomeKind.Done ? "Drawing practice learned" : "Drawing practice not learned"
+                : outcome.Kind == LearnOutcomeKind.Done ? "Design learned" : "Design not learned")
         {
             _drawings = drawings;
             // The drawing result points at a folder rather than at a design profile, so the same
@@ -89,7 +89,7 @@ namespace TeklaMcpServer.Monitor
 
             // A success without a scan summary is reported as a failure too, so everything after
             // this block may use outcome.Scan.
-            if (outcome.Kind != LearnOutcomeKind.Succeeded || outcome.Scan == null)
+            if (outcome.Kind != LearnOutcomeKind.Done || outcome.Scan == null)
             {
                 string what = _drawings ? "drawing learn" : "scan";
                 string heading = outcome.Kind switch

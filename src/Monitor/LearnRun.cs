@@ -1,6 +1,10 @@
+using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace TeklaMcpServer.Monitor;
 
@@ -143,13 +147,13 @@ internal sealed class LearnRun : IDisposable
             var tail = Tail();
             if (timedOut)
             {
-                return new LearnOutcome(LearnOutcomeKind.TimedOut, "The learn process did not finish within " + _guard.TotalSeconds.ToString("0", CultureInfo.InvariantCulture) + " s and was stopped. A scan that had not finished has written nothing.", exitCode, stderrTail: tail);
+                return new LearnOutcome(LearnOutcomeKind.TimedOut, "The learn process did not finish within " + _guard.TotalSeconds.ToString("0", CultureInfo.InvariantCulture) + " s and was stopped. A scan that had not finished has written nothing.", exitCode, StderrTail: tail);
             }
 
             var (outcome, unreadable) = LearnRunner.ReadResult(OutFile, exitCode, _request.CountOnly, tail);
             if (outcome is null)
             {
-                return new LearnOutcome(LearnOutcomeKind.Failed, unreadable + " (exit code " + exitCode.ToString(CultureInfo.InvariantCulture) + ")" + (string.IsNullOrWhiteSpace(tail) ? string.Empty : "\r\n" + tail), exitCode, stderrTail: tail);
+                return new LearnOutcome(LearnOutcomeKind.Failed, unreadable + " (exit code " + exitCode.ToString(CultureInfo.InvariantCulture) + ")" + (string.IsNullOrWhiteSpace(tail) ? string.Empty : "\r\n" + tail), exitCode, StderrTail: tail);
             }
 
             // A result that says done but comes with a non-zero exit code is turned into a refusal
@@ -160,7 +164,7 @@ internal sealed class LearnRun : IDisposable
         }
         catch (Exception exception)
         {
-            return new LearnOutcome(LearnOutcomeKind.Failed, "The learn process could not be followed: " + exception.Message, -1, stderrTail: Tail());
+            return new LearnOutcome(LearnOutcomeKind.Failed, "The learn process could not be followed: " + exception.Message, -1, StderrTail: Tail());
         }
         finally
         {
@@ -190,7 +194,7 @@ internal sealed class LearnRun : IDisposable
                     ? "Cancelled. The drawings read so far are kept: learning again with the same choices continues from there."
                     : "Cancelled. A scan that had not finished has written nothing.",
             -1,
-            stderrTail: Tail());
+            StderrTail: Tail());
 
     private void OnErrorLine(string? line)
     {

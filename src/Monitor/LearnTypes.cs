@@ -4,21 +4,6 @@ using System.Collections.Generic;
 namespace TeklaMcpServer.Monitor;
 
 /// <summary>
-/// Classification of a learn-scan run.
-/// </summary>
-internal enum LearnOutcomeKind
-{
-    /// <summary>
-    /// Completed is the first member, so it is the value 0 and a default-initialized
-    /// LearnOutcomeKind reads as Completed.
-    /// </summary>
-    Completed,
-    Refused,
-    Error,
-    Exception,
-}
-
-/// <summary>
 /// Count-only summary of the open model for a learn scan.
 /// </summary>
 internal sealed record LearnCounts(
@@ -50,7 +35,11 @@ internal sealed record LearnScanSummary(
     string ProfileFile,
     string LibraryFile,
     int? DrawingsTotal = null,
-    IReadOnlyList<string> Notes = null);
+    IReadOnlyList<string> Notes = null)
+{
+    /// <summary>A drawing learn reports its total of drawings; a design scan leaves it null.</summary>
+    public bool Drawings => DrawingsTotal is not null;
+}
 
 /// <summary>
 /// The full outcome of a learn-scan invocation.
@@ -59,9 +48,9 @@ internal sealed record LearnOutcome(
     LearnOutcomeKind Kind,
     string Message,
     int ExitCode,
-    LearnCounts Counts,
-    LearnScanSummary Scan,
-    string StderrTail)
+    LearnCounts Counts = null,
+    LearnScanSummary Scan = null,
+    string StderrTail = null)
 {
     /// <summary>
     /// Set with an init accessor instead of a constructor parameter, so existing positional

@@ -58,7 +58,7 @@ namespace TeklaMcpServer.Monitor
 
         private static void Add(List<GalleryItem> items, string profileFile, string source)
         {
-            DesignProfileDocument document = DesignProfileStore.Load(profileFile);
+            DesignProfile document = DesignProfileStore.Load(profileFile);
             // Each entry comes with its path already resolved against the profile file, so
             // relative picture paths work wherever the profile sits.
             foreach ((ProfilePicture entry, string resolved) in LearnPictures.Resolve(profileFile, document))

@@ -85,7 +85,7 @@ public static class BasePlateConnectionOperations
             {
                 // The refusal counts one object (the column) with nothing created. No model change
                 // has happened at this point.
-                return Result(j, ModelEditValidation.Summarize(1, 0, dryRun, commit), false, false, "Refused: fix every item in problems and call again; nothing was changed.");
+                return Result(j, ModelEditValidation.Summarize(1, 0, dryRun, commit, null, false), false, false, "Refused: fix every item in problems and call again; nothing was changed.");
             }
 
             string what = $"1 base plate, {j.Plan!.RodGroups.Count} anchor rod group(s) ({j.Plan!.Rods.Count} rod(s)), 1 fitting, 1 weld"

@@ -305,7 +305,7 @@ public static class CustomComponentDefineOperations
             plan.Result.Name, modelName, plan.Objects.Count, plan.Primary.Id, string.Join(",", plan.Secondaries.Select(s => s.Id)),
             macro.Path);
         
-        MacroOperations.MacroRunOutcome ran = MacroOperations.RunMacro(model, macro.Plan, logger);
+        RunMacroResultDto ran = MacroOperations.RunMacro(model, macro.Plan, logger);
         // The result and log files are read even when the macro run failed, so that Verify and the
         // message can show how far it got.
         return new DefineMacroOutcome(ran, ReadResult(macro.ResultFolder), ReadLog(macro.ResultFolder));

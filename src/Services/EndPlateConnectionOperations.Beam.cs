@@ -14,6 +14,120 @@ namespace TeklaMcpServer.Services;
 public static partial class EndPlateConnectionOperations
 {
     /// <summary>
+    /// One beam's joint: the end at the column, the face it meets (flange, web, or skew: refused), the
+    /// joint frame (E1 level away from the column, E2 up the beam, or global up for a sloped beam, E3
+    /// across), the origin on that face at the beam's top on its web line, then the side plate, the end
+    /// plate and bolt rows, the channel and seat, the haunch and the column stiffener levels.
+    /// </summary>
+    private static JointPlan PlanJoint(MemberFrame column, MemberFrame beam, EndPlateConnectionSpec spec)
+    {
+        // The end nearer the column axis meets it; away runs from there into the beam.
+        bool atStart = AxisDistance(column, beam.StartFace) <= AxisDistance(column, beam.EndFace);
+        Vec3 away = atStart ? beam.Along : -beam.Along;
+        bool sloped = SlopedEndPlate.IsSloped(away.Z);
+        Vec3 e1, e2;
+        if (sloped) (e1, e2) = LevelFrame(away);
+        else { e1 = new Vec3(away.X, away.Y, 0).Normalized(); e2 = beam.Up; }
+        Vec3 e3 = e1.Cross(e2).Normalized();
+        EndPlateFace face = EndPlateColumnFace.Classify(e1.Dot(column.Up), e1.Dot(column.Side), Square);
+        double hb = beam.Height ?? beam.MeasuredHeight, bb = beam.Width ?? beam.MeasuredWidth;
+        double tfb = beam.FlangeThickness ?? 0, twb = beam.WebThickness ?? 0;
+        bool sided = spec.SidePlate != null && face.Kind == EndPlateColumnFace.Web;
+        // The plane the first plate bears on: the flange's outer face, the web face, or with a side
+        // plate the flange tips; its distance out from the column axis.
+        Vec3 normal = face.Kind == EndPlateColumnFace.Flange ? column.Up * face.Sign : column.Side * face.Sign;
+        double reach = face.Kind == EndPlateColumnFace.Flange ? column.Height!.Value / 2
+            : sided ? column.Width!.Value / 2 : column.WebThickness!.Value / 2;
+        Vec3 web = beam.StartFace + beam.Side * beam.WebLineOffset;
+        double along = beam.Along.Dot(normal);
+        double t = Math.Abs(along) < 1e-9 ? 0 : (reach - (web - column.StartFace).Dot(normal)) / along;
+        Vec3 atFace = web + beam.Along * t;
+        // v = 0 is the beam's top measured in E2 at the plate (vertically for a sloped beam).
+        double top = hb / 2 / Math.Max(Math.Abs(beam.Up.Dot(e2)), 1e-9);
+        var j = new JointPlan(beam, atFace + e2 * top, e1, e2, e3)
+        {
+            Channel = beam.IsChannel ? beam.ChannelIn(e3) : null,
+        };
+        j.FaceKind = face.Kind;
+        j.FaceSign = face.Sign;
+        j.Face = EndPlateColumnFace.Name(face.Kind, face.Sign);
+        j.Place = atFace;
+        j.EndOffset = ((atStart ? beam.StartFace : beam.EndFace) - j.Origin).Dot(e1);
+        if (face.Kind == EndPlateColumnFace.Skew)
+        {
+            j.Problems.Add($"the {beam.Profile} meets the column {column.Profile} neither square to a flange nor square to the web (skewed joint); not supported.");
+            return j;
+        }
+
+        if (!sloped && Math.Abs(beam.Up.Z) < Square)
+        {
+            j.Problems.Add($"the {beam.Profile}'s web is not vertical (the beam is rotated about its axis); not supported.");
+            return j;
+        }
+
+        if (spec.SidePlate != null && face.Kind == EndPlateColumnFace.Flange) j.Problems.Add(EndPlateSidePlate.FlangeRefusal);
+        if (spec.SidePlate != null && spec.WebPlateWidth.HasValue) j.Problems.Add(EndPlateSidePlate.WebPlateWidthRefusal);
+        if (j.Problems.Count > 0) return j;
+
+        j.PlateWidth = j.OnWeb && !sided && spec.WebPlateWidth.HasValue ? spec.WebPlateWidth.Value : spec.PlateWidth;
+        j.Warnings.Add(Invariant($"The {beam.Profile}'s {(atStart ? "start" : "end")} meets the {j.Face}; its end is now {j.EndOffset:0.#} mm from it (negative = past it); a fitting puts it {(sided ? spec.SidePlate!.Thickness : 0) + spec.PlateThickness:0.#} mm from it, against the end plate."));
+        // The beam web's offset from the column centre, across the joint.
+        double lateral = (web - column.StartFace).Dot(e3);
+        SlopedEndPlatePlan? slopedPlan = sloped ? SlopedPlan(beam, away, e3, spec, sided) : null;
+        if (slopedPlan != null)
+        {
+            j.Problems.AddRange(SlopedOnlyRefusals(beam, spec));
+            j.Problems.AddRange(slopedPlan.Problems);
+            j.Warnings.AddRange(slopedPlan.Warnings);
+            j.Warnings.AddRange(slopedPlan.Checks);
+        }
+
+        double depth = slopedPlan?.VerticalDepth ?? hb;
+        double flange = slopedPlan?.VerticalFlange ?? tfb;
+        if (j.OnWeb && !sided)
+        {
+            double centre = (beam.StartFace - column.StartFace).Dot(e3);
+            EndPlateColumnFace.WebFit fit = EndPlateColumnFace.CheckWebWithEdge(column.Profile, column.Height!.Value,
+                column.FlangeThickness!.Value, column.RootRadius, lateral, j.PlateWidth, spec.WebPlateWidth.HasValue,
+                beam.Profile, bb, spec.PlateThickness, spec.BoltGauge, spec.BoltSize,
+                j.Channel != null ? Math.Abs(centre) + bb / 2 : null);
+            j.Problems.AddRange(fit.Problems);
+            j.Warnings.AddRange(fit.Notes);
+        }
+        else if (sided)
+        {
+            double hole = BoltEdgeDistance.Hole(spec.BoltSize, BoltSettings.Resolve(spec.BoltOptions, 2, 100).Tolerance);
+            double haunch = spec.HaunchDepth > 0 ? spec.HaunchDepth : 0;
+            j.Side = EndPlateSidePlate.Plan(column.Profile, column.Height!.Value, column.Width!.Value,
+                column.FlangeThickness!.Value, column.WebThickness!.Value, lateral, spec.ExtensionAbove,
+                -(depth + haunch + spec.ExtensionBelow), j.PlateWidth, spec.PlateThickness, spec.SidePlate!,
+                spec.BoltSize, hole, spec.BoltGauge, spec.BoltRows.Select(r => spec.ExtensionAbove - r).ToList());
+            j.Problems.AddRange(j.Side.Problems);
+            j.Warnings.AddRange(j.Side.Warnings);
+            j.Warnings.AddRange(j.Side.Checks);
+        }
+
+        PlanPlateAndBolts(j, column, spec, depth, flange, slopedPlan is { HasHaunch: true } ? slopedPlan.HaunchFlangeSpan : null);
+        PlanChannelAndSeat(j, spec, hb);
+        // The column stiffeners go level with the beam's flanges (the bottom one at the haunch flange
+        // when there is a haunch, which the haunch adds).
+        if (slopedPlan != null)
+        {
+            j.StiffenerLevels.Add(slopedPlan.StiffenerLevels[0]);
+            if (!slopedPlan.HasHaunch) j.StiffenerLevels.Add(slopedPlan.StiffenerLevels[1]);
+            PlanSlopedHaunch(j, slopedPlan, spec, bb, tfb, twb);
+        }
+        else
+        {
+            j.StiffenerLevels.Add(-tfb / 2);
+            if (spec.HaunchDepth > 0 && spec.HaunchLength > 0) PlanHaunch(j, spec, hb, bb, tfb, twb);
+            else j.StiffenerLevels.Add(-hb + tfb / 2);
+        }
+
+        return j;
+    }
+
+    /// <summary>
     /// The channel end plate and its seat stiffener, or the seat stiffener under an I/H beam, with the
     /// welds that attach it.
     /// </summary>

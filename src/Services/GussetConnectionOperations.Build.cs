@@ -43,7 +43,7 @@ public static partial class GussetConnectionOperations
         if (existingGusset is not null) j.GussetGuid = existingGusset; // a gusset shared by several braces
         else
         {
-            var gusset = PartFactory.Create("plate", [.. (gussetOutline ?? p.GussetOutline).Select(v => new PointDto(v.X, v.Y, v.Z))], creationProperties: null);
+            var gusset = PartFactory.Create("plate", [.. (gussetOutline ?? p.GussetOutline).Select(v => new PointDto(v.X, v.Y, v.Z))], chamfers: null);
             PartFactory.Apply(gusset, j.Profile, j.Material, j.Primary.Class, "GUSSET", null, new PartPositionDto("MIDDLE", 0, "TOP", 0, "MIDDLE", 0));
             if (!gusset.Insert()) return "Tekla rejected the gusset plate.";
             created.Add(gusset);
@@ -54,7 +54,7 @@ public static partial class GussetConnectionOperations
         if (p.IhBrace && existingGusset2 is not null) j.Gusset2Guid = existingGusset2; // the I/H brace's second gusset, shared too
         else if (p.IhBrace)
         {
-            var gusset2 = PartFactory.Create("plate", [.. (gussetOutline2 ?? p.GussetOutline2).Select(v => new PointDto(v.X, v.Y, v.Z))], creationProperties: null);
+            var gusset2 = PartFactory.Create("plate", [.. (gussetOutline2 ?? p.GussetOutline2).Select(v => new PointDto(v.X, v.Y, v.Z))], chamfers: null);
             PartFactory.Apply(gusset2, j.Profile, j.Material, j.Primary.Class, "GUSSET", null, new PartPositionDto("MIDDLE", 0, "TOP", 0, "MIDDLE", 0));
             if (!gusset2.Insert()) return "Tekla rejected the second gusset plate.";
             created.Add(gusset2);
@@ -64,7 +64,7 @@ public static partial class GussetConnectionOperations
 
         // The slot in the brace (for an I/H brace the flange slots and the web cut).
         var cut = CopeCutting.Cut(model, j.Brace.Part, p.SlotCutter, p.SlotThickness, j.Brace.Material, created, logger,
-            kind: "slot", member: "brace", worker: "gusset connection");
+            where: "slot", targetRole: "brace", logContext: "gusset connection");
         if (cut.Failure is not null) return cut.Failure;
         j.SlotGuid = cut.BooleanGuid;
         if (cut.VolumeBefore is { } before && cut.VolumeAfter is { } after && cut.VerifiedBy is "volume" or "both")
@@ -73,7 +73,7 @@ public static partial class GussetConnectionOperations
 
         if (spec.KnifePlate is not null)
         {
-            var knife = PartFactory.Create("plate", [.. p.KnifeOutline.Select(v => new PointDto(v.X, v.Y, v.Z))], creationProperties: null);
+            var knife = PartFactory.Create("plate", [.. p.KnifeOutline.Select(v => new PointDto(v.X, v.Y, v.Z))], chamfers: null);
             PartFactory.Apply(knife, j.KnifeProfile, j.Material, j.Brace.Class, "KNIFE PLATE", null, new PartPositionDto("MIDDLE", 0, "TOP", 0, "MIDDLE", 0));
             if (!knife.Insert()) return "Tekla rejected the knife plate.";
             created.Add(knife);
@@ -229,24 +229,24 @@ public static partial class GussetConnectionOperations
         // I/H braces: rows across the brace axis; hollow braces: one line on the brace axis.
         var along = !p.IhBrace || knife.Rows <= 1 ? [0.0d] : Enumerable.Repeat(knife.Gauge, knife.Rows - 1).ToList();
         var spec2 = new BoltSpec(
-            MainPartGuid: j.KnifeGuid,
-            SecondaryPartGuid: j.GussetGuid,
-            AdditionalPartGuids: !p.IhBrace ? [] : [j.Gusset2Guid!], // the second gusset on the other side of an I/H brace's knife plate
-            StartPoint: new LocationDto(startPoint.X, startPoint.Y, startPoint.Z),
-            EndPoint: new LocationDto(end.X, end.Y, end.Z),
+            PartToBeBolted: j.KnifeGuid,
+            PartToBoltTo: j.GussetGuid,
+            OtherParts: !p.IhBrace ? [] : [j.Gusset2Guid!], // the second gusset on the other side of an I/H brace's knife plate
+            FirstPoint: new LocationDto(startPoint.X, startPoint.Y, startPoint.Z),
+            SecondPoint: new LocationDto(end.X, end.Y, end.Z),
             Standard: knife.BoltStandard,
             Size: knife.BoltSize,
-            SizesMm: knife.BoltCount != 1 ? [.. Enumerable.Repeat(knife.Pitch, knife.BoltCount - 1)] : [0.0d],
-            SpacingsMm: along,
+            SpacingX: knife.BoltCount != 1 ? [.. Enumerable.Repeat(knife.Pitch, knife.BoltCount - 1)] : [0.0d],
+            SpacingY: along,
             BoltType: knife.BoltType,
             Tolerance: bolts.Tolerance,
             CutLength: bolts.CutLength,
             ExtraLength: bolts.ExtraLength,
-            Threads: true,
-            Nut1: bolts.Nut1, Nut2: bolts.Nut2, Washer1: bolts.Washer1, Washer2: bolts.Washer2, WasherThickness3: bolts.Washer3,
+            Bolt: true,
+            Nut1: bolts.Nut1, Nut2: bolts.Nut2, Washer1: bolts.Washer1, Washer2: bolts.Washer2, Washer3: bolts.Washer3,
             new PartPositionDto("MIDDLE", 0, "FRONT", 0, "MIDDLE", 0), p.BoltAxis.ToVector(), bolts.ThreadInMaterial, false, null
         );
-        var result = DetailOperations.CreateBoltGroup(model, spec2, shop: false, confirm: false, commitMessage: string.Empty, logger: logger);
+        var result = DetailOperations.CreateBoltGroup(model, spec2, dryRun: false, commit: false, commitMessage: string.Empty, logger: logger);
         if (!result.Success || result.Guid is null) return "Bolt group failed: " + result.Message;
         EndPlateConnectionOperations.TrackByGuid(model, result.Guid, result.Id, created);
         j.BoltGroupGuid = result.Guid;

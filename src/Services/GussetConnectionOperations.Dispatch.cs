@@ -295,7 +295,7 @@ public static partial class GussetConnectionOperations
             // so the caller can see where the gusset would split.
             var note = string.Join("; ", found.Where(o => !o.IsConnectionMaterial)
                 .Select(o => boxes.TryGetValue(o.Id, out var b) && b is { } m
-                        ? Invariant($"{o.Description} (from {PlateBoxOverlap.Extent(m, lead.Plan.WorkPoint, lead.Plan.Ex).From:0.#} to {PlateBoxOverlap.Extent(m, lead.Plan.WorkPoint, lead.Plan.Ex).To:0.#} mm along the {lead.Primary.Profile} from brace 1's work point)")
+                        ? Invariant($"{o.Description} (from {PlateBoxOverlap.Extent(m, lead.Plan.WorkPoint, lead.Plan.Ex).Min:0.#} to {PlateBoxOverlap.Extent(m, lead.Plan.WorkPoint, lead.Plan.Ex).Max:0.#} mm along the {lead.Primary.Profile} from brace 1's work point)")
                         : o.Description))
                 + " crosses the planned shared gusset: a shared gusset cannot cross a member (a beam at the node splits it). Build one gusset per brace (brace instead of braces): each is then clipped clear of it"
                 + (spec.AllowExisting ? " (building anyway: allowExisting=true)." : ", or pass allowExisting=true to build anyway.");
@@ -307,7 +307,7 @@ public static partial class GussetConnectionOperations
         catch { primarySolid = null; }
         var contact = SolidProbe.NearestContact(box, primarySolid, 1000);
         // Contact within 2 mm counts as touching, enough for the weld.
-        if (contact is { } c && c.Gap <= 2)
+        if (contact is { } c && c.Distance <= 2)
         {
             lead.Checks.Add("The planned shared gusset touches the " + lead.Primary.Profile + " (checked against the model), so its weld has contact.");
             return;
@@ -604,7 +604,7 @@ public static partial class GussetConnectionOperations
             logger.LogInformation("MUTATION brace crossing: fitting {Fitting} on {Half}.", x.FittingGuids[i], frame.Guid);
             foreach (var lapPlate in half.Plates)
             {
-                var part = PartFactory.Create("plate", [.. lapPlate.Outline.Select(v => new PointDto(v.X, v.Y, v.Z))], creationProperties: null);
+                var part = PartFactory.Create("plate", [.. lapPlate.Outline.Select(v => new PointDto(v.X, v.Y, v.Z))], chamfers: null);
                 PartFactory.Apply(part, x.Profile, x.Material, frame.Class, "LAP PLATE", null, new PartPositionDto("MIDDLE", 0, "TOP", 0, "MIDDLE", 0));
                 if (!part.Insert()) return "Tekla rejected " + lapPlate.Name + ".";
                 created.Add(part);

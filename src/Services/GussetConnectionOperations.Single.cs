@@ -310,14 +310,14 @@ public static partial class GussetConnectionOperations
             j.Checks.Add("The planned gussets stand on " + plate.Description + " (the welded face), not on the " + j.Primary.Profile + ".");
             return;
         }
-        if (contact is { } c && c.Gap <= 2)
+        if (contact is { } c && c.Distance <= 2)
         {
             j.Checks.Add("The planned gusset touches the " + j.Primary.Profile + " (checked against the model), so its weld has contact.");
             return;
         }
         // Contact is searched up to 1000 mm; beyond that the nearest distance is not reported.
         j.Warnings.Add(contact is { } c2
-            ? Invariant($"WARNING: the planned gusset would not touch the {j.Primary.Profile}: its nearest surface is {c2.Gap:0.#} mm away on the plate's {c2.Side} side. Check the joint before building.")
+            ? Invariant($"WARNING: the planned gusset would not touch the {j.Primary.Profile}: its nearest surface is {c2.Distance:0.#} mm away on the plate's {c2.Side} side. Check the joint before building.")
             : "WARNING: the planned gusset would not touch the " + j.Primary.Profile + " (nothing within 1000 mm). Check the joint before building.");
     }
 }

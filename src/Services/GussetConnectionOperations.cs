@@ -88,9 +88,9 @@ public static partial class GussetConnectionOperations
             Checks: j.Checks, Warnings: j.Warnings, Problems: j.Problems,
             RolledBack: rolledBack, Message: message, PlannedGeometry: plannedGeometry,
             PreviewGraphicIds: previewGraphicIds,
-            Face: p is { Face.Length: > 0 } ? p.Face : null,
+            GussetOn: p is { Face.Length: > 0 } ? p.Face : null,
             GussetOffset: planned ? Math.Round(p!.GussetOffset, 1) : null,
-            EdgeX: p?.EdgeX, Knife: knifeDto);
+            GussetEdge: p?.EdgeX, KnifePlate: knifeDto);
     }
 
     /// <summary>

@@ -174,8 +174,7 @@ internal static class JointPictureReader
 
         // The centre ring and the section directions are for the sketcher only and do not draw here: the number around
         // a circle cannot be read, and there is no per-axis colour. The name is the axis label instead.
-        var show = new SketchShowDto(UcsName: "profile", ProfileCrosshair: false, ModelCrosshair: false,
-            Axes: true, AxisLabels: true, CoordinateValues: false);
+        var show = new SketchShowDto(Labels: "profile");
         // Scale and Width are left alone: a joint's size is its members'.
         var request = SketchValidation.Validate(ids, null, null, null, "iso", null, null, null, null, null, null, null, show, 900, null);
         var read = SketchGeometryReader.Read(model, request, NullLogger.Instance);

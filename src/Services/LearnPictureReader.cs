@@ -78,16 +78,12 @@ namespace TeklaMcpServer.Services
 
                 try
                 {
-                    // Overviews get no dimensions, report text or legend. Other pictures get
-                    // profile dimensions and both labels.
+                    // Overviews get no labels; other pictures are labelled with the profiles. Grids
+                    // are left out of every picture.
                     bool overview = plan.Kind == "overview";
                     SketchShowDto show = new SketchShowDto(
-                        Dimensions: overview ? "none" : "profile",
-                        Grid: false,
-                        Frame: false,
-                        ReportText: !overview,
-                        Legend: !overview,
-                        Families: false);
+                        Labels: overview ? "none" : "profile",
+                        Grids: false);
                     SketchRequest request = SketchValidation.Validate(
                         plan.Ids,
                         null,

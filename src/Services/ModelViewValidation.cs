@@ -111,9 +111,9 @@ namespace TeklaMcpServer.Services
         public static ValidatedModelView Validate(
             string kind, string name, string level, string gridLine, string lookFrom,
             LocationDto through, VectorDto normal, IReadOnlyList<string> guids, string direction,
-            double? margin, double? depthUp, double? depthDown,
-            string representation, string filter,
-            bool replace, bool show, bool dryRun)
+            double? margin, double? depthUp = null, double? depthDown = null,
+            string representation = null, string filter = null,
+            bool replace = false, bool show = false, bool dryRun = false)
         {
             // The lower-cased kind is what goes into error texts and into the result, so "Plan "
             // is stored as "plan".

@@ -11,12 +11,6 @@ namespace TeklaMcpServer.Services;
 /// </summary>
 internal static class OutputPathValidation
 {
-    /// <summary>The state of a file before a write, to compare with after it.</summary>
-    internal sealed record FileSnapshot(string Path, bool Existed, long Length, DateTime LastWriteUtc);
-
-    /// <summary>What a write did to a file: whether it exists now, changed, and was new.</summary>
-    internal sealed record FileChange(bool Exists, bool Changed, bool Created);
-
     private static readonly string[] ReportExtensions = [".xsr", ".txt", ".csv", ".htm", ".html", ".xml", ".rpt"];
     private static readonly string[] IfcExtensions = [".ifc", ".ifczip"];
     private static readonly char[] InvalidNameChars = "<>:\"/\\|?*".ToCharArray();
@@ -92,20 +86,20 @@ internal static class OutputPathValidation
     }
 
     /// <summary>The file as it is now.</summary>
-    public static FileSnapshot Snapshot(string path)
+    public static OutputFileSnapshot Snapshot(string path)
     {
         var info = new FileInfo(path);
         return info.Exists
-            ? new FileSnapshot(path, true, info.Length, info.LastWriteTimeUtc)
-            : new FileSnapshot(path, false, 0, DateTime.MinValue);
+            ? new OutputFileSnapshot(path, true, info.LastWriteTimeUtc, info.Length)
+            : new OutputFileSnapshot(path, false, DateTime.MinValue, 0);
     }
 
     /// <summary>What happened to the file since the snapshot.</summary>
-    public static FileChange DescribeChange(FileSnapshot before)
+    public static OutputFileChange DescribeChange(OutputFileSnapshot before)
     {
         var now = Snapshot(before.Path);
-        if (!now.Existed) return new FileChange(false, false, false);
+        if (!now.Existed) return new OutputFileChange(false, false, false);
         var changed = !before.Existed || now.Length != before.Length || now.LastWriteUtc != before.LastWriteUtc;
-        return new FileChange(true, changed, !before.Existed);
+        return new OutputFileChange(true, changed, !before.Existed);
     }
 }

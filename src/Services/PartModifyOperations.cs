@@ -434,7 +434,7 @@ namespace TeklaMcpServer.Services
 
         // What a row of this UDA carries, in the same notation the read-back uses, so a re-modify that changes nothing can be skipped rather
         // than logged as a change.
-        private static string UdaText(PropertyExtValidation.ParsedUdaProperty p) => p.Type switch { "int" => p.IntValue.Value.ToString(CultureInfo.InvariantCulture), "double" => Format(p.DoubleValue.Value), _ => p.StringValue ?? string.Empty };
+        internal static string UdaText(PropertyExtValidation.ParsedUdaProperty p) => p.Type switch { "int" => p.IntValue.Value.ToString(CultureInfo.InvariantCulture), "double" => Format(p.DoubleValue.Value), _ => p.StringValue ?? string.Empty };
 
         /// <summary>
         /// GetUserProperty fills the value by ref. The default set here is ignored when the call

@@ -81,7 +81,7 @@ internal static class PurlinCleatOperations
                 {
                     // A refused plan reports one planned and zero created, since nothing reached
                     // the model.
-                    return Result(plan, standard, ModelEditValidation.Summarize(1, 0, dryRun, commit), false, false,
+                    return Result(plan, standard, ModelEditValidation.Summarize(1, 0, dryRun, commit, null, false), false, false,
                         "Refused: fix every item in problems and call again; nothing was changed.");
                 }
 

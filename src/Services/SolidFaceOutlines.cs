@@ -50,7 +50,24 @@ namespace TeklaMcpServer.Services
         }
 
         /// <summary>The faces' outer loops as a face set for distances; null when nothing usable was read.</summary>
-        public static FaceSet? ReadSet(Solid? solid)
-            => ReadLoops(solid) is { } loops ? FaceSet.From(loops.Faces.Select(f => f.Outer).ToList()) : null;
+        public static FaceSet? ReadSet(Solid? solid) => SetOf(ReadLoops(solid));
+
+        /// <summary>The loops' outer outlines as a face set; null without loops or when none is usable.</summary>
+        public static FaceSet? SetOf(FaceLoops? loops)
+            => loops is null ? null : FaceSet.From(loops.Faces.Select(f => f.Outer).ToList());
+
+        /// <summary>
+        /// The flush contact of the first solid with the second, from both solids' face outlines: of the face pairs
+        /// no more than <paramref name="maxGap"/> apart, the one with the smallest gap, then the largest shared area;
+        /// null when the solids cannot be read or no faces touch.
+        /// </summary>
+        public static FaceContact.Result? Contact(Solid? first, Solid? second, double maxGap)
+        {
+            if (ReadSet(first) is not { } a || ReadSet(second) is not { } b) return null;
+            var touches = SolidDistance.Touching(a, b, maxGap);
+            if (touches.Count == 0) return null;
+            FaceTouch best = touches.OrderBy(t => t.Gap).ThenByDescending(t => t.Area).First();
+            return new FaceContact.Result(best.Side, best.Gap, best.Area);
+        }
     }
 }

@@ -75,6 +75,11 @@ namespace TeklaMcpServer.Services
             return SummaryRoles.MemberAt(_grid, start, end);
         }
 
+        /// <summary>Where a bolt group sits, in grid words, between its first and second position (as <see cref="At"/>).</summary>
+        public string? Locate(BoltGroup group)
+            => At(new[] { group.FirstPosition.X, group.FirstPosition.Y, group.FirstPosition.Z },
+                new[] { group.SecondPosition.X, group.SecondPosition.Y, group.SecondPosition.Z });
+
         public void Dispose()
         {
             if (ReferenceEquals(_current, this)) _current = _previous;

@@ -667,6 +667,15 @@ namespace TeklaMcpServer.Structure
             return null;
         }
 
+        /// The crossings a set of places of one grid stand at (the key is the grid's index in
+        /// Grids): each family's labels as a range, "A-D/1-3".
+        public string Describe(IGrouping<int, GridSpot> spots)
+        {
+            GridLocator g = _grids[spots.Key];
+            return g.Range(0, spots.Select(s => s.LabelA))
+                + (g._families.Count > 1 ? "/" + g.Range(1, spots.Select(s => s.LabelB)) : string.Empty);
+        }
+
         public int FamilyOf(string label)
         {
             if (!Several)

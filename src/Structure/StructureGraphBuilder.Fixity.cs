@@ -271,7 +271,7 @@ namespace TeklaMcpServer.Structure
     }
 
     // a beam joined to a column flange, web or at a skew
-    private static bool IsBeamToColumn(string type) => type is "beam to column flange" or "beam to column web" or "beam to column (skewed)";
+    internal static bool IsBeamToColumn(string type) => type is "beam to column flange" or "beam to column web" or "beam to column (skewed)";
 
     private static bool IsBrace(string type) => type is "brace end" or "brace splice";
 

@@ -21,15 +21,15 @@ namespace TeklaMcpServer.Structure
             CultureInfo inv = CultureInfo.InvariantCulture;
             // Parts are keyed by model id, and the first part wins when an id repeats, so
             // duplicate ids never throw.
-            Dictionary<int, LearnPart> parts = input.Parts.GroupBy(p => p.ModelId).ToDictionary(g => g.Key, g => g.First());
-            bool weighed = members.All(m => parts.TryGetValue(m.ModelId, out LearnPart p) && p.WeightKnown && p.Mass > 0.0);
+            Dictionary<int, LearnPart> parts = input.Parts.GroupBy(p => p.Id).ToDictionary(g => g.Key, g => g.First());
+            bool weighed = members.All(m => parts.TryGetValue(m.Id, out LearnPart p) && p.Weight > 0.0);
 
             var lines = new List<MemberLineFacts>();
             foreach (IGrouping<(string Role, string Profile), StructureNode> g in members.Where(m => m.Profile != null).GroupBy(m => (m.Role, m.Profile)).OrderBy(g => RoleOrder(g.Key.Role)).ThenByDescending(g => g.Count()).ThenBy(g => g.Key.Profile, StringComparer.Ordinal))
             {
                 // Ordering by model id keeps the sample ids and the first profile stable from run
                 // to run.
-                var list = g.OrderBy(m => m.ModelId).ToList();
+                var list = g.OrderBy(m => m.Id).ToList();
                 StructureNode first = list[0];
                 var line = new MemberLineFacts
                 {
@@ -37,8 +37,8 @@ namespace TeklaMcpServer.Structure
                     Profile = first.Profile,
                     Material = Dominant(list.Select(m => m.Material), out _, out _) ?? string.Empty,
                     Count = list.Count,
-                    Ids = list.Select(m => m.ModelId).Take(20).ToList(),
-                    Mass = list.Sum(m => m.Mass),
+                    Ids = list.Select(m => m.Id).Take(20).ToList(),
+                    Mass = list.Sum(m => parts.TryGetValue(m.Id, out LearnPart p) ? p.Weight ?? 0.0 : 0.0),
                 };
 
                 if (g.Key.Role == "rod")
@@ -48,32 +48,32 @@ namespace TeklaMcpServer.Structure
                     List<double> z = list.Where(m => m.WorkPoint != null).SelectMany(m => m.OrderedZValues()).ToList();
                     if (z.Count > 0)
                         line.Levels = grid.LevelText(z.Min()) + " to " + grid.LevelText(z.Max());
-                    line.Length = Lengths(list.Select(m => m.Length));
+                    line.Length = Lengths(list.Select(m => m.LengthMm ?? 0));
                 }
                 else if (g.Key.Role == "column")
                 {
-                    var spots = list.Where(m => m.WorkPoint != null).Select(grid.Locate).ToList();
-                    List<GridSpot> on = spots.Where(s => s.EastLabel != null && s.NorthLabel != null).ToList();
+                    var spots = list.Where(m => m.WorkPoint != null).Select(m => grid.Locate(m.WorkPoint[0], m.WorkPoint[1])).ToList();
+                    List<GridSpot> on = spots.Where(s => s.AtIntersection).ToList();
                     // Columns with no work point are left out of both counts, so they never show
                     // up as off grid.
                     line.OffGrid = spots.Count - on.Count;
                     if (on.Count > 0)
-                        line.At = string.Join(" and ", on.GroupBy(s => s.WitnessModelId).OrderBy(s => s.Key).Select(grid.Describe));
-                    line.Length = Lengths(list.Select(m => m.Length));
+                        line.At = string.Join(" and ", on.GroupBy(s => s.Grid).OrderBy(s => s.Key).Select(grid.Describe));
+                    line.Length = Lengths(list.Select(m => m.LengthMm ?? 0));
                     var z = list.Where(m => m.WorkPoint != null).SelectMany(m => m.OrderedZValues()).ToList();
                     if (z.Count > 0)
                         line.Levels = grid.LevelText(z.Min()) + " to " + grid.LevelText(z.Max());
-                    line.Storeys = list.Max(m => m.StoreysSpanned);
+                    line.Storeys = list.Max(m => m.Storeys);
                     (HashSet<int> touchingMembers, _) = MembersTouchingOthers(graph);
                     touchingMembers.UnionWith(graph.EndsOutsideScope.Select(eos => eos.Item1));
-                    int isolated = list.Count(m => !touchingMembers.Contains(m.ModelId));
-                    // Members with an id at or beyond the model size are the ones reported as
-                    // continuing below the scope.
-                    int more = list.Count(m => m.ModelId >= graph.ModelSize);
+                    int isolated = list.Count(m => !touchingMembers.Contains(m.Id));
+                    // Columns with an end outside the scope are the ones reported as continuing
+                    // below the scope.
+                    int more = list.Count(m => graph.ContinuesOutside(m.Id));
 
                     // The base detail most bases share is named; where bases disagree, the count of
                     // agreement is said with it.
-                    List<StructureEdge> baseEnds = list.Where(m => touchingMembers.Contains(m.ModelId)).SelectMany(m => graph.Edges.Where(e => e.A == m)).Where(e => e.IsBase).ToList();
+                    List<StructureEdge> baseEnds = list.Where(m => touchingMembers.Contains(m.Id)).SelectMany(m => graph.Edges.Where(e => e.Source == m.Id)).Where(e => e.Type == "column base").ToList();
                     if (baseEnds.Count > 0)
                     {
                         string dominant = Dominant(baseEnds.Select(BaseText), out int agree, out int total);
@@ -103,12 +103,12 @@ namespace TeklaMcpServer.Structure
                 {
                     // Each span is given with its share when the members do not all share it, e.g.
                     // "A-B (3 of 5), B-C (2 of 5)", with the most common span first.
-                    line.At = string.Join(", ", list.GroupBy(m => m.Span).OrderByDescending(s => s.Count()).ThenBy(s => s.Key, StringComparer.Ordinal).Select(s => s.Count() < list.Count ? s.Key + " (" + s.Count() + " of " + list.Count + ")" : s.Key).ToList());
-                    line.Length = Lengths(list.Select(m => m.Length));
+                    line.At = string.Join(", ", list.GroupBy(m => m.At).OrderByDescending(s => s.Count()).ThenBy(s => s.Key, StringComparer.Ordinal).Select(s => s.Count() < list.Count ? s.Key + " (" + s.Count() + " of " + list.Count + ")" : s.Key).ToList());
+                    line.Length = Lengths(list.Select(m => m.LengthMm ?? 0));
                     line.Levels = LevelsText(list.Select(m => m.Level));
 
-                    var endEdges = list.SelectMany(m => m.Edges).ToList();
-                    var supportEdges = list.SelectMany(m => m.SupportEdges).ToList();
+                    var endEdges = list.SelectMany(m => OwnEnds(graph, m)).ToList();
+                    var supportEdges = list.SelectMany(m => graph.EdgesOf.TryGetValue(m.Id, out var es) ? es.Where(e => e.SecondaryId == m.Id && e.Kind != "crossing") : Enumerable.Empty<StructureEdge>()).ToList();
                     // Support edges are used only when they outnumber end edges, and the word
                     // "supports" or "ends" follows that choice so the text matches the edges it
                     // counts.

@@ -26,7 +26,7 @@ namespace TeklaMcpServer.Structure
             // parsed, so a one-part label gives the same value for both ends.
             var spans = levels.Where(l => l.Length > 0).Distinct(StringComparer.Ordinal)
                 .Select(l => { var ends = l.Split(new[] { " to " }, StringSplitOptions.None);
-                    var bottom = ParseLevel(ends[0]); var top = ParseLevel(ends[ends.Length - 1]);
+                    var bottom = MetresToMillimetres(ends[0]); var top = MetresToMillimetres(ends[ends.Length - 1]);
                     // An unparseable bottom sorts last as double.MaxValue; a missing top falls
                     // back to the bottom, so a single level has Low equal to High.
                     return (Label: l, Low: bottom ?? double.MaxValue,
@@ -84,10 +84,10 @@ namespace TeklaMcpServer.Structure
             // An empty list gives null, not an empty string, so callers must drop the phrase.
             if (groups.Count == 0) return null;
             if (groups.Count == 1)
-                return EndPhrase(groups[0].Key) + (groups[0].Key == "nothing" ? " at any " + at : " at every " + at);
+                return ConnectionText(groups[0].Key) + (groups[0].Key == "nothing" ? " at any " + at : " at every " + at);
             // Only the first group carries the total, e.g. "welded at 6 of 10 ends; bolted at 3;
             // other at 1".
-            var parts = groups.Take(3).Select((g, i) => EndPhrase(g.Key) + " at " + g.Count().ToString(inv)
+            var parts = groups.Take(3).Select((g, i) => ConnectionText(g.Key) + " at " + g.Count().ToString(inv)
                 + (i == 0 ? " of " + ends.Count.ToString(inv) + " " + at + "s" : string.Empty)).ToList();
             if (groups.Count > 3) parts.Add("other at " + groups.Skip(3).Sum(g => g.Count()).ToString(inv));
             return string.Join("; ", parts);
@@ -165,16 +165,16 @@ namespace TeklaMcpServer.Structure
                 foreach (var recipe in direction.GroupBy(n => (n.Role, n.Profile, n.SecondaryRamp)).OrderByDescending(g => g.Count()).ThenBy(g => g.Key.Profile, StringComparer.Ordinal).ThenBy(g => g.Key.SecondaryRamp))
                 {
                     var ends = recipe.SelectMany(n => OwnEnds(graph, n)).ToList();
-                    // For an endToEnd edge with no primary the secondary itself is read. OfType
-                    // drops null nodes.
-                    var above = ends.Select(e => e.PrimaryId == null ? (StructureNode)graph.Nodes[e.SecondaryId.Value] : graph.Nodes[e.PrimaryId.Value]).OfType<StructureNode>().ToList();
+                    // For an endToEnd edge whose primary is the beam itself the secondary is read.
+                    // OfType drops ids the nodes do not hold.
+                    var above = ends.Select(e => graph.Nodes.TryGetValue(recipe.Any(n => n.Id == e.PrimaryId) && e.SecondaryId is int s ? s : e.PrimaryId, out var t) ? t : null).OfType<StructureNode>().ToList();
                     // Id 0 is read as the concrete, e.g. a beam landing on a slab or wall rather
                     // than on a member.
                     var common = Dominant(above.Select(t => t.Role == "column" ? "the columns" : t.Id == 0 ? "the concrete" : StructureRoles.IsTrussMember(t.Role) ? t.Role == "top chord" ? "the top chords of the trusses" : "the trusses" : "the " + t.Profile + " " + Plural(t.Role, 2)), out _, out _);
                     var conn = Dominant(ends.Select(e => e.Connected ? e.Connection : "nothing"), out _, out _);
                     // "Outside the scope" is said only when every beam in the group is known to be
                     // out of scope; otherwise the text says it bears on nothing found.
-                    var resting = recipe.All(n => n.InScope.HasValue && !n.InScope.Value) ? " bear" + (recipe.Count() == 1 ? "s" : string.Empty) + " on members outside the scope" : recipe.Count() == 1 ? " bears on nothing found" : " bear on nothing found";
+                    var resting = recipe.All(n => graph.ContinuesOutside(n.Id)) ? " bear" + (recipe.Count() == 1 ? "s" : string.Empty) + " on members outside the scope" : recipe.Count() == 1 ? " bears on nothing found" : " bear on nothing found";
                     // An explicit SecondaryRamp decides. Without one, the beam is taken to sit
                     // "on" its supports when more than half its joints are at the start end.
                     bool below = (recipe.Key.Item3 ?? ends.Count(e => e.SecondaryEnd == "start") * 2 > ends.Count);

@@ -23,7 +23,7 @@ namespace TeklaMcpServer.Structure
 
             foreach (var d in gridDirections.Select(x => x.Item1).OrderBy(x => x, StringComparer.Ordinal))
             {
-                var braces = members.Where(m => m.Direction == d).ToList();
+                var braces = members.Where(m => StructureRoles.IsBraceLike(m.Role) && StructureGraphBuilder.NearestDirection(m.PlanDirection, gridDirections) == d).ToList();
                 var facts = new StabilityFacts { Direction = d };
 
                 // Where the braces are, by the bay between the two grid lines each sits between.
@@ -59,7 +59,7 @@ namespace TeklaMcpServer.Structure
                 if (off > 0) parts.Add(off + " off the grid lines");
 
                 // Joint fixity of the beam-to-column joints.
-                var beamColumnJoints = graph.Edges.Where(e => e.Kind == "joint" && e.Joint is { } j && !j.Pinned).ToList();
+                var beamColumnJoints = graph.Edges.Where(e => StructureGraphBuilder.IsBeamToColumn(e.Type)).ToList();
                 var momentJoints = beamColumnJoints.Where(e => e.Fixity == "moment").ToList();
                 var semiRigidJoints = beamColumnJoints.Where(e => e.Fixity == "semi-rigid").ToList();
                 var pinnedEndPlateJoints = beamColumnJoints.Where(e => e.Fixity == "pinned" && IsEndPlateReason(e.FixityReason)).ToList();
@@ -79,7 +79,7 @@ namespace TeklaMcpServer.Structure
                 // also counted in UnmeasuredEndPlateJoints, so the two fields overlap rather than
                 // add up.
                 facts.UnknownJoints = unknownEndPlateJoints.Count;
-                facts.FrameLines = momentJoints.Select(e => FrameLines(e.Start, e.End, grid))
+                facts.FrameLines = momentJoints.Select(e => FrameLines(graph, e, grid))
                     .Distinct(StringComparer.Ordinal)
                     .OrderBy(x => x, StringComparer.Ordinal)
                     .ToList();
@@ -101,7 +101,7 @@ namespace TeklaMcpServer.Structure
                     // one held by a moment joint, so one non-moment joint can flag a frame as
                     // possibly discontinuous.
                     var notMomentJoints = beamColumnJoints
-                        .Where(e => e.Fixity != "moment" && frameLines.Contains(FrameLines(e.Start, e.End, grid)))
+                        .Where(e => e.Fixity != "moment" && frameLines.Contains(FrameLines(graph, e, grid)))
                         .ToList();
                     facts.FrameJointsNotMoment = notMomentJoints.Count;
                     string tail = notMomentJoints.Count != 0
@@ -111,7 +111,7 @@ namespace TeklaMcpServer.Structure
                 }
 
                 // The column bases.
-                var baseEdges = graph.Edges.Where(e => e.Kind == "structure-base" && e.Base is not null).ToList();
+                var baseEdges = graph.Edges.Where(e => e.Type == "column base" && e.Base is not null).ToList();
                 var fixedBaseEdges = baseEdges.Where(e => StructureGraphBuilder.IsFixedBase(e.Base)).ToList();
                 var undeterminedBaseEdges = baseEdges.Where(e => e.Base.Fixity == "undetermined").ToList();
                 facts.JudgedBases = baseEdges.Count;

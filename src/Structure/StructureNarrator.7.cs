@@ -39,7 +39,7 @@ namespace TeklaMcpServer.Structure
             var sameRecipe = graph.Edges
                 .Where(e => e.Analysed && e.Components.Count == 0 && e.Connected && e.Kind != "free")
                 .GroupBy(AxisKey, StringComparer.Ordinal)
-                .Where(g => g.All(Verbatim) && g.Select(e => e.Connection).Distinct(StringComparer.Ordinal).Count() == 1)
+                .Where(g => g.All(IsByHandOnly) && g.Select(e => e.Connection).Distinct(StringComparer.Ordinal).Count() == 1)
                 .ToDictionary(g => g.Key, g => g.First().Connection, StringComparer.Ordinal);
             var inferred = new Dictionary<StructureEdge, string>();
             // Only unconnected, component-free, non-free pairs on an axis that has a recipe get
@@ -52,7 +52,7 @@ namespace TeklaMcpServer.Structure
             }
 
             // Pooled by recipe, asserted and inferred alike; when some were inferred, Analysed says how many were asserted.
-            foreach (var recipe in graph.Edges.Where(Verbatim).Select(e => (Edge: e, Connection: e.Connection, Asserted: true))
+            foreach (var recipe in graph.Edges.Where(IsByHandOnly).Select(e => (Edge: e, Connection: e.Connection, Asserted: true))
                 .Concat(inferred.Select(kv => (Edge: kv.Key, Connection: kv.Value, Asserted: false)))
                 .GroupBy(x => x.Connection, StringComparer.Ordinal))
             {
@@ -414,6 +414,12 @@ namespace TeklaMcpServer.Structure
             return "Main systems: " + string.Join("; ", found) + ".";
 
             string V(int n, string one, string many) => n.ToString(inv) + " " + (n == 1 ? one : many);
+            // The sections of a role's member lines, the most numerous first.
+            string Lay(string role)
+            {
+                var lines = f.MemberLines.Where(l => l.Role == role).OrderByDescending(l => l.Count).ToList();
+                return lines.Count == 0 ? "sections not listed" : string.Join(", ", lines.Take(3).Select(l => l.Profile)) + (lines.Count > 3 ? ", ..." : string.Empty);
+            }
         }
 
     }

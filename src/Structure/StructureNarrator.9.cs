@@ -1,10 +1,54 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using TeklaMcpServer.Services;
 
 namespace TeklaMcpServer.Structure {
 
     public static partial class StructureNarrator {
+        /// <summary>One row per level the storey finder named, lowest first: its beams and their spans
+        /// along each plan direction.</summary>
+        private static List<LevelFacts> LevelSpans(List<StructureNode> members, StoreyResult storeys) {
+            return storeys.Levels.OrderBy(l => l.Value.Z).Select(l => {
+                var beams = members.Where(m => StructureRoles.IsBeamLike(m.Role) && storeys.LevelOf.TryGetValue(m.Id, out var name) && name == l.Key).ToList();
+                return new LevelFacts {
+                    Name = l.Key, Level = l.Value.Display, Kind = l.Value.Written, Beams = beams.Count,
+                    Spans = beams.Where(b => b.PlanDirection != null).GroupBy(b => b.PlanDirection).OrderBy(g => g.Key, StringComparer.Ordinal)
+                        .Select(g => "along " + g.Key + " " + SpanList(g)).ToList(),
+                };
+            }).ToList();
+        }
+
+        /// <summary>The grid line the beam of a joint runs on ("grid B"), or "off grid".</summary>
+        private static string FrameLines(StructureGraph graph, StructureEdge e, GridLocator grid) {
+            // The beam is the member of the pair that is not the column.
+            var beam = new[] { e.SecondaryId ?? -1, e.PrimaryId }.Select(id => graph.Nodes.TryGetValue(id, out var n) ? n : null)
+                .FirstOrDefault(n => n != null && n.BaseRole != "column" && n.Start is { Length: 3 } && n.End is { Length: 3 });
+            return beam != null && grid.Bay(beam.Start, beam.End, 300d) is { } bay ? "grid " + bay.Line : "off grid";
+        }
+
+        /// <summary>The axis a pair lies on: the member that carries it and the kind of joint.</summary>
+        private static string AxisKey(StructureEdge e) => e.PrimaryId.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + e.Type;
+
+        /// <summary>The member line a member belongs to, as its profile and role ("UB305x165x40 beams").</summary>
+        private static string FormatLine(StructureGraph graph, int id) =>
+            graph.Nodes.TryGetValue(id, out var n) ? (n.Profile + " " + Plural(n.Role, 2)).Trim() : "member " + id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+        /// <summary>The role of a rafter or chord that leans across the plan as a hip does (diagonal to the
+        /// grid directions), or null.</summary>
+        private static string HipLeanRole(StructureGraph graph, int id) =>
+            graph.Nodes.TryGetValue(id, out var n) && (n.Role == "rafter" || StructureRoles.IsChord(n.Role))
+            && n.PlanDirection != null && n.PlanDirection.StartsWith("angle ", StringComparison.Ordinal) ? "hip " + n.Role : null;
+
+        /// <summary>A truss family in a few words: how many, the shape and the span.</summary>
+        private static string Family(TrussFamilyFacts f) =>
+            f.Count.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + f.Shape + ", span " + f.Span + " m";
+    }
+
+    /// <summary>Words the joint scan gives a place where members meet.</summary>
+    internal static class IntersectionFacts {
+        /// <summary>A free end where a chord is split into pieces rather than ended.</summary>
+        public const string ChordSplit = "chord split";
     }
 
     /// <summary>

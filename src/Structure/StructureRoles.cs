@@ -84,6 +84,13 @@ namespace TeklaMcpServer.Structure
         [JsonIgnore] public string PlanDirection { get; set; }
         [JsonIgnore] public double[] Centre { get; set; }
         [JsonIgnore] public double? TopZ { get; set; }
+        /// <summary>Whether a beam sits on its supports (true) or frames into them (false), where that is known; null
+        /// lets its joints decide.</summary>
+        [JsonIgnore] public bool? SecondaryRamp { get; set; }
+        /// <summary>The lower end, where a column stands; null without both ends.</summary>
+        [JsonIgnore] public double[] WorkPoint => Start is { Length: 3 } && End is { Length: 3 } ? (Start[2] <= End[2] ? Start : End) : null;
+        /// <summary>The heights of both ends, lowest first.</summary>
+        public IEnumerable<double> OrderedZValues() => new[] { Start[2], End[2] }.OrderBy(z => z);
         public string Level { get; set; }
         public int? Storeys { get; set; }
         public string AssemblyMark { get; set; }

@@ -754,5 +754,9 @@ namespace TeklaMcpServer.Structure
         /// <summary>The truss's depth in metres: one figure where it varies by less than 50 mm, otherwise its range.</summary>
         public static string DepthText(TrussInfo t) => t.DepthMaxMm - t.DepthMinMm < 50
             ? GridLocator.Span(t.DepthMaxMm) + " m" : GridLocator.Span(t.DepthMinMm) + "-" + GridLocator.Span(t.DepthMaxMm) + " m";
+
+        /// <summary>What trusses of one family share: shape, web pattern, span and depth as they are said, levels and sections.</summary>
+        public static string FamilyKey(TrussInfo t) => string.Join("|", t.Shape, t.WebPattern, GridLocator.Span(t.SpanMm), DepthText(t),
+            t.BottomLevel, t.TopLevel, string.Join(",", t.ChordProfiles), string.Join(",", t.WebProfiles));
     }
 }

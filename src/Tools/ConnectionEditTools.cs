@@ -333,7 +333,7 @@ public sealed class ConnectionEditTools
         // The copy takes the target's scope before saving, so it is listed as belonging to the
         // target library, not the source.
         copyEntry.Scope = target.Scope;
-        var saved = ConnectionStore.Save(target, copyEntry, requireNew: false);
+        var saved = ConnectionStore.Save(target, copyEntry, overwrite: true);
         // A per-entry target must record basedOn on the copy. A whole-file library may not, so
         // that check applies only when PerEntry is set.
         if (ConnectionLibraryEdit.ArgumentsJson(saved.Entry) != ConnectionLibraryEdit.ArgumentsJson(copyEntry) ||

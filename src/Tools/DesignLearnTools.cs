@@ -259,7 +259,7 @@ namespace TeklaMcpServer.Tools {
             // Parts are returned only for a library with at least one part, and null otherwise.
             return new DesignProfileResultDto(true, "get", message, source, profile.Model, profile.LearnedUtc,
               json, omitted, Notes: cut.Count > 0 ? cut : null,
-              Parts: entry?.Parts is { Count: > 0 } ? entry.Parts : null);
+              LibraryParts: entry?.Parts is { Count: > 0 } ? entry.Parts : null);
           }
         case "suggest":
           return Suggest(libraryRef, kind, primaryProfile, secondaryProfile, primaryRole, secondaryRole, role, spanMm,
@@ -393,14 +393,14 @@ namespace TeklaMcpServer.Tools {
       string file = DesignProfileLibrary.Save(MemoryPaths.Library, name, null, entry.Profile);
       logger.LogInformation("obdedor_design_profile merge: {Library} ({Parts}) -> {Path}.",
         lib, string.Join(", ", entry.Parts), file);
-      return new DesignProfileResultDto(Applied: true, Action: "merge",
+      return new DesignProfileResultDto(Success: true, Action: "merge",
         Message: "Combined the " + entry.Parts.Count + " part(s) of '" + lib + "' (" + string.Join(", ", entry.Parts) +
           "; " + entry.Profile.PartsScanned + " parts scanned in all) into the single " +
           "library profile '" + name + "' (" + file + "). It is a frozen copy: parts learned into '" + lib +
           "' later do not change it. Counts are summed; medians and percentiles are approximations (see the " +
           "profile's notes).",
         Source: entry.Source, Model: entry.Profile.Model, LearnedUtc: entry.Profile.LearnedUtc,
-        Notes: entry.Notes.Count > 0 ? entry.Notes : null, Parts: entry.Parts, File: file);
+        Notes: entry.Notes.Count > 0 ? entry.Notes : null, LibraryParts: entry.Parts, WrittenFile: file);
     }
 
     private DesignProfileResultDto List() {
@@ -454,7 +454,7 @@ namespace TeklaMcpServer.Tools {
               ? ", " + library.Count(e => e.Parts != null) + " of them learned in parts (read combined, or one " +
                 "part with part)."
               : library.Count == 0 ? string.Empty : ".")) + LibraryLines(library);
-      return new DesignProfileResultDto(Applied: true, Action: "list", Message: hint, Library: library,
+      return new DesignProfileResultDto(Success: true, Action: "list", Message: hint, Library: library,
         ModelProfile: modelProfile, Notes: warnings);
     }
 
@@ -536,9 +536,9 @@ namespace TeklaMcpServer.Tools {
             if (target != null && target.Notes is { Count: > 0 })
               header += " " + string.Join(" ", target.Notes);
             (suggestion, string trimmed) = DesignLearnValidation.TrimJointSuggestion(suggestion, maxChars);
-            return new DesignProfileResultDto(Applied: true, Action: "suggest", Message: header + trimmed,
+            return new DesignProfileResultDto(Success: true, Action: "suggest", Message: header + trimmed,
               Source: modelSource, Model: modelProfile.Model, LearnedUtc: modelProfile.LearnedUtc,
-              JointSuggestion: suggestion);
+              Joint: suggestion);
           }
         case "assembly": {
             // M17: which standard element (office name, roles, fixing,
@@ -552,7 +552,7 @@ namespace TeklaMcpServer.Tools {
             (DesignProfile profile, string source) = LoadProfile(lib);
             (AssemblySuggestionDto suggestion, string header) =
               JointRecipeAdvisor.SuggestAssembly(profile, asmRole, primaryProfile.Trim());
-            return new DesignProfileResultDto(Applied: true, Action: "suggest", Message: header,
+            return new DesignProfileResultDto(Success: true, Action: "suggest", Message: header,
               Source: source, Model: profile.Model, LearnedUtc: profile.LearnedUtc,
               AssemblySuggestion: suggestion);
           }
@@ -566,9 +566,9 @@ namespace TeklaMcpServer.Tools {
           (DesignProfile profile0, string source0) = LoadProfile(lib);
           (LearnedConnectionSuggestionDto suggestion0, string header0) =
             DesignProfileAdvisor.SuggestConnection(profile0, primaryProfile.Trim(), secondaryProfile.Trim(), pr, sr);
-          return new DesignProfileResultDto(Applied: true, Action: "suggest", Message: header0,
+          return new DesignProfileResultDto(Success: true, Action: "suggest", Message: header0,
             Source: source0, Model: profile0.Model, LearnedUtc: profile0.LearnedUtc,
-            ConnectionSuggestion: suggestion0);
+            Connection: suggestion0);
         case "profile":
           // A null role comes back as null and is refused on the next line, so role is required
           // here.
@@ -583,16 +583,16 @@ namespace TeklaMcpServer.Tools {
           (ProfileSuggestionDto suggestion1, string header1) =
             DesignProfileAdvisor.SuggestProfile(profile1, jointRole, spanMm.Value,
               string.IsNullOrWhiteSpace(family) ? null : family.Trim());
-          return new DesignProfileResultDto(Applied: true, Action: "suggest", Message: header1,
+          return new DesignProfileResultDto(Success: true, Action: "suggest", Message: header1,
             Source: source1, Model: profile1.Model, LearnedUtc: profile1.LearnedUtc,
             ProfileSuggestion: suggestion1);
         default: {
             // bolts
             (DesignProfile profile2, string source2) = LoadProfile(lib);
             (BoltSuggestionDto suggestion2, string header2) = DesignProfileAdvisor.SuggestBolts(profile2);
-            return new DesignProfileResultDto(Applied: true, Action: "suggest", Message: header2,
+            return new DesignProfileResultDto(Success: true, Action: "suggest", Message: header2,
               Source: source2, Model: profile2.Model, LearnedUtc: profile2.LearnedUtc,
-              BoltSuggestion: suggestion2);
+              Bolts: suggestion2);
           }
       }
     }
@@ -644,7 +644,7 @@ namespace TeklaMcpServer.Tools {
           : total + " review prompt(s): things the reference never used" +
             (joints ? " or joints it made differently" : string.Empty) + ". These are " +
             "questions, not errors.") + " Nothing was changed.";
-      return new DesignProfileResultDto(Applied: true, Action: "check", Message: message,
+      return new DesignProfileResultDto(Success: true, Action: "check", Message: message,
         Source: source, Model: reference.Model, LearnedUtc: reference.LearnedUtc, Findings: findings,
         FindingCounts: counts, Notes: notes);
     }

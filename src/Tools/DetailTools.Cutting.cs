@@ -70,9 +70,9 @@ namespace TeklaMcpServer.Tools
                 // verbose does not exist on this tool, so only defaults can trigger the refusal
                 // here.
                 RefuseBatchOnlyParameters(defaults.HasValue, false, "fittings");
-                // With required: true, a missing origin or axis fails in the spec builder before
-                // Tekla is touched.
-                return Json(ExecutePlane(true, DetailSpecs.BuildFittingPlane(pick, required: true),
+                // The single form may take the selection; a missing origin or axis fails in the
+                // spec builder before Tekla is touched.
+                return Json(ExecutePlane(true, DetailSpecs.BuildFittingPlane(pick, allowSelection: true),
                     dryRun, commit, commitMessage ?? "MCP: add fitting"));
             });
         }

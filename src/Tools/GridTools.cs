@@ -128,7 +128,7 @@ namespace TeklaMcpServer.Tools
                         }
                         // The dry run returns before ExecuteCreateGrid, so the model is never
                         // touched. The rotation frame is included only for a rotated grid.
-                        return new CreateGridResultDto(ModelEditValidation.Summarize(1, 1, true, commit), true, notes,
+                        return new CreateGridResultDto(ModelEditValidation.Summarize(1, 1, true, commit, null, true), true, notes,
                             null, spec.PlannedLines, null,
                             rotate.HasValue ? GridRotation.Frame(o, rotate.Value) : null,
                             warnings.Count > 0 ? warnings : null, doomed);

@@ -134,7 +134,7 @@ public sealed class HollowSpliceConnectionTools(TeklaModelService modelService, 
         }
         // Optional text is passed through OptionalText, so blank names and materials read as
         // absent and the project standards can fill them later.
-        return new HollowSpliceSpec(First: firstGuid, Second: secondGuid, PlateThickness: plateThickness, Width: plateWidth, Height: plateHeight, Offset: plateOffset, JointPlane: plane, Gap: gap, MaxGap: maxGap, MaxFit: maxFit, MaxAngle: maxAngle, Bolts: ValidateBolts(bolts), Haunches: ValidateHaunches(haunches), WeldSize: weldSize, PlateMaterial: ModelEditValidation.OptionalText(plateMaterial), PlateName: ModelEditValidation.OptionalText(plateName), HaunchName: ModelEditValidation.OptionalText(haunchName), AllowDifferentProfiles: allowDifferentProfiles, AllowExisting: allowExisting, Preview: preview, Sketch: false);
+        return new HollowSpliceSpec(First: firstGuid, Second: secondGuid, PlateThickness: plateThickness, PlateWidth: plateWidth, PlateHeight: plateHeight, PlateOffset: plateOffset, JointPlane: plane, Gap: gap, MaxGap: maxGap, MaxFit: maxFit, MaxAngle: maxAngle, Bolts: ValidateBolts(bolts), Haunches: ValidateHaunches(haunches), WeldSize: weldSize, PlateMaterial: ModelEditValidation.OptionalText(plateMaterial), PlateName: ModelEditValidation.OptionalText(plateName), HaunchName: ModelEditValidation.OptionalText(haunchName), AllowDifferentProfiles: allowDifferentProfiles, AllowExisting: allowExisting, Preview: preview, Sketch: false);
     }
 
     internal static HollowSpliceBoltPattern ValidateBolts(HollowSpliceBoltsDto? b)
@@ -216,7 +216,7 @@ public sealed class HollowSpliceConnectionTools(TeklaModelService modelService, 
         }
         // Explicit records whether placement was given, since a blank one parses to "walls" and
         // would look the same.
-        return new HollowSpliceHaunchSpec(At: at, Placement: placement, Thickness: h.Thickness, Length: h.Length, Depth: h.Depth, Explicit: !string.IsNullOrWhiteSpace(h.Placement));
+        return new HollowSpliceHaunchSpec(At: at, Placement: placement, Thickness: h.Thickness, Length: h.Length, Depth: h.Depth, PlacementGiven: !string.IsNullOrWhiteSpace(h.Placement));
     }
 
     /// <summary>

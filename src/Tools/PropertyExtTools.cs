@@ -96,7 +96,7 @@ namespace TeklaMcpServer.Tools
             // A flag that belongs to another action is refused instead of silently ignored, so a
             // caller who passes confirm=true with action=settings learns it had no effect. last
             // and guids belong only to history; every write flag belongs only to run.
-            string? refusal = ModelOutputTools.RefuseOtherKinds(
+            string? refusal = ModelOutputTools.RefuseOtherKinds(new[] {
                 ("full", full, new[] { "run" }),
                 ("selectedSeriesOnly", selectedSeriesOnly, new[] { "run" }),
                 ("dryRun", dryRun, new[] { "run" }),
@@ -104,7 +104,7 @@ namespace TeklaMcpServer.Tools
                 ("commit", commit, new[] { "run" }),
                 ("commitMessage", commitMessage != null, new[] { "run" }),
                 ("last", last.HasValue, new[] { "history" }),
-                ("guids", guids != null, new[] { "history" }),
+                ("guids", guids != null, new[] { "history" }) },
                 numbering, action ?? "run");
             if (refusal != null)
                 throw new ArgumentException(refusal.Replace("kind=", "action=").Replace("Nothing was written.", "Nothing was numbered or read."));

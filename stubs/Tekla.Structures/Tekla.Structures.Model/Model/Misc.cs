@@ -196,13 +196,13 @@ namespace Tekla.Structures.Model
 
         public class Revision
         {
-            public int ID { get; set; }
-            public string Label { get; set; } = string.Empty;
-            public string Description { get; set; } = string.Empty;
-            public string FilePath { get; set; } = string.Empty;
+            public int Id { get; set; }
+            public DateTime Time { get; set; }
+            public string FileName { get; set; } = string.Empty;
+            public bool IsCurrentRevision { get; set; }
         }
 
-        /// <summary>One revision: the file the reference model shows.</summary>
-        public List<Revision> GetRevisions() => new List<Revision> { new Revision { ID = 1, FilePath = Filename } };
+        /// <summary>One revision: the file the reference model shows, dated by the file's last write.</summary>
+        public List<Revision> GetRevisions() => new List<Revision> { new Revision { Id = 1, Time = System.IO.File.Exists(Filename) ? System.IO.File.GetLastWriteTime(Filename) : DateTime.MinValue, FileName = Filename, IsCurrentRevision = true } };
     }
 }
