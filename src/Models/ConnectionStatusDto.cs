@@ -16,6 +16,25 @@ namespace TeklaMcpServer.Models;
 /// </remarks>
 public sealed record ConnectionStatusDto(bool Connected, string Message)
 {
+	/// <summary>The status as <c>get_connection_status</c> builds it: the standing, the instance lists, then this process.</summary>
+	public ConnectionStatusDto(bool Connected, string Message, ModelInfoDto? model, string? verdict, InstanceRestartDto? restart, UnboundStartDto? unbound,
+		bool versionMismatch, BoundTeklaDto? bound, IReadOnlyList<TeklaInstanceDto>? instances, IReadOnlyList<RunningTeklaDto>? runningTekla,
+		int serverPid, bool underHub, bool UnderRelay, IReadOnlyList<OtherServerDto>? OtherServers) : this(Connected, Message)
+	{
+		(Model, Verdict, Restart, Unbound, VersionMismatch, Bound, Instances, RunningTekla) = (model, verdict, restart, unbound, versionMismatch, bound, instances, runningTekla);
+		(ServerPid, UnderHub, this.UnderRelay, this.OtherServers, OtherServerCount) = (serverPid, underHub, UnderRelay, OtherServers, OtherServers?.Count ?? 0);
+	}
+
+	/// <summary>The same status with the licence and what stands in the way of an online licence (null when nothing).</summary>
+	public ConnectionStatusDto WithUpgradeState(LicenceSummaryDto licence, string? notes) => this with { Licence = licence, LicenceNote = notes };
+
+	/// <summary>True when this server serves one model under the build hub.</summary>
+	public bool UnderHub { get; init; }
+
+	/// <summary>What stands in the way of an online licence (a hand-issued licence used first); left out when nothing.</summary>
+	[JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+	public string? LicenceNote { get; init; }
+
 	/// <summary>Why the assistant isn't answering, for a disconnected status: <c>unbound</c> (serving with nothing
 	/// bound — the neutral first-run / multi-session state), <c>no-model</c> (a Tekla session is alive but its model
 	/// isn't loaded), <c>model-restarting</c> (Tekla is relaunching it), or <c>Tekla-relaunching</c> (Tekla's own

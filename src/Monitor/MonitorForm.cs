@@ -1,6 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using TeklaMcpServer.Config;
 using TeklaMcpServer.Services;
@@ -19,6 +22,14 @@ namespace TeklaMcpServer.Monitor
         private readonly ListView _activityList = new ListView { View = View.Details, FullRowSelect = true, Dock = DockStyle.Fill };
         private readonly StatusLine _status = new StatusLine { Dock = DockStyle.Bottom };
         private readonly Timer _refresh = new Timer { Interval = 2000 };
+        private readonly TeklaInstancesPanel _instances = new TeklaInstancesPanel();
+        private readonly MemoryPanel _memory;
+        private readonly ProjectsPanel _projects;
+        private readonly SavedConnectionsPanel _connections;
+        private readonly ChangeHistoryPanel _history;
+        private InstanceSnapshot _snapshot;
+        private List<HubStatus> _hubs = new List<HubStatus>();
+        private bool _reading;
 
         public MonitorForm(string home, string logFile, string configFile)
         {
@@ -34,22 +45,43 @@ namespace TeklaMcpServer.Monitor
 
             var tabs = new TabControl { Dock = DockStyle.Fill };
             AddPage(tabs, "Activity", _activityList);
-            AddPage(tabs, "Tekla instances", new TeklaInstancesPanel());
-            var memory = new MemoryPanel(configFile);
-            AddPage(tabs, "Memory", memory);
-            AddPage(tabs, "Saved connections", new SavedConnectionsPanel(configFile));
-            AddPage(tabs, "Projects", new ProjectsPanel(configFile));
-            AddPage(tabs, "Change history", new ChangeHistoryPanel(configFile));
-            AddPage(tabs, "Shared", new SharedPanel(configFile));
+            AddPage(tabs, "Tekla instances", _instances);
+            _memory = new MemoryPanel(configFile);
+            AddPage(tabs, "Memory", _memory);
+            _connections = new SavedConnectionsPanel(configFile);
+            AddPage(tabs, "Saved connections", _connections);
+            _projects = new ProjectsPanel(configFile);
+            AddPage(tabs, "Projects", _projects);
+            _history = new ChangeHistoryPanel(configFile);
+            AddPage(tabs, "Change history", _history);
+            var shared = new SharedPanel(configFile);
+            AddPage(tabs, "Shared", shared);
+
+            // Every panel's status line goes to the window's status line.
+            foreach (Action<Action<string>> subscribe in new Action<Action<string>>[]
+            {
+                h => _instances.StatusMessage += h, h => _memory.StatusMessage += h, h => _connections.StatusMessage += h,
+                h => _projects.StatusMessage += h, h => _history.StatusMessage += h, h => shared.StatusMessage += h,
+            })
+                subscribe(text => _status.SetParts(new[] { (text, StatusTone.Neutral) }));
+            _memory.SettingsRequested += () => OpenSettings();
+            _instances.VerifyRequested += VerifyInstances;
+            _instances.BindRequested += Bind;
 
             var menu = new MenuStrip { Dock = DockStyle.Top };
             var settings = new ToolStripMenuItem("Settings");
-            settings.DropDownItems.Add("Settings...", null, (_, _) => { using (var form = new SettingsForm(configFile, 0)) form.ShowDialog(this); });
+            settings.DropDownItems.Add("Settings...", null, (_, _) => OpenSettings());
             settings.DropDownItems.Add("Get started...", null, (_, _) => SetupWindow.ShowFrom(this, configFile));
             settings.DropDownItems.Add("Connect assistants...", null, (_, _) => ConnectAssistantsWindow.ShowFrom(this));
             settings.DropDownItems.Add("Licence...", null, (_, _) => LicenceWindow.ShowFrom(this));
             settings.DropDownItems.Add("Updates...", null, (_, _) => UpdatesWindow.ShowFrom(this, configFile));
             menu.Items.Add(settings);
+            var memoryMenu = new ToolStripMenuItem("Memory");
+            var learn = memoryMenu.DropDownItems.Add("Learn a model's design...", null, (_, _) => _memory.StartLearn());
+            memoryMenu.DropDownItems.Add("Learn a model's drawings...", null, (_, _) => new DrawingLearnFlow().Run(this));
+            memoryMenu.DropDownItems.Add("Open the memory folder", null, (_, _) => _memory.OpenMemoryFolder());
+            memoryMenu.DropDownOpening += (_, _) => learn.Enabled = _memory.LearnAvailable;
+            menu.Items.Add(memoryMenu);
             menu.Items.Add("Help", null, (_, _) => HelpForm.Show(this));
 
             Controls.Add(tabs);
@@ -58,12 +90,98 @@ namespace TeklaMcpServer.Monitor
             MainMenuStrip = menu;
             MonitorTheme.Apply(this);
 
-            _refresh.Tick += (_, _) => RefreshActivity();
-            Shown += (_, _) => { RefreshActivity(); _refresh.Start(); };
+            _refresh.Tick += (_, _) => RefreshAll();
+            Shown += (_, _) => { RefreshAll(); _refresh.Start(); };
             FormClosed += (_, _) => _refresh.Dispose();
         }
 
         private static int S(int pixels) => MonitorUi.S(pixels);
+
+        private void OpenSettings()
+        {
+            int servers = _activity.ReadInstances().Count(i => i.Alive);
+            using (var form = new SettingsForm(_configFile, servers)) form.ShowDialog(this);
+        }
+
+        /// <summary>The activity, the servers the panels look at, and (off the window's thread) the Tekla instances.</summary>
+        private void RefreshAll()
+        {
+            RefreshActivity();
+            List<InstanceView> servers = _activity.ReadInstances();
+            _memory.RefreshIfChanged(servers);
+            _projects.RefreshIfChanged(servers);
+            _connections.RefreshIfChanged();
+            _history.RefreshIfChanged();
+            if (_reading) return;
+            _reading = true;
+            Task.Run(() => (TeklaInstances.Read(), HubFiles.ReadAll(ServerPaths.Instances))).ContinueWith(read =>
+            {
+                if (IsDisposed || !IsHandleCreated) return;
+                BeginInvoke((Action)(() =>
+                {
+                    _reading = false;
+                    if (read.Status != TaskStatus.RanToCompletion) return;
+                    (_snapshot, _hubs) = read.Result;
+                    _instances.ShowSnapshot(_snapshot, _hubs);
+                }));
+            });
+        }
+
+        /// <summary>Asks every bindable instance which model it has open, with the host's bin folder from the settings.</summary>
+        private void VerifyInstances()
+        {
+            if (_snapshot == null) return;
+            InstanceSnapshot snapshot = _snapshot;
+            string bin = TeklaInstallLocator.Resolve(EnvVars.Get("TEKLA_MCP_TEKLA_BIN_PATH"), TeklaMcpServerConfig.Load(_configFile).TeklaBinPath).Path;
+            _instances.VerifyStarted();
+            Task.Run(() => InstanceProbe.VerifyAll(snapshot.Instances, bin)).ContinueWith(done => BeginInvoke((Action)(() =>
+            {
+                _instances.ShowSnapshot(snapshot, _hubs);
+                _instances.VerifyFinished(done.IsFaulted ? "Verify failed: " + done.Exception.GetBaseException().Message
+                    : snapshot.Instances.Count(i => i.VerifiedModelName != null).ToString(CultureInfo.InvariantCulture) + " instance(s) verified.");
+            })));
+        }
+
+        /// <summary>
+        /// Binds a server to the instance chosen on the instances page: in a session that runs one server per model
+        /// this makes that model's server current (a hub request); otherwise the only running server restarts
+        /// behind its relay, bound by the selector the dialog gives.
+        /// </summary>
+        private void Bind(TeklaInstance instance)
+        {
+            if (_snapshot == null) return;
+            if (_hubs.FirstOrDefault(h => h.ServerPerModel) is { } hub)
+            {
+                using (var dialog = new HubServerDialog(true, hub, hub.Client ?? "session", _snapshot, instance))
+                    if (dialog.ShowDialog(this) == DialogResult.OK)
+                        Request(hub.RelayPid, HubControl.ActionMakeCurrent, dialog.Chosen.Pid, null);
+                return;
+            }
+
+            List<InstanceView> servers = _activity.ReadInstances().Where(s => s.Alive).ToList();
+            if (servers.Count != 1)
+            {
+                MessageBox.Show(this, servers.Count == 0 ? "No server runs." : "More than one server runs: bind each from its AI client.", Text);
+                return;
+            }
+            if (InstanceText.BindUnavailable(servers[0], _snapshot, InstanceBindingRequest.RelayListens) is { } why)
+            {
+                MessageBox.Show(this, why, Text);
+                return;
+            }
+            using (var dialog = new BindInstanceDialog(servers[0], _snapshot, instance))
+                if (dialog.ShowDialog(this) == DialogResult.OK)
+                {
+                    int relay = servers[0].Status.RelayPid.Value;
+                    Report(relay, "restart the server bound to " + dialog.Selector, InstanceBindingRequest.Request(relay, dialog.Chosen, dialog.Selector, "monitor", "chosen in the monitor", out string error), error);
+                }
+        }
+
+        private void Request(int relay, string action, int? teklaPid, int? serverPid) =>
+            Report(relay, action, HubFiles.Request(ServerPaths.Instances, relay, action, teklaPid, serverPid, out string error), error);
+
+        private void Report(int relay, string what, bool asked, string error) =>
+            _status.SetParts(new[] { (asked ? "Asked the relay " + relay.ToString(CultureInfo.InvariantCulture) + " to " + what + "." : "The relay was not asked: " + error, asked ? StatusTone.Neutral : StatusTone.Error) });
 
         private static void AddPage(TabControl tabs, string title, Control content)
         {

@@ -17,7 +17,11 @@ internal static class DefaultGridCheck
     /// <summary>Distance (millimetres) within which two coordinates, extensions or origins are the same.</summary>
     private const double Tolerance = 0.5;
 
-    /// <summary>The standard grid of a new model, as the host makes it.</summary>
+    /// <summary>
+    /// The standard grid a new model starts with. The host's own values are not known here (its stand-in makes no
+    /// grid), so the plainest one is taken: two lines 4000 mm apart each way and in height, 2000 mm extensions.
+    /// A standard.grd found with the model adds the office's own.
+    /// </summary>
     internal static readonly IReadOnlyList<GridDefault> BuiltIn = new[]
     {
         new GridDefault("built-in", "0.00 4000.00", "0.00 4000.00", "0.00 4000.00", "1 2", "A B", "+0 +4000",

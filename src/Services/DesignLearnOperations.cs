@@ -617,6 +617,10 @@ namespace TeklaMcpServer.Services
                     var points = (bolt.BoltPositions?.OfType<Point>() ?? Enumerable.Empty<Point>()).Select(q => new[] { q.X, q.Y, q.Z }).ToList();
                     learned.Bolts = points.Count;
                     learned.SetPlace(points);
+                    // the bolts' axis is the group's local z
+                    CoordinateSystem axes = bolt.GetCoordinateSystem();
+                    Vector axis = Vector.Cross(axes.AxisX, axes.AxisY);
+                    learned.Direction = new[] { axis.X, axis.Y, axis.Z };
                     // the positions are kept for a group of 1 to 4 bolts on one part
                     int bc = learned.Bolts;
                     // Positions are kept only when all the bolted part ids are one and the same
@@ -661,7 +665,8 @@ namespace TeklaMcpServer.Services
                     PrefixAbove = weld.PrefixAboveLine,
                     Shop = weld.ShopWeld,
                     MainId = main,
-                    SecondaryId = secondary
+                    SecondaryId = secondary,
+                    Direction = weld is Tekla.Structures.Model.Weld line && line.Direction != null ? new[] { line.Direction.X, line.Direction.Y, line.Direction.Z } : new double[3]
                 });
             }
             try

@@ -156,6 +156,36 @@ namespace TeklaMcpServer.Services
             catch (Exception ex) { return "Some details could not be placed beside their view and Tekla could not place the views again (" + ex.Message + "): arrange them in Tekla."; }
         }
 
+        /// <summary>
+        /// Adds one group's detail view to the open GA: a detail circle at the group's drawn place,
+        /// cut at the kind's radius and scale from the first 2D view of the sheet whose restriction
+        /// box holds the place (300 mm margin). The row carries the parent and the new view and mark,
+        /// and the edit's message and warnings as its note.
+        /// </summary>
+        public static GaDetailRowDto AddOne(DrawingHandler handler, string? modelPath, ParsedDrawingHandle handle,
+            IReadOnlyDictionary<int, string> viewKinds, ErectionDetailGroup group)
+        {
+            var drawing = handler.GetActiveDrawing();
+            if (drawing == null) return GaDetailRows.Row(group, "Not created: the GA is not open in the drawing editor.");
+            var place = new Tekla.Structures.Geometry3d.Point(group.Drawn.Point[0], group.Drawn.Point[1], group.Drawn.Point[2]);
+            foreach (var kind in viewKinds.Where(k => !string.Equals(k.Value, "3d", StringComparison.OrdinalIgnoreCase)))
+            {
+                if (DrawingViews.ResolveView(drawing, kind.Key) is not View parent || parent.RestrictionBox is not { } box) continue;
+                var at = DrawingViews.GlobalToView(parent, place);
+                if (!Inside(at, box, GaDetailRows.BasicViewMarginMm)) continue;
+                var request = new DrawingViewEditRequest(
+                    "addDetail", Array.Empty<int>(), kind.Key,
+                    null, null, null, null, 10,
+                    new ViewSettingsChange(ErectionDetailRules.ScaleOf(group.Kind)),
+                    new[] { new ValidatedDrawingPoint(at.X, at.Y, DrawingPointValidation.ViewSpace, kind.Key) }, 0, 0,
+                    ErectionDetailRules.RadiusOf(group.Kind), null, null, null, false, false, false, null);
+                var r = DrawingViewEditOperations.Edit(handler, modelPath, handle, request, null);
+                var note = string.Join(" ", new[] { r.Message }.Concat(r.Warnings ?? Array.Empty<string>()));
+                return GaDetailRows.Row(group, note) with { ParentViewId = kind.Key, DetailViewId = r.NewViewId, MarkId = r.NewMarkId, Created = r.NewViewId != null };
+            }
+            return GaDetailRows.Row(group, "Not created: no 2D view of this sheet shows the place; obdedor_edit_drawing_views action=addDetail adds it from another view.");
+        }
+
         /// <summary>Whether a point is within a box widened by a margin on every side.</summary>
         private static bool Inside(Tekla.Structures.Geometry3d.Point p, Tekla.Structures.Geometry3d.AABB box, double margin) =>
             p.X >= box.MinPoint.X - margin && p.X <= box.MaxPoint.X + margin

@@ -43,7 +43,9 @@ namespace TeklaMcpServer.Services {
 
     /// <summary>
     /// The knife plate between the gusset and the brace, and its bolts: how many along the brace at
-    /// which pitch, and for an I/H brace how many rows at which gauge.
+    /// which pitch, and for an I/H brace how many rows at which gauge; insertion (in the brace),
+    /// firstBolt (from the work point), endDistance (bolt to the knife plate's end),
+    /// gussetEndDistance (bolt to the gusset's free edge), braceGap (gusset edge to brace end), width.
     /// </summary>
     public sealed record GussetKnifePlateSpec(
         double Thickness,
@@ -54,5 +56,11 @@ namespace TeklaMcpServer.Services {
         string BoltType,
         int Rows = 1,
         double Gauge = 0,
-        BoltOptionsDto BoltOptions = null);
+        BoltOptionsDto BoltOptions = null,
+        double? Insertion = null,
+        double? FirstBolt = null,
+        double EndDistance = 35,
+        double GussetEndDistance = 30,
+        double BraceGap = 20,
+        double? Width = null);
 }

@@ -418,9 +418,9 @@ internal static class GussetCrossingPlanner
 
 /// <summary>
 /// The shared gusset's plane geometry: polygon areas and the overlap of two convex outlines, in the
-/// plate's own (u, v) millimetres. Its planner (Plan), which GussetConnectionOperations calls, is not written yet.
+/// plate's own (u, v) millimetres; its planner (Plan) is in GussetPlanner.cs.
 /// </summary>
-internal static class GussetSharedPlanner
+internal static partial class GussetSharedPlanner
 {
     /// <summary>The area of a simple polygon (mm²), whichever way round its corners run.</summary>
     public static double Area(IReadOnlyList<(double U, double V)> polygon) => System.Math.Abs(SignedArea(polygon));

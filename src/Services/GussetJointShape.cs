@@ -237,10 +237,9 @@ namespace TeklaMcpServer.Services
 
     /// <summary>
     /// The gusset planner's reading of members: the section class a member's profile type or name gives,
-    /// and millimetres as the messages print them. Its planning members (Plan, PlanClearOf, OutlineBox ...),
-    /// which GussetConnectionOperations calls, are not written yet.
+    /// and millimetres as the messages print them; its planning members are in GussetPlanner.cs.
     /// </summary>
-    internal static class GussetPlanner
+    internal static partial class GussetPlanner
     {
         /// <summary>
         /// "I", "channel", "rectangular" (hollow), "round" (hollow) or "other": from the Tekla profile type

@@ -36,7 +36,7 @@ internal sealed class GussetPlan
 
     // ---------- discovered standards ----------
 
-    /// <summary>Face name derived from the build direction: "YZ+", "YZ-", "XZ+" or "XZ-".</summary>
+    /// <summary>The primary's face the gusset is welded to: "flange" or "web".</summary>
     public string Face { get; set; } = string.Empty;
 
     // ---------- the numbers a steel spec asks for ----------

@@ -34,6 +34,7 @@ namespace TeklaMcpServer.Services
         private static bool _startedUnbound;
         private static bool _asked;
         private static string? _stale;
+        private static InstanceRestartDto? _restarting;
         private static string? _modelName, _modelPath;
         private static DateTime _modelCheckedUtc = DateTime.MinValue, _drawingCheckedUtc = DateTime.MinValue;
 
@@ -230,6 +231,10 @@ namespace TeklaMcpServer.Services
             }
             string chosen = selector ?? "pid:" + target.Pid?.ToString(CultureInfo.InvariantCulture);
             if (!InstanceBindingRequest.Request(relay, target, chosen, requestedBy, reason, out error)) return false;
+            if (!switchModel)
+                lock (Sync)
+                    _restarting = new InstanceRestartDto("restarting", TeklaVersionBinding.Bound?.HostPid, target.Pid, InstanceRestart.ModelText(_modelName, _modelPath),
+                        InstanceRestart.ModelText(target.ModelName, target.ModelPath), reason, "This server restarts now bound to " + target.Describe() + ": call again in a few seconds.", DateTime.UtcNow);
             if (Call.Value is { } call) call.Replays = !switchModel;
             return true;
         }
@@ -282,6 +287,102 @@ namespace TeklaMcpServer.Services
                 WhenSeveral = _whenSeveral ?? InstanceSelector.Ask,
             }));
         }
+
+        /// <summary>Whether the Tekla this server was bound to closed and another process took its channel, decided by <see cref="InstanceRestart.Decide"/>.</summary>
+        public static RestartVerdict CurrentRestart()
+        {
+            BoundTekla bound = TeklaVersionBinding.Bound;
+            InstanceChoice choice = Choice();
+            IReadOnlyList<TeklaInstance> instances = Snapshot().Instances;
+            // The channel's host: the live instance on the bound channel, the latest started first.
+            TeklaInstance? host = bound.Channel is null ? null : instances
+                .Where(i => i.Live && string.Equals(i.Channel, bound.Channel, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(i => i.ProcessStartUtc).FirstOrDefault();
+            bool verified = host is not null && (host.VerifiedModelName is not null || host.VerifiedModelPath is not null);
+            string? modelName, modelPath;
+            lock (Sync) { modelName = _modelName ?? bound.ModelAtStart; modelPath = _modelPath ?? bound.ModelPathAtStart; }
+            return InstanceRestart.Decide(new RestartFacts
+            {
+                Selector = choice.Selector,
+                BoundPid = bound.HostPid,
+                BoundStartUtc = bound.HostStartUtc,
+                BoundAlive = BoundInstance(bound, instances) is { Live: true },
+                BoundModelName = modelName,
+                BoundModelPath = modelPath,
+                PidPinned = choice.Explicit,
+                PinnedSource = choice.Source,
+                Channel = bound.Channel,
+                HostPid = host?.Pid,
+                HostStartUtc = host?.ProcessStartUtc,
+                HostAlive = host is not null,
+                HostModelName = verified ? host!.VerifiedModelName : host?.ModelName,
+                HostModelPath = verified ? host!.VerifiedModelPath : host?.ModelPath,
+                HostModelVerified = verified,
+                ChannelCandidates = bound.HostPid is int pid
+                    ? InstanceRestart.ChannelCandidates(instances, bound.Channel, bound.ChannelVersion, bound.ChannelSession, pid, bound.HostStartUtc, false, null, null, out _)
+                    : null,
+            });
+        }
+
+        /// <summary>What a Tekla call does now when this server started unbound (<see cref="UnboundStart.Decide"/>).</summary>
+        public static UnboundVerdict CurrentUnboundRestart()
+        {
+            Choice();
+            return UnboundStart.Decide(new UnboundFacts
+            {
+                StartedUnbound = _startedUnbound,
+                HasRelay = RelayPid is not null,
+                Instances = Snapshot().Instances,
+                WhenSeveral = _whenSeveral ?? InstanceSelector.Ask,
+            });
+        }
+
+        /// <summary>
+        /// Where this server stands beyond the connection probe: refused or stale, started unbound, a Tekla
+        /// restarted onto its channel, or its bound instance closed; a restart already asked of the relay; the
+        /// other servers running. The probe's own verdict comes back in <paramref name="verdict"/>.
+        /// </summary>
+        public static InstanceStanding Describe(ConnectionState state, out string verdict)
+        {
+            verdict = state.Verdict;
+            InstanceChoice choice = Choice();
+            UnboundVerdict unbound = CurrentUnboundRestart();
+            string? stale;
+            InstanceRestartDto? restarting;
+            lock (Sync) { stale = _stale; restarting = _restarting; }
+            BoundTekla bound = TeklaVersionBinding.Bound;
+            string? kind = stale is not null ? "stale"
+                : _startedUnbound ? UnboundStart.VerdictKind
+                : CurrentRestart().Restarted ? InstanceRestart.VerdictKind
+                : bound.HostPid is not null && BoundInstance(bound, Snapshot().Instances) is not { Live: true } ? VersionVerdict.InstanceClosed
+                : null;
+            List<OtherServerDto> others = ServerInstances.Others(ServerPaths.Instances, RelayPid);
+            return new InstanceStanding(
+                state.Connected && choice.Refusal is null && stale is null && !unbound.Applies,
+                kind,
+                _startedUnbound ? null : restarting,
+                _startedUnbound && restarting is not null
+                    ? new UnboundStartDto(restarting.Action, unbound.Instances.Where(i => i.Pid is not null).Select(i => i.Pid!.Value).ToList(), restarting.HostPid, restarting.Reason, restarting.Message, restarting.Utc)
+                    : null,
+                others.Count == 0 ? null : others);
+        }
+
+        /// <summary>Whether the snapshot cannot tell which process hosts a channel: its read failed, or a live instance's host was not read.</summary>
+        public static bool Opaque(InstanceSnapshot snapshot) => snapshot.Error is not null || snapshot.Instances.Any(i => i.Live && i.HostUnknown);
+
+        /// <summary>
+        /// True when bindable instances run, none of them the build this server bound to; never when the snapshot
+        /// is opaque or the bound version is unknown.
+        /// </summary>
+        public static bool VersionMismatch(BoundTekla bound, IReadOnlyList<TeklaInstance> instances, bool opaque)
+        {
+            if (opaque || TeklaVersionBinding.Parse(bound.ChannelVersion) is null) return false;
+            List<string?> running = instances.Where(i => i.Bindable).Select(i => i.ChannelVersion ?? i.ExeVersion).ToList();
+            return running.Count > 0 && !running.Any(v => TeklaVersionBinding.SameBuild(v, bound.ChannelVersion));
+        }
+
+        private static TeklaInstance? BoundInstance(BoundTekla bound, IReadOnlyList<TeklaInstance> instances) =>
+            bound.HostPid is null ? null : instances.FirstOrDefault(i => i.Pid == bound.HostPid && InstanceSelector.SameStart(i.ProcessStartUtc, bound.HostStartUtc));
 
         /// <summary>The model for the status file: the connection's read, else the last model this session noted.</summary>
         public static (string? ModelName, string? ModelPath) OpenModelForStatus(string? modelName, string? modelPath, bool heartbeat)

@@ -158,6 +158,9 @@ namespace TeklaMcpServer.Services
                 }
 
                 int all = joints.Count;
+                // A member of a joint the profile filter leaves out is still joined.
+                var joined = new HashSet<int>(joints.SelectMany(j => new[] { j.Primary.Id, j.Secondary.Id })
+                    .Concat(ambiguous.SelectMany(p => new[] { p.A.Id, p.B.Id })));
                 joints = joints
                     .Where(j => Matches(j.Primary.Profile, primaryProfile) && Matches(j.Secondary.Profile, secondaryProfile))
                     .OrderBy(j => j.Primary.Id).ThenBy(j => j.Secondary.Id).ThenBy(j => j.End, StringComparer.Ordinal)
@@ -170,8 +173,6 @@ namespace TeklaMcpServer.Services
                         budgeted ? budget.MeasureSeconds : double.MaxValue, clock);
                 }
 
-                var joined = new HashSet<int>(joints.SelectMany(j => new[] { j.Primary.Id, j.Secondary.Id })
-                    .Concat(ambiguous.SelectMany(p => new[] { p.A.Id, p.B.Id })));
                 var unjoined = members.Where(m => !joined.Contains(m.Id)).Select(m => m.Ref).ToList();
                 var ignoredRows = withIgnored
                     ? notFound.Concat(ignored.Select(i => new IgnoredObjectDto(null, i.Key, i.Value.Count, i.Value.Reason))).ToList()
@@ -477,13 +478,22 @@ namespace TeklaMcpServer.Services
                     && _min.Z - grow <= other._max.Z && other._min.Z <= _max.Z + grow;
             }
 
+            /// <summary>The member measured on the global plane: its solid's vertices projected on its own axes give its box.</summary>
             public static Member? Read(Model model, Beam beam)
             {
-                var box = SolidProbe.OrientedBox(model, beam);
-                if (box == null) return null;
                 Vec3 start = Vec3.From(beam.StartPoint), end = Vec3.From(beam.EndPoint);
                 Vec3 run = end - start;
-                if (run.Length < 1e-6) return null;
+                var solid = beam.GetSolid();
+                if (run.Length < 1e-6 || solid == null || !solid.IsValid()) return null;
+                var system = beam.GetCoordinateSystem();
+                Vec3 x = SolidProbe.ToVec3(system.AxisX).Normalized();
+                Vec3 z = x.Cross(SolidProbe.ToVec3(system.AxisY)).Normalized();
+                Vec3 y = z.Cross(x), origin = SolidProbe.ToVec3(system.Origin);
+                var local = MemberFrameOperations.SolidVertices(solid).Select(v => v - origin).Select(d => new Vec3(d.Dot(x), d.Dot(y), d.Dot(z))).ToList();
+                if (local.Count == 0) return null;
+                var box = new OrientedBoxResult(origin, x, y, z,
+                    new Vec3(local.Min(v => v.X), local.Min(v => v.Y), local.Min(v => v.Z)),
+                    new Vec3(local.Max(v => v.X), local.Max(v => v.Y), local.Max(v => v.Z)));
                 var corners = box.Corners();
                 string profileType = string.Empty;
                 try { beam.GetReportProperty("PROFILE_TYPE", ref profileType); } catch (Exception) { profileType = string.Empty; }

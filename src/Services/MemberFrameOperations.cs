@@ -342,7 +342,7 @@ public static class MemberFrameOperations
     /// <summary>
     /// Every vertex of a part's solid, up to <see cref="MaxSolidVertices"/>, for measuring its extremities.
     /// </summary>
-    private static List<Vec3> SolidVertices(Solid solid)
+    internal static List<Vec3> SolidVertices(Solid solid)
     {
         var vertices = new List<Vec3>();
         var faces = solid.GetFaceEnumerator();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using TeklaMcpServer.Models;
@@ -154,6 +155,39 @@ public static class PlateCornerChamferValidation
             ? RequireDistance(chamfer.Y ?? x1, name + ".y")
             : x1;
         return new PointChamfer(type, x1, y2);
+    }
+
+    /// <summary>
+    /// Validates a batch of corner edits: 1 to <see cref="MaxEdits"/> items, each with exactly one of
+    /// index (0 or more), near (a location) and all=true, and a chamfer spec (type defaults to line);
+    /// and the near tolerance (over 0, at most <see cref="MaxNearTolerance"/> mm). Throws
+    /// <see cref="ModelEditValidationException"/>.
+    /// </summary>
+    public static List<ValidatedCornerEdit> Validate(IReadOnlyList<PlateCornerEditDto> corners, double nearTolerance)
+    {
+        if (corners == null || corners.Count == 0)
+            throw new ModelEditValidationException("corners is required: at least one edit {index | near | all, type, x, y}.");
+        if (corners.Count > MaxEdits)
+            throw new ModelEditValidationException($"{corners.Count} corner edits exceeds the limit of {MaxEdits} per call.");
+        ModelEditValidation.RequireFinite(nearTolerance, "nearTolerance");
+        if (nearTolerance <= 0 || nearTolerance > MaxNearTolerance)
+            throw new ModelEditValidationException($"nearTolerance must be over 0 and at most {MaxNearTolerance} mm (got {nearTolerance}).");
+        var edits = new List<ValidatedCornerEdit>();
+        for (var i = 0; i < corners.Count; i++)
+        {
+            var name = $"corners[{i}]";
+            var edit = corners[i] ?? throw new ModelEditValidationException($"{name} is null.");
+            ModelEditValidation.RejectUnknownKeys(edit.UnknownKeys, name, "index, near, all, type, x, y");
+            var picks = (edit.Index != null ? 1 : 0) + (edit.Near != null ? 1 : 0) + (edit.All == true ? 1 : 0);
+            if (picks != 1)
+                throw new ModelEditValidationException($"{name}: give exactly one of index, near and all=true (got {picks}).");
+            if (edit.Index is < 0)
+                throw new ModelEditValidationException($"{name}.index must be 0 or more (got {edit.Index}).");
+            if (edit.Near != null) GridSyntax.ValidateLocation(edit.Near, name + ".near");
+            var chamfer = ValidatePointChamfer(new PointChamferDto(edit.Type ?? "line", edit.X, edit.Y), name);
+            edits.Add(new ValidatedCornerEdit(i, edit.Index, edit.Near, edit.All == true, chamfer.Type, chamfer.X, chamfer.Y));
+        }
+        return edits;
     }
 
     private static double RequireDistance(double value, string name)

@@ -113,8 +113,8 @@ namespace TeklaMcpServer.Structure
             // Each member's joints found once, so the counting below does not search the
             // whole joint list again, per joint and per end.
             var byMember = new Dictionary<int, List<ScanJoint>>();
-            // Each joint is listed under both of its member ids.
-            foreach (ScanJoint j in scan.Joints.Where(j => j.Kind != "component"))
+            // Each joint is listed under both of its member ids; a free end has no second member.
+            foreach (ScanJoint j in scan.Joints.Where(j => j.Kind != "component" && j.Kind != "free"))
                 foreach (int id in new[] { j.PrimaryId, (int)j.SecondaryId })
                 {
                     if (!byMember.TryGetValue(id, out List<ScanJoint> list)) byMember[id] = list = new List<ScanJoint>();
@@ -133,7 +133,7 @@ namespace TeklaMcpServer.Structure
             bool LiesOnAColumn(ScanJoint j) => links.Joined(j.PrimaryId, j.SecondaryId.Value, j.Point);
 
             var across = new HashSet<ScanJoint>();
-            foreach (ScanJoint j in scan.Joints.Where(j => j.Kind != "component"))
+            foreach (ScanJoint j in scan.Joints.Where(j => j.Kind != "component" && j.Kind != "free"))
             {
                 int primaryId = j.PrimaryId, secondaryId = (int)j.SecondaryId;
                 if (InCohort(primaryId) || InCohort(secondaryId)) continue;

@@ -99,7 +99,7 @@ namespace TeklaMcpServer.Structure
                     if (!nodePoints.TryGetValue(id, out var points)) nodePoints[id] = points = new List<Vec3>();
                     // These points gather every non-component joint of a member, and the overhang
                     // test below reads them.
-                    points.Add(JointGeometry.V(j.Point));
+                    if (shapes.PointOf(j) is Vec3 pt) points.Add(pt);
                 }
             }
 

@@ -58,8 +58,9 @@ namespace TeklaMcpServer.Structure
                     parts.Add(bays.Skip(4).Sum(kv => kv.Value) + " in " + (bays.Count - 4) + " other bay(s)");
                 if (off > 0) parts.Add(off + " off the grid lines");
 
-                // Joint fixity of the beam-to-column joints.
-                var beamColumnJoints = graph.Edges.Where(e => StructureGraphBuilder.IsBeamToColumn(e.Type)).ToList();
+                // Joint fixity of the beam-to-column joints whose beam runs along this direction.
+                var beamColumnJoints = graph.Edges.Where(e => StructureGraphBuilder.IsBeamToColumn(e.Type)
+                    && StructureGraphBuilder.NearestDirection(BeamOf(graph, e)?.PlanDirection, gridDirections) == d).ToList();
                 var momentJoints = beamColumnJoints.Where(e => e.Fixity == "moment").ToList();
                 var semiRigidJoints = beamColumnJoints.Where(e => e.Fixity == "semi-rigid").ToList();
                 var pinnedEndPlateJoints = beamColumnJoints.Where(e => e.Fixity == "pinned" && IsEndPlateReason(e.FixityReason)).ToList();

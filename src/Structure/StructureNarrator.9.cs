@@ -19,13 +19,14 @@ namespace TeklaMcpServer.Structure {
             }).ToList();
         }
 
-        /// <summary>The grid line the beam of a joint runs on ("grid B"), or "off grid".</summary>
-        private static string FrameLines(StructureGraph graph, StructureEdge e, GridLocator grid) {
-            // The beam is the member of the pair that is not the column.
-            var beam = new[] { e.SecondaryId ?? -1, e.PrimaryId }.Select(id => graph.Nodes.TryGetValue(id, out var n) ? n : null)
+        /// <summary>The member of a joint's pair that is not the column, with both its ends; null when there is none.</summary>
+        private static StructureNode BeamOf(StructureGraph graph, StructureEdge e) =>
+            new[] { e.SecondaryId ?? -1, e.PrimaryId }.Select(id => graph.Nodes.TryGetValue(id, out var n) ? n : null)
                 .FirstOrDefault(n => n != null && n.BaseRole != "column" && n.Start is { Length: 3 } && n.End is { Length: 3 });
-            return beam != null && grid.Bay(beam.Start, beam.End, 300d) is { } bay ? "grid " + bay.Line : "off grid";
-        }
+
+        /// <summary>The grid line the beam of a joint runs on ("grid B"), or "off grid".</summary>
+        private static string FrameLines(StructureGraph graph, StructureEdge e, GridLocator grid) =>
+            BeamOf(graph, e) is { } beam && grid.Bay(beam.Start, beam.End, 300d) is { } bay ? "grid " + bay.Line : "off grid";
 
         /// <summary>The axis a pair lies on: the member that carries it and the kind of joint.</summary>
         private static string AxisKey(StructureEdge e) => e.PrimaryId.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + e.Type;

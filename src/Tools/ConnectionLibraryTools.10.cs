@@ -107,7 +107,7 @@ public sealed partial class ConnectionLibraryTools
                         // The time box is set only outside a plan step, where the plan has a
                         // budget of its own.
                         scan = JointFinderOperations.Find(model, members,
-                            tolerance: tolerance, preloaded: selection, go: false, budget: budget, timeBox: !box.InPlanStep);
+                            tolerance: tolerance, preloaded: selection, budget: budget, budgeted: !box.InPlanStep);
                     }
                 }
                 box.ProgressBase = searchBase;

@@ -260,6 +260,68 @@ public sealed partial class ConnectionLibraryTools
     }
 
     /// <summary>
+    /// The bulk apply inside its time box: plans every joint (one question, where the client can
+    /// be asked, about joints with other profiles and pairs whose main member is not measured, then
+    /// planned again with the answers), confirms a real run, runs the joints or members, commits
+    /// and answers with the rows and counts.
+    /// </summary>
+    private async Task<CallToolResult> ApplyManyTimed(
+        RequestContext<CallToolRequestParams> context, string name, string? primary, IReadOnlyList<string>? secondaries,
+        bool dryRun, bool confirm, bool commit, bool ignoreProfiles, string? commitMessage, bool allowExisting, bool preview,
+        bool allJoints, IReadOnlyList<string>? guids, IReadOnlyList<JointPairDto>? joints, bool includeAlreadyConnected,
+        double tolerance, IReadOnlyList<AttributeOverrideDto>? attributes, string side, int? limit, int rows,
+        string? ambiguousMain, ApplyTimeBox box, CancellationToken cancellationToken)
+    {
+        string? mainProblem = null, forcedMain = null;
+        try { forcedMain = AmbiguousMainRule.Normalize(ambiguousMain); }
+        catch (ArgumentException ex) { mainProblem = ex.Message; }
+        var scope = new ApplyConnectionScope
+        {
+            tools = this, name = name, side = side, primary = primary, secondaries = secondaries, mainProblem = mainProblem,
+            forcedMain = forcedMain, allJoints = allJoints, joints = joints, guids = guids, tolerance = tolerance, limit = limit,
+            includeAlreadyConnected = includeAlreadyConnected, rowsListed = rows, dryRun = dryRun, confirm = confirm,
+            attributes = attributes, box = box, ignoreProfiles = ignoreProfiles, allowExisting = allowExisting,
+            profileScope = DecisionScope.ForCall("applyProfiles"), mainScope = DecisionScope.ForCall("ambiguousMain", forcedMain),
+        };
+        var (plan, target) = scope.PlanInScopes();
+        if (plan.Refusal == null && plan.Entry != null && _questions.CanAsk)
+        {
+            bool answered = false;
+            if (scope.profileScope.Pending.Count > 0)
+                answered |= (await AskOtherProfiles(plan.Entry, scope.profileScope).ConfigureAwait(false)).Outcome == DecisionOutcome.Answered;
+            if (scope.mainScope.Pending.Count > 0)
+                answered |= (await DecisionQuestions.AskAsync(_questions, _logger, "obdedor_apply_connection", scope.mainScope, scope.mainScope.Pending,
+                    AmbiguousMainRule.Question(scope.mainScope.Pending, "obdedor_apply_connection"), AmbiguousMainRule.Options, AmbiguousMainRule.Labels,
+                    "Main member", null).ConfigureAwait(false)).Outcome == DecisionOutcome.Answered;
+            if (answered) (plan, target) = scope.PlanInScopes();
+        }
+        scope.plan = plan;
+        scope.entry = plan.Entry!;
+        var none = new List<BulkJointResultDto>();
+        if (plan.Refusal != null)
+            return Structured(BulkResult(plan, dryRun, none, null, null, plan.Refusal, box, 0, rows), isError: true);
+        if (plan.Measuring != null)
+            return Structured(BulkResult(plan, dryRun, none, null, null, MeasuringMessage(plan, plan.Measuring, dryRun, box), box, 0, rows), isError: false);
+        if (!dryRun && !confirm && plan.RunCount > 0 && !ConfirmedByUser.Covers(ApplyConfirmKind, plan.RunCount, scope.ApplyTargets()))
+            throw AskFirst(plan.RunCount, $"Build the saved connection '{plan.Entry!.Name}' ({plan.Rule.Tool}) on {plan.RunCount} {plan.Unit}{LeftText(plan)}?", scope.ApplyTargets());
+
+        var (done, runError) = await RunAll(context, plan, target, dryRun, confirm, allowExisting, preview, side, box, cancellationToken,
+            0, includeAlreadyConnected).ConfigureAwait(false);
+        if (runError != null)
+            return Structured(BulkResult(plan, dryRun, done, null, null, runError, box, 0, rows), isError: true);
+        (plan, done) = SetConnectedAside(plan, done);
+        int notRun = Math.Max(0, plan.RunCount - plan.Connected - done.Count);
+        int built = done.Count(r => r.Success);
+        bool? committed = null;
+        string? commitError = null;
+        if (!dryRun && commit && built > 0)
+            (committed, commitError) = ExecuteCommit(commitMessage ?? "MCP: apply connection " + plan.Entry!.Name);
+        NoteSearchRun(plan, done, dryRun, box);
+        string message = BulkMessage(plan, done.Count, built, done.Count - built, dryRun, commit, committed, commitError, notRun, box, includeAlreadyConnected);
+        return Structured(BulkResult(plan, dryRun, done, committed, commitError, message, box, notRun, rows), isError: false);
+    }
+
+    /// <summary>
     /// The picked members in the order the answer names them: beams in Tekla's order (plate profiles left out), then polybeams.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -425,8 +487,8 @@ public sealed partial class ConnectionLibraryTools
             // "building member 1 of 5" and then "built member 1 of 5".
             box.Progress(i, members.Count, ProgressText(dryRun, "member", i, members.Count));
             var row = await RunTarget(context, target, arguments, index: i, primary: Applied(member.Member),
-                secondaryMembers: null, end: member.End, chamfer: false, targetChamfer: null, dryRun: dryRun, toolName: plan.Rule.Tool,
-                preview: MemberName(member), cancellationToken).ConfigureAwait(false);
+                secondary: null, end: member.End, spansTwoPrimaries: false, existingComponents: null, dryRun: dryRun, tool: plan.Rule.Tool,
+                what: MemberName(member), cancellationToken).ConfigureAwait(false);
             // Verified on work actually done, never on the dry run.
             var verification = !dryRun && row.Success
                 ? VerifyInserted(plan.Entry, row.Result as JsonObject, member.Member.Profile, OverrideTexts(overrides))

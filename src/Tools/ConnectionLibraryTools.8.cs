@@ -46,11 +46,11 @@ namespace TeklaMcpServer.Tools
                 .OrderBy(e => ConnectionStore.ScopeRank(e.Scope)).ThenBy(e => e.Name, StringComparer.OrdinalIgnoreCase).ToList();
             // Offline is true only when a company location is among the searched ones and reports
             // it is unavailable.
-            bool offline = used.Any(l => l.Kind == ConnectionScopeKind.Company && !l.IsAvailable);
+            bool offline = used.Any(l => l.Scope == ConnectionStore.CompanyScope && l.Offline);
             // A single match is always shown in full, so a query that narrows to one entry shows
             // its steps without details=true.
             bool compact = !details && list.Count > 1;
-            List<ConnectionEntryDto> dtos = list.Select(e => ConnectionEntryDto.From(e, compact)).ToList();
+            List<ConnectionEntryDto> dtos = list.Select(e => ToDto(e, compactSteps: compact)).ToList();
             // Filters that were not given drop out; with both, the text reads "'query' and owner
             // name".
             string filters = string.Join(" and ", new[] { query == null ? null : "'" + query + "'", owner == null ? null : "owner " + owner }.Where(f => f != null));
@@ -67,7 +67,7 @@ namespace TeklaMcpServer.Tools
                 message += " The project library also has " + string.Join(", ", shadowed) + ": apply uses the project entry.";
             // Names in the user's own library, gathered across all loaded entries, let a company
             // entry be marked as overridden by the user's copy.
-            HashSet<string> ownNames = new HashSet<string>(all.Where(e => e.Scope == LibraryEntryAvailability.YourLibraryScope).Select(e => e.Name), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> ownNames = new HashSet<string>(all.Where(e => e.Scope != CompanyPack.EntryScopeValue).Select(e => e.Name), StringComparer.OrdinalIgnoreCase);
             if (list.Any(e => e.Scope == CompanyPack.EntryScopeValue))
             {
                 List<string> company = list.Where(e => CompanyPack.IsCompany(e) && ownNames.Contains(e.Name)).Select(e => e.Name).ToList();

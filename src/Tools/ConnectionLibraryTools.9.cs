@@ -46,7 +46,7 @@ namespace TeklaMcpServer.Tools
                 var ruleForNotes = ConnectionLibrary.RuleFor(entry.Tool);
                 // Scope notes come first so profile text is appended after them, each piece
                 // starting with a space.
-                var stateNote = scopes.Notes(where);
+                var stateNote = scopes.Notes(new[] { where });
                 string profileNote = stateNote == null ? String.Empty : " " + stateNote;
                 var component = entry.Component;
                 // Which branch runs decides where profiles come from: a hand-made joint and a
@@ -189,7 +189,7 @@ namespace TeklaMcpServer.Tools
             // several-secondaries hint, then portable notes.
             return new SaveConnectionResultDto(
                 plan.LibraryPath,
-                ToDto(plan.Entry, includeArguments: false, includeBuilderArguments: false),
+                ToDto(plan.Entry),
                 plan.Replaced,
                 plan.Bytes,
                 plan.WrittenUtc,
@@ -363,7 +363,7 @@ namespace TeklaMcpServer.Tools
                 // checks below, which use only the first secondary.
                 if (jointPlanSeveral)
                 {
-                    return this.PlanSeveral(raw, entry, rule, joint, recorded, where, side, ignoreProfiles, allowExisting);
+                    return PlanSeveral(raw, entry, rule, joint, recorded, where, side, ignoreProfiles, allowExisting);
                 }
 
                 if (rule.Tool == "obdedor_run_plan")
@@ -599,7 +599,7 @@ namespace TeklaMcpServer.Tools
                 var entry = found.Entry;
                 if (entry == null)
                 {
-                    return Bulk(null, recorded, null, found.Missing ?? MissingMessage(name, recorded), where);
+                    return Bulk(null, recorded, null, found.Missing, where);
                 }
 
                 // Entry, side and side-plate problems are checked in that order, and the first one
@@ -614,212 +614,98 @@ namespace TeklaMcpServer.Tools
                 }
 
                 var rule = ConnectionLibrary.RuleFor(entry);
-                LibraryJoint main;
-                List<List<JointPair>> groups;
-                if (allJoints)
+                // A one-member entry (a detail such as a base plate) goes on each member, not on joints.
+                if (rule.SingleMember)
                 {
-                    try
-                    {
-                        var plan = ConnectionLibraryOperations.ResolveAllJoints(
-                                raw, rule.MaxSecondaries, tolerance, includeAlreadyConnected, ambiguousMain);
-                        main = plan.Main;
-                        groups = plan.Groups.Select(g => g.Pairs).ToList();
-                        // Group size limits are enforced only on a real run; a dry run lists
-                        // oversized groups so they can be seen.
-                        if (RefuseAllJoints(recorded, name, rule.Tool, main, groups, dryRun, limit, out var refuse))
-                        {
-                            return refuse;
-                        }
-                    }
-                    catch (ArgumentException ex)
-                    {
-                        return Bulk(null, recorded, null, ex.Message, where);
-                    }
-                }
-                else
-                {
-                    List<JointPair> explicitGroup;
-                    try
-                    {
-                        var resolved = ConnectionLibraryOperations.ResolvePairs(
-                            raw, members, pairs, rule.MaxSecondaries, ignoreProfiles);
-                        main = resolved.Main;
-                        explicitGroup = resolved.Pairs;
-                    }
-                    catch (ArgumentException ex)
-                    {
-                        return Bulk(null, recorded, null, ex.Message, where);
-                    }
-
-                    if (explicitGroup.Count > rule.MaxSecondaries)
-                    {
-                        return Bulk(
-                            null,
-                            recorded,
-                            null,
-                            name + " connects the main member to at most " + rule.MaxSecondaries + " member(s); " + explicitGroup.Count + " given.",
-                            where);
-                    }
-
-                    // Explicit pairs always form a single group around one main member.
-                    groups = [explicitGroup];
+                    return allJoints
+                        ? PlanMembers(raw, entry, rule, recorded, where, members, ignoreProfiles, includeAlreadyConnected, overrides, limit)
+                        : Bulk(entry, recorded, rule, MembersModeRefusal(entry.Name, entry.Component?.Kind ?? "detail", "joints=[{primary, secondary}] names joints"), where);
                 }
 
-                if (!ignoreProfiles)
+                string mode = allJoints ? "allJoints" : "joints";
+                bool fromSelection = allJoints && members == null;
+                JointSearch search = SearchOrReuse(raw, entry, allJoints, members, pairs, ignoreProfiles, includeAlreadyConnected,
+                    tolerance, side, overrides, pairOverrides ?? new List<List<AttributeOverrideDto>>(), box, dryRun, ambiguousMain);
+                if (search.Refusal != null)
                 {
-                    var refused = new List<string>();
-                    var pairCount = groups.Sum(static g => g.Count);
-                    foreach (var pair in groups.SelectMany(g => g))
-                    {
-                        // Each pair is checked on its own against the saved profiles so the
-                        // refusal names every pair that does not fit.
-                        foreach (var refusal in ProfileProblems(entry, main.Profile, main.Id, [(pair.Secondary.Profile, pair.Secondary.Id)]))
-                        {
-                            refused.Add(pair.Secondary.Profile + " (" + pair.Secondary.Id + "): " + refusal);
-                        }
-                    }
+                    return Bulk(entry, recorded, rule, search.Refusal, where);
+                }
+                if (search.Found == null)
+                {
+                    // A measuring pass kept for the next call: nothing to run yet.
+                    return new BulkPlan(entry, rule, recorded, null, where, mode, fromSelection, 0, Array.Empty<FoundJointDto>(),
+                        Array.Empty<BulkSkippedJointDto>(), Array.Empty<AmbiguousJointDto>(), Array.Empty<IgnoredObjectDto>(),
+                        SearchMiss: search.Miss, Measuring: search.Measuring);
+                }
 
-                    if (refused.Count > 0)
+                // A component entry skips the joints its own component already joins; a builder
+                // finds its own plates there when it runs (alreadyConnected rows).
+                string componentName = rule.Tool == "obdedor_insert_component" && entry.Arguments.TryGetValue("name", out var n) && n.ValueKind == JsonValueKind.String
+                    ? n.GetString()?.Trim() : null;
+                int? componentNumber = componentName != null && entry.Arguments.TryGetValue("number", out var num) && num.TryGetInt32(out var number) ? number : null;
+                var toRun = new List<FoundJointDto>();
+                var skipped = search.Found.NotAJoint.ToList();
+                foreach (var joint in search.Found.Joints)
+                {
+                    var problems = ignoreProfiles ? new List<string>() : ProfileProblems(entry, joint.Primary.Profile, joint.Primary.Id, [(joint.Secondary.Profile, joint.Secondary.Id)]);
+                    if (problems.Count > 0 && OtherProfilesAnswer(entry.Name, joint.Primary.Profile, joint.Secondary.Profile) != "yes")
                     {
-                        var recordedFor = rule.SingleMember
-                            ? (entry.PrimaryProfile ?? "any")
-                            : (entry.PrimaryProfile ?? "any") + " / " + (entry.SecondaryProfile ?? "any");
-                        // Profile refusals are counted per message, so a pair with both profiles
-                        // wrong counts twice and the fitting count can come out low.
-                        var skippedCount = pairCount - refused.Count;
-                        return Bulk(
-                            null,
-                            recorded,
-                            null,
-                            refused.Count + " of " + pairCount + " pair(s) do not fit the '" + entry.Name + "' entry saved for " + recordedFor + ": "
-                            + String.Join("; ", refused)
-                            + (skippedCount > 0
-                                ? ". Nothing was inserted and " + skippedCount + " fitting pair(s) were not touched either: pass ignoreProfiles=true to leave the fitting pairs out, or list only the fitting ones after the user confirms the same numbers apply to every one."
-                                : ". Pick the joints this entry was saved for, or pass ignoreProfiles=true only if the user confirms the same numbers apply to all of them."),
-                            where);
+                        skipped.Add(new BulkSkippedJointDto(Applied(joint.Primary), Applied(joint.Secondary), joint.End, "profile", string.Join("; ", problems) + "."));
+                    }
+                    else if (!includeAlreadyConnected && componentName != null
+                        && joint.ExistingComponents?.FirstOrDefault(c => string.Equals(c.Name?.Trim(), componentName, StringComparison.OrdinalIgnoreCase)
+                            && (componentNumber == null || c.Number == componentNumber)) is { } on)
+                    {
+                        skipped.Add(new BulkSkippedJointDto(Applied(joint.Primary), Applied(joint.Secondary), joint.End, ConnectedStatus,
+                            "Already connected: " + ComponentInventory.Words(on.Type, on.Name, on.Number, on.Id) + " joins it."));
+                    }
+                    else
+                    {
+                        toRun.Add(joint);
                     }
                 }
 
-                // Pairs are linked into rows by the entry's count parameter, with
-                // prm_count_endplate when none was saved.
-                var linked = LinkRows(groups, entry.CountParameter ?? "prm_count_endplate", entry.Component?.Backdrop);
-                var skipped = linked.Skipped.Select(o => new AppliedMemberDto(o.Id, o.Profile)).ToList();
-
-                JointOverrides resolvedOverrides = null;
-                if (overrides.Count > 0 || pairOverrides.Any(static o => o is { Count: > 0 }))
+                int left = limit is int most && toRun.Count > most ? toRun.Count - most : 0;
+                toRun = toRun.Take(toRun.Count - left).ToList();
+                List<JointOverrides> jointOverrides = null;
+                if (overrides.Count > 0 || (pairOverrides?.Any(o => o is { Count: > 0 }) ?? false))
                 {
                     var exposed = ExposedOf(raw, entry);
-                    // Per-pair overrides are matched to the groups before resolving, and a
-                    // mismatch refuses the batch.
-                    var (jointPairs, notFound, refusal) = PairOverrides(pairOverrides, groups);
-                    if (refusal != null)
+                    jointOverrides = new List<JointOverrides>();
+                    foreach (var joint in toRun)
                     {
-                        return Bulk(null, recorded, null, refusal, where);
+                        var own = pairs == null ? null : OwnOverrides(joint, pairs, pairOverrides);
+                        var resolved = OverridesFor(entry, exposed.Fields, exposed.Source, own ?? overrides, null, out var overrideProblem);
+                        if (overrideProblem != null)
+                        {
+                            return Bulk(entry, recorded, rule, overrideProblem, where);
+                        }
+                        jointOverrides.Add(resolved);
                     }
-
-                    resolvedOverrides = OverridesFor(entry, exposed.Fields, exposed.Source, overrides, jointPairs, out var overrideProblem);
-                    if (overrideProblem != null)
-                    {
-                        return Bulk(null, recorded, null, overrideProblem, where);
-                    }
-
-                    // OverridesFor cannot return null here because at least one override list is
-                    // non-empty and no problem was set.
-                    resolvedOverrides!.NotFound = resolvedOverrides.NotFound.Concat(notFound).Distinct().ToList();
                 }
 
-                PointDto detail = null;
-                if (entry.Component?.Kind == "detail")
+                // A hand-made joint's plan is placed by each joint's own frame, read here once.
+                List<JointPlanTarget> planTargets = null;
+                if (rule.Tool == "obdedor_run_plan")
                 {
-                    var placement = entry.Component!.Detail!;
-                    try
+                    var links = JointPlanCapture.NewLinks();
+                    planTargets = new List<JointPlanTarget>();
+                    foreach (var joint in toRun)
                     {
-                        // With several groups the reference point is only checked for each
-                        // distinct main profile and position, and not kept; only a single group
-                        // passes a point on to the apply.
-                        if (groups.Count > 1)
+                        try
                         {
-                            var reference = CustomComponentOperations.DetailReferencePoint(
-                                raw, main.Guid, placement);
-                            foreach (var other in groups.Skip(1))
-                            {
-                                var otherMain = other.Count == 0 ? null : other[0].Primary;
-                                if (otherMain != null
-                                    && (otherMain.Profile != main.Profile
-                                        || otherMain.Position != main.Position))
-                                {
-                                    CustomComponentOperations.DetailReferencePoint(
-                                        raw, otherMain.Guid, placement);
-                                }
-                            }
+                            planTargets.Add(JointPlanCapture.Target(raw, joint.Primary.Guid, joint.Secondary.Guid, null, links));
                         }
-                        else
+                        catch (ArgumentException ex)
                         {
-                            detail = CustomComponentOperations.DetailReferencePoint(
-                                raw, main.Guid, placement);
+                            return Bulk(entry, recorded, rule, "The joint " + JointName(joint) + " could not be read: " + ex.Message, where);
                         }
-                    }
-                    catch (ArgumentException ex)
-                    {
-                        // The error names the first main even when the failing place was on
-                        // another group's main.
-                        return Bulk(null, recorded, null, "'" + entry.Name + "' is a detail placed "
-                            + placement.Describe() + " of its member, and some of the pairs' main (main "
-                            + main.Profile + " " + main.Id + ") is not: " + ex.Message
-                            + ". Pick pairs whose main carries it.", where);
                     }
                 }
 
-                return new BulkPlan(
-                    groups,
-                    recorded,
-                    linked.Rows,
-                    null,
-                    where,
-                    skipped,
-                    resolvedOverrides,
-                    main,
-                    detail);
-
-                // Runs only for allJoints, after grouping, so an oversized or mismatched group
-                // refuses the whole batch before any profile check.
-                bool RefuseAllJoints(string linkedFrom, string linkedName, string linkedTool, LibraryJoint linkedMain, List<List<JointPair>> linkedGroups, bool linkedDryRun, int? linkedLimit, out BulkPlan fail)
-                {
-                    fail = null;
-                    var largest = linkedGroups.Count > 0 ? linkedGroups.Max(g => g.Count) : 0;
-                    if (!linkedDryRun && largest > rule.MaxSecondaries)
-                    {
-                        fail = Bulk(
-                            null,
-                            linkedFrom,
-                            null,
-                            "'" + linkedName + "' connects the main member to at most " + rule.MaxSecondaries + " member(s), and the "
-                            + linkedMain.Profile + " (" + linkedMain.Id + ") has " + largest + " connected to form "
-                            + (largest == 1 ? "a pair" : linkedGroups.Count > 1 && linkedGroups.Max(static g => g.Count) == largest ? "a pair" : "a group-member pair")
-                            + ". Nothing was applied: raise maxJointDistance, or apply the entry to the members one pair at a time or separately for each main.",
-                            where);
-                        return true;
-                    }
-
-                    var jointPlanSeveral = linkedTool == "obdedor_run_plan"
-                        && entry.Plan?.OtherSecondaries is { Count: > 0 };
-                    if (!linkedDryRun && jointPlanSeveral)
-                    {
-                        // A several-secondary plan needs every group to have exactly its saved
-                        // count, one secondary plus each other secondary.
-                        var notPair = linkedGroups.FirstOrDefault(g => g.Count != 1 + (entry.Plan?.OtherSecondaries?.Count ?? 0));
-                        if (notPair != null)
-                        {
-                            fail = Bulk(null, linkedFrom, null, JointPlanSecondaries.CountRefusal(
-                                linkedName, entry.SecondaryProfile, entry.Plan, notPair.Count - 1), where);
-                            return true;
-                        }
-
-                        return false;
-                    }
-
-                    return false;
-                }
+                return new BulkPlan(entry, rule, recorded, null, where, mode, fromSelection, search.Found.JointsFound, toRun, skipped,
+                    search.Found.Ambiguous, search.Found.Ignored, jointOverrides, null, planTargets, left, false, search.Kept,
+                    search.Reused, search.Miss, null, 0, null, search.Found.NotSplices, 0, search.Found.NotGussets, search.Found.InPlaneTaken);
             });
         }
 

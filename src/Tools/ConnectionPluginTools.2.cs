@@ -126,8 +126,8 @@ namespace TeklaMcpServer.Tools
             PluginDefinition copy = DefinitionInput.Copy(from);
             copy.Name = copyName;
             List<string> notes = CheckAll(copy, source.Code ?? string.Empty, source.PictureJson);
-            // replace is always true here, unlike ImportExample, where it depends on the name.
-            PluginEntry entry = PluginStore.Duplicate(source, target, copyName, replace: true);
+            // recordBasedOn is always true here, unlike ImportExample, where it depends on the name.
+            PluginEntry entry = PluginStore.Duplicate(source, target, copyName, recordBasedOn: true);
             logger.LogInformation("{Tool} duplicate: {Source} ({Scope}) revision {Revision} -> {Name} in the {Target} library ({Folder}).",
                 ToolName, source.Name, source.Location.Scope, from.Revision, copyName, scope, entry.Folder);
             notes.Add("A copy is a new plug-in with its own catalog name (" + copyName +

@@ -183,7 +183,7 @@ namespace TeklaMcpServer.Tools
             List<string> pictureWarnings;
             PluginCompileResult compiled = PluginCompiler.Compile(definition, entry.Code ?? string.Empty,
                 ConnectionPluginService.PictureOf(entry, out pictureWarnings), entry.ContentHash,
-                "BelveVio.ConnPreview." + definition.Name, dryRun ? null : scratch, loadOutput: true);
+                "BelveVio.ConnPreview." + definition.Name, dryRun ? null : scratch, preview: true);
             return (compiled, scratch);
         }
 

@@ -48,14 +48,13 @@ namespace TeklaMcpServer.Tools
 			[Description("Also ask each instance which model it has open (one short probe process each, up to 10 s); the window title is a guess.")] bool verify = false)
 			=> OutputToolRunner.Run(logger, "obdedor_get_connection_status", () =>
 			{
-				ConnectionState state = ConnectionState.Current;
-				License edition = TeklaDiagnostics.Licence();
-				string holder = TeklaDiagnostics.HolderKey();
+				ConnectionState state = ConnectionState.Read(modelService);
+				TeklaConfigurationInfo edition = modelService.TryReadConfiguration();
 				// A relay pid means this server can restart itself. The same flag is reported as
 				// UnderRelay.
 				bool restartable = InstanceGuard.RelayPid != null;
-				BindRestartStatus bindRestart = InstanceGuard.CurrentRestart();
-				UnboundStartStatus unboundStart = InstanceGuard.CurrentUnboundRestart();
+				RestartVerdict bindRestart = InstanceGuard.CurrentRestart();
+				UnboundVerdict unboundStart = InstanceGuard.CurrentUnboundRestart();
 				BoundTekla bound = TeklaVersionBinding.Bound;
 				InstanceSnapshot probe = InstanceGuard.Snapshot();
 				IReadOnlyList<TeklaInstance> instances = probe.Instances;
@@ -63,18 +62,11 @@ namespace TeklaMcpServer.Tools
 				// Describe's standing overrides the verdict, restart and unbound values it knows.
 				// The out verdict and the VerdictMessages results only fill in what standing
 				// leaves null.
-				InstanceStanding standing = InstanceGuard.Describe(state, holder, edition, restartable, out verdict);
+				InstanceStanding standing = InstanceGuard.Describe(state, out verdict);
 				string versionMismatchMessage = VersionBindingMessage.Tool(bound, instances, InstanceGuard.Opaque(probe));
-				LicenceSummaryDto licence = LicenceSummary(LicenceCheck.State);
-				string licenceNotes = LicenceCheck.Notes();
-				var model = state.Connection == null
-					? null
-					: new ConnectedModelDto(state.Connection.ModelName, state.Connection.ModelPath,
-						state.Connection.NorthDirection, state.Connection.CurrentPhase,
-						state.Connection.Sharing,
-						state.Connection.ReadErrorCode,
-						state.Connection.ReadError,
-						state.PinnedToTekla);
+				LicenceSummaryDto licence = LicenceSummary(Licence.Current);
+				string licenceNotes = Licence.HandIssuedWins();
+				ModelInfoDto model = state.Connection;
 				// The running-Tekla list is reported only when the state is pinned to Tekla.
 				// Otherwise the field is null.
 				IReadOnlyList<RunningTekla> running = state.PinnedToTekla ? state.RunningTekla : null;
@@ -109,7 +101,7 @@ namespace TeklaMcpServer.Tools
 					Process.GetCurrentProcess().Id,
 					HubChildMode.Active,
 					UnderRelay: restartable,
-					OtherServers: standing.OtherServers).WithUpgradeState(licence, licenceNotes);
+					OtherServers: standing.OtherServers).WithUpgradeState(licence, licenceNotes) with { Edition = TeklaConfiguration.Dto(edition) };
 			});
 
 		/// <summary>The licence as the connection status reports it.</summary>

@@ -233,8 +233,8 @@ internal static class DxfToolValidation
 
             // Built from Empty by adding both corners, so the box holds exactly the given extent.
             Box2 boxValue = Box2.Empty;
-            boxValue.Add(new(region.MinX.Value, region.MinY.Value));
-            boxValue.Add(new(region.MaxX.Value, region.MaxY.Value));
+            boxValue.Add(new DxfVec(region.MinX.Value, region.MinY.Value));
+            boxValue.Add(new DxfVec(region.MaxX.Value, region.MaxY.Value));
             box = boxValue;
         }
 

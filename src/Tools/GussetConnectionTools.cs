@@ -304,11 +304,66 @@ public sealed partial class GussetConnectionTools
             maxEccentricity,
             preview,
             Face: face,
-            Edge: gussetEdge,
+            GussetEdge: gussetEdge,
             KnifePlate: ValidateKnifePlate(knifePlate, gussetThickness, weldSize),
             Braces: sharedBraces,
             Crossing: spec,
-            EdgeOffsetDefaulted: !braceEdgeOffset.HasValue);
+            EdgeOffsetDefault: !braceEdgeOffset.HasValue);
+    }
+
+    /// <summary>
+    /// Validates the <c>knifePlate</c> parameter into a <see cref="GussetKnifePlateSpec"/>; null when none is
+    /// given. Its thickness defaults to the gusset's; a bolt size of 0 is filled in later from the project
+    /// standards.
+    /// </summary>
+    internal static GussetKnifePlateSpec? ValidateKnifePlate(GussetKnifePlateDto? knifePlate, double gussetThickness, double weldSize)
+    {
+        if (knifePlate is null)
+        {
+            return null;
+        }
+
+        ModelEditValidation.RejectUnknownKeys(knifePlate.UnknownKeys, "knifePlate", "thickness, insertion, boltSize, boltStandard, boltCount, pitch, firstBolt, endDistance, gussetEndDistance, braceGap, type, boltOptions, rows, gauge, width, clipCorner, secondBase");
+        double thickness = knifePlate.Thickness ?? gussetThickness;
+        DetailValidation.RequirePositive(thickness, "knifePlate.thickness");
+        DetailValidation.RequirePositive(knifePlate.Pitch, "knifePlate.pitch");
+        DetailValidation.RequirePositive(knifePlate.EndDistance, "knifePlate.endDistance");
+        DetailValidation.RequirePositive(knifePlate.GussetEndDistance, "knifePlate.gussetEndDistance");
+        DetailValidation.RequireNonNegative(knifePlate.BraceGap, "knifePlate.braceGap");
+        foreach (var (value, name) in new[] { (knifePlate.Insertion, "knifePlate.insertion"), (knifePlate.BoltSize, "knifePlate.boltSize"), (knifePlate.Width, "knifePlate.width"), (knifePlate.Gauge, "knifePlate.gauge") })
+        {
+            if (value is { } v)
+            {
+                DetailValidation.RequirePositive(v, name);
+            }
+        }
+
+        if (knifePlate.FirstBolt is { } firstBolt)
+        {
+            ModelEditValidation.RequireFinite(firstBolt, "knifePlate.firstBolt");
+        }
+
+        if (knifePlate.BoltCount is < 1 or > 20 || knifePlate.Rows is < 1 or > 10)
+        {
+            throw new ModelEditValidationException("knifePlate.boltCount is 1 to 20 and knifePlate.rows 1 to 10.");
+        }
+
+        if (thickness > 100 || knifePlate.BoltSize > 64)
+        {
+            throw new ModelEditValidationException("knifePlate.thickness is at most 100 mm and knifePlate.boltSize 64 (the diameter, 24 for M24); check the units are mm.");
+        }
+
+        // The knife plate is welded to the brace: a fillet leg larger than the plate is refused, as for the gusset.
+        if (weldSize > thickness)
+        {
+            throw new ModelEditValidationException(FormattableString.Invariant($"weldSize ({weldSize}) is larger than the knife plate ({thickness}); check the numbers."));
+        }
+
+        var type = ModelEditValidation.ParseEnum(knifePlate.Type, DetailValidation.BoltTypes, "site", "knifePlate.type");
+        return new GussetKnifePlateSpec(thickness, knifePlate.BoltCount, knifePlate.Pitch, knifePlate.BoltSize ?? 0,
+            ModelEditValidation.OptionalText(knifePlate.BoltStandard), type, knifePlate.Rows ?? 1, knifePlate.Gauge ?? 60,
+            knifePlate.BoltOptions is null ? null : BoltSettings.Validate(knifePlate.BoltOptions, "knifePlate.boltOptions"),
+            knifePlate.Insertion, knifePlate.FirstBolt, knifePlate.EndDistance, knifePlate.GussetEndDistance, knifePlate.BraceGap, knifePlate.Width);
     }
 
     /// <summary>Validates the <c>crossing</c> parameter into a <see cref="GussetCrossingSpec"/>; null when no crossing is given.</summary>

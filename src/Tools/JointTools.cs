@@ -677,7 +677,6 @@ public sealed class JointTools
             tolerance,
             null,
             withIgnored: true,
-            restrictionThreshold: null,
             budgeted: !StepDeadline.InStep,
             firstJoint: firstJoint,
             pageJoints: pageJoints));

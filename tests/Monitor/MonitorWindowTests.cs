@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using TeklaMcpServer.Config;
 using TeklaMcpServer.Monitor;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Services.ClientRegistration;
@@ -114,6 +115,26 @@ namespace TeklaMcpServer.Tests.Monitor
                 dialog.TryApply();
                 Assert.Equal(DialogResult.OK, dialog.DialogResult);
                 Assert.Equal(new[] { "handoff|Bolts M24 10.9|bolts" }, saved);
+            }
+        }
+        [Fact]
+        public void TheMonitorWindowOpensEveryPageAndListsTheTeklaInstancesItReads()
+        {
+            string config = Path.Combine(_root, "config.json");
+            File.WriteAllText(config, "{}");
+            using (var form = new MonitorForm(ServerPaths.Home, null, config))
+            {
+                form.Show();
+                Assert.Equal(new[] { "Activity", "Tekla instances", "Memory", "Saved connections", "Projects", "Change history", "Shared" },
+                    All(form).OfType<TabControl>().First().TabPages.Cast<TabPage>().Select(p => p.Text));
+                Assert.Equal(new[] { "Settings", "Memory", "Help" }, form.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+
+                // The instance list is read off the window's thread and shown when it arrives.
+                ToolStripItem count = All(form).OfType<TeklaInstancesPanel>().Single().Controls.OfType<ToolStrip>().Single().Items.OfType<ToolStripLabel>().Last();
+                var clock = Stopwatch.StartNew();
+                do Application.DoEvents(); while (!(count.Text ?? "").Contains("running") && clock.Elapsed < TimeSpan.FromSeconds(20));
+                Assert.Contains("0 running, 0 a server can bind to", count.Text);
+                form.Close();
             }
         }
     }

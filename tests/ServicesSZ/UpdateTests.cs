@@ -8,6 +8,7 @@ using Xunit;
 namespace TeklaMcpServer.Tests.ServicesSZ
 {
     /// <summary>--check-updates and --install-update through UpdateService, against a release list on this machine.</summary>
+    [Collection("process environment")]
     public sealed class UpdateTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "sz-updates-" + Guid.NewGuid().ToString("N"));

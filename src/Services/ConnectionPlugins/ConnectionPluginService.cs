@@ -251,7 +251,7 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
             PluginPicture.Picture picture = PictureOf(entry, out _);
             // Missing code compiles as an empty string. The assembly name is the DLL file name
             // without its extension, so it matches what BuiltDll looks for.
-            return PluginCompiler.Compile(definition, entry.Code ?? string.Empty, picture, entry.ContentHash, Path.GetFileNameWithoutExtension(PluginStore.DllFileName(entry.Name)), PluginStore.BuildFolder(entry, entry.ContentHash));
+            return PluginCompiler.Compile(definition, entry.Code ?? string.Empty, picture, entry.ContentHash, Path.GetFileNameWithoutExtension(PluginStore.DllFileName(entry.Name)), PluginStore.BuildFolder(entry, entry.ContentHash), false);
         }
 
         public static PluginPicture.Picture PictureOf(PluginEntry entry, out List<string> problems)

@@ -6,6 +6,7 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
+using Microsoft.CodeAnalysis.CSharp;
 
 namespace TeklaMcpServer.Services.ConnectionPlugins
 {
@@ -32,8 +33,8 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
         /// <summary>What a component input picks: a part, a point, or a route of points.</summary>
         public static readonly IReadOnlyList<string> InputTypes = new[] { "part", "point", "points" };
 
-        /// <summary>How a connection test case places its members (see the preview host's rig).</summary>
-        public static readonly IReadOnlyList<string> TestLayouts = new[] { "flange", "web", "beam", "splice", "free" };
+        /// <summary>How a connection test case places its members (see the preview host's rig; end: the primary and the secondaries end at the joint).</summary>
+        public static readonly IReadOnlyList<string> TestLayouts = new[] { "flange", "web", "beam", "splice", "end", "free" };
 
         public static readonly IReadOnlyList<string> SourceKinds = new[] { "image", "pdf", "dxf", "calculation", "other" };
 
@@ -48,7 +49,7 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
         };
 
         private static readonly string[] Kinds = { "connection", "component" };
-        private static readonly string[] PositionTypes = { "COLLISION_PLANE", "BOX_PLANE", "MIDDLE_PLANE", "GUSSET_PLANE" };
+        private static readonly string[] PositionTypes = { "COLLISION_PLANE", "BOX_PLANE", "MIDDLE_PLANE", "END_END_PLANE", "GUSSET_PLANE" };
         private static readonly string[] Expects = { "built", "refused" };
 
         /// <summary>A name is a C# identifier: it names the plug-in class, its DLL and its body entry.</summary>
@@ -58,8 +59,8 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
         public static string NameProblem(string name)
         {
             if (string.IsNullOrWhiteSpace(name)) return "a name is required";
-            return NamePattern.IsMatch(name) ? null
-                : "'" + name + "' is not a usable name: a letter, then letters, digits or _ (at most 64 characters)";
+            if (!NamePattern.IsMatch(name)) return "'" + name + "' is not a usable name: a letter, then letters, digits or _ (at most 64 characters)";
+            return SyntaxFacts.GetKeywordKind(name) == SyntaxKind.None ? null : "'" + name + "' is a C# keyword; choose another name";
         }
 
         public static bool IsNumeric(string type) => type is "distance" or "angle" or "number" or "integer";

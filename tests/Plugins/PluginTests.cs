@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using TeklaMcpServer.Models;
+using TeklaMcpServer.Services;
+using TeklaMcpServer.Services.ConnectionPlugins;
+using Xunit;
+
+namespace TeklaMcpServer.Tests.Plugins
+{
+    /// <summary>Connection plug-ins: a definition saved and read back through the store, its values and test cases,
+    /// the dialog sketch, and the preview compiled by PluginCompiler and found by the preview host.</summary>
+    [Collection("process environment")]
+    public sealed class PluginTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "plugins-" + Guid.NewGuid().ToString("N"));
+        private readonly string? _install = Environment.GetEnvironmentVariable("OBDEDOR_INSTALL_DIR");
+        private readonly string? _bin = Environment.GetEnvironmentVariable("OBDEDOR_TEKLA_BIN_PATH");
+        private readonly string? _offline = Environment.GetEnvironmentVariable("TEKLA_MCP_SCRIPT_HOST_OFFLINE");
+
+        private const string Definition = "{\"name\":\"EndPlateX\",\"title\":\"End plate\",\"primary\":\"Pick the column\",\"secondaries\":[\"Pick the beam\"],"
+            + "\"parameters\":[{\"name\":\"tpl\",\"label\":\"Plate thickness\",\"type\":\"distance\",\"default\":20,\"min\":8,\"max\":50,\"tag\":\"t\"},"
+            + "{\"name\":\"side\",\"label\":\"Side\",\"type\":\"option\",\"options\":[{\"value\":0,\"label\":\"Left\"},{\"value\":1,\"label\":\"Right\"}]},"
+            + "{\"name\":\"prof\",\"label\":\"Stiffener\",\"type\":\"profile\",\"default\":\"PL10*100\"}]}";
+
+        private const string Joint = "namespace Office { public static class Joint { public static void Build(BelveVio.TeklaConnections.Engine.JointContext ctx) { ctx.Notes.Add(\"built\"); } } }";
+
+        /// <summary>The least engine a preview compiles against: the runner the generated entries call.</summary>
+        private const string Engine = "using System; using System.Collections.Generic; using Tekla.Structures; using Tekla.Structures.Model;\n"
+            + "namespace BelveVio.TeklaConnections.Engine {\n"
+            + " public sealed class JointContext { public List<string> Notes { get; } = new List<string>(); }\n"
+            + " public sealed class JointResult { public bool Success { get; set; } public List<string> Notes { get; set; } }\n"
+            + " public static class JointRunner {\n"
+            + "  public static JointResult Run(string d, Model m, Identifier p, List<Identifier> s, Dictionary<string, object> v, Action<JointContext> b) { var c = new JointContext(); b(c); return new JointResult { Success = true, Notes = c.Notes }; }\n"
+            + "  public static JointResult Run(string d, Model m, List<object> i, Dictionary<string, object> v, Action<JointContext> b) { var c = new JointContext(); b(c); return new JointResult { Success = true, Notes = c.Notes }; } } }\n";
+
+        public PluginTests() => Directory.CreateDirectory(_dir);
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("OBDEDOR_INSTALL_DIR", _install);
+            Environment.SetEnvironmentVariable("OBDEDOR_TEKLA_BIN_PATH", _bin);
+            Environment.SetEnvironmentVariable("TEKLA_MCP_SCRIPT_HOST_OFFLINE", _offline);
+            try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
+        private static PluginDefinition Parse(string json) => JsonSerializer.Deserialize<PluginDefinition>(json, PluginDefinitionRules.Json);
+
+        [Fact]
+        public void ADefinitionIsSavedAndReadBackAndABrokenOneIsRefusedOnRead()
+        {
+            var library = new PluginLocation("user", Path.Combine(_dir, "library"));
+            PluginEntry saved = PluginStore.Create(library, Parse(Definition), Joint, null);
+            Assert.Null(saved.LoadError);
+            Assert.Equal(3, saved.Definition.Parameters.Count);
+
+            string broken = Path.Combine(library.Folder, "Broken");
+            Directory.CreateDirectory(broken);
+            File.WriteAllText(Path.Combine(broken, "Joint.cs"), Joint);
+            File.WriteAllText(Path.Combine(broken, "plugin.json"), "{\"name\":\"Broken\",\"title\":\"B\",\"kind\":\"component\",\"inputs\":[{\"type\":\"point\",\"prompt\":\"p\",\"optional\":true},{\"type\":\"wall\",\"prompt\":\"w\"}],"
+                + "\"parameters\":[{\"name\":\"a\",\"label\":\"A\",\"type\":\"option\",\"tab\":\"Main\"},{\"name\":\"b\",\"label\":\"B\",\"type\":\"text\",\"min\":1}]}");
+            PluginEntry read = PluginStore.Find(new[] { library }, "Broken");
+            Assert.Null(read.Definition);
+            Assert.Contains("inputs[1].type must be part, point, points", read.LoadError);
+            Assert.Contains("inputs[1] follows an optional input", read.LoadError);
+            Assert.Contains("an option parameter needs options", read.LoadError);
+            Assert.Contains("tab Main is not one of the tabs", read.LoadError);
+            Assert.Contains("min and max are for numbers only", read.LoadError);
+            Assert.Equal("name: 'end-plate' is not a usable name: a letter, then letters, digits or _ (at most 64 characters).",
+                PluginDefinitionRules.Validate(Parse(Definition.Replace("EndPlateX", "end-plate")))[0]);
+        }
+
+        [Fact]
+        public void ValuesAreTypedByTheirParametersAndTestCasesMatchTheKind()
+        {
+            PluginDefinition d = Parse(Definition);
+            var errors = new List<string>();
+            var values = PluginDefinitionRules.TypedValues(d, JsonDocument.Parse("{\"tpl\":12.5,\"side\":1,\"prof\":\"PL8*80\"}").RootElement, errors, "values");
+            Assert.Empty(errors);
+            Assert.Equal(new[] { "double 12.5", "int 1", "string PL8*80" }, values.Select(v => v.Kind + " " + (v.Text ?? v.Number.ToString())));
+            PluginDefinitionRules.TypedValues(d, JsonDocument.Parse("{\"side\":0.5,\"prof\":3,\"zz\":1}").RootElement, errors, "values");
+            Assert.Equal(new[] { "values.side is option: give a whole number (got 0.5).", "values.prof is profile: give text.", "values.zz is not a parameter of EndPlateX (tpl, side, prof)." }, errors);
+            Assert.Empty(PluginRangeCheck.Check(d, new Dictionary<string, double> { ["tpl"] = 50, ["side"] = 1 }));
+            Assert.Equal(new[] { "tpl", "side" }, PluginRangeCheck.Check(d, new Dictionary<string, double> { ["tpl"] = 60, ["side"] = 2 }).Select(i => i.Parameter));
+
+            var problems = new List<string>();
+            PluginDefinitionRules.CheckTestCase(problems, d, new PluginTestCase { Name = "free", Primary = "HEA300", Secondaries = new List<string> { "IPE300", "IPE200" }, Layout = "free" }, "tests[0]");
+            Assert.Equal(new[] { "tests[0].secondaries: EndPlateX takes one secondary (profiles).", "tests[0]: the free layout needs primaryPoints (two) and secondaryPoints (two per secondary)." }, problems);
+            PluginDefinition component = Parse("{\"name\":\"Anchor\",\"title\":\"A\",\"kind\":\"component\",\"inputs\":[{\"type\":\"part\",\"prompt\":\"pane\"},{\"type\":\"points\",\"prompt\":\"route\",\"optional\":true}]}");
+            problems.Clear();
+            PluginDefinitionRules.CheckTestCase(problems, component, new PluginTestCase { Name = "c", Inputs = new List<PluginTestInput> { new PluginTestInput { Point = new PluginPoint() } } }, "t");
+            Assert.Equal(new[] { "t.inputs[0] is a part input: give a profile (and from, to)." }, problems);
+            Assert.Equal(1, PluginDefinitionRules.RequiredInputs(component));
+        }
+
+        [Fact]
+        public void APictureIsParsedDrawnAndNamesItsTags()
+        {
+            var problems = new List<string>();
+            PluginPicture.Picture picture = PluginPicture.Parse("{\"width\":200,\"height\":120,\"items\":[{\"type\":\"rect\",\"x\":10,\"y\":10,\"width\":20,\"height\":100,\"fill\":true},"
+                + "{\"type\":\"line\",\"points\":[[30,60],[190,60]]},{\"type\":\"dim\",\"from\":[10,115],\"to\":[30,115],\"tag\":\"t\"},{\"type\":\"dim\",\"from\":[5,10],\"to\":[5,110],\"tag\":\"h\",\"offset\":3}]}", problems);
+            Assert.Empty(problems);
+            Assert.Equal(new[] { "t", "h" }, PluginPicture.Tags(picture));
+            using (var image = Image.FromStream(new MemoryStream(PluginPicture.RenderPng(picture))))
+                Assert.Equal(new Size(200, 120), image.Size);
+            Assert.Contains("parameter(\"t Plate thickness\", \"tpl\", distance, number, 20, 115)", PluginGenerator.DialogText(Parse(Definition), picture));
+
+            PluginPicture.Parse("{\"width\":5000,\"height\":100,\"items\":[{\"type\":\"arc\"},{\"type\":\"dim\",\"from\":[1,2],\"tag\":\"a\"}]}", problems);
+            Assert.Equal(new[] { "picture width and height must be 1 to 1200 pixels.", "picture.items[0].type must be one of line, rect, circle, text, dim.", "picture.items[1].to must be a point [x, y]." }, problems);
+            problems.Clear();
+            Assert.Null(PluginPicture.Parse("[1, 2]", problems));
+        }
+
+        [Fact]
+        public void TheShimSignatureChangesWithTheDialogOnly()
+        {
+            PluginDefinition d = Parse(Definition);
+            string before = PluginGenerator.ShimSignature(d, null);
+            d.Parameters[0].Default = JsonDocument.Parse("30").RootElement;
+            d.Revision = 7;
+            Assert.Equal(before, PluginGenerator.ShimSignature(d, null));
+            d.Parameters.Add(new PluginParameter { Name = "gap", Label = "Gap", Type = "distance" });
+            Assert.NotEqual(before, PluginGenerator.ShimSignature(d, null));
+        }
+
+        [Fact]
+        public void APreviewIsCompiledThroughTheEngineAndTheHostFindsItsEntry()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, PluginCompiler.EngineFolderName));
+            File.WriteAllText(Path.Combine(_dir, PluginCompiler.EngineFolderName, "JointRunner.cs"), Engine);
+            Environment.SetEnvironmentVariable("OBDEDOR_INSTALL_DIR", _dir);
+            Environment.SetEnvironmentVariable("OBDEDOR_TEKLA_BIN_PATH", AppDomain.CurrentDomain.BaseDirectory);
+            PluginDefinition d = Parse(Definition);
+
+            PluginCompileResult none = PluginCompiler.Compile(d, "public static class Other { }", null, "h0", "P0", null, true);
+            Assert.Equal("OBDEDOR0001", Assert.Single(none.Diagnostics).Id);
+            PluginCompileResult refused = PluginCompiler.Compile(d, Joint.Replace("ctx.Notes.Add(\"built\");", "System.IO.File.Delete(\"x\");"), null, "h1", "P1", null, true);
+            Assert.False(refused.Success);
+            Assert.NotEmpty(refused.Violations);
+
+            string output = Path.Combine(_dir, "out");
+            PluginCompileResult compiled = PluginCompiler.Compile(d, Joint, null, "h2", "BelveVio.ConnPreview.EndPlateX", output, true);
+            Assert.True(compiled.Success, compiled.Message);
+            Assert.True(File.Exists(Path.Combine(output, PluginCompiler.BodyFile)));
+
+            string request = Path.Combine(_dir, "request.json"), result = Path.Combine(_dir, "result.json");
+            File.WriteAllText(request, JsonSerializer.Serialize(new ScriptHostRequest
+            {
+                PreviewAssemblyPath = compiled.DllPath, PreviewTypeName = PluginGenerator.NamespaceOf(d) + ".PreviewEntry", ResultPath = result, ArgumentsJson = "{}"
+            }, ScriptWire.Options));
+            Environment.SetEnvironmentVariable("TEKLA_MCP_SCRIPT_HOST_OFFLINE", "nowatchdog");
+            Assert.Equal(0, ConnectionPreviewHost.Run(ConnectionPreviewHost.Flag + request, null));
+            ScriptHostResult host = JsonSerializer.Deserialize<ScriptHostResult>(File.ReadAllText(result), ScriptWire.Options);
+            Assert.Null(host.ResultError);
+            Assert.Contains("\"success\":true", host.ResultJson, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+}
