@@ -1649,7 +1649,7 @@ namespace TeklaMcpServer.Monitor
                 {
                     // This must run before the first window is created, or that window is already
                     // scaled by Windows.
-                    SetProcessDPIAware();
+                    MonitorUi.WindowsOnly(SetProcessDPIAware);
                     UiCrashGuard.Install("MibeTia licence");
 
                     Application.EnableVisualStyles();

@@ -132,7 +132,7 @@ namespace TeklaMcpServer.Monitor
             StartedInBackground = args != null && args.Any(a => string.Equals(a, "--monitor-background", StringComparison.OrdinalIgnoreCase));
             // \\u00B6 This is a windowed program; detach from the console first: it is
             // no longer needed, because the monitor writes to its own log file.
-            FreeConsole();
+            MonitorUi.WindowsOnly(FreeConsole);
             bool firstInstance;
             // Owning the mutex for the whole using block is what marks this process as the running
             // monitor. The mutex is released when the block ends.
@@ -180,7 +180,7 @@ namespace TeklaMcpServer.Monitor
                     {
                         // \\u00B6 Opt in before Application.EnableVisualStyles, so high-DPI
                         // handling is reported correctly for the rest of this process.
-                        SetProcessDPIAware();
+                        MonitorUi.WindowsOnly(SetProcessDPIAware);
                         // Installed before any window exists, so a crash in the dialogs that
                         // follow is also caught.
                         UiCrashGuard.Install(WindowTitle);

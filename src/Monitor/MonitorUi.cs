@@ -16,6 +16,17 @@ namespace TeklaMcpServer.Monitor
         /// </summary>
         public static int S(int pixels) => (int)Math.Round(pixels * ScreenDpi / 96.0);
 
+        /// <summary>
+        /// Runs a call into the Windows API that only tunes the window's setting (console, DPI); where the
+        /// platform has no such entry point (Mono on Linux), the window opens without it.
+        /// </summary>
+        public static void WindowsOnly(Func<bool> call)
+        {
+            try { call(); }
+            catch (EntryPointNotFoundException) { }
+            catch (DllNotFoundException) { }
+        }
+
         private static float ReadScreenDpi()
         {
             try

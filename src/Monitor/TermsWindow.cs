@@ -130,7 +130,7 @@ namespace TeklaMcpServer.Monitor
             {
                 try
                 {
-                    SetProcessDPIAware();
+                    MonitorUi.WindowsOnly(SetProcessDPIAware);
                     UiCrashGuard.Install("MibeTia");
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);

@@ -567,7 +567,7 @@ namespace TeklaMcpServer.Monitor
         public static int RunProcess(string configPath)
         {
             // Drops any console this process inherited, so none is left showing behind the window.
-            FreeConsole();
+            MonitorUi.WindowsOnly(FreeConsole);
             try
             {
                 // The working folder is moved off the install folder, so a later install can
@@ -614,7 +614,7 @@ namespace TeklaMcpServer.Monitor
                 {
                     // Must come before any window is made, so the sizes from S() match the real
                     // pixels.
-                    SetProcessDPIAware();
+                    MonitorUi.WindowsOnly(SetProcessDPIAware);
                     UiCrashGuard.Install(WindowTitle);
                     Application.EnableVisualStyles();
                     Application.SetCompatibleTextRenderingDefault(false);

@@ -57,6 +57,7 @@ namespace TeklaMcpServer.Tools
 				UnboundVerdict unboundStart = InstanceGuard.CurrentUnboundRestart();
 				BoundTekla bound = TeklaVersionBinding.Bound;
 				InstanceSnapshot probe = InstanceGuard.Snapshot();
+				if (verify) InstanceProbe.VerifyAll(probe.Instances, TeklaVersionBinding.Bound.BinPath);
 				IReadOnlyList<TeklaInstance> instances = probe.Instances;
 				string verdict;
 				// Describe's standing overrides the verdict, restart and unbound values it knows.

@@ -9,10 +9,10 @@ namespace TeklaMcpServer.Tests.Foundations
     /// <summary>TeklaGate: one holder at a time for writes, shared for reads, re-entered by the flow that holds it.</summary>
     public sealed class TeklaGateTests
     {
-        // Another call: a task that does not inherit this flow's hold.
+        // Another call: a task on its own thread (not queued behind a busy pool) that does not inherit this flow's hold.
         private static Task<T> Elsewhere<T>(Func<T> body)
         {
-            using (ExecutionContext.SuppressFlow()) return Task.Run(body);
+            using (ExecutionContext.SuppressFlow()) return Task.Factory.StartNew(body, TaskCreationOptions.LongRunning);
         }
 
         [Fact]

@@ -5,7 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using TeklaMcpServer.Models;
+using Microsoft.Extensions.Logging.Abstractions;
+using ModelContextProtocol.Protocol;
 using TeklaMcpServer.Services;
+using TeklaMcpServer.Services.OfficeCatalog;
+using TeklaMcpServer.Tools;
 using TeklaMcpServer.Services.ConnectionPlugins;
 using Xunit;
 
@@ -156,6 +160,59 @@ namespace TeklaMcpServer.Tests.Plugins
             ScriptHostResult host = JsonSerializer.Deserialize<ScriptHostResult>(File.ReadAllText(result), ScriptWire.Options);
             Assert.Null(host.ResultError);
             Assert.Contains("\"success\":true", host.ResultJson, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+}
+
+namespace TeklaMcpServer.Tests.Plugins
+{
+    /// <summary>obdedor_connection_plugin through its tool class: create, get and a refused create.</summary>
+    [Collection("process environment")]
+    public sealed class PluginToolTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "plugin-tool-" + Guid.NewGuid().ToString("N"));
+        private readonly ConnectionPluginTools _tools;
+
+        public PluginToolTests()
+        {
+            var gate = new TeklaGate();
+            var features = new ClientFeatures(true, null);
+            var service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, gate);
+            var settings = new ConnectionPluginSettings(true, Path.Combine(_dir, "office"), Path.Combine(_dir, "user"), Path.Combine(_dir, "install"),
+                Path.Combine(_dir, "bitmaps"), string.Empty, "user", true, null, Path.Combine(_dir, "config.json"));
+            _tools = new ConnectionPluginTools(settings, new ScriptSettings(false, false, Path.Combine(_dir, "audit"), null),
+                new ConnectionLibrarySettings("model", Path.Combine(_dir, "projects")), new OpenModelResolver(service), gate, service,
+                new UserQuestions(gate, features, NullLogger<UserQuestions>.Instance), features, new SketchStore(Path.Combine(_dir, "sketches")),
+                new OfficeCatalogSettings(Path.Combine(_dir, "catalog"), Path.Combine(_dir, "catalog-user"), true, false, false),
+                NullLogger<ConnectionPluginTools>.Instance);
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
+        private static string Text(CallToolResult result) => string.Join("\n", result.Content.OfType<TextContentBlock>().Select(t => t.Text));
+
+        [Fact]
+        public void ADefinitionIsCreatedWithItsSketchAndReadBack()
+        {
+            JsonElement definition = JsonDocument.Parse("{\"title\":\"End plate\",\"primary\":\"Pick the column\",\"secondaries\":[\"Pick the beam\"],"
+                + "\"parameters\":[{\"name\":\"tpl\",\"label\":\"Plate thickness\",\"type\":\"distance\",\"default\":20,\"min\":8,\"max\":50,\"tag\":\"t\"}]}").RootElement;
+            JsonElement picture = JsonDocument.Parse("{\"width\":120,\"height\":80,\"items\":[{\"type\":\"dim\",\"from\":[10,70],\"to\":[40,70],\"tag\":\"t\"}]}").RootElement;
+            CallToolResult created = _tools.ConnectionPlugin("create", "EndPlateX", "user", definition, "public static class Joint { public static void Build(object ctx) { } }", picture: picture);
+            Assert.NotEqual(true, created.IsError);
+            Assert.Contains("revision 1", Text(created));
+            Assert.Single(created.Content.OfType<ImageContentBlock>());
+
+            CallToolResult got = _tools.ConnectionPlugin("get", "EndPlateX", "user");
+            Assert.NotEqual(true, got.IsError);
+            Assert.Contains("parameter(\\\"t Plate thickness\\\", \\\"tpl\\\", distance, number, 25, 70)", Text(got));
+
+            var refused = Assert.Throws<ModelContextProtocol.McpException>(() => _tools.ConnectionPlugin("create", "Other", "user", JsonDocument.Parse("{\"title\":\"T\",\"primary\":\"p\",\"secondaries\":[\"s\"],\"parameters\":[{\"name\":\"a\",\"label\":\"A\",\"type\":\"weight\"}]}").RootElement, "class Nothing { }"));
+            Assert.Contains("parameters[0].type must be one of", refused.Message);
+            Assert.Contains("Joint.cs declares no class named Joint", refused.Message);
+            Assert.False(Directory.Exists(Path.Combine(_dir, "user", "Other")));
         }
     }
 }

@@ -153,7 +153,13 @@ namespace Tekla.Structures.Model
         public string GetPartMark() => Numbering.PartPosition(this);
 
         public Solid GetSolid() => GetSolid(Solid.SolidCreationTypeEnum.NORMAL);
-        public Solid GetSolid(Solid.SolidCreationTypeEnum type) => Solid.Of(this);
+        /// <summary>The solid in the current work plane, whatever plane the part was read in; a part not in the model as it stands.</summary>
+        public Solid GetSolid(Solid.SolidCreationTypeEnum type)
+        {
+            if (!(ModelStore.Get(Identifier) is Part stored)) return Solid.Of(this);
+            stored.ToGlobal();
+            return Solid.Of(stored).TransformedBy(ModelStore.CurrentPlane.TransformationMatrixToLocal);
+        }
 
         /// <summary>The points of the part's axis, after its placement.</summary>
         public ArrayList GetCenterLine(bool withCutsFittings) => new ArrayList(PartGeometry.CenterLine(this).ToArray());

@@ -162,6 +162,13 @@ namespace Tekla.Structures.Model
             }
         }
 
+        internal Solid TransformedBy(Matrix matrix)
+        {
+            var solid = new Solid(origin);
+            solid.faces.AddRange(faces.Select(f => f.Select(matrix.Transform).ToList()));
+            return solid;
+        }
+
         internal static Solid Of(Part part)
         {
             var solid = new Solid(part.Identifier);

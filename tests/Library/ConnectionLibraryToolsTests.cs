@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
+using ModelContextProtocol.Server;
+using Tekla.Structures.Geometry3d;
+using Tekla.Structures.Model;
+using Task = System.Threading.Tasks.Task;
+using TeklaMcpServer.Services;
+using TeklaMcpServer.Tools;
+using Xunit;
+
+namespace TeklaMcpServer.Tests.Library
+{
+    /// <summary>
+    /// The connection library (obdedor_save_connection, obdedor_list_connections, obdedor_apply_connection) through
+    /// its tool class, served by a real MCP server over pipes with the builder it names, on the host stand-in's model.
+    /// </summary>
+    public sealed class ConnectionLibraryToolsTests
+    {
+        static ConnectionLibraryToolsTests()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBDEDOR_STANDIN_MODEL")))
+            {
+                string folder = Path.Combine(Path.GetTempPath(), "library-model-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(folder);
+                Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", folder);
+            }
+        }
+
+        [Fact]
+        public async Task ASavedComponentEntryIsListedAndAppliedToAJoint()
+        {
+            var gate = new TeklaGate();
+            var features = new ClientFeatures(false, null);
+            var service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, gate);
+            var questions = new UserQuestions(gate, features, NullLogger<UserQuestions>.Instance);
+            var components = new ComponentTools(service, questions, NullLogger<ComponentTools>.Instance);
+            var registry = new ToolGroupRegistry(NullLogger<ToolGroupRegistry>.Instance);
+            var library = new ConnectionLibraryTools(service, registry,
+                new ConnectionLibrarySettings("model", Path.Combine(Path.GetTempPath(), "library-projects-" + Guid.NewGuid().ToString("N"))),
+                questions, NullLogger<ConnectionLibraryTools>.Instance);
+            var tools = new McpServerPrimitiveCollection<McpServerTool>
+            {
+                McpServerTool.Create(typeof(ComponentTools).GetMethod(nameof(ComponentTools.InsertComponent))!, components),
+                McpServerTool.Create(typeof(ComponentTools).GetMethod(nameof(ComponentTools.ListComponents))!, components),
+                McpServerTool.Create(typeof(ConnectionLibraryTools).GetMethod(nameof(ConnectionLibraryTools.SaveConnection))!, library),
+                McpServerTool.Create(typeof(ConnectionLibraryTools).GetMethod(nameof(ConnectionLibraryTools.ListConnections))!, library),
+                McpServerTool.Create(typeof(ConnectionLibraryTools).GetMethod(nameof(ConnectionLibraryTools.ApplyConnection))!, library),
+            };
+            registry.Initialize(tools, tools.ToDictionary(t => t.ProtocolTool.Name, t => "library"), new[] { "library" }, false);
+
+            var (primary, secondary) = service.Execute("insert", model =>
+            {
+                var main = new Beam(new Point(0, 300000, 3000), new Point(6000, 300000, 3000)) { Profile = { ProfileString = "IPE300" } };
+                var framing = new Beam(new Point(3000, 303000, 3000), new Point(3000, 300075, 3000)) { Profile = { ProfileString = "IPE200" } };
+                Assert.True(main.Insert() && framing.Insert());
+                return (main.Identifier.GUID.ToString(), framing.Identifier.GUID.ToString());
+            });
+
+            using var toServer = new AnonymousPipeServerStream(PipeDirection.Out);
+            using var serverIn = new AnonymousPipeClientStream(PipeDirection.In, toServer.ClientSafePipeHandle);
+            using var toClient = new AnonymousPipeServerStream(PipeDirection.Out);
+            using var clientIn = new AnonymousPipeClientStream(PipeDirection.In, toClient.ClientSafePipeHandle);
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            var host = McpServer.Create(new StreamServerTransport(serverIn, toClient, "test"), new McpServerOptions
+            {
+                ServerInfo = new Implementation { Name = "MibeTia", Version = "1" },
+                ToolCollection = tools,
+            }, null, new ServiceCollection().AddSingleton(features).AddSingleton(new SketchStore()).BuildServiceProvider());
+            var running = host.RunAsync(cts.Token);
+            var client = await McpClient.CreateAsync(new StreamClientTransport(toServer, clientIn), new McpClientOptions
+            {
+                ClientInfo = new Implementation { Name = "test", Version = "1" },
+            }, cancellationToken: cts.Token);
+
+            string name = "EP-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            var saved = await client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
+            {
+                ["name"] = name, ["tool"] = "obdedor_insert_component",
+                ["arguments"] = JsonDocument.Parse("{\"name\": \"End plate\", \"number\": 144}").RootElement,
+                ["primaryProfile"] = "IPE300", ["secondaryProfile"] = "IPE200",
+            }, cancellationToken: cts.Token);
+            Assert.NotEqual(true, saved.IsError);
+
+            var listed = await client.CallToolAsync("obdedor_list_connections", new Dictionary<string, object?> { ["query"] = "IPE200" }, cancellationToken: cts.Token);
+            Assert.Contains(name, string.Join(" ", listed.Content.OfType<TextContentBlock>().Select(c => c.Text)));
+
+            var applied = await client.CallToolAsync("obdedor_apply_connection", new Dictionary<string, object?>
+            {
+                ["name"] = name, ["joints"] = new[] { new Dictionary<string, string> { ["primary"] = primary, ["secondary"] = secondary } },
+                ["dryRun"] = false, ["confirm"] = true,
+            }, cancellationToken: cts.Token);
+            string answer = string.Join(" ", applied.Content.OfType<TextContentBlock>().Select(c => c.Text));
+            Assert.True(applied.IsError != true, answer);
+
+            var on = service.Execute("list", model => ComponentOperations.ListComponents(model, new List<string> { primary }, null));
+            Assert.Equal("End plate", Assert.Single(Assert.Single(on.Objects).Components).Name);
+
+            // Found again among the members, the joint already carries the entry's component: it is skipped, not built twice.
+            var again = await client.CallToolAsync("obdedor_apply_connection", new Dictionary<string, object?>
+            {
+                ["name"] = name, ["allJoints"] = true, ["guids"] = new[] { primary, secondary },
+            }, cancellationToken: cts.Token);
+            using var rerun = JsonDocument.Parse(again.Content.OfType<TextContentBlock>().First().Text);
+            Assert.Equal(0, rerun.RootElement.GetProperty("run").GetInt32());
+            Assert.Equal("alreadyConnected", rerun.RootElement.GetProperty("skippedJoints")[0].GetProperty("reason").GetString());
+
+            cts.Cancel();
+            toServer.Dispose();
+            toClient.Dispose();
+            await client.DisposeAsync();
+        }
+    }
+}
