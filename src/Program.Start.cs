@@ -147,7 +147,7 @@ namespace TeklaMcpServer
         }
 
         /// <summary>The services that the tools, resources, prompts and modes take in their constructors.</summary>
-        private static void AddServices(IServiceCollection services, cc state, TeklaMcpServerConfig config, string configPath)
+        internal static void AddServices(IServiceCollection services, cc state, TeklaMcpServerConfig config, string configPath)
         {
             string projects = config.ResolveProjectsFolder();
             services.AddSingleton(config);

@@ -221,7 +221,7 @@ internal partial class Program
         }
     }
 
-    private sealed class cc
+    internal sealed class cc
     {
         public ChannelDiscoveryResult channelDiscovery;
 

@@ -15,7 +15,7 @@ namespace TeklaMcpServer.Services
     /// primary is the member none of whose ends is at the other; pairs that each have an end at
     /// the other are ambiguous, and the ambiguousMain decision of the call (the rule, or keep
     /// them listed) settles them. Plates, bolts, welds and component parts are ignored.
-    /// Joints through plates are not looked for here (ThroughPlates stays null).
+    /// Pairs joined only through plates are read when the components are (ThroughPlates; null otherwise).
     /// </summary>
     internal static class JointFinderOperations
     {
@@ -24,6 +24,9 @@ namespace TeklaMcpServer.Services
 
         /// <summary>Most explicit joint pairs one apply call takes.</summary>
         public const int MaxPairs = JointLimits.MaxApplyJoints;
+
+        /// <summary>How far apart (mm, beyond the tolerance) two members may be and still be joined through a plate between them.</summary>
+        private const double ThroughReach = 500.0;
 
         /// <summary>Most components read on one member when naming what already joins a pair.</summary>
         private const int MaxComponentsPerMember = 200;
@@ -81,38 +84,69 @@ namespace TeklaMcpServer.Services
                     }
                 }
 
-                var members = new List<Member>();
+                var candidates = new List<Beam>();
                 var seen = new HashSet<int>();
-                string? truncated = null;
                 foreach (var obj in objects)
                 {
                     if (!seen.Add(obj.Identifier.ID)) continue;
-                    if (!IsMember(obj, out var why))
+                    if (IsMember(obj, out var why)) { candidates.Add((Beam)obj); continue; }
+                    string type = obj.GetType().Name;
+                    ignored[type] = ignored.TryGetValue(type, out var had) ? (had.Count + 1, had.Reason) : (1, why!);
+                }
+                candidates = candidates.OrderBy(b => b.Identifier.ID).ToList();
+
+                // The members are measured in a time box; the measurements of a member set too big
+                // for one call are kept (JointMeasureCache) and the next call with the same members
+                // continues them.
+                string? modelKey = ModelKey.Of(model);
+                var kept = JointMeasureCache.Open(
+                    modelKey == null ? null : JointMeasureCache.KeyOf(modelKey, string.Join(",", candidates.Select(b => b.Identifier.ID))),
+                    ParallelCalls.CurrentCallChangesModel, out _, out _);
+                List<Member> members;
+                int unreadable;
+                string? truncated = null;
+                lock (kept.Lock)
+                {
+                    var state = kept.State as MeasureState ?? new MeasureState();
+                    kept.State = state;
+                    if (kept.Total < 0) kept.Total = candidates.Count;
+                    var step = JointMeasureCache.Measure(kept, i =>
+                        {
+                            if (Member.Read(model, candidates[i]) is { } member) state.Members.Add(member);
+                            else state.Unreadable++;
+                        },
+                        () => clock.Elapsed.TotalSeconds, budgeted ? budget.MeasureSeconds : double.MaxValue);
+                    if (!step.Complete && kept.Kept)
                     {
-                        string type = obj.GetType().Name;
-                        ignored[type] = ignored.TryGetValue(type, out var had) ? (had.Count + 1, had.Reason) : (1, why);
-                        continue;
+                        return new FindJointsResultDto
+                        {
+                            Message = JointMeasureCache.MeasuringText(step, budget.MeasureSeconds, null, false, false, ModelChangeWatcher.Active, ApplySearchCache.Minutes()),
+                            MembersExamined = step.Examined,
+                            Measuring = new JointMeasuringDto(step.Examined, step.Total, false, step.ThisCall, step.Seconds, kept.Calls,
+                                JointMeasureCache.CallsLeft(step.Total - step.Examined, step.ThisCall, step.Seconds, budget.MeasureSeconds), true),
+                        };
                     }
-                    if (budgeted && clock.Elapsed.TotalSeconds > budget.MeasureSeconds)
+                    if (!step.Complete)
                     {
                         truncated = string.Format(CultureInfo.InvariantCulture,
-                            "the {0:0}-second measuring budget was spent after {1} of the members", budget.MeasureSeconds, members.Count);
-                        break;
+                            "the {0:0}-second measuring budget was spent after {1} of the {2} members", budget.MeasureSeconds, step.Examined, step.Total);
                     }
-                    if (Member.Read(model, (Beam)obj) is { } member) members.Add(member);
-                    else ignored["unreadable"] = ignored.TryGetValue("unreadable", out var had) ? (had.Count + 1, had.Reason) : (1, "its solid could not be read");
+                    members = state.Members.ToList();
+                    unreadable = state.Unreadable;
                 }
+                if (unreadable > 0) ignored["unreadable"] = (unreadable, "its solid could not be read");
 
                 // Every member end that is at another member, with the member it is at.
                 var ends = new Dictionary<(int Id, string End), List<(Member Other, EndContact Contact)>>();
+                var grid = new Grid(members);
                 foreach (var a in members)
                 {
                     foreach (var end in new[] { "start", "end" })
                     {
                         var at = new List<(Member, EndContact)>();
-                        foreach (var b in members)
+                        foreach (var b in grid.Around(a, tolerance))
                         {
-                            if (b.Id == a.Id || !a.Near(b, tolerance)) continue;
+                            if (b.Id == a.Id) continue;
                             if (Contact(a, end, b, tolerance) is { } contact) at.Add((b, contact));
                         }
                         if (at.Count > 0) ends[(a.Id, end)] = at.OrderBy(c => Math.Abs(c.Item2.Gap)).ThenBy(c => c.Item1.Id).ToList();
@@ -173,16 +207,41 @@ namespace TeklaMcpServer.Services
                         budgeted ? budget.MeasureSeconds : double.MaxValue, clock);
                 }
 
+                // Members with no end at each other but joined through plates (a gusset, a cleat):
+                // the rule's main member (the column, else the deeper section) first.
+                List<ThroughJointDto>? through = null;
+                bool throughComplete = true;
+                if (budget.Components)
+                {
+                    through = new List<ThroughJointDto>();
+                    var links = new JointLinks(TimeSpan.FromSeconds(JointLimits.FindThroughSeconds));
+                    var pairs = new HashSet<(int, int)>(joints.Select(j => (Math.Min(j.Primary.Id, j.Secondary.Id), Math.Max(j.Primary.Id, j.Secondary.Id)))
+                        .Concat(endPairs.Select(p => (Math.Min(p.A.Id, p.B.Id), Math.Max(p.A.Id, p.B.Id)))));
+                    foreach (var a in members)
+                    {
+                        foreach (var b in grid.Around(a, tolerance + ThroughReach).Where(m => m.Id > a.Id && !pairs.Contains((a.Id, m.Id))))
+                        {
+                            if (links.OutOfTime) { throughComplete = false; break; }
+                            if (links.Between(a.Part, b.Part) is not { Plates.Count: > 0 }) continue;
+                            bool bIsMain = AmbiguousMainRule.Choose(a.IsColumn, a.Depth, b.IsColumn, b.Depth).Index == 1;
+                            through.Add(bIsMain ? new ThroughJointDto(b.Ref, a.Ref) : new ThroughJointDto(a.Ref, b.Ref));
+                            joined.Add(a.Id);
+                            joined.Add(b.Id);
+                        }
+                    }
+                }
+
                 var unjoined = members.Where(m => !joined.Contains(m.Id)).Select(m => m.Ref).ToList();
                 var ignoredRows = withIgnored
                     ? notFound.Concat(ignored.Select(i => new IgnoredObjectDto(null, i.Key, i.Value.Count, i.Value.Reason))).ToList()
                     : new List<IgnoredObjectDto>();
 
                 string message = string.Format(CultureInfo.InvariantCulture,
-                    "{0} joint(s) among {1} member(s) (tolerance {2:0.#} mm){3}; {4} ambiguous pair(s), {5} member(s) with no joint.",
+                    "{0} joint(s) among {1} member(s) (tolerance {2:0.#} mm){3}; {4} ambiguous pair(s), {5} member(s) with no joint{6}.",
                     joints.Count, members.Count, tolerance,
                     filteredOut > 0 ? ", " + filteredOut + " more left out by the profile filter" : string.Empty,
-                    ambiguous.Count, unjoined.Count)
+                    ambiguous.Count, unjoined.Count,
+                    through == null ? string.Empty : ", " + through.Count + " pair(s) joined only through plates" + (throughComplete ? string.Empty : " (not all pairs were read in time: connections.findThroughSeconds)"))
                     + (truncated == null ? string.Empty : " TRUNCATED: " + truncated + ", so joints may be missing.");
                 return new FindJointsResultDto
                 {
@@ -191,6 +250,10 @@ namespace TeklaMcpServer.Services
                     FilteredOut = filteredOut,
                     MembersExamined = members.Count,
                     Joints = joints,
+                    ThroughPlates = through,
+                    Counts = through == null ? null : new JointCountsDto(joints.Count, filteredOut, through.Count, ambiguous.Count, unjoined.Count,
+                        ignoredRows.Sum(i => i.Count),
+                        joints.Count(j => j.ExistingComponents is null), joints.Count(j => j.ExistingComponents is { Count: > 0 }), throughComplete),
                     Ambiguous = ambiguous,
                     Unjoined = unjoined,
                     Ignored = ignoredRows,
@@ -377,6 +440,13 @@ namespace TeklaMcpServer.Services
             return result.ToList();
         }
 
+        /// <summary>The members measured so far of one kept member set.</summary>
+        private sealed class MeasureState
+        {
+            public readonly List<Member> Members = new List<Member>();
+            public int Unreadable;
+        }
+
         /// <summary>How a member's end meets another member: the signed gap (negative = runs into it), approach and face.</summary>
         private sealed record EndContact(double Gap, string Approach, string TargetFace);
 
@@ -447,6 +517,50 @@ namespace TeklaMcpServer.Services
             return new EndContact(resting, "resting-on", Math.Abs(normal.Z) >= 0.7 ? "top" : "side");
         }
 
+        /// <summary>The members by the cells of a coarse grid their global boxes cover, so a member is only compared with those near it.</summary>
+        private sealed class Grid
+        {
+            private const double Cell = 2000.0;
+            private readonly Dictionary<(long, long, long), List<Member>> _cells = new Dictionary<(long, long, long), List<Member>>();
+            private readonly double _largest;
+
+            public Grid(IEnumerable<Member> members)
+            {
+                foreach (var m in members)
+                {
+                    _largest = Math.Max(_largest, Math.Max(m.Depth, m.Width));
+                    foreach (var key in Keys(m.Min, m.Max, 0))
+                    {
+                        if (!_cells.TryGetValue(key, out var list)) _cells[key] = list = new List<Member>();
+                        list.Add(m);
+                    }
+                }
+            }
+
+            /// <summary>The members whose boxes, grown by the tolerance and both sections, overlap this one's (Member.Near).</summary>
+            public IEnumerable<Member> Around(Member a, double tolerance)
+            {
+                var seen = new HashSet<int>();
+                foreach (var key in Keys(a.Min, a.Max, tolerance + Math.Max(a.Depth, a.Width) + _largest))
+                {
+                    if (!_cells.TryGetValue(key, out var list)) continue;
+                    foreach (var b in list)
+                    {
+                        if (seen.Add(b.Id) && a.Near(b, tolerance)) yield return b;
+                    }
+                }
+            }
+
+            private static IEnumerable<(long, long, long)> Keys(Vec3 min, Vec3 max, double grow)
+            {
+                long C(double v) => (long)Math.Floor(v / Cell);
+                for (long x = C(min.X - grow); x <= C(max.X + grow); x++)
+                    for (long y = C(min.Y - grow); y <= C(max.Y + grow); y++)
+                        for (long z = C(min.Z - grow); z <= C(max.Z + grow); z++)
+                            yield return (x, y, z);
+            }
+        }
+
         /// <summary>One member as measured: its axis, its box in its own frame and its section sizes.</summary>
         private sealed class Member
         {
@@ -458,6 +572,8 @@ namespace TeklaMcpServer.Services
             public bool IsColumn, IsOpenSection;
             public OrientedBoxResult Box = null!;
             private Vec3 _min, _max;
+            public Vec3 Min => _min;
+            public Vec3 Max => _max;
 
             public Vec3 EndPoint(string end) => end == "start" ? Start : End;
 

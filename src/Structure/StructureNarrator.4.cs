@@ -167,7 +167,8 @@ namespace TeklaMcpServer.Structure
                     var ends = recipe.SelectMany(n => OwnEnds(graph, n)).ToList();
                     // For an endToEnd edge whose primary is the beam itself the secondary is read.
                     // OfType drops ids the nodes do not hold.
-                    var above = ends.Select(e => graph.Nodes.TryGetValue(recipe.Any(n => n.Id == e.PrimaryId) && e.SecondaryId is int s ? s : e.PrimaryId, out var t) ? t : null).OfType<StructureNode>().ToList();
+                    var above = recipe.SelectMany(n => OwnEnds(graph, n).Select(e => e.PrimaryId == n.Id && e.SecondaryId is int s ? s : e.PrimaryId))
+                        .Select(id => graph.Nodes.TryGetValue(id, out var t) ? t : null).OfType<StructureNode>().ToList();
                     // Id 0 is read as the concrete, e.g. a beam landing on a slab or wall rather
                     // than on a member.
                     var common = Dominant(above.Select(t => t.Role == "column" ? "the columns" : t.Id == 0 ? "the concrete" : StructureRoles.IsTrussMember(t.Role) ? t.Role == "top chord" ? "the top chords of the trusses" : "the trusses" : "the " + t.Profile + " " + Plural(t.Role, 2)), out _, out _);

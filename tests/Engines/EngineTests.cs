@@ -13,13 +13,9 @@ using Xunit;
 
 namespace TeklaMcpServer.Tests.Engines
 {
-    /// <summary>The engines change the one stand-in model of the test run (a grid among them): they run alone.</summary>
-    [CollectionDefinition(nameof(EngineTests), DisableParallelization = true)]
-    public sealed class EngineCollection { }
-
     /// <summary>The engines of the property, plate corner, model view and grid notch tools, on the host stand-in's model,
     /// far from the parts other tests make (y = -500 m).</summary>
-    [Collection(nameof(EngineTests))]
+    [Collection("process environment")]
     public sealed class EngineTests
     {
         private static readonly TeklaModelService Service;

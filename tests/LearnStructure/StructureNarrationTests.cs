@@ -62,6 +62,9 @@ namespace TeklaMcpServer.Tests.LearnStructure
             Assert.Equal(("Level 1", "+4.000", "storey"), (level.Name, level.Level, level.Kind));
             Assert.Equal(new[] { "along X 6.000 (4)", "along Y 8.000 (3)" }, level.Spans);
             Assert.Contains("At Level 1 (+4.000): along X 6.000 (4); along Y 8.000 (3).", d.Text);
+            // The beams of each plan direction, and what they frame into.
+            Assert.Equal(new[] { "Along X: 4 UB406*178*60 beams into the columns (no connection)", "Along Y: 3 UB305*165*40 beams into the columns (no connection)" },
+                f.Framing.Select(r => r.Text));
             // The brace stands along X in bay A, 1-2; nothing braces Y, and no beam-to-column joint holds moment.
             Assert.Equal(new[] { "X", "Y" }, f.Stability.Select(s => s.Direction));
             Assert.Equal("braced", f.Stability[0].System);

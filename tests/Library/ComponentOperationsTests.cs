@@ -17,12 +17,7 @@ namespace TeklaMcpServer.Tests.Library
 
         static ComponentOperationsTests()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBDEDOR_STANDIN_MODEL")))
-            {
-                string folder = Path.Combine(Path.GetTempPath(), "library-model-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(folder);
-                Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", folder);
-            }
+            StandInModel.Use();
         }
 
         private (string Primary, string Secondary) TwoBeams(double y) => _service.Execute("insert", model =>

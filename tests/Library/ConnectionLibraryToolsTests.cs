@@ -28,16 +28,11 @@ namespace TeklaMcpServer.Tests.Library
     {
         static ConnectionLibraryToolsTests()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBDEDOR_STANDIN_MODEL")))
-            {
-                string folder = Path.Combine(Path.GetTempPath(), "library-model-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(folder);
-                Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", folder);
-            }
+            StandInModel.Use();
         }
 
         [Fact]
-        public async Task ASavedComponentEntryIsListedAndAppliedToAJoint()
+        public async Task ASavedComponentEntryIsListedEditedAndAppliedToAJoint()
         {
             var gate = new TeklaGate();
             var features = new ClientFeatures(false, null);
@@ -45,9 +40,8 @@ namespace TeklaMcpServer.Tests.Library
             var questions = new UserQuestions(gate, features, NullLogger<UserQuestions>.Instance);
             var components = new ComponentTools(service, questions, NullLogger<ComponentTools>.Instance);
             var registry = new ToolGroupRegistry(NullLogger<ToolGroupRegistry>.Instance);
-            var library = new ConnectionLibraryTools(service, registry,
-                new ConnectionLibrarySettings("model", Path.Combine(Path.GetTempPath(), "library-projects-" + Guid.NewGuid().ToString("N"))),
-                questions, NullLogger<ConnectionLibraryTools>.Instance);
+            var settings = new ConnectionLibrarySettings("model", Path.Combine(Path.GetTempPath(), "library-projects-" + Guid.NewGuid().ToString("N")));
+            var library = new ConnectionLibraryTools(service, registry, settings, questions, NullLogger<ConnectionLibraryTools>.Instance);
             var tools = new McpServerPrimitiveCollection<McpServerTool>
             {
                 McpServerTool.Create(typeof(ComponentTools).GetMethod(nameof(ComponentTools.InsertComponent))!, components),
@@ -66,6 +60,96 @@ namespace TeklaMcpServer.Tests.Library
                 return (main.Identifier.GUID.ToString(), framing.Identifier.GUID.ToString());
             });
 
+            await Served(tools, features, async client =>
+            {
+                string name = "EP-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+                var saved = await client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
+                {
+                    ["name"] = name, ["tool"] = "obdedor_insert_component",
+                    ["arguments"] = JsonDocument.Parse("{\"name\": \"End plate\", \"number\": 144}").RootElement,
+                    ["primaryProfile"] = "IPE300", ["secondaryProfile"] = "IPE200",
+                });
+                Assert.NotEqual(true, saved.IsError);
+
+                var listed = await client.CallToolAsync("obdedor_list_connections", new Dictionary<string, object?> { ["query"] = "IPE200" });
+                Assert.Contains(name, string.Join(" ", listed.Content.OfType<TextContentBlock>().Select(c => c.Text)));
+
+                // An edit of the saved entry (obdedor_edit_connection) is what the next apply reads.
+                var edited = new ConnectionEditTools(service, registry, settings, questions, NullLogger<ConnectionEditTools>.Instance)
+                    .EditConnection(name, description: "end plate, edited");
+                Assert.Equal("end plate, edited", edited.After!.Description);
+
+                var applied = await client.CallToolAsync("obdedor_apply_connection", new Dictionary<string, object?>
+                {
+                    ["name"] = name, ["joints"] = new[] { new Dictionary<string, string> { ["primary"] = primary, ["secondary"] = secondary } },
+                    ["dryRun"] = false, ["confirm"] = true,
+                });
+                string answer = string.Join(" ", applied.Content.OfType<TextContentBlock>().Select(c => c.Text));
+                Assert.True(applied.IsError != true, answer);
+
+                var on = service.Execute("list", model => ComponentOperations.ListComponents(model, new List<string> { primary }, null));
+                Assert.Equal("End plate", Assert.Single(Assert.Single(on.Objects).Components).Name);
+
+                // Found again among the members, the joint already carries the entry's component: it is skipped, not built twice.
+                var again = await client.CallToolAsync("obdedor_apply_connection", new Dictionary<string, object?>
+                {
+                    ["name"] = name, ["allJoints"] = true, ["guids"] = new[] { primary, secondary },
+                });
+                using var rerun = JsonDocument.Parse(again.Content.OfType<TextContentBlock>().First().Text);
+                Assert.Equal(0, rerun.RootElement.GetProperty("run").GetInt32());
+                Assert.Equal("alreadyConnected", rerun.RootElement.GetProperty("skippedJoints")[0].GetProperty("reason").GetString());
+                return true;
+            });
+        }
+
+        [Fact]
+        public async Task AHandMadeJointIsSavedAsThePlanStepsOfItsPlateAndWelds()
+        {
+            var gate = new TeklaGate();
+            var features = new ClientFeatures(false, null);
+            var service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, gate);
+            var questions = new UserQuestions(gate, features, NullLogger<UserQuestions>.Instance);
+            var registry = new ToolGroupRegistry(NullLogger<ToolGroupRegistry>.Instance);
+            var library = new ConnectionLibraryTools(service, registry,
+                new ConnectionLibrarySettings("model", Path.Combine(Path.GetTempPath(), "library-projects-" + Guid.NewGuid().ToString("N"))),
+                questions, NullLogger<ConnectionLibraryTools>.Instance);
+            // The plan's steps are checked against the builders' declarations; they are not run here.
+            Func<RequestContext<CallToolRequestParams>, object> notRun = _ => throw new InvalidOperationException("not run in this test");
+            var tools = new McpServerPrimitiveCollection<McpServerTool>
+            {
+                McpServerTool.Create(typeof(ModelEditTools).GetMethod(nameof(ModelEditTools.CreateParts))!, notRun),
+                McpServerTool.Create(typeof(DetailTools).GetMethod(nameof(DetailTools.CreateWeld))!, notRun),
+                McpServerTool.Create(typeof(ConnectionLibraryTools).GetMethod(nameof(ConnectionLibraryTools.SaveConnection))!, library),
+            };
+            registry.Initialize(tools, tools.ToDictionary(t => t.ProtocolTool.Name, t => "library"), new[] { "library" }, false);
+            var (primary, secondary) = service.Execute("insert", model =>
+            {
+                var main = new Beam(new Point(0, 310000, 3000), new Point(6000, 310000, 3000)) { Profile = { ProfileString = "IPE300" } };
+                var framing = new Beam(new Point(3000, 313000, 3000), new Point(3000, 310085, 3000)) { Profile = { ProfileString = "IPE200" } };
+                var plate = new Beam(new Point(3000, 310085, 3000), new Point(3000, 310075, 3000)) { Profile = { ProfileString = "PL10*200" } };
+                Assert.True(main.Insert() && framing.Insert() && plate.Insert());
+                Assert.True(new Tekla.Structures.Model.Weld { MainObject = main, SecondaryObject = plate, SizeAbove = 6 }.Insert());
+                Assert.True(new Tekla.Structures.Model.Weld { MainObject = plate, SecondaryObject = framing, SizeAbove = 5 }.Insert());
+                return (main.Identifier.GUID.ToString(), framing.Identifier.GUID.ToString());
+            });
+
+            var saved = await Served(tools, features, client => client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
+            {
+                ["name"] = "HM-" + Guid.NewGuid().ToString("N").Substring(0, 6),
+                ["fromJoint"] = new Dictionary<string, string> { ["primary"] = primary, ["secondary"] = secondary },
+            }).AsTask());
+
+            string answer = string.Join(" ", saved.Content.OfType<TextContentBlock>().Select(c => c.Text));
+            Assert.True(saved.IsError != true, answer);
+            using var json = JsonDocument.Parse(answer);
+            Assert.Equal("obdedor_run_plan", json.RootElement.GetProperty("connection").GetProperty("tool").GetString());
+            Assert.Equal(new[] { "parts (obdedor_create_parts)", "welds (obdedor_create_weld)" },
+                json.RootElement.GetProperty("fromJoint").GetProperty("steps").EnumerateArray().Select(s => s.GetString()).ToArray());
+        }
+
+        /// <summary>Runs <paramref name="call"/> from an MCP client against a server of <paramref name="tools"/> over pipes.</summary>
+        private static async Task<T> Served<T>(McpServerPrimitiveCollection<McpServerTool> tools, ClientFeatures features, Func<McpClient, Task<T>> call)
+        {
             using var toServer = new AnonymousPipeServerStream(PipeDirection.Out);
             using var serverIn = new AnonymousPipeClientStream(PipeDirection.In, toServer.ClientSafePipeHandle);
             using var toClient = new AnonymousPipeServerStream(PipeDirection.Out);
@@ -76,48 +160,19 @@ namespace TeklaMcpServer.Tests.Library
                 ServerInfo = new Implementation { Name = "MibeTia", Version = "1" },
                 ToolCollection = tools,
             }, null, new ServiceCollection().AddSingleton(features).AddSingleton(new SketchStore()).BuildServiceProvider());
-            var running = host.RunAsync(cts.Token);
+            _ = host.RunAsync(cts.Token);
             var client = await McpClient.CreateAsync(new StreamClientTransport(toServer, clientIn), new McpClientOptions
             {
                 ClientInfo = new Implementation { Name = "test", Version = "1" },
-            }, cancellationToken: cts.Token);
-
-            string name = "EP-" + Guid.NewGuid().ToString("N").Substring(0, 6);
-            var saved = await client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
+            });
+            try { return await call(client); }
+            finally
             {
-                ["name"] = name, ["tool"] = "obdedor_insert_component",
-                ["arguments"] = JsonDocument.Parse("{\"name\": \"End plate\", \"number\": 144}").RootElement,
-                ["primaryProfile"] = "IPE300", ["secondaryProfile"] = "IPE200",
-            }, cancellationToken: cts.Token);
-            Assert.NotEqual(true, saved.IsError);
-
-            var listed = await client.CallToolAsync("obdedor_list_connections", new Dictionary<string, object?> { ["query"] = "IPE200" }, cancellationToken: cts.Token);
-            Assert.Contains(name, string.Join(" ", listed.Content.OfType<TextContentBlock>().Select(c => c.Text)));
-
-            var applied = await client.CallToolAsync("obdedor_apply_connection", new Dictionary<string, object?>
-            {
-                ["name"] = name, ["joints"] = new[] { new Dictionary<string, string> { ["primary"] = primary, ["secondary"] = secondary } },
-                ["dryRun"] = false, ["confirm"] = true,
-            }, cancellationToken: cts.Token);
-            string answer = string.Join(" ", applied.Content.OfType<TextContentBlock>().Select(c => c.Text));
-            Assert.True(applied.IsError != true, answer);
-
-            var on = service.Execute("list", model => ComponentOperations.ListComponents(model, new List<string> { primary }, null));
-            Assert.Equal("End plate", Assert.Single(Assert.Single(on.Objects).Components).Name);
-
-            // Found again among the members, the joint already carries the entry's component: it is skipped, not built twice.
-            var again = await client.CallToolAsync("obdedor_apply_connection", new Dictionary<string, object?>
-            {
-                ["name"] = name, ["allJoints"] = true, ["guids"] = new[] { primary, secondary },
-            }, cancellationToken: cts.Token);
-            using var rerun = JsonDocument.Parse(again.Content.OfType<TextContentBlock>().First().Text);
-            Assert.Equal(0, rerun.RootElement.GetProperty("run").GetInt32());
-            Assert.Equal("alreadyConnected", rerun.RootElement.GetProperty("skippedJoints")[0].GetProperty("reason").GetString());
-
-            cts.Cancel();
-            toServer.Dispose();
-            toClient.Dispose();
-            await client.DisposeAsync();
+                cts.Cancel();
+                toServer.Dispose();
+                toClient.Dispose();
+                await client.DisposeAsync();
+            }
         }
     }
 }

@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Extensions.Logging.Abstractions;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
+using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
 using Xunit;
 
@@ -16,12 +18,7 @@ namespace TeklaMcpServer.Tests.Library
 
         static JointFinderTests()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBDEDOR_STANDIN_MODEL")))
-            {
-                string folder = Path.Combine(Path.GetTempPath(), "library-model-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(folder);
-                Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", folder);
-            }
+            StandInModel.Use();
         }
 
         private string Insert(Point start, Point end, string profile) => _service.Execute("insert", model =>
@@ -107,6 +104,54 @@ namespace TeklaMcpServer.Tests.Library
             var only = Assert.Single(outcome);
             Assert.Null(only.Joint);
             Assert.Contains("Neither end", only.Problem);
+        }
+
+        [Fact]
+        public void AMemberSetTooBigForOneCallIsMeasuredOverSeveralCallsThatContinue()
+        {
+            string primary = Insert(new Point(0, 60000, 3000), new Point(6000, 60000, 3000), "IPE300");
+            string secondary = Insert(new Point(3000, 63000, 3000), new Point(3000, 60075, 3000), "IPE200");
+            var ids = new[] { primary, secondary };
+
+            // A read-only tool call whose budget lets it measure one member a call; the next call
+            // continues the kept measurements (a change made meanwhile by another test starts them again).
+            var calls = _service.Execute("find", model =>
+            {
+                ParallelCalls.BeginCall("obdedor_find_joints", true, null);
+                var budget = JointFinderOperations.FindBudget.ForApply(0, false);
+                var made = new List<FindJointsResultDto> { JointFinderOperations.Find(model, ids, budget: budget) };
+                while (made.Count < 6 && made[made.Count - 1].Measuring != null)
+                    made.Add(JointFinderOperations.Find(model, ids, budget: budget));
+                ParallelCalls.EndCall(false);
+                return made;
+            });
+
+            Assert.StartsWith("MEASURING: 1 of 2", calls[0].Message);
+            Assert.True(calls[0].Measuring!.Kept);
+            Assert.Null(calls[calls.Count - 1].Measuring);
+            Assert.Single(calls[calls.Count - 1].Joints);
+        }
+
+        [Fact]
+        public void MembersJoinedOnlyThroughAPlateAreListedThroughPlatesWithTheDeeperOneFirst()
+        {
+            var (primary, secondary) = _service.Execute("insert", model =>
+            {
+                var main = new Beam(new Point(0, 70000, 3000), new Point(6000, 70000, 3000)) { Profile = { ProfileString = "IPE300" } };
+                var brace = new Beam(new Point(3000, 73000, 3000), new Point(3000, 70275, 3000)) { Profile = { ProfileString = "IPE200" } };
+                var plate = new Beam(new Point(3000, 70075, 3000), new Point(3000, 70275, 3000)) { Profile = { ProfileString = "PL10*200" } };
+                Assert.True(main.Insert() && brace.Insert() && plate.Insert());
+                Assert.True(new Tekla.Structures.Model.Weld { MainObject = main, SecondaryObject = plate }.Insert());
+                Assert.True(new Tekla.Structures.Model.Weld { MainObject = plate, SecondaryObject = brace }.Insert());
+                return (main.Identifier.GUID.ToString(), brace.Identifier.GUID.ToString());
+            });
+
+            var result = _service.Execute("find", model => JointFinderOperations.Find(model, new[] { primary, secondary }));
+
+            Assert.Empty(result.Joints);
+            var through = Assert.Single(result.ThroughPlates);
+            Assert.Equal((primary, secondary), (through.Primary.Guid, through.Secondary.Guid));
+            Assert.Empty(result.Unjoined);
         }
     }
 }

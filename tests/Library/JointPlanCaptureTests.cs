@@ -17,12 +17,7 @@ namespace TeklaMcpServer.Tests.Library
 
         static JointPlanCaptureTests()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBDEDOR_STANDIN_MODEL")))
-            {
-                string folder = Path.Combine(Path.GetTempPath(), "library-model-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(folder);
-                Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", folder);
-            }
+            StandInModel.Use();
         }
 
         [Fact]

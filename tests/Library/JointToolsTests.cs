@@ -19,12 +19,7 @@ namespace TeklaMcpServer.Tests.Library
 
         static JointToolsTests()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("OBDEDOR_STANDIN_MODEL")))
-            {
-                string folder = Path.Combine(Path.GetTempPath(), "library-model-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(folder);
-                Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", folder);
-            }
+            StandInModel.Use();
         }
 
         public JointToolsTests()

@@ -45,5 +45,31 @@ namespace TeklaMcpServer.Tests.Monitor
                 Assert.StartsWith("This instance cannot be chosen: not supported", dialog.NoteText);
             }
         }
+        [Fact]
+        public void TheHubDialogMakesAnotherModelCurrentAndSaysWhenItsServerMustStartFirst()
+        {
+            TeklaInstance depot = Instance(101, "Depot"), stadium = Instance(202, "Stadium"), shed = Instance(303, "Shed");
+            var snapshot = new InstanceSnapshot(new[] { depot, stadium, shed }, null, false, DateTime.UtcNow);
+            var hub = new HubStatus { RelayPid = 8000 };
+            hub.Children.Add(new HubChild { ChildPid = 9001, TeklaPid = 101, Model = "Depot", Current = true });
+            hub.Children.Add(new HubChild { ChildPid = 9002, TeklaPid = 202, Model = "Stadium" });
+
+            using (var dialog = new HubServerDialog(true, hub, "Claude Desktop", snapshot, depot))
+            {
+                dialog.Show();
+                Assert.Equal("This is the current server already.", dialog.NoteText);
+                Assert.False(dialog.CanOk);
+
+                dialog.List.SelectedItems.Clear();
+                dialog.List.Items.Cast<ListViewItem>().Single(r => ((TeklaInstance)r.Tag).Pid == 202).Selected = true;
+                Assert.True(dialog.CanOk);
+                Assert.StartsWith("Object ids and GUIDs read from the current model", dialog.NoteText);
+
+                dialog.List.SelectedItems.Clear();
+                dialog.List.Items.Cast<ListViewItem>().Single(r => ((TeklaInstance)r.Tag).Pid == 303).Selected = true;
+                Assert.True(dialog.CanOk);
+                Assert.StartsWith("No server works in this model yet: one is started", dialog.NoteText);
+            }
+        }
     }
 }

@@ -12,6 +12,7 @@ using Model = Tekla.Structures.Model.Model;
 namespace TeklaMcpServer.Tests.Planners
 {
     /// <summary>A dry run of each connection builder on members made in the host stand-in's model.</summary>
+    [Collection("process environment")]
     public sealed class BuildDryRunTests
     {
         static BuildDryRunTests()

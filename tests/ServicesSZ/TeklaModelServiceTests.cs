@@ -9,6 +9,7 @@ using Xunit;
 namespace TeklaMcpServer.Tests.ServicesSZ
 {
     /// <summary>The model service every model tool goes through, on the host stand-in's model.</summary>
+    [Collection("process environment")]
     public sealed class TeklaModelServiceTests
     {
         static TeklaModelServiceTests()

@@ -11,17 +11,11 @@ using Xunit;
 
 namespace TeklaMcpServer.Tests.Status
 {
-    /// <summary>The status tool changes the process environment (no model folder, no licence): it runs alone.</summary>
-    [CollectionDefinition(nameof(ConnectionStatusTests), DisableParallelization = true)]
-    public sealed class ConnectionStatusCollection
-    {
-    }
-
     /// <summary>
     /// obdedor_get_connection_status and obdedor_bind_instance on a computer where no Tekla Structures runs,
     /// with the host stand-in's model folder unset (not connected) and no licence.
     /// </summary>
-    [Collection(nameof(ConnectionStatusTests))]
+    [Collection("process environment")]
     public sealed class ConnectionStatusTests : IDisposable
     {
         private static readonly string[] Variables = { "OBDEDOR_STANDIN_MODEL", Licence.FileVariable, "OBDEDOR_LICENCE_FILE", LicenceService.ServerVariable, "OBDEDOR_LICENCE_SERVER" };

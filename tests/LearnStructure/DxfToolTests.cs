@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.Extensions.Logging.Abstractions;
+using TeklaMcpServer.Models;
+using TeklaMcpServer.Services;
+using TeklaMcpServer.Tools;
+using Xunit;
+
+namespace TeklaMcpServer.Tests.LearnStructure
+{
+    /// <summary>The DXF tool on a small drawing of two plates: sizes read from the file, a region keeping one.</summary>
+    public class DxfToolTests
+    {
+        private static string Rectangle(double x, double y, double w, double h)
+            => string.Join("\n", "0", "LWPOLYLINE", "8", "PLATES", "90", "4", "70", "1",
+                "10", x.ToString(), "20", y.ToString(), "10", (x + w).ToString(), "20", y.ToString(),
+                "10", (x + w).ToString(), "20", (y + h).ToString(), "10", x.ToString(), "20", (y + h).ToString());
+
+        [Fact]
+        public void PlatesAreMeasuredAndARegionKeepsOnlyThoseItMeets()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "ls-plates-" + Guid.NewGuid().ToString("N") + ".dxf");
+            File.WriteAllText(path, string.Join("\n", "0", "SECTION", "2", "ENTITIES",
+                Rectangle(0, 0, 300, 200), Rectangle(1000, 0, 400, 250), "0", "ENDSEC", "0", "EOF") + "\n");
+            var tool = new DxfTools(NullLogger<DxfTools>.Instance, new TeklaModelService(NullLogger<TeklaModelService>.Instance, new TeklaGate()));
+
+            var all = tool.ReadDxf(path, what: "plates");
+            var near = tool.ReadDxf(path, what: "plates", region: new DxfRegionInputDto(900, -100, 1500, 300));
+
+            Assert.True(all.Success, all.Message);
+            Assert.Equal(new[] { (300.0, 200.0), (400.0, 250.0) }, all.Plates.Select(p => (Math.Max(p.Width, p.Height), Math.Min(p.Width, p.Height))).OrderBy(s => s.Item1));
+            var plate = Assert.Single(near.Plates);
+            Assert.Equal(400, Math.Max(plate.Width, plate.Height));
+        }
+    }
+}

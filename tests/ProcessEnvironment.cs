@@ -1,0 +1,13 @@
+using Xunit;
+
+namespace TeklaMcpServer.Tests
+{
+    /// <summary>
+    /// Tests that change the process's environment (the stand-in model folder, the licence and update variables)
+    /// or the one stand-in model run one at a time, apart from the rest.
+    /// </summary>
+    [CollectionDefinition("process environment", DisableParallelization = true)]
+    public sealed class ProcessEnvironmentCollection
+    {
+    }
+}

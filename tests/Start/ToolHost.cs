@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using Microsoft.Extensions.DependencyInjection;
+using TeklaMcpServer.Config;
+
+namespace TeklaMcpServer.Tests.Start
+{
+    /// <summary>
+    /// The program's own service collection (the one the MCP host makes each tool class from) on a fresh stand-in
+    /// model folder; tests that use it belong to the "process environment" collection.
+    /// </summary>
+    internal sealed class ToolHost : IDisposable
+    {
+        private readonly string? _model = Environment.GetEnvironmentVariable("OBDEDOR_STANDIN_MODEL");
+        private readonly ServiceProvider _provider;
+
+        public ToolHost()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", Folder);
+            string configPath = Path.Combine(Folder, "config.json");
+            var services = new ServiceCollection();
+            services.AddLogging();
+            Program.AddServices(services, new Program.cc(), TeklaMcpServerConfig.Load(configPath), configPath);
+            _provider = services.BuildServiceProvider();
+        }
+
+        /// <summary>The stand-in model's folder.</summary>
+        public string Folder { get; }
+
+        /// <summary>A tool class as the MCP host makes it.</summary>
+        public T Tool<T>() => ActivatorUtilities.CreateInstance<T>(_provider);
+
+        public T Service<T>() => _provider.GetRequiredService<T>();
+
+        public void Dispose()
+        {
+            _provider.Dispose();
+            Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", _model);
+            try { Directory.Delete(Folder, true); } catch (IOException) { }
+        }
+    }
+}
