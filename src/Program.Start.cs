@@ -241,19 +241,23 @@ namespace TeklaMcpServer
                 .WithStdioServerTransport()
                 .WithRequestFilters(state.vsr)
                 .WithRequestFilters(f => f.AddListToolsFilter(next => new cg { next = next }.vte));
-            foreach (var register in ToolGroups.All().Registrations)
+            var grouped = ToolGroups.All();
+            foreach (var register in grouped.Registrations)
             {
                 register(mcp);
             }
             foreach (var type in typeof(Program).Assembly.GetTypes())
             {
-                if (type.IsDefined(typeof(McpServerResourceTypeAttribute), false)) mcp.WithResources(type);
-                if (type.IsDefined(typeof(McpServerPromptTypeAttribute), false)) mcp.WithPrompts(type);
+                // The tools of no group (the tool groups, find and call tool, client features, run plan, report gap) are always there.
+                if (type.IsDefined(typeof(McpServerToolTypeAttribute), false) && !grouped.ToolTypes.Contains(type)) mcp.WithTools(toolTypes: new[] { type });
+                if (type.IsDefined(typeof(McpServerResourceTypeAttribute), false)) mcp.WithResources(resourceTemplateTypes: new[] { type });
             }
+            // The prompts are the .md files of the knowledge folders.
+            mcp.WithPrompts(FilePrompts.Create(FilePrompts.Load(out IReadOnlyList<string> promptProblems)));
 
             state.host = builder.Build();
             state.startupLogger = state.host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Program");
-            foreach (string problem in new[] { configError, memoryWarning, parallelProblem, watchProblem }.Concat(bin.Notes))
+            foreach (string problem in new[] { configError, memoryWarning, parallelProblem, watchProblem }.Concat(bin.Notes).Concat(promptProblems))
             {
                 if (problem != null) state.startupLogger.LogWarning("{Problem}", problem);
             }

@@ -85,7 +85,8 @@ public static class GridOperations
                 ? model.CommitChanges(commitMessage ?? $"ObdeDor: create grid {grid.Identifier.GUID}")
                 : null;
 
-            (List<string> warnings, string? geometryError) = WarningsAgainstModel(model, built, logger);
+            (List<string> warnings, string? geometryError) = WarningsAgainstModel(model, built, logger,
+                new[] { grid.Identifier.ID.ToString(CultureInfo.InvariantCulture) });
 
             string result = $"Created grid {grid.Identifier.GUID} ({built.Count} lines).";
             if (geometryError is not null)

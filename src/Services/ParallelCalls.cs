@@ -37,7 +37,7 @@ public static class ParallelCalls
 
     /// <summary>Read-only tools that still run alone on the Tekla thread, by name.</summary>
     public static readonly IReadOnlyCollection<string> ExclusiveReadTools =
-        new HashSet<string>(StringComparer.Ordinal) { "dvx_run_clash_check", "dvx_snapshot_view", "dvx_pick_point_in_model", "dvx_pick_point_in_drawing", "dvx_bind_instance", "dvx_list_phases" };
+        new HashSet<string>(StringComparer.Ordinal) { "obdedor_run_clash_check", "obdedor_snapshot_view", "obdedor_pick_point_in_model", "obdedor_pick_point_in_drawing", "obdedor_bind_instance", "obdedor_list_phases" };
 
     /// <summary>Tool groups whose calls always run alone, whatever their hints say.</summary>
     public static readonly IReadOnlyCollection<string> ExclusiveGroups =

@@ -138,7 +138,7 @@ internal static class SnapshotOperations
 			// The hint about creating the view with show=true is dropped, because this path always
 			// opens the view itself; every other creation warning is kept under a "Temporary
 			// view:" prefix.
-			warnings.AddRange(result.Warnings
+			warnings.AddRange((result.Warnings ?? Array.Empty<string>())
 				.Where(w => w != "Tekla applies a 3D view's camera only while the view is open, and it was not opened: it may open looking straight down. Create it with show=true, or take obdedor_snapshot_view with guids for a picture.")
 				.Select(w => $"Temporary view: {w}"));
 			// The view is looked up again by exact name, because the later steps need the UI view

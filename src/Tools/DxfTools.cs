@@ -312,7 +312,7 @@ internal static class DxfToolValidation
 
         // Forward slashes become backslashes before the absolute-path check, so C:/x/a.dxf and
         // C:\\x\\a.dxf are treated alike.
-        string full = OutputPathValidation.RequireAbsolute(trimmed.Replace('/', '\\'), nameof(path));
+        string full = OutputPathValidation.RequireAbsolute(trimmed.Replace('/', Path.DirectorySeparatorChar), nameof(path));
         string extension = Path.GetExtension(full);
         if (!string.Equals(extension, ".dxf", StringComparison.OrdinalIgnoreCase) && !string.Equals(extension, ".dwg", StringComparison.OrdinalIgnoreCase))
         {

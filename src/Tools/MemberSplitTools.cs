@@ -25,7 +25,7 @@ namespace TeklaMcpServer.Tools
         /// Shared text for the location format, built into the split tool's parameter description.
         /// </summary>
         private const string LocationDescription =
-            "{x, y, z} (global), {grid: \"A/1\", z | level} or {frame: {part, from: start|end, along, up, side}} (dvx_get_member_frame), with optional global dx/dy/dz. grid also takes \"B+3000/3\" (mm off a line), \"x 83000, y 31000\" and \"B/3 +4.000\" (level in metres; then no z).";
+            "{x, y, z} (global), {grid: \"A/1\", z | level} or {frame: {part, from: start|end, along, up, side}} (obdedor_get_member_frame), with optional global dx/dy/dz. grid also takes \"B+3000/3\" (mm off a line), \"x 83000, y 31000\" and \"B/3 +4.000\" (level in metres; then no z).";
 
         public MemberSplitTools(TeklaModelService modelService, UserQuestions questions, ILogger<MemberSplitTools> logger)
         {
@@ -36,12 +36,12 @@ namespace TeklaMcpServer.Tools
 
         [ToolSearchTerms("split beam at grid lines, cut a beam at a point, split a column at a level, break a beam into pieces, divide a member at gridlines, split beams where they cross a grid line, cut a column at floor levels, split a continuous beam at the columns, make a beam into two beams, shorten a beam by splitting it, split the selected beam at this point, split a long column into storeys")]
         [McpServerTool(
-            Name = "dvx_split_members",
+            Name = "obdedor_split_members",
             ReadOnly = false,
             Destructive = true,
             Idempotent = false,
             OpenWorld = false)]
-        [Description("Splits BEAMS, COLUMNS and POLYBEAMS (straight segments) into pieces with the Tekla split, instead of deleting and recreating them (new GUIDs; bolts, welds and cuts at risk). Say where with at (up to 50 locations, each PROJECTED onto the member's reference line) OR atGrid=true (where each member crosses the vertical grid lines) / atLevels=true (where it crosses grid levels, e.g. a column at each floor); gridLines limits them to those labels. Every member and point is planned before ANY split: one refusal (a curved polybeam, a non-beam, an unusable point) splits nothing. The result lists each piece and counts what is attached across the pieces: one attached to no piece is a WARNING; a polybeam puts each weld and bolt group on the piece it lies on (reassigned), a beam does not, so check them. dryRun defaults to TRUE; a real run on more than 3 members needs confirm=true. Global mm whatever the work plane. Up to 100 members. To join beams again use dvx_combine_members. Details: tekla://knowledge/modelling-tools.")]
+        [Description("Splits BEAMS, COLUMNS and POLYBEAMS (straight segments) into pieces with the Tekla split, instead of deleting and recreating them (new GUIDs; bolts, welds and cuts at risk). Say where with at (up to 50 locations, each PROJECTED onto the member's reference line) OR atGrid=true (where each member crosses the vertical grid lines) / atLevels=true (where it crosses grid levels, e.g. a column at each floor); gridLines limits them to those labels. Every member and point is planned before ANY split: one refusal (a curved polybeam, a non-beam, an unusable point) splits nothing. The result lists each piece and counts what is attached across the pieces: one attached to no piece is a WARNING; a polybeam puts each weld and bolt group on the piece it lies on (reassigned), a beam does not, so check them. dryRun defaults to TRUE; a real run on more than 3 members needs confirm=true. Global mm whatever the work plane. Up to 100 members. To join beams again use obdedor_combine_members. Details: tekla://knowledge/modelling-tools.")]
         public SplitMembersResultDto SplitMembers(
             [Description("GUIDs or IDs of the beams and columns (max 100). Omit to use the current Tekla selection; an empty list is refused.")]
             IReadOnlyList<string>? guids = null,
@@ -68,7 +68,7 @@ namespace TeklaMcpServer.Tools
         {
             // ConfirmQuestion wraps Run, so the confirmation flow sees the McpException that Run
             // produces rather than the raw validation or Tekla exception.
-            return ConfirmQuestion.Run(_questions, _logger, "dvx_split_members", () => Run("dvx_split_members", () =>
+            return ConfirmQuestion.Run(_questions, _logger, "obdedor_split_members", () => Run("obdedor_split_members", () =>
             {
                 // Normalise and validate the request BEFORE touching Tekla, so a refused call
                 // splits and projects nothing.
@@ -92,18 +92,18 @@ namespace TeklaMcpServer.Tools
         {
             // All planning, the refusal rules, the dry run and the confirm threshold live in
             // MemberSplitOperations; this method only hands them the live model.
-            return _modelService.Execute("dvx_split_members", model =>
+            return _modelService.Execute("obdedor_split_members", model =>
                 MemberSplitOperations.SplitMembers(model, guids, request, confirm, dryRun, commit, commitMessage, _logger));
         }
 
         [ToolSearchTerms("join two beams, combine two beams into one, merge two collinear beams, merge beams end to end, undo a beam split, make two beams one beam, join split beams, combine two columns, merge a split column")]
         [McpServerTool(
-            Name = "dvx_combine_members",
+            Name = "obdedor_combine_members",
             ReadOnly = false,
             Destructive = true,
             Idempotent = false,
             OpenWorld = false)]
-        [Description("Combines two collinear BEAMS or COLUMNS that meet end to end into one with Tekla's own combine; the reverse of dvx_split_members. Give exactly two in guids (or omit it to use the two selected beams), or several joins as pairs. REFUSED unless both are straight beams or columns (never polybeams) with the same profile, material, class, type and position, the closest ends are within tolerance, each far end lies within tolerance of the other's reference line and the lines bend no more than 1 degree; force=true overrides these checks (reported as forced). A combine DELETES one beam: the result names survivorGuid and deletedGuid and reads back the combined beam's ends. The dry run lists what is attached to EACH beam (bolt groups, welds, cuts, fittings, treatments, rebar, components); a real run lists in lost any no longer on the combined beam (a WARNING). Every pair is checked before any is combined; one refusal changes nothing. dryRun defaults to TRUE; a real run on more than one pair needs confirm=true. Global mm whatever the work plane.")]
+        [Description("Combines two collinear BEAMS or COLUMNS that meet end to end into one with Tekla's own combine; the reverse of obdedor_split_members. Give exactly two in guids (or omit it to use the two selected beams), or several joins as pairs. REFUSED unless both are straight beams or columns (never polybeams) with the same profile, material, class, type and position, the closest ends are within tolerance, each far end lies within tolerance of the other's reference line and the lines bend no more than 1 degree; force=true overrides these checks (reported as forced). A combine DELETES one beam: the result names survivorGuid and deletedGuid and reads back the combined beam's ends. The dry run lists what is attached to EACH beam (bolt groups, welds, cuts, fittings, treatments, rebar, components); a real run lists in lost any no longer on the combined beam (a WARNING). Every pair is checked before any is combined; one refusal changes nothing. dryRun defaults to TRUE; a real run on more than one pair needs confirm=true. Global mm whatever the work plane.")]
         public CombineMembersResultDto CombineMembers(
             [Description("GUIDs or Tekla IDs of exactly two beams to combine. OMIT the parameter (and pairs) to use the two beams currently selected in the Tekla model view. Exclusive with pairs.")]
             IReadOnlyList<string>? guids = null,
@@ -125,7 +125,7 @@ namespace TeklaMcpServer.Tools
             // The exclusivity and count checks below run before ValidateCombine and before the
             // selection is read. A caller who misuses the parameters therefore gets a specific
             // message.
-            return ConfirmQuestion.Run(_questions, _logger, "dvx_combine_members", () => Run("dvx_combine_members", () =>
+            return ConfirmQuestion.Run(_questions, _logger, "obdedor_combine_members", () => Run("obdedor_combine_members", () =>
             {
                 // Validate and normalise BEFORE touching Tekla.
                 if (pairs != null && guids != null)
@@ -163,7 +163,7 @@ namespace TeklaMcpServer.Tools
         [MethodImpl(MethodImplOptions.NoInlining)]
         private CombineMembersResultDto ExecuteCombine(List<string>? guids, ValidatedCombine request, bool confirm, bool dryRun, bool commit, string commitMessage)
         {
-            return _modelService.Execute("dvx_combine_members", model =>
+            return _modelService.Execute("obdedor_combine_members", model =>
                 MemberSplitOperations.CombineMembers(model, guids, request, confirm, dryRun, commit, commitMessage, _logger));
         }
 

@@ -12,7 +12,7 @@ using TeklaMcpServer.Services;
 using TeklaMcpServer.Services.Licensing;
 namespace TeklaMcpServer.Tools;
 
-/// <summary>What may be a step of dvx_run_plan, how a step's arguments refer to earlier answers, and how the plan's dry run, question and step results are judged.</summary>
+/// <summary>What may be a step of obdedor_run_plan, how a step's arguments refer to earlier answers, and how the plan's dry run, question and step results are judged.</summary>
 internal static class PlanSteps
 {
     /// <summary>The most steps one plan may hold.</summary>
@@ -21,10 +21,10 @@ internal static class PlanSteps
     /// <summary>The longest id a step may have.</summary>
     public const int MaxIdLength = 40;
     /// <summary>The tool that runs a saved custom tool by name.</summary>
-    public const string RunSavedToolName = "dvx_run_saved_tool";
+    public const string RunSavedToolName = "obdedor_run_saved_tool";
 
     /// <summary>This tool's own name.</summary>
-    private const string PlanToolName = "dvx_run_plan";
+    private const string PlanToolName = "obdedor_run_plan";
 
     /// <summary>Covering token: the parameter holding the tool's own dry-run switch.</summary>
     public const string CoverDryRun = "dryRun";
@@ -43,23 +43,23 @@ internal static class PlanSteps
     /// <summary>The tools a step may not be, each with the reason given to the caller.</summary>
     public static readonly IReadOnlyDictionary<string, string> ExcludedTools = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
     {
-        ["dvx_run_plan"]               = "a plan cannot run a plan",
-        ["dvx_call_tool"]              = "give the target tool as the step's tool instead (a plan already runs any tool, loaded or not, through its own handler)",
-        ["dvx_pick_point_in_model"]    = "a pick waits for a click in Tekla, and a plan holds the Tekla gate for its whole run, so every other call would wait for that click too",
-        ["dvx_pick_point_in_drawing"]  = "a pick waits for a click in Tekla, and a plan holds the Tekla gate for its whole run, so every other call would wait for that click too",
-        ["dvx_run_numbering"]          = "numbering changes marks model-wide and needs the user's yes of its own (a plan asks one question for its steps, never one inside a step)",
-        ["dvx_commit_changes"]         = "the plan commits once at the end (commit=true); a commit between steps would leave half a plan committed when a later step stops it",
-        ["dvx_run_macro"]              = "a macro keeps running in Tekla after the call returns, so the next step would meet it",
-        ["dvx_tool_groups"]            = "it changes the tool list, not the model",
-        ["dvx_connection_plugin"]      = "it writes plug-in definitions and files, its preview and test run in a separate host process and its catalog writes reach Tekla catalogs; call it directly",
-        ["dvx_bind_instance"]          = "it restarts the server bound to another Tekla instance while the plan still holds the gate, so the later steps would not reach the instance the plan meant; call it directly",
+        ["obdedor_run_plan"]               = "a plan cannot run a plan",
+        ["obdedor_call_tool"]              = "give the target tool as the step's tool instead (a plan already runs any tool, loaded or not, through its own handler)",
+        ["obdedor_pick_point_in_model"]    = "a pick waits for a click in Tekla, and a plan holds the Tekla gate for its whole run, so every other call would wait for that click too",
+        ["obdedor_pick_point_in_drawing"]  = "a pick waits for a click in Tekla, and a plan holds the Tekla gate for its whole run, so every other call would wait for that click too",
+        ["obdedor_run_numbering"]          = "numbering changes marks model-wide and needs the user's yes of its own (a plan asks one question for its steps, never one inside a step)",
+        ["obdedor_commit_changes"]         = "the plan commits once at the end (commit=true); a commit between steps would leave half a plan committed when a later step stops it",
+        ["obdedor_run_macro"]              = "a macro keeps running in Tekla after the call returns, so the next step would meet it",
+        ["obdedor_tool_groups"]            = "it changes the tool list, not the model",
+        ["obdedor_connection_plugin"]      = "it writes plug-in definitions and files, its preview and test run in a separate host process and its catalog writes reach Tekla catalogs; call it directly",
+        ["obdedor_bind_instance"]          = "it restarts the server bound to another Tekla instance while the plan still holds the gate, so the later steps would not reach the instance the plan meant; call it directly",
     };
 
     /// <summary>Single actions (case-insensitive) that are excluded even though the rest of the tool may be a plan step.</summary>
     public static readonly IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> ExcludedActions =
         new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.OrdinalIgnoreCase)
         {
-            ["dvx_custom_component"] = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            ["obdedor_custom_component"] = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
                 ["define"] = "it drives Tekla's wizard through a macro",
             },
@@ -71,25 +71,25 @@ internal static class PlanSteps
     /// <summary>Writing tools a trial may run because they only select objects or draw temporary graphics.</summary>
     public static readonly IReadOnlyCollection<string> TrialViewTools = new HashSet<string>(StringComparer.Ordinal)
     {
-        "dvx_select_objects", "dvx_select_assemblies_or_main_parts", "dvx_select_by_filter_name", "dvx_filter_objects",
-        "dvx_advanced_filter", "dvx_visualize_objects", "dvx_draw_temporary_geometry",
+        "obdedor_select_objects", "obdedor_select_assemblies_or_main_parts", "obdedor_select_by_filter_name", "obdedor_filter_objects",
+        "obdedor_advanced_filter", "obdedor_visualize_objects", "obdedor_draw_temporary_geometry",
     };
 
     /// <summary>Tools that create objects; what they create can be deleted again by a trial or a rollback.</summary>
     public static readonly IReadOnlyCollection<string> CreatingTools = new HashSet<string>(StringComparer.Ordinal)
     {
-        "dvx_create_parts", "dvx_create_bolt_group", "dvx_create_weld", "dvx_create_grid", "dvx_insert_component", "dvx_copy_objects",
-        "dvx_add_fitting", "dvx_add_stiffeners", "dvx_apply_connection", "dvx_build_end_plate_connection", "dvx_build_beam_to_beam_connection",
-        "dvx_build_fin_plate_connection", "dvx_build_plate_connection", "dvx_build_splice_connection", "dvx_build_gusset_connection",
-        "dvx_build_base_plate_connection", "dvx_build_cap_plate_connection", "dvx_add_boolean_cut", "dvx_add_surface_treatment",
+        "obdedor_create_parts", "obdedor_create_bolt_group", "obdedor_create_weld", "obdedor_create_grid", "obdedor_insert_component", "obdedor_copy_objects",
+        "obdedor_add_fitting", "obdedor_add_stiffeners", "obdedor_apply_connection", "obdedor_build_end_plate_connection", "obdedor_build_beam_to_beam_connection",
+        "obdedor_build_fin_plate_connection", "obdedor_build_plate_connection", "obdedor_build_splice_connection", "obdedor_build_gusset_connection",
+        "obdedor_build_base_plate_connection", "obdedor_build_cap_plate_connection", "obdedor_add_boolean_cut", "obdedor_add_surface_treatment",
     };
 
     /// <summary>Single actions of otherwise writing tools that only read; a step with one of them counts as read-only.</summary>
     public static readonly IReadOnlyDictionary<string, IReadOnlyCollection<string>> ReadOnlyActions = new Dictionary<string, IReadOnlyCollection<string>>(StringComparer.Ordinal)
     {
-        ["dvx_drawing_properties"]  = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "get" },
-        ["dvx_office_catalog"]      = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "list", "get", "revisions", "diff" },
-        ["dvx_location_breakdown"]  = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "get" },
+        ["obdedor_drawing_properties"]  = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "get" },
+        ["obdedor_office_catalog"]      = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "list", "get", "revisions", "diff" },
+        ["obdedor_location_breakdown"]  = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "get" },
     };
 
     /// <summary>The answer keys that name objects the step created, however deep in the answer they sit.</summary>
@@ -163,7 +163,7 @@ internal static class PlanSteps
         // Only a boolean cut's answer is narrowed. Its rows also name cutters and parts that were
         // already in the model, so taking its plain ids would let a trial or rollback delete
         // objects the plan did not make.
-        if (tool != "dvx_add_boolean_cut")
+        if (tool != "obdedor_add_boolean_cut")
             return ids;
         var rows = (result != null
             ? result.FirstOrDefault(p => string.Equals(p.Key, "results", StringComparison.OrdinalIgnoreCase)).Value
@@ -187,7 +187,7 @@ internal static class PlanSteps
         var deleted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var (tool, result, args) in steps)
         {
-            if (tool != "dvx_add_boolean_cut" || result == null) continue;
+            if (tool != "obdedor_add_boolean_cut" || result == null) continue;
             JsonNode? Answer(string key) =>
                 result.FirstOrDefault(p => string.Equals(p.Key, key, StringComparison.OrdinalIgnoreCase)).Value;
             // A step whose answer does not say cutterDeleted=true adds nothing, even if it was
@@ -280,9 +280,9 @@ internal static class PlanSteps
         // Only writing steps are checked. Read-only steps leave nothing for a trial to undo.
         foreach (var step in plan.Where(s => s.Writes))
         {
-            // This comes before the creating-tools test because dvx_apply_connection is a creating
+            // This comes before the creating-tools test because obdedor_apply_connection is a creating
             // tool, yet its answer cannot list everything it made.
-            if (step.Tool.Name is "dvx_apply_connection")
+            if (step.Tool.Name is "obdedor_apply_connection")
             {
                 problems.Add($"step {step.Label}: its answer lists only the first joint's objects, so a trial could not delete what it made for the others; trial the builder or the saved plan on one joint instead");
                 continue;
@@ -313,7 +313,7 @@ internal static class PlanSteps
         // sure.
         bool MayBeTrue(IReadOnlyDictionary<string, JsonElement> args, string key) => args.TryGetValue(key, out var value)
             && value.ValueKind is not (JsonValueKind.False or JsonValueKind.Null or JsonValueKind.Undefined);
-        if (step.Tool.Name == "dvx_add_boolean_cut" && MayBeTrue(step.Args, "deleteCutter"))
+        if (step.Tool.Name == "obdedor_add_boolean_cut" && MayBeTrue(step.Args, "deleteCutter"))
         {
             // A deleted cutter is acceptable only when cutterGuid is a reference to an earlier
             // creating step. The trial can then remove it along with that step's output.
@@ -324,7 +324,7 @@ internal static class PlanSteps
                 return "deleteCutter=true deletes the cutter part, which was in the model before the trial and which the trial cannot bring back; leave deleteCutter out in a trial (or make the cutter in an earlier step and give cutterGuid as its reference)";
             return null;
         }
-        if (step.Tool.Name == "dvx_create_grid" && MayBeTrue(step.Args, "replaceDefaultGrid"))
+        if (step.Tool.Name == "obdedor_create_grid" && MayBeTrue(step.Args, "replaceDefaultGrid"))
             return "replaceDefaultGrid=true deletes the model's default grid, which the trial cannot bring back; leave replaceDefaultGrid out in a trial";
         return null;
     }
@@ -409,7 +409,7 @@ internal static class PlanSteps
             var reserved = ReservedArguments.Where(args.ContainsKey).ToList();
             if (reserved.Count > 0)
             {
-                problems.Add($"{where}: {string.Join(", ", reserved)} {(reserved.Count == 1 ? "is" : "are")} set by the plan for every step (mode, commit, commitMessage and confirm of dvx_run_plan); remove it from the step.");
+                problems.Add($"{where}: {string.Join(", ", reserved)} {(reserved.Count == 1 ? "is" : "are")} set by the plan for every step (mode, commit, commitMessage and confirm of obdedor_run_plan); remove it from the step.");
                 continue;
             }
             // Argument aliases are applied before the schema check, so the check sees the
@@ -518,7 +518,7 @@ internal static class PlanSteps
         return args;
     }
 
-    /// <summary>dvx_run_plan's defaults argument: keys are tool names, values argument objects used on that tool's every step. References inside a default are an error.</summary>
+    /// <summary>obdedor_run_plan's defaults argument: keys are tool names, values argument objects used on that tool's every step. References inside a default are an error.</summary>
     private static Dictionary<string, Dictionary<string, JsonElement>> ReadDefaults(JsonElement? defaults, List<string> problems)
     {
         var byTool = new Dictionary<string, Dictionary<string, JsonElement>>(StringComparer.OrdinalIgnoreCase);
@@ -526,7 +526,7 @@ internal static class PlanSteps
         if (value.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined) return byTool;
         if (value.ValueKind != JsonValueKind.Object)
         {
-            problems.Add("defaults must be an object of tool names to argument objects, e.g. {\"dvx_create_weld\": {\"sizeAbove\": 6}}.");
+            problems.Add("defaults must be an object of tool names to argument objects, e.g. {\"obdedor_create_weld\": {\"sizeAbove\": 6}}.");
             return byTool;
         }
         foreach (var toolDefault in value.EnumerateObject())
@@ -898,13 +898,13 @@ internal static class PlanSteps
 
     public static bool CountsAsWrite(PlanStep step, string runAs, bool drawingPlan) => !drawingPlan && CountsAsWrite(step, runAs);
 
-    /// <summary>Whether the plan reports progress for this call: the plan itself, or dvx_call_tool running the plan.</summary>
+    /// <summary>Whether the plan reports progress for this call: the plan itself, or obdedor_call_tool running the plan.</summary>
     public static bool OwnsProgress(string? callTool, string? callTarget, string? contextTool)
     {
         var tool = callTool ?? contextTool;
         if (tool == null || tool == PlanToolName)
             return true;
-        return tool == "dvx_call_tool" && (callTarget == null || callTarget == PlanToolName);
+        return tool == "obdedor_call_tool" && (callTarget == null || callTarget == PlanToolName);
     }
 
     /// <summary>The resolved arguments plus the reserved ones the plan sets: the dry-run switch, commit=false, and confirm=true for a confirmed real run.</summary>
@@ -1123,9 +1123,9 @@ internal static class PlanSteps
         // The long form is removed first, with its optional call hint. The short "NOT committed
         // yet" forms come next, then any stray hint. This order means the long sentence is never
         // left half removed.
-        var cleaned = Regex.Replace(text, @"\s*Changes applied but NOT committed[^.]*\.(?:\s*Call dvx_commit_changes[^.]*\.)?", string.Empty);
-        cleaned = Regex.Replace(cleaned, @"[;,]?\s*NOT committed yet(?:\s*\([^)]*\)|:[^.]*\.(?:\s*Call dvx_commit_changes[^.]*\.)?|[^.;]*)", string.Empty);
-        cleaned = Regex.Replace(cleaned, @"\s*Call dvx_commit_changes[^.]*\.", string.Empty);
+        var cleaned = Regex.Replace(text, @"\s*Changes applied but NOT committed[^.]*\.(?:\s*Call obdedor_commit_changes[^.]*\.)?", string.Empty);
+        cleaned = Regex.Replace(cleaned, @"[;,]?\s*NOT committed yet(?:\s*\([^)]*\)|:[^.]*\.(?:\s*Call obdedor_commit_changes[^.]*\.)?|[^.;]*)", string.Empty);
+        cleaned = Regex.Replace(cleaned, @"\s*Call obdedor_commit_changes[^.]*\.", string.Empty);
         // The cleanup tidies spaces left before ";" or "." and doubled full stops. If everything
         // was removed, a neutral "Changes applied." is used.
         cleaned = cleaned.Replace(" ;", ";").Replace(" .", ".").Replace("..", ".").Trim();
@@ -1559,7 +1559,7 @@ internal static class PlanSteps
         bool Given(string name) =>
             args.TryGetValue(name, out var value) && value.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined);
 
-        if (tool.Name != "dvx_export")
+        if (tool.Name != "obdedor_export")
             return UsesSelection(tool, args);
         var kind = ArgText("kind");
         // A missing or referenced kind cannot be judged, so any export without guids is taken to

@@ -14,6 +14,7 @@ using Xunit;
 namespace TeklaMcpServer.Tests.LearnStructure
 {
     /// <summary>The structure and learn tools on the host stand-in's model: parts inserted through the model service, then read.</summary>
+    [Collection("process environment")]
     public sealed class StructureToolTests
     {
         static StructureToolTests() => Library.StandInModel.Use();

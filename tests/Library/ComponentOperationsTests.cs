@@ -1,24 +1,26 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Microsoft.Extensions.Logging.Abstractions;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using TeklaMcpServer.Services;
+using TeklaMcpServer.Tests.Start;
 using Xunit;
 
 namespace TeklaMcpServer.Tests.Library
 {
     /// <summary>Components on parts (obdedor_insert/list/remove_components) in the host stand-in's model.</summary>
-    public sealed class ComponentOperationsTests
+    [Collection("process environment")]
+    public sealed class ComponentOperationsTests : IDisposable
     {
-        private readonly TeklaModelService _service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, new TeklaGate());
+        private readonly ToolHost _host = new ToolHost();
 
-        static ComponentOperationsTests()
-        {
-            StandInModel.Use();
-        }
+        public void Dispose() => _host.Dispose();
+
+        private TeklaModelService _service => _host.Service<TeklaModelService>();
+
+
 
         private (string Primary, string Secondary) TwoBeams(double y) => _service.Execute("insert", model =>
         {

@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.IO.Pipes;
 using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Logging.Abstractions;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
@@ -16,6 +14,7 @@ using Tekla.Structures.Model;
 using Task = System.Threading.Tasks.Task;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Tools;
+using TeklaMcpServer.Tests.Start;
 using Xunit;
 
 namespace TeklaMcpServer.Tests.Library
@@ -24,24 +23,21 @@ namespace TeklaMcpServer.Tests.Library
     /// The connection library (obdedor_save_connection, obdedor_list_connections, obdedor_apply_connection) through
     /// its tool class, served by a real MCP server over pipes with the builder it names, on the host stand-in's model.
     /// </summary>
-    public sealed class ConnectionLibraryToolsTests
+    [Collection("process environment")]
+    public sealed class ConnectionLibraryToolsTests : IDisposable
     {
-        static ConnectionLibraryToolsTests()
-        {
-            StandInModel.Use();
-        }
+        private readonly ToolHost _host = new ToolHost();
+
+        public void Dispose() => _host.Dispose();
+
 
         [Fact]
         public async Task ASavedComponentEntryIsListedEditedAndAppliedToAJoint()
         {
-            var gate = new TeklaGate();
-            var features = new ClientFeatures(false, null);
-            var service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, gate);
-            var questions = new UserQuestions(gate, features, NullLogger<UserQuestions>.Instance);
-            var components = new ComponentTools(service, questions, NullLogger<ComponentTools>.Instance);
-            var registry = new ToolGroupRegistry(NullLogger<ToolGroupRegistry>.Instance);
-            var settings = new ConnectionLibrarySettings("model", Path.Combine(Path.GetTempPath(), "library-projects-" + Guid.NewGuid().ToString("N")));
-            var library = new ConnectionLibraryTools(service, registry, settings, questions, NullLogger<ConnectionLibraryTools>.Instance);
+            var service = _host.Service<TeklaModelService>();
+            var registry = _host.Service<ToolGroupRegistry>();
+            var components = _host.Tool<ComponentTools>();
+            var library = _host.Tool<ConnectionLibraryTools>();
             var tools = new McpServerPrimitiveCollection<McpServerTool>
             {
                 McpServerTool.Create(typeof(ComponentTools).GetMethod(nameof(ComponentTools.InsertComponent))!, components),
@@ -60,7 +56,7 @@ namespace TeklaMcpServer.Tests.Library
                 return (main.Identifier.GUID.ToString(), framing.Identifier.GUID.ToString());
             });
 
-            await Served(tools, features, async client =>
+            await Served(tools, async client =>
             {
                 string name = "EP-" + Guid.NewGuid().ToString("N").Substring(0, 6);
                 var saved = await client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
@@ -75,8 +71,7 @@ namespace TeklaMcpServer.Tests.Library
                 Assert.Contains(name, string.Join(" ", listed.Content.OfType<TextContentBlock>().Select(c => c.Text)));
 
                 // An edit of the saved entry (obdedor_edit_connection) is what the next apply reads.
-                var edited = new ConnectionEditTools(service, registry, settings, questions, NullLogger<ConnectionEditTools>.Instance)
-                    .EditConnection(name, description: "end plate, edited");
+                var edited = _host.Tool<ConnectionEditTools>().EditConnection(name, description: "end plate, edited");
                 Assert.Equal("end plate, edited", edited.After!.Description);
 
                 var applied = await client.CallToolAsync("obdedor_apply_connection", new Dictionary<string, object?>
@@ -105,14 +100,9 @@ namespace TeklaMcpServer.Tests.Library
         [Fact]
         public async Task AHandMadeJointIsSavedAsThePlanStepsOfItsPlateAndWelds()
         {
-            var gate = new TeklaGate();
-            var features = new ClientFeatures(false, null);
-            var service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, gate);
-            var questions = new UserQuestions(gate, features, NullLogger<UserQuestions>.Instance);
-            var registry = new ToolGroupRegistry(NullLogger<ToolGroupRegistry>.Instance);
-            var library = new ConnectionLibraryTools(service, registry,
-                new ConnectionLibrarySettings("model", Path.Combine(Path.GetTempPath(), "library-projects-" + Guid.NewGuid().ToString("N"))),
-                questions, NullLogger<ConnectionLibraryTools>.Instance);
+            var service = _host.Service<TeklaModelService>();
+            var registry = _host.Service<ToolGroupRegistry>();
+            var library = _host.Tool<ConnectionLibraryTools>();
             // The plan's steps are checked against the builders' declarations; they are not run here.
             Func<RequestContext<CallToolRequestParams>, object> notRun = _ => throw new InvalidOperationException("not run in this test");
             var tools = new McpServerPrimitiveCollection<McpServerTool>
@@ -133,7 +123,7 @@ namespace TeklaMcpServer.Tests.Library
                 return (main.Identifier.GUID.ToString(), framing.Identifier.GUID.ToString());
             });
 
-            var saved = await Served(tools, features, client => client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
+            var saved = await Served(tools, client => client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
             {
                 ["name"] = "HM-" + Guid.NewGuid().ToString("N").Substring(0, 6),
                 ["fromJoint"] = new Dictionary<string, string> { ["primary"] = primary, ["secondary"] = secondary },
@@ -148,7 +138,7 @@ namespace TeklaMcpServer.Tests.Library
         }
 
         /// <summary>Runs <paramref name="call"/> from an MCP client against a server of <paramref name="tools"/> over pipes.</summary>
-        private static async Task<T> Served<T>(McpServerPrimitiveCollection<McpServerTool> tools, ClientFeatures features, Func<McpClient, Task<T>> call)
+        private async Task<T> Served<T>(McpServerPrimitiveCollection<McpServerTool> tools, Func<McpClient, Task<T>> call)
         {
             using var toServer = new AnonymousPipeServerStream(PipeDirection.Out);
             using var serverIn = new AnonymousPipeClientStream(PipeDirection.In, toServer.ClientSafePipeHandle);
@@ -159,7 +149,7 @@ namespace TeklaMcpServer.Tests.Library
             {
                 ServerInfo = new Implementation { Name = "MibeTia", Version = "1" },
                 ToolCollection = tools,
-            }, null, new ServiceCollection().AddSingleton(features).AddSingleton(new SketchStore()).BuildServiceProvider());
+            }, null, new ServiceCollection().AddSingleton(_host.Service<ClientFeatures>()).AddSingleton(_host.Service<SketchStore>()).BuildServiceProvider());
             _ = host.RunAsync(cts.Token);
             var client = await McpClient.CreateAsync(new StreamClientTransport(toServer, clientIn), new McpClientOptions
             {

@@ -1,31 +1,33 @@
 using System;
-using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.Extensions.Logging.Abstractions;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
+using TeklaMcpServer.Tests.Start;
 using Xunit;
 
 namespace TeklaMcpServer.Tests.Library
 {
     /// <summary>Joint finding (obdedor_find_joints, the apply's search) on members made in the host stand-in's model.</summary>
-    public sealed class JointFinderTests
+    [Collection("process environment")]
+    public sealed class JointFinderTests : IDisposable
     {
-        private readonly TeklaModelService _service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, new TeklaGate());
+        private readonly ToolHost _host = new ToolHost();
 
-        static JointFinderTests()
-        {
-            StandInModel.Use();
-        }
+        public void Dispose() => _host.Dispose();
+
+        private TeklaModelService _service => _host.Service<TeklaModelService>();
+
+
 
         private string Insert(Point start, Point end, string profile) => _service.Execute("insert", model =>
         {
             var beam = new Beam(start, end);
             beam.Profile.ProfileString = profile;
             beam.Material.MaterialString = "S355";
+            beam.Position.Rotation = Position.RotationEnum.TOP; // the web upright, as a beam is made
             Assert.True(beam.Insert());
             return beam.Identifier.GUID.ToString();
         });

@@ -1,24 +1,25 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
-using Microsoft.Extensions.Logging.Abstractions;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using TeklaMcpServer.Services;
+using TeklaMcpServer.Tests.Start;
 using Xunit;
 
 namespace TeklaMcpServer.Tests.Library
 {
     /// <summary>A hand-made joint read for a plan (obdedor_save_connection fromJoint), in the host stand-in's model.</summary>
-    public sealed class JointPlanCaptureTests
+    [Collection("process environment")]
+    public sealed class JointPlanCaptureTests : IDisposable
     {
-        private readonly TeklaModelService _service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, new TeklaGate());
+        private readonly ToolHost _host = new ToolHost();
 
-        static JointPlanCaptureTests()
-        {
-            StandInModel.Use();
-        }
+        public void Dispose() => _host.Dispose();
+
+        private TeklaModelService _service => _host.Service<TeklaModelService>();
+
+
 
         [Fact]
         public void AnEndPlateWeldedToBothMembersIsCapturedAsThePlanOfItsJoint()

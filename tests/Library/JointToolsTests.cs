@@ -1,35 +1,27 @@
 using System;
-using System.IO;
 using System.Linq;
-using Microsoft.Extensions.Logging.Abstractions;
 using ModelContextProtocol.Protocol;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Tools;
+using TeklaMcpServer.Tests.Start;
 using Xunit;
 
 namespace TeklaMcpServer.Tests.Library
 {
     /// <summary>obdedor_find_joints and obdedor_describe_joint through their tool class, on the host stand-in's model.</summary>
-    public sealed class JointToolsTests
+    [Collection("process environment")]
+    public sealed class JointToolsTests : IDisposable
     {
-        private readonly TeklaModelService _service;
-        private readonly JointTools _tools;
+        private readonly ToolHost _host = new ToolHost();
 
-        static JointToolsTests()
-        {
-            StandInModel.Use();
-        }
+        public void Dispose() => _host.Dispose();
 
-        public JointToolsTests()
-        {
-            var gate = new TeklaGate();
-            var features = new ClientFeatures(true, null);
-            _service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, gate);
-            _tools = new JointTools(_service, features, new SketchStore(),
-                new UserQuestions(gate, features, NullLogger<UserQuestions>.Instance), NullLogger<JointTools>.Instance);
-        }
+        private TeklaModelService _service => _host.Service<TeklaModelService>();
+
+        private JointTools _tools => _host.Tool<JointTools>();
+
 
         private (string Primary, string Secondary) TwoBeams(double y) => _service.Execute("insert", model =>
         {

@@ -27,7 +27,7 @@ namespace TeklaMcpServer.Tests.Planners
 
         private static string Make(string profile, Point a, Point b)
         {
-            var beam = new Beam(a, b) { Profile = { ProfileString = profile }, Material = { MaterialString = "S355JR" } };
+            var beam = new Beam(a, b) { Profile = { ProfileString = profile }, Material = { MaterialString = "S355JR" }, Position = { Rotation = Tekla.Structures.Model.Position.RotationEnum.TOP } };
             Assert.True(beam.Insert());
             return beam.Identifier.GUID.ToString();
         }

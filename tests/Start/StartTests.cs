@@ -53,6 +53,11 @@ namespace TeklaMcpServer.Tests.Start
             var tools = await client.ListToolsAsync(cancellationToken: cts.Token);
             Assert.Contains(tools, t => t.Name == "obdedor_get_model_info");
 
+            // An open tool answers from its own code before the terms are accepted.
+            CallToolResult groups = await client.CallToolAsync("obdedor_tool_groups", cancellationToken: cts.Token);
+            Assert.NotEqual(true, groups.IsError);
+            Assert.Contains("drawings", ((TextContentBlock)groups.Content[0]).Text);
+
             CallToolResult refused = await client.CallToolAsync("obdedor_get_model_info", cancellationToken: cts.Token);
             Assert.True(refused.IsError);
             Assert.Contains("terms", ((TextContentBlock)refused.Content[0]).Text, StringComparison.OrdinalIgnoreCase);

@@ -19,6 +19,8 @@ namespace TeklaMcpServer.Tests.Start
             Folder = Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", Folder);
+            // A fresh model is a fresh session: the model the last host's session worked in is forgotten.
+            TeklaMcpServer.Services.InstanceGuard.NoteModel(null, null);
             string configPath = Path.Combine(Folder, "config.json");
             var services = new ServiceCollection();
             services.AddLogging();
@@ -29,8 +31,8 @@ namespace TeklaMcpServer.Tests.Start
         /// <summary>The stand-in model's folder.</summary>
         public string Folder { get; }
 
-        /// <summary>A tool class as the MCP host makes it.</summary>
-        public T Tool<T>() => ActivatorUtilities.CreateInstance<T>(_provider);
+        /// <summary>A tool class as the MCP host makes it (extra: services the start registers outside AddServices).</summary>
+        public T Tool<T>(params object[] extra) => ActivatorUtilities.CreateInstance<T>(_provider, extra);
 
         public T Service<T>() => _provider.GetRequiredService<T>();
 

@@ -147,32 +147,42 @@ namespace Tekla.Structures.Drawing
         /// <summary>The views a new drawing starts with; a GA drawing starts empty.</summary>
         internal virtual void CreateViews() { }
 
-        private static readonly double[] Scales = { 1, 2, 5, 10, 15, 20, 25, 50, 100, 200, 500 };
-
-        /// <summary>Adds one front view of the given model objects at the first common scale that fits 80% of the sheet, centred on it.</summary>
+        /// <summary>Adds one front view of the given model objects, seen in the coordinate system of the subject's (main) part, at the first common
+        /// scale that fits 80% of the sheet, centred on it.</summary>
         internal void CreateModelView(IEnumerable<Identifier> modelObjects)
         {
             var ids = new ArrayList(modelObjects.Where(i => i != null).ToList());
-            var view = new View(sheet, new CoordinateSystem(), new CoordinateSystem(), ids) { Name = "Front view" };
+            var frame = ModelLink.Frame(Subject) ?? new CoordinateSystem();
+            var view = new View(sheet, frame, frame, ids) { Name = "Front view" };
             if (!view.Insert()) return;
             double w = Layout.SheetSize.Width, h = Layout.SheetSize.Height;
-            foreach (double scale in Scales)
-            {
-                view.Attributes.Scale = scale;
-                if (view.Width <= 0.8 * w && view.Height <= 0.8 * h) break;
-            }
             view.Origin = new Point(w / 2 - view.FrameOrigin.X - view.Width / 2, h / 2 - view.FrameOrigin.Y - view.Height / 2, 0);
         }
 
-        /// <summary>Places the view frames of the sheet in a row from its left edge, each beside the last, centred in height.</summary>
+        /// <summary>Places the view frames of the sheet in rows from its left edge, each beside the last, a new row below when the sheet's width
+        /// is used up; the rows are centred in height and each view in its row.</summary>
         public bool PlaceViews()
         {
             if (!IsStored) return false;
+            var rows = new List<List<ViewBase>> { new List<ViewBase>() };
             double x = 10;
             foreach (var view in sheet.Children.OfType<ViewBase>())
             {
-                view.Origin = new Point(x - view.FrameOrigin.X, Layout.SheetSize.Height / 2 - view.FrameOrigin.Y - view.Height / 2, 0);
+                if (rows[rows.Count - 1].Count > 0 && x + view.Width > Layout.SheetSize.Width - 10) { rows.Add(new List<ViewBase>()); x = 10; }
+                rows[rows.Count - 1].Add(view);
                 x += view.Width + 10;
+            }
+            var heights = rows.Select(r => r.Select(v => v.Height).DefaultIfEmpty(0).Max()).ToList();
+            double top = Layout.SheetSize.Height / 2 + (heights.Sum() + 10 * (rows.Count - 1)) / 2;
+            for (int i = 0; i < rows.Count; i++)
+            {
+                x = 10;
+                foreach (var view in rows[i])
+                {
+                    view.Origin = new Point(x - view.FrameOrigin.X, top - heights[i] / 2 - view.FrameOrigin.Y - view.Height / 2, 0);
+                    x += view.Width + 10;
+                }
+                top -= heights[i] + 10;
             }
             DrawingStore.Touch(this);
             return true;

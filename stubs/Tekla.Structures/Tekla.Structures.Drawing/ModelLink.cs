@@ -28,6 +28,14 @@ namespace Tekla.Structures.Drawing
             return new Part(view, modelId);
         }
 
+        /// <summary>The coordinate system of a part, or of the main part of an assembly (or cast unit); null when there is none.</summary>
+        internal static CoordinateSystem Frame(Identifier id)
+        {
+            var found = Find(id);
+            try { return ((found as Tekla.Structures.Model.Assembly)?.GetMainPart() as Tekla.Structures.Model.Part ?? found as Tekla.Structures.Model.Part)?.GetCoordinateSystem(); }
+            catch (Exception) { return null; }
+        }
+
         /// <summary>The model objects an assembly (or cast unit) drawing shows: the parts of the assembly, or the object itself.</summary>
         internal static IEnumerable<Identifier> AssemblyMembers(Identifier assembly)
         {

@@ -194,11 +194,11 @@ namespace Tekla.Structures.Drawing
         /// <summary>A model point in the view's own coordinates.</summary>
         internal Point ToView(Point global) => MatrixFactory.ToCoordinateSystem(DisplayCoordinateSystem).Transform(new Point(global));
 
-        /// <summary>Turns the view on the sheet about the view's z axis.</summary>
+        /// <summary>Turns the content of the view on the sheet about the view's z axis, counterclockwise for positive degrees (its axes turn the other way).</summary>
         public bool RotateViewOnDrawingPlane(double degrees)
         {
             if (!IsStored) return false;
-            var turn = MatrixFactory.Rotate(degrees * Math.PI / 180.0, Vector.Cross(DisplayCoordinateSystem.AxisX, DisplayCoordinateSystem.AxisY));
+            var turn = MatrixFactory.Rotate(-degrees * Math.PI / 180.0, Vector.Cross(DisplayCoordinateSystem.AxisX, DisplayCoordinateSystem.AxisY));
             var cs = DisplayCoordinateSystem;
             DisplayCoordinateSystem = new CoordinateSystem(cs.Origin, new Vector(turn.Transform(cs.AxisX)), new Vector(turn.Transform(cs.AxisY)));
             DrawingStore.Touch(this);
@@ -211,6 +211,20 @@ namespace Tekla.Structures.Drawing
                 shownObjects.AddRange(ModelLink.ObjectsIn(ViewCoordinateSystem, RestrictionBox));
             foreach (var id in shownObjects)
                 ModelLink.CreateDrawingObject(this, id)?.Insert();
+            if (Attributes.Scale == 1.0 && OwnerView != null && ViewType != ViewTypes.SectionView && ViewType != ViewTypes.DetailView)
+                FitScale(OwnerView.Width, OwnerView.Height);
+        }
+
+        private static readonly double[] Scales = { 1, 2, 5, 10, 15, 20, 25, 50, 100, 200, 500 };
+
+        /// <summary>A view whose settings give no scale takes the first common scale at which it fits 80% of the sheet.</summary>
+        internal void FitScale(double sheetWidth, double sheetHeight)
+        {
+            foreach (double scale in Scales)
+            {
+                Attributes.Scale = scale;
+                if (Width <= 0.8 * sheetWidth && Height <= 0.8 * sheetHeight) break;
+            }
         }
 
         public static bool CreateSectionView(View view, Point startPoint, Point endPoint, Point insertionPoint, double depthUp, double depthDown,

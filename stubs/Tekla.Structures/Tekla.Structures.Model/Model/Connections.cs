@@ -24,6 +24,8 @@ namespace Tekla.Structures.Model
         public Part PartToBeBolted { get; set; }
         public Part PartToBoltTo { get; set; }
         public ArrayList OtherPartsToBolt { get; set; } = new ArrayList();
+        // The Z axis of the work plane the group was made in: its rotation turns from it, as the host's does.
+        [Stored] private Vector planeUp = new Vector(0, 0, 1);
 
         public double BoltSize { get; set; } = 20;
         public string BoltStandard { get; set; } = string.Empty;
@@ -75,7 +77,7 @@ namespace Tekla.Structures.Model
             var axis = new Vector(SecondPosition - FirstPosition);
             if (axis.GetLength() < 1e-9) axis = new Vector(1, 0, 0);
             axis.Normalize();
-            Vector across = PartGeometry.Across(axis, Position);
+            Vector across = PartGeometry.Across(axis, Position, planeUp);
             Point origin = new Point(FirstPosition.X + axis.X * StartPointOffset.Dx, FirstPosition.Y + axis.Y * StartPointOffset.Dx, FirstPosition.Z + axis.Z * StartPointOffset.Dx);
             origin = new Point(origin.X + across.X * StartPointOffset.Dy, origin.Y + across.Y * StartPointOffset.Dy, origin.Z + across.Z * StartPointOffset.Dy);
             return new CoordinateSystem(origin, axis, across);
@@ -216,7 +218,11 @@ namespace Tekla.Structures.Model
         public override bool Insert()
         {
             WeldNumber = ModelStore.Where(t => typeof(BaseWeld).IsAssignableFrom(t)).Count() + 1;
-            return base.Insert();
+            if (!base.Insert()) return false;
+            // a shop weld takes the secondary part into the main part's assembly
+            if (ShopWeld && (MainObject as Part)?.GetAssembly() is Assembly assembly && SecondaryObject is Part secondary
+                && !assembly.Contains(ModelStore.Resolve(secondary.Identifier)) && assembly.Add(secondary)) assembly.Modify();
+            return true;
         }
 
         /// <summary>The weld's seam as a solid: the line where the two objects meet, as thick as the weld.</summary>

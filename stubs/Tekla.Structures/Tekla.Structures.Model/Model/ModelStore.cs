@@ -119,6 +119,7 @@ namespace Tekla.Structures.Model
         /// <summary>Goes up with every change of the stored objects.</summary>
         internal static int Version;
         private static bool loaded;
+        private static string loadedFolder;
 
         public static string Folder
         {
@@ -143,7 +144,9 @@ namespace Tekla.Structures.Model
         private static void EnsureLoaded()
         {
             string file = FilePath;
-            if (loaded && (file == null || pending.Count > 0 || Dirty || !File.Exists(file) || File.GetLastWriteTimeUtc(file) == fileStamp)) return;
+            // Another folder is another model: what this process held of the last one is dropped.
+            bool otherModel = loaded && Folder != loadedFolder;
+            if (loaded && !otherModel && (file == null || pending.Count > 0 || Dirty || !File.Exists(file) || File.GetLastWriteTimeUtc(file) == fileStamp)) return;
             if (loaded)
             {
                 records.Clear();
@@ -151,7 +154,16 @@ namespace Tekla.Structures.Model
                 phases.Clear();
                 Version++;
             }
+            if (otherModel)
+            {
+                pending.Clear();
+                Dirty = false;
+                project = new ProjectInfo();
+                nextId = 1;
+                selection = new List<int>();
+            }
             loaded = true;
+            loadedFolder = Folder;
             if (Folder != null) Directory.CreateDirectory(Folder);
             if (file != null && File.Exists(file))
             {

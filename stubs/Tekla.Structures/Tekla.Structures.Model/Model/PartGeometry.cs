@@ -129,6 +129,15 @@ namespace Tekla.Structures.Model
             }
         }
 
+        /// <summary>The inner outline of a tube (as many points as its outer one), or null for a section that is not hollow.</summary>
+        public List<(double Z, double Y)> Hollow()
+        {
+            if ((Family != "M" && Family != "RO") || Web <= 0 || 2 * Web >= Math.Min(Height, Width)) return null;
+            double h = Height / 2 - Web, b = Width / 2 - Web;
+            return Family == "M" ? new List<(double, double)> { (-b, -h), (b, -h), (b, h), (-b, h) }
+                : Enumerable.Range(0, 16).Select(i => (b * Math.Cos(i * Math.PI / 8), h * Math.Sin(i * Math.PI / 8))).ToList();
+        }
+
         public static bool IsConcrete(string material)
         {
             string m = (material ?? string.Empty).ToUpperInvariant();
@@ -149,21 +158,26 @@ namespace Tekla.Structures.Model
     /// <summary>The axis, coordinate system and points of parts.</summary>
     internal static class PartGeometry
     {
-        /// <summary>The direction across a part or bolt group axis: the global up direction made square to the axis.</summary>
-        public static Vector Up(Vector axis)
+        /// <summary>The direction across a part or bolt group axis: the global up direction (or the given one) made square to the axis.</summary>
+        public static Vector Up(Vector axis, Vector reference = null)
         {
-            var up = Math.Abs(axis.Z) > 0.999 ? new Vector(1, 0, 0) : new Vector(0, 0, 1);
+            var r = reference ?? new Vector(0, 0, 1);
+            var up = Math.Abs(axis.Dot(r)) > 0.999 ? new Vector(1, 0, 0) : r;
             double d = up.Dot(axis);
             var y = new Vector(up.X - axis.X * d, up.Y - axis.Y * d, up.Z - axis.Z * d);
             y.Normalize();
             return y;
         }
 
-        /// <summary>The "up" direction of a part turned by its rotation (front 0°, top 90°, back 180°, below 270°, plus the offset).</summary>
-        public static Vector Across(Vector axis, Position position)
+        /// <summary>
+        /// The "up" direction of a part turned by its rotation: at top the up direction (the global one, or the work plane's
+        /// for a bolt group), front -90°, back 90°, below 180°, plus the offset, turning from up towards axis x up (as
+        /// PartOrientation.RotationOffset measures it; a column at front has its web along Y, as its webAngle reads).
+        /// </summary>
+        public static Vector Across(Vector axis, Position position, Vector reference = null)
         {
-            Vector y = Up(axis);
-            double angle = ((int)(position?.Rotation ?? Position.RotationEnum.FRONT)) * 90.0 + (position?.RotationOffset ?? 0);
+            Vector y = Up(axis, reference);
+            double angle = ((int)(position?.Rotation ?? Position.RotationEnum.FRONT) - 1) * 90.0 + (position?.RotationOffset ?? 0);
             if (Math.Abs(angle) < 1e-12) return y;
             Vector z = axis.Cross(y);
             double a = angle * Math.PI / 180;
@@ -255,7 +269,7 @@ namespace Tekla.Structures.Model
             if (id == 0) return Enumerable.Empty<Plane>();
             string father = "Father@=" + id.ToString(CultureInfo.InvariantCulture);
             return ModelStore.WithLine(typeof(Fitting), l => l == father).Concat(ModelStore.WithLine(typeof(CutPlane), l => l == father))
-                .Select(i => ModelStore.Get(i, 1)).Select(o => o is Fitting f ? f.Plane : (o as CutPlane)?.Plane).Where(p => p != null).ToList();
+                .Select(i => ModelStore.Get(i, 1)).Select(o => { o?.ToGlobal(); return o; }).Select(o => o is Fitting f ? f.Plane : (o as CutPlane)?.Plane).Where(p => p != null).ToList();
         }
 
         public static CoordinateSystem PartSystem(Part part)

@@ -170,6 +170,8 @@ namespace Tekla.Structures.Model
 
         private static double Volume(Part part)
         {
+            Solid solid = part.GetSolid();
+            if (solid.IsCut) return solid.Volume();
             if (part is ContourPlate plate)
             {
                 var pts = PartGeometry.ReferenceLine(plate);

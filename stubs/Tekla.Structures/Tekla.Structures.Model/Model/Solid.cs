@@ -142,17 +142,31 @@ namespace Tekla.Structures.Model
 
         // ---- building ----
 
-        private void Prism(List<Point> bottom, Vector along)
+        // A hollow section's prism has the inner outline too (as many points as the outer one): its caps are the
+        // quads between the two, its inner sides face the hollow.
+        private void Prism(List<Point> bottom, Vector along, List<Point> inner = null)
         {
-            var top = bottom.Select(p => new Point(p.X + along.X, p.Y + along.Y, p.Z + along.Z)).ToList();
+            List<Point> Moved(List<Point> l) => l.Select(p => new Point(p.X + along.X, p.Y + along.Y, p.Z + along.Z)).ToList();
+            var top = Moved(bottom);
             // caps face outwards: the bottom against the sweep, the top with it
-            var cap = bottom.ToList();
-            if (PartGeometry.Normal(cap).Dot(along) > 0) cap.Reverse();
-            faces.Add(cap);
-            var topCap = top.ToList();
-            if (PartGeometry.Normal(topCap).Dot(along) < 0) topCap.Reverse();
-            faces.Add(topCap);
-            bool reversed = PartGeometry.Normal(bottom).Dot(along) < 0;
+            foreach (var (cap, sign) in inner == null ? new[] { (bottom.ToList(), 1.0), (top.ToList(), -1.0) }
+                : Enumerable.Range(0, bottom.Count).SelectMany(i => new[] { (Quad(bottom, inner, i), 1.0), (Quad(top, Moved(inner), i), -1.0) }))
+            {
+                if (PartGeometry.Normal(cap).Dot(along) * sign > 0) cap.Reverse();
+                faces.Add(cap);
+            }
+            Sides(bottom, top, PartGeometry.Normal(bottom).Dot(along) < 0);
+            if (inner != null) Sides(inner, Moved(inner), PartGeometry.Normal(inner).Dot(along) >= 0);
+        }
+
+        private static List<Point> Quad(List<Point> outer, List<Point> inner, int i)
+        {
+            int j = (i + 1) % outer.Count;
+            return new List<Point> { outer[i], outer[j], inner[j], inner[i] };
+        }
+
+        private void Sides(List<Point> bottom, List<Point> top, bool reversed)
+        {
             for (int i = 0; i < bottom.Count; i++)
             {
                 int j = (i + 1) % bottom.Count;
@@ -162,9 +176,37 @@ namespace Tekla.Structures.Model
             }
         }
 
+        /// <summary>True when boolean cuts were taken off the solid.</summary>
+        internal bool IsCut { get; private set; }
+
+        /// <summary>The enclosed volume (mm³), from the outward faces.</summary>
+        internal double Volume()
+        {
+            double v = 0;
+            foreach (var f in faces)
+                for (int i = 1; i + 1 < f.Count; i++)
+                    v += new Vector(f[0]).Dot(new Vector(f[i]).Cross(new Vector(f[i + 1])));
+            return Math.Abs(v) / 6;
+        }
+
+        // Takes off the parts of the boolean cuts hanging on the part (in the store's global terms).
+        private void TakeOffCuts(Part part)
+        {
+            int id = part.Identifier?.ID ?? 0;
+            if (id == 0) return;
+            string father = "Father@=" + id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            var cutters = ModelStore.WithLine(typeof(BooleanPart), l => l == father).Select(i => ModelStore.Get(i, 1)).OfType<BooleanPart>().Select(b => { b.ToGlobal(); return b; })
+                .Where(b => b.Type != BooleanPart.BooleanTypeEnum.BOOLEAN_ADD && b.OperativePart != null).Select(b => Of(b.OperativePart)).ToList();
+            if (cutters.Count == 0) return;
+            var left = SolidCut.Subtract(faces, cutters.SelectMany(c => c.faces).ToList());
+            faces.Clear();
+            faces.AddRange(left);
+            IsCut = true;
+        }
+
         internal Solid TransformedBy(Matrix matrix)
         {
-            var solid = new Solid(origin);
+            var solid = new Solid(origin) { IsCut = IsCut };
             solid.faces.AddRange(faces.Select(f => f.Select(matrix.Transform).ToList()));
             return solid;
         }
@@ -184,10 +226,12 @@ namespace Tekla.Structures.Model
                     Vector n = PartGeometry.Normal(leg);
                     solid.Prism(leg.Select(p => new Point(p.X - n.X * t / 2, p.Y - n.Y * t / 2, p.Z - n.Z * t / 2)).ToList(), n * t);
                 }
+                solid.TakeOffCuts(part);
                 return solid;
             }
             ProfileShape shape = ProfileShape.Parse(part.Profile.ProfileString);
             var outline = shape.Outline();
+            var hollow = shape.Hollow();
             for (int i = 0; i + 1 < line.Count; i++)
             {
                 var x = new Vector(line[i + 1] - line[i]);
@@ -196,8 +240,10 @@ namespace Tekla.Structures.Model
                 Vector y = PartGeometry.Across(xn, part.Position);
                 Vector z = xn.Cross(y);
                 Point o = line[i];
-                solid.Prism(outline.Select(c => new Point(o.X + z.X * c.Z + y.X * c.Y, o.Y + z.Y * c.Z + y.Y * c.Y, o.Z + z.Z * c.Z + y.Z * c.Y)).ToList(), x);
+                List<Point> At(List<(double Z, double Y)> l) => l.Select(c => new Point(o.X + z.X * c.Z + y.X * c.Y, o.Y + z.Y * c.Z + y.Y * c.Y, o.Z + z.Z * c.Z + y.Z * c.Y)).ToList();
+                solid.Prism(At(outline), x, hollow == null ? null : At(hollow));
             }
+            solid.TakeOffCuts(part);
             return solid;
         }
 

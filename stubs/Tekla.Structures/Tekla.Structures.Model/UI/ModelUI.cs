@@ -32,7 +32,12 @@ namespace Tekla.Structures.Model.UI
     /// <summary>Picks in the model view. Nobody clicks in this stand-in, so every pick is interrupted.</summary>
     public class Picker
     {
+        public enum PickObjectEnum { PICK_ONE_PART }
+        public enum PickPointEnum { PICK_POLYGON }
+
         public Point PickPoint(string prompt) => throw new ApplicationException("User interrupt: no model view to pick in.");
+        public ModelObject PickObject(PickObjectEnum type, string prompt) => throw new ApplicationException("User interrupt: no model view to pick in.");
+        public ArrayList PickPoints(PickPointEnum type, string prompt) => throw new ApplicationException("User interrupt: no model view to pick in.");
     }
 
     /// <summary>A colour, each part 0..1.</summary>
@@ -258,8 +263,9 @@ namespace Tekla.Structures.Model.UI
                     }
                 }
             }
-            int width = settings.Width > 0 ? settings.Width : 800;
-            int height = settings.Height > 0 ? settings.Height : width * 3 / 4;
+            // Width and Height are millimetres of a 72 dpi picture.
+            int width = settings.Width > 0 ? (int)Math.Round(settings.Width * 72 / 25.4) : 800;
+            int height = settings.Height > 0 ? (int)Math.Round(settings.Height * 72 / 25.4) : width * 3 / 4;
             double minX = edges.Count == 0 ? 0 : edges.Min(e => Math.Min(e.A.X, e.B.X)), maxX = edges.Count == 0 ? 1 : edges.Max(e => Math.Max(e.A.X, e.B.X));
             double minY = edges.Count == 0 ? 0 : edges.Min(e => Math.Min(e.A.Y, e.B.Y)), maxY = edges.Count == 0 ? 1 : edges.Max(e => Math.Max(e.A.Y, e.B.Y));
             double scale = Math.Min((width - 20) / Math.Max(1e-6, maxX - minX), (height - 20) / Math.Max(1e-6, maxY - minY));
@@ -297,9 +303,10 @@ namespace Tekla.Structures.Model.UI
             lock (Views) return Views.FirstOrDefault(v => v.Identifier.ID == id?.ID);
         }
 
+        /// <summary>The active view; when it was closed or deleted, the last view still open takes its place.</summary>
         public static View GetActiveView()
         {
-            lock (Views) return Views.FirstOrDefault(v => v.Identifier.ID == active && v.Visible);
+            lock (Views) return Views.FirstOrDefault(v => v.Identifier.ID == active && v.Visible) ?? Views.LastOrDefault(v => v.Visible);
         }
 
         public static ModelViewEnumerator GetAllViews() { lock (Views) return new ModelViewEnumerator(Views.ToList()); }

@@ -82,6 +82,15 @@ namespace Tekla.Structures.Geometry3d
             }
             return r;
         }
+
+        /// <summary>The three rows: the linear part, then the translation, one row a line.</summary>
+        public override string ToString()
+        {
+            var rows = new string[3];
+            for (int row = 0; row < 3; row++)
+                rows[row] = string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.######} {1:0.######} {2:0.######} {3:0.###}", m[row, 0], m[row, 1], m[row, 2], m[row, 3]);
+            return string.Join("\n", rows);
+        }
     }
 
     /// <summary>Builds the matrices between coordinate systems, and rotations.</summary>

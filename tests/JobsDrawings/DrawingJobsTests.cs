@@ -1,0 +1,225 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using TeklaMcpServer.Models;
+using TeklaMcpServer.Services;
+using TeklaMcpServer.Tests.Start;
+using TeklaMcpServer.Tools;
+using Xunit;
+
+namespace TeklaMcpServer.Tests.JobsDrawings
+{
+    /// <summary>
+    /// The drawing tools (drawings, drawingedit) as the program's own service collection builds them, on parts made
+    /// with the tools in the host stand-in; answers are read as the client gets them, in JSON.
+    /// </summary>
+    [Collection("process environment")]
+    public sealed class DrawingJobsTests : IDisposable
+    {
+        private readonly ToolHost _host = new ToolHost();
+
+        /// <summary>Each test is a session of its own on its own model: the one an earlier test worked in is forgotten.</summary>
+        public DrawingJobsTests() => InstanceGuard.NoteModel(null, null);
+
+        public void Dispose() => _host.Dispose();
+
+        private T Tool<T>() => _host.Tool<T>();
+
+        internal static JsonElement Json(object answer) => JsonDocument.Parse(JsonSerializer.Serialize(answer, ToolJson.Options)).RootElement;
+
+        /// <summary>Beams along x at z 3000, one per y given, each 6 m long.</summary>
+        private string[] Beams(params double[] ys)
+        {
+            var created = Tool<ModelEditTools>().CreateParts(ys.Select(y => new PartItemDto("beam",
+                new[] { new PartPointDto(0, y, 3000), new PartPointDto(6000, y, 3000) }, "HEA300", "S355J2", Name: "RAFTER")).ToArray());
+            Assert.All(created.Parts, p => Assert.True(p.Success, p.Message));
+            return created.Parts.Select(p => p.Guid).ToArray();
+        }
+
+        private string PartDrawing(string part)
+        {
+            var drawing = Tool<DrawingManagementTools>().CreateDrawing("part", partGuid: part);
+            Assert.True(drawing.Success, drawing.Message);
+            return drawing.DrawingHandle!;
+        }
+
+        private static JsonElement ModelView(JsonElement views) =>
+            views.GetProperty("views").EnumerateArray().First(v => v.GetProperty("kind").GetString() != "Sheet");
+
+        [Fact]
+        public void DrawingsAreCreatedFoundIssuedAndDeleted()
+        {
+            string beam = Beams(0)[0];
+            var tools = Tool<DrawingManagementTools>();
+            string part = PartDrawing(beam);
+            var assembly = tools.CreateDrawing("assembly", partGuid: beam);
+            Assert.True(assembly.Success, assembly.Message);
+
+            Assert.Equal(1, Json(tools.FindDrawings(drawingType: "A")).GetProperty("totalMatched").GetInt32());
+            Assert.Equal(1, tools.UpdateOrIssueDrawings("issue", new[] { part }).SucceededCount);
+            Assert.Contains(part, Json(tools.FindDrawings(isIssued: true)).GetRawText());
+
+            Assert.Equal(1, tools.DeleteDrawings(new[] { part }, confirm: true, includeIssuedOrLocked: true).SucceededCount);
+            var left = Json(tools.FindDrawings());
+            Assert.Equal(1, left.GetProperty("totalMatched").GetInt32());
+            Assert.DoesNotContain(part, left.GetRawText());
+        }
+
+        [Fact]
+        public void DrawingsWhosePartsAreGoneAreListedAsOrphans()
+        {
+            string[] beams = Beams(0, 1000);
+            string gone = PartDrawing(beams[0]);
+            PartDrawing(beams[1]);
+            Assert.All(Tool<ModelEditTools>().DeleteObjects(new[] { beams[0] }, confirm: true, commit: true).Results, r => Assert.True(r.Success, r.Message));
+
+            var orphans = Json(Tool<DrawingManagementTools>().FindDrawings(orphans: true));
+            Assert.Equal(1, orphans.GetProperty("orphanCount").GetInt32());
+            Assert.Equal(gone, orphans.GetProperty("drawings")[0].GetProperty("drawingHandle").GetString());
+        }
+
+        [Fact]
+        public void GaDrawingViewsFitTheSheet()
+        {
+            string[] beams = Beams(0, 2000);
+            var ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("GA1", beams));
+            Assert.True(ga.GetProperty("success").GetBoolean(), ga.GetRawText());
+            var views = ga.GetProperty("views").EnumerateArray().ToList();
+            Assert.Equal(2, views.Count);
+            Assert.All(views, v =>
+            {
+                Assert.True(v.GetProperty("scale").GetDouble() > 1);
+                var frame = v.GetProperty("sheetFrame");
+                Assert.InRange(frame.GetProperty("minX").GetDouble(), 0, 594);
+                Assert.InRange(frame.GetProperty("maxX").GetDouble(), 0, 594);
+                Assert.InRange(frame.GetProperty("minY").GetDouble(), 0, 420);
+                Assert.InRange(frame.GetProperty("maxY").GetDouble(), 0, 420);
+            });
+        }
+
+        [Fact]
+        public void PartDrawingViewShowsTheBeamFromTheSideAndConvertsPoints()
+        {
+            string drawing = PartDrawing(Beams(0)[0]);
+            var views = Tool<DrawingViewTools>();
+            var view = ModelView(Json(views.GetDrawingViews(drawing)));
+            // The front view of a beam looks across it: its y is the global up, not a plan.
+            Assert.Equal(1, view.GetProperty("displayAxes").GetProperty("y").GetProperty("z").GetDouble(), 6);
+            int id = view.GetProperty("id").GetInt32();
+
+            var there = views.ConvertDrawingPoints(new[] { new DrawingPointDto(3000, 0, "view", id) }, drawingHandle: drawing);
+            var sheet = Json(there).GetProperty("points")[0].GetProperty("sheet");
+            var back = Json(views.ConvertDrawingPoints(new[] { new DrawingPointDto(sheet.GetProperty("x").GetDouble(), sheet.GetProperty("y").GetDouble(), "sheet") },
+                toViewId: id, drawingHandle: drawing)).GetProperty("points")[0].GetProperty("inView");
+            Assert.Equal(3000, back.GetProperty("x").GetDouble(), 3);
+            Assert.Equal(0, back.GetProperty("y").GetDouble(), 3);
+        }
+
+        [Fact]
+        public void AnnotationsAreAddedToTheOpenDrawingAndDeletedAgain()
+        {
+            string beam = Beams(0)[0];
+            string drawing = PartDrawing(beam);
+            var tools = Tool<DrawingManagementTools>();
+            int view = ModelView(Json(Tool<DrawingViewTools>().GetDrawingViews(drawing))).GetProperty("id").GetInt32();
+            Assert.Contains("\"success\":true", Json(tools.ActiveDrawing("open", drawing)).GetRawText());
+
+            var annotate = Tool<DrawingAnnotationTools>();
+            Assert.Equal(1, Json(annotate.PartMarks("add", parts: new[] { beam })).GetProperty("created").GetInt32());
+            Assert.Equal("NOTE", Json(annotate.DrawingText("NOTE", "add", new DrawingPointDto(100, 100, "sheet"))).GetProperty("textReadBack").GetString());
+            var dimension = Json(Tool<DrawingDimensionTools>().CreateDimension(
+                new[] { new DimensionAnchorDto(beam, "start"), new DimensionAnchorDto(beam, "end") }, viewId: view, dryRun: false));
+            var ends = dimension.GetProperty("points").EnumerateArray().Select(p => p.GetProperty("view").GetProperty("x").GetDouble()).ToList();
+            Assert.Equal(6000, ends[1] - ends[0], 3);
+            var level = Tool<DrawingDimensionTools>().AddLevelMarks(new[] { beam }, viewId: view);
+            Assert.Equal(1, level.Succeeded);
+            Assert.Equal(3000, Json(level).GetProperty("results")[0].GetProperty("levelMm").GetDouble(), 3);
+            Assert.Null(level.Warnings);
+
+            var deleted = annotate.DeleteDrawingObjects(onlySelected: false, createdByMcp: true, confirm: true);
+            Assert.Equal(4, deleted.Deleted);
+            Assert.Contains("saved and closed", Json(tools.ActiveDrawing("close")).GetRawText());
+        }
+
+        [Fact]
+        public void ViewsAreScaledMovedTurnedAndSectioned()
+        {
+            string drawing = PartDrawing(Beams(0)[0]);
+            var edit = Tool<DrawingViewEditTools>();
+            int view = ModelView(Json(Tool<DrawingViewTools>().GetDrawingViews(drawing))).GetProperty("id").GetInt32();
+            Tool<DrawingManagementTools>().ActiveDrawing("open", drawing);
+
+            Assert.Equal(20, edit.EditDrawingViews("set", new[] { view }, scale: 20).Views[0].ScaleAfter);
+            var moved = edit.EditDrawingViews("move", new[] { view }, at: new[] { 60.0, 300.0 }).Views[0];
+            Assert.Equal(60, moved.OriginAfter!.X, 3);
+            var turned = edit.EditDrawingViews("rotate", new[] { view }, angle: 90).Views[0];
+            Assert.True(turned.Success, turned.Error);
+            edit.EditDrawingViews("rotate", new[] { view }, angle: -90);
+            var section = edit.EditDrawingViews("addSection", viewId: view,
+                points: new[] { new DrawingPointDto(3000, -500, "view", view), new DrawingPointDto(3000, 500, "view", view) });
+            Assert.Equal(2, section.Views.Count(v => v.Success));
+            Assert.Equal(2, edit.EditDrawingViews("arrange").Views.Count);
+        }
+
+        [Fact]
+        public void OverlappingMarksAreMovedApartThenHiddenAndShown()
+        {
+            string[] beams = Beams(0, 100);
+            string ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("GA1", beams)).GetProperty("drawingHandle").GetString()!;
+            var tools = Tool<DrawingManagementTools>();
+            tools.ActiveDrawing("open", ga);
+            Tool<DrawingAnnotationTools>().PartMarks("add", wholeDrawing: true);
+
+            var resolved = Tool<DrawingEditTools>().ResolveMarkOverlaps(scanWholeDrawing: true);
+            Assert.True(resolved.OverlapsFound > 0, resolved.Message);
+            Assert.All(resolved.Results, r => Assert.True(r.Success, r.Message));
+
+            var marks = Json(tools.GetDrawingObjects(objectType: "Mark")).GetProperty("objects").EnumerateArray().Select(o => o.GetProperty("id").GetInt32()).ToList();
+            var display = Tool<DrawingEditTools>();
+            Assert.DoesNotContain("\"hiddenAfter\":false", Json(display.DrawingDisplay("hide", ids: marks)).GetRawText());
+            Assert.Equal(marks.Count, Json(display.DrawingDisplay("show", showHidden: true)).GetProperty("results").EnumerateArray()
+                .Count(r => !r.GetProperty("hiddenAfter").GetBoolean()));
+        }
+
+        [Fact]
+        public void DrawingTitlesAreSetAndMarkFieldsDescribed()
+        {
+            string drawing = PartDrawing(Beams(0)[0]);
+            var properties = Tool<DrawingPropertyTools>();
+            properties.DrawingProperties("set", drawings: new[] { new DrawingPropertyChangeDto(drawing, Title1: "FIRST FLOOR") });
+            Assert.Contains(drawing, Json(Tool<DrawingManagementTools>().FindDrawings(titleContains: "first")).GetRawText());
+            Assert.Contains("594 x 420", Json(properties.DrawingProperties("get", drawingHandle: drawing)).GetProperty("sheet").GetString());
+
+            var fields = Tool<MarkFieldTools>().DescribeMarkFields("part");
+            Assert.Contains("Profile", fields.Groups.Single().Fields);
+        }
+
+        [Fact]
+        public void DrawingIsPicturedAsPngAndExportedAsPdf()
+        {
+            string drawing = PartDrawing(Beams(0)[0]);
+            var shot = Json(Tool<DrawingSnapshotTools>().SnapshotDrawing(drawing, widthPx: 600));
+            var png = Convert.FromBase64String(shot.GetProperty("content").EnumerateArray().First(c => c.GetProperty("type").GetString() == "image").GetProperty("data").GetString()!);
+            Assert.Equal(600, (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19]);
+
+            var pdf = Tool<DrawingManagementTools>().ExportDrawingsPdf(new[] { drawing }, Path.Combine(_host.Folder, "pdf"));
+            string file = pdf.Results.Single().OutputFile!;
+            Assert.StartsWith("%PDF", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void RefusedCallsChangeNothing()
+        {
+            string beam = Beams(0)[0];
+            var tools = Tool<DrawingManagementTools>();
+            Assert.ThrowsAny<Exception>(() => tools.CreateDrawing("part", partGuid: beam, assemblyGuid: beam));
+            Assert.ThrowsAny<Exception>(() => tools.FindDrawings(nameContains: "x", orphans: true));
+            string drawing = PartDrawing(beam);
+            tools.ActiveDrawing("open", drawing);
+            Assert.ThrowsAny<Exception>(() => tools.ActiveDrawing("close", save: false));
+            Assert.ThrowsAny<Exception>(() => Tool<DrawingSnapshotTools>().SnapshotDrawing(drawing));
+            Assert.Equal(drawing, Json(tools.ActiveDrawing("get")).GetProperty("drawingHandle").GetString());
+        }
+    }
+}

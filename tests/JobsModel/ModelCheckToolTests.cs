@@ -1,0 +1,70 @@
+using System;
+using System.Linq;
+using System.Text.Json;
+using ModelContextProtocol.Protocol;
+using TeklaMcpServer.Models;
+using TeklaMcpServer.Tests.Start;
+using TeklaMcpServer.Tools;
+using Xunit;
+
+namespace TeklaMcpServer.Tests.JobsModel
+{
+    /// <summary>Clash check, model audit, sketch and part geometry on a frame made with the tools.</summary>
+    [Collection("process environment")]
+    public sealed class ModelCheckToolTests : IDisposable
+    {
+        private readonly ToolHost _host = new ToolHost();
+
+        public void Dispose() => _host.Dispose();
+
+        [Fact]
+        public void TheClashCheckFindsTheBeamInTheColumnsAndRefusesUnknownObjects()
+        {
+            var frame = new StandInFrame(_host);
+            var tools = _host.Tool<ClashCheckTools>();
+            var clashes = tools.RunClashCheck(new[] { frame.Beam, frame.Column, frame.Column2 });
+            Assert.Equal("ok", clashes.Status);
+            Assert.Equal(2, clashes.Clashes.Count);
+            int beamId = frame.Parts.Parts[0].Id!.Value;
+            Assert.All(clashes.Clashes, c => Assert.Contains(beamId, new[] { c.Object1Id, c.Object2Id }));
+            Assert.ThrowsAny<Exception>(() => tools.RunClashCheck(new[] { Guid.NewGuid().ToString() }));
+        }
+
+        [Fact]
+        public void TheAuditFindsADuplicateAndAShortMember()
+        {
+            var frame = new StandInFrame(_host);
+            _host.Tool<ModelEditTools>().CreateParts(new[]
+            {
+                new PartItemDto("column", new[] { new PartPointDto(Grid: "A/1", Z: 0) }, "HEB300", "S355J2", Height: 3000),
+                new PartItemDto("beam", new[] { new PartPointDto(0, 4000, 0), new PartPointDto(30, 4000, 0) }, "IPE200", "S355J2"),
+            });
+            var audit = _host.Tool<ModelAuditTools>().AuditModel(wholeModel: true, checks: new[] { "duplicateParts", "shortMembers" });
+            Assert.Equal(1, audit.Checks.DuplicateParts.Count);
+            Assert.Equal(1, audit.Checks.ShortMembers.Count);
+        }
+
+        [Fact]
+        public void TheSketchDrawsThePartsAndRefusesWhenNothingCanBeDrawn()
+        {
+            var frame = new StandInFrame(_host);
+            var tools = _host.Tool<SketchTools>();
+            CallToolResult sketch = tools.Sketch(guids: new[] { frame.Beam, frame.Column });
+            var image = Assert.IsType<ImageContentBlock>(sketch.Content.First(c => c is ImageContentBlock));
+            Assert.Equal("image/png", image.MimeType);
+            Assert.ThrowsAny<Exception>(() => tools.Sketch(guids: new[] { Guid.NewGuid().ToString() }));
+        }
+
+        [Fact]
+        public void ASectionAndTheGeometryOfAPartAreReadInGlobalMillimetres()
+        {
+            var frame = new StandInFrame(_host);
+            var tools = _host.Tool<GeometryTools>();
+            string section = JsonSerializer.Serialize(tools.GetPartSection(frame.Beam, station: new SectionStationDto("start", 1000)));
+            Assert.Contains("\"Area\":10627", section.Replace(".0", ""));
+            string outline = JsonSerializer.Serialize(tools.GetPartGeometry(frame.Plate, outline: true));
+            Assert.Contains("{\"X\":400,\"Y\":400,\"Z\":0}", outline);
+            Assert.ThrowsAny<Exception>(() => tools.GetPartSection(frame.Beam, midPlane: true));
+        }
+    }
+}

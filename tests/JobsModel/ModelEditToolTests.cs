@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.Extensions.DependencyInjection;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
+using ModelContextProtocol.Server;
+using TeklaMcpServer.Models;
+using TeklaMcpServer.Services;
+using TeklaMcpServer.Tests.Start;
+using TeklaMcpServer.Tools;
+using Xunit;
+
+namespace TeklaMcpServer.Tests.JobsModel
+{
+    /// <summary>Creating, changing, moving, copying, deleting, splitting and combining parts, and undoing a recorded call.</summary>
+    [Collection("process environment")]
+    public sealed class ModelEditToolTests : IDisposable
+    {
+        private readonly ToolHost _host = new ToolHost();
+
+        public void Dispose() => _host.Dispose();
+
+        [Fact]
+        public void CreatingIsAllOrNothingAndTheCatalogNamesTheUnknownProfile()
+        {
+            var tools = _host.Tool<ModelEditTools>();
+            var refused = Assert.ThrowsAny<Exception>(() => tools.CreateParts(new[]
+            {
+                new PartItemDto("beam", new[] { new PartPointDto(0, 0, 0), new PartPointDto(1000, 0, 0) }, "IPE200", "S235JR"),
+                new PartItemDto("column", new[] { new PartPointDto(Grid: "A/1") }, "HEB300", "S355J2", Height: 3000),
+            }));
+            Assert.Contains("parts[1]", refused.Message);
+            Assert.Equal(0, _host.Tool<SelectionTools>().GetObjects(typeName: "Beam").TotalMatched);
+
+            var check = tools.CheckCatalog(new[] { "HEA300", "HEA301" }, new[] { "S355J2" });
+            Assert.False(check.AllFound);
+            Assert.Equal("HEA301", Assert.Single(check.Checks, c => c.Status == "not-found").Name);
+        }
+
+        [Fact]
+        public void PartsAreModifiedMovedCopiedAndDeleted()
+        {
+            var frame = new StandInFrame(_host);
+            var tools = _host.Tool<ModelEditTools>();
+            var modified = Assert.Single(tools.ModifyParts(new[] { frame.Beam }, profile: "HEA320", name: "GIRDER").Results);
+            Assert.Contains(modified.Changes, c => c.Field == "profile" && c.ReadBack == "HEA320");
+
+            Assert.True(Assert.Single(tools.MoveObjects(dz: 100, guids: new[] { frame.Plate }).Results).Success);
+            string outline = JsonSerializer.Serialize(_host.Tool<GeometryTools>().GetPartGeometry(frame.Plate, outline: true));
+            Assert.Contains("{\"X\":400,\"Y\":400,\"Z\":100}", outline);
+
+            var copies = tools.CopyObjects(dy: 5000, guids: new[] { frame.Beam }, copies: 2);
+            Assert.Equal(2, copies.CreatedGuids.Count);
+            var girders = _host.Tool<SelectionTools>().GetObjects(name: "GIRDER");
+            Assert.Equal(new[] { "A/1 to B/1 +3.000", "A/2 to B/2 +3.000", "A/2+5000 to B/2+5000 +3.000" }, girders.Objects.Select(o => o.At));
+
+            var deleted = tools.DeleteObjects(copies.CreatedGuids.ToList(), confirm: true);
+            Assert.Equal(2, deleted.Summary.Succeeded);
+            Assert.Equal(1, _host.Tool<SelectionTools>().GetObjects(name: "GIRDER").TotalMatched);
+        }
+
+        [Fact]
+        public void AnEndIsExtendedThenTheBeamIsSplitAndCombinedAgain()
+        {
+            var frame = new StandInFrame(_host);
+            var handle = Assert.Single(_host.Tool<PartHandleTools>().ModifyPartHandles(new[] { new PartHandleEditDto(End: "end", Extend: 200) }, new[] { frame.Beam }).Parts);
+            Assert.Equal("modified", handle.Outcome);
+            Assert.Equal(6200, handle.PointsPlanned[1].X, 1);
+
+            var split = _host.Tool<MemberSplitTools>();
+            var dry = Assert.Single(split.SplitMembers(new[] { frame.Beam }, atGrid: true).Members);
+            Assert.Equal("would_split", dry.Outcome);
+            var cut = Assert.Single(split.SplitMembers(new[] { frame.Beam }, new[] { new LocationDto(3000, 0, 3000) }, dryRun: false).Members);
+            Assert.Equal(new[] { 3000.0, 3200.0 }, cut.Pieces.Select(p => p.Length));
+
+            var refused = Assert.Single(split.CombineMembers(new[] { frame.Column, frame.Column2 }).Pairs);
+            Assert.Equal("refused", refused.Outcome);
+            var combined = Assert.Single(split.CombineMembers(cut.Pieces.Select(p => p.Guid).ToList(), dryRun: false).Pairs);
+            Assert.Equal("combined", combined.Outcome);
+            Assert.Equal(1, _host.Tool<SelectionTools>().GetObjects(name: "RAFTER").TotalMatched);
+        }
+
+        [Fact]
+        public async Task ACommittedCreateRecordedInTheHistoryIsUndone()
+        {
+            var edit = _host.Tool<ModelEditTools>();
+            var args = new Dictionary<string, JsonElement> { ["commit"] = JsonDocument.Parse("true").RootElement };
+            var scope = new DirectCallHistory.Scope("obdedor_create_parts", args, HistoryCapture.Begin());
+            var made = edit.CreateParts(new[] { new PartItemDto("beam", new[] { new PartPointDto(0, 9000, 0), new PartPointDto(3000, 9000, 0) }, "IPE200", "S235JR", Name: "UNDOME") }, commit: true);
+            scope.Dispose();
+            var answer = new CallToolResult { Content = new List<ContentBlock> { new TextContentBlock { Text = JsonSerializer.Serialize(made, ToolJson.Options) } } };
+            Assert.NotNull(DirectCallHistory.End(_host.Service<IServiceProvider>(), scope, answer, null, "test"));
+
+            var undo = _host.Tool<PlanUndoTools>(new ActivityJournal(Path.Combine(_host.Folder, "activity"), false, null!));
+            var tools = new McpServerPrimitiveCollection<McpServerTool>
+            {
+                McpServerTool.Create(typeof(PlanUndoTools).GetMethod(nameof(PlanUndoTools.UndoPlan))!, undo),
+                McpServerTool.Create(typeof(ModelEditTools).GetMethod(nameof(ModelEditTools.DeleteObjects))!, edit),
+            };
+            _host.Service<ToolGroupRegistry>().Initialize(tools, tools.ToDictionary(t => t.ProtocolTool.Name, t => "edit"), new[] { "edit" }, false);
+
+            string text = await Served(tools, async client =>
+            {
+                var dry = await client.CallToolAsync(PlanUndoTools.ToolName, new Dictionary<string, object?> { ["last"] = true });
+                Assert.Contains("would delete 1 object(s)", ((TextContentBlock)dry.Content[0]).Text);
+                var done = await client.CallToolAsync(PlanUndoTools.ToolName, new Dictionary<string, object?> { ["last"] = true, ["dryRun"] = false, ["confirm"] = true });
+                return ((TextContentBlock)done.Content[0]).Text;
+            });
+            Assert.Contains("\"success\":true", text);
+            Assert.Equal(0, _host.Tool<SelectionTools>().GetObjects(name: "UNDOME").TotalMatched);
+        }
+
+        /// <summary>Runs <paramref name="call"/> from an MCP client against a server of <paramref name="tools"/> over pipes.</summary>
+        private async Task<T> Served<T>(McpServerPrimitiveCollection<McpServerTool> tools, Func<McpClient, Task<T>> call)
+        {
+            using var toServer = new AnonymousPipeServerStream(PipeDirection.Out);
+            using var serverIn = new AnonymousPipeClientStream(PipeDirection.In, toServer.ClientSafePipeHandle);
+            using var toClient = new AnonymousPipeServerStream(PipeDirection.Out);
+            using var clientIn = new AnonymousPipeClientStream(PipeDirection.In, toClient.ClientSafePipeHandle);
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            var server = McpServer.Create(new StreamServerTransport(serverIn, toClient, "test"), new McpServerOptions
+            {
+                ServerInfo = new Implementation { Name = "MibeTia", Version = "1" },
+                ToolCollection = tools,
+            }, null, new ServiceCollection().AddSingleton(_host.Service<ClientFeatures>()).BuildServiceProvider());
+            _ = server.RunAsync(cts.Token);
+            var client = await McpClient.CreateAsync(new StreamClientTransport(toServer, clientIn), new McpClientOptions
+            {
+                ClientInfo = new Implementation { Name = "test", Version = "1" },
+            });
+            try { return await call(client); }
+            finally
+            {
+                cts.Cancel();
+                toServer.Dispose();
+                toClient.Dispose();
+                await client.DisposeAsync();
+            }
+        }
+    }
+}

@@ -1,0 +1,285 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading;
+using Microsoft.Extensions.DependencyInjection;
+using ModelContextProtocol;
+using ModelContextProtocol.Protocol;
+using TeklaMcpServer.Models;
+using TeklaMcpServer.Services;
+using TeklaMcpServer.Services.ConnectionPlugins;
+using TeklaMcpServer.Services.OfficeCatalog;
+using TeklaMcpServer.Services.Sharing;
+using TeklaMcpServer.Tests.Start;
+using TeklaMcpServer.Tools;
+using Xunit;
+
+namespace TeklaMcpServer.Tests.JobsPlugins
+{
+    /// <summary>
+    /// The plug-in, catalog, sharing, standards, profile and knowledge tools as the program's service collection makes them,
+    /// on a model made in the host stand-in; the office libraries and the install folders are temporary folders.
+    /// </summary>
+    [Collection("process environment")]
+    public sealed class JobsPluginsTests : IDisposable
+    {
+        private static readonly string[] Variables =
+        {
+            OfficeCatalogSettings.FolderVariable, ConnectionPluginSettings.LibraryVariable, ConnectionPluginSettings.InstallVariable,
+            ConnectionPluginSettings.BitmapsVariable, "OBDEDOR_INSTALL_DIR", "OBDEDOR_TEKLA_BIN_PATH",
+        };
+
+        /// <summary>The least engine the generated code compiles against (the maker's engine is not in this repository).</summary>
+        private const string Engine = "using System; using System.Collections.Generic; using Tekla.Structures; using Tekla.Structures.Model;\n"
+            + "namespace BelveVio.TeklaConnections.Engine {\n"
+            + " public sealed class JointContext { }\n"
+            + " public sealed class JointResult { public bool Success { get; set; } }\n"
+            + " public static class JointRunner {\n"
+            + "  public static JointResult Run(string d, Model m, Identifier p, List<Identifier> s, Dictionary<string, object> v, Action<JointContext> b) { b(new JointContext()); return new JointResult { Success = true }; }\n"
+            + "  public static JointResult Run(string d, Model m, List<object> i, Dictionary<string, object> v, Action<JointContext> b) { b(new JointContext()); return new JointResult { Success = true }; } } }\n";
+
+        private const string Joint = "namespace Office { public static class Joint { public static void Build(BelveVio.TeklaConnections.Engine.JointContext ctx) { } } }";
+
+        private const string Definition = "{\"title\":\"End plate\",\"primary\":\"Pick the column\",\"secondaries\":[\"Pick the beam\"],"
+            + "\"parameters\":[{\"name\":\"tpl\",\"label\":\"Plate thickness\",\"type\":\"distance\",\"default\":20,\"min\":8,\"max\":50}]}";
+
+        private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "jobs-plugins-" + Guid.NewGuid().ToString("N"));
+        private readonly ToolHost _host;
+        private readonly string _beam, _column;
+
+        public JobsPluginsTests()
+        {
+            Directory.CreateDirectory(_dir);
+            Environment.SetEnvironmentVariable(OfficeCatalogSettings.FolderVariable, Path.Combine(_dir, "office-catalog"));
+            Environment.SetEnvironmentVariable(ConnectionPluginSettings.LibraryVariable, Path.Combine(_dir, "office-plugins"));
+            Environment.SetEnvironmentVariable(ConnectionPluginSettings.InstallVariable, Path.Combine(_dir, "extensions"));
+            Environment.SetEnvironmentVariable(ConnectionPluginSettings.BitmapsVariable, Path.Combine(_dir, "bitmaps"));
+            Environment.SetEnvironmentVariable("OBDEDOR_INSTALL_DIR", _dir);
+            Environment.SetEnvironmentVariable("OBDEDOR_TEKLA_BIN_PATH", AppDomain.CurrentDomain.BaseDirectory);
+            _host = new ToolHost();
+            // A new stand-in model, as after Tekla's model-load event: the next model read reports it.
+            TeklaConnectionState.ForgetModelRead();
+            var created = _host.Tool<ModelEditTools>().CreateParts(new[]
+            {
+                new PartItemDto("beam", new[] { new PartPointDto(0, 0, 3000), new PartPointDto(6000, 0, 3000) }, "HEA300", "S355J2", Name: "RAFTER"),
+                new PartItemDto("column", new[] { new PartPointDto(0, 0, 0) }, "HEB300", "S355J2", Height: 3000),
+            });
+            _beam = created.Parts[0].Guid;
+            _column = created.Parts[1].Guid;
+        }
+
+        public void Dispose()
+        {
+            SharingSettings.ResetForTests();
+            _host.Dispose();
+            foreach (var saved in _saved) Environment.SetEnvironmentVariable(saved.Key, saved.Value);
+            try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
+        private static JsonElement Json(string text) => JsonDocument.Parse(text).RootElement;
+
+        private static string Text(CallToolResult result) => string.Join("\n", result.Content.OfType<TextContentBlock>().Select(t => t.Text));
+
+        private ConnectionPluginTools Plugins() => _host.Tool<ConnectionPluginTools>();
+
+        private OfficeCatalogTools Catalog() => _host.Tool<OfficeCatalogTools>();
+
+        private const string Timber = "{\"type\":\"timber\",\"profileDensity\":420,\"plateDensity\":420}";
+
+        [Fact]
+        public void ProfilesAreReadFromTheCatalogForPartsAndNamesAndFoundFromWords()
+        {
+            ProfilePropertiesResultDto read = _host.Tool<ProfileTools>().GetProfileProperties(new[] { _beam }, new[] { "PL20*200" });
+            Assert.True(read.Success, read.Message);
+            var part = Assert.Single(read.Parts);
+            Assert.Equal(("HEA300", 290.0, 6000.0), (part.Profile, part.Height, part.Length));
+            string profiles = JsonSerializer.Serialize(read.Profiles);
+            Assert.Contains("parsed from the profile string 'PL20*200' (thickness", profiles.Replace("\\u0027", "'"));
+
+            var found = (FindProfilesResultDto)_host.Tool<ProfileTools>().FindProfiles("angle 70 7");
+            Assert.Equal(("L70X70X7", "exact"), (found.Matches[0].Name, found.Matches[0].Match));
+            var many = (FindProfilesManyResultDto)_host.Tool<ProfileTools>().FindProfiles(queries: new List<string> { "HEB 360", "IPE300" });
+            Assert.Equal(new[] { "HEB360", "IPE300" }, many.Results.Select(r => r.Matches[0].Name));
+        }
+
+        [Fact]
+        public void KnowledgeListsAndReadsTheShippedAndTheOpenModelsTopics()
+        {
+            Directory.CreateDirectory(Path.Combine(_dir, "knowledge"));
+            File.WriteAllText(Path.Combine(_dir, "knowledge", "bolts.md"), "---\ntitle: Bolts\ndescription: edge distances\n---\nEdge distance 1.2 d0.\n");
+            (string Name, string Path)? open = _host.Service<OpenModelResolver>().Open(true);
+            string project = ProjectKnowledge.FolderFor(_host.Service<ConnectionLibrarySettings>(), open!.Value.Name, open.Value.Path);
+            Directory.CreateDirectory(project);
+            File.WriteAllText(Path.Combine(project, "paint.md"), "---\ntitle: Paint\n---\nNo paint on faying surfaces.\n");
+            try
+            {
+                var tools = _host.Tool<KnowledgeTools>();
+                KnowledgeResultDto list = tools.ReadKnowledge();
+                Assert.Equal("1 general and 1 project topic(s). Call again with topic (and scope when a name is in both) to read one.", list.Message);
+                Assert.Contains("Edge distance 1.2 d0.", tools.ReadKnowledge("bolts").Text);
+                Assert.Contains("No paint on faying surfaces.", tools.ReadKnowledge("paint", "project").Text);
+                var missing = Assert.Throws<McpException>(() => tools.ReadKnowledge("paint", "general"));
+                Assert.Contains("no knowledge topic 'paint' in scope general", missing.Message);
+            }
+            finally
+            {
+                Directory.Delete(project, true);
+            }
+        }
+
+        [Fact]
+        public void ProjectStandardsAreSetReadMergedAndCleared()
+        {
+            var tools = _host.Tool<ProjectStandardsTools>();
+            ProjectStandardsResultDto set = tools.ProjectStandardsTool("set", Json("{\"boltStandard\":\"8.8XOX\",\"gap\":10,\"notes\":[\"Plates S355 unless stated\"]}"));
+            Assert.True(set.Exists);
+            try
+            {
+                var refused = Assert.Throws<McpException>(() => tools.ProjectStandardsTool("set", Json("{\"boltStandard\":\"7990\"}")));
+                Assert.Contains("boltStandard '7990' is not part of this environment", refused.Message);
+                tools.ProjectStandardsTool("set", Json("{\"gap\":null,\"weldSize\":6}"));
+                ProjectStandardsResultDto got = tools.ProjectStandardsTool("get");
+                Assert.Equal(("8.8XOX", (double?)null, (double?)6), (got.Standards!.BoltStandard, got.Standards.Gap, got.Standards.WeldSize));
+                Assert.Equal(new[] { "Plates S355 unless stated" }, got.Standards.Notes);
+            }
+            finally
+            {
+                Assert.False(tools.ProjectStandardsTool("clear", confirm: true).Exists);
+            }
+            Assert.Null(tools.ProjectStandardsTool("get").Standards);
+        }
+
+        [Fact]
+        public void AnOfficeEntryKeepsRevisionsAndIsEnsuredInTheModelOnce()
+        {
+            var tools = Catalog();
+            Assert.Equal("approved (auto)", tools.OfficeCatalog("add", "materials", "JP_C24", "office", Json(Timber), "EN 338").Approval);
+            tools.OfficeCatalog("update", "materials", "JP_C24", "office", Json(Timber.Replace("420", "430")), "EN 338:2016");
+            Assert.Equal(new[] { 2, 1 }, tools.OfficeCatalog("revisions", "materials", "JP_C24").Revisions!.Select(r => r.Revision));
+            Assert.Contains("430", tools.OfficeCatalog("diff", "materials", "JP_C24", revision: 1).Diff!["entry.json"]);
+            Assert.Equal(3, tools.OfficeCatalog("restore", "materials", "JP_C24", revision: 1).Revision);
+            Assert.Equal("JP_C30", tools.OfficeCatalog("duplicate", "materials", "JP_C24", newName: "JP_C30", toScope: "office").Name);
+
+            // Only the two office entries: the personal catalog of this machine's user may hold others.
+            string Ensure(bool write) => string.Join(" ", Catalog().OfficeCatalog("ensure", dryRun: write ? false : null, confirm: write).Lines!
+                .Where(l => l.Name!.StartsWith("JP_", StringComparison.Ordinal)).Select(l => l.Status));
+            Assert.Equal("would add would add", Ensure(false));
+            Assert.Equal("added added", Ensure(true));
+            Assert.Equal("found found", Ensure(false));
+
+            string export = Path.Combine(_dir, "export");
+            tools.OfficeCatalog("export", output: export);
+            Assert.Contains("MATERIAL_NAME = \"JP_C30\"", File.ReadAllText(Path.Combine(export, "materials", "JP_C30.lis")));
+            tools.OfficeCatalog("remove", "materials", "JP_C30", confirm: true);
+            Assert.Equal(new[] { "JP_C24" }, tools.OfficeCatalog("list").Entries!.Select(e => e.Name));
+        }
+
+        [Fact]
+        public void AfterACallTheApprovedOfficeEntriesAreAddedToTheConnectedModel()
+        {
+            Catalog().OfficeCatalog("add", "materials", "JP_GL24", "office", Json(Timber), "EN 14080");
+            _host.Tool<ProfileTools>().GetProfileProperties(profiles: new[] { "IPE270" });
+            var ensure = _host.Service<OfficeCatalogAutoEnsure>();
+            ensure.AfterCall();
+            Assert.Single(ensure.Done);
+            for (int i = 0; i < 100 && Catalog().OfficeCatalog("ensure").Lines!.Any(l => l.Status != "found"); i++) Thread.Sleep(100);
+            Assert.Equal("found", Catalog().OfficeCatalog("ensure").Lines!.Single(l => l.Name == "JP_GL24").Status);
+        }
+
+        [Fact]
+        public void TheSharedLibraryShowsTheFolderThePeopleAndWhatTheyShare()
+        {
+            var tools = _host.Tool<SharedLibraryTools>();
+            Assert.False(tools.SharedLibrary("status").Sharing);
+            string shared = Path.Combine(_dir, "shared");
+            Directory.CreateDirectory(shared);
+            SharingSettings.Configure(new SharingSettings(shared, "Tester", 120, true));
+            Catalog().OfficeCatalog("add", "materials", "JP_GL28", "office", Json(Timber), "EN 14080");
+
+            SharedLibraryResultDto status = tools.SharedLibrary("status");
+            Assert.True(status.Status!.Reachable);
+            Assert.True(tools.SharedLibrary("sync").Sync!.PeopleFileWritten);
+            Assert.Equal("Tester", Assert.Single(tools.SharedLibrary("people").People!).DisplayName);
+            var row = Assert.Single(tools.SharedLibrary("search", "GL28").Rows!);
+            Assert.Equal("obdedor_office_catalog action=ensure kind=materials name=JP_GL28 (a dry run; dryRun=false adds it to the open model)", row.Use);
+            Assert.Empty(tools.SharedLibrary("search", "GL28", kind: "plugins").Rows!);
+        }
+
+        [Fact]
+        public void ADefinitionKeepsItsRevisionsAndIsDuplicatedRenamedAndDeleted()
+        {
+            var tools = Plugins();
+            tools.ConnectionPlugin("create", "JpPlate", "project", Json(Definition), Joint);
+            tools.ConnectionPlugin("update", "JpPlate", definition: Json("{\"title\":\"Welded end plate\"}"));
+            Assert.Contains("2 revision(s) kept, the current is 2", Text(tools.ConnectionPlugin("revisions", "JpPlate")));
+            Assert.Contains("+  \\\"title\\\": \\\"Welded end plate\\\"", Text(tools.ConnectionPlugin("diff", "JpPlate", revision: 1)));
+            Assert.Contains("Restored revision 1 of JpPlate as revision 3", Text(tools.ConnectionPlugin("restore", "JpPlate", revision: 1)));
+            tools.ConnectionPlugin("duplicate", "JpPlate", newName: "JpPlateCopy", toScope: "office");
+            tools.ConnectionPlugin("rename", "JpPlateCopy", newName: "JpPlateOffice");
+            string listed = Text(tools.ConnectionPlugin("list"));
+            Assert.Contains("\"scope\":\"office\",\"name\":\"JpPlateOffice\"", listed);
+            Assert.Contains("\"scope\":\"project\",\"name\":\"JpPlate\",\"title\":\"End plate\",\"revision\":3", listed);
+            tools.ConnectionPlugin("delete", "JpPlateOffice", confirm: true);
+            Assert.False(Directory.Exists(Path.Combine(_dir, "office-plugins", "JpPlateOffice")));
+        }
+
+        [Fact]
+        public void WithoutTheEngineNothingIsCompiledAndWithOneThePlugInIsBuiltInstalledAndUninstalled()
+        {
+            var tools = Plugins();
+            tools.ConnectionPlugin("create", "JpPlate", "project", Json(Definition), Joint);
+            string missing = Text(tools.ConnectionPlugin("build", "JpPlate"));
+            Assert.Contains("OBDEDOR0002", missing);
+            Assert.Contains("\"success\":false", missing);
+
+            Directory.CreateDirectory(Path.Combine(_dir, PluginCompiler.EngineFolderName));
+            File.WriteAllText(Path.Combine(_dir, PluginCompiler.EngineFolderName, "JointRunner.cs"), Engine);
+            Directory.CreateDirectory(Path.Combine(_dir, "connection-shim"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connection-shim", "HotBody.cs"), Path.Combine(_dir, "connection-shim", "HotBody.cs"));
+            Assert.Contains("\"success\":true,\"action\":\"build\"", Text(tools.ConnectionPlugin("build", "JpPlate")));
+            string inst = Text(tools.ConnectionPlugin("install", "JpPlate"));
+            Assert.Contains("Installed JpPlate revision 1", inst);
+            string dll = Path.Combine(_dir, "extensions", "JpPlate", "BelveVio.Conn.JpPlate.dll");
+            Assert.NotNull(PluginInstaller.ShimSignatureIn(dll, "JpPlate"));
+            Assert.Contains("This content is installed; the live body is revision 1", Text(tools.ConnectionPlugin("status", "JpPlate")));
+            Assert.Contains("Uninstalled JpPlate.", Text(tools.ConnectionPlugin("uninstall", "JpPlate", confirm: true)));
+            Assert.False(File.Exists(dll));
+        }
+
+        [Fact]
+        public void APlacedJointAndProposedValuesAreCheckedAgainstTheRanges()
+        {
+            var tools = Plugins();
+            tools.ConnectionPlugin("create", "JpPlate", "project", Json(Definition), Joint);
+            InsertComponentResultDto placed = _host.Tool<ComponentTools>().InsertComponent("connection", "JpPlate", -100000, null,
+                new[] { new ComponentAttributeDto("tpl", "70", "double") }, primaryGuid: _column, secondaryGuids: new[] { _beam }, commit: true);
+            string joint = Text(tools.ConnectionPlugin("check", joint: placed.Results[0].ComponentGuid));
+            Assert.Contains("tpl (Plate thickness) = 70: out of range, allowed 8 to 50", joint);
+            Assert.Contains("primary HEB300", joint);
+            string proposed = Text(tools.ConnectionPlugin("check", "JpPlate", values: Json("{\"tpl\": 30}")));
+            Assert.DoesNotContain("proposedIssues", proposed);
+            var beam = Assert.Throws<McpException>(() => tools.ConnectionPlugin("check", joint: _beam));
+            Assert.Contains("is a Beam, not a joint", beam.Message);
+        }
+
+        [Fact]
+        public void TheCatalogNeedsOfADefinitionAreEnsuredAndAMaterialAddedIsRecorded()
+        {
+            var tools = Plugins();
+            tools.ConnectionPlugin("create", "JpPlate", "project", Json(Definition.Replace("}]}",
+                "}],\"catalog\":{\"materials\":[{\"name\":\"JP_EPDM\",\"type\":\"misc\",\"profileDensity\":1200,\"plateDensity\":1200}]}}")), Joint);
+            string c0 = Text(tools.ConnectionPlugin("catalog", "JpPlate", catalog: "check"));
+            Assert.Contains("{\"kind\":\"material\",\"name\":\"JP_EPDM\",\"status\":\"not-found\"", c0);
+            Assert.Contains("\"name\":\"JP_EPDM\",\"status\":\"added\"", Text(tools.ConnectionPlugin("catalog", "JpPlate", catalog: "ensure", dryRun: false, confirm: true)));
+            Assert.Contains("\"name\":\"JP_EPDM\",\"status\":\"found\"", Text(tools.ConnectionPlugin("catalog", "JpPlate", catalog: "check")));
+
+            string added = Text(tools.ConnectionPlugin("catalog", catalog: "addMaterial", catalogScope: "office", confirm: true,
+                item: Json("{\"name\":\"JP_RUBBER\",\"type\":\"misc\",\"profileDensity\":1200,\"plateDensity\":1200}")));
+            Assert.Contains("material JP_RUBBER: added.", added);
+            Assert.Equal("JP_RUBBER", Assert.Single(Catalog().OfficeCatalog("list", "materials").Entries!).Name);
+        }
+    }
+}

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using ModelContextProtocol;
+using ModelContextProtocol.Protocol;
+using ModelContextProtocol.Server;
+using TeklaMcpServer.Learn;
+using TeklaMcpServer.Models;
+using TeklaMcpServer.Services;
+using TeklaMcpServer.Tests.Start;
+using TeklaMcpServer.Tools;
+using Xunit;
+
+namespace TeklaMcpServer.Tests.JobsServer
+{
+    /// <summary>
+    /// The learn, saved tools, macros, api and outputs tool groups as the program's service collection builds them,
+    /// behind the terms and licence check, on a model made in the host stand-in.
+    /// </summary>
+    [Collection("process environment")]
+    public sealed class ServerToolTests : IDisposable
+    {
+        private readonly ToolHost _host = new ToolHost();
+        private readonly string? _bin = Environment.GetEnvironmentVariable("TEKLA_MCP_TEKLA_BIN_PATH");
+
+        // The API explorer and the script compiler read the host's assemblies from its bin folder: the stand-in's, beside the tests.
+        public ServerToolTests() => Environment.SetEnvironmentVariable("TEKLA_MCP_TEKLA_BIN_PATH", AppDomain.CurrentDomain.BaseDirectory);
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("TEKLA_MCP_TEKLA_BIN_PATH", _bin);
+            _host.Dispose();
+        }
+
+        private T Tool<T>(params object[] settings) => ActivatorUtilities.CreateInstance<T>(_host.Service<IServiceProvider>(), settings);
+
+        private static string Json(object value) => JsonSerializer.Serialize(value);
+
+        private string[] Frame()
+        {
+            var created = Tool<ModelEditTools>().CreateParts(new[]
+            {
+                new PartItemDto("beam", new[] { new PartPointDto(0, 0, 3000), new PartPointDto(6000, 0, 3000) }, "HEA300", "S355J2", Name: "RAFTER"),
+                new PartItemDto("column", new[] { new PartPointDto(0, 0, 0) }, "HEB300", "S355J2", Height: 3000, Name: "COLUMN"),
+                new PartItemDto("column", new[] { new PartPointDto(6000, 0, 0) }, "HEB300", "S355J2", Height: 3000, Name: "COLUMN"),
+            });
+            Assert.All(created.Parts, p => Assert.True(p.Success, p.Message));
+            return created.Parts.Select(p => p.Guid).ToArray();
+        }
+
+        [Fact]
+        public void DesignProfileLearnsTheModelAndAnswersFromIt()
+        {
+            Frame();
+            var learn = Tool<DesignLearnTools>(LearnSettings.From(true, 0, 0, Path.Combine(_host.Folder, "config.json")));
+            string learned = Json(learn.DesignProfileTool("learn"));
+            Assert.DoesNotContain("\"IsError\":true", learned);
+            Assert.Contains("HEB300", Json(learn.DesignProfileTool("get")));
+            Assert.Contains("HEA300", Json(learn.DesignProfileTool("suggest", kind: "profile", role: "beam", spanMm: 6000)));
+        }
+
+        [Fact]
+        public void DesignProfileIsRefusedWhileLearningIsOff()
+        {
+            var refused = Assert.Throws<McpException>(() => Tool<DesignLearnTools>().DesignProfileTool("learn"));
+            Assert.Contains("learn.enabled", refused.Message);
+        }
+
+        [Fact]
+        public void DrawingProfileReadsTheDrawingsOfTheModel()
+        {
+            string beam = Frame()[0];
+            Assert.True(Tool<DrawingManagementTools>().CreateDrawing("part", partGuid: beam).Success);
+            var profile = Tool<DrawingProfileTools>().DrawingProfile("learn");
+            Assert.True(profile.DrawingsTotal >= 1, Json(profile));
+        }
+
+        [Fact]
+        public void ApiIsDescribedAndObjectsInspectedAndWritten()
+        {
+            string beam = Frame()[0];
+            Assert.Contains("Profile", Json(Tool<ApiExplorerTools>().DescribeApi(type: "Beam")));
+            string inspected = Json(Tool<ObjectInspectorTools>().InspectObject(new[] { beam }));
+            Assert.Contains("RAFTER", inspected);
+
+            var set = new Dictionary<string, JsonElement> { ["Name"] = JsonDocument.Parse("\"GIRDER\"").RootElement };
+            string written = Json(Tool<ObjectPropertyWriteTools>().SetObjectProperties(new[] { new ObjectPropertyChangeDto(beam, set) }, dryRun: false, confirm: true));
+            Assert.Contains("GIRDER", written);
+            Assert.Contains("GIRDER", Json(Tool<PropertyTools>().GetObjectProperties(new[] { beam })));
+        }
+
+        [Fact]
+        public void ScriptsAreReviewedOnlyWhenTurnedOn()
+        {
+            string folder = Path.Combine(_host.Folder, "scripts");
+            Assert.Contains("scripts.enabled", Assert.Throws<McpException>(() => Tool<ScriptTools>().RunScript("return 1 + 1;", dryRun: true)).Message);
+            var on = new ScriptSettings(true, false, folder, Path.Combine(_host.Folder, "config.json"));
+            string reviewed = Json(Tool<ScriptTools>(on).RunScript("return 1 + 1;", dryRun: true));
+            Assert.Contains("dryRun", reviewed);
+            string blocked = Json(Tool<ScriptTools>(on).RunScript("System.Diagnostics.Process.Start(\"x\"); return 1;", dryRun: true));
+            Assert.NotEqual(reviewed, blocked);
+        }
+
+        [Fact]
+        public void SavedToolIsSavedListedAndDeleted()
+        {
+            Frame();
+            var on = new ScriptSettings(true, false, Path.Combine(_host.Folder, "scripts"), Path.Combine(_host.Folder, "config.json"));
+            var service = Tool<SavedToolService>(on);
+            var tools = Tool<SavedToolTools>(service);
+            var server = McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions());
+            var call = new RequestContext<CallToolRequestParams>(server, new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = SavedToolTools.SaveToolName });
+            var saved = tools.SaveTool(call, "plate_area", "Plate area", "Area of a plate from width and height in mm.", "calculation",
+                "return Args.Number(\"w\") * Args.Number(\"h\");", parameters: new[]
+                {
+                    new SavedToolParameterInputDto("w", "number", "width, mm", true),
+                    new SavedToolParameterInputDto("h", "number", "height, mm", true),
+                });
+            Assert.True(saved.Success, Json(saved));
+            Assert.Contains("plate_area", Json(tools.ListSavedTools()));
+            Assert.Contains("confirm=true", Assert.Throws<McpException>(() => tools.DeleteSavedTool("plate_area", "project")).Message);
+            tools.DeleteSavedTool("plate_area", "project", confirm: true);
+            Assert.DoesNotContain("plate_area", Json(tools.ListSavedTools()));
+        }
+
+        [Fact]
+        public void MacrosAreListedAndAnUnlistedOneIsNotRun()
+        {
+            var macros = Tool<MacroTools>();
+            string listed = Json(macros.ListMacros());
+            Assert.Contains("runningEnabled", listed, StringComparison.OrdinalIgnoreCase);
+            Assert.Contains("allow-list", Assert.Throws<McpException>(() => macros.RunMacro("modeling/Nothing.cs", confirm: true)).Message);
+        }
+
+        [Fact]
+        public void ModelIsExportedAndLocationsBrokenDown()
+        {
+            Frame();
+            var outputs = Tool<ModelOutputTools>();
+            string file = Path.Combine(_host.Folder, "out", "model.ifc");
+            string exported = Json(outputs.Export("ifc", outputFile: file));
+            Assert.True(File.Exists(file), exported);
+            string plan = Json(outputs.LocationBreakdown("get"));
+            Assert.DoesNotContain("\"Success\":false", plan);
+        }
+    }
+}
