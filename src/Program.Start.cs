@@ -159,8 +159,12 @@ namespace TeklaMcpServer
             services.AddSingleton(state.clientFeatures ??= new ClientFeatures(config.Output.Images, EnvVars.Get(ClientFeatures.ImagesVariable)));
             services.AddSingleton(new SketchStore());
             services.AddSingleton(new ConnectionLibrarySettings(config.Connections.Location, projects));
-            services.AddSingleton(LearnSettings.From(config.Learn.Enabled, config.Learn.MaxParts, config.Learn.TimeBudgetSeconds, configPath));
-            services.AddSingleton(new ScriptSettings(config.Scripts.Enabled, config.Scripts.AllowWrites, Path.Combine(ServerPaths.Home, "scripts"), configPath));
+            var learnJoints = JointLimits.LearnJoints(config);
+            services.AddSingleton(LearnSettings.From(ClientFeatures.ParseSwitch(EnvVars.Get(LearnSettings.EnabledVariable)) ?? config.Learn.Enabled,
+                config.Learn.MaxParts, config.Learn.TimeBudgetSeconds, configPath).WithJoints(learnJoints.PerGroup, learnJoints.Total));
+            services.AddSingleton(new ScriptSettings(ClientFeatures.ParseSwitch(EnvVars.Get(ScriptSettings.EnabledVariable)) ?? config.Scripts.Enabled,
+                ClientFeatures.ParseSwitch(EnvVars.Get(ScriptSettings.AllowWritesVariable)) ?? config.Scripts.AllowWrites, Path.Combine(ServerPaths.Home, "scripts"), configPath));
+            services.AddSingleton(new CustomComponentDefineSettings(ClientFeatures.ParseSwitch(EnvVars.Get(CustomComponentDefineSettings.AllowDefineVariable)) == true, CustomComponentDefineSettings.AllowDefineVariable));
             services.AddSingleton(new ViewAutoFitSettings(!string.Equals(config.Views.AutoFitWorkArea, "off", StringComparison.OrdinalIgnoreCase), config.Views.AutoFitMargin));
             services.AddSingleton<ViewAutoFit>();
             services.AddSingleton(new HistorySettings(true));
@@ -246,6 +250,11 @@ namespace TeklaMcpServer
             {
                 register(mcp);
             }
+            // resources/list names every listed resource (knowledge topics, project files, rules, pictures), not only the fixed ones.
+            mcp.WithListResourcesHandler((request, token) => new ValueTask<ListResourcesResult>(new ListResourcesResult
+            {
+                Resources = ServerResourceListing.Entries(request.Services.GetRequiredService<SketchStore>(), request.Services.GetRequiredService<ConnectionLibrarySettings>()).ToList(),
+            }));
             foreach (var type in typeof(Program).Assembly.GetTypes())
             {
                 // The tools of no group (the tool groups, find and call tool, client features, run plan, report gap) are always there.
@@ -275,6 +284,10 @@ namespace TeklaMcpServer
             registry.Initialize(tools, ToolGroups.ToolNameToGroup(), selection.EnabledGroups, config.Tools.Dynamic, ToolGroups.ToolNameToExtraGroups());
             state.clientFeatures.Changed += state.vsw;
             state.instanceStatus.Start();
+            // The search indexes warm up off the request thread, and the activity history is mined for lessons once the server is up.
+            state.host.Services.GetRequiredService<Warmup>().Start(ClientFeatures.ParseSwitch(EnvVars.Get(Warmup.EnabledVariable)) ?? true,
+                state.host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping);
+            state.host.Services.GetRequiredService<MemoryService>().StartBackgroundMining(Warmup.StartAfterAtMost);
             LicenceRefresher.StartInBackground();
             state.parentWatch = ParentProcessWatch.Start(m => state.startupLogger.LogWarning("{Watch}", m));
             if (state.parentWatch.Watching) state.parentWatch.OnGone(state.vsz);

@@ -369,7 +369,7 @@ internal static class GussetCrossingPlanner
         return half;
 
         // How far a point of the plate lies off the continuous brace's axis, toward the half.
-        double off(System.ValueTuple<double, double> p) => ((d * p.Item1 + m * p.Item2).Dot(m0) * side);
+        double off(System.ValueTuple<double, double> p) => ((dvec * p.Item1 + m * p.Item2).Dot(m0) * side);
     }
 
     /// <summary>

@@ -100,7 +100,9 @@ namespace TeklaMcpServer.Services
                     Instances = snapshot.Instances,
                     Selector = settings.Selector,
                     SelectorSource = settings.SelectorSource,
-                    RelayBinding = RelayPid is int relay ? InstanceBindingRequest.TryRead(relay) : null,
+                    // A model server the hub started serves the instance its target names.
+                    RelayBinding = (HubChildMode.Role == HubControl.RoleModel ? HubChildMode.BindingFromTarget(EnvVars.Get(HubChildMode.TargetVariable), RelayPid) : null)
+                        ?? (RelayPid is int relay ? InstanceBindingRequest.TryRead(relay) : null),
                     ConfiguredSession = config.SessionName,
                     NaturalSession = Environment.GetEnvironmentVariable("SESSIONNAME"),
                 });

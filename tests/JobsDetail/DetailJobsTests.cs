@@ -49,7 +49,9 @@ namespace TeklaMcpServer.Tests.JobsDetail
         {
             var m = Parts(Member("column", "HEB300", 0, -200000, 0, 0, -200000, 4000), Member("beam", "IPE300", 0, -199850, 3000, 0, -195000, 3000));
             var detail = Tool<DetailTools>();
-            var dry = Succeeds(detail.BuildEndPlateConnection(20, 200, 20, 100, new[] { 50.0, 150, 250 }, 8, Bolts, m[0], new[] { m[1] }, dryRun: true));
+            var planned = detail.BuildEndPlateConnection(20, 200, 20, 100, new[] { 50.0, 150, 250 }, 8, Bolts, m[0], new[] { m[1] }, dryRun: true, sketch: true);
+            Assert.Contains(planned.Content, b => b is ImageContentBlock { MimeType: "image/png" });
+            var dry = Succeeds(planned);
             Assert.StartsWith("column flange", dry.GetProperty("joints")[0].GetProperty("face").GetString());
             Succeeds(detail.BuildEndPlateConnection(20, 200, 20, 100, new[] { 50.0, 150, 250 }, 8, Bolts, m[0], new[] { m[1] }, dryRun: false, confirm: true));
 
@@ -60,6 +62,9 @@ namespace TeklaMcpServer.Tests.JobsDetail
             Assert.Equal(20, read.GetProperty("Groups")[0].GetProperty("BoltSize").GetDouble());
             var edit = Json(Tool<BoltGroupEditTools>().ModifyBoltGroups(new[] { group.Guid }, boltSize: 24, dryRun: true));
             Assert.Equal("24", edit.GetProperty("Results")[0].GetProperty("Changes")[0].GetProperty("After").GetString());
+            // a new pitch is laid in the group's own plane and read back where planned
+            var respaced = Json(Tool<BoltGroupEditTools>().ModifyBoltGroups(new[] { group.Guid }, spacingY: "120"));
+            Assert.True(respaced.GetProperty("Results")[0].GetProperty("Success").GetBoolean(), respaced.ToString());
 
             // a weld of its own between the column and the beam, made larger and read back
             var weld = Succeeds(detail.CreateWeld(m[0], m[1], 6));
@@ -91,6 +96,10 @@ namespace TeklaMcpServer.Tests.JobsDetail
                 column: fin[0], dryRun: false, confirm: true));
             Assert.DoesNotContain("assembly", basePlate.GetProperty("warnings").ToString()); // the shop weld took the plate into the column's
 
+            var hanger = Parts(Member("beam", "IPE300", 0, -221000, 3000, 6000, -221000, 3000), Member("beam", "SHS100*5", 3000, -221000, 3000, 3500, -221000, 4400));
+            Succeeds(Tool<FinPlateConnectionTools>().BuildFinPlateConnection(10, 150, 100, new[] { 100.0, 160 }, 16, 5, boltStandard: Bolts, primary: hanger[0], secondary: hanger[1],
+                hanger: new HangerOptionsDto(), dryRun: false, confirm: true));
+
             var cap = Parts(Member("column", "HEB300", 5000, -220000, 0, 5000, -220000, 4000), Member("beam", "IPE300", 4000, -220000, 4320, 6000, -220000, 4320));
             Succeeds(Tool<CapPlateConnectionTools>().BuildCapPlateConnection(20, new CapPlateBoltsDto(2, 2, 200, 80, 20, Bolts), column: cap[0], member: cap[1], dryRun: true));
 
@@ -112,6 +121,26 @@ namespace TeklaMcpServer.Tests.JobsDetail
         }
 
         [Fact]
+        public void TheJointIsReadFittedAndJoinedIntoOneAssembly()
+        {
+            var m = Parts(Member("column", "HEB300", 0, -260000, 0, 0, -260000, 4000), Member("beam", "IPE300", 0, -259850, 3000, 0, -255000, 3000));
+            var detail = Tool<DetailTools>();
+            var touching = Assert.Single(detail.FindConnectedParts(m[0]).Parts);
+            Assert.Equal(m[1], touching.Guid);
+            Assert.Equal("outer", touching.TargetFace);
+            var frame = Json(detail.GetMemberFrame(m[1]));
+            Assert.Equal(1, frame.GetProperty("Axes").GetProperty("Up").GetProperty("Z").GetDouble(), 6);
+            Assert.Equal(90, Assert.Single(detail.GetMemberWorkPoints(m).Pairs).AngleDeg, 3);
+
+            Assert.Equal(1, Json(detail.AddFitting(new LocationDto(0, -259800, 3000), new VectorDto(1, 0, 0), new VectorDto(0, 0, 1), new[] { m[1] })).GetProperty("summary").GetProperty("succeeded").GetInt32());
+            Assert.Equal(-50, Json(Tool<CopeTools>().GetPartCuts(new[] { m[1] })).GetProperty("Parts")[0].GetProperty("StartShift").GetDouble(), 3);
+
+            detail.AddToAssembly(m[0], new[] { m[1] });
+            Assert.Equal(m[1], Assert.Single(detail.GetAssembly(m[0]).Secondaries).Guid);
+            Assert.Contains(Bolts, Tool<BoltCatalogTools>().GetBoltCatalog(size: 20).AllStandards);
+        }
+
+        [Fact]
         public void ASlottedTubeBraceGetsItsGussetAndTheSlotIsCutForReal()
         {
             var m = Parts(Member("beam", "HEA300", 0, -230000, 0, 6000, -230000, 0), Member("beam", "SHS100*5", 3000, -230000, 0, 5000, -230000, 2000));
@@ -119,6 +148,23 @@ namespace TeklaMcpServer.Tests.JobsDetail
             Assert.Equal("flange", built.GetProperty("gussetOn").GetString());
             var cuts = Json(Tool<CopeTools>().GetPartCuts(new[] { m[1] }));
             Assert.StartsWith("2 cut(s)", cuts.GetProperty("Message").GetString()); // the brace's fitting and its slot
+
+            var k = Parts(Member("beam", "HEA300", 0, -231000, 0, 6000, -231000, 0), Member("beam", "SHS100*5", 3000, -231000, 0, 5000, -231000, 2000));
+            var knife = Succeeds(Tool<GussetConnectionTools>().BuildGussetConnection(10, primary: k[0], brace: k[1],
+                knifePlate: new GussetKnifePlateDto(BoltSize: 20, BoltStandard: Bolts), dryRun: false, confirm: true));
+            Assert.Equal(2, knife.GetProperty("knifePlate").GetProperty("boltPositions").GetArrayLength());
+
+            var v = Parts(Member("beam", "HEA300", 0, -232000, 0, 6000, -232000, 0), Member("beam", "SHS100*5", 3000, -232000, 0, 5000, -232000, 2000),
+                Member("beam", "SHS100*5", 3000, -232000, 0, 1000, -232000, 2000));
+            // an X crossing: one half drawn towards the crossing, the other away from it
+            var x = Parts(Member("beam", "SHS100*5", 0, -233000, 0, 4000, -233000, 4000) with { Position = new PositionInputDto(Depth: "MIDDLE") },
+                Member("beam", "SHS100*5", 4000, -233000, 0, 2050, -233000, 1950) with { Position = new PositionInputDto(Depth: "MIDDLE") },
+                Member("beam", "SHS100*5", 1950, -233000, 2050, 0, -233000, 4000) with { Position = new PositionInputDto(Depth: "MIDDLE") });
+            var crossing = Succeeds(Tool<GussetConnectionTools>().BuildGussetConnection(10, primary: x[0], braces: new[] { x[1], x[2] }, crossing: new GussetCrossingDto(), dryRun: false, confirm: true));
+            Assert.Equal(new[] { "end", "start" }, crossing.GetProperty("braces").EnumerateArray().Select(b => b.GetProperty("end").GetString()));
+
+            Assert.Equal("shared gusset", Succeeds(Tool<GussetConnectionTools>().BuildGussetConnection(10, primary: v[0], braces: new[] { v[1], v[2] }, dryRun: false, confirm: true))
+                .GetProperty("detail").GetString());
         }
 
         [Fact]
@@ -153,7 +199,11 @@ namespace TeklaMcpServer.Tests.JobsDetail
             var components = Tool<ComponentTools>();
             var inserted = Json(components.InsertComponent("detail", "j_Base_plate", 4, primaryGuid: m[2]));
             Assert.True(inserted.GetProperty("Results")[0].GetProperty("Success").GetBoolean(), inserted.ToString());
+            string component = inserted.GetProperty("Results")[0].GetProperty("ComponentGuid").GetString()!;
             Assert.Contains("j_Base_plate", components.ListComponents(wholeModel: true).Message);
+            Assert.Equal(4, components.GetComponent(component).Number);
+            var removed = Json(components.RemoveComponents(componentIdentifiers: new[] { component }, confirm: true));
+            Assert.Equal(1, removed.GetProperty("Summary").GetProperty("Succeeded").GetInt32());
             Assert.Contains(Tool<ComponentCatalogTools>().SuggestConnection(m[2]).Joints, j => j.JointType == "column-base");
         }
     }

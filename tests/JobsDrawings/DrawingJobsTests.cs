@@ -28,6 +28,13 @@ namespace TeklaMcpServer.Tests.JobsDrawings
 
         internal static JsonElement Json(object answer) => JsonDocument.Parse(JsonSerializer.Serialize(answer, ToolJson.Options)).RootElement;
 
+        /// <summary>The width of the picture a snapshot tool answers with.</summary>
+        internal static int PngWidth(JsonElement shot)
+        {
+            var png = Convert.FromBase64String(shot.GetProperty("content").EnumerateArray().First(c => c.GetProperty("type").GetString() == "image").GetProperty("data").GetString()!);
+            return (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19];
+        }
+
         /// <summary>Beams along x at z 3000, one per y given, each 6 m long.</summary>
         private string[] Beams(params double[] ys)
         {
@@ -67,6 +74,19 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void DrawingOfAChangedPartIsUpdated()
+        {
+            string beam = Beams(0)[0];
+            string drawing = PartDrawing(beam);
+            var tools = Tool<DrawingManagementTools>();
+            Assert.True(Tool<ModelEditTools>().ModifyParts(new[] { beam }, profile: "HEA400", commit: true).Results.Single().Success);
+            Assert.Equal(1, Json(tools.FindDrawings(upToDateStatus: "PartsWereModified")).GetProperty("totalMatched").GetInt32());
+
+            Assert.Equal(1, tools.UpdateOrIssueDrawings("update", new[] { drawing }).SucceededCount);
+            Assert.Equal(1, Json(tools.FindDrawings(upToDateStatus: "DrawingIsUpToDate")).GetProperty("totalMatched").GetInt32());
+        }
+
+        [Fact]
         public void DrawingsWhosePartsAreGoneAreListedAsOrphans()
         {
             string[] beams = Beams(0, 1000);
@@ -96,6 +116,35 @@ namespace TeklaMcpServer.Tests.JobsDrawings
                 Assert.InRange(frame.GetProperty("minY").GetDouble(), 0, 420);
                 Assert.InRange(frame.GetProperty("maxY").GetDouble(), 0, 420);
             });
+        }
+
+        [Fact]
+        public void GaDrawingGetsAssemblyMarksAndAColumnBaseDetail()
+        {
+            var created = Tool<ModelEditTools>().CreateParts(new[]
+            {
+                new PartItemDto("beam", new[] { new PartPointDto(0, 0, 3000), new PartPointDto(6000, 0, 3000) }, "HEA300", "S355J2"),
+                new PartItemDto("column", new[] { new PartPointDto(0, 0, 0) }, "HEB300", "S355J2", Height: 3000),
+            });
+            var ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("GA2", created.Parts.Select(p => p.Guid).ToList(),
+                annotate: new[] { "assemblyMarks" }, details: new[] { "bases" }));
+            Assert.True(ga.GetProperty("annotations")[0].GetProperty("created").GetInt32() >= 2, ga.GetRawText());
+            var detail = ga.GetProperty("details").EnumerateArray().Single();
+            Assert.True(detail.GetProperty("created").GetBoolean(), detail.GetRawText());
+        }
+
+        [Fact]
+        public void BoltsOfTheDrawnPartsAreShownAsTheSymbolAsked()
+        {
+            string[] parts = Beams(0, 0);
+            var bolted = Tool<DetailTools>().CreateBoltGroup(parts[0], parts[1], new LocationDto(50, 0, 2950), new LocationDto(250, 0, 2950),
+                boltSize: 20, spacingX: "100", spacingY: "80", boltStandard: "8.8XOX", commit: true);
+            Assert.NotEqual(true, bolted.IsError);
+            string ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("GA1", parts)).GetProperty("drawingHandle").GetString()!;
+
+            var shown = Json(Tool<DrawingEditTools>().DrawingDisplay("bolts", ga, representation: "Symbol3"));
+            Assert.Equal(2, shown.GetProperty("totalBolts").GetInt32());
+            Assert.Equal(2, shown.GetProperty("verifiedBolts").GetInt32());
         }
 
         [Fact]
@@ -199,9 +248,7 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         public void DrawingIsPicturedAsPngAndExportedAsPdf()
         {
             string drawing = PartDrawing(Beams(0)[0]);
-            var shot = Json(Tool<DrawingSnapshotTools>().SnapshotDrawing(drawing, widthPx: 600));
-            var png = Convert.FromBase64String(shot.GetProperty("content").EnumerateArray().First(c => c.GetProperty("type").GetString() == "image").GetProperty("data").GetString()!);
-            Assert.Equal(600, (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19]);
+            Assert.Equal(600, PngWidth(Json(Tool<DrawingSnapshotTools>().SnapshotDrawing(drawing, widthPx: 600))));
 
             var pdf = Tool<DrawingManagementTools>().ExportDrawingsPdf(new[] { drawing }, Path.Combine(_host.Folder, "pdf"));
             string file = pdf.Results.Single().OutputFile!;

@@ -35,12 +35,6 @@ namespace TeklaMcpServer.Tests.JobsDrawings
 
         private T Tool<T>() => _host.Tool<T>();
 
-        private static int PngWidth(JsonElement shot)
-        {
-            var png = Convert.FromBase64String(shot.GetProperty("content").EnumerateArray().First(c => c.GetProperty("type").GetString() == "image").GetProperty("data").GetString()!);
-            return (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19];
-        }
-
         [Fact]
         public void ModelViewsAreCreatedListedFittedAndDeleted()
         {

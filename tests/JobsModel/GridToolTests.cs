@@ -36,6 +36,17 @@ namespace TeklaMcpServer.Tests.JobsModel
         }
 
         [Fact]
+        public void ARotatedGridIsBuiltAsPlannedAndItsPointsAreTurned()
+        {
+            var tools = _host.Tool<GridTools>();
+            var grid = tools.CreateGrid("0 4000", "0 4000", "0", "P Q", "8 9", "+0", origin: new PointDto(100000, 0, 0), rotationDegrees: 30);
+            Assert.Equal(grid.PlannedLines.Select(l => (l.Label, l.Direction, l.Through?.X, l.Through?.Y)),
+                grid.Lines.Select(l => (l.Label, l.Direction, l.Through?.X, l.Through?.Y)));
+            var point = Assert.Single(tools.ResolveGridPoints(new[] { new LocationDto(Grid: "Q/9", Z: 0) }).Resolved).Point!;
+            Assert.Equal((101464.1, 5464.1), (Math.Round(point.X, 1), Math.Round(point.Y, 1)));
+        }
+
+        [Fact]
         public void ASecondGridWithTheSameLabelsIsWarnedAboutAndAWrongLabelCountIsRefused()
         {
             var tools = _host.Tool<GridTools>();

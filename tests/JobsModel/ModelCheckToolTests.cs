@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.Json;
 using ModelContextProtocol.Protocol;
 using TeklaMcpServer.Models;
+using TeklaMcpServer.Services;
 using TeklaMcpServer.Tests.Start;
 using TeklaMcpServer.Tools;
 using Xunit;
@@ -28,6 +29,18 @@ namespace TeklaMcpServer.Tests.JobsModel
             int beamId = frame.Parts.Parts[0].Id!.Value;
             Assert.All(clashes.Clashes, c => Assert.Contains(beamId, new[] { c.Object1Id, c.Object2Id }));
             Assert.ThrowsAny<Exception>(() => tools.RunClashCheck(new[] { Guid.NewGuid().ToString() }));
+        }
+
+        [Fact]
+        public void WithSharedReadsTheClashCheckStillRunsAloneAndAGridReadShares()
+        {
+            ParallelCalls.Configure(ParallelCalls.Reads, null, out _);
+            try
+            {
+                Assert.False(ParallelCalls.BeginCall("obdedor_run_clash_check", true, "queries"));
+                Assert.True(ParallelCalls.BeginCall("obdedor_get_grids", true, "grids"));
+            }
+            finally { ParallelCalls.Configure(ParallelCalls.Queue, null, out _); }
         }
 
         [Fact]

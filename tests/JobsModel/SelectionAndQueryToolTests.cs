@@ -59,11 +59,16 @@ namespace TeklaMcpServer.Tests.JobsModel
         public void SavedAndStructuredFiltersSelectAndTheMainPartLeadsToItsAssembly()
         {
             var frame = new StandInFrame(_host);
+            Directory.CreateDirectory(Path.Combine(_host.Folder, "attributes"));
+            File.WriteAllText(Path.Combine(_host.Folder, "attributes", "columns.SObjGrp"), "PART PROFILE HEB300\n");
             var filters = _host.Tool<SelectionFilterTools>();
-            Assert.Contains(filters.ListFilters().Filters, f => f.Name == "standard");
-            var all = filters.SelectByFilterName("standard");
-            Assert.Contains(all.Objects, o => o.Guid == frame.Plate);
-            Assert.True(all.Selected);
+            Assert.Equal(new[] { "columns", "standard" }, filters.ListFilters().Filters.Select(f => f.Name).OrderBy(n => n));
+            var columns = filters.SelectByFilterName("columns");
+            Assert.Equal(new[] { frame.Column, frame.Column2 }, columns.Objects.Select(o => o.Guid).OrderBy(g => g == frame.Column2));
+            Assert.True(columns.Selected);
+            var unknown = filters.SelectByFilterName("beams");
+            Assert.False(unknown.Selected);
+            Assert.NotNull(unknown.Warning);
             Assert.All(filters.ApplyViewFilter("standard").Views, v => Assert.True(v.Success, v.Message));
 
             var columnsOrPlate = filters.AdvancedFilter(new[]

@@ -87,6 +87,7 @@ namespace TeklaMcpServer.Tests.JobsPlugins
 
         private OfficeCatalogTools Catalog() => _host.Tool<OfficeCatalogTools>();
 
+        // The stand-in's material catalog is the host session's, shared by the tests: each test names its own materials.
         private const string Timber = "{\"type\":\"timber\",\"profileDensity\":420,\"plateDensity\":420}";
 
         [Fact]
@@ -178,6 +179,43 @@ namespace TeklaMcpServer.Tests.JobsPlugins
         }
 
         [Fact]
+        public void MaterialsMadeByHandAreCapturedApartFromTheEnvironmentsAndRecorded()
+        {
+            Catalog().OfficeCatalog("add", "materials", "JP_HAND", "office", Json(Timber), "EN 338");
+            Catalog().OfficeCatalog("ensure", dryRun: false, confirm: true);
+            Catalog().OfficeCatalog("remove", "materials", "JP_HAND", confirm: true);
+            // The environment's matdb.bin (12-byte header, 181-byte records) holds every material of the model but JP_HAND.
+            var stock = new List<string>();
+            var items = new Tekla.Structures.Catalogs.CatalogHandler().GetMaterialItems();
+            while (items.MoveNext()) if (items.Current.MaterialName != "JP_HAND") stock.Add(items.Current.MaterialName);
+            var file = new byte[12 + 181 * stock.Count];
+            BitConverter.GetBytes(stock.Count).CopyTo(file, 4);
+            for (int i = 0; i < stock.Count; i++)
+            {
+                file[12 + 181 * i] = 4;
+                file[13 + 181 * i] = 1;
+                System.Text.Encoding.ASCII.GetBytes(stock[i]).CopyTo(file, 17 + 181 * i);
+            }
+            string firm = Path.Combine(_dir, "firm");
+            Directory.CreateDirectory(firm);
+            File.WriteAllBytes(Path.Combine(firm, "matdb.bin"), file);
+            string? saved = Environment.GetEnvironmentVariable("XS_FIRM");
+            Environment.SetEnvironmentVariable("XS_FIRM", firm);
+            try
+            {
+                OfficeCatalogResultDto captured = Catalog().OfficeCatalog("capture", scope: "office", save: true, confirm: true);
+                Assert.Equal("JP_HAND", Assert.Single(captured.Captured!).Name);
+                Assert.Equal(stock.Count, captured.Counts!["inEnvironment"]);
+                Assert.Equal("timber", Catalog().OfficeCatalog("get", "materials", "JP_HAND").Entry!.Properties!.Type);
+                Directory.Delete(captured.OutputFolder!, true);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XS_FIRM", saved);
+            }
+        }
+
+        [Fact]
         public void AfterACallTheApprovedOfficeEntriesAreAddedToTheConnectedModel()
         {
             Catalog().OfficeCatalog("add", "materials", "JP_GL24", "office", Json(Timber), "EN 14080");
@@ -216,7 +254,9 @@ namespace TeklaMcpServer.Tests.JobsPlugins
             tools.ConnectionPlugin("update", "JpPlate", definition: Json("{\"title\":\"Welded end plate\"}"));
             Assert.Contains("2 revision(s) kept, the current is 2", Text(tools.ConnectionPlugin("revisions", "JpPlate")));
             Assert.Contains("+  \\\"title\\\": \\\"Welded end plate\\\"", Text(tools.ConnectionPlugin("diff", "JpPlate", revision: 1)));
-            Assert.Contains("Restored revision 1 of JpPlate as revision 3", Text(tools.ConnectionPlugin("restore", "JpPlate", revision: 1)));
+            var stale = Assert.Throws<McpException>(() => tools.ConnectionPlugin("update", "JpPlate", definition: Json("{\"title\":\"Late\"}"), baseRevision: 1));
+            Assert.Contains("changed since it was read: it is now revision 2", stale.Message);
+            Assert.Contains("Restored revision 1 of JpPlate as revision 3", Text(tools.ConnectionPlugin("restore", "JpPlate", revision: 1, baseRevision: 2)));
             tools.ConnectionPlugin("duplicate", "JpPlate", newName: "JpPlateCopy", toScope: "office");
             tools.ConnectionPlugin("rename", "JpPlateCopy", newName: "JpPlateOffice");
             string listed = Text(tools.ConnectionPlugin("list"));

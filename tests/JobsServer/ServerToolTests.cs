@@ -56,8 +56,9 @@ namespace TeklaMcpServer.Tests.JobsServer
         {
             Frame();
             var learn = Tool<DesignLearnTools>(LearnSettings.From(true, 0, 0, Path.Combine(_host.Folder, "config.json")));
-            string learned = Json(learn.DesignProfileTool("learn"));
-            Assert.DoesNotContain("\"IsError\":true", learned);
+            var learned = learn.DesignProfileTool("learn");
+            Assert.NotEqual(true, learned.IsError);
+            Assert.Contains("from 3 part(s)", ((TextContentBlock)learned.Content.First(c => c is TextContentBlock)).Text);
             Assert.Contains("HEB300", Json(learn.DesignProfileTool("get")));
             Assert.Contains("HEA300", Json(learn.DesignProfileTool("suggest", kind: "profile", role: "beam", spanMm: 6000)));
         }
@@ -99,9 +100,10 @@ namespace TeklaMcpServer.Tests.JobsServer
             Assert.Contains("scripts.enabled", Assert.Throws<McpException>(() => Tool<ScriptTools>().RunScript("return 1 + 1;", dryRun: true)).Message);
             var on = new ScriptSettings(true, false, folder, Path.Combine(_host.Folder, "config.json"));
             string reviewed = Json(Tool<ScriptTools>(on).RunScript("return 1 + 1;", dryRun: true));
-            Assert.Contains("dryRun", reviewed);
+            Assert.Contains("\"Success\":true", reviewed);
+            Assert.Contains("\"Mode\":\"dryRun\"", reviewed);
             string blocked = Json(Tool<ScriptTools>(on).RunScript("System.Diagnostics.Process.Start(\"x\"); return 1;", dryRun: true));
-            Assert.NotEqual(reviewed, blocked);
+            Assert.Contains("\"Success\":false", blocked);
         }
 
         [Fact]
@@ -120,6 +122,7 @@ namespace TeklaMcpServer.Tests.JobsServer
                     new SavedToolParameterInputDto("h", "number", "height, mm", true),
                 });
             Assert.True(saved.Success, Json(saved));
+            Assert.Equal("approved", saved.Approval);
             Assert.Contains("plate_area", Json(tools.ListSavedTools()));
             Assert.Contains("confirm=true", Assert.Throws<McpException>(() => tools.DeleteSavedTool("plate_area", "project")).Message);
             tools.DeleteSavedTool("plate_area", "project", confirm: true);
@@ -127,12 +130,24 @@ namespace TeklaMcpServer.Tests.JobsServer
         }
 
         [Fact]
-        public void MacrosAreListedAndAnUnlistedOneIsNotRun()
+        public void MacrosRunOnlyFromAnAbsoluteMacroFolderAndTheAllowList()
         {
             var macros = Tool<MacroTools>();
-            string listed = Json(macros.ListMacros());
-            Assert.Contains("runningEnabled", listed, StringComparison.OrdinalIgnoreCase);
-            Assert.Contains("allow-list", Assert.Throws<McpException>(() => macros.RunMacro("modeling/Nothing.cs", confirm: true)).Message);
+            Assert.Contains("allow-list", Assert.Throws<McpException>(() => macros.RunMacro("modeling/Hello.cs", confirm: true)).Message);
+            Environment.SetEnvironmentVariable("XS_MACRO_DIRECTORY", "macros");
+            Environment.SetEnvironmentVariable("TEKLA_MCP_ALLOWED_MACROS", "modeling/Hello.cs");
+            try
+            {
+                var listed = macros.ListMacros();
+                Assert.Equal(1, listed.AllowListCount);
+                Assert.Contains(listed.Warnings, w => w.Contains("not an absolute path"));
+                Assert.Throws<McpException>(() => macros.RunMacro("modeling/Hello.cs", confirm: true));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XS_MACRO_DIRECTORY", null);
+                Environment.SetEnvironmentVariable("TEKLA_MCP_ALLOWED_MACROS", null);
+            }
         }
 
         [Fact]
@@ -143,6 +158,7 @@ namespace TeklaMcpServer.Tests.JobsServer
             string file = Path.Combine(_host.Folder, "out", "model.ifc");
             string exported = Json(outputs.Export("ifc", outputFile: file));
             Assert.True(File.Exists(file), exported);
+            Assert.Contains("\"InModel\":3,\"InIfc\":3,\"Missing\":0", exported);
             string plan = Json(outputs.LocationBreakdown("get"));
             Assert.DoesNotContain("\"Success\":false", plan);
         }

@@ -89,6 +89,8 @@ namespace TeklaMcpServer.Tests.LearnStructure
         [Fact]
         public void DrawingProfileLearnReadsEveryDrawingOfTheModel()
         {
+            // A model of its own: the drawings of other tests' models would join the families.
+            using var host = new Start.ToolHost();
             var service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, new TeklaGate());
             var gate = new TeklaGate();
             service.Execute("insert drawings", model =>
@@ -106,7 +108,7 @@ namespace TeklaMcpServer.Tests.LearnStructure
             var learned = tools.DrawingProfile("learn");
 
             Assert.True(learned.Success, learned.Message);
-            // Every drawing of the stand-in's model is read (other tests may share the model).
+            // Every drawing of the model is read.
             Assert.Equal("complete", learned.Status);
             Assert.True(learned.DrawingsTotal >= 2 && learned.DrawingsRead == learned.DrawingsTotal);
             // One family per drawing type: every GA together, the assembly drawings by their name, each with its sheet, scale and views.

@@ -15,7 +15,7 @@ namespace TeklaMcpServer.Tests.Monitor
     /// follows (here a shell script in the child's place, through the runner's start-info seam)
     /// and the result file it reads back.
     /// </summary>
-    [Collection("learn runner")]
+    [Collection("process environment")]
     public sealed class LearnRunTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "learnrun-" + Guid.NewGuid().ToString("N"));

@@ -11,6 +11,7 @@ using Xunit;
 namespace TeklaMcpServer.Tests.Start
 {
     /// <summary>The program as its clients start it: MibeTia.exe over stdio, with its own home and stand-in model.</summary>
+    [Collection("process environment")]
     public sealed class StartTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "start-" + Guid.NewGuid().ToString("N"));

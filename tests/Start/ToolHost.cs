@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Microsoft.Extensions.DependencyInjection;
 using TeklaMcpServer.Config;
+using TeklaMcpServer.Services;
 
 namespace TeklaMcpServer.Tests.Start
 {
@@ -19,6 +20,9 @@ namespace TeklaMcpServer.Tests.Start
             Folder = Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", Folder);
+            // The run's earlier models are forgotten: this host's model is the one the session works in.
+            InstanceGuard.NoteModel(null, null);
+            TeklaConnectionState.ForgetModelRead();
             // A fresh model is a fresh session: the model the last host's session worked in is forgotten.
             TeklaMcpServer.Services.InstanceGuard.NoteModel(null, null);
             string configPath = Path.Combine(Folder, "config.json");

@@ -160,23 +160,33 @@ namespace Tekla.Structures.Drawing
         }
 
         /// <summary>Places the view frames of the sheet in rows from its left edge, each beside the last, a new row below when the sheet's width
-        /// is used up; the rows are centred in height and each view in its row.</summary>
+        /// is used up; the rows are centred in height and each view in its row. While they do not fit the sheet, every view takes the next
+        /// common scale.</summary>
         public bool PlaceViews()
         {
             if (!IsStored) return false;
-            var rows = new List<List<ViewBase>> { new List<ViewBase>() };
-            double x = 10;
-            foreach (var view in sheet.Children.OfType<ViewBase>())
+            double width = Layout.SheetSize.Width, height = Layout.SheetSize.Height;
+            var views = sheet.Children.OfType<ViewBase>().ToList();
+            List<List<ViewBase>> rows;
+            List<double> heights;
+            while (true)
             {
-                if (rows[rows.Count - 1].Count > 0 && x + view.Width > Layout.SheetSize.Width - 10) { rows.Add(new List<ViewBase>()); x = 10; }
-                rows[rows.Count - 1].Add(view);
-                x += view.Width + 10;
+                rows = new List<List<ViewBase>> { new List<ViewBase>() };
+                double used = 10;
+                foreach (var view in views)
+                {
+                    if (rows[rows.Count - 1].Count > 0 && used + view.Width > width - 10) { rows.Add(new List<ViewBase>()); used = 10; }
+                    rows[rows.Count - 1].Add(view);
+                    used += view.Width + 10;
+                }
+                heights = rows.Select(r => r.Select(v => v.Height).DefaultIfEmpty(0).Max()).ToList();
+                bool fits = heights.Sum() + 10 * (rows.Count - 1) <= height - 20 && rows.All(r => r.Count != 1 || r[0].Width <= width - 20);
+                if (fits || !views.OfType<View>().Select(v => v.ScaleUp()).ToList().Contains(true)) break;
             }
-            var heights = rows.Select(r => r.Select(v => v.Height).DefaultIfEmpty(0).Max()).ToList();
-            double top = Layout.SheetSize.Height / 2 + (heights.Sum() + 10 * (rows.Count - 1)) / 2;
+            double top = height / 2 + (heights.Sum() + 10 * (rows.Count - 1)) / 2;
             for (int i = 0; i < rows.Count; i++)
             {
-                x = 10;
+                double x = 10;
                 foreach (var view in rows[i])
                 {
                     view.Origin = new Point(x - view.FrameOrigin.X, top - heights[i] / 2 - view.FrameOrigin.Y - view.Height / 2, 0);

@@ -28,6 +28,23 @@ namespace Tekla.Structures.Drawing
             return new Part(view, modelId);
         }
 
+        /// <summary>The bolt groups that bolt the given parts, each once.</summary>
+        internal static List<Identifier> BoltsOf(IEnumerable<Identifier> parts)
+        {
+            var bolts = new List<Identifier>();
+            foreach (var part in parts.Select(Find).OfType<Tekla.Structures.Model.Part>())
+            {
+                try
+                {
+                    var found = part.GetBolts();
+                    while (found.MoveNext())
+                        if (found.Current is Tekla.Structures.Model.BoltGroup bolt && !bolts.Any(b => b.ID == bolt.Identifier.ID)) bolts.Add(bolt.Identifier);
+                }
+                catch (Exception) { }
+            }
+            return bolts;
+        }
+
         /// <summary>The coordinate system of a part, or of the main part of an assembly (or cast unit); null when there is none.</summary>
         internal static CoordinateSystem Frame(Identifier id)
         {

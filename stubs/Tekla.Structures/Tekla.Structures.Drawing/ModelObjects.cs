@@ -33,7 +33,7 @@ namespace Tekla.Structures.Drawing
 
     public class Bolt : ModelObject
     {
-        public enum Representation { Symbol, Solid, Exact, ExactSolid }
+        public enum Representation { Symbol, Solid, Exact, ExactSolid, Symbol2, Symbol3, DINSymbol, UserDefined }
 
         public class BoltAttributes
         {

@@ -82,7 +82,7 @@ namespace Tekla.Structures.Drawing
         internal override bool DoDelete() => false;
     }
 
-    /// <summary>A view of model objects: those listed when it is made, or those inside its restriction box (given in the view coordinate system).</summary>
+    /// <summary>A view of model objects: those listed when it is made (with the bolt groups that bolt them), or those inside its restriction box (given in the view coordinate system).</summary>
     public class View : ViewBase, IObjectAlignedBoundingBox
     {
         public enum ViewTypes
@@ -161,14 +161,28 @@ namespace Tekla.Structures.Drawing
         public ViewAttributes Attributes { get; set; } = new ViewAttributes();
         public CoordinateSystem ViewCoordinateSystem { get; internal set; } = new CoordinateSystem();
         public CoordinateSystem DisplayCoordinateSystem { get; internal set; } = new CoordinateSystem();
-        public AABB RestrictionBox { get; set; }
+        private AABB restrictionBox;
+
+        /// <summary>The box given when the view was made, else the box of the model objects it shows; in the view coordinate system.</summary>
+        public AABB RestrictionBox
+        {
+            get
+            {
+                if (restrictionBox != null) return restrictionBox;
+                var toView = MatrixFactory.ToCoordinateSystem(ViewCoordinateSystem);
+                var points = shownObjects.SelectMany(ModelLink.Points).Select(p => toView.Transform(new Point(p))).ToList();
+                return points.Count == 0 ? null : new AABB(new Point(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
+                    new Point(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)));
+            }
+            set => restrictionBox = value;
+        }
         internal override double PaperScale => Attributes.Scale > 0 ? Attributes.Scale : 1.0;
 
         /// <summary>The content of the view in its own coordinates, or a small square when it is empty.</summary>
         private RectangleBoundingBox Content()
         {
             var points = Children.Where(c => c.IsStored && !(c is ViewBase)).SelectMany(c => c.Outline()).ToList();
-            if (points.Count == 0 && RestrictionBox != null)
+            if (points.Count == 0 && restrictionBox != null)
             {
                 var toGlobal = MatrixFactory.FromCoordinateSystem(ViewCoordinateSystem);
                 points.AddRange(new[] { RestrictionBox.MinPoint, RestrictionBox.MaxPoint }.Select(p => ToView(toGlobal.Transform(new Point(p)))));
@@ -207,8 +221,10 @@ namespace Tekla.Structures.Drawing
 
         internal override void OnInserted()
         {
-            if (shownObjects.Count == 0 && RestrictionBox != null)
+            if (shownObjects.Count == 0 && restrictionBox != null)
                 shownObjects.AddRange(ModelLink.ObjectsIn(ViewCoordinateSystem, RestrictionBox));
+            else
+                shownObjects.AddRange(ModelLink.BoltsOf(shownObjects).Where(b => !shownObjects.Any(s => s.ID == b.ID)).ToList());
             foreach (var id in shownObjects)
                 ModelLink.CreateDrawingObject(this, id)?.Insert();
             if (Attributes.Scale == 1.0 && OwnerView != null && ViewType != ViewTypes.SectionView && ViewType != ViewTypes.DetailView)
@@ -216,6 +232,15 @@ namespace Tekla.Structures.Drawing
         }
 
         private static readonly double[] Scales = { 1, 2, 5, 10, 15, 20, 25, 50, 100, 200, 500 };
+
+        /// <summary>Takes the next common scale; false when it has the last one.</summary>
+        internal bool ScaleUp()
+        {
+            double next = Scales.FirstOrDefault(s => s > Attributes.Scale);
+            if (next == 0) return false;
+            Attributes.Scale = next;
+            return true;
+        }
 
         /// <summary>A view whose settings give no scale takes the first common scale at which it fits 80% of the sheet.</summary>
         internal void FitScale(double sheetWidth, double sheetHeight)

@@ -24,8 +24,21 @@ namespace Tekla.Structures.Model
         public Part PartToBeBolted { get; set; }
         public Part PartToBoltTo { get; set; }
         public ArrayList OtherPartsToBolt { get; set; } = new ArrayList();
-        // The Z axis of the work plane the group was made in: its rotation turns from it, as the host's does.
+        // The Z axis of the work plane the group was made in: its rotation turns from it, as the host's does. A group
+        // modified in another plane than it was read in takes that plane's, as a new one would.
         [Stored] private Vector planeUp = new Vector(0, 0, 1);
+        [NotStored] private Matrix readIn;
+
+        internal override void AfterRead() => readIn = ModelStore.CurrentPlane.TransformationMatrixToGlobal;
+
+        public override bool Modify()
+        {
+            Matrix now = ModelStore.CurrentPlane.TransformationMatrixToGlobal;
+            if (readIn != null && new[] { new Point(), new Point(1000, 0, 0), new Point(0, 1000, 0) }
+                    .Any(p => Distance.PointToPoint(readIn.Transform(p), now.Transform(p)) > 1e-6))
+                planeUp = new Vector(0, 0, 1);
+            return base.Modify();
+        }
 
         public double BoltSize { get; set; } = 20;
         public string BoltStandard { get; set; } = string.Empty;

@@ -28,6 +28,10 @@ namespace Tekla.Structures.Model
         public bool IsMagnetic { get; set; } = true;
         public double FontSize { get; set; } = 2.5;
 
+        // the axes of the work plane the grid was inserted in: kept in global coordinates, as the origin is
+        [Stored] private Vector axisX = new Vector(1, 0, 0);
+        [Stored] private Vector axisY = new Vector(0, 1, 0);
+
         /// <summary>The absolute positions a coordinate string gives: spacings summed, "n*d" for n spacings of d.</summary>
         internal static List<double> Positions(string coordinates)
         {
@@ -53,7 +57,10 @@ namespace Tekla.Structures.Model
         internal static string[] Labels(string labels) => (labels ?? string.Empty).Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
         /// <summary>One grid plane a coordinate: x lines, y lines and levels.</summary>
-        public override ModelObjectEnumerator GetChildren()
+        public override ModelObjectEnumerator GetChildren() => (ModelStore.Get(Identifier) as Grid ?? this).Planes();
+
+        // a grid in the model gives its planes as the model holds them, in the current work plane
+        private ModelObjectEnumerator Planes()
         {
             var planes = new List<ModelObject>();
             void Add(string coordinates, string labels, Func<double, Point> origin, Vector x, Vector y)
@@ -71,9 +78,10 @@ namespace Tekla.Structures.Model
                     });
                 }
             }
-            Add(CoordinateX, LabelX, v => new Point(v, 0, 0), new Vector(0, 1, 0), new Vector(0, 0, 1));
-            Add(CoordinateY, LabelY, v => new Point(0, v, 0), new Vector(1, 0, 0), new Vector(0, 0, 1));
-            Add(CoordinateZ, LabelZ, v => new Point(0, 0, v), new Vector(1, 0, 0), new Vector(0, 1, 0));
+            Vector ax = axisX, ay = axisY, az = axisX.Cross(axisY);
+            Add(CoordinateX, LabelX, v => ax * v, ay, az);
+            Add(CoordinateY, LabelY, v => ay * v, ax, az);
+            Add(CoordinateZ, LabelZ, v => az * v, ax, ay);
             return new ModelObjectEnumerator(planes);
         }
     }

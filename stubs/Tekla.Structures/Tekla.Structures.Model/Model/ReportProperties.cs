@@ -84,6 +84,7 @@ namespace Tekla.Structures.Model
                 case "PART_POS": return Numbering.PartPosition(part);
                 case "PART_PREFIX": return part.PartNumber.Prefix;
                 case "ASSEMBLY_POS": return part.GetAssembly() is Assembly a ? Numbering.AssemblyPosition(a) : null;
+                case "MAIN_PART": return part.GetAssembly() is Assembly own && own.GetMainPart()?.Identifier.ID == part.Identifier.ID ? 1 : 0;
                 case "ASSEMBLY_PREFIX": return part.AssemblyNumber.Prefix;
                 case "CAST_UNIT_POS": return ProfileShape.IsConcrete(part.Material.MaterialString) && part.GetAssembly() is Assembly cast ? Numbering.AssemblyPosition(cast) : null;
                 default: return null;

@@ -1,6 +1,7 @@
 // Stand-in for the CAD host's Open API (Tekla.Structures.Model): written from the callers in src, not the
 // host's own code. The solid of a part: its cross-section outline swept along its axis (or a plate's contour
-// given its thickness), as planar faces; boxes, line and plane intersections are computed on those faces.
+// given its thickness), as planar faces (a tube's with its hollow), less its boolean cuts; boxes, line and plane
+// intersections are computed on those faces.
 using System;
 using System.Collections;
 using System.Collections.Generic;

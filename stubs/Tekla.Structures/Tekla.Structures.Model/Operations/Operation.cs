@@ -227,12 +227,23 @@ namespace Tekla.Structures.Model.Operations
             int n = 1;
             foreach (Part p in Parts(selected))
                 text.AppendLine(string.Format(CultureInfo.InvariantCulture, "#{0}=IFCBUILDINGELEMENTPROXY('{1}',$,'{2}','{3} {4}',$,$,$,$,$);",
-                    n++, p.Identifier.GUID, p.Name, p.Profile.ProfileString, p.Material.MaterialString));
+                    n++, IfcId(p.Identifier.GUID), p.Name, p.Profile.ProfileString, p.Material.MaterialString));
             text.AppendLine("ENDSEC;");
             text.AppendLine("END-ISO-10303-21;");
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(fileName)));
             File.WriteAllText(fileName, text.ToString());
             return true;
+        }
+
+        /// <summary>A GUID as IFC files write it: its 128 bits, big-endian, as 22 digits of the 64-character IFC alphabet.</summary>
+        private static string IfcId(Guid guid)
+        {
+            const string digits = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz_$";
+            string hex = guid.ToString("N");
+            ulong high = ulong.Parse(hex.Substring(0, 16), NumberStyles.HexNumber), low = ulong.Parse(hex.Substring(16), NumberStyles.HexNumber);
+            var id = new char[22];
+            for (int i = 21; i >= 0; i--, low = (low >> 6) | (high << 58), high >>= 6) id[i] = digits[(int)(low & 63)];
+            return new string(id);
         }
     }
 }
