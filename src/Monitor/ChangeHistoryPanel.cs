@@ -11,7 +11,7 @@ namespace TeklaMcpServer.Monitor
 {
     /// <summary>
     /// Change history: what was done to the model and how to undo it.
-    /// Read-only; the undo itself is performed by the assistant (dvx_undo_plan).
+    /// Read-only; the undo itself is performed by the assistant (obdedor_undo_plan).
     /// </summary>
     internal sealed class ChangeHistoryPanel : UserControl
     {
@@ -275,10 +275,10 @@ namespace TeklaMcpServer.Monitor
             var entry = SelectedRun();
             if (entry == null)
             {
-                Append("The change history: every dvx_run_plan run that wrote something, "
-                    + "every write call made with commit=true, and every dvx_undo_plan run, "
+                Append("The change history: every obdedor_run_plan run that wrote something, "
+                    + "every write call made with commit=true, and every obdedor_undo_plan run, "
                     + "per model, newest first. Select one to see what it did.\r\n\r\n", GreyText);
-                Append("Read-only. To undo a run, ask the assistant: it calls dvx_undo_plan with the run id, "
+                Append("Read-only. To undo a run, ask the assistant: it calls obdedor_undo_plan with the run id, "
                     + "shows a dry run first and asks you before it changes the model. "
                     + "An object changed since the run is left alone.\r\n\r\n", GreyText);
                 // With no models, this shows the projects root. Otherwise it lists at most five
@@ -383,7 +383,7 @@ namespace TeklaMcpServer.Monitor
             else
             {
                 Append("Not undone. To undo it, ask the assistant "
-                    + "for dvx_undo_plan(runId=\"" + entry.RunId + "\") (a dry run first).\r\n", GreyText);
+                    + "for obdedor_undo_plan(runId=\"" + entry.RunId + "\") (a dry run first).\r\n", GreyText);
             }
 
             // The caret moves back to the start so the box opens at the top instead of at the last

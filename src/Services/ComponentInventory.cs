@@ -168,7 +168,7 @@ public static class ComponentInventory
                     parameterNames = names.Count == 0 ? null : names.Take(MaxParameterNames).ToList();
                     dialog = names.Count == 0
                         ? "Its dialog exposes no parameters: everything is fixed in the definition (custom component editor only)."
-                        : "Only these " + names.Count.ToString(CultureInfo.InvariantCulture) + " parameter(s) can be changed (dvx_modify_component); the rest is fixed in the definition.";
+                        : "Only these " + names.Count.ToString(CultureInfo.InvariantCulture) + " parameter(s) can be changed (obdedor_modify_component); the rest is fixed in the definition.";
                 }
             }
             groups.Add(new ComponentTypeInventoryDto(
@@ -235,8 +235,8 @@ public static class ComponentInventory
             // caller to fill.
             string got = example.ExampleIds.Count > 0 ? example.ExampleIds[0].ToString(CultureInfo.InvariantCulture) : "<id>";
             sentence.Add(reusable.Count.ToString(CultureInfo.InvariantCulture) + " custom/plug-in type(s) make "
-                + reusable.Sum(t => t.Count).ToString(CultureInfo.InvariantCulture) + " instance(s): they exist in this model (and wherever their definition is imported), and only their exposed parameters can be changed. dvx_get_component " + got
-                + " shows what one made; to put one on other joints: dvx_save_connection(name, fromComponent: \"" + got + "\") (a connection, detail or component), then dvx_apply_connection (allJoints=true for many joints, or many members of a detail); dvx_insert_component (name, number) for one joint.");
+                + reusable.Sum(t => t.Count).ToString(CultureInfo.InvariantCulture) + " instance(s): they exist in this model (and wherever their definition is imported), and only their exposed parameters can be changed. obdedor_get_component " + got
+                + " shows what one made; to put one on other joints: obdedor_save_connection(name, fromComponent: \"" + got + "\") (a connection, detail or component), then obdedor_apply_connection (allJoints=true for many joints, or many members of a detail); obdedor_insert_component (name, number) for one joint.");
         }
         // Counts come from the full scan, and only the profile reading stopped. The sentence says
         // so, so the totals are not read as partial.
@@ -284,7 +284,7 @@ public static class ComponentInventory
             // custom or plug-in, not only the first one named.
             sentence.Add("Made by " + string.Join(" and ", connections.Select(c => Words(c.Type, c.Name, c.Number, c.Id)))
                 + (connections.Concat(detailed).Any(c => Origin(c.Number) is "custom" or "plug-in") ? " (only its exposed parameters can be changed)" : string.Empty)
-                + "; dvx_get_component " + connections[0].Id.ToString(CultureInfo.InvariantCulture) + " lists its parts, bolts and welds.");
+                + "; obdedor_get_component " + connections[0].Id.ToString(CultureInfo.InvariantCulture) + " lists its parts, bolts and welds.");
         }
         foreach (var d in detailed)
         {

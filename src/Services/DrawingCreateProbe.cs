@@ -15,7 +15,7 @@ namespace TeklaMcpServer.Services;
 /// through the <see cref="Tekla.Structures.Drawing"/> API, which the server tests cannot cover:
 /// every suite case skips with no drawing open, so the first machine to run
 /// <c>dvx_add_dimensions</c> / <c>dvx_add_marks</c> / <c>dvx_add_text</c> /
-/// <c>dvx_add_level_marks</c> would otherwise be a real deliverable. The probe creates one
+/// <c>obdedor_add_level_marks</c> would otherwise be a real deliverable. The probe creates one
 /// throwaway object of each kind on the active drawing, reads it back, saves and reopens the
 /// drawing, and deletes what it created (unless asked to keep it, via <c>=keep</c>).
 /// </summary>
@@ -378,7 +378,7 @@ public static class DrawingCreateProbe
             CreateLevelMark(view, levelBase, target.Scale, points, created, lines);
         });
 
-        lines.Add("4b. level mark, 6-argument constructor as dvx_add_level_marks uses (associated with the part):");
+        lines.Add("4b. level mark, 6-argument constructor as obdedor_add_level_marks uses (associated with the part):");
         Step(lines, "   level mark (6-arg)", () =>
         {
             var levelBase = (viewStart is not null && viewEnd is not null)
@@ -452,7 +452,7 @@ public static class DrawingCreateProbe
         if (keep)
         {
             lines.Add("7. cleanup SKIPPED (=keep). Created ids: " + string.Join(", ", created.Select(c => $"{c.Kind} {c.Id}"))
-                + ". Remove them with dvx_delete_drawing_objects onlySelected=false createdByMcp=true "
+                + ". Remove them with obdedor_delete_drawing_objects onlySelected=false createdByMcp=true "
                 + "(dryRun=true first) - that also tests it.");
             return lines;
         }
@@ -655,7 +655,7 @@ public static class DrawingCreateProbe
     }
 
     /// <summary>
-    /// Creates the level mark the way <c>dvx_add_level_marks</c> does: six-argument constructor,
+    /// Creates the level mark the way <c>obdedor_add_level_marks</c> does: six-argument constructor,
     /// associated with the part, with the leader drawn back to the base point. The 3-argument mark
     /// and this one are compared, so the report names what the association changes in the view —
     /// and in the displayed level, which is P-6.

@@ -89,7 +89,7 @@ namespace TeklaMcpServer.Services
                     + " point(s) (" + PointsMeaning(canonicalShape) + "), got " + count.ToString(CultureInfo.InvariantCulture)
                     + ". Each is a tagged point: {\"x\": 120, \"y\": 80, \"space\": \"sheet\"} (paper mm on the sheet) or"
                     + " {\"x\": 1500, \"y\": 300, \"space\": \"view\", \"viewId\": 1234} (model mm in that view; ids from"
-                    + " dvx_get_drawing_views). Nothing was changed.");
+                    + " obdedor_get_drawing_views). Nothing was changed.");
             }
             IReadOnlyList<ValidatedDrawingPoint> checkedPoints = DrawingPointValidation.ValidateList(points, "points", min, max);
 

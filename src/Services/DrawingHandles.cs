@@ -80,7 +80,7 @@ namespace TeklaMcpServer.Services
                 return new ParsedDrawingHandle(text, text.Substring(0, colon), id);
             }
             throw new ArgumentException(
-                "'" + handle + "' is not a valid drawing handle (expected '<modelKey>:<id>'). Use a drawingHandle returned by dvx_find_drawings or a create-drawing tool.");
+                "'" + handle + "' is not a valid drawing handle (expected '<modelKey>:<id>'). Use a drawingHandle returned by obdedor_find_drawings or a create-drawing tool.");
         }
 
         public static IReadOnlyList<ParsedDrawingHandle> ParseList(IReadOnlyList<string> handles, int maxCount)

@@ -49,7 +49,7 @@ namespace TeklaMcpServer.Services
         public int NodeCount { get { return _nodes; } }
 
         private static readonly SkipRule RemoteCall = new SkipRule(
-            "remote call to Tekla; not read. Read it with dvx_get_object_properties or a report property.");
+            "remote call to Tekla; not read. Read it with obdedor_get_object_properties or a report property.");
 
         private static readonly SkipRule SelectsOther = new SkipRule(
             "selects another model object (remote calls); not read. Inspect that object by its own GUID or id.");
@@ -74,9 +74,9 @@ namespace TeklaMcpServer.Services
                 [("Tekla.Structures.Model.ClashCheckData", "Object2")] = SelectsOther,
                 [("Tekla.Structures.Model.SpiralBeam", "EndPoint")] = RemoteCall,
                 [("Tekla.Structures.Model.Solid", "MinimumPoint")] = new SkipRule(
-                    "remote call (builds the solid); not read. Use dvx_get_part_geometry box=true."),
+                    "remote call (builds the solid); not read. Use obdedor_get_part_geometry box=true."),
                 [("Tekla.Structures.Model.Solid", "MaximumPoint")] = new SkipRule(
-                    "remote call (builds the solid); not read. Use dvx_get_part_geometry box=true."),
+                    "remote call (builds the solid); not read. Use obdedor_get_part_geometry box=true."),
                 [("Tekla.Structures.Model.RebarMesh", "StartPoint")] = new SkipRule(
                     "derived from the polygon and may throw; not read. Read Polygon instead."),
                 [("Tekla.Structures.Model.RebarMesh", "EndPoint")] = new SkipRule(

@@ -323,7 +323,7 @@ public static class PlanHistory
                 // A captured change list, when present, replaces what the answer shows. The
                 // captured changes are stamped with this step's id and tool in place. With no
                 // capture, the answer is parsed instead.
-                entry.Modified.AddRange(step.Captured?.Changes.Select(c =>
+                entry.Modified.AddRange(step.Captured?.Changes?.Select(c =>
                     {
                         c.Step = step.Id;
                         c.Tool = step.Tool;

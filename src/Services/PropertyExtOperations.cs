@@ -201,7 +201,7 @@ internal static class PropertyExtOperations
             var entries = new List<SetUserPropertyResultEntryDto>();
             foreach (var p in plan.Properties)
             {
-                var before = PartModifyOperations.ReadUda(obj, p.Name, p.Type);
+                var before = PartModifyOperations.ReadUda(obj, p.Name, p.Type) ?? "(not set)";
                 var intended = PartModifyOperations.UdaText(p);
                 if (before == intended) { entries.Add(new SetUserPropertyResultEntryDto(p.Name, true, "Already has this value.", before)); continue; }
                 if (dryRun) { entries.Add(new SetUserPropertyResultEntryDto(p.Name, true, $"DRY RUN: would set '{intended}'.", before)); continue; }

@@ -13,7 +13,7 @@ using V = TeklaMcpServer.Services.ModelEditValidation;
 
 namespace TeklaMcpServer.Tools;
 
-/// <summary>dvx_build_cap_plate_connection - a column cap plate, built from basic parts.</summary>
+/// <summary>obdedor_build_cap_plate_connection - a column cap plate, built from basic parts.</summary>
 [McpServerToolType]
 public sealed class CapPlateConnectionTools
 {
@@ -25,7 +25,7 @@ public sealed class CapPlateConnectionTools
     private readonly ILogger<CapPlateConnectionTools> _logger;
 
     /// <summary>The tool's name (no Tekla component behind it).</summary>
-    public const string ToolName = "dvx_build_cap_plate_connection";
+    public const string ToolName = "obdedor_build_cap_plate_connection";
 
     /// <summary>Creates the tools with the model service, the connection library settings (catalog),
     /// the client features, the sketches, the questions and the logger.</summary>
@@ -92,7 +92,7 @@ public sealed class CapPlateConnectionTools
         bool allowExisting = false,
         [Description("Only report what would be created.")]
         bool dryRun = true,
-        [Description("dryRun only: temporary graphics of the plan (dvx_visualize_objects action=clear).")]
+        [Description("dryRun only: temporary graphics of the plan (obdedor_visualize_objects action=clear).")]
         bool preview = false,
         [Description("dryRun only: a PNG sketch of the plan.")]
         bool sketch = false,
@@ -273,7 +273,7 @@ public sealed class CapPlateConnectionTools
                 // operators below are sound.
                 if (profile?.BoltSize is not > 0)
                     throw new ModelEditValidationException(
-                        "bolts.size is required: give it (16 for M16), or set boltSize once with dvx_project_standards.");
+                        "bolts.size is required: give it (16 for M16), or set boltSize once with obdedor_project_standards.");
                 bolts = bolts with { Size = profile.BoltSize!.Value };
                 extraChecks.Add(Invariant($"bolts.size {bolts.Size:0.#} taken from the project standards' boltSize"));
             }

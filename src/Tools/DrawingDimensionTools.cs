@@ -34,7 +34,7 @@ public sealed class DrawingDimensionTools
         this.logger = logger;
     }
 
-    [McpServerTool(Name = "dvx_create_dimension",
+    [McpServerTool(Name = "obdedor_create_dimension",
         ReadOnly = false, Destructive = false, Idempotent = false, OpenWorld = false)]
     [ToolSearchTerms("dimension a beam in a drawing, add a dimension line, overall length dimension, dimension chain between parts, measure distance on a drawing, dimension from the end of a girder to the secondary beams, straight dimension set")]
     [Description("Adds a dimension (or up to 50 with dimensions) to a view of the ACTIVE drawing (or drawingHandle). kind: straight, angle, radius or curved. dryRun defaults to TRUE: it returns every resolved point in view and sheet space and creates nothing; check them, then call again with dryRun=false. STRAIGHT: a chain of 2-50 points, EITHER anchors [{part, at: min|max|center|start|end}] (min/max/center: the part extent along the axis as seen in the view; start/end: a beam or column AS-BUILT end faces) OR tagged points, all in ONE space: {x, y, space: view, viewId} (model mm, NOT scaled) or {x, y, space: sheet} (paper mm; no part). distancePaperMm is PAPER mm whatever the view scale. ANGLE, RADIUS, CURVED: tagged points, or anchors at start/end only. angle: points = [vertex, point on ray 1, point on ray 2], or [vertex] plus directions; not 0 or 180 degrees. radius: 3 points on the arc (not in line), or 2 = [centre, point on the arc]. curved: points along the arc; arcPoints = 3 points defining it. One undo step, saved unless save=false. The result gives the computed angle or radius and, per object, the points and distance read back (distanceHonoured). Curved is not verified live: check the result in Tekla. Details: tekla://knowledge/drawing-tools.")]
@@ -43,7 +43,7 @@ public sealed class DrawingDimensionTools
         IReadOnlyList<DimensionAnchorDto>? anchors = null,
         [Description("Tagged drawing points, all in one space: {x, y, space: view, viewId} (model mm) or {x, y, space: sheet} (paper mm). Give points OR anchors.")]
         IReadOnlyList<DrawingPointDto>? points = null,
-        [Description("The view (id from dvx_get_drawing_views). With anchors, omit it for the one view every anchor part is drawn in; view points must match it.")]
+        [Description("The view (id from obdedor_get_drawing_views). With anchors, omit it for the one view every anchor part is drawn in; view points must match it.")]
         int? viewId = null,
         [Description("Straight only: horizontal (default) | vertical | aligned (first point to last).")]
         string? axis = null,
@@ -57,7 +57,7 @@ public sealed class DrawingDimensionTools
         string? dimensionType = null,
         [Description("NoArrow | FilledArrow | LineArrow | CircleArrow | FilledCircleArrow. Omit for the settings file.")]
         string? arrowhead = null,
-        [Description("From dvx_find_drawings; omit for the drawing open in the editor.")]
+        [Description("From obdedor_find_drawings; omit for the drawing open in the editor.")]
         string? drawingHandle = null,
         [Description("Default TRUE: only resolve and return the points (view and sheet space); nothing is created. Set false to create.")]
         bool dryRun = true,
@@ -77,7 +77,7 @@ public sealed class DrawingDimensionTools
         string? angleFormat = null,
         [Description("Batch form, max 50: items with the single form fields; a field left out takes this call value. Failed items are reported, the rest made.")]
         JsonElement? dimensions = null) =>
-        OutputToolRunner.Run(logger, "dvx_create_dimension", () =>
+        OutputToolRunner.Run(logger, "obdedor_create_dimension", () =>
         {
             // The batch form takes precedence. The single form arguments become the defaults that
             // each batch item inherits for any field it leaves out. Because of this, anchors and
@@ -109,7 +109,7 @@ public sealed class DrawingDimensionTools
             return (object)ExecuteCreateDimension(handle, request, dryRun, save);
         });
 
-    [McpServerTool(Name = "dvx_add_level_marks",
+    [McpServerTool(Name = "obdedor_add_level_marks",
         ReadOnly = false, Destructive = false, Idempotent = false, OpenWorld = false)]
     [ToolSearchTerms("level mark, top of steel level, show the elevation of a beam in a section, add levels to the drawing, top of beam level in elevation, column base level, bottom level mark")]
     [Description("Adds a LEVEL MARK to each part in a view of the ACTIVE drawing (or the drawing named by drawingHandle, opened if needed), pointing at the centre of the top (at=\"top\") or bottom of the part's global box. With parts (model GUIDs or Tekla IDs), the marks go in viewId or the one view every part is drawn in (several or none is refused with the list). Omit parts to mark the Parts SELECTED in the drawing editor, each in its own view; that needs the drawing to be the active one. The server converts each point from global model coordinates into the view; offsetPaperMm {dx, dy} (PAPER mm, default 10, 5) places the text from that point. Each row reports levelMm (the global Z the mark should read), the points in view and sheet space and the mark's box read back after the commit (one Tekla undo step, saved unless save=false). A plan view and a non-global work plane are warned about. At most 100 marks and 60 s per call. Review with dryRun=true first. Verified live (2026-10-08) on a column top in a front view.")]
@@ -118,7 +118,7 @@ public sealed class DrawingDimensionTools
         IReadOnlyList<string>? parts = null,
         [Description("top | bottom of each part. Default top.")]
         string? at = "top",
-        [Description("The view (id from dvx_get_drawing_views). With parts, omit it to use the one view they are all drawn in; with the selection, only parts selected in this view are marked.")]
+        [Description("The view (id from obdedor_get_drawing_views). With parts, omit it to use the one view they are all drawn in; with the selection, only parts selected in this view are marked.")]
         int? viewId = null,
         [Description("Where the text sits relative to the point it marks, {dx, dy} in PAPER millimetres. Default {dx: 10, dy: 5}.")]
         PaperOffsetDto? offsetPaperMm = null,
@@ -130,13 +130,13 @@ public sealed class DrawingDimensionTools
         string? prefix = null,
         [Description("Optional text after the level value.")]
         string? postfix = null,
-        [Description("From dvx_find_drawings; omit for the drawing open in the editor.")]
+        [Description("From obdedor_find_drawings; omit for the drawing open in the editor.")]
         string? drawingHandle = null,
         [Description("If true, only plan the marks and return the points; nothing is placed.")]
         bool dryRun = false,
         [Description("Save the drawing after placing. Default true.")]
         bool save = true) =>
-        OutputToolRunner.Run(logger, "dvx_add_level_marks", () =>
+        OutputToolRunner.Run(logger, "obdedor_add_level_marks", () =>
         {
             // Validation runs before the handle is parsed, so bad arguments are reported even when
             // the handle is also bad.
@@ -170,8 +170,8 @@ public sealed class DrawingDimensionTools
             // then runs in one drawing call, with no anchors, part id or plane warning.
             if (request.Anchors is null)
             {
-                var modelPath = GetModelPath("dvx_create_dimension");
-                return drawingService.Execute("dvx_create_dimension",
+                var modelPath = GetModelPath("obdedor_create_dimension");
+                return drawingService.Execute("obdedor_create_dimension",
                     handler => DimensionOperations.PlanOrCreate(handler, modelPath,
                         handle, request, null, null,
                         dryRun, save, null));
@@ -180,22 +180,22 @@ public sealed class DrawingDimensionTools
             // Anchors are resolved to model ids in the model first, because the drawing side needs
             // those ids to find the view every anchor part is drawn in. The work plane warning is
             // read in the same model call, so the result can point out a non-global plane.
-            var (modelPath2, ids, planeWarning) = modelService.Execute("dvx_create_dimension.resolve",
+            var (modelPath2, ids, planeWarning) = modelService.Execute("obdedor_create_dimension.resolve",
                 model => (ModelOutputOperations.GetModelPath(model),
                     DimensionOperations.ResolveAnchorParts(model, request.Anchors),
                     DimensionOperations.WorkPlaneWarning(model)));
-            var view = drawingService.Execute("dvx_create_dimension.view",
+            var view = drawingService.Execute("obdedor_create_dimension.view",
                 handler => DimensionOperations.FindCommonView(handler, modelPath2,
                     handle, ids, request.ViewId, dryRun, "dimensioned"));
             // Anchor points are read only after the view is known. ReadAnchorPoints takes the
             // view, so min, max and center follow the part extent along the axis as seen in that
             // view.
-            var anchors = modelService.Execute("dvx_create_dimension.anchors",
+            var anchors = modelService.Execute("obdedor_create_dimension.anchors",
                 model => DimensionOperations.ReadAnchorPoints(model, request, ids, view));
             // The request is copied with the view actually found. When the caller omitted viewId,
             // the planner and the created object then use the common view rather than null.
             var inView = request with { ViewId = view.ViewId };
-            return drawingService.Execute("dvx_create_dimension",
+            return drawingService.Execute("obdedor_create_dimension",
                 handler => DimensionOperations.PlanOrCreate(handler, modelPath2,
                     handle, inView, anchors, ids[0],
                     dryRun, save, planeWarning));
@@ -219,7 +219,7 @@ public sealed class DrawingDimensionTools
             // only of tagged points skips straight to fetching the model path.
             if (items.Any(i => i.HasAnchors))
             {
-                (modelPath, planeWarning) = modelService.Execute("dvx_create_dimension.resolve",
+                (modelPath, planeWarning) = modelService.Execute("obdedor_create_dimension.resolve",
                     model =>
                     {
                         // ResolveAnchorParts records its results on the items themselves. Items
@@ -235,19 +235,19 @@ public sealed class DrawingDimensionTools
                 // This check is repeated after each step because FindViews may close items. If no
                 // anchored item is left open, the anchor read is skipped.
                 if (items.Any(i => i.Open && i.HasAnchors))
-                    drawingService.Execute("dvx_create_dimension.view",
+                    drawingService.Execute("obdedor_create_dimension.view",
                         handler => { DimensionBatchOperations.FindViews(
                             handler, path, handle, items, dryRun); return true; });
                 if (items.Any(i => i.Open && i.HasAnchors))
-                    modelService.Execute("dvx_create_dimension.anchors",
+                    modelService.Execute("obdedor_create_dimension.anchors",
                         model => DimensionBatchOperations.ReadAnchorPoints(model, items));
             }
-            else modelPath = GetModelPath("dvx_create_dimension");
+            else modelPath = GetModelPath("obdedor_create_dimension");
 
             // This is a separate captured copy for the same reason: modelPath is assigned on two
             // branches and cannot be captured directly.
             var finalPath = modelPath;
-            return drawingService.Execute("dvx_create_dimension",
+            return drawingService.Execute("obdedor_create_dimension",
                 handler => DimensionBatchOperations.PlanOrCreate(handler, finalPath,
                     handle, items, dryRun, save, planeWarning));
         });
@@ -269,7 +269,7 @@ public sealed class DrawingDimensionTools
             {
                 // No parts given: the parts selected in the drawing editor are
                 // marked, each in its own view.
-                (path, planeWarning) = modelService.Execute("dvx_add_level_marks.model_path",
+                (path, planeWarning) = modelService.Execute("obdedor_add_level_marks.model_path",
                     model => (ModelOutputOperations.GetModelPath(model),
                         DimensionOperations.WorkPlaneWarning(model)));
             }
@@ -277,12 +277,12 @@ public sealed class DrawingDimensionTools
             {
                 var parts = request.Parts;
                 (path, resolved, planeWarning) = modelService.Execute(
-                    "dvx_add_level_marks.resolve",
+                    "obdedor_add_level_marks.resolve",
                     model => (ModelOutputOperations.GetModelPath(model),
                         LevelMarkOperations.ResolveParts(model, parts),
                         DimensionOperations.WorkPlaneWarning(model)));
             }
-            var targets = drawingService.Execute("dvx_add_level_marks.targets",
+            var targets = drawingService.Execute("obdedor_add_level_marks.targets",
                 handler => LevelMarkOperations.FindTargets(handler, path, handle,
                     resolved, request.ViewId, dryRun));
             // Targets without a model id get no level read. Duplicate ids are read once, even when
@@ -293,11 +293,11 @@ public sealed class DrawingDimensionTools
             // points and reports whatever FindTargets returned.
             IReadOnlyList<LevelPoint> points = ids.Count == 0
                 ? Array.Empty<LevelPoint>()
-                : modelService.Execute("dvx_add_level_marks.levels",
+                : modelService.Execute("obdedor_add_level_marks.levels",
                     model => LevelMarkOperations.ReadLevelPoints(
                         model, ids, request.At));
 
-            return drawingService.Execute("dvx_add_level_marks",
+            return drawingService.Execute("obdedor_add_level_marks",
                 handler => LevelMarkOperations.PlanOrCreate(handler, path, handle,
                     request, targets, points, dryRun, save, planeWarning));
         });

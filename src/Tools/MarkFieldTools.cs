@@ -25,19 +25,19 @@ namespace TeklaMcpServer.Tools
 
         [ToolSearchTerms("what fields can a mark show, part mark content, bolt mark fields, mark property element type, what can a drawing mark display, connection mark fields, section mark fields")]
         [McpServerTool(
-            Name = "dvx_describe_mark_fields",
+            Name = "obdedor_describe_mark_fields",
             ReadOnly = true,
             Destructive = false,
             Idempotent = true,
             OpenWorld = false)]
-        [Description("Lists the fields a Tekla mark can display, by mark kind (part mark, bolt mark, connection mark, section mark, ...), to understand what a mark on a drawing shows or before dvx_part_marks action=setContent (part marks only). Each field is a PropertyElementType name (e.g. Profile, Material, AssemblyPosition for a part mark). It lists the POSSIBLE fields only and reads or changes no mark: find marks with dvx_get_drawing_objects (selected=true for the selection), edit a part mark with dvx_part_marks action=setContent, plain Text objects with dvx_drawing_text action=set. Needs no Tekla connection.")]
+        [Description("Lists the fields a Tekla mark can display, by mark kind (part mark, bolt mark, connection mark, section mark, ...), to understand what a mark on a drawing shows or before obdedor_part_marks action=setContent (part marks only). Each field is a PropertyElementType name (e.g. Profile, Material, AssemblyPosition for a part mark). It lists the POSSIBLE fields only and reads or changes no mark: find marks with obdedor_get_drawing_objects (selected=true for the selection), edit a part mark with obdedor_part_marks action=setContent, plain Text objects with obdedor_drawing_text action=set. Needs no Tekla connection.")]
         public MarkFieldsResultDto DescribeMarkFields(
             [Description("Only mark kinds whose type name or description contains this text (e.g. bolt, section), any case. Omit for every kind.")]
             string? markKind = null)
         {
             // OutputToolRunner wraps the body, so failures are reported under the tool name given
             // here.
-            return OutputToolRunner.Run(_logger, "dvx_describe_mark_fields", () =>
+            return OutputToolRunner.Run(_logger, "obdedor_describe_mark_fields", () =>
             {
                 // A blank or missing filter becomes null, which keeps every mark kind.
                 string? filter = ModelEditValidation.OptionalText(markKind);

@@ -87,33 +87,52 @@ namespace TeklaMcpServer.Tests.JobsModel
         }
 
         [Fact]
-        public async Task ACommittedCreateRecordedInTheHistoryIsUndone()
+        public async Task CommittedCallsRecordedInTheHistoryAreUndoneOneByOne()
         {
             var edit = _host.Tool<ModelEditTools>();
-            var args = new Dictionary<string, JsonElement> { ["commit"] = JsonDocument.Parse("true").RootElement };
-            var scope = new DirectCallHistory.Scope("obdedor_create_parts", args, HistoryCapture.Begin());
-            var made = edit.CreateParts(new[] { new PartItemDto("beam", new[] { new PartPointDto(0, 9000, 0), new PartPointDto(3000, 9000, 0) }, "IPE200", "S235JR", Name: "UNDOME") }, commit: true);
-            scope.Dispose();
-            var answer = new CallToolResult { Content = new List<ContentBlock> { new TextContentBlock { Text = JsonSerializer.Serialize(made, ToolJson.Options) } } };
-            Assert.NotNull(DirectCallHistory.End(_host.Service<IServiceProvider>(), scope, answer, null, "test"));
+            var runs = new List<string>();
+            var made = Recorded(runs, "obdedor_create_parts", () => edit.CreateParts(new[] { new PartItemDto("beam", new[] { new PartPointDto(0, 9000, 0), new PartPointDto(3000, 9000, 0) }, "IPE200", "S235JR", Name: "UNDOME") }, commit: true));
+            string beam = made.Parts[0].Guid;
+            var properties = _host.Tool<PropertyExtTools>();
+            Recorded(runs, "obdedor_set_user_properties", () => properties.SetUserProperties(new[] { new UdaPropertyInputDto("Acme", Name: "USER_FIELD_1") }, new[] { beam }, commit: true));
+            Recorded(runs, "obdedor_modify_parts", () => edit.ModifyParts(new[] { beam }, profile: "IPE300", commit: true));
 
             var undo = _host.Tool<PlanUndoTools>(new ActivityJournal(Path.Combine(_host.Folder, "activity"), false, null!));
             var tools = new McpServerPrimitiveCollection<McpServerTool>
             {
                 McpServerTool.Create(typeof(PlanUndoTools).GetMethod(nameof(PlanUndoTools.UndoPlan))!, undo),
                 McpServerTool.Create(typeof(ModelEditTools).GetMethod(nameof(ModelEditTools.DeleteObjects))!, edit),
+                McpServerTool.Create(typeof(ModelEditTools).GetMethod(nameof(ModelEditTools.ModifyParts))!, edit),
+                McpServerTool.Create(typeof(PropertyExtTools).GetMethod(nameof(PropertyExtTools.SetUserProperties))!, properties),
             };
             _host.Service<ToolGroupRegistry>().Initialize(tools, tools.ToDictionary(t => t.ProtocolTool.Name, t => "edit"), new[] { "edit" }, false);
-
-            string text = await Served(tools, async client =>
+            var selection = _host.Tool<SelectionTools>();
+            await Served(tools, async client =>
             {
-                var dry = await client.CallToolAsync(PlanUndoTools.ToolName, new Dictionary<string, object?> { ["last"] = true });
-                Assert.Contains("would delete 1 object(s)", ((TextContentBlock)dry.Content[0]).Text);
-                var done = await client.CallToolAsync(PlanUndoTools.ToolName, new Dictionary<string, object?> { ["last"] = true, ["dryRun"] = false, ["confirm"] = true });
-                return ((TextContentBlock)done.Content[0]).Text;
+                Dictionary<string, object?> Undo(int run) => new Dictionary<string, object?> { ["runId"] = runs[run], ["dryRun"] = false, ["confirm"] = true };
+                var dry = await client.CallToolAsync(PlanUndoTools.ToolName, new Dictionary<string, object?> { ["runId"] = runs[2] });
+                Assert.True(((TextContentBlock)dry.Content[0]).Text.Contains("would restore 1 object(s)"), ((TextContentBlock)dry.Content[0]).Text);
+                Assert.Contains("\"success\":true", ((TextContentBlock)(await client.CallToolAsync(PlanUndoTools.ToolName, Undo(2))).Content[0]).Text);
+                Assert.Equal("IPE200", Assert.Single(selection.GetObjects(name: "UNDOME").Objects).Profile);
+                Assert.Contains("\"success\":true", ((TextContentBlock)(await client.CallToolAsync(PlanUndoTools.ToolName, Undo(1))).Content[0]).Text);
+                Assert.DoesNotContain(Assert.Single(properties.GetUserProperties(new[] { beam }).Objects).Properties, p => p.StringValue == "Acme");
+                Assert.Contains("\"success\":true", ((TextContentBlock)(await client.CallToolAsync(PlanUndoTools.ToolName, Undo(0))).Content[0]).Text);
+                return 0;
             });
-            Assert.Contains("\"success\":true", text);
-            Assert.Equal(0, _host.Tool<SelectionTools>().GetObjects(name: "UNDOME").TotalMatched);
+            Assert.Equal(0, selection.GetObjects(name: "UNDOME").TotalMatched);
+        }
+
+        /// <summary>Runs a committed tool call inside a change-history capture and records it, as the call filter does.</summary>
+        private T Recorded<T>(List<string> runs, string tool, Func<T> call) where T : notnull
+        {
+            var args = new Dictionary<string, JsonElement> { ["commit"] = JsonDocument.Parse("true").RootElement };
+            var scope = new DirectCallHistory.Scope(tool, args, HistoryCapture.Begin());
+            T answer = call();
+            scope.Dispose();
+            var result = new CallToolResult { Content = new List<ContentBlock> { new TextContentBlock { Text = JsonSerializer.Serialize(answer, answer.GetType(), ToolJson.Options) } } };
+            runs.Add(DirectCallHistory.End(_host.Service<IServiceProvider>(), scope, result, null, "test")!);
+            Assert.NotNull(runs[runs.Count - 1]);
+            return answer;
         }
 
         /// <summary>Runs <paramref name="call"/> from an MCP client against a server of <paramref name="tools"/> over pipes.</summary>
