@@ -107,7 +107,7 @@ namespace TeklaMcpServer.Tests.JobsModel
             };
             _host.Service<ToolGroupRegistry>().Initialize(tools, tools.ToDictionary(t => t.ProtocolTool.Name, t => "edit"), new[] { "edit" }, false);
             var selection = _host.Tool<SelectionTools>();
-            await Served(tools, async client =>
+            await _host.Served(tools, async client =>
             {
                 Dictionary<string, object?> Undo(int run) => new Dictionary<string, object?> { ["runId"] = runs[run], ["dryRun"] = false, ["confirm"] = true };
                 var dry = await client.CallToolAsync(PlanUndoTools.ToolName, new Dictionary<string, object?> { ["runId"] = runs[2] });
@@ -133,34 +133,6 @@ namespace TeklaMcpServer.Tests.JobsModel
             runs.Add(DirectCallHistory.End(_host.Service<IServiceProvider>(), scope, result, null, "test")!);
             Assert.NotNull(runs[runs.Count - 1]);
             return answer;
-        }
-
-        /// <summary>Runs <paramref name="call"/> from an MCP client against a server of <paramref name="tools"/> over pipes.</summary>
-        private async Task<T> Served<T>(McpServerPrimitiveCollection<McpServerTool> tools, Func<McpClient, Task<T>> call)
-        {
-            using var toServer = new AnonymousPipeServerStream(PipeDirection.Out);
-            using var serverIn = new AnonymousPipeClientStream(PipeDirection.In, toServer.ClientSafePipeHandle);
-            using var toClient = new AnonymousPipeServerStream(PipeDirection.Out);
-            using var clientIn = new AnonymousPipeClientStream(PipeDirection.In, toClient.ClientSafePipeHandle);
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            var server = McpServer.Create(new StreamServerTransport(serverIn, toClient, "test"), new McpServerOptions
-            {
-                ServerInfo = new Implementation { Name = "MibeTia", Version = "1" },
-                ToolCollection = tools,
-            }, null, new ServiceCollection().AddSingleton(_host.Service<ClientFeatures>()).BuildServiceProvider());
-            _ = server.RunAsync(cts.Token);
-            var client = await McpClient.CreateAsync(new StreamClientTransport(toServer, clientIn), new McpClientOptions
-            {
-                ClientInfo = new Implementation { Name = "test", Version = "1" },
-            });
-            try { return await call(client); }
-            finally
-            {
-                cts.Cancel();
-                toServer.Dispose();
-                toClient.Dispose();
-                await client.DisposeAsync();
-            }
         }
     }
 }

@@ -56,7 +56,7 @@ namespace TeklaMcpServer.Tests.Library
                 return (main.Identifier.GUID.ToString(), framing.Identifier.GUID.ToString());
             });
 
-            await Served(tools, async client =>
+            await _host.Served(tools, async client =>
             {
                 string name = "EP-" + Guid.NewGuid().ToString("N").Substring(0, 6);
                 var saved = await client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
@@ -123,7 +123,7 @@ namespace TeklaMcpServer.Tests.Library
                 return (main.Identifier.GUID.ToString(), framing.Identifier.GUID.ToString());
             });
 
-            var saved = await Served(tools, client => client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
+            var saved = await _host.Served(tools, client => client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
             {
                 ["name"] = "HM-" + Guid.NewGuid().ToString("N").Substring(0, 6),
                 ["fromJoint"] = new Dictionary<string, string> { ["primary"] = primary, ["secondary"] = secondary },
@@ -135,34 +135,6 @@ namespace TeklaMcpServer.Tests.Library
             Assert.Equal("obdedor_run_plan", json.RootElement.GetProperty("connection").GetProperty("tool").GetString());
             Assert.Equal(new[] { "parts (obdedor_create_parts)", "welds (obdedor_create_weld)" },
                 json.RootElement.GetProperty("fromJoint").GetProperty("steps").EnumerateArray().Select(s => s.GetString()).ToArray());
-        }
-
-        /// <summary>Runs <paramref name="call"/> from an MCP client against a server of <paramref name="tools"/> over pipes.</summary>
-        private async Task<T> Served<T>(McpServerPrimitiveCollection<McpServerTool> tools, Func<McpClient, Task<T>> call)
-        {
-            using var toServer = new AnonymousPipeServerStream(PipeDirection.Out);
-            using var serverIn = new AnonymousPipeClientStream(PipeDirection.In, toServer.ClientSafePipeHandle);
-            using var toClient = new AnonymousPipeServerStream(PipeDirection.Out);
-            using var clientIn = new AnonymousPipeClientStream(PipeDirection.In, toClient.ClientSafePipeHandle);
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
-            var host = McpServer.Create(new StreamServerTransport(serverIn, toClient, "test"), new McpServerOptions
-            {
-                ServerInfo = new Implementation { Name = "MibeTia", Version = "1" },
-                ToolCollection = tools,
-            }, null, new ServiceCollection().AddSingleton(_host.Service<ClientFeatures>()).AddSingleton(_host.Service<SketchStore>()).BuildServiceProvider());
-            _ = host.RunAsync(cts.Token);
-            var client = await McpClient.CreateAsync(new StreamClientTransport(toServer, clientIn), new McpClientOptions
-            {
-                ClientInfo = new Implementation { Name = "test", Version = "1" },
-            });
-            try { return await call(client); }
-            finally
-            {
-                cts.Cancel();
-                toServer.Dispose();
-                toClient.Dispose();
-                await client.DisposeAsync();
-            }
         }
     }
 }

@@ -1,5 +1,11 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
+using System.Threading;
+using System.Threading.Tasks;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
+using ModelContextProtocol.Server;
 using Microsoft.Extensions.DependencyInjection;
 using TeklaMcpServer.Config;
 using TeklaMcpServer.Services;
@@ -39,6 +45,34 @@ namespace TeklaMcpServer.Tests.Start
         public T Tool<T>(params object[] extra) => ActivatorUtilities.CreateInstance<T>(_provider, extra);
 
         public T Service<T>() => _provider.GetRequiredService<T>();
+
+        /// <summary>Runs <paramref name="call"/> from an MCP client against a server of <paramref name="tools"/> over pipes.</summary>
+        public async Task<T> Served<T>(McpServerPrimitiveCollection<McpServerTool> tools, Func<McpClient, Task<T>> call)
+        {
+            using var toServer = new AnonymousPipeServerStream(PipeDirection.Out);
+            using var serverIn = new AnonymousPipeClientStream(PipeDirection.In, toServer.ClientSafePipeHandle);
+            using var toClient = new AnonymousPipeServerStream(PipeDirection.Out);
+            using var clientIn = new AnonymousPipeClientStream(PipeDirection.In, toClient.ClientSafePipeHandle);
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            var host = McpServer.Create(new StreamServerTransport(serverIn, toClient, "test"), new McpServerOptions
+            {
+                ServerInfo = new Implementation { Name = "MibeTia", Version = "1" },
+                ToolCollection = tools,
+            }, null, new ServiceCollection().AddSingleton(Service<ClientFeatures>()).AddSingleton(Service<SketchStore>()).BuildServiceProvider());
+            _ = host.RunAsync(cts.Token);
+            var client = await McpClient.CreateAsync(new StreamClientTransport(toServer, clientIn), new McpClientOptions
+            {
+                ClientInfo = new Implementation { Name = "test", Version = "1" },
+            });
+            try { return await call(client); }
+            finally
+            {
+                cts.Cancel();
+                toServer.Dispose();
+                toClient.Dispose();
+                await client.DisposeAsync();
+            }
+        }
 
         public void Dispose()
         {
