@@ -52,6 +52,9 @@ namespace TeklaMcpServer
 
         private static bool Has(string[] args, string flag) => args.Any(a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase));
 
+        /// <summary>An on/off environment variable: true, false, or null when it is unset or says neither.</summary>
+        private static bool? Switch(string variable) => ClientFeatures.ParseSwitch(EnvVars.Get(variable));
+
         private static string Starting(string[] args, string flag) => args.FirstOrDefault(a => a.StartsWith(flag, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Runs the mode a flag names, or null when the arguments name none.</summary>
@@ -160,11 +163,11 @@ namespace TeklaMcpServer
             services.AddSingleton(new SketchStore());
             services.AddSingleton(new ConnectionLibrarySettings(config.Connections.Location, projects));
             var learnJoints = JointLimits.LearnJoints(config);
-            services.AddSingleton(LearnSettings.From(ClientFeatures.ParseSwitch(EnvVars.Get(LearnSettings.EnabledVariable)) ?? config.Learn.Enabled,
+            services.AddSingleton(LearnSettings.From(Switch(LearnSettings.EnabledVariable) ?? config.Learn.Enabled,
                 config.Learn.MaxParts, config.Learn.TimeBudgetSeconds, configPath).WithJoints(learnJoints.PerGroup, learnJoints.Total));
-            services.AddSingleton(new ScriptSettings(ClientFeatures.ParseSwitch(EnvVars.Get(ScriptSettings.EnabledVariable)) ?? config.Scripts.Enabled,
-                ClientFeatures.ParseSwitch(EnvVars.Get(ScriptSettings.AllowWritesVariable)) ?? config.Scripts.AllowWrites, Path.Combine(ServerPaths.Home, "scripts"), configPath));
-            services.AddSingleton(new CustomComponentDefineSettings(ClientFeatures.ParseSwitch(EnvVars.Get(CustomComponentDefineSettings.AllowDefineVariable)) == true, CustomComponentDefineSettings.AllowDefineVariable));
+            services.AddSingleton(new ScriptSettings(Switch(ScriptSettings.EnabledVariable) ?? config.Scripts.Enabled,
+                Switch(ScriptSettings.AllowWritesVariable) ?? config.Scripts.AllowWrites, Path.Combine(ServerPaths.Home, "scripts"), configPath));
+            services.AddSingleton(new CustomComponentDefineSettings(Switch(CustomComponentDefineSettings.AllowDefineVariable) == true, CustomComponentDefineSettings.AllowDefineVariable));
             services.AddSingleton(new ViewAutoFitSettings(!string.Equals(config.Views.AutoFitWorkArea, "off", StringComparison.OrdinalIgnoreCase), config.Views.AutoFitMargin));
             services.AddSingleton<ViewAutoFit>();
             services.AddSingleton(new HistorySettings(true));
@@ -237,7 +240,7 @@ namespace TeklaMcpServer
 
             AddServices(builder.Services, state, config, configPath);
             builder.Services.AddSingleton(state.instanceStatus);
-            var journal = new ActivityJournal(ServerPaths.Activity, ClientFeatures.ParseSwitch(EnvVars.Get(ActivityJournal.EnabledVariable)) ?? config.Activity.Enabled, state.instanceStatus);
+            var journal = new ActivityJournal(ServerPaths.Activity, Switch(ActivityJournal.EnabledVariable) ?? config.Activity.Enabled, state.instanceStatus);
             journal.DeleteOld(config.Activity.KeepDays);
             builder.Services.AddSingleton(journal);
 
@@ -285,7 +288,7 @@ namespace TeklaMcpServer
             state.clientFeatures.Changed += state.vsw;
             state.instanceStatus.Start();
             // The search indexes warm up off the request thread, and the activity history is mined for lessons once the server is up.
-            state.host.Services.GetRequiredService<Warmup>().Start(ClientFeatures.ParseSwitch(EnvVars.Get(Warmup.EnabledVariable)) ?? true,
+            state.host.Services.GetRequiredService<Warmup>().Start(Switch(Warmup.EnabledVariable) ?? true,
                 state.host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping);
             state.host.Services.GetRequiredService<MemoryService>().StartBackgroundMining(Warmup.StartAfterAtMost);
             LicenceRefresher.StartInBackground();
