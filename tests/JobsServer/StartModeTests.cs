@@ -87,6 +87,15 @@ namespace TeklaMcpServer.Tests.JobsServer
         }
 
         [Fact]
+        public void SemanticProbesLoadTheEmbeddingModelAndReadTheAttributeCatalog()
+        {
+            var semantic = Run("--probe-semantic");
+            Assert.Contains("RESULT: PASS", semantic.Output);
+            Assert.Equal(0, semantic.Code);
+            Assert.Contains("OK      WEIGHT_NET", Run("--probe-attributes").Output);
+        }
+
+        [Fact]
         public void ProbesReadTheModelAndTheWorkPlaneIsSetAndPrinted()
         {
             string beam = Beam();
