@@ -28,17 +28,8 @@ namespace TeklaMcpServer.Tests.JobsPlugins
         private static readonly string[] Variables =
         {
             OfficeCatalogSettings.FolderVariable, ConnectionPluginSettings.LibraryVariable, ConnectionPluginSettings.InstallVariable,
-            ConnectionPluginSettings.BitmapsVariable, "OBDEDOR_INSTALL_DIR", "OBDEDOR_TEKLA_BIN_PATH",
+            ConnectionPluginSettings.BitmapsVariable, "OBDEDOR_INSTALL_DIR", "OBDEDOR_TEKLA_BIN_PATH", "TEKLA_MCP_SCRIPT_HOST_OFFLINE",
         };
-
-        /// <summary>The least engine the generated code compiles against (the maker's engine is not in this repository).</summary>
-        private const string Engine = "using System; using System.Collections.Generic; using Tekla.Structures; using Tekla.Structures.Model;\n"
-            + "namespace BelveVio.TeklaConnections.Engine {\n"
-            + " public sealed class JointContext { }\n"
-            + " public sealed class JointResult { public bool Success { get; set; } }\n"
-            + " public static class JointRunner {\n"
-            + "  public static JointResult Run(string d, Model m, Identifier p, List<Identifier> s, Dictionary<string, object> v, Action<JointContext> b) { b(new JointContext()); return new JointResult { Success = true }; }\n"
-            + "  public static JointResult Run(string d, Model m, List<object> i, Dictionary<string, object> v, Action<JointContext> b) { b(new JointContext()); return new JointResult { Success = true }; } } }\n";
 
         private const string Joint = "namespace Office { public static class Joint { public static void Build(BelveVio.TeklaConnections.Engine.JointContext ctx) { } } }";
 
@@ -84,6 +75,56 @@ namespace TeklaMcpServer.Tests.JobsPlugins
         private static string Text(CallToolResult result) => string.Join("\n", result.Content.OfType<TextContentBlock>().Select(t => t.Text));
 
         private ConnectionPluginTools Plugins() => _host.Tool<ConnectionPluginTools>();
+
+        /// <summary>The engine the exe ships (connection-engine/ beside it), put in this test's install folder.</summary>
+        private void InstallEngine()
+        {
+            string engine = Path.Combine(_dir, PluginCompiler.EngineFolderName);
+            Directory.CreateDirectory(engine);
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, PluginCompiler.EngineFolderName), "*.cs"))
+                File.Copy(file, Path.Combine(engine, Path.GetFileName(file)), true);
+        }
+
+        /// <summary>A joint that puts a plate of thickness tpl at the column's start, limited by the column, refusing or throwing by mode.</summary>
+        private const string PreviewJoint = @"using System; using Tekla.Structures.Geometry3d; using Tekla.Structures.Model; using BelveVio.TeklaConnections.Engine;
+namespace Office { public static class Joint { public static void Build(JointContext ctx) {
+    double t = ctx.Parameters.Double(""tpl"");
+    Point at = ctx.Primary!.Start;
+    ctx.Insert(new Beam(at, new Point(at.X, at.Y, at.Z + 200)) { Profile = { ProfileString = ""PL"" + t + ""*200"" }, Material = { MaterialString = ctx.Primary.Material } });
+    ctx.Limit(""tpl"", double.NaN, ctx.Primary.Property(""HEIGHT"") / 10, ""a tenth of the column's height"");
+    if (ctx.Parameters.Text(""mode"") == ""refuse"") ctx.Refuse(""no room for the plate"");
+    if (ctx.Parameters.Text(""mode"") == ""throw"") throw new InvalidOperationException(""boom"");
+    ctx.Note(""plate "" + t + "" on "" + ctx.Primary.Profile);
+} } }";
+
+        /// <summary>The preview of JpPlate (tpl and a text mode) compiled by the program's compiler against the shipped engine.</summary>
+        private (PluginDefinition Definition, string Dll) CompilePreview()
+        {
+            InstallEngine();
+            PluginDefinition d = JsonSerializer.Deserialize<PluginDefinition>(Definition.Replace("}]}", "},{\"name\":\"mode\",\"label\":\"Mode\",\"type\":\"text\",\"default\":\"build\"}]}"), PluginDefinitionRules.Json)!;
+            d.Name = "JpPlate";
+            // A name of its own: the host loads each preview assembly once per process.
+            PluginCompileResult compiled = PluginCompiler.Compile(d, PreviewJoint, null, "h", "JpPreview" + Guid.NewGuid().ToString("N"), Path.Combine(_dir, "preview"), true);
+            Assert.True(compiled.Success, compiled.Message);
+            return (d, compiled.DllPath);
+        }
+
+        /// <summary>One run of the preview host's mode (behind the licence gate, in this process) on the column and the beam.</summary>
+        private ConnectionPreviewOutcome Preview((PluginDefinition Definition, string Dll) preview, bool checkOnly, string name = null, object value = null)
+        {
+            Environment.SetEnvironmentVariable("TEKLA_MCP_SCRIPT_HOST_OFFLINE", null);
+            var input = new ConnectionPreviewInput { PluginName = "JpPlate", Primary = _column, Secondaries = { _beam }, Cleanup = false, CheckOnly = checkOnly };
+            if (name != null) input.Values.Add(value is string text ? new ConnectionPreviewValue { Name = name, Kind = "string", Text = text } : new ConnectionPreviewValue { Name = name, Kind = "double", Number = (double)value });
+            string request = Path.Combine(_dir, "request.json"), result = Path.Combine(_dir, "result.json");
+            File.WriteAllText(request, JsonSerializer.Serialize(new ScriptHostRequest
+            {
+                PreviewAssemblyPath = preview.Dll, PreviewTypeName = PluginGenerator.NamespaceOf(preview.Definition) + ".PreviewEntry", ResultPath = result,
+                TimeoutSeconds = 60, ArgumentsJson = JsonSerializer.Serialize(input, ScriptWire.Options),
+            }, ScriptWire.Options));
+            Assert.Equal(0, ConnectionPreviewHost.Run(ConnectionPreviewHost.Flag + request, null));
+            ScriptHostResult host = JsonSerializer.Deserialize<ScriptHostResult>(File.ReadAllText(result), ScriptWire.Options)!;
+            return JsonSerializer.Deserialize<ConnectionPreviewOutcome>(host.ResultJson, ScriptWire.Options)!;
+        }
 
         private OfficeCatalogTools Catalog() => _host.Tool<OfficeCatalogTools>();
 
@@ -275,8 +316,7 @@ namespace TeklaMcpServer.Tests.JobsPlugins
             Assert.Contains("OBDEDOR0002", missing);
             Assert.Contains("\"success\":false", missing);
 
-            Directory.CreateDirectory(Path.Combine(_dir, PluginCompiler.EngineFolderName));
-            File.WriteAllText(Path.Combine(_dir, PluginCompiler.EngineFolderName, "JointRunner.cs"), Engine);
+            InstallEngine();
             Directory.CreateDirectory(Path.Combine(_dir, "connection-shim"));
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "connection-shim", "HotBody.cs"), Path.Combine(_dir, "connection-shim", "HotBody.cs"));
             Assert.Contains("\"success\":true,\"action\":\"build\"", Text(tools.ConnectionPlugin("build", "JpPlate")));
@@ -320,6 +360,44 @@ namespace TeklaMcpServer.Tests.JobsPlugins
                 item: Json("{\"name\":\"JP_RUBBER\",\"type\":\"misc\",\"profileDensity\":1200,\"plateDensity\":1200}")));
             Assert.Contains("material JP_RUBBER: added.", added);
             Assert.Equal("JP_RUBBER", Assert.Single(Catalog().OfficeCatalog("list", "materials").Entries!).Name);
+        }
+
+        [Fact]
+        public void APreviewRunsTheJointThroughTheEngineOnTheMembersWithTheDefaultValues()
+        {
+            ConnectionPreviewOutcome built = Preview(CompilePreview(), false);
+            Assert.True(built.Success, built.Message);
+            Assert.Equal("JpPlate built 1 object.", built.Message);
+            Assert.Equal("PL20*200", Assert.Single(built.Created).Profile);
+            Assert.Equal(new[] { "plate 20 on HEB300" }, built.Notes);
+            Assert.Null(built.Issues);
+        }
+
+        [Fact]
+        public void TheEngineRefusesValuesOutOfRangeAndDeletesWhatARefusedOrFailedRunBuilt()
+        {
+            var preview = CompilePreview();
+            ConnectionPreviewOutcome range = Preview(preview, false, "tpl", 70.0);
+            Assert.Equal((false, true), (range.Success, range.Refused == true));
+            Assert.Equal(Assert.Single(PluginRangeCheck.Check(preview.Definition, new Dictionary<string, double> { ["tpl"] = 70 })).Text, range.Reason);
+            Assert.Empty(range.Created);
+
+            ConnectionPreviewOutcome members = Preview(preview, false, "tpl", 35.0);
+            Assert.Equal("tpl (Plate thickness) = 35: out of range, allowed at most 30 for these members (a tenth of the column's height)", members.Reason);
+            Assert.Equal("members", Assert.Single(members.Issues!).Source);
+
+            ConnectionPreviewOutcome refused = Preview(preview, false, "mode", "refuse");
+            Assert.Equal((true, "no room for the plate"), (refused.Refused == true, refused.Reason));
+            Assert.EndsWith("(1 object made before the failure was deleted.)", refused.Message);
+            ConnectionPreviewOutcome thrown = Preview(preview, false, "mode", "throw");
+            Assert.Equal((false, false), (thrown.Success, thrown.Refused == true));
+            Assert.Contains("Joint.Build threw InvalidOperationException: boom", thrown.Message);
+            Assert.DoesNotContain(new Tekla.Structures.Model.Model().GetModelObjectSelector().GetAllObjects().OfType<Tekla.Structures.Model.Part>(), p => p.Profile.ProfileString.StartsWith("PL"));
+
+            // The check run (the preview host's switch stays set for this assembly): issues reported, the build still runs.
+            ConnectionPreviewOutcome check = Preview(preview, true, "tpl", 70.0);
+            Assert.Equal((true, true), (check.Success, check.CheckedOnly == true));
+            Assert.Equal(new[] { range.Reason, members.Reason!.Replace("35", "70") }, check.Issues!.Select(i => i.Text));
         }
     }
 }

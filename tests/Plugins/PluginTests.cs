@@ -30,16 +30,7 @@ namespace TeklaMcpServer.Tests.Plugins
             + "{\"name\":\"side\",\"label\":\"Side\",\"type\":\"option\",\"options\":[{\"value\":0,\"label\":\"Left\"},{\"value\":1,\"label\":\"Right\"}]},"
             + "{\"name\":\"prof\",\"label\":\"Stiffener\",\"type\":\"profile\",\"default\":\"PL10*100\"}]}";
 
-        private const string Joint = "namespace Office { public static class Joint { public static void Build(BelveVio.TeklaConnections.Engine.JointContext ctx) { ctx.Notes.Add(\"built\"); } } }";
-
-        /// <summary>The least engine a preview compiles against: the runner the generated entries call.</summary>
-        private const string Engine = "using System; using System.Collections.Generic; using Tekla.Structures; using Tekla.Structures.Model;\n"
-            + "namespace BelveVio.TeklaConnections.Engine {\n"
-            + " public sealed class JointContext { public List<string> Notes { get; } = new List<string>(); }\n"
-            + " public sealed class JointResult { public bool Success { get; set; } public List<string> Notes { get; set; } }\n"
-            + " public static class JointRunner {\n"
-            + "  public static JointResult Run(string d, Model m, Identifier p, List<Identifier> s, Dictionary<string, object> v, Action<JointContext> b) { var c = new JointContext(); b(c); return new JointResult { Success = true, Notes = c.Notes }; }\n"
-            + "  public static JointResult Run(string d, Model m, List<object> i, Dictionary<string, object> v, Action<JointContext> b) { var c = new JointContext(); b(c); return new JointResult { Success = true, Notes = c.Notes }; } } }\n";
+        private const string Joint = "namespace Office { public static class Joint { public static void Build(BelveVio.TeklaConnections.Engine.JointContext ctx) { ctx.Note(\"built\"); } } }";
 
         public PluginTests() => Directory.CreateDirectory(_dir);
 
@@ -133,15 +124,17 @@ namespace TeklaMcpServer.Tests.Plugins
         [Fact]
         public void APreviewIsCompiledThroughTheEngineAndTheHostFindsItsEntry()
         {
+            // The engine the exe ships beside itself.
             Directory.CreateDirectory(Path.Combine(_dir, PluginCompiler.EngineFolderName));
-            File.WriteAllText(Path.Combine(_dir, PluginCompiler.EngineFolderName, "JointRunner.cs"), Engine);
+            foreach (string file in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, PluginCompiler.EngineFolderName), "*.cs"))
+                File.Copy(file, Path.Combine(_dir, PluginCompiler.EngineFolderName, Path.GetFileName(file)));
             Environment.SetEnvironmentVariable("OBDEDOR_INSTALL_DIR", _dir);
             Environment.SetEnvironmentVariable("OBDEDOR_TEKLA_BIN_PATH", AppDomain.CurrentDomain.BaseDirectory);
             PluginDefinition d = Parse(Definition);
 
             PluginCompileResult none = PluginCompiler.Compile(d, "public static class Other { }", null, "h0", "P0", null, true);
             Assert.Equal("OBDEDOR0001", Assert.Single(none.Diagnostics).Id);
-            PluginCompileResult refused = PluginCompiler.Compile(d, Joint.Replace("ctx.Notes.Add(\"built\");", "System.IO.File.Delete(\"x\");"), null, "h1", "P1", null, true);
+            PluginCompileResult refused = PluginCompiler.Compile(d, Joint.Replace("ctx.Note(\"built\");", "System.IO.File.Delete(\"x\");"), null, "h1", "P1", null, true);
             Assert.False(refused.Success);
             Assert.NotEmpty(refused.Violations);
 
