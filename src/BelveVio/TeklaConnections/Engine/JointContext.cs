@@ -70,7 +70,7 @@ namespace BelveVio.TeklaConnections.Engine
         {
             JointDefinition.Parameter p = Parameters.Find(parameter);
             double value = Parameters.Number(p);
-            if (!double.IsNaN(value) && !(!double.IsNaN(min) && value < min - 1e-9) && !(!double.IsNaN(max) && value > max + 1e-9)) return true;
+            if (!JointRunner.Outside(value, min, max)) return true;
             Issues.Add(JointRunner.Issue(p, value, Parameters.Given(p.Name) ? null : "default", min, max, null, why, "members"));
             return false;
         }

@@ -109,11 +109,15 @@ namespace BelveVio.TeklaConnections.Engine
                     if (!(Math.Abs(whole - value) < 1e-9) || whole < 0 || whole >= options.Count)
                         issues.Add(Issue(p, value, note, 0, options.Count - 1, string.Join(", ", options.Select((l, i) => i.ToString(CultureInfo.InvariantCulture) + " " + l)), DefinitionWhy, "definition"));
                 }
-                else if (double.IsNaN(value) || (p.Min != null && value < p.Min.Value - 1e-9) || (p.Max != null && value > p.Max.Value + 1e-9))
+                else if (Outside(value, p.Min ?? double.NaN, p.Max ?? double.NaN))
                     issues.Add(Issue(p, value, note, p.Min ?? double.NaN, p.Max ?? double.NaN, null, DefinitionWhy, "definition"));
             }
             return issues;
         }
+
+        /// <summary>True when the value is not a number or lies outside min..max (NaN: no bound), with a 1e-9 slack.</summary>
+        internal static bool Outside(double value, double min, double max) =>
+            double.IsNaN(value) || (!double.IsNaN(min) && value < min - 1e-9) || (!double.IsNaN(max) && value > max + 1e-9);
 
         private const string DefinitionWhy = "the range of this connection";
 
