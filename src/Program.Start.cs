@@ -45,6 +45,7 @@ namespace TeklaMcpServer
             var config = TeklaMcpServerConfig.Load(configPath, out string configError);
             var bin = TeklaInstallLocator.Resolve(EnvVars.Get("TEKLA_MCP_TEKLA_BIN_PATH"), config.TeklaBinPath);
             state.teklaBinPath = bin.Path;
+            TeklaRuntimeDiagnostics.Record(bin.Path, bin.Path != null, null);
             AppDomain.CurrentDomain.AssemblyResolve += state.vso;
             state.logLevel = Enum.TryParse(config.Logging.Level, true, out LogLevel level) ? level : LogLevel.Debug;
             return RunMode(args, state, config, configPath) ?? RunServer(args, state, config, configPath, configError, bin);

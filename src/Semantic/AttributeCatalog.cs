@@ -19,10 +19,13 @@ public sealed record AttributeCatalogResult(
     IReadOnlyList<string> ObjectTypes);
 
 /// <summary>
-/// Builds the attribute catalogue: the attributes of the given attribute files, one a line as
+/// Builds the attribute catalogue: the attributes of the given attribute files, then those of the
+/// installation's own definition files (<c>attributes/*.def</c> under the bin folder), one a line as
 /// <c>NAME;data type;unit type;unit;object types (comma separated);label</c> (a line starting with
-/// # is a comment), then every attribute the program describes itself
-/// (<see cref="AttributeDescriptions"/>), each with its written description.
+/// # is a comment; the first definition of a name wins), each captioned from the installation's
+/// label file (<c>attributes/labels.txt</c>: <c>NAME=caption</c> a line) before its own label column;
+/// then every attribute the program describes itself (<see cref="AttributeDescriptions"/>), each with
+/// its written description.
 /// </summary>
 public sealed class AttributeCatalog
 {
@@ -31,7 +34,20 @@ public sealed class AttributeCatalog
         var watch = Stopwatch.StartNew();
         var rows = new Dictionary<string, TeklaAttribute>(StringComparer.OrdinalIgnoreCase);
         var files = new List<string>();
-        foreach (string file in attributeFiles ?? Array.Empty<string>())
+        string folder = string.IsNullOrWhiteSpace(binPath) ? null : Path.Combine(binPath.Trim(), "attributes");
+        bool installed = folder != null && Directory.Exists(folder);
+        string labelFile = installed && File.Exists(Path.Combine(folder, "labels.txt")) ? Path.Combine(folder, "labels.txt") : null;
+        var captions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (string line in labelFile == null ? Array.Empty<string>() : File.ReadAllLines(labelFile))
+        {
+            int equals = line.IndexOf('=');
+            if (equals > 0 && !line.TrimStart().StartsWith("#", StringComparison.Ordinal))
+            {
+                captions[line.Substring(0, equals).Trim()] = line.Substring(equals + 1).Trim();
+            }
+        }
+        var definitions = installed ? Directory.GetFiles(folder, "*.def").OrderBy(f => f, StringComparer.OrdinalIgnoreCase) : Enumerable.Empty<string>();
+        foreach (string file in (attributeFiles ?? Array.Empty<string>()).Concat(definitions))
         {
             if (!File.Exists(file))
             {
@@ -47,7 +63,7 @@ public sealed class AttributeCatalog
                 }
                 string Cell(int i) => i < cells.Length ? cells[i].Trim() : string.Empty;
                 var types = Cell(4).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(t => t.Trim()).ToList();
-                rows[Cell(0)] = new TeklaAttribute(Cell(0), Cell(1), Cell(2), Cell(3), types, Cell(5), string.Empty, file);
+                rows[Cell(0)] = new TeklaAttribute(Cell(0), Cell(1), Cell(2), Cell(3), types, captions.TryGetValue(Cell(0), out string caption) ? caption : Cell(5), string.Empty, file);
             }
         }
         int described = 0;
@@ -64,7 +80,7 @@ public sealed class AttributeCatalog
             files,
             watch.ElapsedMilliseconds,
             attributes.Count(a => a.Label.Length > 0),
-            null,
+            labelFile,
             new Dictionary<string, int>(),
             described,
             Array.Empty<string>(),

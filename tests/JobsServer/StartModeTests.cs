@@ -92,7 +92,11 @@ namespace TeklaMcpServer.Tests.JobsServer
             var semantic = Run("--probe-semantic");
             Assert.Contains("RESULT: PASS", semantic.Output);
             Assert.Equal(0, semantic.Code);
-            Assert.Contains("OK      WEIGHT_NET", Run("--probe-attributes").Output);
+            // The start records the host's bin folder, where the catalogue finds the host's definition and label files.
+            string attributes = Run("--probe-attributes").Output;
+            Assert.Contains("OK      WEIGHT_NET       DOUBLE     WEIGHT kg", attributes);
+            Assert.Contains("Files read   : 2", attributes);
+            Assert.Contains("Label file   : " + Path.Combine(Path.GetDirectoryName(Exe), "attributes", "labels.txt"), attributes);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using ModelContextProtocol;
+using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Tests.Start;
 using TeklaMcpServer.Tools;
@@ -11,14 +12,23 @@ namespace TeklaMcpServer.Tests.Semantic
 {
     /// <summary>
     /// Semantic search over tools, attributes and component types, on the embedding model the build takes out of its
-    /// package beside the program (models/model.onnx, models/vocab.txt), through the tool classes the start makes.
+    /// package beside the program (models/model.onnx, models/vocab.txt), through the tool classes the start makes,
+    /// with the host's bin folder recorded as the start records it: the host stand-in's, whose data lie beside the tests.
     /// </summary>
     [Collection("process environment")]
     public sealed class SemanticSearchTests : IDisposable
     {
         private readonly ToolHost _host = new ToolHost();
+        private readonly string _bin = TeklaRuntimeDiagnostics.TeklaBinPath;
+        private readonly bool _valid = TeklaRuntimeDiagnostics.TeklaBinPathValid;
 
-        public void Dispose() => _host.Dispose();
+        public SemanticSearchTests() => TeklaRuntimeDiagnostics.Record(AppDomain.CurrentDomain.BaseDirectory, true, null);
+
+        public void Dispose()
+        {
+            TeklaRuntimeDiagnostics.Record(_bin, _valid, null);
+            _host.Dispose();
+        }
 
         [Fact]
         public void ToolsAreFoundByTheJobTheyDo()
@@ -32,41 +42,27 @@ namespace TeklaMcpServer.Tests.Semantic
         }
 
         [Fact]
-        public void AttributesAreFoundByMeaningAndAnUnknownObjectTypeIsRefused()
+        public void AttributesAreFoundByMeaningWithTheirTypeAndUnitAndAnUnknownObjectTypeIsRefused()
         {
             var tools = _host.Tool<SemanticSearchTools>();
-            var found = tools.FindAttributes("the mass of the part without its coating", 3);
-            Assert.Contains(found.Results, hit => hit.Attribute == "WEIGHT_NET");
+            var found = tools.FindAttributes("the mass of the part without its coating", 3, "PART");
+            var net = Assert.Single(found.Results, hit => hit.Attribute == "WEIGHT_NET");
+            Assert.Equal(("DOUBLE", "kg"), (net.DataType, net.Unit));
             Assert.Contains("Unknown objectType 'GIRAFFE'", Assert.Throws<McpException>(() => tools.FindAttributes("weight", 3, "GIRAFFE")).Message);
         }
 
         [Fact]
-        public void ComponentTypesAreFoundInTheInstallationsDialogsByNumberAndByMeaning()
+        public void ComponentTypesAreFoundInTheInstallationsDialogsByNumberAndByMeaningAndDescribed()
         {
-            string root = Path.Combine(_host.Folder, "install");
-            Directory.CreateDirectory(Path.Combine(root, "bin"));
-            Directory.CreateDirectory(Path.Combine(root, "inp"));
-            File.WriteAllText(Path.Combine(root, "inp", "joints.inp"),
-                "joint(144, j_end_plate, \"End plate\")\n{\n    tab_page(\"\", \"Plate\", 1)\n    {\n        parameter(\"Thickness\", \"tpl1\", distance, number, 0, 0)\n    }\n}\n"
-                + "joint(1042, j_base_plate, \"Base plate\")\n{\n    tab_page(\"\", \"Plate\", 1)\n    {\n    }\n}\n"
-                + "detail(1010, d_stiffeners, \"Stiffeners\")\n{\n}\n");
-            string bin = TeklaRuntimeDiagnostics.TeklaBinPath;
-            bool valid = TeklaRuntimeDiagnostics.TeklaBinPathValid;
-            TeklaRuntimeDiagnostics.Record(Path.Combine(root, "bin"), true, null);
-            try
-            {
-                var tools = _host.Tool<ComponentCatalogTools>();
-                var exact = tools.FindComponentTypes("1042", 2);
-                Assert.Equal(1042, exact.Results[0].Number);
-                Assert.Equal(1.0, exact.Results[0].Score);
-                var meant = tools.FindComponentTypes("base plate under a column", 3, kind: "connection");
-                Assert.Equal(new[] { 1042, 144 }, meant.Results.Select(r => r.Number));
-                Assert.Equal(3, meant.CatalogSize);
-            }
-            finally
-            {
-                TeklaRuntimeDiagnostics.Record(bin, valid, null);
-            }
+            var tools = _host.Tool<ComponentCatalogTools>();
+            var exact = tools.FindComponentTypes("1004", 2);
+            Assert.Equal(1004, exact.Results[0].Number);
+            Assert.Equal(1.0, exact.Results[0].Score);
+            var meant = tools.FindComponentTypes("base plate under a column", 2, kind: "detail");
+            Assert.Equal(1004, meant.Results[0].Number);
+            Assert.Equal(5, meant.CatalogSize);
+            var described = Assert.IsType<ComponentTypeDetailDto>(tools.DescribeComponentType(144));
+            Assert.Contains(described.Fields, f => f.Label == "Plate thickness" && f.Attribute == "plate_thickness" && f.Type == "double");
         }
     }
 }
