@@ -22,7 +22,7 @@ public sealed record AttributeCatalogResult(
 /// Builds the attribute catalogue: the attributes of the given attribute files, then those of the
 /// installation's own definition files (<c>attributes/*.def</c> under the bin folder), one a line as
 /// <c>NAME;data type;unit type;unit;object types (comma separated);label</c> (a line starting with
-/// # is a comment; the first definition of a name wins), each captioned from the installation's
+/// # is a comment; a later definition of a name replaces an earlier one), each captioned from the installation's
 /// label file (<c>attributes/labels.txt</c>: <c>NAME=caption</c> a line) before its own label column;
 /// then every attribute the program describes itself (<see cref="AttributeDescriptions"/>), each with
 /// its written description.
