@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 /// <summary>
 /// A requested location in a member's own frame: the location as given, its global point and its
-/// along, up, side and fourth coordinates, mm; or only the reason it could not be resolved.
+/// along, up, side and from-the-end (Other) coordinates, mm; or only the reason it could not be resolved.
 /// </summary>
 public sealed record FramePointDto(
     string Location,

@@ -78,9 +78,9 @@ public static class BasePlateConnectionOperations
 
             int gussetCount = j.Plan?.Gussets.Count ?? 0;
             // Counts the objects the summaries expect, with at least one rod group counted even
-            // when the plan has none. For example, 2 rod groups and 2 gussets give 3 + 2 + 2*2 =
-            // 9.
-            int plateParts = 3 + Math.Max(1, j.Plan?.RodGroups.Count ?? 1) + 2 * gussetCount;
+            // when the plan has none; each gusset is a plate and its two welds. For example, 2 rod
+            // groups and 2 gussets give 3 + 2 + 3*2 = 11.
+            int plateParts = 3 + Math.Max(1, j.Plan?.RodGroups.Count ?? 1) + 3 * gussetCount;
             if (j.Problems.Count > 0)
             {
                 // The refusal counts one object (the column) with nothing created. No model change

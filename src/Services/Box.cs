@@ -29,6 +29,10 @@ internal readonly struct Box
 
     public double MaxZ { get; }
 
+    /// <summary>The box as text, for answers and probe lines: its low and high corners, mm.</summary>
+    public override string ToString()
+        => FormattableString.Invariant($"({MinX:0.#}, {MinY:0.#}, {MinZ:0.#}) to ({MaxX:0.#}, {MaxY:0.#}, {MaxZ:0.#})");
+
     public Point Centre => new Point((MinX + MaxX) / 2, (MinY + MaxY) / 2, (MinZ + MaxZ) / 2);
 
     /// <summary>The box grown by the margin on every side.</summary>

@@ -112,9 +112,9 @@ public static partial class GussetConnectionOperations
             // within about 1 degree of vertical (0.9998).
             var top = Math.Abs(j.Primary.Along.Z) < 0.0175
                       && j.Primary.Up.Z > 0.9998;
-            j.Face = plan.Face == "web" ? Invariant($"web (between the flanges, facing {Direction(plan.Ey)})")
+            j.Face = plan.Face == "web" ? Invariant($"web (between the flanges, facing {Direction(plan.Ex)})")
                 : top ? plan.FaceSign > 0 ? "top flange (outer face, facing up)" : "bottom flange (outer face, facing down)"
-                : Invariant($"flange face towards {Direction(plan.Ey)}");
+                : Invariant($"flange face towards {Direction(plan.Ex)}");
         }
     }
 

@@ -711,8 +711,8 @@ public static class MemberFrameOperations
                 rows.Add(new FramePointDto(location, null, null, null, null, null, resolveError));
                 continue;
             }
-            var (along, up, side, other) = frame.ToFrame(Vec3.From(point));
-            rows.Add(new FramePointDto(location, Round1(point), R1(along), R1(up), R1(side), R1(other), null));
+            var (along, fromEnd, up, side) = frame.ToFrame(Vec3.From(point));
+            rows.Add(new FramePointDto(location, Round1(point), R1(along), R1(up), R1(side), R1(fromEnd), null));
         }
         return rows;
     }
@@ -765,29 +765,29 @@ public static class MemberFrameOperations
     }
 
     /// <summary>
-    /// Bolts grouped into rows by their side coordinate (within <see cref="BoltRowTolerance"/>), highest first; each row lists its
-    /// bolts' along and fourth coordinates, ordered by the fourth and then by along.
+    /// Bolts grouped into rows by their up coordinate (within <see cref="BoltRowTolerance"/>), highest first; each row lists its
+    /// bolts' along and side coordinates, ordered by side and then by along.
     /// </summary>
     internal static List<FrameBoltRowDto> BoltRows(
-        IEnumerable<(double Along, double Up, double Side, double Other)> bolts)
+        IEnumerable<(double Along, double FromEnd, double Up, double Side)> bolts)
     {
-        var rows = new List<List<(double Along, double Up, double Side, double Other)>>();
-        // Rows are sorted from the highest side value down. Each bolt is compared only with the
-        // first bolt of the current row, so rows never chain. For example, bolts at side 0.6, 0
+        var rows = new List<List<(double Along, double FromEnd, double Up, double Side)>>();
+        // Rows are sorted from the highest up value down. Each bolt is compared only with the
+        // first bolt of the current row, so rows never chain. For example, bolts at up 0.6, 0
         // and -0.6 give two rows: 0.6 and 0 share one row, while -0.6 is 1.2 from the row's first
         // bolt and starts a new one.
-        foreach (var bolt in bolts.OrderByDescending(b => b.Side))
-            if (rows.Count > 0 && Math.Abs(rows[rows.Count - 1][0].Side - bolt.Side) < BoltRowTolerance)
+        foreach (var bolt in bolts.OrderByDescending(b => b.Up))
+            if (rows.Count > 0 && Math.Abs(rows[rows.Count - 1][0].Up - bolt.Up) < BoltRowTolerance)
                 rows[rows.Count - 1].Add(bolt);
             else
                 rows.Add([bolt]);
 
         return [.. rows.Select(row =>
         {
-            // Within a row, bolts are ordered by the fourth coordinate first and then by along.
-            var ordered = row.OrderBy(b => b.Other).ThenBy(b => b.Along).ToList();
-            return new FrameBoltRowDto(R1(row.Average(b => b.Side)), row.Count,
-                [.. ordered.Select(b => R1(b.Along))], [.. ordered.Select(b => R1(b.Other))]);
+            // Within a row, bolts are ordered by side first and then by along.
+            var ordered = row.OrderBy(b => b.Side).ThenBy(b => b.Along).ToList();
+            return new FrameBoltRowDto(R1(row.Average(b => b.Up)), row.Count,
+                [.. ordered.Select(b => R1(b.Along))], [.. ordered.Select(b => R1(b.Side))]);
         })];
     }
 

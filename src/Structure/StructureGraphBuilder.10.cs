@@ -82,9 +82,9 @@ namespace TeklaMcpServer.Structure
                     Add(_assemblyParts, pair.Value, pair.Key);
                 // With several details for one object, the first detail's centre is kept.
                 _centres = scan.Details.GroupBy(d => d.Id).ToDictionary(g => g.Key, g => g.First().Centre);
-                // A part with no detail has no centre; fall back to its geometry.
+                // A part with no detail has no centre; fall back to its ends, which only a beam has.
                 foreach (LearnPart p in input.Parts.Where(p => !_centres.ContainsKey(p.Id)))
-                    if (!_centres.ContainsKey(p.Id))
+                    if (p.Start is { Length: 3 } && p.End is { Length: 3 })
                         _centres[p.Id] = new[] { (p.Start[0] + p.End[0]) / 2, (p.Start[1] + p.End[1]) / 2, (p.Start[2] + p.End[2]) / 2 };
                 _members = scan.MemberIds;
                 _parts = input.Parts.GroupBy(p => p.Id).ToDictionary(g => g.Key, g => g.First());

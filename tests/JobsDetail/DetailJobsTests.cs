@@ -93,8 +93,10 @@ namespace TeklaMcpServer.Tests.JobsDetail
                 boltStandard: Bolts, primary: fin[0], secondary: fin[1], dryRun: false, confirm: true));
 
             var basePlate = Succeeds(Tool<BasePlateConnectionTools>().BuildBasePlateConnection(30, 500, 500, new BasePlateAnchorRodsDto(2, 2, 400, 400, 24, Bolts, Length: 60),
-                column: fin[0], dryRun: false, confirm: true));
+                column: fin[0], stiffeners: new[] { new BasePlateStiffenerDto("webSide", "both", 10, 150, 100) }, dryRun: false, confirm: true));
             Assert.DoesNotContain("assembly", basePlate.GetProperty("warnings").ToString()); // the shop weld took the plate into the column's
+            // each stiffener is a plate and its two welds: all that was asked for was made
+            Assert.Equal((10, 0), (basePlate.GetProperty("summary").GetProperty("succeeded").GetInt32(), basePlate.GetProperty("summary").GetProperty("failed").GetInt32()));
 
             var hanger = Parts(Member("beam", "IPE300", 0, -221000, 3000, 6000, -221000, 3000), Member("beam", "SHS100*5", 3000, -221000, 3000, 3500, -221000, 4400));
             Succeeds(Tool<FinPlateConnectionTools>().BuildFinPlateConnection(10, 150, 100, new[] { 100.0, 160 }, 16, 5, boltStandard: Bolts, primary: hanger[0], secondary: hanger[1],
@@ -128,9 +130,12 @@ namespace TeklaMcpServer.Tests.JobsDetail
             var touching = Assert.Single(detail.FindConnectedParts(m[0]).Parts);
             Assert.Equal(m[1], touching.Guid);
             Assert.Equal("outer", touching.TargetFace);
-            var frame = Json(detail.GetMemberFrame(m[1]));
+            var frame = Json(detail.GetMemberFrame(m[1], points: new[] { new LocationDto(0, -257850, 3100) }));
             Assert.Equal(1, frame.GetProperty("Axes").GetProperty("Up").GetProperty("Z").GetDouble(), 6);
+            var inFrame = frame.GetProperty("InFrame")[0];
+            Assert.Equal((2000, 3100 - frame.GetProperty("StartFace").GetProperty("Z").GetDouble(), 0), (inFrame.GetProperty("Along").GetDouble(), inFrame.GetProperty("Up").GetDouble(), inFrame.GetProperty("Side").GetDouble()));
             Assert.Equal(90, Assert.Single(detail.GetMemberWorkPoints(m).Pairs).AngleDeg, 3);
+            Assert.Contains("spans (", Succeeds(detail.CreateWeld(m[0], m[1], 6)).GetProperty("checks").ToString()); // the weld's box as text
 
             Assert.Equal(1, Json(detail.AddFitting(new LocationDto(0, -259800, 3000), new VectorDto(1, 0, 0), new VectorDto(0, 0, 1), new[] { m[1] })).GetProperty("summary").GetProperty("succeeded").GetInt32());
             Assert.Equal(-50, Json(Tool<CopeTools>().GetPartCuts(new[] { m[1] })).GetProperty("Parts")[0].GetProperty("StartShift").GetDouble(), 3);
@@ -146,6 +151,9 @@ namespace TeklaMcpServer.Tests.JobsDetail
             var m = Parts(Member("beam", "HEA300", 0, -230000, 0, 6000, -230000, 0), Member("beam", "SHS100*5", 3000, -230000, 0, 5000, -230000, 2000));
             var built = Succeeds(Tool<GussetConnectionTools>().BuildGussetConnection(10, primary: m[0], brace: m[1], dryRun: false, confirm: true));
             Assert.Equal("flange", built.GetProperty("gussetOn").GetString());
+            // on a column's flange the face is named by its normal, towards the brace
+            var c = Parts(Member("column", "HEB300", 0, -234000, 0, 0, -234000, 4000), Member("beam", "SHS100*5", 0, -234000, 2000, 0, -236000, 4000));
+            Assert.Equal("flange face towards global -Y", Succeeds(Tool<GussetConnectionTools>().BuildGussetConnection(10, primary: c[0], brace: c[1])).GetProperty("primaryFace").GetString());
             var cuts = Json(Tool<CopeTools>().GetPartCuts(new[] { m[1] }));
             Assert.StartsWith("2 cut(s)", cuts.GetProperty("Message").GetString()); // the brace's fitting and its slot
 

@@ -38,6 +38,13 @@ namespace TeklaMcpServer.Tests.LearnStructure
                 Add(new Point(70000, 70000, 0), new Point(70000, 70000, 4000), "HEA200", "COLUMN");
                 Add(new Point(76000, 70000, 0), new Point(76000, 70000, 4000), "HEA200", "COLUMN");
                 Add(new Point(70000, 70000, 4000), new Point(76000, 70000, 4000), "IPE300", "BEAM");
+                // A loose contour plate that no joint holds: it has no ends to place it by.
+                var plate = new ContourPlate { Name = "PLATE" };
+                foreach (var corner in new[] { new Point(73000, 72000, 0), new Point(73400, 72000, 0), new Point(73400, 72300, 0) })
+                    plate.AddContourPoint(new ContourPoint(corner, null));
+                plate.Profile.ProfileString = "PL20";
+                Assert.True(plate.Insert());
+                made.Add(plate.Identifier.GUID.ToString());
                 model.CommitChanges();
                 return made;
             });
@@ -46,7 +53,7 @@ namespace TeklaMcpServer.Tests.LearnStructure
             var described = tools.DescribeStructure(guids: guids);
 
             Assert.True(described.Success, described.Message);
-            Assert.Equal(3, described.PartsRead);
+            Assert.Equal(4, described.PartsRead);
             Assert.Equal((3, 2, 1), (described.Structure.Counts.Members, described.Structure.Counts.Columns, described.Structure.Counts.Beams));
             // Nothing is joined yet, so both beam ends and both bases are left to do.
             Assert.Contains("2 HEA200 columns, 2 off grid, 4.000 m, no base detail on 2 of 2 bases", described.Text);
