@@ -8,6 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
 using TeklaMcpServer.Models;
+using TeklaMcpServer.Resources;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Services.ConnectionPlugins;
 using TeklaMcpServer.Services.OfficeCatalog;
@@ -172,6 +173,28 @@ namespace Office { public static class Joint { public static void Build(JointCon
             }
         }
 
+        /// <summary>The topics the tools' descriptions and answers send the client to (tekla://knowledge/...).</summary>
+        private static readonly string[] CitedTopics =
+        {
+            "api-tools", "bolt-and-weld-tools", "connection-builders", "connection-plugin-engine", "connection-plugins", "drawing-tools",
+            "drawings", "drawings-aisc", "drawings-en-iso", "execution-standards", "exports", "filters", "modelling-tools", "office-catalog",
+            "reading-dxf", "structure-tools", "visualization",
+        };
+
+        [Fact]
+        public void EveryCitedTopicShipsBesideTheExeWithItsFrontMatterAndReadsAsAResource()
+        {
+            Environment.SetEnvironmentVariable("OBDEDOR_INSTALL_DIR", AppDomain.CurrentDomain.BaseDirectory);
+            KnowledgeResultDto list = _host.Tool<KnowledgeTools>().ReadKnowledge(scope: "general");
+            List<KnowledgeTopicDto> cited = list.Topics.Where(t => CitedTopics.Contains(t.Topic)).ToList();
+            Assert.Empty(CitedTopics.Except(cited.Select(t => t.Topic)));
+            Assert.All(cited, t => Assert.True(t.Source == "shipped" && t.Title != t.Topic && !string.IsNullOrEmpty(t.Description), t.Topic));
+
+            TextResourceContents read = KnowledgeResources.Knowledge("modelling-tools");
+            Assert.Equal("tekla://knowledge/modelling-tools", read.Uri);
+            Assert.StartsWith("---\ntitle: Modelling tools\n", read.Text.Replace("\r", string.Empty));
+        }
+
         [Fact]
         public void ProjectStandardsAreSetReadMergedAndCleared()
         {
@@ -327,6 +350,18 @@ namespace Office { public static class Joint { public static void Build(JointCon
             Assert.Contains("This content is installed; the live body is revision 1", Text(tools.ConnectionPlugin("status", "JpPlate")));
             Assert.Contains("Uninstalled JpPlate.", Text(tools.ConnectionPlugin("uninstall", "JpPlate", confirm: true)));
             Assert.False(File.Exists(dll));
+        }
+
+        [Fact]
+        public void TheShippedExampleIsListedImportedUnderANewNameAndBuiltAgainstTheShippedEngine()
+        {
+            Environment.SetEnvironmentVariable("OBDEDOR_INSTALL_DIR", AppDomain.CurrentDomain.BaseDirectory);
+            var tools = Plugins();
+            Assert.Contains("\"examples\":[{\"name\":\"EndPlateBolted\",\"title\":\"Bolted end plate\"", Text(tools.ConnectionPlugin("list")));
+            string imported = Text(tools.ConnectionPlugin("importExample", "EndPlateBolted", newName: "JpEndPlate"));
+            Assert.Contains("Imported the example EndPlateBolted as JpEndPlate revision 1 into the office library", imported);
+            Assert.True(File.Exists(Path.Combine(_dir, "office-plugins", "JpEndPlate", PluginStore.CodeFile)));
+            Assert.Contains("\"success\":true,\"action\":\"build\"", Text(tools.ConnectionPlugin("build", "JpEndPlate")));
         }
 
         [Fact]
