@@ -41,6 +41,9 @@ internal static class ModelViewOperations
             if (existing.Count > 0 && !request.Replace)
                 throw new ModelEditValidationException($"A view named '{request.Name}' exists already: give another name, or replace=true to DELETE it and create it again.");
             var (frame, is3d, area) = Frame(model, request, warnings, out made);
+            // A 2D view around objects shows their box (margin included) either side of its centre.
+            if (!is3d && area is var (boxLo, boxHi) && Math.Abs((boxHi - boxLo).Dot(frame.Z)) / 2 is var half)
+                request = request with { DepthUp = half, DepthDown = half };
             var active = ActiveView();
             var filter = request.Filter ?? active?.ViewFilter;
             var representation = request.Representation ?? active?.CurrentRepresentation;
@@ -263,7 +266,7 @@ internal static class ModelViewOperations
     // What the new view covers, in one phrase.
     private static string Coverage(ViewFrame frame, ValidatedModelView request, bool is3d) => is3d
         ? "a 3D view" + (request.Kind == "around" ? $" of the objects' box plus {WriteVerification.Mm(request.Margin)} mm" : " of the whole model")
-        : ModelViewPlanner.DescribeCoverage(frame.Z, request.Kind == "around" ? request.Margin : request.DepthUp, request.Kind == "around" ? request.Margin : request.DepthDown)
+        : ModelViewPlanner.DescribeCoverage(frame.Z, request.DepthUp, request.DepthDown)
           + (request.Kind == "around" ? ", framed on the objects' box" : string.Empty);
 
     // A view as the tools report it: its axes, plane point, stored depths, work area and settings.

@@ -54,6 +54,36 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void AroundViewTakesItsDepthFromTheObjectsBox()
+        {
+            var views = Tool<ModelViewTools>();
+            var far = _host.Tool<ModelEditTools>().CreateParts(new[]
+            {
+                new PartItemDto("beam", new[] { new PartPointDto(0, 5000, 3000), new PartPointDto(6000, 5000, 3000) }, "HEA300", "S355J2"),
+            }).Parts.Single().Guid;
+            var front = Json(views.ManageModelViews(kind: "around", name: "FRONT", guids: new[] { _beam, far }, direction: "front"));
+            Assert.Equal(3150, front.GetProperty("view").GetProperty("depthUp").GetDouble(), 3);
+            Assert.Equal(3150, front.GetProperty("view").GetProperty("depthDown").GetDouble(), 3);
+        }
+
+        [Fact]
+        public void ViewDepthIsCountedFromTheViewPlane()
+        {
+            var views = Tool<ModelViewTools>();
+            views.ManageModelViews(kind: "plan", name: "PLAN +3000", level: "3000");
+            Assert.Equal(0, Tool<ViewTools>().GetViews().Single(v => v.Name == "PLAN +3000").PartsOutsideDepth);
+
+            views.ManageModelViews(kind: "around", name: "BEAM 3D", guids: new[] { _beam }, margin: 0);
+            _host.Tool<ModelEditTools>().CreateParts(new[]
+            {
+                new PartItemDto("beam", new[] { new PartPointDto(0, 0, 0), new PartPointDto(6000, 0, 0) }, "HEA300", "S355J2"),
+            });
+            var fit = views.FitWorkArea(new[] { "BEAM 3D" }, margin: 100).Views.Single();
+            Assert.Equal(2955, fit.DepthAfter!.Down, 3);
+            Assert.Equal(245, fit.DepthAfter.Up, 3);
+        }
+
+        [Fact]
         public void SnapshotsOfModelViewsHaveTheAskedWidth()
         {
             var snapshots = Tool<ViewSnapshotTools>();
