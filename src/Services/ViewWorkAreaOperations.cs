@@ -484,7 +484,7 @@ internal static class ViewWorkAreaOperations
         // Depth is planned only for a 3D view, and only when the target parts give an extent along
         // the view normal. The 1.0 passed here is the same 1 mm tolerance used elsewhere.
         if (is3d && WorkAreaPlanner.ExtentAlong(targetParts, depth.Axis) is { } along)
-            newDepth = WorkAreaPlanner.PlanDepth(mode, depth.Up, depth.Down, along, margin, 1.0);
+            newDepth = WorkAreaPlanner.PlanDepth(mode, depth.Up, depth.Down, (along.Min - depth.Plane, along.Max - depth.Plane), margin, 1.0);
 
         // When neither the area nor the depth needs a change, the view is not modified at all, so
         // an already fitted view is never touched.
@@ -654,7 +654,7 @@ internal static class ViewWorkAreaOperations
                     normal = cross.Normalized();
             }
             return new ViewDepthRead(
-                new ViewDepthSlab(normal, view.ViewDepthUp, view.ViewDepthDown),
+                new ViewDepthSlab(normal, view.ViewDepthUp, view.ViewDepthDown, view.ViewCoordinateSystem?.Origin is { } origin ? Vec3.From(origin).Dot(normal) : 0),
                 view.DisplayType == View.DisplayOrientationType.Display3D);
         }
         catch (Exception)

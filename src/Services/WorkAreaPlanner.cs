@@ -131,7 +131,7 @@ namespace TeklaMcpServer.Services
         public static bool InsideDepth(ViewDepthSlab slab, Vec3 min, Vec3 max, double tolerance = 1.0)
         {
             var (tMin, tMax) = Along(min, max, slab.Axis);
-            return tMin >= -slab.Down - tolerance && tMax <= slab.Up + tolerance;
+            return tMin - slab.Plane >= -slab.Down - tolerance && tMax - slab.Plane <= slab.Up + tolerance;
         }
 
         public static int CountOutsideDepth(ViewDepthSlab slab, IEnumerable<PartBox> parts) =>
@@ -191,5 +191,6 @@ namespace TeklaMcpServer.Services
         }
     }
 
-    internal sealed record ViewDepthSlab(Vec3 Axis, double Up, double Down);
+    /// <summary>A view's slice: Up and Down either side of its plane, which lies Plane mm from the global origin along Axis.</summary>
+    internal sealed record ViewDepthSlab(Vec3 Axis, double Up, double Down, double Plane = 0);
 }
