@@ -235,28 +235,28 @@ public sealed partial class DrawingAnnotationTools
                 ? null
                 : ResolveModelParts(request.Parts);
 
-            DrawingAnnotationOperations.PartMarkPlan plan = drawingService.Execute(
-                "obdedor_part_marks.plan",
-                handler => DrawingAnnotationOperations.PlanPartMarks(handler, modelPath, handle, request, resolved));
-
-            // Planning can finish the call by itself, for example on a dry run or when nothing
-            // needs a mark, and then no part centres are read.
-            if (plan.EarlyResult != null)
+            // Plan and add are one drawing call: a drawing the plan opened stays open for the add.
+            return drawingService.Execute(MarksToolName, handler =>
             {
-                return plan.EarlyResult;
-            }
+                DrawingAnnotationOperations.PartMarkPlan plan =
+                    DrawingAnnotationOperations.PlanPartMarks(handler, modelPath, handle, request, resolved);
 
-            // Part centres come from the model, not the drawing, and are read only for the planned
-            // ids, including the assembly's main part, so skipping the main part can be decided
-            // when adding.
-            DrawingAnnotationOperations.PartMarkModelData modelData = modelService.Execute(
-                "obdedor_part_marks.part_centres",
-                model => DrawingAnnotationOperations.ReadPartCentres(model, plan.ModelIds, plan.AssemblyModelId));
+                // Planning can finish the call by itself, for example on a dry run or when nothing
+                // needs a mark, and then no part centres are read.
+                if (plan.EarlyResult != null)
+                {
+                    return plan.EarlyResult;
+                }
 
-            return drawingService.Execute(
-                MarksToolName,
-                handler => DrawingAnnotationOperations.AddPartMarks(
-                    handler, plan, request, modelData));
+                // Part centres come from the model, not the drawing, and are read only for the planned
+                // ids, including the assembly's main part, so skipping the main part can be decided
+                // when adding.
+                DrawingAnnotationOperations.PartMarkModelData modelData = modelService.Execute(
+                    "obdedor_part_marks.part_centres",
+                    model => DrawingAnnotationOperations.ReadPartCentres(model, plan.ModelIds, plan.AssemblyModelId));
+
+                return DrawingAnnotationOperations.AddPartMarks(handler, plan, request, modelData);
+            });
         });
     }
 }

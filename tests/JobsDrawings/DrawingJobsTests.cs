@@ -192,6 +192,15 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void PartMarksOnAClosedDrawingAreKept()
+        {
+            string drawing = PartDrawing(Beams(0)[0]);
+            var marks = Json(Tool<DrawingAnnotationTools>().PartMarks("add", wholeDrawing: true, drawingHandle: drawing));
+            Assert.True(marks.GetProperty("saved").GetBoolean(), marks.GetProperty("message").GetString());
+            Assert.Equal(1, Json(Tool<DrawingManagementTools>().GetDrawingObjects(drawing, objectType: "Mark")).GetProperty("matchedCount").GetInt32());
+        }
+
+        [Fact]
         public void ViewsAreScaledMovedTurnedAndSectioned()
         {
             string drawing = PartDrawing(Beams(0)[0]);
