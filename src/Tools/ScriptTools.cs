@@ -39,7 +39,7 @@ public sealed class ScriptTools
 
     [McpServerTool(Name = ToolName, ReadOnly = false, Destructive = true, Idempotent = false, OpenWorld = false)]
     [ToolSearchTerms("run C# code, script the Tekla Open API, custom calculation, loop over model objects, anything no tool does")]
-    [Description("Runs a C# script against the Tekla Open API in a separate process (global work plane, every other tool waits). Globals: Model, Drawings, Args, Result, Print/Selected/Get. The script is compiled and source-reviewed first; writes need the user's scripts.allowWrites and confirm=true, commit=true commits after a clean run. dryRun=true compiles and reviews only. Needs scripts enabled by the user.")]
+    [Description("Runs a C# script against the Tekla Open API in a separate process (global work plane, every other tool waits). Globals: Model, Drawings (drawing handler), Args (the arguments), Result, CancellationToken, Print(value), Selected() (the selected objects), Resolve(guidOrId). The script is compiled and source-reviewed first; writes need the user's scripts.allowWrites and confirm=true, commit=true commits after a clean run. dryRun=true compiles and reviews only. Needs scripts enabled by the user.")]
     public ScriptRunResultDto RunScript(
         [Description("The C# script (max 20,000 characters).")] string script,
         [Description("Compile and review only; nothing runs.")] bool dryRun = false,

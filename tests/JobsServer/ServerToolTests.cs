@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
@@ -104,6 +107,17 @@ namespace TeklaMcpServer.Tests.JobsServer
             Assert.Contains("\"Mode\":\"dryRun\"", reviewed);
             string blocked = Json(Tool<ScriptTools>(on).RunScript("System.Diagnostics.Process.Start(\"x\"); return 1;", dryRun: true));
             Assert.Contains("\"Success\":false", blocked);
+        }
+
+        [Fact]
+        public void ScriptGlobalsThatTheDescriptionNamesCompile()
+        {
+            var on = new ScriptSettings(true, false, Path.Combine(_host.Folder, "scripts"), Path.Combine(_host.Folder, "config.json"));
+            string description = typeof(ScriptTools).GetMethod(nameof(ScriptTools.RunScript))!.GetCustomAttribute<DescriptionAttribute>()!.Description;
+            var globals = Regex.Match(description, "Globals: ([^.]*)\\.").Groups[1].Value.Split(',').Select(g => Regex.Match(g, "\\w+").Value).ToList();
+            Assert.Contains("Resolve", globals);
+            string reviewed = Json(Tool<ScriptTools>(on).RunScript(string.Concat(globals.Select(g => $"Print(nameof({g}));")) + "return 1;", dryRun: true));
+            Assert.Contains("\"Success\":true", reviewed);
         }
 
         [Fact]
