@@ -119,6 +119,7 @@ namespace TeklaMcpServer
                 if (args.Any(probes.vrw)) return DrawingCreateProbe.Run(model, drawings, args.First(probes.vrx));
                 if (args.Any(probes.vry)) return GaDrawingProbe.Run(model, drawings, args.First(probes.vrz));
                 if (args.Any(probes.vsa)) return PointPickProbe.Run(model, drawings);
+                if (args.Any(probes.vsb)) return ClashCheckProbe.Run(model, args.First(probes.vsc));
                 if (args.Any(probes.vsd)) return TemporaryGraphicsProbe.Run(model, args.First(probes.vse));
                 if (args.Any(probes.vsf)) return ViewSnapshotProbe.Run(model, args.First(probes.vsg));
                 if (args.Any(probes.vsj)) return DrawingImageProbe.Run(drawings, args.First(probes.vsk));
@@ -160,7 +161,7 @@ namespace TeklaMcpServer
             services.AddSingleton<ToolGroupRegistry>();
             services.AddSingleton<UserQuestions>();
             services.AddSingleton(state.clientFeatures ??= new ClientFeatures(config.Output.Images, EnvVars.Get(ClientFeatures.ImagesVariable)));
-            services.AddSingleton(new SketchStore());
+            services.AddSingleton(new SketchStore(config.Output.Folder));
             services.AddSingleton(new ConnectionLibrarySettings(config.Connections.Location, projects));
             var learnJoints = JointLimits.LearnJoints(config);
             services.AddSingleton(LearnSettings.From(Switch(LearnSettings.EnabledVariable) ?? config.Learn.Enabled,
@@ -283,8 +284,9 @@ namespace TeklaMcpServer
             FeatureGates.Initialize(tools);
             var registry = state.host.Services.GetRequiredService<ToolGroupRegistry>();
             registry.ConfigurePersistence(TimeSpan.FromHours(config.Tools.RestoreMaxAgeHours));
-            var selection = ToolGroups.Resolve(config.Tools.Groups, EnvVars.Get(ToolGroups.EnvironmentVariable), config.Tools.Dynamic);
-            registry.Initialize(tools, ToolGroups.ToolNameToGroup(), selection.EnabledGroups, config.Tools.Dynamic, ToolGroups.ToolNameToExtraGroups());
+            bool dynamic = Switch(ToolGroups.DynamicVariable) ?? config.Tools.Dynamic;
+            var selection = ToolGroups.Resolve(config.Tools.Groups, EnvVars.Get(ToolGroups.EnvironmentVariable), dynamic);
+            registry.Initialize(tools, ToolGroups.ToolNameToGroup(), selection.EnabledGroups, dynamic, ToolGroups.ToolNameToExtraGroups());
             state.clientFeatures.Changed += state.vsw;
             state.instanceStatus.Start();
             // The search indexes warm up off the request thread, and the activity history is mined for lessons once the server is up.

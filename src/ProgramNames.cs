@@ -141,20 +141,15 @@ namespace TeklaMcpServer
         }
 
         /// <summary>
-        /// Our own executable's path, or null if it cannot be read.
+        /// Our own executable's path, or null if it cannot be read. It is this assembly's file: under Mono the
+        /// process's main module is the runtime, not the exe.
         /// </summary>
         public static string CurrentExePath
         {
             get
             {
-                try
-                {
-                    // MainModule can throw, for example when access is denied, and any failure
-                    // leads to null.
-                    using (Process self = Process.GetCurrentProcess())
-                        return self.MainModule?.FileName;
-                }
-                catch (Exception) { return null; }
+                string path = typeof(ProgramNames).Assembly.Location;
+                return string.IsNullOrEmpty(path) ? null : path;
             }
         }
 

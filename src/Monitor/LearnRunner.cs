@@ -41,26 +41,7 @@ internal static class LearnRunner
     internal static int CountGuardSeconds { get; set; } = 120;
 
     /// <summary>The current executable.</summary>
-    public static string ExePath()
-    {
-        // MainModule can throw when the module list cannot be read, so any failure falls back to
-        // the application path.
-        try
-        {
-            using var process = Process.GetCurrentProcess();
-            var fromProcess = process.MainModule?.FileName;
-            if (!string.IsNullOrEmpty(fromProcess))
-            {
-                return fromProcess;
-            }
-        }
-        catch
-        {
-            // The file name is also available on the application.
-        }
-
-        return Application.ExecutablePath;
-    }
+    public static string ExePath() => ProgramNames.CurrentExePath ?? Application.ExecutablePath;
 
     /// <summary>The argument line for the child. Pure, so a test can read it back.</summary>
     public static string BuildArguments(LearnRequest request, string outFile)

@@ -138,7 +138,7 @@ internal static partial class MonitorStartup
             return;
         }
 
-        string? exe = Process.GetCurrentProcess().MainModule?.FileName;
+        string? exe = ProgramNames.CurrentExePath;
         if (string.IsNullOrEmpty(exe))
         {
             return;
@@ -248,7 +248,7 @@ internal static partial class MonitorStartup
     {
         try
         {
-            string? exe = Process.GetCurrentProcess().MainModule?.FileName;
+            string? exe = ProgramNames.CurrentExePath;
             // The relaunch happens only when MonitorCopy asks for it and no monitor already holds
             // the mutex. Otherwise a second monitor would be started.
             if (string.IsNullOrEmpty(exe) || !MonitorCopy.ShouldRelaunch(args, exe) || MonitorRunning())
@@ -376,7 +376,7 @@ internal static partial class MonitorStartup
     {
         try
         {
-            string? exe = Process.GetCurrentProcess().MainModule?.FileName;
+            string? exe = ProgramNames.CurrentExePath;
             if (string.IsNullOrEmpty(exe) || !MonitorCopy.IsCopy(exe))
             {
                 return null;

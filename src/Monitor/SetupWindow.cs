@@ -42,6 +42,7 @@ namespace TeklaMcpServer.Monitor
             buttons.Controls.Add(close);
             buttons.Controls.Add(_next);
             CancelButton = close;
+            close.Click += (_, _) => Close();
             _next.Click += (_, _) => { SetupStep next = SetupProgress.Next(_steps); if (next != null) Open(next.Kind); };
             _trial.LinkClicked += (_, _) =>
             {

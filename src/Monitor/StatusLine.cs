@@ -32,6 +32,9 @@ namespace TeklaMcpServer.Monitor
 
         internal IReadOnlyList<(string text, StatusTone tone)> Parts { get { return _parts; } }
 
+        /// <summary>Tall enough for the 28 px chips with a margin above and below.</summary>
+        protected override Size DefaultSize => new Size(MonitorTheme.S(200), MonitorTheme.S(36));
+
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;

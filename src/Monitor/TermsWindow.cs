@@ -88,6 +88,7 @@ namespace TeklaMcpServer.Monitor
 
             Controls.Add(root);
             CancelButton = cancel;
+            cancel.Click += (_, _) => Close();
 
             _read.CheckedChanged += (_, _) => _agree.Enabled = _read.Checked;
             _agree.Click += (_, _) => AgreeClicked();

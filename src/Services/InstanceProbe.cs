@@ -79,9 +79,7 @@ namespace TeklaMcpServer.Services
         {
             try
             {
-                // MainModule can be null or throw; any throw is caught below and becomes the
-                // VerifyError.
-                string program = Process.GetCurrentProcess().MainModule?.FileName;
+                string program = ProgramNames.CurrentExePath;
                 if (program == null || instance.ChannelSession == null || instance.ChannelVersion == null)
                 {
                     instance.VerifyError = "nothing to probe (no channel)";

@@ -321,15 +321,5 @@ internal static class TermsAcceptance
     }
 
     /// <summary>The path of this exe, or null when it cannot be read.</summary>
-    private static string? ExePath()
-    {
-        try
-        {
-            return Process.GetCurrentProcess().MainModule?.FileName;
-        }
-        catch (Exception)
-        {
-            return null;
-        }
-    }
+    private static string? ExePath() => ProgramNames.CurrentExePath;
 }

@@ -15,6 +15,8 @@ namespace TeklaMcpServer.Tools
         /// tools.groups in config.json.
         /// </summary>
         public const string EnvironmentVariable = "TEKLA_MCP_TOOL_GROUPS";
+        /// <summary>On/off: wins over tools.dynamic in config.json.</summary>
+        public const string DynamicVariable = "TEKLA_MCP_TOOL_DYNAMIC";
         public const string AllGroupsKeyword = "all";
         /// <summary>
         /// This is the only group registered when dynamic mode is on and nothing is configured.

@@ -129,15 +129,5 @@ public static class LicenceWindowOpener
     internal const string WindowMutexName = @"Local\MibeTiaLicenceWindow";
 
     /// <summary>The running exe's own path, for respawning it with the window flag.</summary>
-    public static string? ExePath()
-    {
-        try
-        {
-            return Process.GetCurrentProcess().MainModule?.FileName;
-        }
-        catch (Exception)
-        {
-            return null;
-        }
-    }
+    public static string? ExePath() => ProgramNames.CurrentExePath;
 }
