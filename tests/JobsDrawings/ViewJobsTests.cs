@@ -63,6 +63,19 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void ASnapshotNotSentInlineIsWrittenToTheOutputFolder()
+        {
+            string pictures = Path.Combine(_host.Folder, "pictures");
+            using var host = new ToolHost("{\"output\": {\"images\": false, \"folder\": " + JsonSerializer.Serialize(pictures) + "}}");
+            var created = host.Tool<ModelEditTools>().CreateParts(new[]
+            {
+                new PartItemDto("beam", new[] { new PartPointDto(0, 0, 3000), new PartPointDto(6000, 0, 3000) }, "HEA300", "S355J2"),
+            });
+            host.Tool<ViewSnapshotTools>().SnapshotView(guids: new[] { created.Parts[0].Guid });
+            Assert.Single(Directory.GetFiles(pictures, "*.png"));
+        }
+
+        [Fact]
         public void ObjectsAreColouredAndTemporaryGeometryDrawnAndCleared()
         {
             var tools = Tool<VisualizationTools>();

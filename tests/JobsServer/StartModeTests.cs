@@ -110,6 +110,21 @@ namespace TeklaMcpServer.Tests.JobsServer
         }
 
         [Fact]
+        public void TheClashProbeChecksTheGivenPartsAgainstEachOther()
+        {
+            var created = _host.Tool<ModelEditTools>().CreateParts(new[]
+            {
+                new PartItemDto("column", new[] { new PartPointDto(0, 0, 0) }, "HEB300", "S355J2", Height: 4000),
+                new PartItemDto("beam", new[] { new PartPointDto(-2000, 0, 2000), new PartPointDto(2000, 0, 2000) }, "HEA200", "S355J2"),
+            });
+            Assert.True(_host.Tool<ConnectionTools>().CommitChanges("a beam through a column").Committed);
+            var clash = Run("--probe-clash-check=" + created.Parts[0].Guid + "," + created.Parts[1].Guid);
+            Assert.True(clash.Code == 0, clash.Output);
+            Assert.Contains("\"countsByType\":[{\"type\":\"CLASH\",\"count\":1}]", clash.Output);
+            Assert.Equal(2, Run("--probe-clash-check=" + created.Parts[0].Guid).Code);
+        }
+
+        [Fact]
         public void TheDrawingImageProbePrintsAModelDrawing()
         {
             Assert.True(_host.Tool<DrawingManagementTools>().CreateDrawing("part", partGuid: Beam()).Success);
@@ -129,25 +144,29 @@ namespace TeklaMcpServer.Tests.JobsServer
             Assert.Contains("\"connected\":true", child.Output);
         }
 
-        private Task<McpClient> Client(CancellationToken token)
+        private Task<McpClient> Client(CancellationToken token, string? switchedOn = null)
         {
             bool mono = Type.GetType("Mono.Runtime") != null;
+            var variables = Environment();
+            if (switchedOn != null) variables[switchedOn] = "true";
             return McpClient.CreateAsync(new StdioClientTransport(new StdioClientTransportOptions
             {
                 Name = "MibeTia",
                 Command = mono ? "mono" : Exe,
                 Arguments = mono ? new[] { Exe } : Array.Empty<string>(),
-                EnvironmentVariables = Environment(),
+                EnvironmentVariables = variables,
             }), cancellationToken: token);
         }
 
-        [Fact]
-        public async Task DynamicToolGroupsAreLoadedOnRequest()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public async Task DynamicToolGroupsAreLoadedOnRequest(bool byVariable)
         {
             Directory.CreateDirectory(Path.Combine(_host.Folder, "home"));
-            File.WriteAllText(Path.Combine(_host.Folder, "home", "config.json"), "{\"tools\": {\"dynamic\": true}}");
+            if (!byVariable) File.WriteAllText(Path.Combine(_host.Folder, "home", "config.json"), "{\"tools\": {\"dynamic\": true}}");
             using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-            await using var client = await Client(cts.Token);
+            await using var client = await Client(cts.Token, byVariable ? ToolGroups.DynamicVariable : null);
 
             var before = await client.ListToolsAsync(cancellationToken: cts.Token);
             Assert.Contains(before, t => t.Name == "obdedor_call_tool");

@@ -123,6 +123,8 @@ namespace TeklaMcpServer.Tests.Monitor
             Assert.Equal("--learn-design --out=r.json --scope=whole", LearnRunner.BuildArguments(new LearnRequest { Part = "north", Replace = true }, "r.json"));
             Assert.Equal("--learn-drawings --out=r.json --type=A --deep=8 --refresh --library=shop --replace --time-budget=1800",
                 LearnRunner.BuildArguments(new LearnRequest { Drawings = true, DrawingType = "A", DeepPerFamily = 8, Refresh = true, Library = "shop", Replace = true, TimeBudgetSeconds = 1800 }, "r.json"));
+            // The child is this exe, under Mono too (where the process's main module is the runtime).
+            Assert.Equal(ProgramNames.ExeFileName, Path.GetFileName(LearnRunner.CreateStartInfo("--learn-design").FileName));
         }
 
         [Fact]

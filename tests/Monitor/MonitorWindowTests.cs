@@ -72,6 +72,36 @@ namespace TeklaMcpServer.Tests.Monitor
         }
 
         [Fact]
+        public void DecliningTheTermsClosesTheWindowAndRecordsNothing()
+        {
+            TermsAcceptance.Terms terms = TermsAcceptance.Load(out string problem);
+            File.Delete(TermsAcceptance.RecordFile);
+            using (var window = new TermsWindow(terms, "test"))
+            {
+                // As --accept-terms runs it: a DialogResult alone closes nothing there.
+                window.Show();
+                All(window).OfType<Button>().Single(b => b.Text == "I do not agree").PerformClick();
+                Assert.True(window.IsDisposed);
+                Assert.False(window.Accepted);
+            }
+            Assert.False(File.Exists(TermsAcceptance.RecordFile));
+        }
+
+        [Fact]
+        public void TheSetupWindowsCloseButtonClosesIt()
+        {
+            string config = Path.Combine(_root, "config.json");
+            File.WriteAllText(config, "{}");
+            using (var window = new SetupWindow(config))
+            {
+                // As --setup runs it: a DialogResult alone closes nothing there.
+                window.Show();
+                All(window).OfType<Button>().Single(b => b.Text == "Close").PerformClick();
+                Assert.True(window.IsDisposed);
+            }
+        }
+
+        [Fact]
         public void TheConnectWindowListsTheAssistantsOfTheProfile()
         {
             string profile = Path.Combine(_root, "profile");
@@ -128,6 +158,8 @@ namespace TeklaMcpServer.Tests.Monitor
                 Assert.Equal(new[] { "Activity", "Tekla instances", "Memory", "Saved connections", "Projects", "Change history", "Shared" },
                     All(form).OfType<TabControl>().First().TabPages.Cast<TabPage>().Select(p => p.Text));
                 Assert.Equal(new[] { "Settings", "Memory", "Help" }, form.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+                // The status line is tall enough for its 28 px chips.
+                Assert.True(All(form).OfType<StatusLine>().Single().Height >= MonitorTheme.S(28));
 
                 // The instance list is read off the window's thread and shown when it arrives.
                 ToolStripItem count = All(form).OfType<TeklaInstancesPanel>().Single().Controls.OfType<ToolStrip>().Single().Items.OfType<ToolStripLabel>().Last();

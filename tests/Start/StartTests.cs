@@ -62,6 +62,8 @@ namespace TeklaMcpServer.Tests.Start
             CallToolResult refused = await client.CallToolAsync("obdedor_get_model_info", cancellationToken: cts.Token);
             Assert.True(refused.IsError);
             Assert.Contains("terms", ((TextContentBlock)refused.Content[0]).Text, StringComparison.OrdinalIgnoreCase);
+            // The hint names this exe, not the runtime that runs it.
+            Assert.Contains(ProgramNames.ExeFileName + "\" --accept-terms", ((TextContentBlock)refused.Content[0]).Text);
         }
     }
 }

@@ -21,7 +21,8 @@ namespace TeklaMcpServer.Tests.Start
         private readonly string? _model = Environment.GetEnvironmentVariable("OBDEDOR_STANDIN_MODEL");
         private readonly ServiceProvider _provider;
 
-        public ToolHost()
+        /// <param name="config">The config.json the start reads, when given.</param>
+        public ToolHost(string? config = null)
         {
             Folder = Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
@@ -32,6 +33,7 @@ namespace TeklaMcpServer.Tests.Start
             // A fresh model is a fresh session: the model the last host's session worked in is forgotten.
             TeklaMcpServer.Services.InstanceGuard.NoteModel(null, null);
             string configPath = Path.Combine(Folder, "config.json");
+            if (config != null) File.WriteAllText(configPath, config);
             var services = new ServiceCollection();
             services.AddLogging();
             Program.AddServices(services, new Program.cc(), TeklaMcpServerConfig.Load(configPath), configPath);
