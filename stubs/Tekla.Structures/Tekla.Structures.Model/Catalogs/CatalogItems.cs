@@ -206,7 +206,8 @@ namespace Tekla.Structures.Catalogs
     /// <summary>One size of a bolt standard (or stud), with the lengths it comes in.</summary>
     public class BoltItem
     {
-        public enum BoltItemTypeEnum { BOLT, BOLT_STANDARD, STUD }
+        /// <summary>A size of a bolt standard is one row, read as BOLT by the catalog listing and as BOLT_STANDARD by the standard check.</summary>
+        public enum BoltItemTypeEnum { BOLT, BOLT_STANDARD = BOLT, STUD }
 
         public string Standard { get; set; } = string.Empty;
         public double Size { get; set; }
@@ -217,7 +218,7 @@ namespace Tekla.Structures.Catalogs
         public bool ExportBoltStandard(ref string path)
         {
             if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(Standard)) return false;
-            var rows = BoltCatalog.List().Where(b => b.Standard == Standard && b.Type != BoltItemTypeEnum.BOLT_STANDARD).ToList();
+            var rows = BoltCatalog.List().Where(b => b.Standard == Standard).ToList();
             if (rows.Count == 0) return false;
             if (Directory.Exists(path)) path = Path.Combine(path, Standard + ".bass");
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
@@ -247,13 +248,12 @@ namespace Tekla.Structures.Catalogs
             }
         }
 
-        /// <summary>A size of a standard: the screw (or stud) row and the standard's own row.</summary>
+        /// <summary>A size of a standard: one bolt (or stud) row.</summary>
         private static void AddSize(string standard, bool stud, double size, IEnumerable<double> lengths)
         {
             items.RemoveAll(b => b.Standard == standard && Math.Abs(b.Size - size) < 0.01);
             var list = lengths.Distinct().OrderBy(l => l).Cast<object>().ToList();
             items.Add(new BoltItem { Standard = standard, Size = size, Type = stud ? BoltItem.BoltItemTypeEnum.STUD : BoltItem.BoltItemTypeEnum.BOLT, Lengths = new ArrayList(list) });
-            items.Add(new BoltItem { Standard = standard, Size = size, Type = BoltItem.BoltItemTypeEnum.BOLT_STANDARD, Lengths = new ArrayList(list) });
         }
 
         internal static List<BoltItem> List() { lock (Sync) return All().ToList(); }
