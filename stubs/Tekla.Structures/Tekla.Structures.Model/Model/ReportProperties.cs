@@ -349,15 +349,14 @@ namespace Tekla.Structures.Model
 
         /// <summary>
         /// A named selection filter: "standard" selects everything; any other is a file name.SObjGrp in the model's
-        /// attributes folder, one "category name value" row a line (e.g. "PART PROFILE HEA300"); an object matches
-        /// when every row's value equals its own. No file, no match.
+        /// attributes folder or the project, firm or system folder, one "category name value" row a line (e.g.
+        /// "PART PROFILE HEA300"); an object matches when every row's value equals its own. No file, no match.
         /// </summary>
         public static Func<ModelObject, bool> Named(string filterName)
         {
             if (string.Equals(filterName, "standard", StringComparison.OrdinalIgnoreCase)) return o => true;
-            string folder = ModelStore.Folder;
-            string file = folder == null || string.IsNullOrEmpty(filterName) ? null : System.IO.Path.Combine(folder, "attributes", filterName + ".SObjGrp");
-            if (file == null || !System.IO.File.Exists(file)) return o => false;
+            string file = string.IsNullOrEmpty(filterName) ? null : SettingFolders.Find(filterName + ".SObjGrp", "XS_PROJECT", "XS_FIRM", "XS_SYSTEM");
+            if (file == null) return o => false;
             var rows = System.IO.File.ReadAllLines(file).Select(l => l.Split(new[] { ' ', '\t' }, 3, StringSplitOptions.RemoveEmptyEntries)).Where(r => r.Length == 3).ToList();
             return obj => rows.All(row => Value(obj, row[0], row[1]) is object v
                 && string.Equals(Convert.ToString(v, CultureInfo.InvariantCulture), row[2].Trim(), StringComparison.OrdinalIgnoreCase));
