@@ -24,5 +24,43 @@ namespace TeklaMcpServer.Tests.JobsModel
             Assert.Equal(new[] { 12.0, 16, 20, 24, 27, 30 }, standard.Sizes.Select(s => s.Size));
             Assert.Equal("8.8XOX", BoltCatalogCheck.Require("8.8xox", 20));
         }
+
+        [Fact]
+        public void AFilterOfTheFirmFolderSelectsTheObjectsItNames()
+        {
+            var frame = new StandInFrame(_host);
+            string firm = Path.Combine(_host.Folder, "firm");
+            Directory.CreateDirectory(firm);
+            File.WriteAllText(Path.Combine(firm, "FirmColumns.SObjGrp"), "PART PROFILE HEB300\n");
+            string? saved = Environment.GetEnvironmentVariable("XS_FIRM");
+            Environment.SetEnvironmentVariable("XS_FIRM", firm);
+            try
+            {
+                var found = _host.Tool<SelectionFilterTools>().SelectByFilterName("FirmColumns");
+                Assert.Equal(new[] { frame.Column, frame.Column2 }.OrderBy(g => g), found.Objects.Select(o => o.Guid).OrderBy(g => g));
+                Assert.True(found.Selected);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XS_FIRM", saved);
+            }
+        }
+
+        [Fact]
+        public void AnUnknownNcSettingOrReportTemplateIsRefusedAndTheNcSettingsTheModelHasAreNamed()
+        {
+            new StandInFrame(_host);
+            Directory.CreateDirectory(Path.Combine(_host.Folder, "attributes"));
+            File.WriteAllText(Path.Combine(_host.Folder, "attributes", "plates_dstv.nc"), "label = Plates\n");
+            File.WriteAllText(Path.Combine(_host.Folder, "Part_list.rpt"), "template\n");
+            var output = _host.Tool<ModelOutputTools>();
+            string nc = Path.Combine(_host.Folder, "nc");
+            Assert.Contains("availableSettings: Plates", Assert.ThrowsAny<Exception>(() => output.Export("nc", destinationFolder: nc, ncSettingsName: "Profiles")).Message);
+            Assert.ThrowsAny<Exception>(() => output.Export("report", Path.Combine(_host.Folder, "bolts.csv"), templateName: "Bolt_list"));
+            output.Export("nc", destinationFolder: nc, ncSettingsName: "Plates");
+            output.Export("report", Path.Combine(_host.Folder, "parts.csv"), templateName: "Part_list");
+            Assert.Equal(3, Directory.GetFiles(nc, "*.nc1").Length);
+            Assert.Contains("HEB300", File.ReadAllText(Path.Combine(_host.Folder, "parts.csv")));
+        }
     }
 }

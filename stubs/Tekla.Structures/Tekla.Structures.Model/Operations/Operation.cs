@@ -169,10 +169,14 @@ namespace Tekla.Structures.Model.Operations
         public static bool CreateReportFromAll(string template, string fileName, string title1, string title2, string title3) => Report(false, template, fileName, title1, title2, title3);
         public static bool CreateReportFromSelected(string template, string fileName, string title1, string title2, string title3) => Report(true, template, fileName, title1, title2, title3);
 
-        /// <summary>A plain report: the titles, then one row a part with its position, name, profile, material, length and weight.</summary>
+        /// <summary>
+        /// A plain report of a template the host has (template.rpt in the model folder or a template, project, firm or
+        /// system folder): the titles, then one row a part with its position, name, profile, material, length and weight.
+        /// </summary>
         private static bool Report(bool selected, string template, string fileName, string title1, string title2, string title3)
         {
             if (string.IsNullOrWhiteSpace(template) || string.IsNullOrWhiteSpace(fileName)) return false;
+            if (SettingFolders.Find(template + ".rpt", "XS_TEMPLATE_DIRECTORY", "XS_PROJECT", "XS_FIRM", "XS_SYSTEM") == null) return false;
             var text = new StringBuilder();
             foreach (string title in new[] { template, title1, title2, title3 }.Where(t => !string.IsNullOrEmpty(t))) text.AppendLine(title);
             text.AppendLine("GUID;PART_POS;NAME;PROFILE;MATERIAL;LENGTH;WEIGHT");
@@ -186,10 +190,16 @@ namespace Tekla.Structures.Model.Operations
         public static bool CreateNCFilesFromAll(string settings, string folder) => NcFiles(false, settings, folder);
         public static bool CreateNCFilesFromSelected(string settings, string folder) => NcFiles(true, settings, folder);
 
-        /// <summary>One plain NC file a part position: its header block (position, material, profile, sizes, length).</summary>
+        /// <summary>
+        /// One plain NC file a part position of a setting the host has: a *.nc file of the model, project, firm or system
+        /// folder whose "label" line (else its file name) is the setting's name. Each file holds the part's header block
+        /// (position, material, profile, sizes, length).
+        /// </summary>
         private static bool NcFiles(bool selected, string settings, string folder)
         {
             if (string.IsNullOrWhiteSpace(settings) || string.IsNullOrWhiteSpace(folder)) return false;
+            if (!SettingFolders.Of("XS_PROJECT", "XS_FIRM", "XS_SYSTEM").Where(Directory.Exists).SelectMany(f => Directory.GetFiles(f, "*.nc"))
+                .Any(file => string.Equals(NcLabel(file), settings.Trim(), StringComparison.OrdinalIgnoreCase))) return false;
             Directory.CreateDirectory(folder);
             foreach (var group in Parts(selected).GroupBy(p => Report(p, "PART_POS")))
             {
@@ -200,6 +210,10 @@ namespace Tekla.Structures.Model.Operations
             }
             return true;
         }
+
+        private static string NcLabel(string file) =>
+            File.ReadLines(file).Select(l => l.Trim()).Where(l => l.Length > 5 && l.StartsWith("label", StringComparison.OrdinalIgnoreCase) && (l[5] == '=' || char.IsWhiteSpace(l[5])))
+                .Select(l => l.Substring(5).Trim().TrimStart('=').Trim()).FirstOrDefault(l => l.Length > 0) ?? Path.GetFileNameWithoutExtension(file);
 
         public static bool CreateIFC4ExportFromAll(string fileName, IFCExportViewTypeEnum view, IFCExportVersionEnum version, List<string> referenceModels,
             List<string> additionalFiles, ExportBasePoint basePoint, string nameFrom, string layerFrom, IFCExportFlags flags, string basePointGuid) =>
