@@ -62,5 +62,19 @@ namespace TeklaMcpServer.Tests.JobsModel
             Assert.Equal(3, Directory.GetFiles(nc, "*.nc1").Length);
             Assert.Contains("HEB300", File.ReadAllText(Path.Combine(_host.Folder, "parts.csv")));
         }
+
+        [Fact]
+        public void EachNumberingRunIsRecordedInTheModelLogWithTheMarksItGave()
+        {
+            new StandInFrame(_host);
+            var tools = _host.Tool<PropertyExtTools>();
+            tools.RunNumbering();
+            tools.RunNumbering(dryRun: true);
+            var history = Assert.IsType<TeklaMcpServer.Models.NumberingHistoryResultDto>(tools.RunNumbering("history"));
+            Assert.Equal(new[] { "preview", "applied" }, history.Runs.Select(r => r.Recorded));
+            Assert.Equal(8, history.Runs[1].FirstMarks);
+            Assert.Equal(8, history.Runs[0].Kept);
+            Assert.Equal(4, history.Runs[0].Parts);
+        }
     }
 }

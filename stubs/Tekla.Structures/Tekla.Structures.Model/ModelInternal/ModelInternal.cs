@@ -1,8 +1,12 @@
 // Stand-in for the CAD host's Open API (Tekla.Structures.ModelInternal): written from the callers in src, not
 // the host's own code. Numbering runs and settings, and the location breakdown (site, building, storeys)
-// kept as objects of the in-memory model.
+// kept as objects of the in-memory model. Each numbering run is written to the model's logs folder
+// (numberinghistory.log, every run; numberingresults.log, the last one) as a block of its settings, the
+// marks it gave (from the marks the last accepted run gave) and its counts.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
@@ -20,33 +24,85 @@ namespace Tekla.Structures.ModelInternal
 
     public static class Operation
     {
-        private static bool previewPending;
+        private const string Accepted = "Accepting numbering results";
+        private static List<string> pending;
 
         /// <summary>Custom component creation is the host's own dialog; nothing starts here.</summary>
         public static bool dotStartCustomComponentCreation(string name) => false;
 
         /// <summary>
         /// Numbering of this stand-in is worked out whenever a position is read (equal parts share a number),
-        /// so a run only opens a preview to accept or reject.
+        /// so a run only opens a preview to accept or reject: the log block of the marks it gives.
         /// </summary>
         public static bool RunNumberingCommandWithPreview(bool selectedSeriesOnly, bool full)
         {
-            previewPending = true;
+            pending = ModelStore.Folder == null ? new List<string>() : RunBlock(Path.Combine(ModelStore.Folder, "logs", "numberinghistory.log"));
             return true;
         }
 
-        public static bool AcceptNumberingResults()
+        public static bool AcceptNumberingResults() => Close(Accepted);
+
+        public static bool RejectNumberingResults() => Close("Rejecting numbering results");
+
+        private static bool Close(string outcome)
         {
-            bool had = previewPending;
-            previewPending = false;
-            return had;
+            if (pending == null) return false;
+            if (ModelStore.Folder != null)
+            {
+                string logs = Path.Combine(ModelStore.Folder, "logs");
+                Directory.CreateDirectory(logs);
+                pending.Add(outcome);
+                pending.Add("***NUMBERING_HISTORY Operation finished " + Date());
+                File.AppendAllLines(Path.Combine(logs, "numberinghistory.log"), pending);
+                File.WriteAllLines(Path.Combine(logs, "numberingresults.log"), pending);
+            }
+            pending = null;
+            return true;
         }
 
-        public static bool RejectNumberingResults()
+        private static string Date() => DateTime.Now.ToString("MMM d HH:mm:ss yyyy", CultureInfo.InvariantCulture);
+
+        private static string OnOff(int value) => value != 0 ? "considered" : "ignored";
+
+        /// <summary>A run's block: header, settings, each part's and assembly's mark (series prefix/start, from, to), counts.</summary>
+        private static List<string> RunBlock(string history)
         {
-            bool had = previewPending;
-            previewPending = false;
-            return had;
+            var s = new dotNumberingSettingsType_t();
+            GetNumberingSettings(ref s);
+            var lines = new List<string>
+            {
+                "***NUMBERING_HISTORY Numbering (" + Environment.UserName + "): " + Date(),
+                "NUMBERING_HISTORY New part " + (s.NewCompareToOld != 0 ? "compare to old" : "take new number"),
+                "NUMBERING_HISTORY Modified part " + (s.ModifiedCompareToOld != 0 ? "compare to old" : s.KeepNumberIfPossible != 0 ? "keep number if possible" : "take new number"),
+                "NUMBERING_HISTORY Involve holes " + OnOff(s.WithScrewHoles),
+                "NUMBERING_HISTORY Involve part name " + OnOff(s.WithPartName),
+                "NUMBERING_HISTORY Involve assembly name " + OnOff(s.WithAssemblyName),
+                "NUMBERING_HISTORY Involve welds " + OnOff(s.WithWelds),
+                "NUMBERING_HISTORY Automatic cloning " + OnOff(s.AutomaticCloning),
+                "NUMBERING_HISTORY Tolerance: " + s.Tolerance.ToString(CultureInfo.InvariantCulture),
+            };
+            // the marks the last accepted run gave, by guid
+            var last = new Dictionary<string, string>();
+            var block = new List<string[]>();
+            foreach (string line in File.Exists(history) ? File.ReadLines(history) : Enumerable.Empty<string>())
+            {
+                if (line.StartsWith("***NUMBERING_HISTORY Numbering", StringComparison.Ordinal)) block.Clear();
+                else if (line.StartsWith("Part guid:", StringComparison.Ordinal) || line.StartsWith("Assembly guid:", StringComparison.Ordinal)) block.Add(line.Split(' '));
+                else if (line == Accepted) foreach (string[] w in block) last[w[2]] = w[w.Length - 1];
+            }
+            var parts = ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>().ToList();
+            var assemblies = ModelStore.Where(t => t == typeof(Assembly)).OfType<Assembly>().ToList();
+            void Mark(string kind, Guid guid, NumberingSeries series, string position)
+            {
+                string prefix = series.Prefix ?? string.Empty, mark = prefix + "/" + position.Substring(Math.Min(prefix.Length, position.Length));
+                lines.Add(kind + " guid: " + guid + " series:" + prefix + "/" + series.StartNumber.ToString(CultureInfo.InvariantCulture) + " "
+                    + (last.TryGetValue(guid.ToString(), out string from) ? from : prefix + "/0") + " -> " + mark);
+            }
+            foreach (Part p in parts) Mark("Part", p.Identifier.GUID, p.PartNumber, Numbering.PartPosition(p));
+            foreach (Assembly a in assemblies) Mark("Assembly", a.Identifier.GUID, a.AssemblyNumber, Numbering.AssemblyPosition(a));
+            lines.Add("Numbering " + parts.Count.ToString(CultureInfo.InvariantCulture) + " parts");
+            lines.Add("Numbering " + assemblies.Count.ToString(CultureInfo.InvariantCulture) + " assemblies");
+            return lines;
         }
 
         /// <summary>The settings the numbering of this stand-in follows: names and welds compared, 1 mm tolerance.</summary>
