@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Tests.Start;
 using TeklaMcpServer.Tools;
@@ -75,6 +77,34 @@ namespace TeklaMcpServer.Tests.JobsModel
             Assert.Equal(8, history.Runs[1].FirstMarks);
             Assert.Equal(8, history.Runs[0].Kept);
             Assert.Equal(4, history.Runs[0].Parts);
+        }
+
+        [Fact]
+        public void AnImportedCustomComponentBringsItsDialogFieldsOutOfTheUel()
+        {
+            const string Dialog = "component(\"MyJoint\", \"MyJoint\")\n{\n    tab_page(\"\", \"Parameters\", 1)\n    {\n"
+                + "        parameter(\"Plate thickness\", \"P1\", distance, number, 1)\n    }\n}\n";
+            var container = new StringBuilder();
+            foreach (var (name, body) in new[] { ("MyJoint.uel_temp", "\0definition\0"), ("MyJoint.inp", Dialog), ("uel_name.txt", "MyJoint.uel") })
+                container.Append("<FileInfo><Name>" + name + "</Name><Size>" + body.Length + "</Size><Compressed>0</Compressed></FileInfo>\n" + body);
+            string uel = Path.Combine(_host.Folder, "MyJoint.uel");
+            using (var gzip = new GZipStream(File.Create(uel), CompressionMode.Compress))
+                gzip.Write(Encoding.ASCII.GetBytes(container.ToString()), 0, container.Length);
+            _host.Tool<CustomComponentTools>().CustomComponent("import", file: uel, confirm: true);
+
+            Directory.CreateDirectory(Path.Combine(_host.Folder, "install", "bin"));
+            string bin = TeklaRuntimeDiagnostics.TeklaBinPath;
+            bool valid = TeklaRuntimeDiagnostics.TeklaBinPathValid;
+            TeklaRuntimeDiagnostics.Record(Path.Combine(_host.Folder, "install", "bin"), true, null);
+            try
+            {
+                var type = Assert.IsType<TeklaMcpServer.Models.ComponentTypeDetailDto>(_host.Tool<ComponentCatalogTools>().DescribeComponentType(-1, "MyJoint"));
+                Assert.Equal("P1", Assert.Single(type.Fields).Attribute);
+            }
+            finally
+            {
+                TeklaRuntimeDiagnostics.Record(bin, valid, null);
+            }
         }
     }
 }

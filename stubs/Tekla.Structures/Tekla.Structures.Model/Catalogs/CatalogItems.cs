@@ -370,9 +370,12 @@ namespace Tekla.Structures.Catalogs
         /// <summary>Custom components imported in this session.</summary>
         private static readonly List<ComponentItem> Imported = new List<ComponentItem>();
 
+        private static readonly Regex Frame = new Regex("\\G<FileInfo><Name>([^<]*)</Name><Size>([0-9]+)</Size><Compressed>[0-9]+</Compressed></FileInfo>\n");
+
         /// <summary>
         /// Imports the custom components of an export package (.uel: gzip over frames of
-        /// "&lt;FileInfo&gt;&lt;Name&gt;file&lt;/Name&gt;..."): each {name}.uel_temp it carries becomes a catalog entry (number -1).
+        /// "&lt;FileInfo&gt;&lt;Name&gt;file&lt;/Name&gt;&lt;Size&gt;bytes..." each followed by the file): each {name}.uel_temp it
+        /// carries becomes a catalog entry (number -1), and its dialog {name}.inp goes to the model's CustomComponentDialogFiles.
         /// </summary>
         internal static bool Import(string file)
         {
@@ -387,13 +390,27 @@ namespace Tekla.Structures.Catalogs
                 }
                 catch (InvalidDataException) { return false; }
             }
-            string text = Encoding.GetEncoding(28591).GetString(bytes);
-            var names = Regex.Matches(text, "<FileInfo><Name>([^<]*)\\.uel_temp</Name>").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().ToList();
+            var latin1 = Encoding.GetEncoding(28591);
+            string text = latin1.GetString(bytes);
+            var files = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            int at = 0;
+            for (Match m = Frame.Match(text, at); m.Success; m = Frame.Match(text, at))
+            {
+                at = m.Index + m.Length + int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+                if (at > text.Length) break;
+                files[m.Groups[1].Value] = text.Substring(m.Index + m.Length, at - m.Index - m.Length);
+            }
+            var names = files.Keys.Where(f => f.EndsWith(".uel_temp", StringComparison.Ordinal)).Select(f => f.Substring(0, f.Length - ".uel_temp".Length)).ToList();
             lock (Imported)
                 foreach (var name in names)
                 {
                     Imported.RemoveAll(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
                     Imported.Add(new ComponentItem { Name = name, UIName = name, Number = -1, Type = ComponentTypeEnum.COMPONENT });
+                    if (Tekla.Structures.Model.ModelStore.Folder is string model && files.TryGetValue(name + ".inp", out string dialog))
+                    {
+                        Directory.CreateDirectory(Path.Combine(model, "CustomComponentDialogFiles"));
+                        File.WriteAllBytes(Path.Combine(model, "CustomComponentDialogFiles", name + ".inp"), latin1.GetBytes(dialog));
+                    }
                 }
             return names.Count > 0;
         }
