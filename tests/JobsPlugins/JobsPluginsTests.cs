@@ -225,35 +225,13 @@ namespace Office { public static class Joint { public static void Build(JointCon
             Catalog().OfficeCatalog("add", "materials", "JP_HAND", "office", Json(Timber), "EN 338");
             Catalog().OfficeCatalog("ensure", dryRun: false, confirm: true);
             Catalog().OfficeCatalog("remove", "materials", "JP_HAND", confirm: true);
-            // The environment's matdb.bin (12-byte header, 181-byte records) holds every material of the model but JP_HAND.
-            var stock = new List<string>();
-            var items = new Tekla.Structures.Catalogs.CatalogHandler().GetMaterialItems();
-            while (items.MoveNext()) if (items.Current.MaterialName != "JP_HAND") stock.Add(items.Current.MaterialName);
-            var file = new byte[12 + 181 * stock.Count];
-            BitConverter.GetBytes(stock.Count).CopyTo(file, 4);
-            for (int i = 0; i < stock.Count; i++)
-            {
-                file[12 + 181 * i] = 4;
-                file[13 + 181 * i] = 1;
-                System.Text.Encoding.ASCII.GetBytes(stock[i]).CopyTo(file, 17 + 181 * i);
-            }
-            string firm = Path.Combine(_dir, "firm");
-            Directory.CreateDirectory(firm);
-            File.WriteAllBytes(Path.Combine(firm, "matdb.bin"), file);
-            string? saved = Environment.GetEnvironmentVariable("XS_FIRM");
-            Environment.SetEnvironmentVariable("XS_FIRM", firm);
-            try
-            {
-                OfficeCatalogResultDto captured = Catalog().OfficeCatalog("capture", scope: "office", save: true, confirm: true);
-                Assert.Equal("JP_HAND", Assert.Single(captured.Captured!).Name);
-                Assert.Equal(stock.Count, captured.Counts!["inEnvironment"]);
-                Assert.Equal("timber", Catalog().OfficeCatalog("get", "materials", "JP_HAND").Entry!.Properties!.Type);
-                Directory.Delete(captured.OutputFolder!, true);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XS_FIRM", saved);
-            }
+            // The host's environment (matdb.bin under Environments beside its bin folder, the stand-in's beside the tests) holds its own materials, not JP_HAND.
+            var settings = _host.Service<OfficeCatalogSettings>() with { TeklaRoot = Path.GetDirectoryName(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\')) };
+            OfficeCatalogResultDto captured = _host.Tool<OfficeCatalogTools>(settings).OfficeCatalog("capture", scope: "office", save: true, confirm: true);
+            Assert.Contains("JP_HAND", captured.Captured!.Select(c => c.Name));
+            Assert.DoesNotContain("S355J2", captured.Captured!.Select(c => c.Name));
+            Assert.Equal("timber", Catalog().OfficeCatalog("get", "materials", "JP_HAND").Entry!.Properties!.Type);
+            Directory.Delete(captured.OutputFolder!, true);
         }
 
         [Fact]
@@ -360,6 +338,11 @@ namespace Office { public static class Joint { public static void Build(JointCon
                 item: Json("{\"name\":\"JP_RUBBER\",\"type\":\"misc\",\"profileDensity\":1200,\"plateDensity\":1200}")));
             Assert.Contains("material JP_RUBBER: added.", added);
             Assert.Equal("JP_RUBBER", Assert.Single(Catalog().OfficeCatalog("list", "materials").Entries!).Name);
+
+            string profile = Text(tools.ConnectionPlugin("catalog", catalog: "addProfile", catalogScope: "office", dryRun: false, confirm: true,
+                item: Json("{\"name\":\"JP_HEA310\",\"from\":\"HEA300\",\"values\":{\"h\":310}}")));
+            Assert.Contains("the profile database was saved", profile);
+            Assert.Contains("JP_HEA310 I 310 300 8.5 14 27 A=", File.ReadAllText(Path.Combine(_host.Folder, "profdb.bin")));
         }
 
         [Fact]

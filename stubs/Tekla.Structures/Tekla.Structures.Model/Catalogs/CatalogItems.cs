@@ -104,24 +104,60 @@ namespace Tekla.Structures.Catalogs
 
         private static List<MaterialItem> All()
         {
+            lock (Sync) return items ??= Stock();
+        }
+
+        /// <summary>The materials the host comes with (its environment), before any is added in a model.</summary>
+        private static List<MaterialItem> Stock()
+        {
+            var items = new List<MaterialItem>();
+            foreach (var row in CatalogRows.Of(CatalogData.Materials))
+            {
+                var aliases = row.Skip(7).Concat(new[] { string.Empty, string.Empty, string.Empty }).ToList();
+                items.Add(new MaterialItem
+                {
+                    MaterialName = row[0],
+                    Type = (MaterialItem.MaterialItemTypeEnum)Enum.Parse(typeof(MaterialItem.MaterialItemTypeEnum), "MATERIAL_" + row[1]),
+                    ProfileDensity = CatalogRows.Number(row[2]), PlateDensity = CatalogRows.Number(row[3]),
+                    ModulusOfElasticity = CatalogRows.Number(row[4]), PoissonsRatio = CatalogRows.Number(row[5]),
+                    ThermalDilatation = CatalogRows.Number(row[6]),
+                    AliasName1 = aliases[0], AliasName2 = aliases[1], AliasName3 = aliases[2],
+                });
+            }
+            return items;
+        }
+
+        private static bool served;
+
+        /// <summary>
+        /// Writes the environment's material database once a process, at Environments/default/matdb.bin beside the
+        /// host's bin folder (the folder of this assembly): a 12-byte header with the record count at offset 4, then
+        /// one 181-byte record a stock material: 4, its type number, three zero bytes, its name ending in a nul.
+        /// </summary>
+        internal static void ServeEnvironment()
+        {
             lock (Sync)
             {
-                if (items != null) return items;
-                items = new List<MaterialItem>();
-                foreach (var row in CatalogRows.Of(CatalogData.Materials))
+                if (served) return;
+                served = true;
+                var stock = Stock();
+                var data = new byte[12 + 181 * stock.Count];
+                BitConverter.GetBytes(stock.Count).CopyTo(data, 4);
+                for (int i = 0; i < stock.Count; i++)
                 {
-                    var aliases = row.Skip(7).Concat(new[] { string.Empty, string.Empty, string.Empty }).ToList();
-                    items.Add(new MaterialItem
-                    {
-                        MaterialName = row[0],
-                        Type = (MaterialItem.MaterialItemTypeEnum)Enum.Parse(typeof(MaterialItem.MaterialItemTypeEnum), "MATERIAL_" + row[1]),
-                        ProfileDensity = CatalogRows.Number(row[2]), PlateDensity = CatalogRows.Number(row[3]),
-                        ModulusOfElasticity = CatalogRows.Number(row[4]), PoissonsRatio = CatalogRows.Number(row[5]),
-                        ThermalDilatation = CatalogRows.Number(row[6]),
-                        AliasName1 = aliases[0], AliasName2 = aliases[1], AliasName3 = aliases[2],
-                    });
+                    data[12 + 181 * i] = 4;
+                    data[13 + 181 * i] = (byte)LisTypes.First(t => t.Type == stock[i].Type).Number;
+                    Encoding.GetEncoding(1252).GetBytes(stock[i].MaterialName).CopyTo(data, 17 + 181 * i);
                 }
-                return items;
+                string bin = Path.GetDirectoryName(typeof(MaterialCatalog).Assembly.Location);
+                string file = Path.Combine(Path.GetDirectoryName(bin), "Environments", "default", "matdb.bin");
+                try
+                {
+                    if (File.Exists(file) && File.ReadAllBytes(file).SequenceEqual(data)) return;
+                    Directory.CreateDirectory(Path.GetDirectoryName(file));
+                    File.WriteAllBytes(file, data);
+                }
+                catch (IOException) { } // another process of this host writes it at the same moment
             }
         }
 
@@ -510,8 +546,8 @@ namespace Tekla.Structures.Catalogs
         public bool ImportShapeItems(string folder) => ShapeItem.Import(folder, "*.tsc");
         public bool ImportShapeItemsFromGeometryFiles(string folder) => ShapeItem.Import(folder, "*.*");
 
-        /// <summary>The stand-in's catalog lives in this process only: there is no profile database to write, so the save is refused.</summary>
-        public bool SaveProfileDatabase() => false;
+        /// <summary>Writes the library profiles to the open model's profile database (profdb.bin), which the model reads them from.</summary>
+        public bool SaveProfileDatabase() => ProfileCatalog.Save();
     }
 
     internal static class CatalogRows

@@ -151,6 +151,10 @@ namespace Tekla.Structures.Catalogs
                 dims.Add(Dimension(type, symbols[i], double.Parse(cells[i + 2], CultureInfo.InvariantCulture)));
             item.aProfileItemParameters = new ArrayList(dims);
             item.aProfileItemAnalysisParameters = new ArrayList(SectionProperties.Of(type, dims));
+            // analysis values kept in the row (symbol=value) stand instead of the computed ones
+            foreach (var kept in cells.Where(c => c.Contains('=')).Select(c => c.Split('=')))
+                foreach (var parameter in item.aProfileItemAnalysisParameters.OfType<ProfileItemParameter>().Where(p => p.Symbol == kept[0]))
+                    parameter.Value = double.Parse(kept[1], CultureInfo.InvariantCulture);
             return item;
         }
     }
@@ -255,9 +259,25 @@ namespace Tekla.Structures.Catalogs
             text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#", StringComparison.Ordinal))
                 .Select(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
 
+        /// <summary>The open model's profile database: one row a library profile (name, type, dimensions, then its analysis values as symbol=value).</summary>
+        private static string Database => Tekla.Structures.Model.ModelStore.Folder is string model ? Path.Combine(model, "profdb.bin") : null;
+
         private static List<LibraryProfileItem> Library()
         {
-            lock (Sync) return library ??= Rows(CatalogData.LibraryProfiles).Select(LibraryProfileItem.FromRow).ToList();
+            lock (Sync)
+                return library ??= Rows(Database is string file && File.Exists(file) ? File.ReadAllText(file) : CatalogData.LibraryProfiles)
+                    .Select(LibraryProfileItem.FromRow).ToList();
+        }
+
+        internal static bool Save()
+        {
+            string file = Database;
+            if (file == null) return false;
+            lock (Sync)
+                File.WriteAllLines(file, Library().Select(p => string.Join(" ", new[] { p.ProfileName, p.ProfileItemType.ToString().Substring("PROFILE_".Length) }
+                    .Concat(p.ParameterString.Split('*').Select(symbol => ProfileItem.Value(p.aProfileItemParameters.OfType<ProfileItemParameter>(), symbol).ToString("R", CultureInfo.InvariantCulture)))
+                    .Concat(p.aProfileItemAnalysisParameters.OfType<ProfileItemParameter>().Select(a => a.Symbol + "=" + a.Value.ToString("R", CultureInfo.InvariantCulture))))));
+            return true;
         }
 
         internal static LibraryProfileItem Library(string name)

@@ -12,6 +12,9 @@ namespace Tekla.Structures.Model
     /// <summary>The open model: the in-memory store, read from and saved to the folder OBDEDOR_STANDIN_MODEL names.</summary>
     public class Model
     {
+        /// <summary>A connection to the host, whose environment's material database is then in place.</summary>
+        public Model() { Tekla.Structures.Catalogs.MaterialCatalog.ServeEnvironment(); }
+
         /// <summary>True when a model folder is set on this machine.</summary>
         public bool GetConnectionStatus() => ModelStore.Folder != null;
 
