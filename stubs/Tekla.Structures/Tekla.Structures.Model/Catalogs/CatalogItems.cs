@@ -104,24 +104,60 @@ namespace Tekla.Structures.Catalogs
 
         private static List<MaterialItem> All()
         {
+            lock (Sync) return items ??= Stock();
+        }
+
+        /// <summary>The materials the host comes with (its environment), before any is added in a model.</summary>
+        private static List<MaterialItem> Stock()
+        {
+            var items = new List<MaterialItem>();
+            foreach (var row in CatalogRows.Of(CatalogData.Materials))
+            {
+                var aliases = row.Skip(7).Concat(new[] { string.Empty, string.Empty, string.Empty }).ToList();
+                items.Add(new MaterialItem
+                {
+                    MaterialName = row[0],
+                    Type = (MaterialItem.MaterialItemTypeEnum)Enum.Parse(typeof(MaterialItem.MaterialItemTypeEnum), "MATERIAL_" + row[1]),
+                    ProfileDensity = CatalogRows.Number(row[2]), PlateDensity = CatalogRows.Number(row[3]),
+                    ModulusOfElasticity = CatalogRows.Number(row[4]), PoissonsRatio = CatalogRows.Number(row[5]),
+                    ThermalDilatation = CatalogRows.Number(row[6]),
+                    AliasName1 = aliases[0], AliasName2 = aliases[1], AliasName3 = aliases[2],
+                });
+            }
+            return items;
+        }
+
+        private static bool served;
+
+        /// <summary>
+        /// Writes the environment's material database once a process, at Environments/default/matdb.bin beside the
+        /// host's bin folder (the folder of this assembly): a 12-byte header with the record count at offset 4, then
+        /// one 181-byte record a stock material: 4, its type number, three zero bytes, its name ending in a nul.
+        /// </summary>
+        internal static void ServeEnvironment()
+        {
             lock (Sync)
             {
-                if (items != null) return items;
-                items = new List<MaterialItem>();
-                foreach (var row in CatalogRows.Of(CatalogData.Materials))
+                if (served) return;
+                served = true;
+                var stock = Stock();
+                var data = new byte[12 + 181 * stock.Count];
+                BitConverter.GetBytes(stock.Count).CopyTo(data, 4);
+                for (int i = 0; i < stock.Count; i++)
                 {
-                    var aliases = row.Skip(7).Concat(new[] { string.Empty, string.Empty, string.Empty }).ToList();
-                    items.Add(new MaterialItem
-                    {
-                        MaterialName = row[0],
-                        Type = (MaterialItem.MaterialItemTypeEnum)Enum.Parse(typeof(MaterialItem.MaterialItemTypeEnum), "MATERIAL_" + row[1]),
-                        ProfileDensity = CatalogRows.Number(row[2]), PlateDensity = CatalogRows.Number(row[3]),
-                        ModulusOfElasticity = CatalogRows.Number(row[4]), PoissonsRatio = CatalogRows.Number(row[5]),
-                        ThermalDilatation = CatalogRows.Number(row[6]),
-                        AliasName1 = aliases[0], AliasName2 = aliases[1], AliasName3 = aliases[2],
-                    });
+                    data[12 + 181 * i] = 4;
+                    data[13 + 181 * i] = (byte)LisTypes.First(t => t.Type == stock[i].Type).Number;
+                    Encoding.GetEncoding(1252).GetBytes(stock[i].MaterialName).CopyTo(data, 17 + 181 * i);
                 }
-                return items;
+                string bin = Path.GetDirectoryName(typeof(MaterialCatalog).Assembly.Location);
+                string file = Path.Combine(Path.GetDirectoryName(bin), "Environments", "default", "matdb.bin");
+                try
+                {
+                    if (File.Exists(file) && File.ReadAllBytes(file).SequenceEqual(data)) return;
+                    Directory.CreateDirectory(Path.GetDirectoryName(file));
+                    File.WriteAllBytes(file, data);
+                }
+                catch (IOException) { } // another process of this host writes it at the same moment
             }
         }
 
@@ -206,7 +242,8 @@ namespace Tekla.Structures.Catalogs
     /// <summary>One size of a bolt standard (or stud), with the lengths it comes in.</summary>
     public class BoltItem
     {
-        public enum BoltItemTypeEnum { BOLT, BOLT_STANDARD, STUD }
+        /// <summary>A size of a bolt standard is one row, read as BOLT by the catalog listing and as BOLT_STANDARD by the standard check.</summary>
+        public enum BoltItemTypeEnum { BOLT, BOLT_STANDARD = BOLT, STUD }
 
         public string Standard { get; set; } = string.Empty;
         public double Size { get; set; }
@@ -217,7 +254,7 @@ namespace Tekla.Structures.Catalogs
         public bool ExportBoltStandard(ref string path)
         {
             if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(Standard)) return false;
-            var rows = BoltCatalog.List().Where(b => b.Standard == Standard && b.Type != BoltItemTypeEnum.BOLT_STANDARD).ToList();
+            var rows = BoltCatalog.List().Where(b => b.Standard == Standard).ToList();
             if (rows.Count == 0) return false;
             if (Directory.Exists(path)) path = Path.Combine(path, Standard + ".bass");
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
@@ -247,13 +284,12 @@ namespace Tekla.Structures.Catalogs
             }
         }
 
-        /// <summary>A size of a standard: the screw (or stud) row and the standard's own row.</summary>
+        /// <summary>A size of a standard: one bolt (or stud) row.</summary>
         private static void AddSize(string standard, bool stud, double size, IEnumerable<double> lengths)
         {
             items.RemoveAll(b => b.Standard == standard && Math.Abs(b.Size - size) < 0.01);
             var list = lengths.Distinct().OrderBy(l => l).Cast<object>().ToList();
             items.Add(new BoltItem { Standard = standard, Size = size, Type = stud ? BoltItem.BoltItemTypeEnum.STUD : BoltItem.BoltItemTypeEnum.BOLT, Lengths = new ArrayList(list) });
-            items.Add(new BoltItem { Standard = standard, Size = size, Type = BoltItem.BoltItemTypeEnum.BOLT_STANDARD, Lengths = new ArrayList(list) });
         }
 
         internal static List<BoltItem> List() { lock (Sync) return All().ToList(); }
@@ -370,9 +406,12 @@ namespace Tekla.Structures.Catalogs
         /// <summary>Custom components imported in this session.</summary>
         private static readonly List<ComponentItem> Imported = new List<ComponentItem>();
 
+        private static readonly Regex Frame = new Regex("\\G<FileInfo><Name>([^<]*)</Name><Size>([0-9]+)</Size><Compressed>[0-9]+</Compressed></FileInfo>\n");
+
         /// <summary>
         /// Imports the custom components of an export package (.uel: gzip over frames of
-        /// "&lt;FileInfo&gt;&lt;Name&gt;file&lt;/Name&gt;..."): each {name}.uel_temp it carries becomes a catalog entry (number -1).
+        /// "&lt;FileInfo&gt;&lt;Name&gt;file&lt;/Name&gt;&lt;Size&gt;bytes..." each followed by the file): each {name}.uel_temp it
+        /// carries becomes a catalog entry (number -1), and its dialog {name}.inp goes to the model's CustomComponentDialogFiles.
         /// </summary>
         internal static bool Import(string file)
         {
@@ -387,13 +426,27 @@ namespace Tekla.Structures.Catalogs
                 }
                 catch (InvalidDataException) { return false; }
             }
-            string text = Encoding.GetEncoding(28591).GetString(bytes);
-            var names = Regex.Matches(text, "<FileInfo><Name>([^<]*)\\.uel_temp</Name>").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().ToList();
+            var latin1 = Encoding.GetEncoding(28591);
+            string text = latin1.GetString(bytes);
+            var files = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            int at = 0;
+            for (Match m = Frame.Match(text, at); m.Success; m = Frame.Match(text, at))
+            {
+                at = m.Index + m.Length + int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
+                if (at > text.Length) break;
+                files[m.Groups[1].Value] = text.Substring(m.Index + m.Length, at - m.Index - m.Length);
+            }
+            var names = files.Keys.Where(f => f.EndsWith(".uel_temp", StringComparison.Ordinal)).Select(f => f.Substring(0, f.Length - ".uel_temp".Length)).ToList();
             lock (Imported)
                 foreach (var name in names)
                 {
                     Imported.RemoveAll(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
                     Imported.Add(new ComponentItem { Name = name, UIName = name, Number = -1, Type = ComponentTypeEnum.COMPONENT });
+                    if (Tekla.Structures.Model.ModelStore.Folder is string model && files.TryGetValue(name + ".inp", out string dialog))
+                    {
+                        Directory.CreateDirectory(Path.Combine(model, "CustomComponentDialogFiles"));
+                        File.WriteAllBytes(Path.Combine(model, "CustomComponentDialogFiles", name + ".inp"), latin1.GetBytes(dialog));
+                    }
                 }
             return names.Count > 0;
         }
@@ -493,8 +546,8 @@ namespace Tekla.Structures.Catalogs
         public bool ImportShapeItems(string folder) => ShapeItem.Import(folder, "*.tsc");
         public bool ImportShapeItemsFromGeometryFiles(string folder) => ShapeItem.Import(folder, "*.*");
 
-        /// <summary>The stand-in's catalog lives in this process only: there is no profile database to write, so the save is refused.</summary>
-        public bool SaveProfileDatabase() => false;
+        /// <summary>Writes the library profiles to the open model's profile database (profdb.bin), which the model reads them from.</summary>
+        public bool SaveProfileDatabase() => ProfileCatalog.Save();
     }
 
     internal static class CatalogRows
