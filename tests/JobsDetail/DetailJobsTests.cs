@@ -134,6 +134,9 @@ namespace TeklaMcpServer.Tests.JobsDetail
 
             Assert.Equal(1, Json(detail.AddFitting(new LocationDto(0, -259800, 3000), new VectorDto(1, 0, 0), new VectorDto(0, 0, 1), new[] { m[1] })).GetProperty("summary").GetProperty("succeeded").GetInt32());
             Assert.Equal(-50, Json(Tool<CopeTools>().GetPartCuts(new[] { m[1] })).GetProperty("Parts")[0].GetProperty("StartShift").GetDouble(), 3);
+            // a fitting beyond the other end lengthens the beam to it
+            detail.AddFitting(new LocationDto(0, -254650, 3000), new VectorDto(1, 0, 0), new VectorDto(0, 0, 1), new[] { m[1] });
+            Assert.Equal(350, Json(Tool<CopeTools>().GetPartCuts(new[] { m[1] })).GetProperty("Parts")[0].GetProperty("EndShift").GetDouble(), 3);
 
             detail.AddToAssembly(m[0], new[] { m[1] });
             Assert.Equal(m[1], Assert.Single(detail.GetAssembly(m[0]).Secondaries).Guid);

@@ -225,12 +225,13 @@ namespace Tekla.Structures.Model
                 if (x.GetLength() > 1e-9) x.Normalize();
                 line[0] = line[0] + x * beam.StartPointOffset.Dx;
                 line[1] = line[1] + x * beam.EndPointOffset.Dx;
-                // a fitting or cut plane across the beam takes off the end beyond it
-                foreach (Plane plane in EndPlanes(beam))
+                // a cut plane across the beam takes off the end beyond it; a fitting puts the nearer end on its plane,
+                // shortening or lengthening the beam
+                foreach (var (plane, fits) in EndPlanes(beam))
                 {
                     Vector n = plane.AxisX.Cross(plane.AxisY);
                     double da = n.Dot(new Vector(line[0] - plane.Origin)), db = n.Dot(new Vector(line[1] - plane.Origin));
-                    if (da * db >= 0) continue;
+                    if (fits ? Math.Abs(da - db) < 1e-9 : da * db >= 0) continue;
                     double t = da / (da - db);
                     Point at = line[0] + (line[1] - line[0]) * t;
                     if (t < 0.5) line[0] = at; else line[1] = at;
@@ -263,13 +264,14 @@ namespace Tekla.Structures.Model
             return (y * dy, z * dz);
         }
 
-        private static IEnumerable<Plane> EndPlanes(Beam beam)
+        private static IEnumerable<(Plane Plane, bool Fits)> EndPlanes(Beam beam)
         {
             int id = beam.Identifier?.ID ?? 0;
-            if (id == 0) return Enumerable.Empty<Plane>();
+            if (id == 0) return Enumerable.Empty<(Plane, bool)>();
             string father = "Father@=" + id.ToString(CultureInfo.InvariantCulture);
             return ModelStore.WithLine(typeof(Fitting), l => l == father).Concat(ModelStore.WithLine(typeof(CutPlane), l => l == father))
-                .Select(i => ModelStore.Get(i, 1)).Select(o => { o?.ToGlobal(); return o; }).Select(o => o is Fitting f ? f.Plane : (o as CutPlane)?.Plane).Where(p => p != null).ToList();
+                .Select(i => ModelStore.Get(i, 1)).Select(o => { o?.ToGlobal(); return o; })
+                .Select(o => o is Fitting f ? (f.Plane, true) : ((o as CutPlane)?.Plane, false)).Where(p => p.Item1 != null).ToList();
         }
 
         public static CoordinateSystem PartSystem(Part part)
