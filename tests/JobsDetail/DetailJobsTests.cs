@@ -66,12 +66,13 @@ namespace TeklaMcpServer.Tests.JobsDetail
             var respaced = Json(Tool<BoltGroupEditTools>().ModifyBoltGroups(new[] { group.Guid }, spacingY: "120"));
             Assert.True(respaced.GetProperty("Results")[0].GetProperty("Success").GetBoolean(), respaced.ToString());
 
-            // a weld of its own between the column and the beam, made larger and read back
-            var weld = Succeeds(detail.CreateWeld(m[0], m[1], 6));
+            // a site weld of its own between the column and the beam, made larger and a shop weld: the beam joins the column's assembly
+            var weld = Succeeds(detail.CreateWeld(m[0], m[1], 6, shopWeld: false));
             string weldGuid = weld.GetProperty("guid").GetString()!;
-            var changed = Json(Tool<WeldTools>().ModifyWelds(new[] { new WeldEditInputDto(weldGuid, SizeAbove: 8) }, dryRun: false));
+            var changed = Json(Tool<WeldTools>().ModifyWelds(new[] { new WeldEditInputDto(weldGuid, SizeAbove: 8, ShopWeld: true) }, dryRun: false));
             Assert.Equal("8", changed.GetProperty("Results")[0].GetProperty("Changes")[0].GetProperty("ReadBack").GetString());
             Assert.Equal(8, Json(Tool<WeldTools>().GetWelds(new[] { weldGuid })).GetProperty("Welds")[0].GetProperty("SizeAbove").GetDouble());
+            Assert.Contains(detail.GetAssembly(m[0]).Secondaries, s => s.Guid == m[1]);
         }
 
         [Fact]

@@ -232,10 +232,22 @@ namespace Tekla.Structures.Model
         {
             WeldNumber = ModelStore.Where(t => typeof(BaseWeld).IsAssignableFrom(t)).Count() + 1;
             if (!base.Insert()) return false;
-            // a shop weld takes the secondary part into the main part's assembly
+            JoinAssembly();
+            return true;
+        }
+
+        public override bool Modify()
+        {
+            if (!base.Modify()) return false;
+            JoinAssembly();
+            return true;
+        }
+
+        // a shop weld takes the secondary part into the main part's assembly
+        private void JoinAssembly()
+        {
             if (ShopWeld && (MainObject as Part)?.GetAssembly() is Assembly assembly && SecondaryObject is Part secondary
                 && !assembly.Contains(ModelStore.Resolve(secondary.Identifier)) && assembly.Add(secondary)) assembly.Modify();
-            return true;
         }
 
         /// <summary>The weld's seam as a solid: the line where the two objects meet, as thick as the weld.</summary>
