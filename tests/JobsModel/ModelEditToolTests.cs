@@ -51,12 +51,20 @@ namespace TeklaMcpServer.Tests.JobsModel
             var modified = Assert.Single(tools.ModifyParts(new[] { frame.Beam }, profile: "HEA320", name: "GIRDER").Results);
             Assert.Contains(modified.Changes, c => c.Field == "profile" && c.ReadBack == "HEA320");
 
-            Assert.True(Assert.Single(tools.MoveObjects(dz: 100, guids: new[] { frame.Plate }).Results).Success);
+            // the plate's cut moves with it; the beam's fitting is copied with it
+            var detail = _host.Tool<DetailTools>();
+            detail.AddFitting(new LocationDto(350, 0, 0), new VectorDto(0, 1, 0), new VectorDto(1, 0, -1), new[] { frame.Plate }, mode: "cut");
+            detail.AddFitting(new LocationDto(6000, 0, 3000), new VectorDto(0, 1, 0), new VectorDto(0, 0, 1), new[] { frame.Beam });
+            var moved = tools.MoveObjects(dz: 100, guids: new[] { frame.Plate });
+            Assert.True(Assert.Single(moved.Results).Success);
+            Assert.Equal(1, moved.CutsChecked);
+            Assert.Null(moved.Warnings);
             string outline = JsonSerializer.Serialize(_host.Tool<GeometryTools>().GetPartGeometry(frame.Plate, outline: true));
             Assert.Contains("{\"X\":400,\"Y\":400,\"Z\":100}", outline);
 
             var copies = tools.CopyObjects(dy: 5000, guids: new[] { frame.Beam }, copies: 2);
             Assert.Equal(2, copies.CreatedGuids.Count);
+            Assert.Equal(2, JsonSerializer.SerializeToElement(_host.Tool<CopeTools>().GetPartCuts(copies.CreatedGuids.ToList())).GetProperty("CutCount").GetInt32());
             var girders = _host.Tool<SelectionTools>().GetObjects(name: "GIRDER");
             Assert.Equal(new[] { "A/1 to B/1 +3.000", "A/2 to B/2 +3.000", "A/2+5000 to B/2+5000 +3.000" }, girders.Objects.Select(o => o.At));
 

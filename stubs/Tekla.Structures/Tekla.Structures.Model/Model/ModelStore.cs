@@ -256,6 +256,21 @@ namespace Tekla.Structures.Model
             }
         }
 
+        /// <summary>A copy of a stored object, not in the model, in the current work plane, its references to one object turned to another.</summary>
+        internal static ModelObject CopyOf(int id, int from, int to)
+        {
+            lock (Sync)
+            {
+                EnsureLoaded();
+                string was = "@=" + from.ToString(CultureInfo.InvariantCulture), now = "@=" + to.ToString(CultureInfo.InvariantCulture);
+                var obj = (ModelObject)Activator.CreateInstance(types[id], true);
+                Read(records[id].Where(l => !l.StartsWith("Identifier.", StringComparison.Ordinal))
+                    .Select(l => l.EndsWith(was, StringComparison.Ordinal) ? l.Substring(0, l.Length - was.Length) + now : l).ToList(), obj, 0);
+                obj.ToLocal();
+                return obj;
+            }
+        }
+
         public static List<ModelObject> All()
         {
             lock (Sync)

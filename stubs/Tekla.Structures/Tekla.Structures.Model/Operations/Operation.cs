@@ -64,6 +64,14 @@ namespace Tekla.Structures.Model.Operations
         {
             ModelObject stored = ModelStore.Get(obj?.Identifier);
             if (stored == null) return false;
+            // a part's cuts and fittings go with it; its bolts and welds stay
+            if (stored is Part)
+                foreach (int id in ModelStore.IdsOwnedBy(stored.Identifier.ID).Where(i => typeof(Tekla.Structures.Model.Boolean).IsAssignableFrom(ModelStore.TypeOf(i))))
+                {
+                    ModelObject cut = ModelStore.Get(id, 0);
+                    cut.TransformBy(matrix);
+                    cut.Modify();
+                }
             stored.TransformBy(matrix);
             return stored.Modify();
         }
@@ -75,9 +83,25 @@ namespace Tekla.Structures.Model.Operations
         {
             ModelObject copy = ModelStore.Get(obj?.Identifier);
             if (copy == null) return null;
+            int source = copy.Identifier.ID;
             copy.TransformBy(matrix);
             copy.Identifier = new Identifier();
-            return copy.Insert() ? copy : null;
+            if (!copy.Insert()) return null;
+            // what hangs on a part is copied with it onto the copy: cuts, fittings, bolts, and a weld with either part it joins
+            if (copy is Part)
+            {
+                string secondary = "SecondaryObject@=" + source.ToString(CultureInfo.InvariantCulture);
+                var attached = ModelStore.IdsOwnedBy(source).Where(i => ModelStore.TypeOf(i) != typeof(Assembly))
+                    .Concat(ModelStore.WithLine(typeof(Weld), l => l == secondary)).Concat(ModelStore.WithLine(typeof(PolygonWeld), l => l == secondary));
+                foreach (int id in attached.ToList())
+                {
+                    ModelObject child = ModelStore.CopyOf(id, source, copy.Identifier.ID);
+                    child.TransformBy(matrix);
+                    child.ModificationTime = DateTime.Now;
+                    ModelStore.Insert(child);
+                }
+            }
+            return copy;
         }
 
         // ---- splitting and joining members ----
