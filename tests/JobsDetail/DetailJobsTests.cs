@@ -60,6 +60,8 @@ namespace TeklaMcpServer.Tests.JobsDetail
             Assert.Equal(6, group.Count);
             var read = Json(Tool<BoltGroupEditTools>().GetBoltGroups(new[] { group.Guid }));
             Assert.Equal(20, read.GetProperty("Groups")[0].GetProperty("BoltSize").GetDouble());
+            // the bolts pass the 20 mm end plate and the 19 mm column flange: with a washer and a nut, the standard's next length
+            Assert.Equal(60, read.GetProperty("Groups")[0].GetProperty("BoltLength").GetDouble());
             var edit = Json(Tool<BoltGroupEditTools>().ModifyBoltGroups(new[] { group.Guid }, boltSize: 24, dryRun: true));
             Assert.Equal("24", edit.GetProperty("Results")[0].GetProperty("Changes")[0].GetProperty("After").GetString());
             // a new pitch is laid in the group's own plane and read back where planned

@@ -43,7 +43,40 @@ namespace Tekla.Structures.Model
         public double BoltSize { get; set; } = 20;
         public string BoltStandard { get; set; } = string.Empty;
         public BoltTypeEnum BoltType { get; set; }
-        public double Length { get; set; } = 100;
+        /// <summary>
+        /// The bolt's length: the grip through the bolted parts at the first bolt, with the extra length, washers (0.15 d
+        /// each) and nuts (0.8 d each), taken up to the next length the standard comes in.
+        /// </summary>
+        public double Length
+        {
+            get
+            {
+                var group = (BoltGroup)ModelStore.Copy(this);
+                group.ToGlobal();
+                Point at = group.BoltPositions.OfType<Point>().FirstOrDefault() ?? new Point(group.FirstPosition);
+                // the bolts run square to the group's line and its across direction
+                CoordinateSystem cs = group.GetCoordinateSystem();
+                Vector axis = cs.AxisX.Cross(cs.AxisY).GetNormal();
+                // each part is gripped where its material along the bolt lies nearest to the bolt's point
+                var along = new List<double>();
+                foreach (Part part in new[] { PartToBeBolted, PartToBoltTo }.Concat(OtherPartsToBolt.OfType<Part>()).Where(p => p != null))
+                {
+                    if (!(ModelStore.Get(part.Identifier) is Part stored)) continue;
+                    stored.ToGlobal();
+                    Solid solid = Solid.Of(stored);
+                    double reach = Distance.PointToPoint(at, solid.MinimumPoint) + Distance.PointToPoint(at, solid.MaximumPoint);
+                    var hits = solid.Intersect(new LineSegment(at + axis * -reach, at + axis * reach)).OfType<Point>().Select(p => axis.Dot(new Vector(p - at))).OrderBy(t => t).ToList();
+                    var material = Enumerable.Range(0, hits.Count / 2).Select(i => (In: hits[2 * i], Out: hits[2 * i + 1]))
+                        .OrderBy(m => m.In <= 0 && m.Out >= 0 ? 0 : Math.Min(Math.Abs(m.In), Math.Abs(m.Out))).Take(1);
+                    foreach (var (entry, exit) in material) along.AddRange(new[] { entry, exit });
+                }
+                double grip = along.Count == 0 ? 0 : along.Max() - along.Min();
+                double needed = grip + ExtraLength + BoltSize * (0.15 * new[] { Washer1, Washer2, Washer3 }.Count(w => w) + 0.8 * new[] { Nut1, Nut2 }.Count(n => n));
+                return Tekla.Structures.Catalogs.BoltCatalog.List().Where(b => b.Standard == BoltStandard && Math.Abs(b.Size - BoltSize) < 0.01)
+                    .SelectMany(b => b.Lengths.Cast<object>().Select(l => Convert.ToDouble(l, CultureInfo.InvariantCulture))).Where(l => l >= needed - 1e-6)
+                    .DefaultIfEmpty(Math.Ceiling(needed / 5) * 5).Min();
+            }
+        }
         public double ExtraLength { get; set; }
         public double CutLength { get; set; } = 100;
         public double Tolerance { get; set; } = 2;
