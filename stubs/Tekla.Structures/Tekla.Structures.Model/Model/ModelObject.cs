@@ -110,15 +110,23 @@ namespace Tekla.Structures.Model
             if (string.IsNullOrEmpty(name)) return false;
             int id = ModelStore.Resolve(Identifier);
             if (id == 0) return false;
+            // an empty text or the no-value number clears the property: it is no longer set
+            bool clears = value is string text && text.Length == 0 || value is int n && n == int.MinValue || value is double d && d == int.MinValue;
             lock (ModelStore.Sync)
             {
                 // the property goes to the stored object, not only to this copy
                 var stored = ModelStore.Get(id, 0);
-                stored.userProperties[name] = value;
+                Put(stored.userProperties, name, value, clears);
                 ModelStore.Modify(stored);
             }
-            userProperties[name] = value;
+            Put(userProperties, name, value, clears);
             return true;
+        }
+
+        private static void Put(Dictionary<string, object> properties, string name, object value, bool clears)
+        {
+            if (clears) properties.Remove(name);
+            else properties[name] = value;
         }
 
         private bool GetUser<T>(string name, ref T value)
