@@ -207,7 +207,10 @@ namespace TeklaMcpServer.Tests.JobsDetail
             Assert.True(inserted.GetProperty("Results")[0].GetProperty("Success").GetBoolean(), inserted.ToString());
             string component = inserted.GetProperty("Results")[0].GetProperty("ComponentGuid").GetString()!;
             Assert.Contains("j_Base_plate", components.ListComponents(wholeModel: true).Message);
-            Assert.Equal(4, components.GetComponent(component).Number);
+            // built on its input
+            var placed = components.GetComponent(component);
+            Assert.Equal(4, placed.Number);
+            Assert.Equal("STATUS_OK", placed.Status);
             var removed = Json(components.RemoveComponents(componentIdentifiers: new[] { component }, confirm: true));
             Assert.Equal(1, removed.GetProperty("Summary").GetProperty("Succeeded").GetInt32());
             Assert.Contains(Tool<ComponentCatalogTools>().SuggestConnection(m[2]).Joints, j => j.JointType == "column-base");

@@ -21,6 +21,9 @@ namespace Tekla.Structures.Model
 
     public enum DetailTypeEnum { END, INTERMEDIATE, INTERMEDIATE_REVERSE }
 
+    /// <summary>How a connection or detail stands: not in the model, built on its input, or with input gone from the model.</summary>
+    public enum ConnectionStatusEnum { STATUS_UNKNOWN, STATUS_OK, STATUS_ERROR }
+
     public abstract class BaseComponent : ModelObject
     {
         public string Name { get; set; } = string.Empty;
@@ -70,6 +73,9 @@ namespace Tekla.Structures.Model
 
         internal bool Uses(int partId) => partId != 0 && InputObjects().Any(o => o?.Identifier.ID == partId);
 
+        internal ConnectionStatusEnum Built() => ModelStore.Resolve(Identifier) == 0 ? ConnectionStatusEnum.STATUS_UNKNOWN
+            : InputObjects().All(o => ModelStore.Resolve(o.Identifier) != 0) ? ConnectionStatusEnum.STATUS_OK : ConnectionStatusEnum.STATUS_ERROR;
+
         public override CoordinateSystem GetCoordinateSystem() =>
             InputObjects().FirstOrDefault() is ModelObject main ? main.GetCoordinateSystem() : base.GetCoordinateSystem();
     }
@@ -101,7 +107,7 @@ namespace Tekla.Structures.Model
     public class Connection : BaseComponent
     {
         public Vector UpVector { get; set; } = new Vector();
-        public int Status { get; internal set; }
+        public ConnectionStatusEnum Status => Built();
         public PositionTypeEnum PositionType { get; set; }
         public AutoDirectionTypeEnum AutoDirectionType { get; set; }
 
@@ -118,7 +124,6 @@ namespace Tekla.Structures.Model
         public override bool Insert()
         {
             if (primary == null || ModelStore.Resolve(primary.Identifier) == 0) return false;
-            Status = 1;
             return base.Insert();
         }
 
@@ -130,7 +135,7 @@ namespace Tekla.Structures.Model
     {
         public DetailTypeEnum DetailType { get; set; }
         public Vector UpVector { get; set; } = new Vector();
-        public int Status { get; internal set; }
+        public ConnectionStatusEnum Status => Built();
         public PositionTypeEnum PositionType { get; set; }
         public AutoDirectionTypeEnum AutoDirectionType { get; set; }
 
@@ -146,7 +151,6 @@ namespace Tekla.Structures.Model
         public override bool Insert()
         {
             if (primary == null || ModelStore.Resolve(primary.Identifier) == 0) return false;
-            Status = 1;
             return base.Insert();
         }
 
