@@ -203,14 +203,15 @@ namespace TeklaMcpServer.Tests.JobsDetail
             Assert.True(cut.GetProperty("VolumeAfter").GetDouble() < cut.GetProperty("VolumeBefore").GetDouble());
 
             var components = Tool<ComponentTools>();
-            var inserted = Json(components.InsertComponent("detail", "j_Base_plate", 4, primaryGuid: m[2]));
+            var inserted = Json(components.InsertComponent("detail", "j_Base_plate", 4, attributes: new[] { new ComponentAttributeDto("tpl1", "20", "double") }, primaryGuid: m[2]));
             Assert.True(inserted.GetProperty("Results")[0].GetProperty("Success").GetBoolean(), inserted.ToString());
             string component = inserted.GetProperty("Results")[0].GetProperty("ComponentGuid").GetString()!;
             Assert.Contains("j_Base_plate", components.ListComponents(wholeModel: true).Message);
-            // built on its input
+            // built on its input, with the attribute it was given
             var placed = components.GetComponent(component);
             Assert.Equal(4, placed.Number);
             Assert.Equal("STATUS_OK", placed.Status);
+            Assert.Equal("20", Assert.Single(placed.Attributes).Value);
             var removed = Json(components.RemoveComponents(componentIdentifiers: new[] { component }, confirm: true));
             Assert.Equal(1, removed.GetProperty("Summary").GetProperty("Succeeded").GetInt32());
             Assert.Contains(Tool<ComponentCatalogTools>().SuggestConnection(m[2]).Joints, j => j.JointType == "column-base");

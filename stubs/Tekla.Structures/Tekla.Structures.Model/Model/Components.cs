@@ -39,6 +39,13 @@ namespace Tekla.Structures.Model
         public bool GetAttribute(string name, ref double value) => Attribute(name, ref value);
         public bool GetAttribute(string name, ref int value) => Attribute(name, ref value);
 
+        internal override Dictionary<string, object> OwnUserProperties()
+        {
+            var all = new Dictionary<string, object>(base.OwnUserProperties(), StringComparer.Ordinal);
+            foreach (var a in attributes) all[a.Key] = a.Value;
+            return all;
+        }
+
         private bool Attribute<T>(string name, ref T value)
         {
             if (name == null || !attributes.TryGetValue(name, out object v) || !(v is T t)) return false;

@@ -131,9 +131,7 @@ namespace Tekla.Structures.Model
 
         private bool GetUser<T>(string name, ref T value)
         {
-            int id = ModelStore.Resolve(Identifier);
-            var props = id != 0 ? ModelStore.Get(id, 0)?.userProperties ?? userProperties : userProperties;
-            if (name == null || !props.TryGetValue(name, out object v)) return false;
+            if (name == null || !StoredUserProperties().TryGetValue(name, out object v)) return false;
             if (v is T t) { value = t; return true; }
             if (typeof(T) == typeof(double) && v is int i) { value = (T)(object)(double)i; return true; }
             return false;
@@ -146,8 +144,11 @@ namespace Tekla.Structures.Model
         private Dictionary<string, object> StoredUserProperties()
         {
             int id = ModelStore.Resolve(Identifier);
-            return id != 0 ? ModelStore.Get(id, 0)?.userProperties ?? userProperties : userProperties;
+            return ((id != 0 ? ModelStore.Get(id, 0) : null) ?? this).OwnUserProperties();
         }
+
+        /// <summary>The user properties the object holds; a component's attributes are among them.</summary>
+        internal virtual Dictionary<string, object> OwnUserProperties() => userProperties;
 
         public bool GetAllUserProperties(ref Hashtable values) => CopyUser<object>(ref values);
         public bool GetStringUserProperties(ref Hashtable values) => CopyUser<string>(ref values);
