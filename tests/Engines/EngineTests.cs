@@ -80,8 +80,8 @@ namespace TeklaMcpServer.Tests.Engines
             var cleared = Service.Execute("clear", model => PropertyExtOperations.ClearUserProperties(model, guids, new[] { "ENG_COUNT", "ENG_COMMENT" }, false, false, false, "t", NullLogger.Instance));
             Assert.Equal(2, cleared.TotalCleared);
             Assert.Contains(cleared.Results[0].Cleared, c => c.Name == "ENG_COUNT" && c.PreviousValue == "7" && c.ClearedTo == int.MinValue.ToString());
-            var after = Service.Execute("get", model => PropertyExtOperations.GetUserProperties(model, guids, new[] { "ENG_COMMENT" }, null!, NullLogger.Instance));
-            Assert.Equal(string.Empty, Assert.Single(after.Objects[0].Properties).StringValue);
+            var after = Service.Execute("get", model => PropertyExtOperations.GetUserProperties(model, guids, null, null!, NullLogger.Instance));
+            Assert.Empty(after.Objects[0].Properties);   // a cleared property is no longer set
 
             // A second clear finds nothing set and changes nothing.
             var again = Service.Execute("clear", model => PropertyExtOperations.ClearUserProperties(model, guids, new[] { "ENG_COUNT" }, false, false, false, "t", NullLogger.Instance));

@@ -59,9 +59,6 @@ namespace TeklaMcpServer.Tests.JobsModel
             Assert.Contains("\"Succeeded\":1", set);
             var read = Assert.Single(Assert.Single(tools.GetUserProperties(new[] { frame.Beam }, new[] { "FIRE_RATING" }).Objects).Properties);
             Assert.Equal(60, read.IntValue);
-            // a cleared UDA is no longer set
-            tools.SetUserProperties(guids: new[] { frame.Beam }, clear: new[] { "FIRE_RATING" });
-            Assert.Empty(Assert.Single(tools.GetUserProperties(new[] { frame.Beam }, new[] { "FIRE_RATING" }).Objects).Properties);
             Assert.ThrowsAny<Exception>(() => tools.SetUserProperties(new[] { new UdaPropertyInputDto("x", Name: "NO_SUCH_UDA") }, new[] { frame.Beam }));
         }
 
