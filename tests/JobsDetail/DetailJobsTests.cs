@@ -60,18 +60,21 @@ namespace TeklaMcpServer.Tests.JobsDetail
             Assert.Equal(6, group.Count);
             var read = Json(Tool<BoltGroupEditTools>().GetBoltGroups(new[] { group.Guid }));
             Assert.Equal(20, read.GetProperty("Groups")[0].GetProperty("BoltSize").GetDouble());
+            // the bolts pass the 20 mm end plate and the 19 mm column flange: with a washer and a nut, the standard's next length
+            Assert.Equal(60, read.GetProperty("Groups")[0].GetProperty("BoltLength").GetDouble());
             var edit = Json(Tool<BoltGroupEditTools>().ModifyBoltGroups(new[] { group.Guid }, boltSize: 24, dryRun: true));
             Assert.Equal("24", edit.GetProperty("Results")[0].GetProperty("Changes")[0].GetProperty("After").GetString());
             // a new pitch is laid in the group's own plane and read back where planned
             var respaced = Json(Tool<BoltGroupEditTools>().ModifyBoltGroups(new[] { group.Guid }, spacingY: "120"));
             Assert.True(respaced.GetProperty("Results")[0].GetProperty("Success").GetBoolean(), respaced.ToString());
 
-            // a weld of its own between the column and the beam, made larger and read back
-            var weld = Succeeds(detail.CreateWeld(m[0], m[1], 6));
+            // a site weld of its own between the column and the beam, made larger and a shop weld: the beam joins the column's assembly
+            var weld = Succeeds(detail.CreateWeld(m[0], m[1], 6, shopWeld: false));
             string weldGuid = weld.GetProperty("guid").GetString()!;
-            var changed = Json(Tool<WeldTools>().ModifyWelds(new[] { new WeldEditInputDto(weldGuid, SizeAbove: 8) }, dryRun: false));
+            var changed = Json(Tool<WeldTools>().ModifyWelds(new[] { new WeldEditInputDto(weldGuid, SizeAbove: 8, ShopWeld: true) }, dryRun: false));
             Assert.Equal("8", changed.GetProperty("Results")[0].GetProperty("Changes")[0].GetProperty("ReadBack").GetString());
             Assert.Equal(8, Json(Tool<WeldTools>().GetWelds(new[] { weldGuid })).GetProperty("Welds")[0].GetProperty("SizeAbove").GetDouble());
+            Assert.Contains(detail.GetAssembly(m[0]).Secondaries, s => s.Guid == m[1]);
         }
 
         [Fact]
@@ -139,6 +142,9 @@ namespace TeklaMcpServer.Tests.JobsDetail
 
             Assert.Equal(1, Json(detail.AddFitting(new LocationDto(0, -259800, 3000), new VectorDto(1, 0, 0), new VectorDto(0, 0, 1), new[] { m[1] })).GetProperty("summary").GetProperty("succeeded").GetInt32());
             Assert.Equal(-50, Json(Tool<CopeTools>().GetPartCuts(new[] { m[1] })).GetProperty("Parts")[0].GetProperty("StartShift").GetDouble(), 3);
+            // a fitting beyond the other end lengthens the beam to it
+            detail.AddFitting(new LocationDto(0, -254650, 3000), new VectorDto(1, 0, 0), new VectorDto(0, 0, 1), new[] { m[1] });
+            Assert.Equal(350, Json(Tool<CopeTools>().GetPartCuts(new[] { m[1] })).GetProperty("Parts")[0].GetProperty("EndShift").GetDouble(), 3);
 
             detail.AddToAssembly(m[0], new[] { m[1] });
             Assert.Equal(m[1], Assert.Single(detail.GetAssembly(m[0]).Secondaries).Guid);
@@ -205,11 +211,15 @@ namespace TeklaMcpServer.Tests.JobsDetail
             Assert.True(cut.GetProperty("VolumeAfter").GetDouble() < cut.GetProperty("VolumeBefore").GetDouble());
 
             var components = Tool<ComponentTools>();
-            var inserted = Json(components.InsertComponent("detail", "j_Base_plate", 4, primaryGuid: m[2]));
+            var inserted = Json(components.InsertComponent("detail", "j_Base_plate", 4, attributes: new[] { new ComponentAttributeDto("tpl1", "20", "double") }, primaryGuid: m[2]));
             Assert.True(inserted.GetProperty("Results")[0].GetProperty("Success").GetBoolean(), inserted.ToString());
             string component = inserted.GetProperty("Results")[0].GetProperty("ComponentGuid").GetString()!;
             Assert.Contains("j_Base_plate", components.ListComponents(wholeModel: true).Message);
-            Assert.Equal(4, components.GetComponent(component).Number);
+            // built on its input, with the attribute it was given
+            var placed = components.GetComponent(component);
+            Assert.Equal(4, placed.Number);
+            Assert.Equal("STATUS_OK", placed.Status);
+            Assert.Equal("20", Assert.Single(placed.Attributes).Value);
             var removed = Json(components.RemoveComponents(componentIdentifiers: new[] { component }, confirm: true));
             Assert.Equal(1, removed.GetProperty("Summary").GetProperty("Succeeded").GetInt32());
             Assert.Contains(Tool<ComponentCatalogTools>().SuggestConnection(m[2]).Joints, j => j.JointType == "column-base");

@@ -110,22 +110,28 @@ namespace Tekla.Structures.Model
             if (string.IsNullOrEmpty(name)) return false;
             int id = ModelStore.Resolve(Identifier);
             if (id == 0) return false;
+            // an empty text or the no-value number clears the property: it is no longer set
+            bool clears = value is string text && text.Length == 0 || value is int n && n == int.MinValue || value is double d && d == int.MinValue;
             lock (ModelStore.Sync)
             {
                 // the property goes to the stored object, not only to this copy
                 var stored = ModelStore.Get(id, 0);
-                stored.userProperties[name] = value;
+                Put(stored.userProperties, name, value, clears);
                 ModelStore.Modify(stored);
             }
-            userProperties[name] = value;
+            Put(userProperties, name, value, clears);
             return true;
+        }
+
+        private static void Put(Dictionary<string, object> properties, string name, object value, bool clears)
+        {
+            if (clears) properties.Remove(name);
+            else properties[name] = value;
         }
 
         private bool GetUser<T>(string name, ref T value)
         {
-            int id = ModelStore.Resolve(Identifier);
-            var props = id != 0 ? ModelStore.Get(id, 0)?.userProperties ?? userProperties : userProperties;
-            if (name == null || !props.TryGetValue(name, out object v)) return false;
+            if (name == null || !StoredUserProperties().TryGetValue(name, out object v)) return false;
             if (v is T t) { value = t; return true; }
             if (typeof(T) == typeof(double) && v is int i) { value = (T)(object)(double)i; return true; }
             return false;
@@ -138,8 +144,11 @@ namespace Tekla.Structures.Model
         private Dictionary<string, object> StoredUserProperties()
         {
             int id = ModelStore.Resolve(Identifier);
-            return id != 0 ? ModelStore.Get(id, 0)?.userProperties ?? userProperties : userProperties;
+            return ((id != 0 ? ModelStore.Get(id, 0) : null) ?? this).OwnUserProperties();
         }
+
+        /// <summary>The user properties the object holds; a component's attributes are among them.</summary>
+        internal virtual Dictionary<string, object> OwnUserProperties() => userProperties;
 
         public bool GetAllUserProperties(ref Hashtable values) => CopyUser<object>(ref values);
         public bool GetStringUserProperties(ref Hashtable values) => CopyUser<string>(ref values);
