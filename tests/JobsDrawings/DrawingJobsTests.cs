@@ -256,6 +256,18 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void TheDrawingOpenedAndSelectedByToolsIsTheOneTheNextProcessProbes()
+        {
+            string beam = Beams(0)[0];
+            Assert.True(Tool<ConnectionTools>().CommitChanges("beam").Committed);
+            Tool<DrawingManagementTools>().ActiveDrawing("open", PartDrawing(beam));
+            Assert.True(Tool<SelectionTools>().SelectObjects(new[] { beam }, inDrawing: "objects").Selected);
+
+            var probe = JobsServer.StartModeTests.RunIn(_host.Folder, "--probe-drawing-selection");
+            Assert.True(probe.Output.Contains("1 object(s) selected:"), probe.Output);
+        }
+
+        [Fact]
         public void RefusedCallsChangeNothing()
         {
             string beam = Beams(0)[0];

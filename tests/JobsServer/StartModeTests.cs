@@ -28,18 +28,20 @@ namespace TeklaMcpServer.Tests.JobsServer
 
         public void Dispose() => _host.Dispose();
 
-        private Dictionary<string, string?> Environment() => new Dictionary<string, string?>
+        private static Dictionary<string, string?> Environment(string model) => new Dictionary<string, string?>
         {
             ["TEKLA_MCP_TEKLA_BIN_PATH"] = Path.GetDirectoryName(Exe),
-            ["TEKLA_MCP_HOME"] = Path.Combine(_host.Folder, "home"),
-            ["OBDEDOR_STANDIN_MODEL"] = _host.Folder,
+            ["TEKLA_MCP_HOME"] = Path.Combine(model, "home"),
+            ["OBDEDOR_STANDIN_MODEL"] = model,
             ["TEKLA_MCP_TERMS_WINDOW"] = "off",
             ["TEKLA_MCP_LICENCE_WINDOW"] = "off",
             ["MONO_IOMAP"] = "all",
         };
 
-        /// <summary>Runs the exe with one mode's arguments: its exit code and what it wrote to stdout and stderr.</summary>
-        private (int Code, string Output) Run(params string[] args)
+        private (int Code, string Output) Run(params string[] args) => RunIn(_host.Folder, args);
+
+        /// <summary>Runs the exe with one mode's arguments on a model folder: its exit code and what it wrote to stdout and stderr.</summary>
+        internal static (int Code, string Output) RunIn(string model, params string[] args)
         {
             bool mono = Type.GetType("Mono.Runtime") != null;
             var start = new ProcessStartInfo(mono ? "mono" : Exe, string.Join(" ", (mono ? new[] { Exe } : Array.Empty<string>()).Concat(args).Select(a => "\"" + a + "\"")))
@@ -49,7 +51,7 @@ namespace TeklaMcpServer.Tests.JobsServer
                 RedirectStandardError = true,
                 RedirectStandardInput = true,
             };
-            foreach (var pair in Environment()) start.EnvironmentVariables[pair.Key] = pair.Value;
+            foreach (var pair in Environment(model)) start.EnvironmentVariables[pair.Key] = pair.Value;
             using var process = Process.Start(start)!;
             process.StandardInput.Close();
             Task<string> error = process.StandardError.ReadToEndAsync();
@@ -137,7 +139,7 @@ namespace TeklaMcpServer.Tests.JobsServer
                 Name = "MibeTia",
                 Command = mono ? "mono" : Exe,
                 Arguments = mono ? new[] { Exe } : Array.Empty<string>(),
-                EnvironmentVariables = Environment(),
+                EnvironmentVariables = Environment(_host.Folder),
             }), cancellationToken: token);
         }
 

@@ -39,8 +39,9 @@ namespace Tekla.Structures.Drawing
             {
                 // Opening another drawing closes the open one; its uncommitted changes are dropped.
                 DrawingStore.Active = drawing;
-                return true;
             }
+            DrawingStore.SaveSession();
+            return true;
         }
 
         public bool CloseActiveDrawing() => CloseActiveDrawing(true);
@@ -54,6 +55,7 @@ namespace Tekla.Structures.Drawing
                 if (save) DrawingStore.Active.HasUncommittedChanges = false;
                 DrawingStore.Active = null;
             }
+            DrawingStore.SaveSession();
             if (save) DrawingStore.Save(); else DrawingStore.Discard();
             return true;
         }
@@ -136,7 +138,7 @@ namespace Tekla.Structures.Drawing.UI
     {
         public DrawingObjectEnumerator GetSelected()
         {
-            lock (DrawingStore.Sync) return new DrawingObjectEnumerator(DrawingStore.SelectedObjects.Where(o => o.IsStored).ToList());
+            return new DrawingObjectEnumerator(DrawingStore.Selected());
         }
 
         public bool SelectObject(DrawingObject obj) => SelectObjects(new ArrayList { obj }, true);
@@ -151,12 +153,14 @@ namespace Tekla.Structures.Drawing.UI
                 foreach (var item in items)
                     if (!DrawingStore.SelectedObjects.Contains(item)) DrawingStore.SelectedObjects.Add(item);
             }
+            DrawingStore.SaveSession();
             return items.Count > 0;
         }
 
         public bool UnselectAllObjects()
         {
             lock (DrawingStore.Sync) DrawingStore.SelectedObjects.Clear();
+            DrawingStore.SaveSession();
             return true;
         }
     }

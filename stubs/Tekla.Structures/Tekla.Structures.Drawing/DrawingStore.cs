@@ -1,7 +1,9 @@
 // Stand-in for the CAD host's Open API (drawing assembly), written from the callers in src, not the
 // host's own code. The drawing database of the stand-in: the drawings of the open model, the active
 // one, the selections, and the ids given on insert, held in memory and kept in the model folder
-// (DrawingFile) when a drawing is inserted, deleted, committed or saved.
+// (DrawingFile) when a drawing is inserted, deleted, committed or saved. The open drawing and the
+// selected drawing objects are kept beside it in drawing-session.txt (the open drawing's id, then one
+// selected object's id a line), so that what one process opens and selects is what the next one sees.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,6 +22,8 @@ namespace Tekla.Structures.Drawing
 
         private static string loadedFrom;
         private static DateTime loadedStamp;
+        private static DateTime sessionStamp;
+        private const string SessionFileName = "drawing-session.txt";
 
         internal static int NextId() { lock (Sync) { EnsureLoaded(); return nextId++; } }
 
@@ -34,7 +38,13 @@ namespace Tekla.Structures.Drawing
         {
             string path = FilePath();
             DateTime stamp = path != null && File.Exists(path) ? File.GetLastWriteTimeUtc(path) : default;
-            if (path == loadedFrom && stamp == loadedStamp) return;
+            string session = path == null ? null : Path.Combine(Path.GetDirectoryName(path), SessionFileName);
+            DateTime sessionNow = session != null && File.Exists(session) ? File.GetLastWriteTimeUtc(session) : default;
+            if (path == loadedFrom && stamp == loadedStamp)
+            {
+                if (sessionNow != sessionStamp) ReadSession(session, sessionNow);
+                return;
+            }
             int activeId = Active?.GetIdentifier().ID ?? 0;
             Drawings.Clear();
             SelectedObjects.Clear();
@@ -49,6 +59,33 @@ namespace Tekla.Structures.Drawing
             }
             loadedFrom = path;
             loadedStamp = stamp;
+            if (sessionNow != default) ReadSession(session, sessionNow);
+        }
+
+        /// <summary>Takes the open drawing and the selected objects another process left in the session file.</summary>
+        private static void ReadSession(string file, DateTime stamp)
+        {
+            sessionStamp = stamp;
+            if (stamp == default) return;
+            var ids = File.ReadAllLines(file).Select(l => int.TryParse(l, out int id) ? id : 0).ToList();
+            var stored = Drawings.Where(d => d.IsStored).ToList();
+            Active = stored.FirstOrDefault(d => ids.Count > 0 && d.GetIdentifier().ID == ids[0]);
+            SelectedObjects.Clear();
+            SelectedObjects.AddRange(ids.Skip(1).Select(id => stored.SelectMany(d => d.GetSheet().AllDescendants()).FirstOrDefault(o => o.GetIdentifier().ID == id)).Where(o => o != null));
+        }
+
+        /// <summary>Keeps the open drawing and the selected objects in the model folder for the next process.</summary>
+        internal static void SaveSession()
+        {
+            lock (Sync)
+            {
+                string path = FilePath();
+                if (path == null || !Directory.Exists(Path.GetDirectoryName(path))) return;
+                string file = Path.Combine(Path.GetDirectoryName(path), SessionFileName);
+                var ids = new[] { Active != null && Active.IsStored ? Active.GetIdentifier().ID : 0 }.Concat(SelectedObjects.Where(o => o.IsStored).Select(o => o.GetIdentifier().ID));
+                File.WriteAllLines(file, ids.Select(id => id.ToString(System.Globalization.CultureInfo.InvariantCulture)));
+                sessionStamp = File.GetLastWriteTimeUtc(file);
+            }
         }
 
         /// <summary>Drops the unsaved changes: the drawings are read again from the model folder on their next use.</summary>
@@ -86,6 +123,7 @@ namespace Tekla.Structures.Drawing
                 if (Active == drawing) Active = null;
             }
             Save();
+            SaveSession();
         }
 
         internal static void Replace(Drawing old, Drawing now)
@@ -99,6 +137,8 @@ namespace Tekla.Structures.Drawing
         }
 
         internal static List<Drawing> Snapshot() { lock (Sync) { EnsureLoaded(); return Drawings.Where(d => d.IsStored).ToList(); } }
+
+        internal static List<DrawingObject> Selected() { lock (Sync) { EnsureLoaded(); return SelectedObjects.Where(o => o.IsStored).ToList(); } }
 
         internal static Drawing ActiveDrawing() { lock (Sync) { EnsureLoaded(); return Active != null && Active.IsStored ? Active : null; } }
 
