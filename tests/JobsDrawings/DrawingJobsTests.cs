@@ -268,6 +268,24 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void PicksWrittenAheadAreAnsweredUntilNoneIsLeft()
+        {
+            string beam = Beams(0)[0];
+            string drawing = PartDrawing(beam);
+            var frame = ModelView(Json(Tool<DrawingViewTools>().GetDrawingViews(drawing))).GetProperty("sheetFrame");
+            Tool<DrawingManagementTools>().ActiveDrawing("open", drawing);
+            File.WriteAllText(Path.Combine(_host.Folder, "picks.txt"), "1000 0 3000\n");
+            File.WriteAllText(Path.Combine(_host.Folder, "drawing-picks.txt"), "1 1\n" + (frame.GetProperty("minX").GetDouble() + frame.GetProperty("maxX").GetDouble()) / 2
+                + " " + (frame.GetProperty("minY").GetDouble() + frame.GetProperty("maxY").GetDouble()) / 2 + "\n");
+            var picks = Tool<PointPickTools>();
+
+            Assert.Equal(1000, picks.PickPointInModel().X);
+            Assert.Equal(beam, picks.PickPointInDrawing(pickObject: true, objectTypes: new[] { "Part" }).PickedObject.ModelGuid);
+            Assert.True(picks.PickPointInModel().Cancelled);
+            Assert.True(picks.PickPointInDrawing().Cancelled);
+        }
+
+        [Fact]
         public void RefusedCallsChangeNothing()
         {
             string beam = Beams(0)[0];

@@ -1,6 +1,6 @@
 // Stand-in for the CAD host's Open API (drawing assembly), written from the callers in src, not the
 // host's own code: the entry point to the drawings of the open model, the active drawing, the
-// selections and the printer. The stand-in has no screen, so a pick is always interrupted.
+// selections and the printer. The stand-in has no screen: the user's picks are read from a file.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,7 +11,7 @@ namespace Tekla.Structures.Drawing
 {
     public class PickerInterruptedException : Exception
     {
-        public PickerInterruptedException() : base("The pick was interrupted: no one can pick in this host.") { }
+        public PickerInterruptedException() : base("The pick was interrupted: no click is left in drawing-picks.txt of the model folder.") { }
     }
 
     public class CannotPerformOperationDrawingNotUpToDateException : Exception
@@ -120,17 +120,52 @@ namespace Tekla.Structures.Drawing
 
 namespace Tekla.Structures.Drawing.UI
 {
-    /// <summary>Picks in the open drawing; the stand-in has no one to pick, so every pick is interrupted.</summary>
+    /// <summary>
+    /// Picks in the open drawing. There is no screen: the user writes the clicks ahead into drawing-picks.txt of the model folder, one
+    /// "x y" sheet point (paper mm) a line, taken from the top. A click is answered in the view whose frame holds it (else the sheet); an
+    /// object pick takes the smallest object of the types asked whose box holds the click, passing over a click beside every one. With no
+    /// line left the pick is interrupted.
+    /// </summary>
     public class Picker
     {
-        public void PickPoint(string prompt, out Point pickedPoint, out ViewBase pickedView) =>
-            throw new PickerInterruptedException();
+        public void PickPoint(string prompt, out Point pickedPoint, out ViewBase pickedView) => Click(out pickedPoint, out pickedView);
 
         public void PickObject(string prompt, out DrawingObject pickedObject, out ViewBase pickedView, out Point pickedPoint) =>
-            throw new PickerInterruptedException();
+            PickObject(prompt, new[] { typeof(DrawingObject) }, out pickedObject, out pickedView, out pickedPoint);
 
-        public void PickObject(string prompt, Type[] types, out DrawingObject pickedObject, out ViewBase pickedView, out Point pickedPoint) =>
-            throw new PickerInterruptedException();
+        public void PickObject(string prompt, Type[] types, out DrawingObject pickedObject, out ViewBase pickedView, out Point pickedPoint)
+        {
+            do
+            {
+                Click(out pickedPoint, out pickedView);
+                var at = pickedPoint;
+                var view = pickedView;
+                double near = 2 * pickedView.PaperScale;
+                pickedObject = pickedView.AllDescendants().Where(o => !(o is ViewBase) && o.GetView() == view && types.Any(t => t.IsInstanceOfType(o)))
+                    .Select(o => (Object: o, Box: o.GetAxisAlignedBoundingBox()))
+                    .Where(b => at.X >= b.Box.MinPoint.X - near && at.X <= b.Box.MaxPoint.X + near && at.Y >= b.Box.MinPoint.Y - near && at.Y <= b.Box.MaxPoint.Y + near)
+                    .OrderBy(b => b.Box.Width * b.Box.Height).Select(b => b.Object).FirstOrDefault();
+            }
+            while (pickedObject == null);
+        }
+
+        private static void Click(out Point pickedPoint, out ViewBase pickedView)
+        {
+            var sheet = DrawingStore.ActiveDrawing()?.GetSheet() ?? throw new PickerInterruptedException();
+            string folder = ModelLink.ModelPath();
+            string file = folder == null ? null : System.IO.Path.Combine(folder, "drawing-picks.txt");
+            var lines = file != null && System.IO.File.Exists(file) ? System.IO.File.ReadAllLines(file).Where(l => l.Trim().Length > 0).ToList() : new List<string>();
+            if (lines.Count == 0) throw new PickerInterruptedException();
+            System.IO.File.WriteAllLines(file, lines.Skip(1));
+            var n = lines[0].Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            var click = new Point(n[0], n[1], 0);
+            pickedView = sheet.Children.OfType<View>().Where(v => v.IsStored).LastOrDefault(v =>
+            {
+                var frame = v.GetAxisAlignedBoundingBox();
+                return click.X >= frame.MinPoint.X && click.X <= frame.MaxPoint.X && click.Y >= frame.MinPoint.Y && click.Y <= frame.MaxPoint.Y;
+            }) ?? (ViewBase)sheet;
+            pickedPoint = Tools.DrawingCoordinateConverter.Convert(sheet, pickedView, click);
+        }
     }
 
     /// <summary>The drawing objects selected in the open drawing.</summary>

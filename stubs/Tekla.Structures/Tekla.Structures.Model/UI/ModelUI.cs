@@ -1,12 +1,14 @@
 // Stand-in for the CAD host's Open API (Tekla.Structures.Model.UI): written from the callers in src, not the
 // host's own code. There is no screen: the UI selection, the model views, temporary colours and temporary
 // graphics are kept in this process over the in-memory model; a snapshot draws the parts' edges seen in
-// the view into a PNG file; a pick has no user to click and ends as an interrupted pick.
+// the view into a PNG file; the user's picks are read from picks.txt of the model folder.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using Tekla.Structures.Geometry3d;
 using Point = Tekla.Structures.Geometry3d.Point;
@@ -29,15 +31,47 @@ namespace Tekla.Structures.Model.UI
         }
     }
 
-    /// <summary>Picks in the model view. Nobody clicks in this stand-in, so every pick is interrupted.</summary>
+    /// <summary>
+    /// Picks in the model view. There is no screen: the user writes the picks ahead into picks.txt of the model folder, one a line,
+    /// taken from the top: a point is "x y z" in global coordinates (answered in the current work plane), an object its id or GUID, the
+    /// points of a polygon one line of points parted by ';'. A line that picks no part is passed over, as a click beside one; with no line
+    /// left the pick is interrupted.
+    /// </summary>
     public class Picker
     {
         public enum PickObjectEnum { PICK_ONE_PART }
         public enum PickPointEnum { PICK_POLYGON }
 
-        public Point PickPoint(string prompt) => throw new ApplicationException("User interrupt: no model view to pick in.");
-        public ModelObject PickObject(PickObjectEnum type, string prompt) => throw new ApplicationException("User interrupt: no model view to pick in.");
-        public ArrayList PickPoints(PickPointEnum type, string prompt) => throw new ApplicationException("User interrupt: no model view to pick in.");
+        public Point PickPoint(string prompt) => Points(Take()).First();
+
+        public ModelObject PickObject(PickObjectEnum type, string prompt)
+        {
+            while (true)
+            {
+                string line = Take();
+                var found = ModelStore.Get(int.TryParse(line, out int id) ? new Identifier(id) : new Identifier(line));
+                if (found is Part) return found;
+            }
+        }
+
+        public ArrayList PickPoints(PickPointEnum type, string prompt) => new ArrayList(Points(Take()));
+
+        private static List<Point> Points(string line)
+        {
+            var toPlane = ModelStore.CurrentPlane.TransformationMatrixToLocal;
+            return line.Split(';').Select(p => p.Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray())
+                .Select(n => toPlane.Transform(new Point(n[0], n[1], n[2]))).ToList();
+        }
+
+        /// <summary>The next pick the user wrote, taken out of the file.</summary>
+        private static string Take()
+        {
+            string file = ModelStore.Folder == null ? null : Path.Combine(ModelStore.Folder, "picks.txt");
+            var lines = file != null && File.Exists(file) ? File.ReadAllLines(file).Where(l => l.Trim().Length > 0).ToList() : new List<string>();
+            if (lines.Count == 0) throw new ApplicationException("User interrupt: no pick is left in picks.txt of the model folder.");
+            File.WriteAllLines(file, lines.Skip(1));
+            return lines[0].Trim();
+        }
     }
 
     /// <summary>A colour, each part 0..1.</summary>
