@@ -119,6 +119,15 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void GaPlanAtALevelShowsEveryMemberAtThatLevel()
+        {
+            var ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("PLAN", Beams(2000, 6000), JsonDocument.Parse("[{\"kind\":\"plan\",\"level\":3000}]").RootElement));
+            Assert.True(ga.GetProperty("success").GetBoolean(), ga.GetRawText());
+            var parts = Json(Tool<DrawingManagementTools>().GetDrawingObjects(ga.GetProperty("drawingHandle").GetString(), objectType: "Part"));
+            Assert.Equal(2, parts.GetProperty("matchedCount").GetInt32());
+        }
+
+        [Fact]
         public void GaDrawingGetsAssemblyMarksAndAColumnBaseDetail()
         {
             var created = Tool<ModelEditTools>().CreateParts(new[]

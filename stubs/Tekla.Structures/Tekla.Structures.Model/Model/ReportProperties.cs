@@ -81,6 +81,9 @@ namespace Tekla.Structures.Model
                 case "BOTTOM_LEVEL_GLOBAL_UNFORMATTED": case "BOTTOM_LEVEL_UNFORMATTED": return Global(lazy.Value.MinimumPoint).Z;
                 case "TOP_LEVEL": return Global(lazy.Value.MaximumPoint).Z.ToString("+0.000;-0.000", CultureInfo.InvariantCulture);
                 case "BOTTOM_LEVEL": return Global(lazy.Value.MinimumPoint).Z.ToString("+0.000;-0.000", CultureInfo.InvariantCulture);
+                case "BOUNDING_BOX_MIN_X": case "BOUNDING_BOX_MIN_Y": case "BOUNDING_BOX_MIN_Z":
+                case "BOUNDING_BOX_MAX_X": case "BOUNDING_BOX_MAX_Y": case "BOUNDING_BOX_MAX_Z":
+                    return Box(lazy.Value, key);
                 case "PART_POS": return Numbering.PartPosition(part);
                 case "PART_PREFIX": return part.PartNumber.Prefix;
                 case "ASSEMBLY_POS": return part.GetAssembly() is Assembly a ? Numbering.AssemblyPosition(a) : null;
@@ -207,6 +210,25 @@ namespace Tekla.Structures.Model
         {
             Point a = solid.MinimumPoint, b = solid.MaximumPoint;
             return new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2, (a.Z + b.Z) / 2);
+        }
+
+        /// <summary>One side of the solid's box in global coordinates, from its corners; null when it has none.</summary>
+        private static object Box(Solid solid, string key)
+        {
+            var corners = new List<Point>();
+            var faces = solid.GetFaceEnumerator();
+            while (faces.MoveNext())
+            {
+                var loops = faces.Current.GetLoopEnumerator();
+                while (loops.MoveNext())
+                {
+                    var v = loops.Current.GetVertexEnumerator();
+                    while (v.MoveNext()) corners.Add(Global(v.Current));
+                }
+            }
+            if (corners.Count == 0) return null;
+            Func<Point, double> axis = key.EndsWith("X") ? p => p.X : key.EndsWith("Y") ? (Func<Point, double>)(p => p.Y) : p => p.Z;
+            return key.Contains("_MIN_") ? corners.Min(axis) : corners.Max(axis);
         }
 
         private static Point Global(Point local) => ModelStore.CurrentPlane.TransformationMatrixToGlobal.Transform(local);
