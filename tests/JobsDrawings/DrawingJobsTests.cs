@@ -208,7 +208,9 @@ namespace TeklaMcpServer.Tests.JobsDrawings
             int view = ModelView(Json(Tool<DrawingViewTools>().GetDrawingViews(drawing))).GetProperty("id").GetInt32();
             Tool<DrawingManagementTools>().ActiveDrawing("open", drawing);
 
-            Assert.Equal(20, edit.EditDrawingViews("set", new[] { view }, scale: 20).Views[0].ScaleAfter);
+            Assert.Equal(50, edit.EditDrawingViews("set", new[] { view }, scale: 50, dryRun: true).Views[0].ScaleAfter);
+            var scaled = edit.EditDrawingViews("set", new[] { view }, scale: 20).Views[0];
+            Assert.Equal((15.0, 20.0), (scaled.ScaleBefore!.Value, scaled.ScaleAfter!.Value));
             var moved = edit.EditDrawingViews("move", new[] { view }, at: new[] { 60.0, 300.0 }).Views[0];
             Assert.Equal(60, moved.OriginAfter!.X, 3);
             var turned = edit.EditDrawingViews("rotate", new[] { view }, angle: 90).Views[0];

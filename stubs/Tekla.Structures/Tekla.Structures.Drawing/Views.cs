@@ -101,6 +101,8 @@ namespace Tekla.Structures.Drawing
             public double MinimumLength { get; set; } = 500;
             public double Offset { get; set; } = 10;
             public bool CutSkewParts { get; set; }
+
+            internal ShorteningAttributes Copy() => (ShorteningAttributes)MemberwiseClone();
         }
 
         public class TagAttributes
@@ -120,7 +122,9 @@ namespace Tekla.Structures.Drawing
             public ViewAttributes(string attributesFile) { LoadAttributes(attributesFile); }
 
             public double Scale { get; set; } = 1.0;
-            public ShorteningAttributes Shortening { get; set; } = new ShorteningAttributes();
+            private ShorteningAttributes shortening = new ShorteningAttributes();
+            /// <summary>A copy of the shortening settings: a change counts once it is set back.</summary>
+            public ShorteningAttributes Shortening { get => shortening.Copy(); set => shortening = value?.Copy() ?? new ShorteningAttributes(); }
             public bool FixedViewPlacing { get; set; }
             public VerticalLabelPosition LabelPositionVertical { get; set; } = VerticalLabelPosition.Bottom;
             public HorizontalLabelPosition LabelPositionHorizontal { get; set; } = HorizontalLabelPosition.CenteredByViewFrame;
@@ -128,6 +132,8 @@ namespace Tekla.Structures.Drawing
             public bool ReflectedView { get; set; }
             public bool UndeformedView { get; set; }
             public double ViewExtensionForNeighbourParts { get; set; }
+
+            internal ViewAttributes Copy() => (ViewAttributes)MemberwiseClone();
 
             /// <summary>Loads a settings file by name; the stand-in knows only its standard settings.</summary>
             public bool LoadAttributes(string attributesFile) => DrawingSettings.Exists(attributesFile);
@@ -153,12 +159,14 @@ namespace Tekla.Structures.Drawing
         internal View(ViewBase parent, ViewTypes type, ViewAttributes attributes) : base(parent)
         {
             ViewType = type;
-            Attributes = attributes ?? new ViewAttributes();
+            this.attributes = attributes?.Copy() ?? new ViewAttributes();
         }
 
         public string Name { get; set; } = string.Empty;
         public ViewTypes ViewType { get; internal set; } = ViewTypes.FrontView;
-        public ViewAttributes Attributes { get; set; } = new ViewAttributes();
+        private ViewAttributes attributes = new ViewAttributes();
+        /// <summary>A copy of the view's settings: a change counts once it is set back and the view modified.</summary>
+        public ViewAttributes Attributes { get => attributes.Copy(); set => attributes = value?.Copy() ?? new ViewAttributes(); }
         public CoordinateSystem ViewCoordinateSystem { get; internal set; } = new CoordinateSystem();
         public CoordinateSystem DisplayCoordinateSystem { get; internal set; } = new CoordinateSystem();
         private AABB restrictionBox;
@@ -176,7 +184,7 @@ namespace Tekla.Structures.Drawing
             }
             set => restrictionBox = value;
         }
-        internal override double PaperScale => Attributes.Scale > 0 ? Attributes.Scale : 1.0;
+        internal override double PaperScale => attributes.Scale > 0 ? attributes.Scale : 1.0;
 
         /// <summary>The content of the view in its own coordinates, or a small square when it is empty.</summary>
         private RectangleBoundingBox Content()
@@ -227,7 +235,7 @@ namespace Tekla.Structures.Drawing
                 shownObjects.AddRange(ModelLink.BoltsOf(shownObjects).Where(b => !shownObjects.Any(s => s.ID == b.ID)).ToList());
             foreach (var id in shownObjects)
                 ModelLink.CreateDrawingObject(this, id)?.Insert();
-            if (Attributes.Scale == 1.0 && OwnerView != null && ViewType != ViewTypes.SectionView && ViewType != ViewTypes.DetailView)
+            if (attributes.Scale == 1.0 && OwnerView != null && ViewType != ViewTypes.SectionView && ViewType != ViewTypes.DetailView)
                 FitScale(OwnerView.Width, OwnerView.Height);
         }
 
@@ -236,9 +244,9 @@ namespace Tekla.Structures.Drawing
         /// <summary>Takes the next common scale; false when it has the last one.</summary>
         internal bool ScaleUp()
         {
-            double next = Scales.FirstOrDefault(s => s > Attributes.Scale);
+            double next = Scales.FirstOrDefault(s => s > attributes.Scale);
             if (next == 0) return false;
-            Attributes.Scale = next;
+            attributes.Scale = next;
             return true;
         }
 
@@ -247,7 +255,7 @@ namespace Tekla.Structures.Drawing
         {
             foreach (double scale in Scales)
             {
-                Attributes.Scale = scale;
+                attributes.Scale = scale;
                 if (Width <= 0.8 * sheetWidth && Height <= 0.8 * sheetHeight) break;
             }
         }
