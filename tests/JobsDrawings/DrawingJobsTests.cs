@@ -87,6 +87,16 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void APartAddedLaterIsDrawnOnTheGaPlanWhenItIsUpdated()
+        {
+            var tools = Tool<DrawingManagementTools>();
+            string ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("PLAN", Beams(2000, 6000), PlanAt3000)).GetProperty("drawingHandle").GetString()!;
+            Beams(4000);
+            Assert.Equal(1, tools.UpdateOrIssueDrawings("update", new[] { ga }).SucceededCount);
+            Assert.Equal(3, Json(tools.GetDrawingObjects(ga, objectType: "Part")).GetProperty("matchedCount").GetInt32());
+        }
+
+        [Fact]
         public void DrawingsWhosePartsAreGoneAreListedAsOrphans()
         {
             string[] beams = Beams(0, 1000);
@@ -118,10 +128,12 @@ namespace TeklaMcpServer.Tests.JobsDrawings
             });
         }
 
+        private static readonly JsonElement PlanAt3000 = JsonDocument.Parse("[{\"kind\":\"plan\",\"level\":3000}]").RootElement;
+
         [Fact]
         public void GaPlanAtALevelShowsEveryMemberAtThatLevel()
         {
-            var ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("PLAN", Beams(2000, 6000), JsonDocument.Parse("[{\"kind\":\"plan\",\"level\":3000}]").RootElement));
+            var ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("PLAN", Beams(2000, 6000), PlanAt3000));
             Assert.True(ga.GetProperty("success").GetBoolean(), ga.GetRawText());
             var parts = Json(Tool<DrawingManagementTools>().GetDrawingObjects(ga.GetProperty("drawingHandle").GetString(), objectType: "Part"));
             Assert.Equal(2, parts.GetProperty("matchedCount").GetInt32());

@@ -147,6 +147,9 @@ namespace Tekla.Structures.Drawing
         /// <summary>The views a new drawing starts with; a GA drawing starts empty.</summary>
         internal virtual void CreateViews() { }
 
+        /// <summary>The model objects the drawing is made of as the model stands: an assembly's (or cast unit's) parts.</summary>
+        internal virtual IEnumerable<Identifier> Members() => Enumerable.Empty<Identifier>();
+
         /// <summary>Adds one front view of the given model objects, seen in the coordinate system of the subject's (main) part, at the first common
         /// scale that fits 80% of the sheet, centred on it.</summary>
         internal void CreateModelView(IEnumerable<Identifier> modelObjects)
@@ -262,7 +265,8 @@ namespace Tekla.Structures.Drawing
         internal override Identifier Subject => AssemblyIdentifier;
         public override string DrawingTypeStr => "A";
         internal override string MarkPrefix => "A";
-        internal override void CreateViews() => CreateModelView(ModelLink.AssemblyMembers(AssemblyIdentifier));
+        internal override IEnumerable<Identifier> Members() => ModelLink.AssemblyMembers(AssemblyIdentifier);
+        internal override void CreateViews() => CreateModelView(Members());
     }
 
     public class CastUnitDrawing : Drawing
@@ -281,7 +285,8 @@ namespace Tekla.Structures.Drawing
         internal override Identifier Subject => CastUnitIdentifier;
         public override string DrawingTypeStr => "C";
         internal override string MarkPrefix => "C";
-        internal override void CreateViews() => CreateModelView(ModelLink.AssemblyMembers(CastUnitIdentifier));
+        internal override IEnumerable<Identifier> Members() => ModelLink.AssemblyMembers(CastUnitIdentifier);
+        internal override void CreateViews() => CreateModelView(Members());
     }
 
     public class MultiDrawing : Drawing

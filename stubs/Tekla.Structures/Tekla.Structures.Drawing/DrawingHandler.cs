@@ -95,13 +95,17 @@ namespace Tekla.Structures.Drawing
             return true;
         }
 
-        /// <summary>Brings the drawing up to date with the model: objects whose model object is gone are removed, the rest are drawn from the model as it is.</summary>
+        /// <summary>Brings the drawing up to date with the model: objects whose model object is gone are removed, each view draws what it
+        /// should now show and does not yet, and the rest are drawn from the model as it is.</summary>
         public bool UpdateDrawing(Drawing drawing)
         {
             if (drawing == null || !drawing.IsStored) return false;
             drawing.UpdatedAt = DateTime.Now;
             foreach (var shown in drawing.GetSheet().AllDescendants().OfType<ModelObject>().ToList())
                 if (!ModelLink.State(shown.ModelIdentifier).Exists) shown.Remove();
+            var members = drawing.Members().ToList();
+            foreach (var view in drawing.GetSheet().Children.OfType<View>().Where(v => v.IsStored).ToList())
+                view.ShowNew(view.ViewType == View.ViewTypes.SectionView || view.ViewType == View.ViewTypes.DetailView ? new List<Identifier>() : members);
             DrawingStore.Touch(drawing);
             DrawingStore.Save();
             return true;

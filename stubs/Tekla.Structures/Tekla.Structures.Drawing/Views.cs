@@ -239,6 +239,20 @@ namespace Tekla.Structures.Drawing
                 FitScale(OwnerView.Width, OwnerView.Height);
         }
 
+        /// <summary>Draws what the view should show and does not yet: the parts and bolt groups now inside its box, else those it was made
+        /// of and the given members, with the bolt groups that bolt them; model objects that are gone are left out.</summary>
+        internal void ShowNew(IEnumerable<Identifier> members)
+        {
+            var ids = restrictionBox != null ? ModelLink.ObjectsIn(ViewCoordinateSystem, restrictionBox) : shownObjects.Concat(members).ToList();
+            if (restrictionBox == null) ids.AddRange(ModelLink.BoltsOf(ids));
+            foreach (var id in ids.Where(i => i != null && ModelLink.State(i).Exists).GroupBy(i => i.ID).Select(g => g.First()).ToList())
+            {
+                if (Children.OfType<ModelObject>().Any(m => m.IsStored && m.ModelIdentifier?.ID == id.ID)) continue;
+                if (!shownObjects.Any(s => s.ID == id.ID)) shownObjects.Add(id);
+                ModelLink.CreateDrawingObject(this, id)?.Insert();
+            }
+        }
+
         private static readonly double[] Scales = { 1, 2, 5, 10, 15, 20, 25, 50, 100, 200, 500 };
 
         /// <summary>Takes the next common scale; false when it has the last one.</summary>
