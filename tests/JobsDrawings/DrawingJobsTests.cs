@@ -316,6 +316,7 @@ namespace TeklaMcpServer.Tests.JobsDrawings
             Assert.ThrowsAny<Exception>(() => tools.CreateDrawing("part", partGuid: beam, assemblyGuid: beam));
             Assert.ThrowsAny<Exception>(() => tools.FindDrawings(nameContains: "x", orphans: true));
             string drawing = PartDrawing(beam);
+            Assert.Equal(drawing, tools.CreateDrawing("part", partGuid: beam).ExistingDrawingHandle);
             tools.ActiveDrawing("open", drawing);
             Assert.ThrowsAny<Exception>(() => tools.ActiveDrawing("close", save: false));
             Assert.ThrowsAny<Exception>(() => Tool<DrawingSnapshotTools>().SnapshotDrawing(drawing));

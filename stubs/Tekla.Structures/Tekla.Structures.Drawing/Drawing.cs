@@ -85,12 +85,14 @@ namespace Tekla.Structures.Drawing
         /// <summary>The model object a part, assembly or cast unit drawing is made of.</summary>
         internal virtual Identifier Subject => null;
 
-        /// <summary>The sheet number among the drawings of the same object; 0 before insert takes the next free one.</summary>
+        /// <summary>The sheet number among the drawings of the same object (1 unless given); 0 before insert takes the next free one.</summary>
         public int SheetNumber { get; protected set; } = 1;
 
+        /// <summary>Inserts the drawing; refused when a drawing of the same kind already shows the same object on the same sheet.</summary>
         internal override bool DoInsert()
         {
-            if (IsStored) return false;
+            if (IsStored || Subject != null && SheetNumber > 0 && DrawingStore.Snapshot().Any(d => d.GetType() == GetType() && d.Subject?.ID == Subject.ID && d.SheetNumber == SheetNumber))
+                return false;
             Id = new Identifier(DrawingStore.NextId()) { GUID = Guid.NewGuid() };
             Deleted = false;
             CreationDate = DateTime.Now;
@@ -238,7 +240,7 @@ namespace Tekla.Structures.Drawing
 
     public class SinglePartDrawing : Drawing
     {
-        public SinglePartDrawing(Identifier partIdentifier, string attributes) : this(partIdentifier, 0, attributes) { }
+        public SinglePartDrawing(Identifier partIdentifier, string attributes) : this(partIdentifier, 1, attributes) { }
         public SinglePartDrawing(Identifier partIdentifier, int sheetNumber, string attributes)
         {
             PartIdentifier = partIdentifier;
@@ -254,7 +256,7 @@ namespace Tekla.Structures.Drawing
 
     public class AssemblyDrawing : Drawing
     {
-        public AssemblyDrawing(Identifier assemblyIdentifier, string attributes) : this(assemblyIdentifier, 0, attributes) { }
+        public AssemblyDrawing(Identifier assemblyIdentifier, string attributes) : this(assemblyIdentifier, 1, attributes) { }
         public AssemblyDrawing(Identifier assemblyIdentifier, int sheetNumber, string attributes)
         {
             AssemblyIdentifier = assemblyIdentifier;
@@ -274,7 +276,7 @@ namespace Tekla.Structures.Drawing
         public enum CastUnitDrawingCreationType { ByCastUnitIdentifier, ByCastUnitPositionNumber }
 
         public CastUnitDrawing(Identifier castUnitIdentifier, CastUnitDrawingCreationType creationType, string attributes)
-            : this(castUnitIdentifier, creationType, 0, attributes) { }
+            : this(castUnitIdentifier, creationType, 1, attributes) { }
         public CastUnitDrawing(Identifier castUnitIdentifier, CastUnitDrawingCreationType creationType, int sheetNumber, string attributes)
         {
             CastUnitIdentifier = castUnitIdentifier;
