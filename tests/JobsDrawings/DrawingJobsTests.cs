@@ -231,7 +231,13 @@ namespace TeklaMcpServer.Tests.JobsDrawings
             var section = edit.EditDrawingViews("addSection", viewId: view,
                 points: new[] { new DrawingPointDto(3000, -500, "view", view), new DrawingPointDto(3000, 500, "view", view) });
             Assert.Equal(2, section.Views.Count(v => v.Success));
+            Assert.Contains("content: 1 part(s) in it, 1 visible", section.Views[1].Changes);
             Assert.Equal(2, edit.EditDrawingViews("arrange").Views.Count);
+            var beyond = edit.EditDrawingViews("addSection", viewId: view,
+                points: new[] { new DrawingPointDto(7000, -500, "view", view), new DrawingPointDto(7000, 500, "view", view) });
+            Assert.Contains("content: no part is drawn in it", beyond.Views[1].Changes);
+            var detail = edit.EditDrawingViews("addDetail", viewId: view, points: new[] { new DrawingPointDto(9000, 0, "view", view) }, radius: 500);
+            Assert.Contains("content: no part is drawn in it", detail.Views[1].Changes);
         }
 
         [Fact]

@@ -274,11 +274,29 @@ namespace Tekla.Structures.Drawing
             }
         }
 
+        /// <summary>A section of the view: seen square to the section line (given in the view's coordinates) with the view's depth axis up the
+        /// page where it can be, showing those model objects of the view that reach into the slab depthDown behind and depthUp before the line.</summary>
         public static bool CreateSectionView(View view, Point startPoint, Point endPoint, Point insertionPoint, double depthUp, double depthDown,
             ViewAttributes viewAttributes, SectionMarkBase.SectionMarkAttributes markAttributes, out View sectionView, out SectionMark sectionMark)
         {
             sectionMark = null;
-            sectionView = Child(view, ViewTypes.SectionView, viewAttributes, insertionPoint);
+            sectionView = null;
+            if (view == null || startPoint == null || endPoint == null) return false;
+            var toGlobal = MatrixFactory.FromCoordinateSystem(view.DisplayCoordinateSystem);
+            Point start = toGlobal.Transform(new Point(startPoint));
+            Vector along = new Vector(toGlobal.Transform(new Point(endPoint)) - start);
+            Vector depth = Vector.Cross(view.DisplayCoordinateSystem.AxisX, view.DisplayCoordinateSystem.AxisY).GetNormal();
+            if (along.GetLength() < 1e-9) return false;
+            Vector look = Vector.Cross(along, depth).GetNormal();
+            Vector up = view.DisplayCoordinateSystem.AxisY - look * Vector.Dot(view.DisplayCoordinateSystem.AxisY, look);
+            if (up.GetLength() < 1e-9) up = depth;
+            var section = new CoordinateSystem(start, Vector.Cross(up, look), up);
+            var toSection = MatrixFactory.ToCoordinateSystem(section);
+            sectionView = Child(view, ViewTypes.SectionView, viewAttributes, insertionPoint, section, shown =>
+            {
+                var z = ModelLink.Points(shown.ModelIdentifier).Select(p => toSection.Transform(new Point(p)).Z).ToList();
+                return z.Count > 0 && z.Min() <= depthUp && z.Max() >= -depthDown;
+            });
             if (sectionView == null) return false;
             sectionMark = new SectionMark(view, startPoint, endPoint, markAttributes);
             return sectionMark.Insert();
@@ -289,28 +307,39 @@ namespace Tekla.Structures.Drawing
             out View sectionView, out SectionMark sectionMark)
             => CreateSectionView(view, startPoint, endPoint, insertionPoint, depthUp, depthDown, viewAttributes, markAttributes, out sectionView, out sectionMark);
 
+        /// <summary>A detail of the view, seen as the view is, showing those of its objects that reach into the circle about the centre
+        /// through the boundary point (both in the view's coordinates).</summary>
         public static bool CreateDetailView(View view, Point centerPoint, Point boundaryPoint, Point labelPoint, Point insertionPoint,
             ViewAttributes viewAttributes, DetailMark.DetailMarkAttributes markAttributes, out View detailView, out DetailMark detailMark)
         {
             detailMark = null;
-            detailView = Child(view, ViewTypes.DetailView, viewAttributes, insertionPoint);
+            detailView = null;
+            if (view == null || centerPoint == null || boundaryPoint == null) return false;
+            double radius = Math.Sqrt(Math.Pow(boundaryPoint.X - centerPoint.X, 2) + Math.Pow(boundaryPoint.Y - centerPoint.Y, 2));
+            detailView = Child(view, ViewTypes.DetailView, viewAttributes, insertionPoint, view.DisplayCoordinateSystem, shown =>
+            {
+                var box = shown.GetAxisAlignedBoundingBox();
+                double dx = centerPoint.X - Math.Max(box.MinPoint.X, Math.Min(centerPoint.X, box.MaxPoint.X));
+                double dy = centerPoint.Y - Math.Max(box.MinPoint.Y, Math.Min(centerPoint.Y, box.MaxPoint.Y));
+                return dx * dx + dy * dy <= radius * radius;
+            });
             if (detailView == null) return false;
             detailMark = new DetailMark(view, centerPoint, boundaryPoint, labelPoint, markAttributes);
             return detailMark.Insert();
         }
 
-        /// <summary>A new view on the sheet of the parent, showing the parent's model objects.</summary>
-        private static View Child(View parent, ViewTypes type, ViewAttributes attributes, Point insertionPoint)
+        /// <summary>A new view on the sheet of the parent, in the given coordinate system, showing those model objects of the parent that it keeps.</summary>
+        private static View Child(View parent, ViewTypes type, ViewAttributes attributes, Point insertionPoint, CoordinateSystem system, Func<ModelObject, bool> keeps)
         {
             var sheet = parent?.OwnerDrawing?.GetSheet();
             if (sheet == null || !parent.IsStored) return null;
             var child = new View(sheet, type, attributes)
             {
-                ViewCoordinateSystem = parent.ViewCoordinateSystem,
-                DisplayCoordinateSystem = parent.DisplayCoordinateSystem,
+                ViewCoordinateSystem = system,
+                DisplayCoordinateSystem = system,
                 Origin = insertionPoint != null ? new Point(insertionPoint) : new Point(parent.Origin),
             };
-            child.shownObjects.AddRange(parent.AllDescendants().OfType<ModelObject>().Select(m => m.ModelIdentifier));
+            child.shownObjects.AddRange(parent.AllDescendants().OfType<ModelObject>().Where(keeps).Select(m => m.ModelIdentifier));
             return child.Insert() ? child : null;
         }
     }
