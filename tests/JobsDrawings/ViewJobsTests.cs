@@ -63,6 +63,15 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void A3dSnapshotLooksFromItsCameraNotFromAbove()
+        {
+            var snapshots = Tool<ViewSnapshotTools>();
+            string Picture(string direction, double? elevation) => Json(snapshots.SnapshotView(guids: new[] { _beam }, direction: direction, elevation: elevation, widthPx: 400))
+                .GetProperty("content").EnumerateArray().First(c => c.GetProperty("type").GetString() == "image").GetProperty("data").GetString()!;
+            Assert.NotEqual(Picture("plan", null), Picture("3d", 30));
+        }
+
+        [Fact]
         public void ObjectsAreColouredAndTemporaryGeometryDrawnAndCleared()
         {
             var tools = Tool<VisualizationTools>();

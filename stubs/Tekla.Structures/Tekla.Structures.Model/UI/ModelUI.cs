@@ -243,6 +243,17 @@ namespace Tekla.Structures.Model.UI
         public string CurrentRepresentation { get; set; } = "standard";
 
         internal bool Visible;
+        /// <summary>The way the view is looked along and the up of its picture, once a camera was set; else along -z with y up.</summary>
+        internal Vector CameraDirection, CameraUp;
+
+        /// <summary>The frame the picture is drawn in: x right and y up as the camera sees it.</summary>
+        internal CoordinateSystem PictureSystem()
+        {
+            if (CameraDirection == null || CameraUp == null) return ViewCoordinateSystem;
+            Vector d = CameraDirection.GetNormal();
+            Vector up = CameraUp - d * Vector.Dot(CameraUp, d);
+            return new CoordinateSystem(ViewCoordinateSystem.Origin, Vector.Cross(d, up), up);
+        }
 
         public bool Insert()
         {
@@ -269,14 +280,14 @@ namespace Tekla.Structures.Model.UI
             new Model().GetModelObjectSelector().GetObjectsByBoundingBox(WorkArea.MinPoint, WorkArea.MaxPoint);
 
         /// <summary>
-        /// Draws the edges of the parts in the work area, seen along the view's z axis, into a PNG file: the
+        /// Draws the edges of the parts in the work area, seen along the view's camera (else its z axis), into a PNG file: the
         /// stand-in's picture of the view. The picture is Width pixels wide (800 when not given).
         /// </summary>
         public bool CreateSnapshot(string fileName, SnapshotSettings settings, bool overwrite)
         {
             if (string.IsNullOrEmpty(fileName) || (!overwrite && System.IO.File.Exists(fileName))) return false;
             settings ??= new SnapshotSettings();
-            Matrix toView = MatrixFactory.ToCoordinateSystem(ViewCoordinateSystem);
+            Matrix toView = MatrixFactory.ToCoordinateSystem(PictureSystem());
             var edges = new List<(Point A, Point B)>();
             Point lo = WorkArea.MinPoint, hi = WorkArea.MaxPoint;
             foreach (Part part in ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>())
@@ -399,7 +410,7 @@ namespace Tekla.Structures.Model.UI
         public Vector UpVector { get; set; } = new Vector(0, 1, 0);
         public double ZoomFactor { get; set; } = 1;
 
-        /// <summary>Reads the camera of the view: above the middle of its work area, looking down its z axis.</summary>
+        /// <summary>Reads the camera of the view: at the middle of its work area, looking as it was turned, else down its z axis.</summary>
         public bool Select()
         {
             View found = ViewHandler.Find(View?.Identifier);
@@ -407,11 +418,19 @@ namespace Tekla.Structures.Model.UI
             Point a = found.WorkArea.MinPoint, b = found.WorkArea.MaxPoint;
             Location = new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2, (a.Z + b.Z) / 2);
             Vector z = found.ViewCoordinateSystem.AxisX.Cross(found.ViewCoordinateSystem.AxisY).GetNormal();
-            DirectionVector = new Vector(-z.X, -z.Y, -z.Z);
-            UpVector = found.ViewCoordinateSystem.AxisY.GetNormal();
+            DirectionVector = found.CameraDirection ?? new Vector(-z.X, -z.Y, -z.Z);
+            UpVector = found.CameraUp ?? found.ViewCoordinateSystem.AxisY.GetNormal();
             return true;
         }
 
-        public bool Modify() => ViewHandler.Find(View?.Identifier) != null;
+        /// <summary>Turns the view's camera to look along the direction with the up vector up the picture.</summary>
+        public bool Modify()
+        {
+            View found = ViewHandler.Find(View?.Identifier);
+            if (found == null || DirectionVector == null || UpVector == null || DirectionVector.Cross(UpVector).GetLength() < 1e-9) return false;
+            found.CameraDirection = new Vector(DirectionVector);
+            found.CameraUp = new Vector(UpVector);
+            return true;
+        }
     }
 }
