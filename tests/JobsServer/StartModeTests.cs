@@ -118,6 +118,7 @@ namespace TeklaMcpServer.Tests.JobsServer
             var image = Run("--probe-drawing-image");
             Assert.Equal(0, image.Code);
             Assert.Contains("Drawings in the model: 1", image.Output);
+            Assert.Contains("-crop-view1.png", image.Output);
         }
 
         [Fact]

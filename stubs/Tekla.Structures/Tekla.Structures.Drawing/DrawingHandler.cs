@@ -111,12 +111,13 @@ namespace Tekla.Structures.Drawing
             return true;
         }
 
-        /// <summary>Prints the drawing's sheet to a file: a PDF, or a PNG image, as the attributes say.</summary>
+        /// <summary>Prints the drawing's sheet to a file: a PDF, or a PNG image, as the attributes say; the print date is kept with the drawing.</summary>
         public bool PrintDrawing(Drawing drawing, DPMPrinterAttributes attributes, string outputFile)
         {
             if (drawing == null || !drawing.IsStored || string.IsNullOrEmpty(outputFile)) return false;
             DrawingPrinter.Print(drawing, attributes ?? new DPMPrinterAttributes(), outputFile);
             drawing.OutputDate = DateTime.Now;
+            DrawingStore.Save();
             return true;
         }
     }

@@ -60,6 +60,10 @@ namespace Tekla.Structures.Drawing
             if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
             if (attributes.OutputType == DotPrintOutputType.PDF || attributes.OutputType == DotPrintOutputType.Printer)
                 WritePdf(outputFile, strokes, paperW, paperH, scale);
+            else if (attributes.OutputType == DotPrintOutputType.Image)
+                // The image route writes each page beside the name given, as <name>-<page>-gdi.png; a sheet is one page.
+                WritePng(Path.Combine(folder ?? string.Empty, Path.GetFileNameWithoutExtension(outputFile) + "-0-gdi" + Path.GetExtension(outputFile)),
+                    strokes, paperW, paperH, scale, attributes.ColorMode == DotPrintColor.Color);
             else
                 WritePng(outputFile, strokes, paperW, paperH, scale, attributes.ColorMode == DotPrintColor.Color);
         }
