@@ -87,6 +87,16 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void APartAddedLaterIsDrawnOnTheGaPlanWhenItIsUpdated()
+        {
+            var tools = Tool<DrawingManagementTools>();
+            string ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("PLAN", Beams(2000, 6000), PlanAt3000)).GetProperty("drawingHandle").GetString()!;
+            Beams(4000);
+            Assert.Equal(1, tools.UpdateOrIssueDrawings("update", new[] { ga }).SucceededCount);
+            Assert.Equal(3, Json(tools.GetDrawingObjects(ga, objectType: "Part")).GetProperty("matchedCount").GetInt32());
+        }
+
+        [Fact]
         public void DrawingsWhosePartsAreGoneAreListedAsOrphans()
         {
             string[] beams = Beams(0, 1000);
@@ -116,6 +126,17 @@ namespace TeklaMcpServer.Tests.JobsDrawings
                 Assert.InRange(frame.GetProperty("minY").GetDouble(), 0, 420);
                 Assert.InRange(frame.GetProperty("maxY").GetDouble(), 0, 420);
             });
+        }
+
+        private static readonly JsonElement PlanAt3000 = JsonDocument.Parse("[{\"kind\":\"plan\",\"level\":3000}]").RootElement;
+
+        [Fact]
+        public void GaPlanAtALevelShowsEveryMemberAtThatLevel()
+        {
+            var ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("PLAN", Beams(2000, 6000), PlanAt3000));
+            Assert.True(ga.GetProperty("success").GetBoolean(), ga.GetRawText());
+            var parts = Json(Tool<DrawingManagementTools>().GetDrawingObjects(ga.GetProperty("drawingHandle").GetString(), objectType: "Part"));
+            Assert.Equal(2, parts.GetProperty("matchedCount").GetInt32());
         }
 
         [Fact]
@@ -208,7 +229,9 @@ namespace TeklaMcpServer.Tests.JobsDrawings
             int view = ModelView(Json(Tool<DrawingViewTools>().GetDrawingViews(drawing))).GetProperty("id").GetInt32();
             Tool<DrawingManagementTools>().ActiveDrawing("open", drawing);
 
-            Assert.Equal(20, edit.EditDrawingViews("set", new[] { view }, scale: 20).Views[0].ScaleAfter);
+            Assert.Equal(50, edit.EditDrawingViews("set", new[] { view }, scale: 50, dryRun: true).Views[0].ScaleAfter);
+            var scaled = edit.EditDrawingViews("set", new[] { view }, scale: 20).Views[0];
+            Assert.Equal((15.0, 20.0), (scaled.ScaleBefore!.Value, scaled.ScaleAfter!.Value));
             var moved = edit.EditDrawingViews("move", new[] { view }, at: new[] { 60.0, 300.0 }).Views[0];
             Assert.Equal(60, moved.OriginAfter!.X, 3);
             var turned = edit.EditDrawingViews("rotate", new[] { view }, angle: 90).Views[0];
@@ -217,7 +240,13 @@ namespace TeklaMcpServer.Tests.JobsDrawings
             var section = edit.EditDrawingViews("addSection", viewId: view,
                 points: new[] { new DrawingPointDto(3000, -500, "view", view), new DrawingPointDto(3000, 500, "view", view) });
             Assert.Equal(2, section.Views.Count(v => v.Success));
+            Assert.Contains("content: 1 part(s) in it, 1 visible", section.Views[1].Changes);
             Assert.Equal(2, edit.EditDrawingViews("arrange").Views.Count);
+            var beyond = edit.EditDrawingViews("addSection", viewId: view,
+                points: new[] { new DrawingPointDto(7000, -500, "view", view), new DrawingPointDto(7000, 500, "view", view) });
+            Assert.Contains("content: no part is drawn in it", beyond.Views[1].Changes);
+            var detail = edit.EditDrawingViews("addDetail", viewId: view, points: new[] { new DrawingPointDto(9000, 0, "view", view) }, radius: 500);
+            Assert.Contains("content: no part is drawn in it", detail.Views[1].Changes);
         }
 
         [Fact]
@@ -265,6 +294,36 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void TheDrawingOpenedAndSelectedByToolsIsTheOneTheNextProcessProbes()
+        {
+            string beam = Beams(0)[0];
+            Assert.True(Tool<ConnectionTools>().CommitChanges("beam").Committed);
+            Tool<DrawingManagementTools>().ActiveDrawing("open", PartDrawing(beam));
+            Assert.True(Tool<SelectionTools>().SelectObjects(new[] { beam }, inDrawing: "objects").Selected);
+
+            var probe = JobsServer.StartModeTests.RunIn(_host.Folder, "--probe-drawing-selection");
+            Assert.True(probe.Output.Contains("1 object(s) selected:"), probe.Output);
+        }
+
+        [Fact]
+        public void PicksWrittenAheadAreAnsweredUntilNoneIsLeft()
+        {
+            string beam = Beams(0)[0];
+            string drawing = PartDrawing(beam);
+            var frame = ModelView(Json(Tool<DrawingViewTools>().GetDrawingViews(drawing))).GetProperty("sheetFrame");
+            Tool<DrawingManagementTools>().ActiveDrawing("open", drawing);
+            File.WriteAllText(Path.Combine(_host.Folder, "picks.txt"), "1000 0 3000\n");
+            File.WriteAllText(Path.Combine(_host.Folder, "drawing-picks.txt"), "1 1\n" + (frame.GetProperty("minX").GetDouble() + frame.GetProperty("maxX").GetDouble()) / 2
+                + " " + (frame.GetProperty("minY").GetDouble() + frame.GetProperty("maxY").GetDouble()) / 2 + "\n");
+            var picks = Tool<PointPickTools>();
+
+            Assert.Equal(1000, picks.PickPointInModel().X);
+            Assert.Equal(beam, picks.PickPointInDrawing(pickObject: true, objectTypes: new[] { "Part" }).PickedObject.ModelGuid);
+            Assert.True(picks.PickPointInModel().Cancelled);
+            Assert.True(picks.PickPointInDrawing().Cancelled);
+        }
+
+        [Fact]
         public void RefusedCallsChangeNothing()
         {
             string beam = Beams(0)[0];
@@ -272,6 +331,7 @@ namespace TeklaMcpServer.Tests.JobsDrawings
             Assert.ThrowsAny<Exception>(() => tools.CreateDrawing("part", partGuid: beam, assemblyGuid: beam));
             Assert.ThrowsAny<Exception>(() => tools.FindDrawings(nameContains: "x", orphans: true));
             string drawing = PartDrawing(beam);
+            Assert.Equal(drawing, tools.CreateDrawing("part", partGuid: beam).ExistingDrawingHandle);
             tools.ActiveDrawing("open", drawing);
             Assert.ThrowsAny<Exception>(() => tools.ActiveDrawing("close", save: false));
             Assert.ThrowsAny<Exception>(() => Tool<DrawingSnapshotTools>().SnapshotDrawing(drawing));

@@ -101,6 +101,8 @@ namespace Tekla.Structures.Drawing
             public double MinimumLength { get; set; } = 500;
             public double Offset { get; set; } = 10;
             public bool CutSkewParts { get; set; }
+
+            internal ShorteningAttributes Copy() => (ShorteningAttributes)MemberwiseClone();
         }
 
         public class TagAttributes
@@ -120,7 +122,9 @@ namespace Tekla.Structures.Drawing
             public ViewAttributes(string attributesFile) { LoadAttributes(attributesFile); }
 
             public double Scale { get; set; } = 1.0;
-            public ShorteningAttributes Shortening { get; set; } = new ShorteningAttributes();
+            private ShorteningAttributes shortening = new ShorteningAttributes();
+            /// <summary>A copy of the shortening settings: a change counts once it is set back.</summary>
+            public ShorteningAttributes Shortening { get => shortening.Copy(); set => shortening = value?.Copy() ?? new ShorteningAttributes(); }
             public bool FixedViewPlacing { get; set; }
             public VerticalLabelPosition LabelPositionVertical { get; set; } = VerticalLabelPosition.Bottom;
             public HorizontalLabelPosition LabelPositionHorizontal { get; set; } = HorizontalLabelPosition.CenteredByViewFrame;
@@ -128,6 +132,8 @@ namespace Tekla.Structures.Drawing
             public bool ReflectedView { get; set; }
             public bool UndeformedView { get; set; }
             public double ViewExtensionForNeighbourParts { get; set; }
+
+            internal ViewAttributes Copy() => (ViewAttributes)MemberwiseClone();
 
             /// <summary>Loads a settings file by name; the stand-in knows only its standard settings.</summary>
             public bool LoadAttributes(string attributesFile) => DrawingSettings.Exists(attributesFile);
@@ -153,12 +159,14 @@ namespace Tekla.Structures.Drawing
         internal View(ViewBase parent, ViewTypes type, ViewAttributes attributes) : base(parent)
         {
             ViewType = type;
-            Attributes = attributes ?? new ViewAttributes();
+            this.attributes = attributes?.Copy() ?? new ViewAttributes();
         }
 
         public string Name { get; set; } = string.Empty;
         public ViewTypes ViewType { get; internal set; } = ViewTypes.FrontView;
-        public ViewAttributes Attributes { get; set; } = new ViewAttributes();
+        private ViewAttributes attributes = new ViewAttributes();
+        /// <summary>A copy of the view's settings: a change counts once it is set back and the view modified.</summary>
+        public ViewAttributes Attributes { get => attributes.Copy(); set => attributes = value?.Copy() ?? new ViewAttributes(); }
         public CoordinateSystem ViewCoordinateSystem { get; internal set; } = new CoordinateSystem();
         public CoordinateSystem DisplayCoordinateSystem { get; internal set; } = new CoordinateSystem();
         private AABB restrictionBox;
@@ -176,7 +184,7 @@ namespace Tekla.Structures.Drawing
             }
             set => restrictionBox = value;
         }
-        internal override double PaperScale => Attributes.Scale > 0 ? Attributes.Scale : 1.0;
+        internal override double PaperScale => attributes.Scale > 0 ? attributes.Scale : 1.0;
 
         /// <summary>The content of the view in its own coordinates, or a small square when it is empty.</summary>
         private RectangleBoundingBox Content()
@@ -227,8 +235,22 @@ namespace Tekla.Structures.Drawing
                 shownObjects.AddRange(ModelLink.BoltsOf(shownObjects).Where(b => !shownObjects.Any(s => s.ID == b.ID)).ToList());
             foreach (var id in shownObjects)
                 ModelLink.CreateDrawingObject(this, id)?.Insert();
-            if (Attributes.Scale == 1.0 && OwnerView != null && ViewType != ViewTypes.SectionView && ViewType != ViewTypes.DetailView)
+            if (attributes.Scale == 1.0 && OwnerView != null && ViewType != ViewTypes.SectionView && ViewType != ViewTypes.DetailView)
                 FitScale(OwnerView.Width, OwnerView.Height);
+        }
+
+        /// <summary>Draws what the view should show and does not yet: the parts and bolt groups now inside its box, else those it was made
+        /// of and the given members, with the bolt groups that bolt them; model objects that are gone are left out.</summary>
+        internal void ShowNew(IEnumerable<Identifier> members)
+        {
+            var ids = restrictionBox != null ? ModelLink.ObjectsIn(ViewCoordinateSystem, restrictionBox) : shownObjects.Concat(members).ToList();
+            if (restrictionBox == null) ids.AddRange(ModelLink.BoltsOf(ids));
+            foreach (var id in ids.Where(i => i != null && ModelLink.State(i).Exists).GroupBy(i => i.ID).Select(g => g.First()).ToList())
+            {
+                if (Children.OfType<ModelObject>().Any(m => m.IsStored && m.ModelIdentifier?.ID == id.ID)) continue;
+                if (!shownObjects.Any(s => s.ID == id.ID)) shownObjects.Add(id);
+                ModelLink.CreateDrawingObject(this, id)?.Insert();
+            }
         }
 
         private static readonly double[] Scales = { 1, 2, 5, 10, 15, 20, 25, 50, 100, 200, 500 };
@@ -236,9 +258,9 @@ namespace Tekla.Structures.Drawing
         /// <summary>Takes the next common scale; false when it has the last one.</summary>
         internal bool ScaleUp()
         {
-            double next = Scales.FirstOrDefault(s => s > Attributes.Scale);
+            double next = Scales.FirstOrDefault(s => s > attributes.Scale);
             if (next == 0) return false;
-            Attributes.Scale = next;
+            attributes.Scale = next;
             return true;
         }
 
@@ -247,16 +269,34 @@ namespace Tekla.Structures.Drawing
         {
             foreach (double scale in Scales)
             {
-                Attributes.Scale = scale;
+                attributes.Scale = scale;
                 if (Width <= 0.8 * sheetWidth && Height <= 0.8 * sheetHeight) break;
             }
         }
 
+        /// <summary>A section of the view: seen square to the section line (given in the view's coordinates) with the view's depth axis up the
+        /// page where it can be, showing those model objects of the view that reach into the slab depthDown behind and depthUp before the line.</summary>
         public static bool CreateSectionView(View view, Point startPoint, Point endPoint, Point insertionPoint, double depthUp, double depthDown,
             ViewAttributes viewAttributes, SectionMarkBase.SectionMarkAttributes markAttributes, out View sectionView, out SectionMark sectionMark)
         {
             sectionMark = null;
-            sectionView = Child(view, ViewTypes.SectionView, viewAttributes, insertionPoint);
+            sectionView = null;
+            if (view == null || startPoint == null || endPoint == null) return false;
+            var toGlobal = MatrixFactory.FromCoordinateSystem(view.DisplayCoordinateSystem);
+            Point start = toGlobal.Transform(new Point(startPoint));
+            Vector along = new Vector(toGlobal.Transform(new Point(endPoint)) - start);
+            Vector depth = Vector.Cross(view.DisplayCoordinateSystem.AxisX, view.DisplayCoordinateSystem.AxisY).GetNormal();
+            if (along.GetLength() < 1e-9) return false;
+            Vector look = Vector.Cross(along, depth).GetNormal();
+            Vector up = view.DisplayCoordinateSystem.AxisY - look * Vector.Dot(view.DisplayCoordinateSystem.AxisY, look);
+            if (up.GetLength() < 1e-9) up = depth;
+            var section = new CoordinateSystem(start, Vector.Cross(up, look), up);
+            var toSection = MatrixFactory.ToCoordinateSystem(section);
+            sectionView = Child(view, ViewTypes.SectionView, viewAttributes, insertionPoint, section, shown =>
+            {
+                var z = ModelLink.Points(shown.ModelIdentifier).Select(p => toSection.Transform(new Point(p)).Z).ToList();
+                return z.Count > 0 && z.Min() <= depthUp && z.Max() >= -depthDown;
+            });
             if (sectionView == null) return false;
             sectionMark = new SectionMark(view, startPoint, endPoint, markAttributes);
             return sectionMark.Insert();
@@ -267,28 +307,39 @@ namespace Tekla.Structures.Drawing
             out View sectionView, out SectionMark sectionMark)
             => CreateSectionView(view, startPoint, endPoint, insertionPoint, depthUp, depthDown, viewAttributes, markAttributes, out sectionView, out sectionMark);
 
+        /// <summary>A detail of the view, seen as the view is, showing those of its objects that reach into the circle about the centre
+        /// through the boundary point (both in the view's coordinates).</summary>
         public static bool CreateDetailView(View view, Point centerPoint, Point boundaryPoint, Point labelPoint, Point insertionPoint,
             ViewAttributes viewAttributes, DetailMark.DetailMarkAttributes markAttributes, out View detailView, out DetailMark detailMark)
         {
             detailMark = null;
-            detailView = Child(view, ViewTypes.DetailView, viewAttributes, insertionPoint);
+            detailView = null;
+            if (view == null || centerPoint == null || boundaryPoint == null) return false;
+            double radius = Math.Sqrt(Math.Pow(boundaryPoint.X - centerPoint.X, 2) + Math.Pow(boundaryPoint.Y - centerPoint.Y, 2));
+            detailView = Child(view, ViewTypes.DetailView, viewAttributes, insertionPoint, view.DisplayCoordinateSystem, shown =>
+            {
+                var box = shown.GetAxisAlignedBoundingBox();
+                double dx = centerPoint.X - Math.Max(box.MinPoint.X, Math.Min(centerPoint.X, box.MaxPoint.X));
+                double dy = centerPoint.Y - Math.Max(box.MinPoint.Y, Math.Min(centerPoint.Y, box.MaxPoint.Y));
+                return dx * dx + dy * dy <= radius * radius;
+            });
             if (detailView == null) return false;
             detailMark = new DetailMark(view, centerPoint, boundaryPoint, labelPoint, markAttributes);
             return detailMark.Insert();
         }
 
-        /// <summary>A new view on the sheet of the parent, showing the parent's model objects.</summary>
-        private static View Child(View parent, ViewTypes type, ViewAttributes attributes, Point insertionPoint)
+        /// <summary>A new view on the sheet of the parent, in the given coordinate system, showing those model objects of the parent that it keeps.</summary>
+        private static View Child(View parent, ViewTypes type, ViewAttributes attributes, Point insertionPoint, CoordinateSystem system, Func<ModelObject, bool> keeps)
         {
             var sheet = parent?.OwnerDrawing?.GetSheet();
             if (sheet == null || !parent.IsStored) return null;
             var child = new View(sheet, type, attributes)
             {
-                ViewCoordinateSystem = parent.ViewCoordinateSystem,
-                DisplayCoordinateSystem = parent.DisplayCoordinateSystem,
+                ViewCoordinateSystem = system,
+                DisplayCoordinateSystem = system,
                 Origin = insertionPoint != null ? new Point(insertionPoint) : new Point(parent.Origin),
             };
-            child.shownObjects.AddRange(parent.AllDescendants().OfType<ModelObject>().Select(m => m.ModelIdentifier));
+            child.shownObjects.AddRange(parent.AllDescendants().OfType<ModelObject>().Where(keeps).Select(m => m.ModelIdentifier));
             return child.Insert() ? child : null;
         }
     }

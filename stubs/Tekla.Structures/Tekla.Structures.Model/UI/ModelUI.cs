@@ -1,12 +1,14 @@
 // Stand-in for the CAD host's Open API (Tekla.Structures.Model.UI): written from the callers in src, not the
 // host's own code. There is no screen: the UI selection, the model views, temporary colours and temporary
 // graphics are kept in this process over the in-memory model; a snapshot draws the parts' edges seen in
-// the view into a PNG file; a pick has no user to click and ends as an interrupted pick.
+// the view into a PNG file; the user's picks are read from picks.txt of the model folder.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using Tekla.Structures.Geometry3d;
 using Point = Tekla.Structures.Geometry3d.Point;
@@ -29,15 +31,47 @@ namespace Tekla.Structures.Model.UI
         }
     }
 
-    /// <summary>Picks in the model view. Nobody clicks in this stand-in, so every pick is interrupted.</summary>
+    /// <summary>
+    /// Picks in the model view. There is no screen: the user writes the picks ahead into picks.txt of the model folder, one a line,
+    /// taken from the top: a point is "x y z" in global coordinates (answered in the current work plane), an object its id or GUID, the
+    /// points of a polygon one line of points parted by ';'. A line that picks no part is passed over, as a click beside one; with no line
+    /// left the pick is interrupted.
+    /// </summary>
     public class Picker
     {
         public enum PickObjectEnum { PICK_ONE_PART }
         public enum PickPointEnum { PICK_POLYGON }
 
-        public Point PickPoint(string prompt) => throw new ApplicationException("User interrupt: no model view to pick in.");
-        public ModelObject PickObject(PickObjectEnum type, string prompt) => throw new ApplicationException("User interrupt: no model view to pick in.");
-        public ArrayList PickPoints(PickPointEnum type, string prompt) => throw new ApplicationException("User interrupt: no model view to pick in.");
+        public Point PickPoint(string prompt) => Points(Take()).First();
+
+        public ModelObject PickObject(PickObjectEnum type, string prompt)
+        {
+            while (true)
+            {
+                string line = Take();
+                var found = ModelStore.Get(int.TryParse(line, out int id) ? new Identifier(id) : new Identifier(line));
+                if (found is Part) return found;
+            }
+        }
+
+        public ArrayList PickPoints(PickPointEnum type, string prompt) => new ArrayList(Points(Take()));
+
+        private static List<Point> Points(string line)
+        {
+            var toPlane = ModelStore.CurrentPlane.TransformationMatrixToLocal;
+            return line.Split(';').Select(p => p.Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray())
+                .Select(n => toPlane.Transform(new Point(n[0], n[1], n[2]))).ToList();
+        }
+
+        /// <summary>The next pick the user wrote, taken out of the file.</summary>
+        private static string Take()
+        {
+            string file = ModelStore.Folder == null ? null : Path.Combine(ModelStore.Folder, "picks.txt");
+            var lines = file != null && File.Exists(file) ? File.ReadAllLines(file).Where(l => l.Trim().Length > 0).ToList() : new List<string>();
+            if (lines.Count == 0) throw new ApplicationException("User interrupt: no pick is left in picks.txt of the model folder.");
+            File.WriteAllLines(file, lines.Skip(1));
+            return lines[0].Trim();
+        }
     }
 
     /// <summary>A colour, each part 0..1.</summary>
@@ -209,6 +243,17 @@ namespace Tekla.Structures.Model.UI
         public string CurrentRepresentation { get; set; } = "standard";
 
         internal bool Visible;
+        /// <summary>The way the view is looked along and the up of its picture, once a camera was set; else along -z with y up.</summary>
+        internal Vector CameraDirection, CameraUp;
+
+        /// <summary>The frame the picture is drawn in: x right and y up as the camera sees it.</summary>
+        internal CoordinateSystem PictureSystem()
+        {
+            if (CameraDirection == null || CameraUp == null) return ViewCoordinateSystem;
+            Vector d = CameraDirection.GetNormal();
+            Vector up = CameraUp - d * Vector.Dot(CameraUp, d);
+            return new CoordinateSystem(ViewCoordinateSystem.Origin, Vector.Cross(d, up), up);
+        }
 
         public bool Insert()
         {
@@ -235,14 +280,14 @@ namespace Tekla.Structures.Model.UI
             new Model().GetModelObjectSelector().GetObjectsByBoundingBox(WorkArea.MinPoint, WorkArea.MaxPoint);
 
         /// <summary>
-        /// Draws the edges of the parts in the work area, seen along the view's z axis, into a PNG file: the
+        /// Draws the edges of the parts in the work area, seen along the view's camera (else its z axis), into a PNG file: the
         /// stand-in's picture of the view. The picture is Width pixels wide (800 when not given).
         /// </summary>
         public bool CreateSnapshot(string fileName, SnapshotSettings settings, bool overwrite)
         {
             if (string.IsNullOrEmpty(fileName) || (!overwrite && System.IO.File.Exists(fileName))) return false;
             settings ??= new SnapshotSettings();
-            Matrix toView = MatrixFactory.ToCoordinateSystem(ViewCoordinateSystem);
+            Matrix toView = MatrixFactory.ToCoordinateSystem(PictureSystem());
             var edges = new List<(Point A, Point B)>();
             Point lo = WorkArea.MinPoint, hi = WorkArea.MaxPoint;
             foreach (Part part in ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>())
@@ -365,7 +410,7 @@ namespace Tekla.Structures.Model.UI
         public Vector UpVector { get; set; } = new Vector(0, 1, 0);
         public double ZoomFactor { get; set; } = 1;
 
-        /// <summary>Reads the camera of the view: above the middle of its work area, looking down its z axis.</summary>
+        /// <summary>Reads the camera of the view: at the middle of its work area, looking as it was turned, else down its z axis.</summary>
         public bool Select()
         {
             View found = ViewHandler.Find(View?.Identifier);
@@ -373,11 +418,19 @@ namespace Tekla.Structures.Model.UI
             Point a = found.WorkArea.MinPoint, b = found.WorkArea.MaxPoint;
             Location = new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2, (a.Z + b.Z) / 2);
             Vector z = found.ViewCoordinateSystem.AxisX.Cross(found.ViewCoordinateSystem.AxisY).GetNormal();
-            DirectionVector = new Vector(-z.X, -z.Y, -z.Z);
-            UpVector = found.ViewCoordinateSystem.AxisY.GetNormal();
+            DirectionVector = found.CameraDirection ?? new Vector(-z.X, -z.Y, -z.Z);
+            UpVector = found.CameraUp ?? found.ViewCoordinateSystem.AxisY.GetNormal();
             return true;
         }
 
-        public bool Modify() => ViewHandler.Find(View?.Identifier) != null;
+        /// <summary>Turns the view's camera to look along the direction with the up vector up the picture.</summary>
+        public bool Modify()
+        {
+            View found = ViewHandler.Find(View?.Identifier);
+            if (found == null || DirectionVector == null || UpVector == null || DirectionVector.Cross(UpVector).GetLength() < 1e-9) return false;
+            found.CameraDirection = new Vector(DirectionVector);
+            found.CameraUp = new Vector(UpVector);
+            return true;
+        }
     }
 }
