@@ -173,12 +173,14 @@ namespace Office { public static class Joint { public static void Build(JointCon
             }
         }
 
-        /// <summary>The topics the tools' descriptions and answers send the client to (tekla://knowledge/...).</summary>
+        /// <summary>The topics the tools' descriptions and answers send the client to (tekla://knowledge/...), and those
+        /// obdedor_read_knowledge's own description names.</summary>
         private static readonly string[] CitedTopics =
         {
             "api-tools", "bolt-and-weld-tools", "connection-builders", "connection-plugin-engine", "connection-plugins", "drawing-tools",
             "drawings", "drawings-aisc", "drawings-en-iso", "execution-standards", "exports", "filters", "modelling-tools", "office-catalog",
             "reading-dxf", "structure-tools", "visualization",
+            "connection-types", "bolts", "welds", "fabrication", "erection", "numbering", "geometry-traps", "reading-drawings", "memory",
         };
 
         [Fact]
@@ -190,9 +192,9 @@ namespace Office { public static class Joint { public static void Build(JointCon
             Assert.Empty(CitedTopics.Except(cited.Select(t => t.Topic)));
             Assert.All(cited, t => Assert.True(t.Source == "shipped" && t.Title != t.Topic && !string.IsNullOrEmpty(t.Description), t.Topic));
 
-            TextResourceContents read = KnowledgeResources.Knowledge("modelling-tools");
-            Assert.Equal("tekla://knowledge/modelling-tools", read.Uri);
-            Assert.StartsWith("---\ntitle: Modelling tools\n", read.Text.Replace("\r", string.Empty));
+            Assert.All(CitedTopics, t => Assert.Equal("tekla://knowledge/" + t, KnowledgeResources.Knowledge(t).Uri));
+            TextResourceContents read = KnowledgeResources.Knowledge("bolts");
+            Assert.StartsWith("---\ntitle: Bolts\n", read.Text.Replace("\r", string.Empty));
         }
 
         [Fact]
