@@ -48,7 +48,9 @@ namespace TeklaMcpServer
             TeklaRuntimeDiagnostics.Record(bin.Path, bin.Path != null, null);
             AppDomain.CurrentDomain.AssemblyResolve += state.vso;
             state.logLevel = Enum.TryParse(config.Logging.Level, true, out LogLevel level) ? level : LogLevel.Debug;
-            return RunMode(args, state, config, configPath) ?? RunServer(args, state, config, configPath, configError, bin);
+            // With no mode flag, the process the client starts is the restart relay, which runs the server as its child.
+            return RunMode(args, state, config, configPath)
+                ?? (RestartRelay.ShouldRun(config) ? RestartRelay.Run(args, HubSettings.FromEnvironment(config)) : RunServer(args, state, config, configPath, configError, bin));
         }
 
         private static bool Has(string[] args, string flag) => args.Any(a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase));
@@ -224,6 +226,7 @@ namespace TeklaMcpServer
             JointLimits.Configure(config);
             SharingSettings.Follow(configPath);
             LicenceWindowOpener.EnableForServer();
+            TeklaSelfRestart.Configure(InstanceGuard.RelayPid, EnvVars.Get(RestartRelay.LastRestartVariable));
             using var self = Process.GetCurrentProcess();
             state.instanceStatus = new InstanceStatus(ServerPaths.Instances, new InstanceStatusDto
             {
@@ -237,6 +240,8 @@ namespace TeklaMcpServer
                 LogFile = FileLoggerProvider.NoteFile,
                 ErrorLog = ServerPaths.ErrorLogFile,
                 RelayPid = InstanceGuard.RelayPid,
+                Restarts = int.TryParse(EnvVars.Get(RestartRelay.RestartsVariable), out int restarts) ? restarts : 0,
+                HubRole = HubChildMode.Role,
                 TeklaBinPath = state.teklaBinPath,
             }, TeklaChannelDiscovery.ChannelExists);
 

@@ -102,7 +102,7 @@ namespace TeklaMcpServer.Tools
 					Process.GetCurrentProcess().Id,
 					HubChildMode.Active,
 					UnderRelay: restartable,
-					OtherServers: standing.OtherServers).WithUpgradeState(licence, licenceNotes) with { Edition = TeklaConfiguration.Dto(edition) };
+					OtherServers: standing.OtherServers).WithUpgradeState(licence, licenceNotes) with { Edition = TeklaConfiguration.Dto(edition), RelayPid = InstanceGuard.RelayPid };
 			});
 
 		/// <summary>The licence as the connection status reports it.</summary>
