@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
+using TeklaMcpServer.Services;
 using Xunit;
 
 namespace TeklaMcpServer.Tests.Start
@@ -23,12 +24,12 @@ namespace TeklaMcpServer.Tests.Start
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        private StdioClientTransport Transport()
+        private StdioClientTransport Transport(params (string Name, string Value)[] more)
         {
             // The runner may shadow-copy the assemblies: the exe with its config stands in the test folder.
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MibeTia.exe");
             bool mono = Type.GetType("Mono.Runtime") != null;
-            return new StdioClientTransport(new StdioClientTransportOptions
+            var options = new StdioClientTransportOptions
             {
                 Name = "MibeTia",
                 Command = mono ? "mono" : exe,
@@ -42,7 +43,9 @@ namespace TeklaMcpServer.Tests.Start
                     ["TEKLA_MCP_TERMS_WINDOW"] = "off",
                     ["TEKLA_MCP_LICENCE_WINDOW"] = "off",
                 },
-            });
+            };
+            foreach (var (name, value) in more) options.EnvironmentVariables[name] = value;
+            return new StdioClientTransport(options);
         }
 
         [Fact]
@@ -64,6 +67,60 @@ namespace TeklaMcpServer.Tests.Start
             Assert.Contains("terms", ((TextContentBlock)refused.Content[0]).Text, StringComparison.OrdinalIgnoreCase);
             // The hint names this exe, not the runtime that runs it.
             Assert.Contains(ProgramNames.ExeFileName + "\" --accept-terms", ((TextContentBlock)refused.Content[0]).Text);
+        }
+    
+
+        /// <summary>The live heartbeat of the server the relay runs, once <paramref name="ready"/> holds for it.</summary>
+        private InstanceStatusDto Server(Func<InstanceStatusDto, bool> ready, TimeSpan? wait = null, bool gone = false)
+        {
+            for (var until = DateTime.UtcNow + (wait ?? TimeSpan.FromMinutes(1)); DateTime.UtcNow < until; Thread.Sleep(200))
+            {
+                var server = ServerInstances.ReadStatuses(Path.Combine(_dir, "home", "instances")).Values.FirstOrDefault(ready);
+                if ((server != null) != gone) return server;
+            }
+            throw new TimeoutException(gone ? "a server still runs" : "no server heartbeat");
+        }
+
+        [Fact]
+        public async Task TheRelayRestartsItsServerOnItsRequestFileWhileTheClientStaysConnected()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
+            var info = new McpClientOptions { ClientInfo = new Implementation { Name = "relay-test", Version = "1" } };
+            await using var client = await McpClient.CreateAsync(Transport(("TEKLA_MCP_SERVER_PER_MODEL", "false")), info, cancellationToken: cts.Token);
+            var first = Server(s => s.RelayPid != null);
+            Assert.Null(first.HubRole);
+
+            // What ServerRelay.RequestSelfRestart writes: the asking server's pid.
+            File.WriteAllText(Path.Combine(_dir, "home", "instances", "relay-" + first.RelayPid + ".restart"), first.Pid.ToString());
+            var second = Server(s => s.Restarts == 1);
+            Assert.Equal(first.RelayPid, second.RelayPid);
+            Assert.NotEqual(first.Pid, second.Pid);
+
+            // The new server got the client's initialize again.
+            CallToolResult features = await client.CallToolAsync("obdedor_client_features", cancellationToken: cts.Token);
+            Assert.Contains("relay-test 1", ((TextContentBlock)features.Content[0]).Text);
+            // Closing stdin ends the relay and its server.
+            await client.DisposeAsync();
+            Assert.Null(Server(s => true, TimeSpan.FromSeconds(20), gone: true));
+        }
+
+        [Fact]
+        public async Task TheHubOffersTeklaModelRefusesAnUnknownModelAndRemovesItsStatusAtTheEnd()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            await using var client = await McpClient.CreateAsync(Transport(), cancellationToken: cts.Token);
+            var tools = await client.ListToolsAsync(cancellationToken: cts.Token);
+            Assert.Contains("teklaModel", tools.Single(t => t.Name == "obdedor_get_model_info").JsonSchema.GetRawText());
+
+            // The hub answers before any server or licence check sees the call.
+            CallToolResult refused = await client.CallToolAsync("obdedor_get_model_info", new Dictionary<string, object?> { ["teklaModel"] = "Depot" }, cancellationToken: cts.Token);
+            Assert.Contains("teklaModel 'Depot' is not open in any Tekla Structures instance", ((TextContentBlock)refused.Content[0]).Text);
+
+            var primary = Server(s => s.HubRole == HubControl.RolePrimary);
+            string hubs = Path.Combine(_dir, "home", "instances", "hubs");
+            Assert.Equal(primary.Pid, HubControl.Read(primary.RelayPid.Value, hubs)?.Children.Single(c => c.Role == HubControl.RolePrimary).ChildPid);
+            await client.DisposeAsync();
+            Assert.False(File.Exists(HubControl.StatusPath(primary.RelayPid.Value, hubs)));
         }
     }
 }
