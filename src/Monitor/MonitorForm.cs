@@ -99,8 +99,14 @@ namespace TeklaMcpServer.Monitor
 
         private void OpenSettings()
         {
-            int servers = _activity.ReadInstances().Count(i => i.Alive);
-            using (var form = new SettingsForm(_configFile, servers)) form.ShowDialog(this);
+            List<InstanceView> servers = _activity.ReadInstances().Where(i => i.Alive).ToList();
+            // A server behind a relay is restarted by it; the others take the settings when their client restarts them.
+            List<InstanceView> restartable = servers.Where(s => s.Status.RelayPid != null).ToList();
+            using (var form = new SettingsForm(_configFile, servers.Count, restartable.Count))
+                if (form.ShowDialog(this) == DialogResult.OK && form.RestartRequested)
+                    foreach (InstanceView server in restartable)
+                        Report(server.Status.RelayPid.Value, "restart the server " + server.Status.Pid.ToString(CultureInfo.InvariantCulture),
+                            ServerRelay.RequestRestart(server.Status.RelayPid.Value, server.Status.Pid, out string error), error);
         }
 
         /// <summary>The activity, the servers the panels look at, and (off the window's thread) the Tekla instances.</summary>
@@ -152,9 +158,18 @@ namespace TeklaMcpServer.Monitor
             if (_snapshot == null) return;
             if (_hubs.FirstOrDefault(h => h.ServerPerModel) is { } hub)
             {
-                using (var dialog = new HubServerDialog(true, hub, hub.Client ?? "session", _snapshot, instance))
-                    if (dialog.ShowDialog(this) == DialogResult.OK)
-                        Request(hub.RelayPid, HubControl.ActionMakeCurrent, dialog.Chosen.Pid, null);
+                // The hub's actions for the instance: make current and start through the dialog, restart and stop its server.
+                HubChild child = instance == null ? null : HubText.ChildOf(hub, instance);
+                var actions = new ContextMenuStrip();
+                HubAction(actions, "Make a model's server current...", HubText.MakeCurrentUnavailable(hub, _snapshot, HubControl.HubListens), () => HubDialog(true, hub, instance));
+                HubAction(actions, "Start a server for a model...", HubText.StartUnavailable(hub, _snapshot, HubControl.HubListens), () => HubDialog(false, hub, instance));
+                if (child != null)
+                {
+                    HubAction(actions, "Restart its server", HubText.ChildRestartUnavailable(hub, child, HubControl.HubListens, InstanceBindingRequest.RelayListens),
+                        () => Request(hub.RelayPid, HubControl.ActionRestart, null, child.ChildPid));
+                    HubAction(actions, "Stop its server", HubText.ChildStopUnavailable(hub, child, HubControl.HubListens), () => Request(hub.RelayPid, HubControl.ActionStop, null, child.ChildPid));
+                }
+                actions.Show(Cursor.Position);
                 return;
             }
 
@@ -175,6 +190,20 @@ namespace TeklaMcpServer.Monitor
                     int relay = servers[0].Status.RelayPid.Value;
                     Report(relay, "restart the server bound to " + dialog.Selector, InstanceBindingRequest.Request(relay, dialog.Chosen, dialog.Selector, "monitor", "chosen in the monitor", out string error), error);
                 }
+        }
+
+        private static void HubAction(ContextMenuStrip menu, string text, string unavailable, Action run)
+        {
+            var item = menu.Items.Add(text, null, (_, _) => run());
+            item.Enabled = unavailable == null;
+            item.ToolTipText = unavailable;
+        }
+
+        private void HubDialog(bool makeCurrent, HubStatus hub, TeklaInstance instance)
+        {
+            using (var dialog = new HubServerDialog(makeCurrent, hub, hub.Client ?? "session", _snapshot, instance))
+                if (dialog.ShowDialog(this) == DialogResult.OK)
+                    Request(hub.RelayPid, makeCurrent ? HubControl.ActionMakeCurrent : HubControl.ActionStart, dialog.Chosen.Pid, null);
         }
 
         private void Request(int relay, string action, int? teklaPid, int? serverPid) =>

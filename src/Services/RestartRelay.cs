@@ -370,6 +370,13 @@ internal sealed class RestartRelay
                 Remove(child);
                 return;
             }
+            if (DateTime.UtcNow - child.StartedUtc < TeklaSelfRestart.MinInterval)
+            {
+                // A server that cannot stay up is not started again and again: the client sees it end, as without a relay.
+                Console.Error.WriteLine("The server process " + process.Id.ToString(CultureInfo.InvariantCulture) + " ended unasked within a minute of its start; the relay ends too.");
+                new Thread(() => { Shutdown(); Environment.Exit(1); }).Start();
+                return;
+            }
             Console.Error.WriteLine("The server process " + process.Id.ToString(CultureInfo.InvariantCulture) + " ended unasked; the relay starts it again.");
             child.Restarting = true;
             child.Restarts++;
@@ -475,7 +482,7 @@ internal sealed class RestartRelay
                 lock (_sync)
                 {
                     var asking = _children.FirstOrDefault(c => c.Pid.ToString(CultureInfo.InvariantCulture) == text);
-                    if (asking != null) Restart(asking, "it asked for a restart");
+                    if (asking != null) Restart(asking, "a restart was asked for");
                 }
             }
             if (_hub.Enabled) WatchHub();

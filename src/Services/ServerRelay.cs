@@ -20,6 +20,13 @@ namespace TeklaMcpServer.Services
         /// <summary>Asks the relay to restart this server; false with the reason when the relay is gone or the request cannot be written.</summary>
         public static bool RequestSelfRestart(int relayPid, out string? detail)
         {
+            using (var self = Process.GetCurrentProcess())
+                return RequestRestart(relayPid, self.Id, out detail);
+        }
+
+        /// <summary>Asks the relay to restart its server <paramref name="serverPid"/>: the monitor's restart of the servers.</summary>
+        public static bool RequestRestart(int relayPid, int serverPid, out string? detail)
+        {
             detail = null;
             try
             {
@@ -33,8 +40,7 @@ namespace TeklaMcpServer.Services
             try
             {
                 Directory.CreateDirectory(ServerPaths.Instances);
-                using (var self = Process.GetCurrentProcess())
-                    File.WriteAllText(RequestFile(relayPid), self.Id.ToString(CultureInfo.InvariantCulture));
+                File.WriteAllText(RequestFile(relayPid), serverPid.ToString(CultureInfo.InvariantCulture));
                 return true;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
