@@ -124,6 +124,7 @@ internal sealed class RestartRelay
         public bool Restarting;
         public bool Stopping;
         public readonly List<byte[]> Pending = new();
+        public readonly List<HubRouting.SeenBeside> Beside = new();
         public readonly Dictionary<string, Call> InFlight = new(StringComparer.Ordinal);
         public DateTime StartedUtc;
         public DateTime? LastCallUtc;
@@ -445,7 +446,7 @@ internal sealed class RestartRelay
         _held.RemoveAll(h => h.Child == child);
         if (_current == child)
         {
-            _currentGone = "pid " + child.TeklaPid?.ToString(CultureInfo.InvariantCulture) + " (model " + (child.Model ?? "unknown") + ") ended";
+            _currentGone = "pid " + child.TeklaPid?.ToString(CultureInfo.InvariantCulture) + " (model " + (child.Model ?? "unknown") + ") closed";
             _current = null;
         }
     }
@@ -518,13 +519,28 @@ internal sealed class RestartRelay
             lock (_sync)
             {
                 _instanceCount = HubRouting.InstanceCount(instances);
-                foreach (var child in _children.Where(c => c.Role == HubControl.RoleModel && !c.Stopping).ToList())
+                foreach (var child in _children.Where(c => c.Role == HubControl.RoleModel && !c.Stopping && !c.Restarting).ToList())
                 {
-                    // A model server ends with its Tekla.
-                    if (snapshot.Error == null && !instances.Any(i => i.Live && i.Pid == child.TeklaPid)) Stop(child, "its Tekla Structures (pid " + child.TeklaPid + ") closed");
-                    else if (_hub.IdleMinutes > 0 && child != _current && child.InFlight.Count == 0
-                        && DateTime.UtcNow - (child.LastCallUtc ?? child.StartedUtc) >= TimeSpan.FromMinutes(_hub.IdleMinutes))
-                        Stop(child, HubRouting.IdleStopReason(_hub.IdleMinutes));
+                    if (instances.Any(i => i.Live && i.Pid == child.TeklaPid && InstanceSelector.SameStart(i.ProcessStartUtc, child.TeklaStartUtc)))
+                    {
+                        HubRouting.NoteBeside(child.Beside, child.Session, child.TeklaPid, child.TeklaStartUtc, instances);
+                        if (_hub.IdleMinutes > 0 && child != _current && child.InFlight.Count == 0
+                            && DateTime.UtcNow - (child.LastCallUtc ?? child.StartedUtc) >= TimeSpan.FromMinutes(_hub.IdleMinutes))
+                            Stop(child, HubRouting.IdleStopReason(_hub.IdleMinutes));
+                        continue;
+                    }
+                    if (snapshot.Error != null) continue;
+                    // Its Tekla is gone: a restarted Tekla that took its channel with the same model gets the server again, else the server ends with it.
+                    var heir = instances.FirstOrDefault(i => HubRouting.TookChannel(child.Session, child.TeklaPid, i, child.TeklaStartUtc, child.Beside) && HubRouting.SameModel(child.Model, child.ModelPath, i));
+                    if (heir == null)
+                    {
+                        Stop(child, "its Tekla Structures (pid " + child.TeklaPid + ") closed");
+                        continue;
+                    }
+                    string was = child.TeklaPid?.ToString(CultureInfo.InvariantCulture);
+                    (child.TeklaPid, child.TeklaStartUtc, child.Session) = (heir.Pid, heir.ProcessStartUtc, heir.ChannelSession);
+                    child.Beside.Clear();
+                    Restart(child, "its Tekla Structures (pid " + was + ") restarted as pid " + heir.Pid);
                 }
             }
         }
