@@ -112,6 +112,7 @@ namespace TeklaMcpServer.Tests.JobsDrawings
             string Picture(string direction, double? elevation) => Json(snapshots.SnapshotView(guids: new[] { _beam }, direction: direction, elevation: elevation, widthPx: 400))
                 .GetProperty("content").EnumerateArray().First(c => c.GetProperty("type").GetString() == "image").GetProperty("data").GetString()!;
             Assert.NotEqual(Picture("plan", null), Picture("3d", 30));
+            Assert.NotEqual(Picture("top", null), Picture("3d", null));
         }
 
         [Fact]

@@ -243,15 +243,21 @@ namespace Tekla.Structures.Model.UI
         public string CurrentRepresentation { get; set; } = "standard";
 
         internal bool Visible;
-        /// <summary>The way the view is looked along and the up of its picture, once a camera was set; else along -z with y up.</summary>
+        /// <summary>The way the view is looked along and the up of its picture, once a camera was set; else a 3D view is looked at from
+        /// azimuth 235 and elevation 25 degrees with z up, and a 2D view along -z with y up.</summary>
         internal Vector CameraDirection, CameraUp;
+
+        private static readonly double Azimuth = 235 * Math.PI / 180, Elevation = 25 * Math.PI / 180;
 
         /// <summary>The frame the picture is drawn in: x right and y up as the camera sees it.</summary>
         internal CoordinateSystem PictureSystem()
         {
-            if (CameraDirection == null || CameraUp == null) return ViewCoordinateSystem;
-            Vector d = CameraDirection.GetNormal();
-            Vector up = CameraUp - d * Vector.Dot(CameraUp, d);
+            Vector d = CameraDirection ?? (DisplayType == DisplayOrientationType.Display3D
+                ? new Vector(-Math.Cos(Elevation) * Math.Cos(Azimuth), -Math.Cos(Elevation) * Math.Sin(Azimuth), -Math.Sin(Elevation)) : null);
+            if (d == null) return ViewCoordinateSystem;
+            d = d.GetNormal();
+            Vector upWanted = CameraUp ?? new Vector(0, 0, 1);
+            Vector up = upWanted - d * Vector.Dot(upWanted, d);
             return new CoordinateSystem(ViewCoordinateSystem.Origin, Vector.Cross(d, up), up);
         }
 
@@ -410,16 +416,17 @@ namespace Tekla.Structures.Model.UI
         public Vector UpVector { get; set; } = new Vector(0, 1, 0);
         public double ZoomFactor { get; set; } = 1;
 
-        /// <summary>Reads the camera of the view: at the middle of its work area, looking as it was turned, else down its z axis.</summary>
+        /// <summary>Reads the camera of the view: at the middle of its work area, looking as it was turned, else as its picture is drawn.</summary>
         public bool Select()
         {
             View found = ViewHandler.Find(View?.Identifier);
             if (found == null) return false;
             Point a = found.WorkArea.MinPoint, b = found.WorkArea.MaxPoint;
             Location = new Point((a.X + b.X) / 2, (a.Y + b.Y) / 2, (a.Z + b.Z) / 2);
-            Vector z = found.ViewCoordinateSystem.AxisX.Cross(found.ViewCoordinateSystem.AxisY).GetNormal();
+            CoordinateSystem picture = found.PictureSystem();
+            Vector z = picture.AxisX.Cross(picture.AxisY).GetNormal();
             DirectionVector = found.CameraDirection ?? new Vector(-z.X, -z.Y, -z.Z);
-            UpVector = found.CameraUp ?? found.ViewCoordinateSystem.AxisY.GetNormal();
+            UpVector = found.CameraUp ?? picture.AxisY.GetNormal();
             return true;
         }
 
