@@ -133,10 +133,40 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         [Fact]
         public void GaPlanAtALevelShowsEveryMemberAtThatLevel()
         {
-            var ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("PLAN", Beams(2000, 6000), PlanAt3000));
+            // The column crosses the plan's slab with no corner inside it.
+            string column = Tool<ModelEditTools>().CreateParts(new[]
+            {
+                new PartItemDto("column", new[] { new PartPointDto(3000, 4000, 0) }, "HEB300", "S355J2", Height: 6000),
+            }).Parts.Single().Guid;
+            var ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("PLAN", Beams(2000, 6000).Append(column).ToList(), PlanAt3000));
             Assert.True(ga.GetProperty("success").GetBoolean(), ga.GetRawText());
             var parts = Json(Tool<DrawingManagementTools>().GetDrawingObjects(ga.GetProperty("drawingHandle").GetString(), objectType: "Part"));
-            Assert.Equal(2, parts.GetProperty("matchedCount").GetInt32());
+            Assert.Equal(3, parts.GetProperty("matchedCount").GetInt32());
+        }
+
+        [Fact]
+        public void SectionOfAPlanStandsUprightAndTakesWhatIsNewAndADetailHoldsItsCircle()
+        {
+            var edit = Tool<ModelEditTools>();
+            string beam = edit.CreateParts(new[] { new PartItemDto("beam", new[] { new PartPointDto(0, 0, 3000), new PartPointDto(6000, 0, 3000) }, "IPE300", "S355J2") })
+                .Parts.Single().Guid;
+            string ga = Json(Tool<GaDrawingTools>().CreateGaDrawing("PLAN", new[] { beam }, PlanAt3000)).GetProperty("drawingHandle").GetString()!;
+            int plan = ModelView(Json(Tool<DrawingViewTools>().GetDrawingViews(ga))).GetProperty("id").GetInt32();
+            var tools = Tool<DrawingManagementTools>();
+            tools.ActiveDrawing("open", ga);
+            var views = Tool<DrawingViewEditTools>();
+            var section = views.EditDrawingViews("addSection", viewId: plan,
+                points: new[] { new DrawingPointDto(3000, -500, "view", plan), new DrawingPointDto(3000, 500, "view", plan) }).Views[1];
+            Assert.True(section.FrameAfter.MaxY - section.FrameAfter.MinY > section.FrameAfter.MaxX - section.FrameAfter.MinX, "the IPE300 lies on its side");
+            var detail = views.EditDrawingViews("addDetail", viewId: plan, points: new[] { new DrawingPointDto(0, 0, "view", plan) }, radius: 500).Views[1];
+            Assert.InRange(detail.FrameAfter.MaxX - detail.FrameAfter.MinX, 0, 1000 / detail.ScaleAfter!.Value + 10);
+
+            tools.ActiveDrawing("close");
+            edit.CreateParts(new[] { new PartItemDto("plate", new[] { new PartPointDto(2950, -100, 3000), new PartPointDto(3050, -100, 3000),
+                new PartPointDto(3050, 100, 3000), new PartPointDto(2950, 100, 3000) }, "PL20", "S355J2") });
+            Assert.Equal(1, tools.UpdateOrIssueDrawings("update", new[] { ga }).SucceededCount);
+            var parts = Json(tools.GetDrawingObjects(ga, objectType: "Part")).GetProperty("objects").EnumerateArray();
+            Assert.Equal(2, parts.Count(p => p.GetProperty("viewId").GetInt32() == section.ViewId));
         }
 
         [Fact]
@@ -210,6 +240,21 @@ namespace TeklaMcpServer.Tests.JobsDrawings
             var deleted = annotate.DeleteDrawingObjects(onlySelected: false, createdByMcp: true, confirm: true);
             Assert.Equal(4, deleted.Deleted);
             Assert.Contains("saved and closed", Json(tools.ActiveDrawing("close")).GetRawText());
+        }
+
+        [Fact]
+        public void TheSelectionOfADrawingIsGoneOnceAnotherIsOpened()
+        {
+            string beam = Beams(0)[0];
+            string part = PartDrawing(beam);
+            var tools = Tool<DrawingManagementTools>();
+            string assembly = tools.CreateDrawing("assembly", partGuid: beam).DrawingHandle!;
+            var marks = Tool<DrawingAnnotationTools>();
+            tools.ActiveDrawing("open", part);
+            Assert.True(Json(marks.PartMarks("add", parts: new[] { beam }, selectCreated: true)).GetProperty("selectedCreated").GetBoolean());
+            tools.ActiveDrawing("close");
+            tools.ActiveDrawing("open", assembly);
+            Assert.Empty(Json(marks.PartMarks("setContent", fields: new[] { "Profile" })).GetProperty("results").EnumerateArray());
         }
 
         [Fact]

@@ -37,7 +37,8 @@ namespace Tekla.Structures.Drawing
             if (drawing.UpToDateStatus != DrawingUpToDateStatus.DrawingIsUpToDate) throw new CannotPerformOperationDrawingNotUpToDateException();
             lock (DrawingStore.Sync)
             {
-                // Opening another drawing closes the open one; its uncommitted changes are dropped.
+                // Opening another drawing closes the open one; its uncommitted changes are dropped, and its selection goes with it.
+                if (DrawingStore.Active?.GetIdentifier().ID != drawing.GetIdentifier().ID) DrawingStore.SelectedObjects.Clear();
                 DrawingStore.Active = drawing;
             }
             DrawingStore.SaveSession();
@@ -54,6 +55,7 @@ namespace Tekla.Structures.Drawing
                 if (DrawingStore.Active == null) return false;
                 if (save) DrawingStore.Active.HasUncommittedChanges = false;
                 DrawingStore.Active = null;
+                DrawingStore.SelectedObjects.Clear();
             }
             DrawingStore.SaveSession();
             if (save) DrawingStore.Save(); else DrawingStore.Discard();
@@ -96,7 +98,7 @@ namespace Tekla.Structures.Drawing
         }
 
         /// <summary>Brings the drawing up to date with the model: objects whose model object is gone are removed, each view draws what it
-        /// should now show and does not yet, and the rest are drawn from the model as it is.</summary>
+        /// should now show and does not yet (a section or detail what its parent view now shows), and the rest are drawn from the model as it is.</summary>
         public bool UpdateDrawing(Drawing drawing)
         {
             if (drawing == null || !drawing.IsStored) return false;
@@ -105,7 +107,7 @@ namespace Tekla.Structures.Drawing
                 if (!ModelLink.State(shown.ModelIdentifier).Exists) shown.Remove();
             var members = drawing.Members().ToList();
             foreach (var view in drawing.GetSheet().Children.OfType<View>().Where(v => v.IsStored).ToList())
-                view.ShowNew(view.ViewType == View.ViewTypes.SectionView || view.ViewType == View.ViewTypes.DetailView ? new List<Identifier>() : members);
+                view.ShowNew(view.CutFrom?.AllDescendants().OfType<ModelObject>().Select(m => m.ModelIdentifier) ?? members);
             DrawingStore.Touch(drawing);
             DrawingStore.Save();
             return true;

@@ -62,7 +62,7 @@ namespace Tekla.Structures.Drawing
             if (sessionNow != default) ReadSession(session, sessionNow);
         }
 
-        /// <summary>Takes the open drawing and the selected objects another process left in the session file.</summary>
+        /// <summary>Takes the open drawing and those selected objects of it that another process left in the session file.</summary>
         private static void ReadSession(string file, DateTime stamp)
         {
             sessionStamp = stamp;
@@ -71,7 +71,7 @@ namespace Tekla.Structures.Drawing
             var stored = Drawings.Where(d => d.IsStored).ToList();
             Active = stored.FirstOrDefault(d => ids.Count > 0 && d.GetIdentifier().ID == ids[0]);
             SelectedObjects.Clear();
-            SelectedObjects.AddRange(ids.Skip(1).Select(id => stored.SelectMany(d => d.GetSheet().AllDescendants()).FirstOrDefault(o => o.GetIdentifier().ID == id)).Where(o => o != null));
+            SelectedObjects.AddRange(ids.Skip(1).Select(id => Active?.GetSheet().AllDescendants().FirstOrDefault(o => o.GetIdentifier().ID == id)).Where(o => o != null));
         }
 
         /// <summary>Keeps the open drawing and the selected objects in the model folder for the next process.</summary>

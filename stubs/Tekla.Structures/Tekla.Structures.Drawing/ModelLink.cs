@@ -105,23 +105,23 @@ namespace Tekla.Structures.Drawing
             return found.GetReportProperty(name, ref whole) ? whole.ToString(System.Globalization.CultureInfo.InvariantCulture) : string.Empty;
         }
 
-        /// <summary>The parts and bolt groups of the model with a point inside a box given in a coordinate system.</summary>
+        /// <summary>Whether the box around the points meets the box, both in the same coordinates.</summary>
+        internal static bool Reaches(List<Point> points, AABB box) => points.Count > 0
+            && points.Min(p => p.X) <= box.MaxPoint.X && points.Max(p => p.X) >= box.MinPoint.X && points.Min(p => p.Y) <= box.MaxPoint.Y
+            && points.Max(p => p.Y) >= box.MinPoint.Y && points.Min(p => p.Z) <= box.MaxPoint.Z && points.Max(p => p.Z) >= box.MinPoint.Z;
+
+        /// <summary>The parts and bolt groups of the model whose box meets a box given in a coordinate system.</summary>
         internal static List<Identifier> ObjectsIn(CoordinateSystem system, AABB box)
         {
             var found = new List<Identifier>();
             var toLocal = MatrixFactory.ToCoordinateSystem(system);
-            bool Inside(Point g)
-            {
-                var p = toLocal.Transform(new Point(g));
-                return p.X >= box.MinPoint.X && p.X <= box.MaxPoint.X && p.Y >= box.MinPoint.Y && p.Y <= box.MaxPoint.Y && p.Z >= box.MinPoint.Z && p.Z <= box.MaxPoint.Z;
-            }
             try
             {
                 var all = new Tekla.Structures.Model.Model().GetModelObjectSelector().GetAllObjects();
                 while (all.MoveNext())
                 {
                     var obj = all.Current;
-                    if ((obj is Tekla.Structures.Model.Part || obj is Tekla.Structures.Model.BoltGroup) && Points(obj.Identifier).Any(Inside))
+                    if ((obj is Tekla.Structures.Model.Part || obj is Tekla.Structures.Model.BoltGroup) && Reaches(Points(obj.Identifier).Select(g => toLocal.Transform(new Point(g))).ToList(), box))
                         found.Add(obj.Identifier);
                 }
             }

@@ -17,7 +17,7 @@ namespace Tekla.Structures.Drawing
         internal override IEnumerable<Point> Outline()
         {
             if (!(OwnerView is View view)) return Enumerable.Empty<Point>();
-            return ModelLink.Points(ModelIdentifier).Select(view.ToView).ToList();
+            return ModelLink.Points(ModelIdentifier).Select(view.Clip).Select(view.ToView).ToList();
         }
 
         internal override bool DoDelete() => false;

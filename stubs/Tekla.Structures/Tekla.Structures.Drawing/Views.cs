@@ -140,6 +140,10 @@ namespace Tekla.Structures.Drawing
         }
 
         private readonly List<Identifier> shownObjects = new List<Identifier>();
+        /// <summary>A section or detail view: the view it is cut from, and what it keeps of that view in its own coordinates (a section
+        /// the slab between its depths, a detail the square about its circle).</summary>
+        internal View CutFrom;
+        private AABB region;
 
         public View(ContainerView sheet, CoordinateSystem viewCoordinateSystem, CoordinateSystem displayCoordinateSystem, AABB restrictionBox)
             : base(sheet)
@@ -178,7 +182,7 @@ namespace Tekla.Structures.Drawing
             {
                 if (restrictionBox != null) return restrictionBox;
                 var toView = MatrixFactory.ToCoordinateSystem(ViewCoordinateSystem);
-                var points = shownObjects.SelectMany(ModelLink.Points).Select(p => toView.Transform(new Point(p))).ToList();
+                var points = shownObjects.SelectMany(ModelLink.Points).Select(Clip).Select(p => toView.Transform(new Point(p))).ToList();
                 return points.Count == 0 ? null : new AABB(new Point(points.Min(p => p.X), points.Min(p => p.Y), points.Min(p => p.Z)),
                     new Point(points.Max(p => p.X), points.Max(p => p.Y), points.Max(p => p.Z)));
             }
@@ -213,6 +217,29 @@ namespace Tekla.Structures.Drawing
         public override double Width { get => Content().Width / PaperScale + 2 * FrameMargin; set { } }
         public override double Height { get => Content().Height / PaperScale + 2 * FrameMargin; set { } }
 
+        /// <summary>Whether a model object reaches into what the view keeps: a section's slab, a detail's circle; other views keep all.</summary>
+        internal bool Keeps(Identifier id)
+        {
+            if (region == null) return true;
+            var toView = MatrixFactory.ToCoordinateSystem(ViewCoordinateSystem);
+            var points = ModelLink.Points(id).Select(p => toView.Transform(new Point(p))).ToList();
+            if (ViewType != ViewTypes.DetailView || points.Count == 0) return ModelLink.Reaches(points, region);
+            double radius = (region.MaxPoint.X - region.MinPoint.X) / 2, x = region.MinPoint.X + radius, y = region.MinPoint.Y + radius;
+            double dx = x - Math.Max(points.Min(p => p.X), Math.Min(x, points.Max(p => p.X)));
+            double dy = y - Math.Max(points.Min(p => p.Y), Math.Min(y, points.Max(p => p.Y)));
+            return dx * dx + dy * dy <= radius * radius;
+        }
+
+        /// <summary>A model point moved into what the view keeps, so that a detail draws what its circle holds, not its parts whole.</summary>
+        internal Point Clip(Point global)
+        {
+            if (region == null) return global;
+            var p = MatrixFactory.ToCoordinateSystem(ViewCoordinateSystem).Transform(new Point(global));
+            double Clamp(double v, double min, double max) => Math.Max(min, Math.Min(max, v));
+            return MatrixFactory.FromCoordinateSystem(ViewCoordinateSystem).Transform(new Point(Clamp(p.X, region.MinPoint.X, region.MaxPoint.X),
+                Clamp(p.Y, region.MinPoint.Y, region.MaxPoint.Y), Clamp(p.Z, region.MinPoint.Z, region.MaxPoint.Z)));
+        }
+
         /// <summary>A model point in the view's own coordinates.</summary>
         internal Point ToView(Point global) => MatrixFactory.ToCoordinateSystem(DisplayCoordinateSystem).Transform(new Point(global));
 
@@ -232,7 +259,7 @@ namespace Tekla.Structures.Drawing
             if (shownObjects.Count == 0 && restrictionBox != null)
                 shownObjects.AddRange(ModelLink.ObjectsIn(ViewCoordinateSystem, RestrictionBox));
             else
-                shownObjects.AddRange(ModelLink.BoltsOf(shownObjects).Where(b => !shownObjects.Any(s => s.ID == b.ID)).ToList());
+                shownObjects.AddRange(ModelLink.BoltsOf(shownObjects).Where(b => !shownObjects.Any(s => s.ID == b.ID)).Where(Keeps).ToList());
             foreach (var id in shownObjects)
                 ModelLink.CreateDrawingObject(this, id)?.Insert();
             if (attributes.Scale == 1.0 && OwnerView != null && ViewType != ViewTypes.SectionView && ViewType != ViewTypes.DetailView)
@@ -240,12 +267,12 @@ namespace Tekla.Structures.Drawing
         }
 
         /// <summary>Draws what the view should show and does not yet: the parts and bolt groups now inside its box, else those it was made
-        /// of and the given members, with the bolt groups that bolt them; model objects that are gone are left out.</summary>
+        /// of and the given members, with the bolt groups that bolt them, those a section or detail keeps; model objects that are gone are left out.</summary>
         internal void ShowNew(IEnumerable<Identifier> members)
         {
             var ids = restrictionBox != null ? ModelLink.ObjectsIn(ViewCoordinateSystem, restrictionBox) : shownObjects.Concat(members).ToList();
             if (restrictionBox == null) ids.AddRange(ModelLink.BoltsOf(ids));
-            foreach (var id in ids.Where(i => i != null && ModelLink.State(i).Exists).GroupBy(i => i.ID).Select(g => g.First()).ToList())
+            foreach (var id in ids.Where(i => i != null && ModelLink.State(i).Exists && Keeps(i)).GroupBy(i => i.ID).Select(g => g.First()).ToList())
             {
                 if (Children.OfType<ModelObject>().Any(m => m.IsStored && m.ModelIdentifier?.ID == id.ID)) continue;
                 if (!shownObjects.Any(s => s.ID == id.ID)) shownObjects.Add(id);
@@ -274,8 +301,9 @@ namespace Tekla.Structures.Drawing
             }
         }
 
-        /// <summary>A section of the view: seen square to the section line (given in the view's coordinates) with the view's depth axis up the
-        /// page where it can be, showing those model objects of the view that reach into the slab depthDown behind and depthUp before the line.</summary>
+        /// <summary>A section of the view: seen square to the section line (given in the view's coordinates) with the model's z axis up the
+        /// page where it can be (a section of a plan or of an elevation stands upright), else the view's depth axis, showing those model
+        /// objects of the view that reach into the slab depthDown behind and depthUp before the line.</summary>
         public static bool CreateSectionView(View view, Point startPoint, Point endPoint, Point insertionPoint, double depthUp, double depthDown,
             ViewAttributes viewAttributes, SectionMarkBase.SectionMarkAttributes markAttributes, out View sectionView, out SectionMark sectionMark)
         {
@@ -288,15 +316,11 @@ namespace Tekla.Structures.Drawing
             Vector depth = Vector.Cross(view.DisplayCoordinateSystem.AxisX, view.DisplayCoordinateSystem.AxisY).GetNormal();
             if (along.GetLength() < 1e-9) return false;
             Vector look = Vector.Cross(along, depth).GetNormal();
-            Vector up = view.DisplayCoordinateSystem.AxisY - look * Vector.Dot(view.DisplayCoordinateSystem.AxisY, look);
+            Vector up = new Vector(0, 0, 1) - look * look.Z;
             if (up.GetLength() < 1e-9) up = depth;
             var section = new CoordinateSystem(start, Vector.Cross(up, look), up);
-            var toSection = MatrixFactory.ToCoordinateSystem(section);
-            sectionView = Child(view, ViewTypes.SectionView, viewAttributes, insertionPoint, section, shown =>
-            {
-                var z = ModelLink.Points(shown.ModelIdentifier).Select(p => toSection.Transform(new Point(p)).Z).ToList();
-                return z.Count > 0 && z.Min() <= depthUp && z.Max() >= -depthDown;
-            });
+            sectionView = Child(view, ViewTypes.SectionView, viewAttributes, insertionPoint, section,
+                new AABB(new Point(-1e9, -1e9, -depthDown), new Point(1e9, 1e9, depthUp)));
             if (sectionView == null) return false;
             sectionMark = new SectionMark(view, startPoint, endPoint, markAttributes);
             return sectionMark.Insert();
@@ -316,20 +340,16 @@ namespace Tekla.Structures.Drawing
             detailView = null;
             if (view == null || centerPoint == null || boundaryPoint == null) return false;
             double radius = Math.Sqrt(Math.Pow(boundaryPoint.X - centerPoint.X, 2) + Math.Pow(boundaryPoint.Y - centerPoint.Y, 2));
-            detailView = Child(view, ViewTypes.DetailView, viewAttributes, insertionPoint, view.DisplayCoordinateSystem, shown =>
-            {
-                var box = shown.GetAxisAlignedBoundingBox();
-                double dx = centerPoint.X - Math.Max(box.MinPoint.X, Math.Min(centerPoint.X, box.MaxPoint.X));
-                double dy = centerPoint.Y - Math.Max(box.MinPoint.Y, Math.Min(centerPoint.Y, box.MaxPoint.Y));
-                return dx * dx + dy * dy <= radius * radius;
-            });
+            detailView = Child(view, ViewTypes.DetailView, viewAttributes, insertionPoint, view.DisplayCoordinateSystem,
+                new AABB(new Point(centerPoint.X - radius, centerPoint.Y - radius, -1e9), new Point(centerPoint.X + radius, centerPoint.Y + radius, 1e9)));
             if (detailView == null) return false;
             detailMark = new DetailMark(view, centerPoint, boundaryPoint, labelPoint, markAttributes);
             return detailMark.Insert();
         }
 
-        /// <summary>A new view on the sheet of the parent, in the given coordinate system, showing those model objects of the parent that it keeps.</summary>
-        private static View Child(View parent, ViewTypes type, ViewAttributes attributes, Point insertionPoint, CoordinateSystem system, Func<ModelObject, bool> keeps)
+        /// <summary>A new view on the sheet of the parent, in the given coordinate system, showing those model objects of the parent that reach into
+        /// the region (in that system) it keeps.</summary>
+        private static View Child(View parent, ViewTypes type, ViewAttributes attributes, Point insertionPoint, CoordinateSystem system, AABB region)
         {
             var sheet = parent?.OwnerDrawing?.GetSheet();
             if (sheet == null || !parent.IsStored) return null;
@@ -338,8 +358,10 @@ namespace Tekla.Structures.Drawing
                 ViewCoordinateSystem = system,
                 DisplayCoordinateSystem = system,
                 Origin = insertionPoint != null ? new Point(insertionPoint) : new Point(parent.Origin),
+                CutFrom = parent,
+                region = region,
             };
-            child.shownObjects.AddRange(parent.AllDescendants().OfType<ModelObject>().Where(keeps).Select(m => m.ModelIdentifier));
+            child.shownObjects.AddRange(parent.AllDescendants().OfType<ModelObject>().Select(m => m.ModelIdentifier).Where(child.Keeps));
             return child.Insert() ? child : null;
         }
     }
