@@ -168,7 +168,8 @@ namespace TeklaMcpServer
             services.AddSingleton(LearnSettings.From(Switch(LearnSettings.EnabledVariable) ?? config.Learn.Enabled,
                 config.Learn.MaxParts, config.Learn.TimeBudgetSeconds, configPath).WithJoints(learnJoints.PerGroup, learnJoints.Total));
             services.AddSingleton(new ScriptSettings(Switch(ScriptSettings.EnabledVariable) ?? config.Scripts.Enabled,
-                Switch(ScriptSettings.AllowWritesVariable) ?? config.Scripts.AllowWrites, Path.Combine(ServerPaths.Home, "scripts"), configPath));
+                Switch(ScriptSettings.AllowWritesVariable) ?? config.Scripts.AllowWrites, Path.Combine(ServerPaths.Home, "scripts"), configPath)
+                { RequireUndoRecord = Switch(ScriptSettings.RequireUndoRecordVariable) == true });
             services.AddSingleton(new CustomComponentDefineSettings(Switch(CustomComponentDefineSettings.AllowDefineVariable) == true, CustomComponentDefineSettings.AllowDefineVariable));
             services.AddSingleton(new ViewAutoFitSettings(!string.Equals(config.Views.AutoFitWorkArea, "off", StringComparison.OrdinalIgnoreCase), config.Views.AutoFitMargin));
             services.AddSingleton<ViewAutoFit>();

@@ -120,7 +120,8 @@ public static partial class EndPlateConnectionOperations
         else
         {
             j.StiffenerLevels.Add(-tfb / 2);
-            if (spec.HaunchDepth > 0 && spec.HaunchLength > 0) PlanHaunch(j, spec, hb, bb, tfb, twb);
+            if (spec.HaunchDepth > 0 && spec.HaunchLength > 0 && j.Channel != null) j.Problems.Add(ChannelEndPlate.HaunchRefusal(beam.Profile));
+            else if (spec.HaunchDepth > 0 && spec.HaunchLength > 0) PlanHaunch(j, spec, hb, bb, tfb, twb);
             else j.StiffenerLevels.Add(-hb + tfb / 2);
         }
 

@@ -15,7 +15,8 @@ namespace TeklaMcpServer.Services
             var (lines, levels) = GridOperations.GetGridIndex(model);
             return new GridLocator(
                 lines.Select(l => new GridLineInfo { Label = l.Label, Nx = l.Nx, Ny = l.Ny, D = l.D, Grid = l.Grid }),
-                levels.Select(l => new LevelInfo { Label = l.Label, Z = l.Z }));
+                levels.Select(l => new LevelInfo { Label = l.Label, Z = l.Z }),
+                GridOperations.ReadRadialInfos(model));
         }
     }
 }

@@ -205,11 +205,12 @@ internal static class StructureOperations
         // HandChanges, so it matches the model state the read started from.
         long changesAtStart = ModelChangeWatcher.StructureChanges;
         StructureRead read = Read(model, request, logger);
+        List<RadialGridInfo> radials = GridOperations.ReadRadialInfos(model);
         if (read.Empty)
         {
             // No graph is built for an empty model, so Graph keeps its empty default. This result
             // is not cached.
-            return (new Built { Read = read, Grid = new GridLocator(read.GridLines, read.Input.Levels), HandChanges = changesAtStart }, null);
+            return (new Built { Read = read, Grid = new GridLocator(read.GridLines, read.Input.Levels, radials), HandChanges = changesAtStart }, null);
         }
 
         Stopwatch graphWatch = Stopwatch.StartNew();
@@ -231,12 +232,12 @@ internal static class StructureOperations
             // build runs inside GlobalPlane like the read does.
             built = GlobalPlane.Run(model, delegate
             {
-                return StructureNarration.BuildGraph(read.Input, read.GridLines, options);
+                return StructureNarration.BuildGraph(read.Input, read.GridLines, options, radials);
             });
         }
         else
         {
-            built = StructureNarration.BuildGraph(read.Input, read.GridLines, options);
+            built = StructureNarration.BuildGraph(read.Input, read.GridLines, options, radials);
         }
 
         logger.LogInformation(

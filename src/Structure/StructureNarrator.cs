@@ -25,9 +25,10 @@ namespace TeklaMcpServer.Structure
         public static (StructureGraph Graph, GridLocator Grid) BuildGraph(
             LearnInput input,
             IEnumerable<GridLineInfo> gridLines,
-            StructureBuildOptions options = null)
+            StructureBuildOptions options = null,
+            IEnumerable<RadialGridInfo> radials = null)
         {
-            var grid = new GridLocator(gridLines, input.Levels);
+            var grid = new GridLocator(gridLines, input.Levels, radials);
             var graph = StructureGraphBuilder.Build(input, grid, options);
             return (graph, grid);
         }

@@ -134,9 +134,25 @@ public sealed class ScriptTools
             result.Message = "The source review refused the script (" + ScriptPolicy.CountText(blocking.Count) + "); nothing was run.";
             return result;
         }
+        if (request.AllowWrites && request.RecordWrites) Record(request, result, compiled, teklaFiles, stdin);
         result.Success = true;
         result.Message = stdin ? "The script compiles and passes the source review; nothing was run (dryRun)." : "The script compiles and passes the source review.";
         return result;
+    }
+
+    /// <summary>
+    /// A writing run's model writes rewritten into the recorder's calls (the script the host reviews and
+    /// runs), and what the record will hold: the recorded calls and, from the second review, those it cannot record.
+    /// </summary>
+    private static void Record(ScriptHostRequest request, ScriptRunResultDto result, ScriptCompilation compiled,
+        IReadOnlyDictionary<string, string> teklaFiles, bool stdin)
+    {
+        var rewritten = ScriptRecordRewriter.Apply(compiled.Compilation, request.Script);
+        var again = rewritten == null ? null : ScriptCompiler.Compile(rewritten.Script, teklaFiles, typeof(ScriptGlobals), ScriptCompiler.ReferenceFolders(), true);
+        if (again is { Success: true }) { request.Script = rewritten!.Script; compiled = again; }
+        var recorded = ScriptPolicy.ReviewRecorded(compiled.Compilation, typeof(ScriptGlobals).Assembly.GetName().Name, typeof(ScriptGlobals).FullName);
+        result.Record = ScriptRecordSummary.Preview(again is { Success: true }, rewritten?.Recorded.Count ?? 0, ScriptRecordRewriter.NotRecorded(recorded),
+            again is { Success: false } ? "its writes do not compile as recorded calls" : null, stdin);
     }
 
     /// <summary>The write calls the review found, for the question that asks the user to confirm a writing run.</summary>
@@ -158,6 +174,12 @@ public sealed class ScriptTools
         (string Name, string Scope, string Project, string Path, int Revision, string Hash, DateTime ApprovedUtc, string ApprovedBy)? identity,
         CancellationToken cancellationToken, Func<string>? recheck)
     {
+        if (settings.RequireUndoRecord && request.AllowWrites && reviewed.Record?.Undoable != true)
+        {
+            reviewed.Success = false;
+            reviewed.Message = "The script was NOT run: this server runs only writes it records for an undo (" + ScriptSettings.RequireUndoRecordVariable + "). " + reviewed.Record?.Note;
+            return reviewed;
+        }
         string auditPath = ScriptAudit.PathFor(settings.AuditFolder, reviewed.ScriptSha256);
         var started = DateTime.UtcNow;
         try

@@ -45,6 +45,15 @@ namespace TeklaMcpServer.Tests.JobsDetail
         }
 
         [Fact]
+        public void AHaunchUnderAChannelBeamIsRefusedInTheDryRun()
+        {
+            var m = Parts(Member("column", "HEB300", 0, -210000, 0, 0, -210000, 4000), Member("beam", "UPN300", 0, -209850, 3000, 0, -205000, 3000));
+            var dry = Json(Tool<DetailTools>().BuildEndPlateConnection(20, 200, 20, 100, new[] { 50.0, 150, 250 }, 8, Bolts, m[0], new[] { m[1] }, haunchDepth: 250, haunchLength: 500, dryRun: true));
+            Assert.False(dry.GetProperty("success").GetBoolean());
+            Assert.Contains("a haunch under the channel UPN300 is not planned", dry.GetProperty("problems")[0].GetString());
+        }
+
+        [Fact]
         public void AnEndPlateJointIsPlannedThenBuiltAndItsBoltsAndWeldsAreReadAndEdited()
         {
             var m = Parts(Member("column", "HEB300", 0, -200000, 0, 0, -200000, 4000), Member("beam", "IPE300", 0, -199850, 3000, 0, -195000, 3000));

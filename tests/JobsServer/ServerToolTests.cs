@@ -110,6 +110,32 @@ namespace TeklaMcpServer.Tests.JobsServer
         }
 
         [Fact]
+        public void AWritingScriptRecordsItsInsertAndAnUnrecordedWriteIsRefusedWhenAnUndoIsRequired()
+        {
+            var on = new ScriptSettings(true, true, Path.Combine(_host.Folder, "scripts"), Path.Combine(_host.Folder, "config.json"));
+            const string Insert = "var b = new Beam(new Point(0, 0, 0), new Point(6000, 0, 0));\nb.Profile.ProfileString = \"IPE300\";\nb.Insert();\n";
+            var request = ScriptTools.Validate(on, Insert + "return 1;", false, true, true, false, null, 30, 20000, true);
+            var reviewed = ScriptTools.Review(request, false);
+            Assert.True(reviewed.Record!.Undoable, reviewed.Record.Note);
+            Assert.Contains(ScriptRecordRewriter.InsertName + "(b)", request.Script);
+
+            // The host's run step in this process (the host child is refused without a licence): the recorder hears the insert.
+            var model = new Tekla.Structures.Model.Model();
+            using var session = new HostSession(request, false, false) { Recorder = new ScriptWriteRecorder(model) };
+            var compiled = ScriptCompiler.Compile(request.Script, ScriptCompiler.InstalledTeklaFiles(), typeof(ScriptGlobals));
+            compiled.Script.RunAsync(new ScriptGlobals(session, model, false)).GetAwaiter().GetResult();
+            var record = ScriptRecordSummary.After(reviewed.Record, session.Recorder.Finish(), "script-test", true, false, null, false);
+            Assert.Equal(1, record.Created);
+            Assert.Equal(1, record.CreatedByType!.Values.Single());
+
+            var strict = on with { RequireUndoRecord = true };
+            var refused = Tool<ScriptTools>(strict).RunScript(Insert + "b?.Modify();\nreturn 1;", writes: true, confirm: true);
+            Assert.False(refused.Success);
+            Assert.Contains("NOT run", refused.Message);
+            Assert.Equal(new[] { "ModelObject.Modify (line 4)" }, refused.Record!.NotRecorded);
+        }
+
+        [Fact]
         public void ScriptGlobalsThatTheDescriptionNamesCompile()
         {
             var on = new ScriptSettings(true, false, Path.Combine(_host.Folder, "scripts"), Path.Combine(_host.Folder, "config.json"));

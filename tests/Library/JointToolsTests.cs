@@ -56,5 +56,22 @@ namespace TeklaMcpServer.Tests.Library
             Assert.NotEqual(true, result.IsError);
             Assert.Contains(result.Content, c => c is ImageContentBlock);
         }
+
+        [Fact]
+        public void DescribeJointNamesThePlaceOnARadialGrid()
+        {
+            var (column, beam) = _service.Execute("insert", model =>
+            {
+                var grid = new RadialGrid { Origin = new Point(-6000, 0, 0), RadialCoordinates = "0 6000", AngularCoordinates = "0 30", CoordinateZ = "0 3850", RadialLabels = "R0 R1", AngularLabels = "A1 A2", LabelZ = "+0 +3850" };
+                var c = new Beam(new Point(0, 0, 0), new Point(0, 0, 4500)) { Profile = { ProfileString = "HEA300" } };
+                var b = new Beam(new Point(145, 0, 3850), new Point(3000, 0, 3850)) { Profile = { ProfileString = "IPE300" } };
+                Assert.True(grid.Insert() && c.Insert() && b.Insert());
+                return (c.Identifier.GUID.ToString(), b.Identifier.GUID.ToString());
+            });
+
+            var result = _tools.DescribeJoint(new[] { column, beam });
+
+            Assert.Contains("into the web of column HEA300 at R1/A1 +3.850", string.Concat(result.Content.OfType<TextContentBlock>().Select(c => c.Text)));
+        }
     }
 }
