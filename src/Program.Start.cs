@@ -152,8 +152,14 @@ namespace TeklaMcpServer
         }
 
         /// <summary>The services that the tools, resources, prompts and modes take in their constructors.</summary>
-        internal static void AddServices(IServiceCollection services, cc state, TeklaMcpServerConfig config, string configPath)
+        internal static void AddServices(IServiceCollection services, cc state, TeklaMcpServerConfig config, string configPath, List<string> problems = null)
         {
+            problems ??= new List<string>();
+            // The approvals (and with them the sharing settings) follow config.json, as the monitor's panels do.
+            ApprovalPolicy.Follow(configPath);
+            string shares = EnvVars.Get(OutputPathPolicy.AllowedSharesEnvironmentVariable);
+            problems.AddRange(OutputPathPolicy.Configure(string.IsNullOrWhiteSpace(shares) ? config.Output.AllowedShares : shares.Split(';').Select(s => s.Trim()),
+                Switch(OutputPathPolicy.AllowAnyUncEnvironmentVariable) ?? config.Output.AllowAnyUncPath).Select(d => "output.allowedShares '" + d + "' is not a \\\\server\\share prefix; ignored."));
             string projects = config.ResolveProjectsFolder();
             services.AddSingleton(config);
             services.AddSingleton<TeklaGate>();
@@ -170,9 +176,9 @@ namespace TeklaMcpServer
             services.AddSingleton(new ScriptSettings(Switch(ScriptSettings.EnabledVariable) ?? config.Scripts.Enabled,
                 Switch(ScriptSettings.AllowWritesVariable) ?? config.Scripts.AllowWrites, Path.Combine(ServerPaths.Home, "scripts"), configPath));
             services.AddSingleton(new CustomComponentDefineSettings(Switch(CustomComponentDefineSettings.AllowDefineVariable) == true, CustomComponentDefineSettings.AllowDefineVariable));
-            services.AddSingleton(new ViewAutoFitSettings(!string.Equals(config.Views.AutoFitWorkArea, "off", StringComparison.OrdinalIgnoreCase), config.Views.AutoFitMargin));
+            services.AddSingleton(new ViewAutoFitSettings(!string.Equals(EnvVars.Get(ViewAutoFitSettings.ModeVariable) ?? config.Views.AutoFitWorkArea, "off", StringComparison.OrdinalIgnoreCase), config.Views.AutoFitMargin));
             services.AddSingleton<ViewAutoFit>();
-            services.AddSingleton(new HistorySettings(true));
+            services.AddSingleton(new HistorySettings(Switch(HistorySettings.RecordCallsVariable) ?? true));
             services.AddSingleton(OfficeCatalogSettings.Resolve(config.OfficeCatalog, state.teklaBinPath, configPath, EnvVars.Get));
             services.AddSingleton(ConnectionPluginSettings.Resolve(config.ConnectionPlugins, state.teklaBinPath, configPath, EnvVars.Get));
             services.AddSingleton<OfficeCatalogAutoEnsure>();
@@ -192,8 +198,10 @@ namespace TeklaMcpServer
             services.AddSingleton(state.vsq);
             services.AddSingleton<SavedToolService>();
             services.AddSingleton<SavedToolRegistry>();
-            var problems = new List<string>();
-            services.AddSingleton(PostWriteSettings.From(null, null, null, null, null, EnvVars.Get, problems));
+            var writes = config.Writes;
+            services.AddSingleton(PostWriteSettings.From(writes.Verify, writes.ToleranceMm, writes.Picture, writes.OriginTag, writes.OriginUda, EnvVars.Get, problems));
+            services.AddSingleton(ConnectionReuseSettings.From(config.Connections.RepeatSave, config.Connections.RepeatSaveAfter,
+                config.Connections.RepeatSaveScope, config.Connections.Pictures, EnvVars.Get, problems));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -240,8 +248,10 @@ namespace TeklaMcpServer
                 TeklaBinPath = state.teklaBinPath,
             }, TeklaChannelDiscovery.ChannelExists);
 
-            AddServices(builder.Services, state, config, configPath);
+            var serviceProblems = new List<string>();
+            AddServices(builder.Services, state, config, configPath, serviceProblems);
             builder.Services.AddSingleton(state.instanceStatus);
+            builder.Services.AddSingleton<ProjectResourceWatcher>();
             var journal = new ActivityJournal(ServerPaths.Activity, Switch(ActivityJournal.EnabledVariable) ?? config.Activity.Enabled, state.instanceStatus);
             journal.DeleteOld(config.Activity.KeepDays);
             builder.Services.AddSingleton(journal);
@@ -260,6 +270,9 @@ namespace TeklaMcpServer
             {
                 Resources = ServerResourceListing.Entries(request.Services.GetRequiredService<SketchStore>(), request.Services.GetRequiredService<ConnectionLibrarySettings>()).ToList(),
             }));
+            // resources/subscribe: the watcher reports a subscribed resource's changes (resources/updated).
+            mcp.WithSubscribeToResourcesHandler((request, token) => { request.Services.GetRequiredService<ProjectResourceWatcher>().Subscribe(request.Params?.Uri); return new ValueTask<EmptyResult>(new EmptyResult()); })
+                .WithUnsubscribeFromResourcesHandler((request, token) => { request.Services.GetRequiredService<ProjectResourceWatcher>().Unsubscribe(request.Params?.Uri); return new ValueTask<EmptyResult>(new EmptyResult()); });
             foreach (var type in typeof(Program).Assembly.GetTypes())
             {
                 // The tools of no group (the tool groups, find and call tool, client features, run plan, report gap) are always there.
@@ -271,7 +284,7 @@ namespace TeklaMcpServer
 
             state.host = builder.Build();
             state.startupLogger = state.host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Program");
-            foreach (string problem in new[] { configError, memoryWarning, parallelProblem, watchProblem }.Concat(bin.Notes).Concat(promptProblems))
+            foreach (string problem in new[] { configError, memoryWarning, parallelProblem, watchProblem }.Concat(serviceProblems).Concat(bin.Notes).Concat(promptProblems))
             {
                 if (problem != null) state.startupLogger.LogWarning("{Problem}", problem);
             }
@@ -283,6 +296,7 @@ namespace TeklaMcpServer
 
             var tools = state.host.Services.GetRequiredService<IOptions<McpServerOptions>>().Value.ToolCollection;
             FeatureGates.Initialize(tools);
+            ToolLoadHints.Apply(tools);
             var registry = state.host.Services.GetRequiredService<ToolGroupRegistry>();
             registry.ConfigurePersistence(TimeSpan.FromHours(config.Tools.RestoreMaxAgeHours));
             bool dynamic = Switch(ToolGroups.DynamicVariable) ?? config.Tools.Dynamic;
@@ -290,6 +304,11 @@ namespace TeklaMcpServer
             registry.Initialize(tools, ToolGroups.ToolNameToGroup(), selection.EnabledGroups, dynamic, ToolGroups.ToolNameToExtraGroups());
             state.clientFeatures.Changed += state.vsw;
             state.instanceStatus.Start();
+            ApprovalRecheck.EnableForServer(state.startupLogger);
+            // Project files added or changed are told to the client (resources/list_changed, resources/updated).
+            var resourceWatcher = state.host.Services.GetRequiredService<ProjectResourceWatcher>();
+            resourceWatcher.Start();
+            resourceWatcher.Attach(state.host.Services.GetRequiredService<McpServer>());
             // The search indexes warm up off the request thread, and the activity history is mined for lessons once the server is up.
             state.host.Services.GetRequiredService<Warmup>().Start(Switch(Warmup.EnabledVariable) ?? true,
                 state.host.Services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping);
@@ -298,7 +317,8 @@ namespace TeklaMcpServer
             state.parentWatch = ParentProcessWatch.Start(m => state.startupLogger.LogWarning("{Watch}", m));
             if (state.parentWatch.Watching) state.parentWatch.OnGone(state.vsz);
             else state.startupLogger.LogInformation("{Watch}", state.parentWatch.Note);
-            MonitorStartup.Start(config.Monitor.OpenOnServerStart, true, state.startupLogger);
+            MonitorStartup.Start(Switch(MonitorStartup.OpenVariable) ?? config.Monitor.OpenOnServerStart, Switch(MonitorStartup.ShortcutVariable) ?? config.Monitor.Shortcuts,
+                state.startupLogger, MonitorStartup.ParseOpenAt(EnvVars.Get(MonitorStartup.OpenAtVariable) ?? config.Monitor.OpenAt) == MonitorStartup.OpenAtFirstCall);
             state.host.Run();
             return 0;
         }

@@ -43,6 +43,7 @@ namespace TeklaMcpServer.Config
         public ActivityConfig Activity { get; set; } = new ActivityConfig();
         public MonitorConfig Monitor { get; set; } = new MonitorConfig();
         public UpdatesConfig Updates { get; set; } = new UpdatesConfig();
+        public WritesConfig Writes { get; set; } = new WritesConfig();
 
         /// <summary>The config.json beside the program when there is one, else the one in the home folder.</summary>
         public static string ResolveConfigFilePath()
@@ -238,6 +239,16 @@ namespace TeklaMcpServer.Config
             public string OpenAt { get; set; }
             public bool Shortcuts { get; set; } = true;
             public bool RestartableServers { get; set; } = true;
+        }
+
+        /// <summary>The post-write check (PostWriteSettings): unset keys take its defaults.</summary>
+        public sealed class WritesConfig
+        {
+            public bool? Verify { get; set; }
+            public double? ToleranceMm { get; set; }
+            public string Picture { get; set; }
+            public bool? OriginTag { get; set; }
+            public string OriginUda { get; set; }
         }
 
         public sealed class UpdatesConfig

@@ -77,6 +77,7 @@ internal static class OutputPathValidation
     private static string RequireOutputFile(string outputFile, bool overwrite, string[] extensions, string parameter)
     {
         var path = RequireAbsolute(outputFile, parameter);
+        OutputPathPolicy.RequireUncAllowed(path, parameter);
         var extension = Path.GetExtension(path);
         if (!extensions.Any(e => string.Equals(e, extension, StringComparison.OrdinalIgnoreCase)))
             throw new ArgumentException(parameter + " must end in " + string.Join(", ", extensions) + ", not '" + extension + "'.");

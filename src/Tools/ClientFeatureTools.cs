@@ -71,7 +71,8 @@ public sealed class ClientFeatureTools
                 new("images", _features.Images,
                     _features.Images
                         ? $"Pictures (sketches, previews) are sent as image blocks next to the JSON ({_features.ImagesSource}); each is also kept 10 minutes as tekla://sketch/<id>."
-                        : $"Pictures are NOT sent as image blocks ({_features.ImagesSource}): the JSON links them as tekla://sketch/<id> (kept 10 minutes)" + (_sketches.OutputFolder is null ? "." : $" and they are written to {_sketches.OutputFolder}.")),
+                        : $"Pictures are NOT sent as image blocks ({_features.ImagesSource}): the JSON links them as tekla://sketch/<id> (kept 10 minutes)" + (_sketches.OutputFolder is null ? "." : $" and they are written to {_sketches.OutputFolder}.")
+                          + (_sketches.IgnoredOutputFolder is null ? string.Empty : $" output.folder {_sketches.IgnoredOutputFolder} is not used: pictures are written only to a rooted local folder, not a relative path or a network share.")),
                 new("progress", true,
                     "Long tools (clash check, model audit, design learning, scripts) send progress notifications when the call carries a progress token."),
             };

@@ -615,6 +615,7 @@ namespace TeklaMcpServer.Tools
                 var given = drawingHandles == null ? null : DrawingHandles.ParseList(drawingHandles, MaxHandlesPerPdfExport);
                 var resolvedFolder = string.IsNullOrWhiteSpace(outputFolder)
                     ? null : OutputPathValidation.RequireAbsolute(outputFolder, nameof(outputFolder));
+                if (resolvedFolder != null) OutputPathPolicy.RequireUncAllowed(resolvedFolder, nameof(outputFolder));
                 return ExecuteExportPdf(given, resolvedFolder, options);
             });
 

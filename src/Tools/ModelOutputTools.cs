@@ -327,6 +327,7 @@ namespace TeklaMcpServer.Tools
             string scopeValue = OutputPathValidation.NormalizeScope(scope);
             string destination = string.IsNullOrWhiteSpace(destinationFolder) ? null
                 : OutputPathValidation.RequireAbsolute(destinationFolder, "destinationFolder");
+            if (destination != null) OutputPathPolicy.RequireUncAllowed(destination, "destinationFolder");
             // The converter reads the NC files from destinationFolder, so dxf=true with no
             // explicit folder cannot know where to look.
             if (dxf && destination == null)
@@ -338,6 +339,7 @@ namespace TeklaMcpServer.Tools
                 throw new ArgumentException("dxfSettings must be a plain attribute file name such as 'standard'.");
             string dxfFolderPath = string.IsNullOrWhiteSpace(dxfFolder) ? null
                 : OutputPathValidation.RequireAbsolute(dxfFolder, "dxfFolder");
+            if (dxfFolderPath != null) OutputPathPolicy.RequireUncAllowed(dxfFolderPath, "dxfFolder");
             return ExecuteCreateNcFiles(ncSettingsName, destination, scopeValue, dxf ? dxfSettings.Trim() : null, dxfFolderPath);
         }
 
@@ -347,6 +349,7 @@ namespace TeklaMcpServer.Tools
             if (string.IsNullOrWhiteSpace(destinationFolder))
                 throw new ArgumentException("destinationFolder is required for kind=plateDxf (an absolute folder; created if missing).");
             string folder = OutputPathValidation.RequireAbsolute(destinationFolder, "destinationFolder");
+            OutputPathPolicy.RequireUncAllowed(folder, "destinationFolder");
             // wholeModel with an explicit guids list, even an empty one, is refused; without
             // guids, a null list means use the current selection.
             if (wholeModel && guids != null) throw new ArgumentException("Give guids or wholeModel=true, not both.");

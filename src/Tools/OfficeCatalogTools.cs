@@ -659,6 +659,7 @@ public sealed class OfficeCatalogTools
         string folder = output is null
             ? Path.Combine(ServerPaths.Home, "office-catalog-exports", DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture))
             : OutputPathValidation.RequireAbsolute(output, "output");
+        OutputPathPolicy.RequireUncAllowed(folder, "output");
         // A folder that exists and holds anything is refused, so an export never mixes with or
         // overwrites earlier files; a missing or empty folder is used.
         if (Directory.Exists(folder) && Directory.EnumerateFileSystemEntries(folder).Any())

@@ -192,7 +192,8 @@ namespace TeklaMcpServer.Tools
             {
                 payloadObject["images"] = manifest;
                 if (!features.Images)
-                    payloadObject["imagesNote"] = "Pictures are not sent in results on this server (output.images is off); each is linked as a resource (read its uri) for 10 minutes" + (store.OutputFolder == null ? "." : " and written as a PNG to " + store.OutputFolder + ".");
+                    payloadObject["imagesNote"] = "Pictures are not sent in results on this server (output.images is off); each is linked as a resource (read its uri) for 10 minutes" + (store.OutputFolder == null ? "." : " and written as a PNG to " + store.OutputFolder + ".")
+                        + (store.IgnoredOutputFolder == null ? string.Empty : " output.folder " + store.IgnoredOutputFolder + " is not used: pictures are written only to a rooted local folder, not a relative path or a network share.");
                 else if (overCap > 0)
                     payloadObject["imagesNote"] = $"Only {MaxImages} pictures are sent per result; the other {overCap} are linked as resources (read their uri) for 10 minutes.";
             }
