@@ -144,6 +144,28 @@ namespace TeklaMcpServer.Tests.JobsServer
         }
 
         [Fact]
+        public void WithApprovalsOffASavedToolWaitsForTheUser()
+        {
+            using var host = new ToolHost("{\"scripts\": {\"enabled\": true}, \"approvals\": {\"autoApprove\": false}}");
+            var server = McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions());
+            var call = new RequestContext<CallToolRequestParams>(server, new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = SavedToolTools.SaveToolName });
+            var saved = host.Tool<SavedToolTools>().SaveTool(call, "beam_share", "Beam share", "Share of the beams among the parts.", "calculation", "return 0.5;");
+            Assert.True(saved.Success, Json(saved));
+            Assert.Equal("pending", saved.Approval);
+            Assert.Contains("PENDING", saved.Message);
+        }
+
+        [Fact]
+        public void AnAllowedSharePassesTheScriptReviewAndAnExportToAnotherShareIsRefused()
+        {
+            using var host = new ToolHost("{\"scripts\": {\"enabled\": true}, \"output\": {\"allowedShares\": [\"\\\\\\\\srv\\\\out\"]}}");
+            Assert.Contains("\"Success\":true", Json(host.Tool<ScriptTools>().RunScript("var file = @\"\\\\srv\\out\\beams.csv\"; return file.Length;", dryRun: true)));
+            Assert.Contains("\"Success\":false", Json(host.Tool<ScriptTools>().RunScript("var file = @\"\\\\srv\\other\\beams.csv\"; return file.Length;", dryRun: true)));
+            var refused = Assert.ThrowsAny<Exception>(() => host.Tool<ModelOutputTools>().Export("ifc", outputFile: @"\\srv\other\model.ifc"));
+            Assert.Contains("network (UNC) path", refused.Message);
+        }
+
+        [Fact]
         public void MacrosRunOnlyFromAnAbsoluteMacroFolderAndTheAllowList()
         {
             var macros = Tool<MacroTools>();

@@ -98,6 +98,57 @@ namespace TeklaMcpServer.Tests.Library
         }
 
         [Fact]
+        public async Task ARepeatedConnectionIsOfferedForSavingAndPicturesOffDrawNoSketch()
+        {
+            using var host = new ToolHost("{\"connections\": {\"pictures\": false, \"repeatSaveAfter\": 1}}");
+            var services = host.Service<IServiceProvider>();
+            var components = host.Tool<ComponentTools>();
+            var library = host.Tool<ConnectionLibraryTools>();
+            var insert = McpServerTool.Create(typeof(ComponentTools).GetMethod(nameof(ComponentTools.InsertComponent))!, components);
+            var tools = new McpServerPrimitiveCollection<McpServerTool>
+            {
+                insert, McpServerTool.Create(typeof(ConnectionLibraryTools).GetMethod(nameof(ConnectionLibraryTools.SaveConnection))!, library),
+            };
+            host.Service<ToolGroupRegistry>().Initialize(tools, tools.ToDictionary(t => t.ProtocolTool.Name, t => "library"), new[] { "library" }, false);
+            var joints = host.Service<TeklaModelService>().Execute("insert", model => Enumerable.Range(0, 2).Select(i =>
+            {
+                var main = new Beam(new Point(0, 6000 * i, 3000), new Point(6000, 6000 * i, 3000)) { Profile = { ProfileString = "IPE300" } };
+                var framing = new Beam(new Point(3000, 6000 * i + 3000, 3000), new Point(3000, 6000 * i + 75, 3000)) { Profile = { ProfileString = "IPE200" } };
+                Assert.True(main.Insert() && framing.Insert());
+                return (main.Identifier.GUID.ToString(), framing.Identifier.GUID.ToString());
+            }).ToList());
+
+            await host.Served(tools, async client =>
+            {
+                string last = null;
+                foreach (var (primary, secondary) in joints)
+                {
+                    // The call filter's repeat offer (RecordCall) around each build, with the start's services.
+                    var arguments = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(JsonSerializer.Serialize(new Dictionary<string, object>
+                    {
+                        ["kind"] = "connection", ["name"] = "End plate", ["number"] = 144, ["primaryGuid"] = primary, ["secondaryGuids"] = new[] { secondary },
+                    }))!;
+                    var scope = ConnectionRepeatOffer.Begin(services, "obdedor_insert_component", arguments);
+                    Assert.NotNull(scope);
+                    var built = await client.CallToolAsync("obdedor_insert_component", arguments.ToDictionary(p => p.Key, p => (object?)p.Value));
+                    var answered = await ConnectionRepeatOffer.AfterCallAsync(services, scope, "obdedor_insert_component", insert, arguments, built);
+                    last = answered.Content.OfType<TextContentBlock>().First().Text;
+                }
+                Assert.Contains("\"builtInThisModel\":2", last);
+                Assert.Contains("\"offer\"", last);
+
+                var saved = await client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
+                {
+                    ["name"] = "EP-REPEAT", ["tool"] = "obdedor_insert_component",
+                    ["arguments"] = JsonDocument.Parse("{\"name\": \"End plate\", \"number\": 144}").RootElement,
+                    ["primaryProfile"] = "IPE300", ["secondaryProfile"] = "IPE200",
+                });
+                Assert.DoesNotContain("sketch", saved.Content.OfType<TextContentBlock>().First().Text);
+                return true;
+            });
+        }
+
+        [Fact]
         public async Task AHandMadeJointIsSavedAsThePlanStepsOfItsPlateAndWelds()
         {
             var service = _host.Service<TeklaModelService>();

@@ -23,7 +23,7 @@ namespace TeklaMcpServer.Tests.Start
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        private StdioClientTransport Transport()
+        private StdioClientTransport Transport(IDictionary<string, string?>? extra = null, Action<string>? errorLines = null)
         {
             // The runner may shadow-copy the assemblies: the exe with its config stands in the test folder.
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MibeTia.exe");
@@ -41,7 +41,8 @@ namespace TeklaMcpServer.Tests.Start
                     ["OBDEDOR_STANDIN_MODEL"] = Path.Combine(_dir, "model"),
                     ["TEKLA_MCP_TERMS_WINDOW"] = "off",
                     ["TEKLA_MCP_LICENCE_WINDOW"] = "off",
-                },
+                }.Concat(extra ?? new Dictionary<string, string?>()).ToDictionary(p => p.Key, p => p.Value),
+                StandardErrorLines = errorLines,
             });
         }
 
@@ -64,6 +65,40 @@ namespace TeklaMcpServer.Tests.Start
             Assert.Contains("terms", ((TextContentBlock)refused.Content[0]).Text, StringComparison.OrdinalIgnoreCase);
             // The hint names this exe, not the runtime that runs it.
             Assert.Contains(ProgramNames.ExeFileName + "\" --accept-terms", ((TextContentBlock)refused.Content[0]).Text);
+        }
+
+        [Fact]
+        public async Task TheToolListCarriesTheLoadHintAndABadPostWriteVariableIsLogged()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            var log = new List<string>();
+            await using var client = await McpClient.CreateAsync(Transport(new Dictionary<string, string?> { ["TEKLA_MCP_VERIFY_WRITES"] = "maybe" },
+                line => { lock (log) log.Add(line); }), cancellationToken: cts.Token);
+
+            var tools = await client.ListToolsAsync(cancellationToken: cts.Token);
+            Assert.True(tools.Single(t => t.Name == "obdedor_find_tools").ProtocolTool.Meta?["anthropic/alwaysLoad"]?.GetValue<bool>());
+            Assert.Null(tools.Single(t => t.Name == "obdedor_get_model_info").ProtocolTool.Meta?["anthropic/alwaysLoad"]);
+            lock (log) Assert.Contains(log, l => l.Contains("TEKLA_MCP_VERIFY_WRITES=maybe is not true or false"));
+        }
+
+        [Fact]
+        public async Task AKnowledgeFileAddedToTheHomeFolderSendsResourcesListChanged()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            await using var client = await McpClient.CreateAsync(Transport(), cancellationToken: cts.Token);
+            var changed = new TaskCompletionSource<bool>();
+            await using var handler = client.RegisterNotificationHandler(NotificationMethods.ResourceListChangedNotification, (_, _) =>
+            {
+                changed.TrySetResult(true);
+                return default;
+            });
+            await client.ListResourcesAsync(cancellationToken: cts.Token);
+
+            string folder = Path.Combine(_dir, "home", "knowledge");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "site-notes.md"), "---\ntitle: Site notes\n---\nCrane access from the north.\n");
+            Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(TimeSpan.FromSeconds(30))));
+            Assert.Contains(await client.ListResourcesAsync(cancellationToken: cts.Token), r => r.Uri == "tekla://knowledge/site-notes");
         }
     }
 }

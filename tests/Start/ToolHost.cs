@@ -60,7 +60,8 @@ namespace TeklaMcpServer.Tests.Start
             {
                 ServerInfo = new Implementation { Name = "MibeTia", Version = "1" },
                 ToolCollection = tools,
-            }, null, new ServiceCollection().AddSingleton(Service<ClientFeatures>()).AddSingleton(Service<SketchStore>()).BuildServiceProvider());
+            }, null, new ServiceCollection().AddSingleton(Service<ClientFeatures>()).AddSingleton(Service<SketchStore>())
+                .AddSingleton(Service<ConnectionReuseSettings>()).BuildServiceProvider());
             _ = host.RunAsync(cts.Token);
             var client = await McpClient.CreateAsync(new StreamClientTransport(toServer, clientIn), new McpClientOptions
             {

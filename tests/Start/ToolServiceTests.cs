@@ -1,5 +1,9 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Text.Json;
+using ModelContextProtocol.Protocol;
+using ModelContextProtocol.Server;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Tools;
 using Xunit;
@@ -38,6 +42,34 @@ namespace TeklaMcpServer.Tests.Start
             Assert.True(drawing.Success, drawing.Message);
             string listed = JsonSerializer.Serialize(Tool<DrawingManagementTools>().FindDrawings());
             Assert.Contains(drawing.Mark ?? "?", listed);
+        }
+
+        [Fact]
+        public void TheHistoryAndViewFitSwitchesOfTheEnvironmentAreRead()
+        {
+            Environment.SetEnvironmentVariable(HistorySettings.RecordCallsVariable, "false");
+            Environment.SetEnvironmentVariable(ViewAutoFitSettings.ModeVariable, "off");
+            try
+            {
+                using var host = new ToolHost();
+                Assert.False(host.Service<HistorySettings>().RecordCalls);
+                Assert.False(host.Service<ViewAutoFitSettings>().Enabled);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(HistorySettings.RecordCallsVariable, null);
+                Environment.SetEnvironmentVariable(ViewAutoFitSettings.ModeVariable, null);
+            }
+        }
+
+        [Fact]
+        public void ARelativePictureFolderIsNamedInThePictureMessage()
+        {
+            using var host = new ToolHost("{\"output\": {\"images\": false, \"folder\": \"pictures\"}}");
+            var server = McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions());
+            var call = new RequestContext<CallToolRequestParams>(server, new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = ClientFeatureTools.ToolName });
+            var images = host.Tool<ClientFeatureTools>().ClientFeaturesInfo(call).Features.Single(f => f.Feature == "images");
+            Assert.Contains("output.folder pictures is not used", images.ServerUses);
         }
     }
 }
