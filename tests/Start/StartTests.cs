@@ -24,12 +24,12 @@ namespace TeklaMcpServer.Tests.Start
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        private StdioClientTransport Transport(params (string Name, string Value)[] more)
+        private StdioClientTransport Transport(IDictionary<string, string?>? extra = null, Action<string>? errorLines = null)
         {
             // The runner may shadow-copy the assemblies: the exe with its config stands in the test folder.
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MibeTia.exe");
             bool mono = Type.GetType("Mono.Runtime") != null;
-            var options = new StdioClientTransportOptions
+            return new StdioClientTransport(new StdioClientTransportOptions
             {
                 Name = "MibeTia",
                 Command = mono ? "mono" : exe,
@@ -42,10 +42,9 @@ namespace TeklaMcpServer.Tests.Start
                     ["OBDEDOR_STANDIN_MODEL"] = Path.Combine(_dir, "model"),
                     ["TEKLA_MCP_TERMS_WINDOW"] = "off",
                     ["TEKLA_MCP_LICENCE_WINDOW"] = "off",
-                },
-            };
-            foreach (var (name, value) in more) options.EnvironmentVariables[name] = value;
-            return new StdioClientTransport(options);
+                }.Concat(extra ?? new Dictionary<string, string?>()).ToDictionary(p => p.Key, p => p.Value),
+                StandardErrorLines = errorLines,
+            });
         }
 
         [Fact]
@@ -86,7 +85,7 @@ namespace TeklaMcpServer.Tests.Start
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
             var info = new McpClientOptions { ClientInfo = new Implementation { Name = "relay-test", Version = "1" } };
-            await using var client = await McpClient.CreateAsync(Transport(("TEKLA_MCP_SERVER_PER_MODEL", "false")), info, cancellationToken: cts.Token);
+            await using var client = await McpClient.CreateAsync(Transport(new Dictionary<string, string?> { ["TEKLA_MCP_SERVER_PER_MODEL"] = "false" }), info, cancellationToken: cts.Token);
             var first = Server(s => s.RelayPid != null);
             Assert.Null(first.HubRole);
 
@@ -121,6 +120,40 @@ namespace TeklaMcpServer.Tests.Start
             Assert.Equal(primary.Pid, HubControl.Read(primary.RelayPid.Value, hubs)?.Children.Single(c => c.Role == HubControl.RolePrimary).ChildPid);
             await client.DisposeAsync();
             Assert.False(File.Exists(HubControl.StatusPath(primary.RelayPid.Value, hubs)));
+        }
+
+        [Fact]
+        public async Task TheToolListCarriesTheLoadHintAndABadPostWriteVariableIsLogged()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            var log = new List<string>();
+            await using var client = await McpClient.CreateAsync(Transport(new Dictionary<string, string?> { ["TEKLA_MCP_VERIFY_WRITES"] = "maybe" },
+                line => { lock (log) log.Add(line); }), cancellationToken: cts.Token);
+
+            var tools = await client.ListToolsAsync(cancellationToken: cts.Token);
+            Assert.True(tools.Single(t => t.Name == "obdedor_find_tools").ProtocolTool.Meta?["anthropic/alwaysLoad"]?.GetValue<bool>());
+            Assert.Null(tools.Single(t => t.Name == "obdedor_get_model_info").ProtocolTool.Meta?["anthropic/alwaysLoad"]);
+            lock (log) Assert.Contains(log, l => l.Contains("TEKLA_MCP_VERIFY_WRITES=maybe is not true or false"));
+        }
+
+        [Fact]
+        public async Task AKnowledgeFileAddedToTheHomeFolderSendsResourcesListChanged()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            await using var client = await McpClient.CreateAsync(Transport(), cancellationToken: cts.Token);
+            var changed = new TaskCompletionSource<bool>();
+            await using var handler = client.RegisterNotificationHandler(NotificationMethods.ResourceListChangedNotification, (_, _) =>
+            {
+                changed.TrySetResult(true);
+                return default;
+            });
+            await client.ListResourcesAsync(cancellationToken: cts.Token);
+
+            string folder = Path.Combine(_dir, "home", "knowledge");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "site-notes.md"), "---\ntitle: Site notes\n---\nCrane access from the north.\n");
+            Assert.Same(changed.Task, await Task.WhenAny(changed.Task, Task.Delay(TimeSpan.FromSeconds(30))));
+            Assert.Contains(await client.ListResourcesAsync(cancellationToken: cts.Token), r => r.Uri == "tekla://knowledge/site-notes");
         }
     }
 }
