@@ -75,6 +75,9 @@ namespace TeklaMcpServer.Tests.JobsDetail
             Assert.Equal("8", changed.GetProperty("Results")[0].GetProperty("Changes")[0].GetProperty("ReadBack").GetString());
             Assert.Equal(8, Json(Tool<WeldTools>().GetWelds(new[] { weldGuid })).GetProperty("Welds")[0].GetProperty("SizeAbove").GetDouble());
             Assert.Contains(detail.GetAssembly(m[0]).Secondaries, s => s.Guid == m[1]);
+            // a site weld again, and the beam leaves the column's assembly
+            Tool<WeldTools>().ModifyWelds(new[] { new WeldEditInputDto(weldGuid, ShopWeld: false) }, dryRun: false);
+            Assert.DoesNotContain(detail.GetAssembly(m[0]).Secondaries, s => s.Guid == m[1]);
         }
 
         [Fact]

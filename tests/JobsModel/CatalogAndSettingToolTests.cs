@@ -56,6 +56,7 @@ namespace TeklaMcpServer.Tests.JobsModel
             File.WriteAllText(Path.Combine(_host.Folder, "attributes", "plates_dstv.nc"), "label = Plates\n");
             File.WriteAllText(Path.Combine(_host.Folder, "Part_list.rpt"), "template\n");
             var output = _host.Tool<ModelOutputTools>();
+            _host.Tool<PropertyExtTools>().RunNumbering(); // the NC files are named by the parts' marks
             string nc = Path.Combine(_host.Folder, "nc");
             Assert.Contains("availableSettings: Plates", Assert.ThrowsAny<Exception>(() => output.Export("nc", destinationFolder: nc, ncSettingsName: "Profiles")).Message);
             Assert.ThrowsAny<Exception>(() => output.Export("report", Path.Combine(_host.Folder, "bolts.csv"), templateName: "Bolt_list"));
@@ -70,7 +71,8 @@ namespace TeklaMcpServer.Tests.JobsModel
         {
             new StandInFrame(_host);
             var tools = _host.Tool<PropertyExtTools>();
-            tools.RunNumbering();
+            var first = Assert.IsType<TeklaMcpServer.Models.NumberingResultDto>(tools.RunNumbering());
+            Assert.Equal((4, 4), (first.Outlook!.FirstMarkParts, first.Outlook.FirstMarkAssemblies));
             tools.RunNumbering(dryRun: true);
             var history = Assert.IsType<TeklaMcpServer.Models.NumberingHistoryResultDto>(tools.RunNumbering("history"));
             Assert.Equal(new[] { "preview", "applied" }, history.Runs.Select(r => r.Recorded));
@@ -104,6 +106,19 @@ namespace TeklaMcpServer.Tests.JobsModel
             finally
             {
                 TeklaRuntimeDiagnostics.Record(bin, valid, null);
+            }
+
+            // exported, it comes into another model that lacks it
+            var exported = Assert.IsType<TeklaMcpServer.Models.ExportCustomComponentResultDto>(_host.Tool<CustomComponentTools>().CustomComponent("export", name: "MyJoint", dryRun: false));
+            Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", Path.Combine(_host.Folder, "other-model"));
+            try
+            {
+                var imported = Assert.IsType<TeklaMcpServer.Models.ImportCustomComponentResultDto>(_host.Tool<CustomComponentTools>().CustomComponent("import", file: exported.UelFile, confirm: true));
+                Assert.True(imported.Success && !imported.Existed, imported.Message);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", _host.Folder);
             }
         }
     }

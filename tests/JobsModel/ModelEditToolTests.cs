@@ -74,6 +74,29 @@ namespace TeklaMcpServer.Tests.JobsModel
         }
 
         [Fact]
+        public void ABeamIsCopiedWithTheBoltGroupItIsBoltedToAndWithItsWeldedPlateMakesOneAssembly()
+        {
+            var tools = _host.Tool<ModelEditTools>();
+            var detail = _host.Tool<DetailTools>();
+            string[] EndPlate(double y)
+            {
+                var made = tools.CreateParts(new[]
+                {
+                    new PartItemDto("beam", new[] { new PartPointDto(0, y, 0), new PartPointDto(3000, y, 0) }, "HEA300", "S355J2"),
+                    new PartItemDto("plate", new[] { new PartPointDto(3000, y - 150, -150), new PartPointDto(3000, y + 150, -150), new PartPointDto(3000, y + 150, 150), new PartPointDto(3000, y - 150, 150) }, "PL20", "S355J2"),
+                });
+                string[] guids = made.Parts.Select(p => p.Guid).ToArray();
+                detail.CreateBoltGroup(guids[1], guids[0], new LocationDto(3000, y - 60, 100), new LocationDto(3000, y - 60, -100), 20, "200", "120", "8.8XOX", boltDirection: new VectorDto(1, 0, 0));
+                detail.CreateWeld(guids[0], guids[1], 6);
+                return guids;
+            }
+
+            Assert.Null(tools.CopyObjects(dy: 2000, guids: new[] { EndPlate(0)[0] }).Warnings);
+            var both = tools.CopyObjects(dy: 2000, guids: EndPlate(10000));
+            Assert.Equal(both.CreatedGuids[1], Assert.Single(detail.GetAssembly(both.CreatedGuids[0]).Secondaries).Guid);
+        }
+
+        [Fact]
         public void AnEndIsExtendedThenTheBeamIsSplitAndCombinedAgain()
         {
             var frame = new StandInFrame(_host);

@@ -234,6 +234,11 @@ namespace Office { public static class Joint { public static void Build(JointCon
             Assert.Equal("would add would add", Ensure(false));
             Assert.Equal("added added", Ensure(true));
             Assert.Equal("found found", Ensure(false));
+            // the model keeps them in its matdb.bin: another model lacks them, and this one reads them back from it
+            Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", Path.Combine(_dir, "other-model"));
+            try { Assert.Equal("would add would add", Ensure(false)); }
+            finally { Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", _host.Folder); }
+            Assert.Equal("found found", Ensure(false));
 
             string export = Path.Combine(_dir, "export");
             tools.OfficeCatalog("export", output: export);

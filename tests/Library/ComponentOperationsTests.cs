@@ -6,6 +6,7 @@ using Tekla.Structures.Geometry3d;
 using Tekla.Structures.Model;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Tests.Start;
+using TeklaMcpServer.Tools;
 using Xunit;
 
 namespace TeklaMcpServer.Tests.Library
@@ -56,6 +57,20 @@ namespace TeklaMcpServer.Tests.Library
 
             var after = _service.Execute("list", model => ComponentOperations.ListComponents(model, new List<string> { primary }, null));
             Assert.Empty(Assert.Single(after.Objects).Components);
+        }
+
+        [Fact]
+        public void AConnectionIsCopiedWithItsPrimaryAndIsNotBuiltOnceItsSecondaryIsDeleted()
+        {
+            var (primary, secondary) = TwoBeams(100000);
+            var components = _host.Tool<ComponentTools>();
+            string connection = Assert.Single(components.InsertComponent("connection", "End plate", 144, primaryGuid: primary, secondaryGuids: new[] { secondary }).Results).ComponentGuid!;
+            var edit = _host.Tool<ModelEditTools>();
+            Assert.All(edit.CopyObjects(dy: 5000, guids: new[] { primary, connection }).Results, r => Assert.True(r.Success, r.Message));
+
+            edit.DeleteObjects(new[] { secondary }, confirm: true);
+            Assert.Equal("STATUS_ERROR", components.GetComponent(connection).Status);
+            Assert.Equal(2, Assert.Single(components.ListComponents(wholeModel: true).Inventory!.ComponentTypes).Problems!["STATUS_ERROR"]);
         }
 
         [Fact]

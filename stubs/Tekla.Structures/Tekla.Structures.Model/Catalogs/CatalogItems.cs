@@ -102,9 +102,22 @@ namespace Tekla.Structures.Catalogs
             (MaterialItem.MaterialItemTypeEnum.MATERIAL_TIMBER, 5), (MaterialItem.MaterialItemTypeEnum.MATERIAL_MISC, 6),
         };
 
+        private static string loadedFrom;
+
+        /// <summary>The open model's material database: the environment's layout (see ServeEnvironment), then its materials as .lis text.</summary>
+        private static string Database => Tekla.Structures.Model.ModelStore.Folder is string model ? Path.Combine(model, "matdb.bin") : null;
+
+        // the open model's materials: its database when it has one, else the environment's
         private static List<MaterialItem> All()
         {
-            lock (Sync) return items ??= Stock();
+            lock (Sync)
+            {
+                if (items != null && loadedFrom == Database) return items;
+                loadedFrom = Database;
+                byte[] data = loadedFrom != null && File.Exists(loadedFrom) ? File.ReadAllBytes(loadedFrom) : null;
+                int text = data == null ? 0 : 12 + 181 * BitConverter.ToInt32(data, 4);
+                return items = data == null ? Stock() : FromLis(Encoding.UTF8.GetString(data, text, data.Length - text));
+            }
         }
 
         /// <summary>The materials the host comes with (its environment), before any is added in a model.</summary>
@@ -140,15 +153,7 @@ namespace Tekla.Structures.Catalogs
             {
                 if (served) return;
                 served = true;
-                var stock = Stock();
-                var data = new byte[12 + 181 * stock.Count];
-                BitConverter.GetBytes(stock.Count).CopyTo(data, 4);
-                for (int i = 0; i < stock.Count; i++)
-                {
-                    data[12 + 181 * i] = 4;
-                    data[13 + 181 * i] = (byte)LisTypes.First(t => t.Type == stock[i].Type).Number;
-                    Encoding.GetEncoding(1252).GetBytes(stock[i].MaterialName).CopyTo(data, 17 + 181 * i);
-                }
+                var data = Records(Stock());
                 string bin = Path.GetDirectoryName(typeof(MaterialCatalog).Assembly.Location);
                 string file = Path.Combine(Path.GetDirectoryName(bin), "Environments", "default", "matdb.bin");
                 try
@@ -159,6 +164,19 @@ namespace Tekla.Structures.Catalogs
                 }
                 catch (IOException) { } // another process of this host writes it at the same moment
             }
+        }
+
+        private static byte[] Records(List<MaterialItem> materials)
+        {
+            var data = new byte[12 + 181 * materials.Count];
+            BitConverter.GetBytes(materials.Count).CopyTo(data, 4);
+            for (int i = 0; i < materials.Count; i++)
+            {
+                data[12 + 181 * i] = 4;
+                data[13 + 181 * i] = (byte)LisTypes.First(t => t.Type == materials[i].Type).Number;
+                Encoding.GetEncoding(1252).GetBytes(materials[i].MaterialName).CopyTo(data, 17 + 181 * i);
+            }
+            return data;
         }
 
         internal static List<MaterialItem> List() { lock (Sync) return All().Select(m => m.Copy()).ToList(); }
@@ -197,45 +215,58 @@ namespace Tekla.Structures.Catalogs
         private static readonly Regex Header = new Regex("^\\s*MATERIAL_NAME\\s*=\\s*\"(?<name>[^\"]*)\"\\s*;\\s*MATERIAL_TYPE\\s*=\\s*(?<type>[0-9]+)\\s*;");
         private static readonly Regex KeyLine = new Regex("^\\s*(?<key>[A-Z0-9_]+)\\s+(?<value>\"[^\"]*\"|\\S+)\\s*$");
 
-        /// <summary>Imports the materials of every .lis file of a folder; a block not closed by "};" is skipped.</summary>
+        /// <summary>
+        /// Imports the materials of every .lis file of a folder into the open model, which keeps them in its database
+        /// (matdb.bin in the model folder).
+        /// </summary>
         internal static bool Import(string folder)
         {
             if (!Directory.Exists(folder)) return false;
-            bool any = false;
-            foreach (var file in Directory.GetFiles(folder, "*.lis"))
+            var imported = Directory.GetFiles(folder, "*.lis").SelectMany(f => FromLis(File.ReadAllText(f))).ToList();
+            lock (Sync)
             {
-                MaterialItem current = null;
-                foreach (var raw in File.ReadAllText(file).Replace("\r\n", "\n").Split('\n'))
+                foreach (var m in imported) Add(m);
+                if (imported.Count > 0 && Database is string file)
+                    File.WriteAllBytes(file, Records(All()).Concat(Encoding.UTF8.GetBytes(string.Concat(All().Select(Lis)))).ToArray());
+            }
+            return imported.Count > 0;
+        }
+
+        /// <summary>The materials of a .lis text; a block not closed by "};" is skipped.</summary>
+        private static List<MaterialItem> FromLis(string text)
+        {
+            var found = new List<MaterialItem>();
+            MaterialItem current = null;
+            foreach (var raw in text.Replace("\r\n", "\n").Split('\n'))
+            {
+                var line = raw.TrimEnd();
+                var header = Header.Match(line);
+                if (header.Success)
                 {
-                    var line = raw.TrimEnd();
-                    var header = Header.Match(line);
-                    if (header.Success)
-                    {
-                        int number = int.Parse(header.Groups["type"].Value, CultureInfo.InvariantCulture);
-                        var type = LisTypes.Where(t => t.Number == number).Select(t => (MaterialItem.MaterialItemTypeEnum?)t.Type).FirstOrDefault();
-                        current = new MaterialItem { MaterialName = header.Groups["name"].Value, Type = type ?? MaterialItem.MaterialItemTypeEnum.MATERIAL_MISC };
-                        continue;
-                    }
-                    if (current == null) continue;
-                    if (line.Trim() == "};") { Add(current); any = true; current = null; continue; }
-                    var kv = KeyLine.Match(line);
-                    if (!kv.Success) continue;
-                    string value = kv.Groups["value"].Value.Trim('"');
-                    switch (kv.Groups["key"].Value)
-                    {
-                        case "ALIAS_NAME1": current.AliasName1 = value; break;
-                        case "ALIAS_NAME2": current.AliasName2 = value; break;
-                        case "ALIAS_NAME3": current.AliasName3 = value; break;
-                        case "PROFILE_DENSITY": current.ProfileDensity = CatalogRows.Number(value); break;
-                        case "PLATE_DENSITY": current.PlateDensity = CatalogRows.Number(value); break;
-                        case "MODULUS_OF_ELASTICITY": current.ModulusOfElasticity = CatalogRows.Number(value); break;
-                        case "POISSONS_RATIO": current.PoissonsRatio = CatalogRows.Number(value); break;
-                        case "THERMAL_DILATATION": current.ThermalDilatation = CatalogRows.Number(value); break;
-                        case "ACTIVE_DESIGN_CODE": current.DesignCode = (int)CatalogRows.Number(value); break;
-                    }
+                    int number = int.Parse(header.Groups["type"].Value, CultureInfo.InvariantCulture);
+                    var type = LisTypes.Where(t => t.Number == number).Select(t => (MaterialItem.MaterialItemTypeEnum?)t.Type).FirstOrDefault();
+                    current = new MaterialItem { MaterialName = header.Groups["name"].Value, Type = type ?? MaterialItem.MaterialItemTypeEnum.MATERIAL_MISC };
+                    continue;
+                }
+                if (current == null) continue;
+                if (line.Trim() == "};") { found.Add(current); current = null; continue; }
+                var kv = KeyLine.Match(line);
+                if (!kv.Success) continue;
+                string value = kv.Groups["value"].Value.Trim('"');
+                switch (kv.Groups["key"].Value)
+                {
+                    case "ALIAS_NAME1": current.AliasName1 = value; break;
+                    case "ALIAS_NAME2": current.AliasName2 = value; break;
+                    case "ALIAS_NAME3": current.AliasName3 = value; break;
+                    case "PROFILE_DENSITY": current.ProfileDensity = CatalogRows.Number(value); break;
+                    case "PLATE_DENSITY": current.PlateDensity = CatalogRows.Number(value); break;
+                    case "MODULUS_OF_ELASTICITY": current.ModulusOfElasticity = CatalogRows.Number(value); break;
+                    case "POISSONS_RATIO": current.PoissonsRatio = CatalogRows.Number(value); break;
+                    case "THERMAL_DILATATION": current.ThermalDilatation = CatalogRows.Number(value); break;
+                    case "ACTIVE_DESIGN_CODE": current.DesignCode = (int)CatalogRows.Number(value); break;
                 }
             }
-            return any;
+            return found;
         }
     }
 
@@ -403,19 +434,19 @@ namespace Tekla.Structures.Catalogs
         /// <summary>The extension of the component's settings files: j and its number, or a custom component's own name.</summary>
         public string AttributeFileExtension => Number == -1 ? Name : "j" + Number.ToString(CultureInfo.InvariantCulture);
 
-        /// <summary>Custom components imported in this session.</summary>
-        private static readonly List<ComponentItem> Imported = new List<ComponentItem>();
+        /// <summary>The open model's custom components: each one's definition as imported, {name}.uel_temp in its CustomComponents folder.</summary>
+        private static string Definitions => Tekla.Structures.Model.ModelStore.Folder is string model ? Path.Combine(model, "CustomComponents") : null;
 
         private static readonly Regex Frame = new Regex("\\G<FileInfo><Name>([^<]*)</Name><Size>([0-9]+)</Size><Compressed>[0-9]+</Compressed></FileInfo>\n");
 
         /// <summary>
         /// Imports the custom components of an export package (.uel: gzip over frames of
         /// "&lt;FileInfo&gt;&lt;Name&gt;file&lt;/Name&gt;&lt;Size&gt;bytes..." each followed by the file): each {name}.uel_temp it
-        /// carries becomes a catalog entry (number -1), and its dialog {name}.inp goes to the model's CustomComponentDialogFiles.
+        /// carries becomes a catalog entry (number -1) kept with the model, and its dialog {name}.inp goes to the model's CustomComponentDialogFiles.
         /// </summary>
         internal static bool Import(string file)
         {
-            if (!File.Exists(file)) return false;
+            if (!File.Exists(file) || !(Definitions is string kept)) return false;
             byte[] bytes = File.ReadAllBytes(file);
             if (bytes.Length > 2 && bytes[0] == 0x1f && bytes[1] == 0x8b)
             {
@@ -437,21 +468,25 @@ namespace Tekla.Structures.Catalogs
                 files[m.Groups[1].Value] = text.Substring(m.Index + m.Length, at - m.Index - m.Length);
             }
             var names = files.Keys.Where(f => f.EndsWith(".uel_temp", StringComparison.Ordinal)).Select(f => f.Substring(0, f.Length - ".uel_temp".Length)).ToList();
-            lock (Imported)
-                foreach (var name in names)
+            foreach (var name in names)
+            {
+                foreach (string old in Directory.Exists(kept) ? Directory.GetFiles(kept, "*.uel_temp") : new string[0])
+                    if (string.Equals(Path.GetFileNameWithoutExtension(old), name, StringComparison.OrdinalIgnoreCase)) File.Delete(old);
+                Directory.CreateDirectory(kept);
+                File.WriteAllBytes(Path.Combine(kept, name + ".uel_temp"), latin1.GetBytes(files[name + ".uel_temp"]));
+                if (files.TryGetValue(name + ".inp", out string dialog))
                 {
-                    Imported.RemoveAll(c => string.Equals(c.Name, name, StringComparison.OrdinalIgnoreCase));
-                    Imported.Add(new ComponentItem { Name = name, UIName = name, Number = -1, Type = ComponentTypeEnum.COMPONENT });
-                    if (Tekla.Structures.Model.ModelStore.Folder is string model && files.TryGetValue(name + ".inp", out string dialog))
-                    {
-                        Directory.CreateDirectory(Path.Combine(model, "CustomComponentDialogFiles"));
-                        File.WriteAllBytes(Path.Combine(model, "CustomComponentDialogFiles", name + ".inp"), latin1.GetBytes(dialog));
-                    }
+                    Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(kept), "CustomComponentDialogFiles"));
+                    File.WriteAllBytes(Path.Combine(Path.GetDirectoryName(kept), "CustomComponentDialogFiles", name + ".inp"), latin1.GetBytes(dialog));
                 }
+            }
             return names.Count > 0;
         }
 
-        internal static List<ComponentItem> All() { lock (Imported) return Listed().Concat(Imported).ToList(); }
+        internal static List<ComponentItem> All() => Listed().Concat(Definitions is string kept && Directory.Exists(kept)
+            ? Directory.GetFiles(kept, "*.uel_temp").Select(f => Path.GetFileNameWithoutExtension(f))
+                .Select(name => new ComponentItem { Name = name, UIName = name, Number = -1, Type = ComponentTypeEnum.COMPONENT })
+            : Enumerable.Empty<ComponentItem>()).ToList();
 
         private static List<ComponentItem> Listed() => CatalogData.Components.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0).Select(l =>
         {
@@ -474,13 +509,17 @@ namespace Tekla.Structures.Catalogs
             return true;
         }
 
-        /// <summary>Writes the component's catalog entry to a file (a folder gets name.uel in it).</summary>
+        /// <summary>Writes a custom component as an export package (a folder gets name.uel in it): the one frame of its definition.</summary>
         public bool Export(ref string path)
         {
-            if (string.IsNullOrEmpty(path) || string.IsNullOrEmpty(Name)) return false;
+            string definition = Definitions == null || string.IsNullOrEmpty(Name) ? null : Path.Combine(Definitions, Name + ".uel_temp");
+            if (string.IsNullOrEmpty(path) || Number != -1 || !File.Exists(definition)) return false;
             if (Directory.Exists(path)) path = Path.Combine(path, Name + ".uel");
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
-            File.WriteAllText(path, "COMPONENT \"" + Name + "\" " + Number.ToString(CultureInfo.InvariantCulture) + " " + Type + "\r\n");
+            byte[] body = File.ReadAllBytes(definition);
+            byte[] frame = Encoding.GetEncoding(28591).GetBytes("<FileInfo><Name>" + Name + ".uel_temp</Name><Size>" + body.Length.ToString(CultureInfo.InvariantCulture)
+                + "</Size><Compressed>0</Compressed></FileInfo>\n");
+            File.WriteAllBytes(path, frame.Concat(body).ToArray());
             return true;
         }
     }

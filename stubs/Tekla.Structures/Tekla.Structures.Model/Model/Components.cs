@@ -81,7 +81,7 @@ namespace Tekla.Structures.Model
         internal bool Uses(int partId) => partId != 0 && InputObjects().Any(o => o?.Identifier.ID == partId);
 
         internal ConnectionStatusEnum Built() => ModelStore.Resolve(Identifier) == 0 ? ConnectionStatusEnum.STATUS_UNKNOWN
-            : InputObjects().All(o => ModelStore.Resolve(o.Identifier) != 0) ? ConnectionStatusEnum.STATUS_OK : ConnectionStatusEnum.STATUS_ERROR;
+            : InputObjects().All(o => o != null && ModelStore.Resolve(o.Identifier) != 0) ? ConnectionStatusEnum.STATUS_OK : ConnectionStatusEnum.STATUS_ERROR;
 
         public override CoordinateSystem GetCoordinateSystem() =>
             InputObjects().FirstOrDefault() is ModelObject main ? main.GetCoordinateSystem() : base.GetCoordinateSystem();
@@ -125,7 +125,7 @@ namespace Tekla.Structures.Model
         public bool SetSecondaryObjects(ArrayList objects) { secondaries = objects.OfType<ModelObject>().ToList(); return true; }
 
         public ModelObject GetPrimaryObject() => primary == null ? null : ModelStore.Get(primary.Identifier) ?? primary;
-        public ArrayList GetSecondaryObjects() => new ArrayList(secondaries.Select(s => ModelStore.Get(s.Identifier) ?? s).ToArray());
+        public ArrayList GetSecondaryObjects() => new ArrayList(secondaries.Where(s => s != null).Select(s => ModelStore.Get(s.Identifier) ?? s).ToArray());
 
         /// <summary>Refused without a primary object to work on.</summary>
         public override bool Insert()
@@ -134,7 +134,8 @@ namespace Tekla.Structures.Model
             return base.Insert();
         }
 
-        internal override IEnumerable<ModelObject> InputObjects() => new[] { primary }.Concat(secondaries).Where(o => o != null);
+        // an input deleted from the model is read back as null: it stays, so the component reads as not built
+        internal override IEnumerable<ModelObject> InputObjects() => new[] { primary }.Concat(secondaries);
     }
 
     /// <summary>A detail on one part at a reference point.</summary>
@@ -171,9 +172,10 @@ namespace Tekla.Structures.Model
         [Stored] private List<ModelObject> secondaries = new List<ModelObject>();
 
         public ModelObject GetPrimaryObject() => primary == null ? null : ModelStore.Get(primary.Identifier) ?? primary;
-        public ArrayList GetSecondaryObjects() => new ArrayList(secondaries.Select(s => ModelStore.Get(s.Identifier) ?? s).ToArray());
+        public ArrayList GetSecondaryObjects() => new ArrayList(secondaries.Where(s => s != null).Select(s => ModelStore.Get(s.Identifier) ?? s).ToArray());
 
-        internal override IEnumerable<ModelObject> InputObjects() => new[] { primary }.Concat(secondaries).Where(o => o != null);
+        // an input deleted from the model is read back as null: it stays, so the component reads as not built
+        internal override IEnumerable<ModelObject> InputObjects() => new[] { primary }.Concat(secondaries);
     }
 
     /// <summary>The input a component is given, item by item.</summary>

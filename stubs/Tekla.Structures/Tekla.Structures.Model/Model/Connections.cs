@@ -276,11 +276,30 @@ namespace Tekla.Structures.Model
             return true;
         }
 
-        // a shop weld takes the secondary part into the main part's assembly
+        public override bool Delete()
+        {
+            if (!base.Delete()) return false;
+            ShopWeld = false;
+            JoinAssembly();
+            return true;
+        }
+
+        // a shop weld takes the secondary part into the main part's assembly; a site weld, or a deleted one, takes it out
+        // into an assembly of its own, and another shop weld of the part takes it into that weld's main part's assembly
         private void JoinAssembly()
         {
-            if (ShopWeld && (MainObject as Part)?.GetAssembly() is Assembly assembly && SecondaryObject is Part secondary
-                && !assembly.Contains(ModelStore.Resolve(secondary.Identifier)) && assembly.Add(secondary)) assembly.Modify();
+            if (!((MainObject as Part)?.GetAssembly() is Assembly assembly) || !(ModelStore.Get(SecondaryObject?.Identifier) is Part secondary)) return;
+            int id = secondary.Identifier.ID;
+            if (ShopWeld)
+            {
+                if (!assembly.Contains(id) && assembly.Add(secondary)) assembly.Modify();
+                return;
+            }
+            if (assembly.GetMainPart()?.Identifier.ID == id || !assembly.Remove(secondary)) return;
+            assembly.Modify();
+            secondary.OwnAssembly();
+            foreach (BaseWeld other in ModelStore.Where(t => typeof(BaseWeld).IsAssignableFrom(t)).OfType<BaseWeld>())
+                if (other.ShopWeld && other.SecondaryObject?.Identifier.ID == id) other.JoinAssembly();
         }
 
         /// <summary>The weld's seam as a solid: the line where the two objects meet, as thick as the weld.</summary>

@@ -299,7 +299,7 @@ namespace Tekla.Structures.Model
                 int at = line.IndexOf("@=", StringComparison.Ordinal);
                 if (at < 0) continue;
                 string key = line.Substring(0, at);
-                if (key == "Father" || key == "PartToBeBolted" || key == "MainObject" || key == "MainPartId" || key == "owner")
+                if (key == "Father" || key == "PartToBeBolted" || key == "MainObject" || key == "MainPartId" || key == "owner" || key == "primary")
                     owners.Add(int.Parse(line.Substring(at + 2), CultureInfo.InvariantCulture));
             }
             return owners;
@@ -345,7 +345,7 @@ namespace Tekla.Structures.Model
             return 0;
         }
 
-        private static Guid GuidOf(int id)
+        internal static Guid GuidOf(int id)
         {
             string line = records[id].FirstOrDefault(l => l.StartsWith("Identifier.GUID=", StringComparison.Ordinal));
             return line != null && Guid.TryParse(line.Substring(16), out Guid g) ? g : Guid.Empty;

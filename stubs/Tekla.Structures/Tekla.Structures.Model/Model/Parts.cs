@@ -119,6 +119,12 @@ namespace Tekla.Structures.Model
         public override bool Insert()
         {
             base.Insert();
+            return OwnAssembly();
+        }
+
+        /// <summary>Makes the part the main part of an assembly of its own.</summary>
+        internal bool OwnAssembly()
+        {
             var assembly = new Assembly { Name = Name, MainPartId = this };
             assembly.AssemblyNumber.Prefix = AssemblyNumber.Prefix;
             assembly.AssemblyNumber.StartNumber = AssemblyNumber.StartNumber;

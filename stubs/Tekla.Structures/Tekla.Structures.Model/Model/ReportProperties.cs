@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using Tekla.Structures.Filtering;
 using Tekla.Structures.Geometry3d;
@@ -237,9 +238,57 @@ namespace Tekla.Structures.Model
     /// <summary>
     /// Positions as numbering gives them: equal parts (same kind, profile, material, name, finish and length) share a
     /// number, and equal assemblies (equal main parts, as many secondaries) too; worked out once for each state of the model.
+    /// An object has the mark the last accepted numbering run gave it (kept in the model's numbering history): none
+    /// (its prefix and 0) before a run numbered it, flagged "(?)" when the model has changed it since.
     /// </summary>
     internal static class Numbering
     {
+        /// <summary>Set while a run's preview is open: the positions read are the ones the run gives.</summary>
+        internal static bool Previewing;
+        private static Dictionary<string, string> given = new Dictionary<string, string>();
+        private static string givenFrom;
+        private static (DateTime, long) givenStamp;
+
+        internal static string History => ModelStore.Folder == null ? null : Path.Combine(ModelStore.Folder, "logs", "numberinghistory.log");
+
+        /// <summary>The marks ("P/1") the last accepted run gave, by guid, read from the model's numbering history.</summary>
+        internal static Dictionary<string, string> Given()
+        {
+            lock (ModelStore.Sync)
+            {
+                string file = History;
+                var stamp = file != null && File.Exists(file) ? (File.GetLastWriteTimeUtc(file), new FileInfo(file).Length) : default;
+                if (file == givenFrom && stamp == givenStamp) return given;
+                (givenFrom, givenStamp, given) = (file, stamp, new Dictionary<string, string>());
+                var block = new List<string[]>();
+                foreach (string line in stamp == default ? Enumerable.Empty<string>() : File.ReadLines(file))
+                {
+                    if (line.StartsWith("***NUMBERING_HISTORY Numbering", StringComparison.Ordinal)) block.Clear();
+                    else if (line.StartsWith("Part guid:", StringComparison.Ordinal) || line.StartsWith("Assembly guid:", StringComparison.Ordinal)) block.Add(line.Split(' '));
+                    else if (line == "Accepting numbering results") foreach (string[] w in block) given[w[2]] = w[w.Length - 1];
+                }
+                return given;
+            }
+        }
+
+        private static string Mark(Identifier identifier, string prefix, Dictionary<int, string> positions)
+        {
+            Refresh();
+            int id = ModelStore.Resolve(identifier);
+            string now = positions.TryGetValue(id, out string pos) ? pos : prefix;
+            if (Previewing) return now;
+            if (id == 0 || !Given().TryGetValue(ModelStore.GuidOf(id).ToString(), out string mark)) return (prefix ?? string.Empty) + "0";
+            string had = mark.Remove(mark.LastIndexOf('/'), 1);
+            return had == now ? had : had + "(?)";
+        }
+
+        /// <summary>Whether the object has a mark from a run that the model has not changed since.</summary>
+        internal static bool UpToDate(ModelObject obj)
+        {
+            string mark = obj is Part p ? PartPosition(p) : obj is Assembly a ? AssemblyPosition(a) : null;
+            return mark == null || !mark.EndsWith("(?)", StringComparison.Ordinal) && Given().ContainsKey(ModelStore.GuidOf(ModelStore.Resolve(obj.Identifier)).ToString());
+        }
+
         private static int version = -1;
         private static Dictionary<int, string> parts = new Dictionary<int, string>();
         private static Dictionary<int, string> assemblies = new Dictionary<int, string>();
@@ -280,17 +329,9 @@ namespace Tekla.Structures.Model
             return result;
         }
 
-        public static string PartPosition(Part part)
-        {
-            Refresh();
-            return parts.TryGetValue(ModelStore.Resolve(part.Identifier), out string pos) ? pos : part.PartNumber.Prefix;
-        }
+        public static string PartPosition(Part part) => Mark(part.Identifier, part.PartNumber.Prefix, parts);
 
-        public static string AssemblyPosition(Assembly assembly)
-        {
-            Refresh();
-            return assemblies.TryGetValue(ModelStore.Resolve(assembly.Identifier), out string pos) ? pos : assembly.AssemblyNumber.Prefix;
-        }
+        public static string AssemblyPosition(Assembly assembly) => Mark(assembly.Identifier, assembly.AssemblyNumber.Prefix, assemblies);
     }
 
     /// <summary>The kind names the selector lists objects by.</summary>

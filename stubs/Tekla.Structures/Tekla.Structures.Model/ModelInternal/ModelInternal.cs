@@ -31,12 +31,13 @@ namespace Tekla.Structures.ModelInternal
         public static bool dotStartCustomComponentCreation(string name) => false;
 
         /// <summary>
-        /// Numbering of this stand-in is worked out whenever a position is read (equal parts share a number),
-        /// so a run only opens a preview to accept or reject: the log block of the marks it gives.
+        /// Opens a run's preview to accept or reject: the log block of the marks it gives (equal parts share a number),
+        /// which are the marks read until it is closed; accepted, they are the objects' marks.
         /// </summary>
         public static bool RunNumberingCommandWithPreview(bool selectedSeriesOnly, bool full)
         {
-            pending = ModelStore.Folder == null ? new List<string>() : RunBlock(Path.Combine(ModelStore.Folder, "logs", "numberinghistory.log"));
+            Numbering.Previewing = true;
+            pending = ModelStore.Folder == null ? new List<string>() : RunBlock();
             return true;
         }
 
@@ -46,6 +47,7 @@ namespace Tekla.Structures.ModelInternal
 
         private static bool Close(string outcome)
         {
+            Numbering.Previewing = false;
             if (pending == null) return false;
             if (ModelStore.Folder != null)
             {
@@ -65,7 +67,7 @@ namespace Tekla.Structures.ModelInternal
         private static string OnOff(int value) => value != 0 ? "considered" : "ignored";
 
         /// <summary>A run's block: header, settings, each part's and assembly's mark (series prefix/start, from, to), counts.</summary>
-        private static List<string> RunBlock(string history)
+        private static List<string> RunBlock()
         {
             var s = new dotNumberingSettingsType_t();
             GetNumberingSettings(ref s);
@@ -82,14 +84,7 @@ namespace Tekla.Structures.ModelInternal
                 "NUMBERING_HISTORY Tolerance: " + s.Tolerance.ToString(CultureInfo.InvariantCulture),
             };
             // the marks the last accepted run gave, by guid
-            var last = new Dictionary<string, string>();
-            var block = new List<string[]>();
-            foreach (string line in File.Exists(history) ? File.ReadLines(history) : Enumerable.Empty<string>())
-            {
-                if (line.StartsWith("***NUMBERING_HISTORY Numbering", StringComparison.Ordinal)) block.Clear();
-                else if (line.StartsWith("Part guid:", StringComparison.Ordinal) || line.StartsWith("Assembly guid:", StringComparison.Ordinal)) block.Add(line.Split(' '));
-                else if (line == Accepted) foreach (string[] w in block) last[w[2]] = w[w.Length - 1];
-            }
+            var last = Numbering.Given();
             var parts = ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>().ToList();
             var assemblies = ModelStore.Where(t => t == typeof(Assembly)).OfType<Assembly>().ToList();
             void Mark(string kind, Guid guid, NumberingSeries series, string position)

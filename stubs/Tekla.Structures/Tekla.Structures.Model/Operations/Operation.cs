@@ -44,9 +44,10 @@ namespace Tekla.Structures.Model.Operations
         /// <summary>Macros are the host's own scripts; this stand-in has no macro engine and refuses them.</summary>
         public static bool RunMacro(string fileName) => false;
 
-        // numbering is worked out whenever a position is read, so it is never out of date
-        public static bool IsNumberingUpToDate(ModelObject obj) => ModelStore.Resolve(obj?.Identifier) != 0;
-        public static bool IsNumberingUpToDateAll() => true;
+        // up to date: numbered by a run, and not changed since
+        public static bool IsNumberingUpToDate(ModelObject obj) => ModelStore.Get(obj?.Identifier) is ModelObject stored && Numbering.UpToDate(stored);
+        public static bool IsNumberingUpToDateAll() =>
+            ModelStore.Where(t => typeof(Part).IsAssignableFrom(t) || t == typeof(Assembly)).All(Numbering.UpToDate);
         public static bool IsNumberingAllowed() => true;
 
         // ---- moving and copying ----
@@ -87,18 +88,20 @@ namespace Tekla.Structures.Model.Operations
             copy.TransformBy(matrix);
             copy.Identifier = new Identifier();
             if (!copy.Insert()) return null;
-            // what hangs on a part is copied with it onto the copy: cuts, fittings, bolts, and a weld with either part it joins
+            // what hangs on a part is copied with it onto the copy: cuts, fittings, components, and a bolt group or weld with
+            // each part it joins; each goes in as its kind does (a shop weld joins the copy's assembly)
             if (copy is Part)
             {
-                string secondary = "SecondaryObject@=" + source.ToString(CultureInfo.InvariantCulture);
+                string at = "@=" + source.ToString(CultureInfo.InvariantCulture);
+                bool bolted(string l) => l == "PartToBoltTo" + at || l.StartsWith("OtherPartsToBolt[", StringComparison.Ordinal) && l.EndsWith("]" + at, StringComparison.Ordinal);
                 var attached = ModelStore.IdsOwnedBy(source).Where(i => ModelStore.TypeOf(i) != typeof(Assembly))
-                    .Concat(ModelStore.WithLine(typeof(Weld), l => l == secondary)).Concat(ModelStore.WithLine(typeof(PolygonWeld), l => l == secondary));
-                foreach (int id in attached.ToList())
+                    .Concat(new[] { typeof(Weld), typeof(PolygonWeld) }.SelectMany(t => ModelStore.WithLine(t, l => l == "SecondaryObject" + at)))
+                    .Concat(new[] { typeof(BoltArray), typeof(BoltXYList), typeof(BoltCircle) }.SelectMany(t => ModelStore.WithLine(t, bolted)));
+                foreach (int id in attached.Distinct().ToList())
                 {
                     ModelObject child = ModelStore.CopyOf(id, source, copy.Identifier.ID);
                     child.TransformBy(matrix);
-                    child.ModificationTime = DateTime.Now;
-                    ModelStore.Insert(child);
+                    child.Insert();
                 }
             }
             return copy;
