@@ -249,7 +249,7 @@ namespace Tekla.Structures.Model
         private static string givenFrom;
         private static (DateTime, long) givenStamp;
 
-        internal static string History => ModelStore.Folder == null ? null : Path.Combine(ModelStore.Folder, "logs", "numberinghistory.log");
+        private static string History => ModelStore.Folder == null ? null : Path.Combine(ModelStore.Folder, "logs", "numberinghistory.log");
 
         /// <summary>The marks ("P/1") the last accepted run gave, by guid, read from the model's numbering history.</summary>
         internal static Dictionary<string, string> Given()
