@@ -45,10 +45,46 @@ namespace TeklaMcpServer
             var config = TeklaMcpServerConfig.Load(configPath, out string configError);
             var bin = TeklaInstallLocator.Resolve(EnvVars.Get("TEKLA_MCP_TEKLA_BIN_PATH"), config.TeklaBinPath);
             state.teklaBinPath = bin.Path;
-            TeklaRuntimeDiagnostics.Record(bin.Path, bin.Path != null, null);
+            Bind(args, state, config, bin);
             AppDomain.CurrentDomain.AssemblyResolve += state.vso;
             state.logLevel = Enum.TryParse(config.Logging.Level, true, out LogLevel level) ? level : LogLevel.Debug;
             return RunMode(args, state, config, configPath) ?? RunServer(args, state, config, configPath, configError, bin);
+        }
+
+        /// <summary>
+        /// Binds this process to one host instance before anything loads a host type: the hand-off a parent gave
+        /// (its variable, else the instance probe's argument), else the instance InstanceGuard chooses. Loads the
+        /// base assembly for that channel and records both; with no instance the process starts unbound.
+        /// </summary>
+        internal static void Bind(string[] args, cc state, TeklaMcpServerConfig config, TeklaInstallLocator.Result bin)
+        {
+            state.channelDiscovery = TeklaChannelDiscovery.Discover();
+            var handOff = BoundChannelHandOff.TryParse(EnvVars.Get(BoundChannelHandOff.Variable))
+                ?? BoundChannelHandOff.FromArgument(Starting(args, InstanceProbe.ChildFlag)?.Substring(InstanceProbe.ChildFlag.Length).Trim('"'));
+            InstanceChoice choice = handOff == null ? InstanceGuard.Choice() : null;
+            TeklaInstance instance = handOff == null ? (choice.Refusal == null ? choice.Instance : null) : new TeklaInstance
+            {
+                ChannelSession = handOff.Session, ChannelVersion = handOff.Version, ProductName = handOff.Product, Pid = handOff.HostPid, ProcessStartUtc = handOff.HostStartUtc,
+            };
+            if (handOff != null) TeklaInstances.Complete(instance);
+            string channel = instance?.Channel;
+            DiscoveredChannel published = state.channelDiscovery.Channels.Any(c => c.ChannelName == channel) ? state.vsn(channel) : null;
+            state.boundChannelVersion = channel == null ? null : TeklaVersionBinding.StaleBindingTestVersion(EnvVars.Get(TeklaVersionBinding.StaleBindingTestVariable),
+                EnvVars.Get("TEKLA_MCP_RELAY_RESTARTS")) ?? published?.Version ?? instance.ChannelVersion;
+            var patch = bin.Path == null ? null
+                : TeklaBaseAssemblyPatcher.Apply(bin.Path, state.boundChannelVersion, published?.ProductName ?? instance?.ProductName, EnvVars.Get(ScriptHost.BaseAssemblyVariable));
+            TeklaRuntimeDiagnostics.Record(bin.Path, bin.Path != null, patch?.Description, patch?.PatchedAssemblyPath);
+            TeklaVersionBinding.Record(new BoundTekla(channel, state.boundChannelVersion, bin.Path, bin.Source, TeklaVersionBinding.BinFolderVersion(bin.Path))
+            {
+                HostPid = instance?.Pid,
+                HostStartUtc = instance?.ProcessStartUtc,
+                ChannelSession = instance?.ChannelSession,
+                HostMatchedBy = instance?.HostMatchedBy,
+                Selector = choice?.Selector.Text,
+                SelectorReason = choice?.Reason,
+                ModelAtStart = instance?.VerifiedModelName ?? instance?.ModelName,
+                ModelPathAtStart = instance?.VerifiedModelPath ?? instance?.ModelPath,
+            }, EnvVars.Get("TEKLA_MCP_TEKLA_BIN_PATH"), config.TeklaBinPath);
         }
 
         private static bool Has(string[] args, string flag) => args.Any(a => string.Equals(a, flag, StringComparison.OrdinalIgnoreCase));
@@ -77,9 +113,9 @@ namespace TeklaMcpServer
             if (Starting(args, InstanceProbe.ListFlag) is { } listing) return InstanceProbe.RunListing(listing, state.teklaBinPath);
             if (Starting(args, InstanceProbe.ChildFlag) is { } child)
             {
-                string value = child.Substring(InstanceProbe.ChildFlag.Length).Trim('"');
-                int colon = value.LastIndexOf(':');
-                return InstanceProbeChild.Run(value.Substring(0, colon), value.Substring(colon + 1));
+                if (BoundChannelHandOff.FromArgument(child.Substring(InstanceProbe.ChildFlag.Length).Trim('"')) is { } channel) return InstanceProbeChild.Run(channel.Session, channel.Version);
+                Console.Error.WriteLine("Usage: " + ProgramNames.ExeFileName + " " + InstanceProbe.ChildFlag + "<session>:<version>  (the channel the probe reaches; " + child + " names none)");
+                return 2;
             }
             var probes = new ca();
             if (args.Any(probes.vsh)) return ParallelCallsProbe.Run(args.First(probes.vsi));
@@ -238,6 +274,9 @@ namespace TeklaMcpServer
                 ErrorLog = ServerPaths.ErrorLogFile,
                 RelayPid = InstanceGuard.RelayPid,
                 TeklaBinPath = state.teklaBinPath,
+                Channel = TeklaVersionBinding.Bound.Channel,
+                BoundTeklaVersion = state.boundChannelVersion,
+                BoundChannelSession = TeklaVersionBinding.Bound.ChannelSession,
             }, TeklaChannelDiscovery.ChannelExists);
 
             AddServices(builder.Services, state, config, configPath);
@@ -277,6 +316,11 @@ namespace TeklaMcpServer
             }
             state.startupLogger.LogInformation("{Licence}", Licence.StartupLine());
             state.startupLogger.LogInformation("CAD host bin folder: {Bin} ({Source}).", state.teklaBinPath ?? "(none)", bin.Source);
+            TeklaSelfRestart.Logger = state.startupLogger;
+            var otherBuilds = ServerInstances.Others(ServerPaths.Instances, InstanceGuard.RelayPid).Where(state.vsv).ToList();
+            if (otherBuilds.Count > 0)
+                state.startupLogger.LogWarning("Other servers run bound to another Tekla Structures build than this one ({Version}): {Servers}.", state.boundChannelVersion,
+                    string.Join(", ", otherBuilds.Select(o => "pid " + o.Pid + " (" + o.BoundTeklaVersion + ")")));
             AppDomain.CurrentDomain.UnhandledException += state.vst;
             TaskScheduler.UnobservedTaskException += state.vsu;
             AppDomain.CurrentDomain.ProcessExit += state.vsy;

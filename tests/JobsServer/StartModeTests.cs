@@ -146,9 +146,12 @@ namespace TeklaMcpServer.Tests.JobsServer
             var script = Run("--run-script=" + Path.Combine(_host.Folder, "request.json"));
             Assert.Equal(5, script.Code);
             Assert.Contains("internal mode", script.Output);
-            var child = Run("--probe-instance=\"1:2026\"");
+            var child = Run("--probe-instance=\"1:2026.0.0.0\"");
             Assert.Equal(0, child.Code);
             Assert.Contains("\"connected\":true", child.Output);
+            var unnamed = Run("--probe-instance=abc");
+            Assert.Equal(2, unnamed.Code);
+            Assert.Contains("--probe-instance=abc names none", unnamed.Output);
         }
 
         private Task<McpClient> Client(CancellationToken token, string? switchedOn = null)

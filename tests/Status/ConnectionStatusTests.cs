@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Microsoft.Extensions.Logging.Abstractions;
 using ModelContextProtocol;
+using TeklaMcpServer.Config;
 using TeklaMcpServer.Models;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Services.Licensing;
@@ -18,7 +20,7 @@ namespace TeklaMcpServer.Tests.Status
     [Collection("process environment")]
     public sealed class ConnectionStatusTests : IDisposable
     {
-        private static readonly string[] Variables = { "OBDEDOR_STANDIN_MODEL", Licence.FileVariable, "OBDEDOR_LICENCE_FILE", LicenceService.ServerVariable, "OBDEDOR_LICENCE_SERVER" };
+        private static readonly string[] Variables = { "OBDEDOR_STANDIN_MODEL", Licence.FileVariable, "OBDEDOR_LICENCE_FILE", LicenceService.ServerVariable, "OBDEDOR_LICENCE_SERVER", TeklaInstances.TestVariable };
         private readonly Dictionary<string, string> _saved = new Dictionary<string, string>();
 
         public ConnectionStatusTests()
@@ -91,6 +93,53 @@ namespace TeklaMcpServer.Tests.Status
             var none = Assert.Throws<ArgumentException>(() => ConnectionTools.Bind(7, " ", null, null, true, false));
             Assert.EndsWith("Nothing was changed.", none.Message);
             Assert.DoesNotContain("Give exactly one", none.Message);
+        }
+
+        /// <summary>The start's binding (Main's own step), on the host stand-in's assemblies beside the tests; the guard chooses afresh.</summary>
+        private static void Start()
+        {
+            foreach (string field in new[] { "_choice", "_snapshot" }) typeof(InstanceGuard).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            InstanceGuard.NoteModel(null, null);
+            Program.Bind(Array.Empty<string>(), new Program.cc(), new TeklaMcpServerConfig(), TeklaInstallLocator.Resolve(AppDomain.CurrentDomain.BaseDirectory, null));
+        }
+
+        [Fact]
+        public void TheStartBindsTheInstanceThatRunsAndAHostCallIsRefusedOnceItHasClosed()
+        {
+            Environment.SetEnvironmentVariable("OBDEDOR_STANDIN_MODEL", Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "status-model-" + Guid.NewGuid().ToString("N"))).FullName);
+            Environment.SetEnvironmentVariable(TeklaInstances.TestVariable,
+                "[{\"pid\":4242,\"processStartUtc\":\"2026-12-13T10:00:00Z\",\"channelSession\":\"Console\",\"channelVersion\":\"2026.0.0.0\",\"modelName\":\"House\"}]");
+            Func<bool> allowed = LooseningTestHooks.Allowed;
+            LooseningTestHooks.Allowed = () => true;
+            try
+            {
+                Start();
+                ConnectionTools tools = Tools();
+                ConnectionStatusDto status = tools.GetConnectionStatus();
+                Assert.Equal(4242, status.Bound.Pid);
+                Assert.Equal("Tekla.Structures-TeklaStructures-Console:2026.0.0.0", status.Bound.Channel);
+                Assert.True(Assert.Single(status.Instances).Bound);
+                Assert.StartsWith("Already bound to pid 4242", ConnectionTools.Bind(4242, null, null, null, true, false).Message);
+                // The installed base assembly is the channel's build, so it is loaded as it is, and a load failure names that.
+                Assert.StartsWith("loaded the installed Tekla.Structures.dll unmodified (FileVersion=2026.0.0.0 from the discovered channel", TeklaRuntimeDiagnostics.BaseAssemblyPatch);
+                Assert.Contains("Base assembly patch at startup: " + TeklaRuntimeDiagnostics.BaseAssemblyPatch + ". Original error",
+                    TeklaRuntimeDiagnostics.Describe(new FileNotFoundException("Could not load file or assembly 'Tekla.Structures.Model'")));
+
+                Environment.SetEnvironmentVariable(TeklaInstances.TestVariable, "[]");
+                InstanceGuard.Snapshot(TimeSpan.Zero);
+                var closed = Assert.Throws<McpException>(() => tools.GetModelInfo());
+                Assert.Contains("The Tekla Structures instance this server was bound to (pid 4242", closed.Message);
+            }
+            finally
+            {
+                LooseningTestHooks.Allowed = allowed;
+                Environment.SetEnvironmentVariable(TeklaInstances.TestVariable, null);
+                Start();
+            }
+            // With no instance at its start the server stands unbound, and the stand-in still serves host calls.
+            Assert.Null(TeklaVersionBinding.Bound.HostPid);
+            Assert.True(InstanceGuard.CurrentUnboundRestart().StartedUnbound);
+            Assert.NotNull(Tools().GetModelInfo());
         }
 
         [Fact]
