@@ -130,6 +130,13 @@ namespace TeklaMcpServer.Monitor
         public static int Run(string logFilePath, string configFilePath, string[] args = null, bool loggingEnabled = true)
         {
             StartedInBackground = args != null && args.Any(a => string.Equals(a, "--monitor-background", StringComparison.OrdinalIgnoreCase));
+            // A window opened from its copy is told its installation; one opened from the install
+            // folder runs from a copy instead, and a copy older than the install hands over to it.
+            MonitorCopy.ApplyInstallDirArgument(args ?? new string[0]);
+            if (MonitorStartup.RelaunchFromCopy(args ?? new string[0]) || MonitorStartup.RelaunchIfInstallNewer())
+            {
+                return 0;
+            }
             // \\u00B6 This is a windowed program; detach from the console first: it is
             // no longer needed, because the monitor writes to its own log file.
             MonitorUi.WindowsOnly(FreeConsole);
@@ -146,6 +153,14 @@ namespace TeklaMcpServer.Monitor
                     if (StartedInBackground)
                     {
                         return 0;
+                    }
+
+                    // Started from the install folder (a shortcut not yet on a copy): the
+                    // remembered shortcuts are pointed at a copy before this process leaves.
+                    string self = ProgramNames.CurrentExePath;
+                    if (!string.IsNullOrEmpty(self) && !MonitorCopy.IsCopy(self))
+                    {
+                        MonitorStartup.RepointShortcutsInBackground(self);
                     }
 
                     // Already running: pull its window forward rather than starting a

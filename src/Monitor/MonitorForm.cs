@@ -12,7 +12,7 @@ namespace TeklaMcpServer.Monitor
 {
     /// <summary>
     /// The monitor window: the activity of the servers, the Tekla instances, and one page for
-    /// each panel (memory with design profiles and rules files, saved connections, projects,
+    /// each panel (memory with design profiles and rules files, saved connections, saved tools, projects,
     /// change history, shared), with the settings, help, licence, updates and assistants windows on its menu.
     /// </summary>
     internal sealed partial class MonitorForm : Form
@@ -26,6 +26,7 @@ namespace TeklaMcpServer.Monitor
         private readonly MemoryPanel _memory;
         private readonly ProjectsPanel _projects;
         private readonly SavedConnectionsPanel _connections;
+        private readonly SavedToolsPanel _tools;
         private readonly ChangeHistoryPanel _history;
         private InstanceSnapshot _snapshot;
         private List<HubStatus> _hubs = new List<HubStatus>();
@@ -47,23 +48,34 @@ namespace TeklaMcpServer.Monitor
             AddPage(tabs, "Activity", _activityList);
             AddPage(tabs, "Tekla instances", _instances);
             _memory = new MemoryPanel(configFile);
-            AddPage(tabs, "Memory", _memory);
+            TabPage memoryPage = AddPage(tabs, "Memory", _memory);
             _connections = new SavedConnectionsPanel(configFile);
             AddPage(tabs, "Saved connections", _connections);
+            _tools = new SavedToolsPanel(configFile);
+            TabPage toolsPage = AddPage(tabs, "Saved tools", _tools);
             _projects = new ProjectsPanel(configFile);
             AddPage(tabs, "Projects", _projects);
             _history = new ChangeHistoryPanel(configFile);
             AddPage(tabs, "Change history", _history);
             var shared = new SharedPanel(configFile);
-            AddPage(tabs, "Shared", shared);
+            TabPage sharedPage = AddPage(tabs, "Shared", shared);
 
             // Every panel's status line goes to the window's status line.
             foreach (Action<Action<string>> subscribe in new Action<Action<string>>[]
             {
                 h => _instances.StatusMessage += h, h => _memory.StatusMessage += h, h => _connections.StatusMessage += h,
                 h => _projects.StatusMessage += h, h => _history.StatusMessage += h, h => shared.StatusMessage += h,
+                h => _tools.StatusMessage += h,
             })
                 subscribe(text => _status.SetParts(new[] { (text, StatusTone.Neutral) }));
+            // What waits for the user shows in its tab's title; a shared saved tool is shown on the saved tools page.
+            _memory.PendingCountChanged += count => ShowCount(memoryPage, "Memory", count);
+            shared.WaitingCountChanged += count => ShowCount(sharedPage, "Shared", count);
+            _tools.WaitingCountChanged += count => ShowCount(toolsPage, "Saved tools", count);
+            shared.ShowRequested += waiting =>
+            {
+                if (waiting.Entry is SavedToolRow row && _tools.SelectRow(row.Key)) tabs.SelectedTab = toolsPage;
+            };
             _memory.SettingsRequested += () => OpenSettings();
             _instances.VerifyRequested += VerifyInstances;
             _instances.BindRequested += Bind;
@@ -91,7 +103,8 @@ namespace TeklaMcpServer.Monitor
             MonitorTheme.Apply(this);
 
             _refresh.Tick += (_, _) => RefreshAll();
-            Shown += (_, _) => { RefreshAll(); _refresh.Start(); };
+            // The scheduled update check (updates.check) runs once as the window opens, off its thread.
+            Shown += (_, _) => { RefreshAll(); _refresh.Start(); Task.Run(() => UpdatesWindow.RunDueCheck(opened: true)); };
             FormClosed += (_, _) => _refresh.Dispose();
         }
 
@@ -111,6 +124,7 @@ namespace TeklaMcpServer.Monitor
             _memory.RefreshIfChanged(servers);
             _projects.RefreshIfChanged(servers);
             _connections.RefreshIfChanged();
+            _tools.RefreshIfChanged(servers);
             _history.RefreshIfChanged();
             if (_reading) return;
             _reading = true;
@@ -183,13 +197,17 @@ namespace TeklaMcpServer.Monitor
         private void Report(int relay, string what, bool asked, string error) =>
             _status.SetParts(new[] { (asked ? "Asked the relay " + relay.ToString(CultureInfo.InvariantCulture) + " to " + what + "." : "The relay was not asked: " + error, asked ? StatusTone.Neutral : StatusTone.Error) });
 
-        private static void AddPage(TabControl tabs, string title, Control content)
+        private static TabPage AddPage(TabControl tabs, string title, Control content)
         {
             var page = new TabPage(title) { UseVisualStyleBackColor = true };
             content.Dock = DockStyle.Fill;
             page.Controls.Add(content);
             tabs.TabPages.Add(page);
+            return page;
         }
+
+        private static void ShowCount(TabPage page, string title, int count) =>
+            page.Text = count > 0 ? title + " (" + count.ToString(CultureInfo.InvariantCulture) + ")" : title;
 
         /// <summary>Reads the activity logs again and lists the newest calls first.</summary>
         internal void RefreshActivity()

@@ -157,15 +157,16 @@ internal static class DrawingLearnCli
         {
             Success = true,
             Refused = false,
+            Drawings = true,
             Status = answer.Status,
             Message = note,
             // The model's own name, as the learn stated it.
-            ModelName = ModelName(answer),
+            Model = ModelName(answer),
             DrawingType = options.DrawingType,
             DrawingsTotal = answer.DrawingsTotal,
             DrawingsRead = answer.DrawingsRead,
-            Seconds = Math.Round(clock.Elapsed.TotalSeconds, 1),
-            Incomplete = !complete,
+            DurationSeconds = Math.Round(clock.Elapsed.TotalSeconds, 1),
+            Truncated = !complete,
             Summary = answer.Summary ?? Array.Empty<string>(),
             Notes = answer.Notes ?? Array.Empty<string>(),
             // Where the drawing profile now lives.
@@ -333,8 +334,10 @@ internal static class DrawingLearnCli
     /// <summary>Text on one line: CR/LF become spaces.</summary>
     private static string OneLine(string? text) => (text ?? string.Empty).Replace('\r', ' ').Replace('\n', ' ').Trim();
 
+    /// <summary>camelCase, the names the monitor's <c>LearnRunner.ReadResult</c> reads.</summary>
     private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions
     {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
         WriteIndented = true,
         Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };

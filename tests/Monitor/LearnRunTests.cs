@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using TeklaMcpServer.Monitor;
+using TeklaMcpServer.Services;
 using Xunit;
 
 namespace TeklaMcpServer.Tests.Monitor
@@ -168,6 +169,16 @@ namespace TeklaMcpServer.Tests.Monitor
             Assert.True(drawings.Scan.Drawings);
             Assert.Equal("drawing type A", drawings.Scan.Scope);
             Assert.Equal(387, drawings.Scan.DrawingsTotal);
+        }
+
+        [Fact]
+        public void ADrawingLearnRefusalIsReadWithTheChildsReason()
+        {
+            string file = Path.Combine(_root, "drawings.json");
+            int code = DrawingLearnCli.Run(new[] { DrawingLearnCli.Flag, "--out=" + file, "--colour=red" }, null, Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+            LearnOutcome refused = LearnRunner.ReadResult(file, code, false, null).Outcome;
+            Assert.Equal(LearnOutcomeKind.Refused, refused.Kind);
+            Assert.StartsWith("Unknown option(s) --colour", refused.Message);
         }
 
         [Fact]

@@ -3,11 +3,18 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.Json;
 using System.Windows.Forms;
+using ModelContextProtocol;
+using ModelContextProtocol.Protocol;
+using ModelContextProtocol.Server;
 using TeklaMcpServer.Config;
+using TeklaMcpServer.Models;
 using TeklaMcpServer.Monitor;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Services.ClientRegistration;
+using TeklaMcpServer.Tests.Start;
+using TeklaMcpServer.Tools;
 using Xunit;
 
 namespace TeklaMcpServer.Tests.Monitor
@@ -155,7 +162,7 @@ namespace TeklaMcpServer.Tests.Monitor
             using (var form = new MonitorForm(ServerPaths.Home, null, config))
             {
                 form.Show();
-                Assert.Equal(new[] { "Activity", "Tekla instances", "Memory", "Saved connections", "Projects", "Change history", "Shared" },
+                Assert.Equal(new[] { "Activity", "Tekla instances", "Memory", "Saved connections", "Saved tools", "Projects", "Change history", "Shared" },
                     All(form).OfType<TabControl>().First().TabPages.Cast<TabPage>().Select(p => p.Text));
                 Assert.Equal(new[] { "Settings", "Memory", "Help" }, form.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
                 // The status line is tall enough for its 28 px chips.
@@ -167,6 +174,70 @@ namespace TeklaMcpServer.Tests.Monitor
                 do Application.DoEvents(); while (!(count.Text ?? "").Contains("running") && clock.Elapsed < TimeSpan.FromSeconds(20));
                 Assert.Contains("0 running, 0 a server can bind to", count.Text);
                 form.Close();
+            }
+        }
+
+        [Fact]
+        public void TheSavedToolsPageApprovesAWaitingToolAndExportsItAsAMacro()
+        {
+            Environment.SetEnvironmentVariable("OBDEDOR_HOME", Path.Combine(_root, "home"));
+            string macros = Path.Combine(_root, "macros");
+            Directory.CreateDirectory(macros);
+            (string bin, bool valid) = (TeklaRuntimeDiagnostics.TeklaBinPath, TeklaRuntimeDiagnostics.TeklaBinPathValid);
+            TeklaRuntimeDiagnostics.Record(AppDomain.CurrentDomain.BaseDirectory, true, null);
+            try
+            {
+                using (var host = new ToolHost("{ \"approvals\": { \"autoApprove\": false } }"))
+                using (var form = new Form { ClientSize = new System.Drawing.Size(900, 600) })
+                {
+                    string config = Path.Combine(host.Folder, "config.json");
+                    var page = new SavedToolsPanel(config);
+                    form.Controls.Add(page);
+                    form.Show();
+                    var tools = host.Tool<SavedToolTools>(host.Tool<SavedToolService>(new ScriptSettings(true, false, Path.Combine(host.Folder, "scripts"), config)));
+                    var call = new RequestContext<CallToolRequestParams>(McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions()),
+                        new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = SavedToolTools.SaveToolName });
+                    SaveToolResultDto saved = tools.SaveTool(call, "plate_area", "Plate area", "Area of a plate in mm2.", "calculation",
+                        "Print(\"area\"); return Args.Number(\"w\") * Args.Number(\"h\", 3);", scope: "user",
+                        parameters: new[] { new SavedToolParameterInputDto("w", "number", "width, mm", false, JsonDocument.Parse("2").RootElement) });
+                    Assert.True(saved.Approval == "pending", JsonSerializer.Serialize(saved));
+                    Assert.Contains("waiting for the user's approval", Assert.Throws<McpException>(() => tools.RunSavedTool("plate_area", dryRun: true)).Message);
+
+                    var instance = new InstanceView(new InstanceStatusDto { MacroDirectory = macros }, true, false);
+                    page.RefreshIfChanged(new[] { instance });
+                    ListViewItem listed = page.List.Items.Cast<ListViewItem>().Single();
+                    Assert.Equal(new[] { "plate_area", "To approve", "User" }, listed.SubItems.Cast<ListViewItem.ListViewSubItem>().Take(3).Select(s => s.Text));
+                    listed.Selected = true;
+                    ToolStripItem[] buttons = page.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().ToArray();
+
+                    // The approval dialog opens; its Approve button approves.
+                    var answer = new Timer { Interval = 100 };
+                    answer.Tick += (_, _) =>
+                    {
+                        if (Application.OpenForms.OfType<ApproveToolDialog>().FirstOrDefault() is not { } dialog) return;
+                        answer.Stop();
+                        All(dialog).OfType<Button>().Single(b => b.Text == "Approve").PerformClick();
+                    };
+                    answer.Start();
+                    buttons.Single(b => b.Text == "Approve...").PerformClick();
+                    answer.Dispose();
+                    Assert.Equal("Approved", page.List.Items[0].SubItems[1].Text);
+                    Assert.True(tools.RunSavedTool("plate_area", dryRun: true).Success);
+
+                    string told = null;
+                    page.Inform = text => told = text;
+                    page.List.Items[0].Selected = true;
+                    buttons.Single(b => b.Text == "Export as macro...").PerformClick();
+                    string macro = Path.Combine(macros, "modeling", "plate_area.cs");
+                    Assert.StartsWith("Wrote the macro " + macro, told);
+                    Assert.Contains("return Args.Number(\"w\") * Args.Number(\"h\", 3);", File.ReadAllText(macro));
+                    form.Close();
+                }
+            }
+            finally
+            {
+                TeklaRuntimeDiagnostics.Record(bin, valid, null);
+                ApprovalPolicy.Configure(ApprovalSettings.Default);
             }
         }
     }
