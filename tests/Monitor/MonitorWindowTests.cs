@@ -180,7 +180,6 @@ namespace TeklaMcpServer.Tests.Monitor
         [Fact]
         public void TheSavedToolsPageApprovesAWaitingToolAndExportsItAsAMacro()
         {
-            Environment.SetEnvironmentVariable("OBDEDOR_HOME", Path.Combine(_root, "home"));
             string macros = Path.Combine(_root, "macros");
             Directory.CreateDirectory(macros);
             (string bin, bool valid) = (TeklaRuntimeDiagnostics.TeklaBinPath, TeklaRuntimeDiagnostics.TeklaBinPathValid);
@@ -198,16 +197,16 @@ namespace TeklaMcpServer.Tests.Monitor
                     var call = new RequestContext<CallToolRequestParams>(McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions()),
                         new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = SavedToolTools.SaveToolName });
                     SaveToolResultDto saved = tools.SaveTool(call, "plate_area", "Plate area", "Area of a plate in mm2.", "calculation",
-                        "Print(\"area\"); return Args.Number(\"w\") * Args.Number(\"h\", 3);", scope: "user",
+                        "Print(\"area\"); return Args.Number(\"w\") * Args.Number(\"h\", 3);",
                         parameters: new[] { new SavedToolParameterInputDto("w", "number", "width, mm", false, JsonDocument.Parse("2").RootElement) });
                     Assert.True(saved.Approval == "pending", JsonSerializer.Serialize(saved));
                     Assert.Contains("waiting for the user's approval", Assert.Throws<McpException>(() => tools.RunSavedTool("plate_area", dryRun: true)).Message);
 
                     var instance = new InstanceView(new InstanceStatusDto { MacroDirectory = macros }, true, false);
                     page.RefreshIfChanged(new[] { instance });
-                    ListViewItem listed = page.List.Items.Cast<ListViewItem>().Single();
-                    Assert.Equal(new[] { "plate_area", "To approve", "User" }, listed.SubItems.Cast<ListViewItem.ListViewSubItem>().Take(3).Select(s => s.Text));
-                    listed.Selected = true;
+                    ListViewItem Listed() => page.List.Items.Cast<ListViewItem>().Single(i => ((SavedToolRow)i.Tag).Entry.Path == saved.Location.Path);
+                    Assert.Equal("To approve", Listed().SubItems[1].Text);
+                    Listed().Selected = true;
                     ToolStripItem[] buttons = page.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().ToArray();
 
                     // The approval dialog opens; its Approve button approves.
@@ -221,16 +220,17 @@ namespace TeklaMcpServer.Tests.Monitor
                     answer.Start();
                     buttons.Single(b => b.Text == "Approve...").PerformClick();
                     answer.Dispose();
-                    Assert.Equal("Approved", page.List.Items[0].SubItems[1].Text);
+                    Assert.Equal("Approved", Listed().SubItems[1].Text);
                     Assert.True(tools.RunSavedTool("plate_area", dryRun: true).Success);
 
                     string told = null;
                     page.Inform = text => told = text;
-                    page.List.Items[0].Selected = true;
+                    Listed().Selected = true;
                     buttons.Single(b => b.Text == "Export as macro...").PerformClick();
                     string macro = Path.Combine(macros, "modeling", "plate_area.cs");
                     Assert.StartsWith("Wrote the macro " + macro, told);
                     Assert.Contains("return Args.Number(\"w\") * Args.Number(\"h\", 3);", File.ReadAllText(macro));
+                    tools.DeleteSavedTool("plate_area", "project", confirm: true);
                     form.Close();
                 }
             }
@@ -238,6 +238,82 @@ namespace TeklaMcpServer.Tests.Monitor
             {
                 TeklaRuntimeDiagnostics.Record(bin, valid, null);
                 ApprovalPolicy.Configure(ApprovalSettings.Default);
+            }
+        }
+        [Fact]
+        public void AWaitingSharedToolCountsInItsTabsAndShowsOnTheSavedToolsPage()
+        {
+            (string bin, bool valid) = (TeklaRuntimeDiagnostics.TeklaBinPath, TeklaRuntimeDiagnostics.TeklaBinPathValid);
+            TeklaRuntimeDiagnostics.Record(AppDomain.CurrentDomain.BaseDirectory, true, null);
+            try
+            {
+                string share = Path.Combine(_root, "share");
+                Directory.CreateDirectory(Path.Combine(share, TeklaMcpServer.Services.Sharing.SharingSettings.SavedToolsKind));
+                // A shared folder as the settings give it on Windows (a rooted path here reads as root-relative there).
+                TeklaMcpServer.Services.Sharing.SharingSettings.Configure(new TeklaMcpServer.Services.Sharing.SharingSettings(share, null, 120, true)
+                    { SavedToolsOfficeFolder = Path.Combine(share, TeklaMcpServer.Services.Sharing.SharingSettings.SavedToolsKind) });
+                using (var host = new ToolHost("{ \"approvals\": { \"autoApprove\": false } }"))
+                using (var form = new MonitorForm(ServerPaths.Home, null, Path.Combine(host.Folder, "config.json")))
+                {
+                    var tools = host.Tool<SavedToolTools>(host.Tool<SavedToolService>(new ScriptSettings(true, false, Path.Combine(host.Folder, "scripts"), Path.Combine(host.Folder, "config.json"))));
+                    var call = new RequestContext<CallToolRequestParams>(McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions()),
+                        new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = SavedToolTools.SaveToolName });
+                    SaveToolResultDto saved = tools.SaveTool(call, "beam_count", "Beam count", "Counts the beams.", "calculation", "return 1;", scope: "office");
+                    Assert.True(saved.Approval == "pending", JsonSerializer.Serialize(saved));
+                    form.Show();
+
+                    TabControl tabs = All(form).OfType<TabControl>().First();
+                    SharedPanel shared = All(form).OfType<SharedPanel>().Single();
+                    SavedToolsPanel page = All(form).OfType<SavedToolsPanel>().Single();
+                    var clock = Stopwatch.StartNew();
+                    do { Application.DoEvents(); shared.RefreshNow(); }
+                    while (!page.List.Items.Cast<ListViewItem>().Any(i => i.Text == "beam_count") && clock.Elapsed < TimeSpan.FromSeconds(20));
+                    Assert.Contains("Shared (1)", tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
+                    TabPage toolsPage = tabs.TabPages.Cast<TabPage>().Single(p => p.Text.StartsWith("Saved tools ("));
+
+                    tabs.SelectedTab = (TabPage)shared.Parent;
+                    Application.DoEvents();
+                    Assert.True(shared.SelectWaiting("beam_count"));
+                    All(shared).OfType<Button>().Single(b => b.Text == "Show in its tab").PerformClick();
+                    Assert.Same(toolsPage, tabs.SelectedTab);
+                    Assert.Equal("beam_count", page.List.SelectedItems[0].Text);
+                    form.Close();
+                }
+            }
+            finally
+            {
+                TeklaRuntimeDiagnostics.Record(bin, valid, null);
+                ApprovalPolicy.Configure(ApprovalSettings.Default);
+                TeklaMcpServer.Services.Sharing.SharingSettings.ResetForTests();
+            }
+        }
+
+        [Fact]
+        public void AMonitorOpenedForAnInstallRunsItsDueUpdateCheck()
+        {
+            // The install folder a copy is opened for, "current" as the setup makes it (here a link to this build).
+            string home = Path.Combine(_root, "home"), install = Path.Combine(_root, "current");
+            Process.Start("ln", "-s \"" + AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/') + "\" \"" + install + "\"").WaitForExit();
+            File.WriteAllText(Path.Combine(_root, "releases.json"), "{ \"releases\": [ { \"version\": \"9.0.0\", \"releaseDate\": \"2026-01-01\" } ] }");
+            TermsAcceptance.Accept(TermsAcceptance.Load(out _), "test");
+            Directory.CreateDirectory(home);
+            File.Copy(TermsAcceptance.RecordFile, Path.Combine(home, Path.GetFileName(TermsAcceptance.RecordFile)));
+
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MibeTia.exe");
+            var start = new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "--monitor \"--install-dir=" + install + "\"") { UseShellExecute = false };
+            start.EnvironmentVariables["OBDEDOR_HOME"] = home;
+            start.EnvironmentVariables["OBDEDOR_UPDATE_URL"] = new Uri(Path.Combine(_root, "releases.json")).AbsoluteUri;
+            // A licence file named in the environment keeps the licence window away (it stays refused).
+            start.EnvironmentVariables["TEKLA_MCP_LICENCE_FILE"] = Path.Combine(_root, "none.json");
+            using (Process monitor = Process.Start(start))
+            {
+                string state = Path.Combine(home, "update-state.json");
+                var clock = Stopwatch.StartNew();
+                while (!File.Exists(state) && clock.Elapsed < TimeSpan.FromSeconds(60)) System.Threading.Thread.Sleep(250);
+                monitor.Kill();
+                Assert.True(File.Exists(state), "no update check ran");
+                Assert.Contains("9.0.0", File.ReadAllText(state));
             }
         }
     }
