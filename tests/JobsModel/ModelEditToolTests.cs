@@ -91,8 +91,11 @@ namespace TeklaMcpServer.Tests.JobsModel
                 return guids;
             }
 
-            Assert.Null(tools.CopyObjects(dy: 2000, guids: new[] { EndPlate(0)[0] }).Warnings);
+            string[] alone = EndPlate(0);
+            Assert.Null(tools.CopyObjects(dy: 2000, guids: new[] { alone[0] }).Warnings);
+            Assert.Equal(alone[1], Assert.Single(detail.GetAssembly(alone[0]).Secondaries).Guid);
             var both = tools.CopyObjects(dy: 2000, guids: EndPlate(10000));
+            Assert.DoesNotContain("Bolt group check", string.Join(" ", both.Warnings ?? Array.Empty<string>()));
             Assert.Equal(both.CreatedGuids[1], Assert.Single(detail.GetAssembly(both.CreatedGuids[0]).Secondaries).Guid);
         }
 

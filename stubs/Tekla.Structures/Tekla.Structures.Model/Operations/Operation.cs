@@ -80,6 +80,9 @@ namespace Tekla.Structures.Model.Operations
         public static ModelObject CopyObject(ModelObject obj, Vector translation) => Copy(obj, Shift(translation));
         public static ModelObject CopyObject(ModelObject obj, CoordinateSystem from, CoordinateSystem to) => Copy(obj, Between(from, to));
 
+        // what was copied with a part (a bolt group, weld, cut ...), and the object it was copied from
+        private static readonly Dictionary<int, int> copiedFrom = new Dictionary<int, int>();
+
         private static ModelObject Copy(ModelObject obj, Matrix matrix)
         {
             ModelObject copy = ModelStore.Get(obj?.Identifier);
@@ -89,7 +92,9 @@ namespace Tekla.Structures.Model.Operations
             copy.Identifier = new Identifier();
             if (!copy.Insert()) return null;
             // what hangs on a part is copied with it onto the copy: cuts, fittings, components, and a bolt group or weld with
-            // each part it joins; each goes in as its kind does (a shop weld joins the copy's assembly)
+            // each part it joins, but not the copy of one copied here too (made with another part's copy, it still joins this
+            // original); each goes in as its kind does, save a weld whose secondary part is still an original: that part stays
+            // in its assembly
             if (copy is Part)
             {
                 string at = "@=" + source.ToString(CultureInfo.InvariantCulture);
@@ -97,11 +102,15 @@ namespace Tekla.Structures.Model.Operations
                 var attached = ModelStore.IdsOwnedBy(source).Where(i => ModelStore.TypeOf(i) != typeof(Assembly))
                     .Concat(new[] { typeof(Weld), typeof(PolygonWeld) }.SelectMany(t => ModelStore.WithLine(t, l => l == "SecondaryObject" + at)))
                     .Concat(new[] { typeof(BoltArray), typeof(BoltXYList), typeof(BoltCircle) }.SelectMany(t => ModelStore.WithLine(t, bolted)));
-                foreach (int id in attached.Distinct().ToList())
+                var ids = attached.Distinct().ToList();
+                foreach (int id in ids.Where(i => !(copiedFrom.TryGetValue(i, out int original) && ids.Contains(original))))
                 {
                     ModelObject child = ModelStore.CopyOf(id, source, copy.Identifier.ID);
                     child.TransformBy(matrix);
-                    child.Insert();
+                    child.ModificationTime = DateTime.Now;
+                    if (child is BaseWeld weld && weld.SecondaryObject?.Identifier.ID != copy.Identifier.ID) ModelStore.Insert(child);
+                    else child.Insert();
+                    copiedFrom[child.Identifier.ID] = id;
                 }
             }
             return copy;
