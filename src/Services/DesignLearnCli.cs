@@ -116,7 +116,7 @@ internal static class DesignLearnCli
 
 			Write(outPath, new
 			{
-				ok = true,
+				success = true,
 				result.Message,
 				result.Model,
 				scope = ScopeJson(result.ScopeDetail ?? options.Scope.ToProfileScope(result.PartsScanned)),
@@ -154,7 +154,7 @@ internal static class DesignLearnCli
 			{
 				Write(outPath, new
 				{
-					ok = false,
+					success = false,
 					refused = false,
 					message = "The design scan failed: " + why,
 					limits = Limits(maxParts, seconds)
@@ -178,7 +178,7 @@ internal static class DesignLearnCli
 		{
 			Write(outPath, new
 			{
-				ok = false,
+				success = false,
 				refused = true,
 				message,
 				parts,
@@ -262,7 +262,7 @@ internal static class DesignLearnCli
 					: ".");
 		return new
 		{
-			ok = true,
+			success = true,
 			message = char.ToUpperInvariant(summary[0]) + summary.Substring(1),
 			model = count.Model,
 			modelFolder = count.ModelFolder,
