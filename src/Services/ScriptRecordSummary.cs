@@ -49,6 +49,7 @@ namespace TeklaMcpServer.Services
             // what actually happened replaces them.
             var dto = preview ?? new Models.ScriptRecordDto { Recorded = record?.Recorded ?? false };
             dto.Id = id;
+            dto.Events = record?.Events;
             // A script that never started changed nothing, so whatever the preview promised is
             // withdrawn before any record is read.
             if (!started)

@@ -155,6 +155,18 @@ public sealed class ScriptTools
             again is { Success: false } ? "its writes do not compile as recorded calls" : null, stdin);
     }
 
+    /// <summary>
+    /// The commit's model change events checked against what the record saw: the check's wording on the record (Events)
+    /// and, where the events name objects the record did not see, that observation among what is not undoable.
+    /// </summary>
+    public static void CheckEvents(ScriptChangeRecord record, bool committed, ModelChangeTap.Tap? tap, bool arrived)
+    {
+        var (summary, observation) = ScriptEventCheck.Describe(committed, ModelChangeWatcher.Active, arrived, tap?.Batches ?? 0,
+            tap == null ? null : ScriptEventCheck.Unseen(tap.Items, record.Seen), tap?.Dropped ?? 0);
+        record.Events = summary;
+        if (observation != null) record.NotUndoable.Add(observation);
+    }
+
     /// <summary>The write calls the review found, for the question that asks the user to confirm a writing run.</summary>
     public static string WriteQuestionDetail(ScriptRunResultDto reviewed, string script)
     {
@@ -193,10 +205,19 @@ public sealed class ScriptTools
         reviewed.AuditFile = auditPath;
 
         string? refused = null;
+        ModelChangeTap.Tap? tap = null;
+        bool arrived = false;
         ScriptHostOutcome? host = gate.Run(() =>
         {
             refused = recheck?.Invoke();
-            return refused != null ? null : ScriptRunner.Run(request, typeof(ScriptTools).Assembly.Location, reviewed.ScriptSha256, cancellationToken, logger);
+            if (refused != null) return null;
+            // A commit's change events are taken from here on and waited for inside the gate, so no other tool's commit joins them.
+            using (tap = request.Commit ? ModelChangeTap.Begin() : null)
+            {
+                var outcome = ScriptRunner.Run(request, typeof(ScriptTools).Assembly.Location, reviewed.ScriptSha256, cancellationToken, logger);
+                arrived = tap != null && outcome.Result?.Committed == true && tap.WaitForBatch(ScriptEventCheck.Wait);
+                return outcome;
+            }
         });
         if (refused != null)
         {
@@ -233,7 +254,10 @@ public sealed class ScriptTools
             reviewed.Warnings.AddRange(r.Warnings);
             if (r.CommitError != null) reviewed.Warnings.Add("Commit: " + r.CommitError);
             if (r.Record != null)
+            {
+                CheckEvents(r.Record, r.Committed == true, tap, arrived);
                 reviewed.Record = ScriptRecordSummary.After(reviewed.Record, r.Record, ScriptChangeRecords.Keep(r.Record), host.ScriptStarted, false, r.Committed, request.Commit);
+            }
         }
         else
         {

@@ -136,6 +136,34 @@ namespace TeklaMcpServer.Tests.JobsServer
         }
 
         [Fact]
+        public void AScriptCommitsEventsNameTheWriteItsRecordDidNotSee()
+        {
+            ModelChangeWatcher.Configure(null, null, out _); // as the start does: the watch is on, and the model service registers the host's events
+            Frame();
+            var model = new Tekla.Structures.Model.Model();
+            model.CommitChanges(); // the frame's inserts go before the run
+            var on = new ScriptSettings(true, true, Path.Combine(_host.Folder, "scripts"), Path.Combine(_host.Folder, "config.json"));
+            var request = ScriptTools.Validate(on, "var b = new Beam(new Point(0, 0, 0), new Point(6000, 0, 0));\nb.Insert();\nreturn 1;", false, true, true, true, null, 30, 20000, true);
+            var reviewed = ScriptTools.Review(request, false);
+
+            // The host's run step in this process (the host child is refused without a licence), then a write the recorder does not hear, and the commit.
+            using var session = new HostSession(request, false, false) { Recorder = new ScriptWriteRecorder(model) };
+            var compiled = ScriptCompiler.Compile(request.Script, ScriptCompiler.InstalledTeklaFiles(), typeof(ScriptGlobals));
+            ScriptChangeRecord record;
+            using (var tap = ModelChangeTap.Begin())
+            {
+                compiled.Script.RunAsync(new ScriptGlobals(session, model, false)).GetAwaiter().GetResult();
+                Assert.True(new Tekla.Structures.Model.Beam(new Tekla.Structures.Geometry3d.Point(0, 3000, 0), new Tekla.Structures.Geometry3d.Point(6000, 3000, 0)).Insert());
+                model.CommitChanges();
+                record = session.Recorder.Finish();
+                ScriptTools.CheckEvents(record, true, tap, tap.WaitForBatch(ScriptEventCheck.Wait));
+            }
+            var dto = ScriptRecordSummary.After(reviewed.Record, record, "script-test", true, false, true, true);
+            Assert.True(dto.Events!.Contains("name 1 object(s) the record did not see (1 Beam)"), dto.Events);
+            Assert.Equal(dto.Events, Assert.Single(dto.NotUndoable!));
+        }
+
+        [Fact]
         public void ScriptGlobalsThatTheDescriptionNamesCompile()
         {
             var on = new ScriptSettings(true, false, Path.Combine(_host.Folder, "scripts"), Path.Combine(_host.Folder, "config.json"));
