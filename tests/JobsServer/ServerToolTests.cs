@@ -165,8 +165,8 @@ namespace TeklaMcpServer.Tests.JobsServer
             Assert.Equal("approved", saved.Approval);
             Assert.Contains("plate_area", Json(tools.ListSavedTools()));
             Assert.Contains("confirm=true", Assert.Throws<McpException>(() => tools.DeleteSavedTool("plate_area", "project")).Message);
-            tools.DeleteSavedTool("plate_area", "project", confirm: true);
-            Assert.DoesNotContain("plate_area", Json(tools.ListSavedTools()));
+            string deleted = Json(tools.DeleteSavedTool("plate_area", "project", confirm: true));
+            Assert.False(Json(tools.ListSavedTools()).Contains("plate_area"), deleted);
         }
 
         [Fact]
