@@ -72,7 +72,7 @@ namespace TeklaMcpServer
             string channel = instance?.Channel;
             DiscoveredChannel published = state.channelDiscovery.Channels.Any(c => c.ChannelName == channel) ? state.vsn(channel) : null;
             state.boundChannelVersion = channel == null ? null : TeklaVersionBinding.StaleBindingTestVersion(EnvVars.Get(TeklaVersionBinding.StaleBindingTestVariable),
-                EnvVars.Get("TEKLA_MCP_RELAY_RESTARTS")) ?? published?.Version ?? instance.ChannelVersion;
+                EnvVars.Get(RestartRelay.RestartsVariable)) ?? published?.Version ?? instance.ChannelVersion;
             var patch = bin.Path == null ? null
                 : TeklaBaseAssemblyPatcher.Apply(bin.Path, state.boundChannelVersion, published?.ProductName ?? instance?.ProductName, EnvVars.Get(ScriptHost.BaseAssemblyVariable));
             TeklaRuntimeDiagnostics.Record(bin.Path, bin.Path != null, patch?.Description, patch?.PatchedAssemblyPath);
@@ -269,7 +269,6 @@ namespace TeklaMcpServer
             ParallelCalls.Configure(config.Calls.Parallel, EnvVars.Get(ParallelCalls.EnvironmentVariable), out string parallelProblem);
             ModelChangeWatcher.Configure(config.Calls.WatchModelChanges, EnvVars.Get(ModelChangeWatcher.EnvironmentVariable), out string watchProblem);
             JointLimits.Configure(config);
-            SharingSettings.Follow(configPath);
             LicenceWindowOpener.EnableForServer();
             TeklaSelfRestart.Configure(InstanceGuard.RelayPid, EnvVars.Get(RestartRelay.LastRestartVariable));
             using var self = Process.GetCurrentProcess();

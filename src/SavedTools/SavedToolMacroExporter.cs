@@ -169,8 +169,7 @@ internal static class SavedToolMacroExporter
         var body = new UTF8Encoding(true).GetPreamble().Concat(Encoding.UTF8.GetBytes(source)).ToArray();
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, body);
-        using var sha256 = System.Security.Cryptography.SHA256.Create();
-        string sha = BitConverter.ToString(sha256.ComputeHash(body)).Replace("-", string.Empty).ToLowerInvariant();
+        string sha = BelveVio.Conn.Hot.HotBody.Sha256Hex(body);
         return new MacroExportResult(true, path, sha, source, Array.Empty<string>(), script.Notes, "Wrote the macro " + path + ".");
     }
 
