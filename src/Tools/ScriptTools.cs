@@ -43,7 +43,7 @@ public sealed class ScriptTools
     public ScriptRunResultDto RunScript(
         [Description("The C# script (max 20,000 characters).")] string script,
         [Description("Compile and review only; nothing runs.")] bool dryRun = false,
-        [Description("The script writes to the model: needs scripts.allowWrites and confirm=true.")] bool writes = false,
+        [Description("The script writes to the model: needs scripts.allowWrites and confirm=true.")] bool allowWrites = false,
         [Description("Confirms a run that writes.")] bool confirm = false,
         [Description("Commit the model after a clean run (writes only).")] bool commit = false,
         [Description("Commit message (with commit=true).")] string? commitMessage = null,
@@ -53,14 +53,14 @@ public sealed class ScriptTools
         CancellationToken cancellationToken = default)
         => ConfirmQuestion.Run(_questions, _logger, ToolName, () => OutputToolRunner.Run(_logger, ToolName, () =>
         {
-            var request = Validate(_settings, script, dryRun, writes, confirm || dryRun, commit, commitMessage, timeoutSeconds, maxOutputChars, true);
+            var request = Validate(_settings, script, dryRun, allowWrites, confirm || dryRun, commit, commitMessage, timeoutSeconds, maxOutputChars, true);
             if (arguments is { ValueKind: JsonValueKind.Object } given) request.ArgumentsJson = given.GetRawText();
             else if (arguments is { ValueKind: not JsonValueKind.Null and not JsonValueKind.Undefined })
                 throw new ModelEditValidationException("arguments must be a JSON object.");
             var reviewed = Review(request, dryRun);
             if (dryRun || !reviewed.Success) return reviewed;
             // A write is confirmed by confirm=true or by the user's answer (ConfirmQuestion asks and runs the call again).
-            if (writes && !confirm && !ConfirmedByUser.Covers("runScriptWrites", 1))
+            if (allowWrites && !confirm && !ConfirmedByUser.Covers("runScriptWrites", 1))
                 throw new ConfirmRequiredException(
                     "The script writes to the model: run it with confirm=true (Tekla has no rollback; what it writes before a failure stays in the model). dryRun=true compiles and reviews it without running.",
                     "runScriptWrites", 1, "Run a script that writes",
@@ -69,7 +69,7 @@ public sealed class ScriptTools
         }));
 
     /// <summary>The request for a script, or a refusal: scripts enabled, sizes and limits, and the write and commit rules. An unconfirmed write is the caller's to ask about (ConfirmRequiredException).</summary>
-    public static ScriptHostRequest Validate(ScriptSettings settings, string script, bool dryRun, bool writes, bool confirm,
+    public static ScriptHostRequest Validate(ScriptSettings settings, string script, bool dryRun, bool allowWrites, bool confirm,
         bool commit, string? commitMessage, int timeoutSeconds, int maxOutputChars, bool recordWrites)
     {
         if (!settings.Enabled)
@@ -82,16 +82,16 @@ public sealed class ScriptTools
             throw new ModelEditValidationException(string.Format("timeoutSeconds must be 1-{0}, not {1}.", 120, timeoutSeconds));
         if (maxOutputChars < 100 || maxOutputChars > 100000)
             throw new ModelEditValidationException(string.Format("maxOutputChars must be 100-{0:N0}, not {1}.", 100000, maxOutputChars));
-        if (writes && !settings.AllowWrites)
+        if (allowWrites && !settings.AllowWrites)
             throw new ModelEditValidationException("Model writes from scripts are disabled in this server's configuration (scripts.allowWrites is false in " + settings.ConfigFilePath + "). Only the user can enable them (TEKLA_MCP_SCRIPTS_ALLOW_WRITES=true, then a restart).");
-        if (commit && !writes)
-            throw new ModelEditValidationException("commit=true is only accepted for a script that writes (writes=true).");
+        if (commit && !allowWrites)
+            throw new ModelEditValidationException("commit=true is only accepted for a script that writes (allowWrites=true).");
         if (commitMessage != null && !commit)
             throw new ModelEditValidationException("commitMessage is only accepted with commit=true.");
         return new ScriptHostRequest
         {
             Script = script,
-            AllowWrites = writes,
+            AllowWrites = allowWrites,
             Commit = commit,
             CommitMessage = commitMessage,
             TimeoutSeconds = timeoutSeconds,
@@ -165,6 +165,19 @@ public sealed class ScriptTools
             tap == null ? null : ScriptEventCheck.Unseen(tap.Items, record.Seen), tap?.Dropped ?? 0);
         record.Events = summary;
         if (observation != null) record.NotUndoable.Add(observation);
+    }
+
+    /// <summary>
+    /// The run's record over its preview, from what the host reported: what it recorded, or, when it reported no record,
+    /// that the script did not run or that the host stopped before it reported. The run is in the change history while a
+    /// history capture is open for it (the call filter's for a committing call, a plan run's).
+    /// </summary>
+    public static ScriptRecordDto? RecordAfter(ScriptRunResultDto reviewed, ScriptHostOutcome host, bool commitAsked, ModelChangeTap.Tap? tap, bool arrived)
+    {
+        var record = host.Result?.Record;
+        if (record == null && reviewed.Record == null) return null;
+        if (record != null) CheckEvents(record, host.Result!.Committed == true, tap, arrived);
+        return ScriptRecordSummary.After(reviewed.Record, record, record == null ? null : ScriptChangeRecords.Keep(record), host.ScriptStarted, HistoryCapture.Active, host.Result?.Committed, commitAsked);
     }
 
     /// <summary>The write calls the review found, for the question that asks the user to confirm a writing run.</summary>
@@ -253,17 +266,13 @@ public sealed class ScriptTools
             reviewed.Offline = r.Offline ? true : null;
             reviewed.Warnings.AddRange(r.Warnings);
             if (r.CommitError != null) reviewed.Warnings.Add("Commit: " + r.CommitError);
-            if (r.Record != null)
-            {
-                CheckEvents(r.Record, r.Committed == true, tap, arrived);
-                reviewed.Record = ScriptRecordSummary.After(reviewed.Record, r.Record, ScriptChangeRecords.Keep(r.Record), host.ScriptStarted, false, r.Committed, request.Commit);
-            }
         }
         else
         {
             reviewed.Output = host.PartialOutput;
             reviewed.OutputTruncated = host.PartialOutputTruncated ? true : null;
         }
+        reviewed.Record = RecordAfter(reviewed, host, request.Commit, tap, arrived);
         reviewed.Success = r != null && r.Error == null && r.Exception == null && !host.Killed && !r.TimedOut;
         if (!reviewed.Success) reviewed.HostDiagnostics = string.IsNullOrWhiteSpace(host.StderrTail) ? null : host.StderrTail.Trim();
         if (host.FolderKept) reviewed.TempFolder = host.Folder;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol;
 using ModelContextProtocol.Protocol;
@@ -109,11 +110,12 @@ namespace TeklaMcpServer.Tests.JobsServer
             Assert.Contains("\"Success\":false", blocked);
         }
 
+        private const string Insert = "var b = new Beam(new Point(0, 0, 0), new Point(6000, 0, 0));\nb.Profile.ProfileString = \"IPE300\";\nb.Insert();\n";
+
         [Fact]
         public void AWritingScriptRecordsItsInsertAndAnUnrecordedWriteIsRefusedWhenAnUndoIsRequired()
         {
             var on = new ScriptSettings(true, true, Path.Combine(_host.Folder, "scripts"), Path.Combine(_host.Folder, "config.json"));
-            const string Insert = "var b = new Beam(new Point(0, 0, 0), new Point(6000, 0, 0));\nb.Profile.ProfileString = \"IPE300\";\nb.Insert();\n";
             var request = ScriptTools.Validate(on, Insert + "return 1;", false, true, true, false, null, 30, 20000, true);
             var reviewed = ScriptTools.Review(request, false);
             Assert.True(reviewed.Record!.Undoable, reviewed.Record.Note);
@@ -129,7 +131,7 @@ namespace TeklaMcpServer.Tests.JobsServer
             Assert.Equal(1, record.CreatedByType!.Values.Single());
 
             var strict = on with { RequireUndoRecord = true };
-            var refused = Tool<ScriptTools>(strict).RunScript(Insert + "b?.Modify();\nreturn 1;", writes: true, confirm: true);
+            var refused = Tool<ScriptTools>(strict).RunScript(Insert + "b?.Modify();\nreturn 1;", allowWrites: true, confirm: true);
             Assert.False(refused.Success);
             Assert.Contains("NOT run", refused.Message);
             Assert.Equal(new[] { "ModelObject.Modify (line 4)" }, refused.Record!.NotRecorded);
@@ -161,6 +163,46 @@ namespace TeklaMcpServer.Tests.JobsServer
             var dto = ScriptRecordSummary.After(reviewed.Record, record, "script-test", true, false, true, true);
             Assert.True(dto.Events!.Contains("name 1 object(s) the record did not see (1 Beam)"), dto.Events);
             Assert.Equal(dto.Events, Assert.Single(dto.NotUndoable!));
+        }
+
+        [Fact]
+        public async Task ACommittedRecordedRunIsInTheChangeHistoryThatUndoPlanReads()
+        {
+            var on = new ScriptSettings(true, true, Path.Combine(_host.Folder, "scripts"), Path.Combine(_host.Folder, "config.json"));
+            var services = _host.Service<IServiceProvider>();
+            var run = McpServerTool.Create(typeof(ScriptTools).GetMethod(nameof(ScriptTools.RunScript))!, Tool<ScriptTools>(on));
+            var args = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>("{\"script\":\"return 1;\",\"allowWrites\":true,\"confirm\":true,\"commit\":true}")!;
+            // The call filter's history capture for a committing run (the host child is refused without a licence, so its step runs here).
+            var scope = DirectCallHistory.Begin(services, run, args, ModelChangingCalls.MayChangeModel(run, null, args));
+            Assert.NotNull(scope);
+            var request = ScriptTools.Validate(on, Insert + "return 1;", false, true, true, true, null, 30, 20000, true);
+            var reviewed = ScriptTools.Review(request, false);
+            var model = new Tekla.Structures.Model.Model();
+            using (var session = new HostSession(request, false, false) { Recorder = new ScriptWriteRecorder(model) })
+            {
+                ScriptCompiler.Compile(request.Script, ScriptCompiler.InstalledTeklaFiles(), typeof(ScriptGlobals)).Script.RunAsync(new ScriptGlobals(session, model, false)).GetAwaiter().GetResult();
+                session.Result.Committed = model.CommitChanges();
+                session.Result.Record = session.Recorder.Finish();
+                reviewed.Record = ScriptTools.RecordAfter(reviewed, new ScriptHostOutcome { Result = session.Result, ScriptStarted = true }, true, null, false);
+            }
+            scope!.Dispose();
+            Assert.True(reviewed.Record!.Undoable, reviewed.Record.Note);
+            string runId = DirectCallHistory.End(services, scope, new CallToolResult { Content = new List<ContentBlock> { new TextContentBlock { Text = JsonSerializer.Serialize(reviewed, ToolJson.Options) } } }, null, "test")!;
+
+            var undo = Tool<PlanUndoTools>(new ActivityJournal(Path.Combine(_host.Folder, "activity"), false, null!));
+            var tools = new McpServerPrimitiveCollection<McpServerTool> { McpServerTool.Create(typeof(PlanUndoTools).GetMethod(nameof(PlanUndoTools.UndoPlan))!, undo) };
+            string dry = await _host.Served(tools, async client => ((TextContentBlock)(await client.CallToolAsync(PlanUndoTools.ToolName, new Dictionary<string, object?> { ["runId"] = runId })).Content[0]).Text);
+            Assert.True(dry.Contains("would delete 1 object(s) the run created"), dry);
+        }
+
+        [Fact]
+        public void ARunWhoseHostFailsHasARecordThatSaysItDidNotRun()
+        {
+            var on = new ScriptSettings(true, true, Path.Combine(_host.Folder, "scripts"), Path.Combine(_host.Folder, "config.json"));
+            var failed = Tool<ScriptTools>(on).RunScript(Insert + "return 1;", allowWrites: true, confirm: true, commit: true);
+            Assert.False(failed.Success);
+            Assert.False(failed.Record!.Undoable);
+            Assert.Equal("The script did not run, so it changed nothing.", failed.Record.Note);
         }
 
         [Fact]
