@@ -104,7 +104,12 @@ namespace TeklaMcpServer
             if (MonitorApp.ShouldRun(args)) return MonitorApp.Run(logFile, configPath, args, config.Logging.Enabled);
             if (Has(args, LicenceWindowOpener.WindowFlag)) return LicenceWindow.RunProcess();
             if (Has(args, TermsAcceptance.WindowFlag)) return TermsWindow.RunProcess();
-            if (Has(args, UpdatesWindow.WindowFlag)) return UpdatesWindow.RunProcess(configPath);
+            if (Has(args, UpdatesWindow.WindowFlag))
+            {
+                // The copy an installed window starts is told its installation, as the monitor's is.
+                MonitorCopy.ApplyInstallDirArgument(args);
+                return UpdatesWindow.RunProcess(configPath);
+            }
             if (Has(args, SetupProgress.WindowFlag)) return SetupWindow.RunProcess(configPath);
             if (ClientRegistrationCli.Handles(args)) return ClientRegistrationCli.Run(args);
             if (LicenceCli.Handles(args)) return LicenceCli.Run(args);

@@ -19,7 +19,12 @@ namespace TeklaMcpServer.Monitor
     {
         private readonly string _configFile;
         private readonly ActivityStore _activity;
-        private readonly ListView _activityList = new ListView { View = View.Details, FullRowSelect = true, Dock = DockStyle.Fill };
+        private readonly ListView _activityList = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false, Dock = DockStyle.Fill };
+        private readonly ToolStripButton _problems = new ToolStripButton("Show problems") { CheckOnClick = true, ToolTipText = "Only the refused and failed calls" };
+        private readonly TextBox _details = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Bottom, Text = "Select a call to see its details." };
+        private readonly ListView _servers = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false, Dock = DockStyle.Top, ShowItemToolTips = true, ContextMenuStrip = new ContextMenuStrip() };
+        private readonly Label _updateBar = new Label { Dock = DockStyle.Top, Visible = false, AutoSize = false, TextAlign = ContentAlignment.MiddleLeft, Cursor = Cursors.Hand, UseMnemonic = false };
+        private readonly Timer _updates = new Timer { Interval = 4 * 60 * 60 * 1000 };
         private readonly StatusLine _status = new StatusLine { Dock = DockStyle.Bottom };
         private readonly Timer _refresh = new Timer { Interval = 2000 };
         private readonly TeklaInstancesPanel _instances = new TeklaInstancesPanel();
@@ -31,6 +36,8 @@ namespace TeklaMcpServer.Monitor
         private InstanceSnapshot _snapshot;
         private List<HubStatus> _hubs = new List<HubStatus>();
         private bool _reading;
+        private IReadOnlyList<ActivityRecord> _listed;
+        private DateTime _answered = DateTime.UtcNow;
 
         public MonitorForm(string home, string logFile, string configFile)
         {
@@ -43,9 +50,26 @@ namespace TeklaMcpServer.Monitor
             _activity = new ActivityStore(ServerPaths.Activity, ServerPaths.Instances);
             foreach (string column in new[] { "Time", "Client", "Tool", "Outcome", "Ms", "Message" })
                 _activityList.Columns.Add(column, S(column == "Message" ? 420 : 110));
+            _problems.Click += (_, _) => { _listed = null; RefreshActivity(); };
+            _activityList.SelectedIndexChanged += (_, _) => _details.Text = _activityList.SelectedItems.Count > 0
+                ? ErrorLogWriter.Format((ActivityRecord)_activityList.SelectedItems[0].Tag, null) : "Select a call to see its details.";
+            _details.Height = S(160);
+            var activity = new Panel();
+            activity.Controls.Add(_activityList);
+            activity.Controls.Add(_details);
+            var activityBar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Padding = new Padding(6, 2, 6, 2), RenderMode = ToolStripRenderMode.System };
+            activityBar.Items.Add(_problems);
+            activity.Controls.Add(activityBar);
+
+            // The running servers above the pages: one row a server, a hub's session with its servers underneath.
+            foreach (string column in new[] { "Server", "Client", "Model", "Instance", "Now" })
+                _servers.Columns.Add(column, S(column == "Model" || column == "Instance" ? 280 : 160));
+            _servers.Height = S(130);
+            _servers.SmallImageList = _instances.List.SmallImageList;
+            _servers.ContextMenuStrip.Opening += (_, e) => e.Cancel = !ServerMenu(_servers.ContextMenuStrip);
 
             var tabs = new TabControl { Dock = DockStyle.Fill };
-            AddPage(tabs, "Activity", _activityList);
+            AddPage(tabs, "Activity", activity);
             AddPage(tabs, "Tekla instances", _instances);
             _memory = new MemoryPanel(configFile);
             TabPage memoryPage = AddPage(tabs, "Memory", _memory);
@@ -86,7 +110,6 @@ namespace TeklaMcpServer.Monitor
             settings.DropDownItems.Add("Get started...", null, (_, _) => SetupWindow.ShowFrom(this, configFile));
             settings.DropDownItems.Add("Connect assistants...", null, (_, _) => ConnectAssistantsWindow.ShowFrom(this));
             settings.DropDownItems.Add("Licence...", null, (_, _) => LicenceWindow.ShowFrom(this));
-            settings.DropDownItems.Add("Updates...", null, (_, _) => UpdatesWindow.ShowFrom(this, configFile));
             menu.Items.Add(settings);
             var memoryMenu = new ToolStripMenuItem("Memory");
             var learn = memoryMenu.DropDownItems.Add("Learn a model's design...", null, (_, _) => _memory.StartLearn());
@@ -94,18 +117,41 @@ namespace TeklaMcpServer.Monitor
             memoryMenu.DropDownItems.Add("Open the memory folder", null, (_, _) => _memory.OpenMemoryFolder());
             memoryMenu.DropDownOpening += (_, _) => learn.Enabled = _memory.LearnAvailable;
             menu.Items.Add(memoryMenu);
-            menu.Items.Add("Help", null, (_, _) => HelpForm.Show(this));
+            var help = new ToolStripMenuItem("Help");
+            help.DropDownItems.Add("Help...", null, (_, _) => HelpForm.Show(this));
+            help.DropDownItems.Add("Updates...", null, (_, _) => UpdatesWindow.ShowFrom(this, configFile));
+            menu.Items.Add(help);
+            menu.Items.Add(new ToolStripMenuItem("Restart servers", null, (_, _) => RestartServers()) { Alignment = ToolStripItemAlignment.Right, ToolTipText = "Stop and start the running servers again behind their relays; the AI client stays connected" });
+            _updateBar.Height = S(28);
+            _updateBar.Padding = new Padding(S(8), 0, 0, 0);
+            _updateBar.Click += (_, _) => UpdatesWindow.ShowFrom(this, configFile);
 
             Controls.Add(tabs);
+            Controls.Add(_servers);
+            Controls.Add(_updateBar);
             Controls.Add(menu);
             Controls.Add(_status);
             MainMenuStrip = menu;
             MonitorTheme.Apply(this);
+            (_updateBar.BackColor, _updateBar.ForeColor) = (MonitorTheme.WarningTint, MonitorTheme.Warning);
 
             _refresh.Tick += (_, _) => RefreshAll();
-            // The scheduled update check (updates.check) runs once as the window opens, off its thread.
-            Shown += (_, _) => { RefreshAll(); _refresh.Start(); Task.Run(() => UpdatesWindow.RunDueCheck(opened: true)); };
-            FormClosed += (_, _) => _refresh.Dispose();
+            _updates.Tick += (_, _) => CheckUpdates(false);
+            Shown += (_, _) =>
+            {
+                RefreshAll();
+                _refresh.Start();
+                _updates.Start();
+                CheckUpdates(true);
+                // The shared page reads only with a handle: made now, its tab counts before it is opened.
+                _ = shared.Handle;
+                // A few seconds after opening: an assistant that lost its entry, in the status line.
+                Task.Delay(3000).ContinueWith(_ => ConnectAssistantsWindow.StartupNotice()).ContinueWith(notice => Later(() =>
+                {
+                    if (notice.Result != null) _status.SetParts(new[] { (notice.Result, StatusTone.Warning) });
+                }));
+            };
+            FormClosed += (_, _) => { _refresh.Dispose(); _updates.Dispose(); };
         }
 
         private static int S(int pixels) => MonitorUi.S(pixels);
@@ -113,13 +159,32 @@ namespace TeklaMcpServer.Monitor
         private void OpenSettings()
         {
             List<InstanceView> servers = _activity.ReadInstances().Where(i => i.Alive).ToList();
-            // A server behind a relay is restarted by it; the others take the settings when their client restarts them.
-            List<InstanceView> restartable = servers.Where(s => s.Status.RelayPid != null).ToList();
-            using (var form = new SettingsForm(_configFile, servers.Count, restartable.Count))
+            using (var form = new SettingsForm(_configFile, servers.Count, servers.Count(s => s.Status.RelayPid != null)))
                 if (form.ShowDialog(this) == DialogResult.OK && form.RestartRequested)
-                    foreach (InstanceView server in restartable)
-                        Report(server.Status.RelayPid.Value, "restart the server " + server.Status.Pid.ToString(CultureInfo.InvariantCulture),
-                            ServerRelay.RequestRestart(server.Status.RelayPid.Value, server.Status.Pid, out string error), error);
+                    RestartServers();
+        }
+
+        /// <summary>A server behind a relay is restarted by it; the others take the settings when their client restarts them.</summary>
+        private void RestartServers()
+        {
+            List<InstanceView> restartable = _activity.ReadInstances().Where(s => s.Alive && s.Status.RelayPid != null).ToList();
+            if (restartable.Count == 0) _status.SetParts(new[] { ("No server runs behind a relay: restart the servers from their AI client.", StatusTone.Neutral) });
+            foreach (InstanceView server in restartable)
+                Report(server.Status.RelayPid.Value, "restart the server " + server.Status.Pid.ToString(CultureInfo.InvariantCulture),
+                    ServerRelay.RequestRestart(server.Status.RelayPid.Value, server.Status.Pid, out string error), error);
+        }
+
+        /// <summary>The scheduled update check (updates.check), off the window's thread, then the bar when an update waits.</summary>
+        private void CheckUpdates(bool opened) =>
+            Task.Run(() => { UpdatesWindow.RunDueCheck(opened); return UpdatesWindow.StartupNotice(); }).ContinueWith(notice => Later(() =>
+            {
+                _updateBar.Text = notice.Result;
+                _updateBar.Visible = notice.Result != null;
+            }));
+
+        private void Later(Action action)
+        {
+            if (!IsDisposed && IsHandleCreated) BeginInvoke(action);
         }
 
         /// <summary>The activity, the servers the panels look at, and (off the window's thread) the Tekla instances.</summary>
@@ -127,6 +192,7 @@ namespace TeklaMcpServer.Monitor
         {
             RefreshActivity();
             List<InstanceView> servers = _activity.ReadInstances();
+            ShowServers(servers);
             _memory.RefreshIfChanged(servers);
             _projects.RefreshIfChanged(servers);
             _connections.RefreshIfChanged();
@@ -198,12 +264,77 @@ namespace TeklaMcpServer.Monitor
                 MessageBox.Show(this, why, Text);
                 return;
             }
-            using (var dialog = new BindInstanceDialog(servers[0], _snapshot, instance))
+            BindServer(servers[0], instance);
+        }
+
+        /// <summary>The bind dialog for a server; its choice restarts the server behind its relay.</summary>
+        private void BindServer(InstanceView server, TeklaInstance instance)
+        {
+            using (var dialog = new BindInstanceDialog(server, _snapshot, instance))
                 if (dialog.ShowDialog(this) == DialogResult.OK)
                 {
-                    int relay = servers[0].Status.RelayPid.Value;
+                    int relay = server.Status.RelayPid.Value;
                     Report(relay, "restart the server bound to " + dialog.Selector, InstanceBindingRequest.Request(relay, dialog.Chosen, dialog.Selector, "monitor", "chosen in the monitor", out string error), error);
                 }
+        }
+
+        /// <summary>
+        /// The running servers: a row a server (green connected to Tekla, amber not yet, red Tekla runs but the connection
+        /// failed, grey stopped), then each hub's session with its servers underneath; a hub's answer goes to the status bar.
+        /// </summary>
+        private void ShowServers(List<InstanceView> servers)
+        {
+            int Dot(InstanceView s) => !s.Alive ? 3 : s.Status.Connected == true ? 0 : s.Status.TeklaRunning && s.Status.Connected == false ? 2 : 1;
+            string Debug(int pid) => servers.Any(s => s.Status.Pid == pid && s.Status.DebugMode) ? " [DEBUG]" : "";
+            string selected = _servers.SelectedItems.Count > 0 ? _servers.SelectedItems[0].Text : null;
+            _servers.BeginUpdate();
+            _servers.Items.Clear();
+            void Row(string name, int dot, string client, string model, string instance, string now, object tag, string tip) =>
+                _servers.Items.Add(new ListViewItem(new[] { name, client ?? "", model ?? "", instance, now }, dot) { Tag = tag, ToolTipText = tip }).Selected = name == selected;
+            foreach (InstanceView s in servers.Where(s => HubText.HubOf(s.Status, _hubs) == null))
+                Row(s.Status.Pid.ToString(CultureInfo.InvariantCulture) + Debug(s.Status.Pid), Dot(s), s.Status.Client, s.Status.ModelName, InstanceText.Bound(s.Status, _snapshot),
+                    !s.Alive ? "stopped" : s.Status.ConnectionProblem ?? s.Status.Calls.ToString(CultureInfo.InvariantCulture) + " call(s)", s, s.Status.ConnectionProblem);
+            foreach (HubStatus hub in _hubs.Where(h => h.ServerPerModel))
+            {
+                InstanceView primary = servers.FirstOrDefault(s => s.Status.RelayPid == hub.RelayPid && s.Status.HubRole == "primary");
+                int dot = primary == null ? 1 : Dot(primary);
+                (string headline, string models) = HubText.ConnectedHeadline(HubText.RunningModels(hub));
+                Row("session " + hub.RelayPid.ToString(CultureInfo.InvariantCulture), dot, hub.Client, dot == 0 ? headline : HubText.SessionModels(hub), HubText.SessionInstances(hub),
+                    HubText.SessionNow(hub), hub, HubText.SessionNames(hub) + (models == null ? "" : "\n" + models));
+                foreach (HubChild child in HubText.Ordered(hub))
+                    Row("    " + child.ChildPid.ToString(CultureInfo.InvariantCulture) + Debug(child.ChildPid), HubText.Dot(child), HubText.RoleText(child), HubText.Title(child),
+                        HubText.InstanceCell(child, _snapshot), HubText.Now(child), Tuple.Create(hub, child), child.ModelPath);
+                if (hub.LastRequest is { Utc: { } at } last && at > _answered)
+                {
+                    _answered = at;
+                    _status.SetParts(new[] { (HubText.LastRequestText(last), StatusTone.Neutral) });
+                }
+            }
+            _servers.EndUpdate();
+        }
+
+        /// <summary>A server row's actions: bind a server; a session's Make current and Start; a model server's Make current, Restart and Stop.</summary>
+        private bool ServerMenu(ContextMenuStrip menu)
+        {
+            menu.Items.Clear();
+            object tag = _servers.SelectedItems.Count > 0 ? _servers.SelectedItems[0].Tag : null;
+            if (tag is InstanceView server)
+                HubAction(menu, "Bind to Tekla instance...", InstanceText.BindUnavailable(server, _snapshot, InstanceBindingRequest.RelayListens), () => BindServer(server, null));
+            if (tag is HubStatus hub)
+            {
+                HubAction(menu, "Make current...", HubText.MakeCurrentUnavailable(hub, _snapshot, HubControl.HubListens), () => HubDialog(true, hub, null));
+                HubAction(menu, "Start a server for model...", HubText.StartUnavailable(hub, _snapshot, HubControl.HubListens), () => HubDialog(false, hub, null));
+            }
+            if (tag is Tuple<HubStatus, HubChild> row)
+            {
+                (HubStatus owner, HubChild child) = row;
+                HubAction(menu, "Make current", HubText.ChildMakeCurrentUnavailable(owner, child, HubControl.HubListens),
+                    () => Request(owner.RelayPid, HubControl.ActionMakeCurrent, child.TeklaPid, child.ChildPid));
+                HubAction(menu, "Restart server", HubText.ChildRestartUnavailable(owner, child, HubControl.HubListens, InstanceBindingRequest.RelayListens),
+                    () => Request(owner.RelayPid, HubControl.ActionRestart, null, child.ChildPid));
+                HubAction(menu, "Stop server", HubText.ChildStopUnavailable(owner, child, HubControl.HubListens), () => Request(owner.RelayPid, HubControl.ActionStop, null, child.ChildPid));
+            }
+            return menu.Items.Count > 0;
         }
 
         private static void HubAction(ContextMenuStrip menu, string text, string unavailable, Action run)
@@ -243,16 +374,22 @@ namespace TeklaMcpServer.Monitor
         {
             _activity.Refresh();
             var records = _activity.Records;
+            // Listed again only when new calls came or the filter changed, so the selection and the status line stay.
+            if (records == _listed) return;
+            _listed = records;
+            object selected = _activityList.SelectedItems.Count > 0 ? _activityList.SelectedItems[0].Tag : null;
             _activityList.BeginUpdate();
             _activityList.Items.Clear();
             for (int i = records.Count - 1; i >= 0 && _activityList.Items.Count < 500; i--)
             {
                 ActivityRecord r = records[i];
+                // Show problems: the refused and failed calls only.
+                if (_problems.Checked && (r.Outcome == "ok" || r.Outcome == "cancelled")) continue;
                 _activityList.Items.Add(new ListViewItem(new[]
                 {
                     r.Started.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
                     r.Client ?? "", r.Tool, r.Outcome, r.Ms.ToString(CultureInfo.InvariantCulture), r.Message ?? "",
-                }) { Tag = r });
+                }) { Tag = r }).Selected = r == selected;
             }
             _activityList.EndUpdate();
             _status.SetParts(new[] { (records.Count.ToString("N0", CultureInfo.InvariantCulture) + " calls", StatusTone.Neutral) });

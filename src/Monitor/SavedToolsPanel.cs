@@ -20,6 +20,7 @@ namespace TeklaMcpServer.Monitor
 
         private readonly SavedToolsCatalog _catalog;
         private readonly ToolStripButton _approve = new ToolStripButton("Approve...") { ToolTipText = "Read the selected tool's script and approve it, so it runs" };
+        private readonly ToolStripButton _revoke = new ToolStripButton("Revoke") { ToolTipText = "Withdraw the selected tool's approval: it does not run until it is approved again" };
         private readonly ToolStripButton _export = new ToolStripButton("Export as macro...") { ToolTipText = "Write the approved tool as a Tekla macro into the macro folder of a running Tekla" };
         private readonly ToolStripLabel _count = new ToolStripLabel();
         private readonly ListView _list = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false, MultiSelect = false, Dock = DockStyle.Fill };
@@ -49,10 +50,11 @@ namespace TeklaMcpServer.Monitor
             Dock = DockStyle.Fill;
             var toolbar = new ToolStrip { GripStyle = ToolStripGripStyle.Hidden, Padding = new Padding(6, 2, 6, 2), RenderMode = ToolStripRenderMode.System };
             _approve.Click += (_, _) => ApproveSelected();
+            _revoke.Click += (_, _) => RevokeSelected();
             _export.Click += (_, _) => ExportSelected();
             _count.Alignment = ToolStripItemAlignment.Right;
             _count.ForeColor = GreyText;
-            toolbar.Items.AddRange(new ToolStripItem[] { _approve, _export, _count });
+            toolbar.Items.AddRange(new ToolStripItem[] { _approve, _revoke, _export, _count });
             foreach (var (header, width) in new[] { ("Name", 180), ("Status", 200), ("Where", 170), ("Writes", 60), ("Rev", 45), ("Author", 170), ("Approved", 120) })
                 _list.Columns.Add(header, MonitorUi.S(width));
             _list.SelectedIndexChanged += (_, _) => ShowSelected();
@@ -129,6 +131,7 @@ namespace TeklaMcpServer.Monitor
             SavedToolRow row = Selected;
             _approve.Enabled = row != null && row.NeedsApproval && !row.Entry.Location.IsCompany;
             _export.Enabled = row != null && row.Status == SavedToolStatus.Approved;
+            _revoke.Enabled = _export.Enabled && !row.Entry.Location.IsCompany;
             if (row == null)
             {
                 _detail.Text = "Select a saved tool to read it. A tool waiting for approval runs only once you approve it; an approved tool can be exported as a Tekla macro.";
@@ -159,6 +162,24 @@ namespace TeklaMcpServer.Monitor
             {
                 SavedToolApprovals.Approve(row.Entry);
                 StatusMessage?.Invoke("Approved saved tool " + row.Entry.Name + " revision " + row.Entry.Definition?.Revision + ".");
+            }
+            catch (Exception exception)
+            {
+                Inform(exception.Message);
+            }
+            _catalog.Invalidate();
+            RefreshIfChanged(_instances);
+        }
+
+        /// <summary>Withdraws the selected tool's approval; under approvals.autoApprove it stays revoked until approved again.</summary>
+        private void RevokeSelected()
+        {
+            SavedToolRow row = Selected;
+            if (row == null || row.Status != SavedToolStatus.Approved) return;
+            try
+            {
+                SavedToolApprovals.Revoke(row.Entry, keepRevoked: true);
+                StatusMessage?.Invoke("Revoked saved tool " + row.Entry.Name + ": it does not run until it is approved again.");
             }
             catch (Exception exception)
             {
