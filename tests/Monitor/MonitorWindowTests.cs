@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -54,6 +55,12 @@ namespace TeklaMcpServer.Tests.Monitor
                 foreach (Control inner in All(child)) yield return inner;
             }
         }
+
+        /// <summary>The saved tool tools of a host, and a save call's request as a client sends it.</summary>
+        private static (SavedToolTools, RequestContext<CallToolRequestParams>) SavedTools(ToolHost host) =>
+            (host.Tool<SavedToolTools>(host.Tool<SavedToolService>(new ScriptSettings(true, false, Path.Combine(host.Folder, "scripts"), Path.Combine(host.Folder, "config.json")))),
+             new RequestContext<CallToolRequestParams>(McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions()),
+                 new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = SavedToolTools.SaveToolName }));
 
         [Fact]
         public void TheTermsWindowRecordsTheAcceptanceOnlyOnceTheBoxIsTicked()
@@ -164,7 +171,7 @@ namespace TeklaMcpServer.Tests.Monitor
                 form.Show();
                 Assert.Equal(new[] { "Activity", "Tekla instances", "Memory", "Saved connections", "Saved tools", "Projects", "Change history", "Shared" },
                     All(form).OfType<TabControl>().First().TabPages.Cast<TabPage>().Select(p => p.Text));
-                Assert.Equal(new[] { "Settings", "Memory", "Help" }, form.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+                Assert.Equal(new[] { "Settings", "Memory", "Help", "Restart servers" }, form.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
                 // The status line is tall enough for its 28 px chips.
                 Assert.True(All(form).OfType<StatusLine>().Single().Height >= MonitorTheme.S(28));
 
@@ -174,6 +181,94 @@ namespace TeklaMcpServer.Tests.Monitor
                 do Application.DoEvents(); while (!(count.Text ?? "").Contains("running") && clock.Elapsed < TimeSpan.FromSeconds(20));
                 Assert.Contains("0 running, 0 a server can bind to", count.Text);
                 form.Close();
+            }
+        }
+
+        [Fact]
+        public void TheMonitorListsARunningServerAndAHubsSessionWithItsServersUnderneath()
+        {
+            string config = Path.Combine(_root, "config.json");
+            File.WriteAllText(config, "{}");
+            int pid;
+            DateTime start;
+            using (Process self = Process.GetCurrentProcess()) (pid, start) = (self.Id, self.StartTime.ToUniversalTime());
+            // A plain server in debug mode, connected to Depot, and the primary of a hub whose Tekla runs but did not connect.
+            string plain = Path.Combine(ServerPaths.Instances, "test-plain.json"), primary = Path.Combine(ServerPaths.Instances, "test-primary.json"), hubFile = HubFiles.StatusPath(ServerPaths.Instances, pid);
+            Directory.CreateDirectory(Path.GetDirectoryName(hubFile));
+            File.WriteAllText(plain, JsonSerializer.Serialize(new InstanceStatusDto { Pid = pid, ProcessStartUtc = start, HeartbeatUtc = DateTime.UtcNow, Client = "Claude Desktop", Connected = true, DebugMode = true, ModelName = "Depot", BoundTeklaPid = 101 }, ActivityJournal.Json));
+            File.WriteAllText(primary, JsonSerializer.Serialize(new InstanceStatusDto { Pid = pid, ProcessStartUtc = start, HeartbeatUtc = DateTime.UtcNow, RelayPid = pid, HubRole = "primary", TeklaRunning = true, Connected = false }, ActivityJournal.Json));
+            var hub = new HubStatus { RelayPid = pid, Client = "Codex" };
+            hub.Children.Add(new HubChild { ChildPid = 9002, Model = "Stadium", TeklaPid = 202, State = "starting" });
+            hub.Children.Add(new HubChild { ChildPid = 9001, Role = "primary", Model = "Depot", TeklaPid = 101, Current = true });
+            File.WriteAllText(hubFile, JsonSerializer.Serialize(hub, HubFiles.Json));
+            try
+            {
+                using (var form = new MonitorForm(ServerPaths.Home, null, config))
+                {
+                    form.Show();
+                    ListView servers = form.Controls.OfType<ListView>().Single();
+                    var clock = Stopwatch.StartNew();
+                    do Application.DoEvents(); while (!servers.Items.Cast<ListViewItem>().Any(i => i.Text.StartsWith("session")) && clock.Elapsed < TimeSpan.FromSeconds(20));
+                    string[] Row(string name) => servers.Items.Cast<ListViewItem>().Where(i => i.Text == name)
+                        .Select(i => new[] { i.ImageIndex.ToString(CultureInfo.InvariantCulture) }.Concat(i.SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Take(3).Select(s => s.Text)).ToArray()).Single();
+                    Assert.Equal(new[] { "0", "Claude Desktop", "Depot" }, Row(pid + " [DEBUG]").Take(3));
+                    Assert.StartsWith("pid 101", Row(pid + " [DEBUG]")[3]);
+                    Assert.Equal(new[] { "2", "Codex", "2 models", "2 Tekla instances" }, Row("session " + pid));
+                    // Its servers underneath, the primary first.
+                    int session = servers.Items.Cast<ListViewItem>().First(i => i.Text == "session " + pid).Index;
+                    Assert.Equal(new[] { "    9001", "    9002" }, new[] { servers.Items[session + 1].Text, servers.Items[session + 2].Text });
+                    Assert.Equal(new[] { "0", "primary server, current", "Depot" }, Row("    9001").Take(3));
+                    Assert.Equal(new[] { "1", "model server", "Stadium" }, Row("    9002").Take(3));
+
+                    // Right-click on the primary: the hub's actions, and the primary is not stopped from here.
+                    servers.Items[session + 1].Selected = true;
+                    servers.ContextMenuStrip.Show(form, System.Drawing.Point.Empty);
+                    Assert.Equal(new[] { "Make current", "Restart server", "Stop server" }, servers.ContextMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text));
+                    Assert.StartsWith("The primary server is not stopped from here", servers.ContextMenuStrip.Items[2].ToolTipText);
+                    servers.ContextMenuStrip.Close();
+                    form.Close();
+                }
+            }
+            finally
+            {
+                File.Delete(plain);
+                File.Delete(primary);
+                File.Delete(hubFile);
+            }
+        }
+
+        [Fact]
+        public void ShowProblemsListsOnlyTheRefusedCallAndASelectedCallShowsItsDetails()
+        {
+            string config = Path.Combine(_root, "config.json");
+            File.WriteAllText(config, "{}");
+            Directory.CreateDirectory(ServerPaths.Activity);
+            string log = Path.Combine(ServerPaths.Activity, DateTime.Today.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "_test.jsonl");
+            File.WriteAllLines(log, new[]
+            {
+                new ActivityRecord { Id = "t1", Started = DateTimeOffset.Now.AddMinutes(-1), Tool = "test_worked", Message = "3 beams" },
+                new ActivityRecord { Id = "t2", Started = DateTimeOffset.Now, Tool = "test_refused", Outcome = "refused", Message = "Refused: no model is open." },
+            }.Select(r => JsonSerializer.Serialize(r, ActivityJournal.Json)));
+            try
+            {
+                using (var form = new MonitorForm(ServerPaths.Home, null, config))
+                {
+                    form.Show();
+                    TabPage activity = All(form).OfType<TabControl>().First().TabPages[0];
+                    ListView list = All(activity).OfType<ListView>().Single();
+                    string[] Tests() => list.Items.Cast<ListViewItem>().Select(i => i.SubItems[2].Text).Where(t => t.StartsWith("test_")).ToArray();
+                    Assert.Equal(new[] { "test_refused", "test_worked" }, Tests());
+
+                    All(activity).OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().Single(b => b.Text == "Show problems").PerformClick();
+                    Assert.Equal(new[] { "test_refused" }, Tests());
+                    list.Items.Cast<ListViewItem>().Single(i => i.SubItems[2].Text == "test_refused").Selected = true;
+                    Assert.Contains("message: Refused: no model is open.", All(activity).OfType<TextBox>().Single().Text);
+                    form.Close();
+                }
+            }
+            finally
+            {
+                File.Delete(log);
             }
         }
 
@@ -193,9 +288,7 @@ namespace TeklaMcpServer.Tests.Monitor
                     var page = new SavedToolsPanel(config);
                     form.Controls.Add(page);
                     form.Show();
-                    var tools = host.Tool<SavedToolTools>(host.Tool<SavedToolService>(new ScriptSettings(true, false, Path.Combine(host.Folder, "scripts"), config)));
-                    var call = new RequestContext<CallToolRequestParams>(McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions()),
-                        new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = SavedToolTools.SaveToolName });
+                    (SavedToolTools tools, RequestContext<CallToolRequestParams> call) = SavedTools(host);
                     SaveToolResultDto saved = tools.SaveTool(call, "plate_area", "Plate area", "Area of a plate in mm2.", "calculation",
                         "Print(\"area\"); return Args.Number(\"w\") * Args.Number(\"h\", 3);",
                         parameters: new[] { new SavedToolParameterInputDto("w", "number", "width, mm", false, JsonDocument.Parse("2").RootElement) });
@@ -241,6 +334,42 @@ namespace TeklaMcpServer.Tests.Monitor
             }
         }
         [Fact]
+        public void RevokeOnTheSavedToolsPageStopsAnAutomaticallyApprovedTool()
+        {
+            (string bin, bool valid) = (TeklaRuntimeDiagnostics.TeklaBinPath, TeklaRuntimeDiagnostics.TeklaBinPathValid);
+            TeklaRuntimeDiagnostics.Record(AppDomain.CurrentDomain.BaseDirectory, true, null);
+            try
+            {
+                using (var host = new ToolHost("{}"))
+                using (var form = new Form())
+                {
+                    string config = Path.Combine(host.Folder, "config.json");
+                    var page = new SavedToolsPanel(config);
+                    form.Controls.Add(page);
+                    form.Show();
+                    (SavedToolTools tools, RequestContext<CallToolRequestParams> call) = SavedTools(host);
+                    tools.SaveTool(call, "bolt_count", "Bolt count", "Counts the bolts.", "calculation", "return 4;");
+                    Assert.True(tools.RunSavedTool("bolt_count", dryRun: true).Success);
+
+                    page.RefreshIfChanged(Array.Empty<InstanceView>());
+                    ListViewItem Listed() => page.List.Items.Cast<ListViewItem>().Single(i => i.Text == "bolt_count");
+                    Assert.Equal("Approved (auto)", Listed().SubItems[1].Text);
+                    Listed().Selected = true;
+                    page.Controls.OfType<ToolStrip>().Single().Items.Cast<ToolStripItem>().Single(b => b.Text == "Revoke").PerformClick();
+                    Assert.Equal("Revoked", Listed().SubItems[1].Text);
+                    Assert.Throws<McpException>(() => tools.RunSavedTool("bolt_count", dryRun: true));
+                    tools.DeleteSavedTool("bolt_count", "project", confirm: true);
+                    form.Close();
+                }
+            }
+            finally
+            {
+                TeklaRuntimeDiagnostics.Record(bin, valid, null);
+                ApprovalPolicy.Configure(ApprovalSettings.Default);
+            }
+        }
+
+        [Fact]
         public void AWaitingSharedToolCountsInItsTabsAndShowsOnTheSavedToolsPage()
         {
             (string bin, bool valid) = (TeklaRuntimeDiagnostics.TeklaBinPath, TeklaRuntimeDiagnostics.TeklaBinPathValid);
@@ -255,9 +384,7 @@ namespace TeklaMcpServer.Tests.Monitor
                 using (var host = new ToolHost("{ \"approvals\": { \"autoApprove\": false } }"))
                 using (var form = new MonitorForm(ServerPaths.Home, null, Path.Combine(host.Folder, "config.json")))
                 {
-                    var tools = host.Tool<SavedToolTools>(host.Tool<SavedToolService>(new ScriptSettings(true, false, Path.Combine(host.Folder, "scripts"), Path.Combine(host.Folder, "config.json"))));
-                    var call = new RequestContext<CallToolRequestParams>(McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions()),
-                        new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = SavedToolTools.SaveToolName });
+                    (SavedToolTools tools, RequestContext<CallToolRequestParams> call) = SavedTools(host);
                     SaveToolResultDto saved = tools.SaveTool(call, "beam_count", "Beam count", "Counts the beams.", "calculation", "return 1;", scope: "office");
                     Assert.True(saved.Approval == "pending", JsonSerializer.Serialize(saved));
                     form.Show();
