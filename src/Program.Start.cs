@@ -288,6 +288,7 @@ namespace TeklaMcpServer
                 ConfigFile = configPath,
                 LogFile = FileLoggerProvider.NoteFile,
                 ErrorLog = ServerPaths.ErrorLogFile,
+                DebugMode = config.Logging.DebugMode,
                 RelayPid = InstanceGuard.RelayPid,
                 Restarts = int.TryParse(EnvVars.Get(RestartRelay.RestartsVariable), out int restarts) ? restarts : 0,
                 HubRole = HubChildMode.Role,
