@@ -51,8 +51,9 @@ namespace TeklaMcpServer.Monitor
             foreach (string column in new[] { "Time", "Client", "Tool", "Outcome", "Ms", "Message" })
                 _activityList.Columns.Add(column, S(column == "Message" ? 420 : 110));
             _problems.Click += (_, _) => { _listed = null; RefreshActivity(); };
+            // A call's details as the errors-only log writes them, less its header (the time and process of the writing).
             _activityList.SelectedIndexChanged += (_, _) => _details.Text = _activityList.SelectedItems.Count > 0
-                ? ErrorLogWriter.Format((ActivityRecord)_activityList.SelectedItems[0].Tag, null) : "Select a call to see its details.";
+                ? ErrorLogWriter.Format((ActivityRecord)_activityList.SelectedItems[0].Tag, null).Split(new[] { '\n' }, 2)[1] : "Select a call to see its details.";
             _details.Height = S(160);
             var activity = new Panel();
             activity.Controls.Add(_activityList);
