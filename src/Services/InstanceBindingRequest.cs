@@ -237,7 +237,7 @@ namespace TeklaMcpServer.Services
         /// Writes a request complete: a temporary file in the same folder, then a replace or move over <paramref name="path"/>,
         /// so a reader never catches a half-written one.
         /// </summary>
-        private static void WriteRequest(InstanceBindingRequest request, string path)
+        internal static void WriteRequest(InstanceBindingRequest request, string path)
         {
             Directory.CreateDirectory(Folder);
             // A temp name per writer, so two processes writing at once never share one temp file.

@@ -544,11 +544,13 @@ internal sealed class RestartRelay
                 }
             }
         }
-        foreach (var request in InstanceBindingRequest.TakeAll(_pid))
+        // While the primary restarts, the requests wait: it reads its binding from the relay's own file as it starts.
+        foreach (var request in _primary.Restarting ? new List<InstanceBindingRequest>() : InstanceBindingRequest.TakeAll(_pid))
         {
             lock (_sync)
             {
                 var writer = _children.FirstOrDefault(c => c.Pid == request.WrittenByPid);
+                string why = "bind to " + request.Describe() + ", asked by " + request.RequestedBy;
                 // A hub child's bind call to another instance makes that one current; any other request restarts its writer.
                 if (writer != null && request.RequestedBy == HubRouting.BindTool && request.TargetPid != writer.TeklaPid)
                 {
@@ -556,9 +558,16 @@ internal sealed class RestartRelay
                     if (child != null) _current = child;
                     Note(HubControl.ActionMakeCurrent, child != null, request.TargetPid, child?.Pid, problem ?? "calls without teklaModel go to " + request.Describe() + " (asked by " + request.RequestedBy + ")");
                 }
+                else if (writer != null && writer != _primary)
+                {
+                    Restart(writer, why);
+                }
                 else
                 {
-                    Restart(writer ?? _primary, "bind to " + request.Describe() + ", asked by " + request.RequestedBy);
+                    // The primary binds by the request at each start, as under the plain relay: the relay's own file keeps it, honoured once.
+                    InstanceBindingRequest.WriteRequest(request, InstanceBindingRequest.FilePath(_pid));
+                    if (_lastBinding != (request.WrittenUtc, request.WrittenByPid)) Restart(_primary, why);
+                    _lastBinding = (request.WrittenUtc, request.WrittenByPid);
                 }
             }
         }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
+using TeklaMcpServer.Config;
 using TeklaMcpServer.Services;
 using Xunit;
 
@@ -70,11 +71,11 @@ namespace TeklaMcpServer.Tests.Start
     
 
         /// <summary>The live heartbeat of the server the relay runs, once <paramref name="ready"/> holds for it.</summary>
-        private InstanceStatusDto Server(Func<InstanceStatusDto, bool> ready, TimeSpan? wait = null, bool gone = false)
+        private InstanceStatusDto Server(Func<InstanceStatusDto, bool> ready, TimeSpan? wait = null, bool gone = false, string? instances = null)
         {
             for (var until = DateTime.UtcNow + (wait ?? TimeSpan.FromMinutes(1)); DateTime.UtcNow < until; Thread.Sleep(200))
             {
-                var server = ServerInstances.ReadStatuses(Path.Combine(_dir, "home", "instances")).Values.FirstOrDefault(ready);
+                var server = ServerInstances.ReadStatuses(instances ?? Path.Combine(_dir, "home", "instances")).Values.FirstOrDefault(ready);
                 if ((server != null) != gone) return server;
             }
             throw new TimeoutException(gone ? "a server still runs" : "no server heartbeat");
@@ -120,6 +121,21 @@ namespace TeklaMcpServer.Tests.Start
             Assert.Equal(primary.Pid, HubControl.Read(primary.RelayPid.Value, hubs)?.Children.Single(c => c.Role == HubControl.RolePrimary).ChildPid);
             await client.DisposeAsync();
             Assert.False(File.Exists(HubControl.StatusPath(primary.RelayPid.Value, hubs)));
+        }
+
+        [Fact]
+        public async Task TheHubRestartsItsPrimaryForABindingRequestAndLeavesItTheBinding()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(3));
+            // The hub works in this run's home, where the request is written and read as the program does it.
+            await using var client = await McpClient.CreateAsync(Transport(new Dictionary<string, string?> { ["OBDEDOR_HOME"] = ServerPaths.Home }), cancellationToken: cts.Token);
+            int relay = Server(s => s.HubRole == HubControl.RolePrimary, instances: ServerPaths.Instances).RelayPid!.Value;
+
+            // A stale server's hand-off: the hub restarts its primary for it.
+            Assert.True(InstanceBindingRequest.HandOff(relay, "pid:4242", 4242, null, "Console", "House", null, out string error), error);
+            Assert.Equal(HubControl.RolePrimary, Server(s => s.RelayPid == relay && s.Restarts == 1, instances: ServerPaths.Instances).HubRole);
+            // What the restarted primary's start binds by (InstanceGuard.Choice): the request it was restarted for.
+            Assert.True(SpinWait.SpinUntil(() => InstanceBindingRequest.TryRead(relay)?.TargetPid == 4242, 5000));
         }
 
         [Fact]
