@@ -74,7 +74,7 @@ namespace TeklaMcpServer.Tests.JobsModel
         }
 
         [Fact]
-        public void ABeamIsCopiedWithTheBoltGroupItIsBoltedToAndWithItsWeldedPlateMakesOneAssembly()
+        public void ABeamIsCopiedWithTheBoltGroupItIsBoltedToAndWithItsWeldedPlateMakesOneAssemblyAndThePlateCopiedAfterItTakesItsOwn()
         {
             var tools = _host.Tool<ModelEditTools>();
             var detail = _host.Tool<DetailTools>();
@@ -97,6 +97,8 @@ namespace TeklaMcpServer.Tests.JobsModel
             var both = tools.CopyObjects(dy: 2000, guids: EndPlate(10000));
             Assert.DoesNotContain("Bolt group check", string.Join(" ", both.Warnings ?? Array.Empty<string>()));
             Assert.Equal(both.CreatedGuids[1], Assert.Single(detail.GetAssembly(both.CreatedGuids[0]).Secondaries).Guid);
+            // the plate copied after the beam's copy takes its own bolt groups and welds, and those the beam's copy made
+            Assert.Null(tools.CopyObjects(dy: 4000, guids: new[] { alone[1] }).Warnings);
         }
 
         [Fact]

@@ -80,8 +80,10 @@ namespace Tekla.Structures.Model.Operations
         public static ModelObject CopyObject(ModelObject obj, Vector translation) => Copy(obj, Shift(translation));
         public static ModelObject CopyObject(ModelObject obj, CoordinateSystem from, CoordinateSystem to) => Copy(obj, Between(from, to));
 
-        // what was copied with a part (a bolt group, weld, cut ...), and the object it was copied from
-        private static readonly Dictionary<int, int> copiedFrom = new Dictionary<int, int>();
+        // what was copied with a part (a bolt group, weld, cut ...): the object it was copied from and that part; and each copy
+        // of a part by its matrix, a copy of several parts being one matrix
+        private static readonly Dictionary<int, (int From, int With)> copiedFrom = new Dictionary<int, (int From, int With)>();
+        private static readonly HashSet<(int, string)> copies = new HashSet<(int, string)>();
 
         private static ModelObject Copy(ModelObject obj, Matrix matrix)
         {
@@ -91,10 +93,12 @@ namespace Tekla.Structures.Model.Operations
             copy.TransformBy(matrix);
             copy.Identifier = new Identifier();
             if (!copy.Insert()) return null;
+            string copyOf = matrix.ToString();
+            copies.Add((source, copyOf));
             // what hangs on a part is copied with it onto the copy: cuts, fittings, components, and a bolt group or weld with
-            // each part it joins, but not the copy of one copied here too (made with another part's copy, it still joins this
-            // original); each goes in as its kind does, save a weld whose secondary part is still an original: that part stays
-            // in its assembly
+            // each part it joins, but not the copy of one copied here too (made with the copy of another part in this same copy,
+            // it still joins this original); each goes in as its kind does, save a weld whose secondary part is still an
+            // original: that part stays in its assembly
             if (copy is Part)
             {
                 string at = "@=" + source.ToString(CultureInfo.InvariantCulture);
@@ -103,14 +107,14 @@ namespace Tekla.Structures.Model.Operations
                     .Concat(new[] { typeof(Weld), typeof(PolygonWeld) }.SelectMany(t => ModelStore.WithLine(t, l => l == "SecondaryObject" + at)))
                     .Concat(new[] { typeof(BoltArray), typeof(BoltXYList), typeof(BoltCircle) }.SelectMany(t => ModelStore.WithLine(t, bolted)));
                 var ids = attached.Distinct().ToList();
-                foreach (int id in ids.Where(i => !(copiedFrom.TryGetValue(i, out int original) && ids.Contains(original))))
+                foreach (int id in ids.Where(i => !(copiedFrom.TryGetValue(i, out var made) && ids.Contains(made.From) && copies.Contains((made.With, copyOf)))))
                 {
                     ModelObject child = ModelStore.CopyOf(id, source, copy.Identifier.ID);
                     child.TransformBy(matrix);
                     child.ModificationTime = DateTime.Now;
                     if (child is BaseWeld weld && weld.SecondaryObject?.Identifier.ID != copy.Identifier.ID) ModelStore.Insert(child);
                     else child.Insert();
-                    copiedFrom[child.Identifier.ID] = id;
+                    copiedFrom[child.Identifier.ID] = (id, source);
                 }
             }
             return copy;
