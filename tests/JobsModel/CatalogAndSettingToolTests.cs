@@ -82,6 +82,20 @@ namespace TeklaMcpServer.Tests.JobsModel
         }
 
         [Fact]
+        public void ARunOfModifiedObjectsKeepsTheMarksOfWhatDidNotChangeAndAFullRunNumbersAll()
+        {
+            var frame = new StandInFrame(_host);
+            var tools = _host.Tool<PropertyExtTools>();
+            tools.RunNumbering();
+            _host.Tool<ModelEditTools>().ModifyParts(new[] { frame.Column }, profile: "HEB320");
+            // numbered afresh, the other column and the plate would move up behind the changed column
+            var modified = Assert.IsType<TeklaMcpServer.Models.NumberingResultDto>(tools.RunNumbering(confirm: true));
+            Assert.Equal(frame.Parts.Parts[1].Id, Assert.Single(modified.Renumbered!, r => r.Kind == "part").Id);
+            var full = Assert.IsType<TeklaMcpServer.Models.NumberingResultDto>(tools.RunNumbering(full: true, confirm: true));
+            Assert.Equal(3, full.Renumbered!.Count(r => r.Kind == "part"));
+        }
+
+        [Fact]
         public void AnImportedCustomComponentBringsItsDialogFieldsOutOfTheUel()
         {
             const string Dialog = "component(\"MyJoint\", \"MyJoint\")\n{\n    tab_page(\"\", \"Parameters\", 1)\n    {\n"

@@ -245,6 +245,8 @@ namespace Tekla.Structures.Model
     {
         /// <summary>Set while a run's preview is open: the positions read are the ones the run gives.</summary>
         internal static bool Previewing;
+        /// <summary>Set with <see cref="Previewing"/> for a full run, which numbers every object afresh.</summary>
+        internal static bool Full;
         private static Dictionary<string, string> given = new Dictionary<string, string>();
         private static string givenFrom;
         private static (DateTime, long) givenStamp;
@@ -290,6 +292,7 @@ namespace Tekla.Structures.Model
         }
 
         private static int version = -1;
+        private static Dictionary<string, string> numberedFrom;
         private static Dictionary<int, string> parts = new Dictionary<int, string>();
         private static Dictionary<int, string> assemblies = new Dictionary<int, string>();
 
@@ -301,29 +304,40 @@ namespace Tekla.Structures.Model
         {
             lock (ModelStore.Sync)
             {
-                if (version == ModelStore.Version) return;
+                var last = Previewing && Full ? null : Given();
+                if (version == ModelStore.Version && numberedFrom == last) return;
                 var all = ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>().ToList();
                 var keys = all.ToDictionary(p => p.Identifier.ID, Key);
-                parts = Number(all.Select(p => (p.Identifier.ID, p.PartNumber.Prefix, p.PartNumber.StartNumber, keys[p.Identifier.ID])));
+                var changed = all.ToDictionary(p => p.Identifier.ID, p => p.ModificationTime);
+                parts = Number(all.Select(p => (p.Identifier.ID, p.PartNumber.Prefix, p.PartNumber.StartNumber, keys[p.Identifier.ID], p.ModificationTime)), last);
                 var asms = ModelStore.Where(t => t == typeof(Assembly)).OfType<Assembly>().ToList();
+                int main(Assembly a) => a.MainPartId?.Identifier.ID ?? 0;
                 assemblies = Number(asms.Select(a => (a.Identifier.ID, a.AssemblyNumber.Prefix, a.AssemblyNumber.StartNumber,
-                    (a.MainPartId != null && keys.TryGetValue(a.MainPartId.Identifier.ID, out string k) ? k : string.Empty) + "#" + a.GetSecondaries().Count)));
-                version = ModelStore.Version;
+                    (keys.TryGetValue(main(a), out string k) ? k : string.Empty) + "#" + a.GetSecondaries().Count,
+                    new[] { a.ModificationTime, changed.TryGetValue(main(a), out DateTime? t) ? t : null }.Max())), last);
+                (version, numberedFrom) = (ModelStore.Version, last);
             }
         }
 
-        // within a prefix, each distinct key takes the next number in the order first met
-        private static Dictionary<int, string> Number(IEnumerable<(int Id, string Prefix, int Start, string Key)> items)
+        // within a prefix, each distinct key takes a number: outside a full run, the one its objects have from the last accepted
+        // run (an object changed since gives way to one that was not, and keeps its number when no other holds it), else the
+        // lowest free one from the series' start, in the order first met
+        private static Dictionary<int, string> Number(IEnumerable<(int Id, string Prefix, int Start, string Key, DateTime? Changed)> items, Dictionary<string, string> last)
         {
             var result = new Dictionary<int, string>();
             foreach (var prefix in items.GroupBy(i => i.Prefix ?? string.Empty))
             {
-                var order = new List<string>();
+                var numbers = new Dictionary<string, int>();
+                foreach (var item in prefix.OrderBy(i => i.Changed).ThenBy(i => i.Id))
+                    if (last != null && last.TryGetValue(ModelStore.GuidOf(item.Id).ToString(), out string mark) && mark.StartsWith(prefix.Key + "/", StringComparison.Ordinal)
+                        && int.TryParse(mark.Substring(prefix.Key.Length + 1), out int had) && !numbers.ContainsKey(item.Key) && !numbers.ContainsValue(had))
+                        numbers[item.Key] = had;
                 foreach (var item in prefix.OrderBy(i => i.Id))
                 {
-                    int at = order.IndexOf(item.Key);
-                    if (at < 0) { order.Add(item.Key); at = order.Count - 1; }
-                    result[item.Id] = prefix.Key + (item.Start + at).ToString(CultureInfo.InvariantCulture);
+                    if (!numbers.TryGetValue(item.Key, out int number))
+                        for (number = item.Start; numbers.ContainsValue(number); number++) { }
+                    numbers[item.Key] = number;
+                    result[item.Id] = prefix.Key + number.ToString(CultureInfo.InvariantCulture);
                 }
             }
             return result;

@@ -36,7 +36,7 @@ namespace Tekla.Structures.ModelInternal
         /// </summary>
         public static bool RunNumberingCommandWithPreview(bool selectedSeriesOnly, bool full)
         {
-            Numbering.Previewing = true;
+            (Numbering.Previewing, Numbering.Full) = (true, full);
             pending = ModelStore.Folder == null ? new List<string>() : RunBlock();
             return true;
         }
