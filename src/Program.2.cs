@@ -12,6 +12,7 @@ using TeklaMcpServer.Services.OfficeCatalog;
 using TeklaMcpServer.Tools;
 using ModelContextProtocol.Protocol;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using ModelContextProtocol.Server;
 
 namespace TeklaMcpServer
@@ -195,6 +196,10 @@ namespace TeklaMcpServer
                 }
 
                 recorded = result;
+                // The objects the call refused, failed or left unconfirmed go to the server's log.
+                var log = context.Services?.GetService<ILoggerFactory>()?.CreateLogger("Program");
+                foreach (string line in ToolRefusalLog.Lines(context.Params?.Name, result.Content?.OfType<TextContentBlock>().FirstOrDefault()?.Text))
+                    log?.LogInformation("{Refusal}", line);
                 result = CopyAnswerForClient.ForClient(tool, decisionArgs, result);
                 result = LongAnswerForClient.ForClient(tool, result);
                 return result;

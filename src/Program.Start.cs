@@ -47,6 +47,7 @@ namespace TeklaMcpServer
             state.teklaBinPath = bin.Path;
             Bind(args, state, config, bin);
             AppDomain.CurrentDomain.AssemblyResolve += state.vso;
+            StartupTimings.Mark("resolver");
             state.logLevel = Enum.TryParse(config.Logging.Level, true, out LogLevel level) ? level : LogLevel.Debug;
             // With no mode flag, the process the client starts is the restart relay, which runs the server as its child.
             return RunMode(args, state, config, configPath)
@@ -128,6 +129,13 @@ namespace TeklaMcpServer
             {
                 return null;
             }
+            return RunWithModel(args, state, config, configPath, probes);
+        }
+
+        /// <summary>The modes that read the model; kept apart so that the other modes start without the host's assemblies.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static int? RunWithModel(string[] args, cc state, TeklaMcpServerConfig config, string configPath, ca probes)
+        {
             var services = new ServiceCollection();
             services.AddLogging(b => b.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace).AddFilter(state.vsp));
             AddServices(services, state, config, configPath);
@@ -210,7 +218,8 @@ namespace TeklaMcpServer
             services.AddSingleton(new ConnectionLibrarySettings(config.Connections.Location, projects));
             var learnJoints = JointLimits.LearnJoints(config);
             services.AddSingleton(LearnSettings.From(Switch(LearnSettings.EnabledVariable) ?? config.Learn.Enabled,
-                config.Learn.MaxParts, config.Learn.TimeBudgetSeconds, configPath).WithJoints(learnJoints.PerGroup, learnJoints.Total));
+                config.Learn.MaxParts, config.Learn.TimeBudgetSeconds, configPath).WithJoints(learnJoints.PerGroup, learnJoints.Total)
+                with { AnalysisReleases = EnvVars.Get(AnalysisEndReader.Variable) ?? config.Learn.AnalysisReleases });
             services.AddSingleton(new ScriptSettings(Switch(ScriptSettings.EnabledVariable) ?? config.Scripts.Enabled,
                 Switch(ScriptSettings.AllowWritesVariable) ?? config.Scripts.AllowWrites, Path.Combine(ServerPaths.Home, "scripts"), configPath)
                 { RequireUndoRecord = Switch(ScriptSettings.RequireUndoRecordVariable) == true });
@@ -246,6 +255,7 @@ namespace TeklaMcpServer
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static int RunServer(string[] args, cc state, TeklaMcpServerConfig config, string configPath, string configError, TeklaInstallLocator.Result bin)
         {
+            StartupTimings.Mark("server starting");
             var builder = Host.CreateApplicationBuilder(args);
             builder.Logging.ClearProviders();
             // stdout carries the protocol, so every log line goes to stderr and the file log.
@@ -317,7 +327,7 @@ namespace TeklaMcpServer
             // resources/subscribe: the watcher reports a subscribed resource's changes (resources/updated).
             mcp.WithSubscribeToResourcesHandler((request, token) => { request.Services.GetRequiredService<ProjectResourceWatcher>().Subscribe(request.Params?.Uri); return new ValueTask<EmptyResult>(new EmptyResult()); })
                 .WithUnsubscribeFromResourcesHandler((request, token) => { request.Services.GetRequiredService<ProjectResourceWatcher>().Unsubscribe(request.Params?.Uri); return new ValueTask<EmptyResult>(new EmptyResult()); });
-            foreach (var type in typeof(Program).Assembly.GetTypes())
+            foreach (var type in ToolInputSchemas.LoadableTypes())
             {
                 // The tools of no group (the tool groups, find and call tool, client features, run plan, report gap) are always there.
                 if (type.IsDefined(typeof(McpServerToolTypeAttribute), false) && !grouped.ToolTypes.Contains(type)) mcp.WithTools(toolTypes: new[] { type });
@@ -325,10 +335,13 @@ namespace TeklaMcpServer
             }
             // The prompts are the .md files of the knowledge folders.
             mcp.WithPrompts(FilePrompts.Create(FilePrompts.Load(out IReadOnlyList<string> promptProblems)));
+            RefusalQuietLoggerFactory.Install(builder.Services);
+            StartupTimings.Mark("registration");
 
             state.host = builder.Build();
+            _ = ToolRegistration.PrebuildAsync(state.host.Services);
             state.startupLogger = state.host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Program");
-            foreach (string problem in new[] { configError, memoryWarning, parallelProblem, watchProblem }.Concat(serviceProblems).Concat(bin.Notes).Concat(promptProblems))
+            foreach (string problem in new[] { configError, memoryWarning, parallelProblem, watchProblem, JointLimits.RetiredSettingWarning() }.Concat(serviceProblems).Concat(bin.Notes).Concat(promptProblems))
             {
                 if (problem != null) state.startupLogger.LogWarning("{Problem}", problem);
             }
@@ -344,6 +357,9 @@ namespace TeklaMcpServer
             AppDomain.CurrentDomain.ProcessExit += state.vsy;
 
             var tools = state.host.Services.GetRequiredService<IOptions<McpServerOptions>>().Value.ToolCollection;
+            StartupTimings.Mark("tools built");
+            foreach (string warning in ToolListBudget.Warnings(ToolListBudget.Measure(tools.Select(t => t.ProtocolTool)), ToolListBudget.DefaultTotalKb))
+                state.startupLogger.LogWarning("{Budget}", warning);
             FeatureGates.Initialize(tools);
             ToolLoadHints.Apply(tools);
             var registry = state.host.Services.GetRequiredService<ToolGroupRegistry>();
@@ -351,6 +367,9 @@ namespace TeklaMcpServer
             bool dynamic = Switch(ToolGroups.DynamicVariable) ?? config.Tools.Dynamic;
             var selection = ToolGroups.Resolve(config.Tools.Groups, EnvVars.Get(ToolGroups.EnvironmentVariable), dynamic);
             registry.Initialize(tools, ToolGroups.ToolNameToGroup(), selection.EnabledGroups, dynamic, ToolGroups.ToolNameToExtraGroups());
+            // Each approved saved tool becomes its own tool: the folders are scanned now, then polled. With no
+            // host bin folder the registry's model service does not load, and no saved tool could run.
+            if (state.teklaBinPath != null) state.host.Services.GetRequiredService<SavedToolRegistry>().Start();
             state.clientFeatures.Changed += state.vsw;
             state.instanceStatus.Start();
             ApprovalRecheck.EnableForServer(state.startupLogger);
@@ -368,6 +387,8 @@ namespace TeklaMcpServer
             else state.startupLogger.LogInformation("{Watch}", state.parentWatch.Note);
             MonitorStartup.Start(Switch(MonitorStartup.OpenVariable) ?? config.Monitor.OpenOnServerStart, Switch(MonitorStartup.ShortcutVariable) ?? config.Monitor.Shortcuts,
                 state.startupLogger, MonitorStartup.ParseOpenAt(EnvVars.Get(MonitorStartup.OpenAtVariable) ?? config.Monitor.OpenAt) == MonitorStartup.OpenAtFirstCall);
+            StartupTimings.Mark("background parts");
+            state.startupLogger.LogInformation("[startup] {Timings}", StartupTimings.Describe());
             state.host.Run();
             return 0;
         }

@@ -127,6 +127,7 @@ namespace TeklaMcpServer.Config
             public int JointsMax { get; set; } = 30000;
             public int MaxMeasuredMembers { get; set; } = JointLimits.DefaultLearnMaxMeasuredMembers;
             public int MaxDetailParts { get; set; } = JointLimits.DefaultLearnMaxDetailParts;
+            public string AnalysisReleases { get; set; }
         }
 
         public sealed class ToolsConfig

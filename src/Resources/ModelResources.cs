@@ -129,8 +129,11 @@ namespace TeklaMcpServer.Resources
         // Kept apart from Current and never inlined.
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private StructureDescription Describe() {
-            // Runs the description through the model service under the resource's name.
-            return model.Execute("resource " + Uri, m => StructureOperations.DescribeModel(m, settings, log));
+            // Runs the description through the model service under the resource's name. The lambda takes
+            // locals, so that it is not a method of this type: registering the resources reads every method
+            // of the type, which under Mono loads the host types their signatures name.
+            var (learn, logger) = (settings, log);
+            return model.Execute("resource " + Uri, m => StructureOperations.DescribeModel(m, learn, logger));
         }
     }
 }

@@ -230,10 +230,13 @@ internal static class ModelViewOperations
             case "around":
                 var notFound = new List<string>();
                 var skipped = new List<string>();
-                var boxes = AroundParts(model, request.Guids, notFound, skipped).Select(Box).Where(b => b != null).Select(b => b!.Value).ToList();
+                var framed = AroundParts(model, request.Guids, notFound, skipped).Select(p => (Part: p, Box: Box(p))).Where(b => b.Box != null)
+                    .Select(b => new AroundFramingHint.Framed(b.Part.Name + " (id " + b.Part.Identifier.ID + ")", b.Box!.Value.Min, b.Box.Value.Max)).ToList();
+                var boxes = framed.Select(f => (f.Min, f.Max)).ToList();
                 if (notFound.Count > 0) warnings.Add("Not found: " + string.Join(", ", notFound.Take(10)) + (notFound.Count > 10 ? $" and {notFound.Count - 10} more" : string.Empty) + ".");
                 if (skipped.Count > 0) warnings.Add("Not a part, assembly or component, left out of the frame: " + string.Join(", ", skipped.Take(10)) + ".");
                 if (boxes.Count == 0) throw new ModelEditValidationException("None of the given objects is a part with a readable shape: there is nothing to frame.");
+                if (AroundFramingHint.Note(framed, request.Margin) is { } longFrame) warnings.Add(longFrame);
                 var margin = new Vec3(request.Margin, request.Margin, request.Margin);
                 var lo = new Vec3(boxes.Min(b => b.Min.X), boxes.Min(b => b.Min.Y), boxes.Min(b => b.Min.Z)) - margin;
                 var hi = new Vec3(boxes.Max(b => b.Max.X), boxes.Max(b => b.Max.Y), boxes.Max(b => b.Max.Z)) + margin;

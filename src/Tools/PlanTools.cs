@@ -1365,7 +1365,7 @@ public sealed class PlanTools
         {
             Tekla.Structures.Drawing.Drawing? open = handler.GetActiveDrawing();
             if (open != null)
-                throw new ArgumentException(DrawingPlanSteps.OpenDrawingRefusal(TryMark(open)));
+                throw new ArgumentException(DrawingPlanSteps.OpenDrawingRefusal(OpenDrawing.TryMark(open)));
             return true;
         });
 
@@ -1380,7 +1380,7 @@ public sealed class PlanTools
             Tekla.Structures.Drawing.Drawing? open = handler.GetActiveDrawing();
             if (open != null)
             {
-                string mark = TryMark(open);
+                string mark = OpenDrawing.TryMark(open);
                 // Only a dry run may work in a drawing that is already open, and only if it is the
                 // plan's own drawing. The plan did not open it then, so the plan will not close
                 // it.
@@ -1400,13 +1400,13 @@ public sealed class PlanTools
                 Tekla.Structures.Drawing.Drawing? nowOpen = handler.GetActiveDrawing();
                 if (nowOpen == null || DrawingIndex.GetId(nowOpen) != handle.DrawingId)
                     throw new InvalidOperationException("The plan drawing " + handle.Handle + " was opened, but the drawing editor shows " +
-                        (nowOpen == null ? "none" : TryMark(nowOpen)) + ". Nothing was run.");
+                        (nowOpen == null ? "none" : OpenDrawing.TryMark(nowOpen)) + ". Nothing was run.");
                 return (opened.Mark, true);
             }
             catch (Exception exception)
             {
                 // A failed start closes whatever drawing it left open.
-                string? closed = CloseAfterFailedStart(handler);
+                string? closed = OpenDrawing.CloseAfterFailedStart(handler, _logger);
                 if (closed == null)
                     throw;
                 if (exception is ArgumentException)
@@ -1414,28 +1414,6 @@ public sealed class PlanTools
                 throw new InvalidOperationException(exception.Message + " " + closed, exception);
             }
         });
-    }
-
-    // Closes the drawing a failed start left open; null when none is open, otherwise the
-    // sentence on closing it (or on why it could not be told).
-    private string? CloseAfterFailedStart(Tekla.Structures.Drawing.DrawingHandler handler)
-    {
-        try
-        {
-            Tekla.Structures.Drawing.Drawing? open = handler.GetActiveDrawing();
-            if (open == null)
-                return null;
-            string label = TryMark(open) ?? "?";
-            // The drawing is closed without saving, since a failed start ran no step.
-            return handler.CloseActiveDrawing(false)
-                ? "The drawing it opened (" + label + ") was closed again without saving."
-                : "The drawing it opened (" + label + ") could not be closed again (CloseActiveDrawing returned false): close it with obdedor_active_drawing action=close.";
-        }
-        catch (Exception exception)
-        {
-            _logger.LogWarning(exception, "obdedor_run_plan: the drawing plan could not close the drawing its failed start opened.");
-            return "Whether the drawing it opened is still open could not be read (" + TeklaRuntimeDiagnostics.Message(exception) + "): check the drawing editor.";
-        }
     }
 
     // Checked after each step of a drawing plan: whether the plan's drawing is still the one
@@ -1452,7 +1430,7 @@ public sealed class PlanTools
                 // A missing active drawing and a different one are both treated as losing the
                 // plan's drawing.
                 return open == null || DrawingIndex.GetId(open) != handle.DrawingId
-                    ? DrawingPlanSteps.LostDrawing(stepLabel, drawing, open == null ? null : TryMark(open))
+                    ? DrawingPlanSteps.LostDrawing(stepLabel, drawing, open == null ? null : OpenDrawing.TryMark(open))
                     : null;
             });
         }
@@ -1513,15 +1491,42 @@ public sealed class PlanTools
     private static string DrawingLabel(ParsedDrawingHandle handle, string? mark)
         => string.IsNullOrWhiteSpace(mark) ? handle.Handle : mark + " (" + handle.Handle + ")";
 
-    private static string TryMark(Tekla.Structures.Drawing.Drawing drawing)
+    // The helpers whose signatures name host types stand in their own class: registering the tools
+    // reads every method of PlanTools, which under Mono loads the types its signatures name.
+    private static class OpenDrawing
     {
-        try
+        // Closes the drawing a failed start left open; null when none is open, otherwise the
+        // sentence on closing it (or on why it could not be told).
+        public static string? CloseAfterFailedStart(Tekla.Structures.Drawing.DrawingHandler handler, ILogger logger)
         {
-            return drawing.Mark;
+            try
+            {
+                Tekla.Structures.Drawing.Drawing? open = handler.GetActiveDrawing();
+                if (open == null)
+                    return null;
+                string label = TryMark(open) ?? "?";
+                // The drawing is closed without saving, since a failed start ran no step.
+                return handler.CloseActiveDrawing(false)
+                    ? "The drawing it opened (" + label + ") was closed again without saving."
+                    : "The drawing it opened (" + label + ") could not be closed again (CloseActiveDrawing returned false): close it with obdedor_active_drawing action=close.";
+            }
+            catch (Exception exception)
+            {
+                logger.LogWarning(exception, "obdedor_run_plan: the drawing plan could not close the drawing its failed start opened.");
+                return "Whether the drawing it opened is still open could not be read (" + TeklaRuntimeDiagnostics.Message(exception) + "): check the drawing editor.";
+            }
         }
-        catch (Exception)
+
+        public static string TryMark(Tekla.Structures.Drawing.Drawing drawing)
         {
-            return null;
+            try
+            {
+                return drawing.Mark;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
     }
 

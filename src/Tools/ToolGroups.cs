@@ -361,9 +361,10 @@ namespace TeklaMcpServer.Tools
                 foreach (var type in definition.Types)
                 {
                     // DeclaredOnly limits the scan to each type's own methods. A tool method
-                    // inherited from a base class is not found here or in Catalog.
+                    // inherited from a base class is not found here or in Catalog. Tools are public; a
+                    // private helper is not read (under Mono that loads the host types it names).
                     foreach (var method in type.GetMethods(
-                        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance |
+                        BindingFlags.Public | BindingFlags.Instance |
                         BindingFlags.Static | BindingFlags.DeclaredOnly))
                     {
                         var attribute = method.GetCustomAttribute<McpServerToolAttribute>();
@@ -453,7 +454,7 @@ namespace TeklaMcpServer.Tools
                 foreach (var type in definition.Types)
                 {
                     foreach (var method in type.GetMethods(
-                        BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance |
+                        BindingFlags.Public | BindingFlags.Instance |
                         BindingFlags.Static | BindingFlags.DeclaredOnly))
                     {
                         var attribute = method.GetCustomAttribute<McpServerToolAttribute>();
@@ -632,7 +633,7 @@ namespace TeklaMcpServer.Tools
         private static IEnumerable<string> MovedToDrawingEdit()
             => new[] { typeof(DrawingEditTools), typeof(MarkFieldTools) }
                 .SelectMany(t => t.GetMethods(
-                    BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance |
+                    BindingFlags.Public | BindingFlags.Instance |
                     BindingFlags.Static | BindingFlags.DeclaredOnly))
                 .Select(m => m.GetCustomAttribute<McpServerToolAttribute>()?.Name)
                 .Where(n => !string.IsNullOrEmpty(n))

@@ -374,29 +374,34 @@ namespace TeklaMcpServer.Tools
                        : null;
         }
 
+        /// <summary>This assembly's types; with no host assembly, those that fail to load (built on a host type) are left out.</summary>
+        internal static System.Type[] LoadableTypes()
+        {
+            try
+            {
+                return typeof(ToolInputSchemas).Assembly.GetTypes();
+            }
+            catch (ReflectionTypeLoadException caught)
+            {
+                // When some types fail to load, the types that did load are still searched, so
+                // most tools can still be rebuilt.
+                return caught.Types.Where(t => t != null).ToArray();
+            }
+        }
+
         /// <summary>
         /// Indexes the tool methods of this assembly's tool types by tool name; of several
         /// methods with one name, the first is taken.
         /// </summary>
         private static Dictionary<string, MethodInfo> ToolMethods()
         {
-            System.Type[] types;
-            try
-            {
-                types = typeof(ToolInputSchemas).Assembly.GetTypes();
-            }
-            catch (ReflectionTypeLoadException caught)
-            {
-                // When some types fail to load, the types that did load are still searched, so
-                // most tools can still be rebuilt.
-                types = caught.Types.Where(t => t != null).ToArray();
-            }
-            // Non-public and instance methods are included because tool methods may be declared
-            // either way.
+            System.Type[] types = LoadableTypes();
+            // Static and instance methods are included because tool methods may be declared
+            // either way; tools are public, and a private helper is not read.
             return (from type in types
                     where type.GetCustomAttribute<McpServerToolTypeAttribute>() != null
                     from method in type.GetMethods(BindingFlags.Static | BindingFlags.Public
-                                                   | BindingFlags.Instance | BindingFlags.NonPublic)
+                                                   | BindingFlags.Instance)
                     let attribute = method.GetCustomAttribute<McpServerToolAttribute>()
                     where attribute != null && !string.IsNullOrEmpty(attribute.Name)
                     select (Method: method, attribute.Name))

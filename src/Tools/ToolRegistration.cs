@@ -89,9 +89,10 @@ public static class ToolRegistration
     /// </summary>
     public static IMcpServerBuilder WithTeklaTools<T>(this IMcpServerBuilder builder)
     {
-        // Only the methods of T — no assembly-wide attribute scan.
+        // Only the public methods of T — no assembly-wide attribute scan. Every tool is public; a private
+        // helper's signature may name a host type, which reading its attributes loads under Mono.
         foreach (var method in typeof(T).GetMethods(
-                     BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                     BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public))
         {
             if (method.GetCustomAttribute<McpServerToolAttribute>() is not { } attribute)
             {

@@ -93,6 +93,17 @@ namespace TeklaMcpServer.Tests.JobsDrawings
         }
 
         [Fact]
+        public void ASnapshotAroundALongAndAShortPartSaysTheLongOneMakesTheFrame()
+        {
+            var plate = Tool<ModelEditTools>().CreateParts(new[]
+            {
+                new PartItemDto("beam", new[] { new PartPointDto(0, -100, 3000), new PartPointDto(0, 100, 3000) }, "PL20*300", "S355J2"),
+            }).Parts.Single().Guid;
+            string answer = Json(Tool<ViewSnapshotTools>().SnapshotView(guids: new[] { _beam, plate }, widthPx: 400)).GetRawText();
+            Assert.Contains("so it is 6 m long because of", answer);
+        }
+
+        [Fact]
         public void ASnapshotNotSentInlineIsWrittenToTheOutputFolder()
         {
             string pictures = Path.Combine(_host.Folder, "pictures");

@@ -61,23 +61,26 @@ namespace TeklaMcpServer.Tests.LearnStructure
             Assert.Contains("2 column bases with no base detail", described.Text);
         }
 
+        /// <summary>A column and a beam welded to it, committed: their GUIDs.</summary>
+        private static List<string> InsertJoint(TeklaModelService service) => service.Execute("insert a joint", model =>
+        {
+            var column = new Beam(new Point(90000, 70000, 0), new Point(90000, 70000, 4000)) { Name = "COLUMN" };
+            column.Profile.ProfileString = "HEA200"; column.Material.MaterialString = "S355";
+            Assert.True(column.Insert());
+            var beam = new Beam(new Point(90100, 70000, 3000), new Point(96000, 70000, 3000)) { Name = "BEAM" };
+            beam.Profile.ProfileString = "IPE300"; beam.Material.MaterialString = "S355";
+            Assert.True(beam.Insert());
+            var weld = new Tekla.Structures.Model.Weld { MainObject = column, SecondaryObject = beam, SizeAbove = 6 };
+            Assert.True(weld.Insert());
+            model.CommitChanges();
+            return new List<string> { column.Identifier.GUID.ToString(), beam.Identifier.GUID.ToString() };
+        });
+
         [Fact]
         public void DesignProfileLearnReadsTheInsertedJoint()
         {
             var service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, new TeklaGate());
-            var guids = service.Execute("insert a joint", model =>
-            {
-                var column = new Beam(new Point(90000, 70000, 0), new Point(90000, 70000, 4000)) { Name = "COLUMN" };
-                column.Profile.ProfileString = "HEA200"; column.Material.MaterialString = "S355";
-                Assert.True(column.Insert());
-                var beam = new Beam(new Point(90100, 70000, 3000), new Point(96000, 70000, 3000)) { Name = "BEAM" };
-                beam.Profile.ProfileString = "IPE300"; beam.Material.MaterialString = "S355";
-                Assert.True(beam.Insert());
-                var weld = new Tekla.Structures.Model.Weld { MainObject = column, SecondaryObject = beam, SizeAbove = 6 };
-                Assert.True(weld.Insert());
-                model.CommitChanges();
-                return new List<string> { column.Identifier.GUID.ToString(), beam.Identifier.GUID.ToString() };
-            });
+            var guids = InsertJoint(service);
             var tools = new DesignLearnTools(service, LearnSettings.From(true, 0, 0, null), new ClientFeatures(false, null), new SketchStore(), NullLogger<DesignLearnTools>.Instance);
 
             var learned = tools.DesignProfileTool("learn", guids: guids, save: false, pictures: false);
@@ -91,6 +94,19 @@ namespace TeklaMcpServer.Tests.LearnStructure
             Assert.Contains("Columns: HEA200 (1, 160 kg); S355.", summary);
             // The welded pair is a joint the scan found, joined by hand.
             Assert.Contains("Member joints: 1 found, 1 without a connection component.", summary);
+        }
+
+        [Fact]
+        public void TheAnalysisReleasesOfTheConfigReachTheStructureScan()
+        {
+            using var host = new Start.ToolHost("{\"learn\": {\"enabled\": true, \"analysisReleases\": \"active\"}}");
+            var guids = InsertJoint(host.Service<TeklaModelService>());
+
+            var described = host.Tool<StructureTools>().DescribeStructure(guids: guids);
+
+            Assert.True(described.Success, described.Message);
+            // The stand-in's analysis database has no analysis model: the scan says so instead of reading the ends.
+            Assert.Contains(described.Notes, n => n.Contains("(learn.analysisReleases=active)"));
         }
 
         [Fact]

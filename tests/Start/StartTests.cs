@@ -24,10 +24,10 @@ namespace TeklaMcpServer.Tests.Start
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
 
-        private StdioClientTransport Transport(IDictionary<string, string?>? extra = null, Action<string>? errorLines = null)
+        private StdioClientTransport Transport(IDictionary<string, string?>? extra = null, Action<string>? errorLines = null, string? exe = null)
         {
             // The runner may shadow-copy the assemblies: the exe with its config stands in the test folder.
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MibeTia.exe");
+            exe ??= Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MibeTia.exe");
             bool mono = Type.GetType("Mono.Runtime") != null;
             return new StdioClientTransport(new StdioClientTransportOptions
             {
@@ -42,7 +42,7 @@ namespace TeklaMcpServer.Tests.Start
                     ["OBDEDOR_STANDIN_MODEL"] = Path.Combine(_dir, "model"),
                     ["TEKLA_MCP_TERMS_WINDOW"] = "off",
                     ["TEKLA_MCP_LICENCE_WINDOW"] = "off",
-                }.Concat(extra ?? new Dictionary<string, string?>()).ToDictionary(p => p.Key, p => p.Value),
+                }.Concat(extra ?? new Dictionary<string, string?>()).GroupBy(p => p.Key).ToDictionary(g => g.Key, g => g.Last().Value),
                 StandardErrorLines = errorLines,
             });
         }
@@ -134,6 +134,60 @@ namespace TeklaMcpServer.Tests.Start
             Assert.True(tools.Single(t => t.Name == "obdedor_find_tools").ProtocolTool.Meta?["anthropic/alwaysLoad"]?.GetValue<bool>());
             Assert.Null(tools.Single(t => t.Name == "obdedor_get_model_info").ProtocolTool.Meta?["anthropic/alwaysLoad"]);
             lock (log) Assert.Contains(log, l => l.Contains("TEKLA_MCP_VERIFY_WRITES=maybe is not true or false"));
+        }
+
+        [Fact]
+        public async Task WithNoHostInstalledTheServerStartsAndItsLogSaysSo()
+        {
+            // The exe without the host's assemblies beside it, and a bin path that does not exist: a machine with no install.
+            string install = Path.Combine(_dir, "install");
+            Directory.CreateDirectory(install);
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.*").Where(f => !Path.GetFileName(f).StartsWith("Tekla.Structures", StringComparison.Ordinal)))
+                File.Copy(file, Path.Combine(install, Path.GetFileName(file)));
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            var log = new List<string>();
+            await using var client = await McpClient.CreateAsync(Transport(new Dictionary<string, string?> { ["TEKLA_MCP_TEKLA_BIN_PATH"] = Path.Combine(_dir, "no-bin") },
+                line => { lock (log) log.Add(line); }, Path.Combine(install, "MibeTia.exe")), cancellationToken: cts.Token);
+
+            Assert.Contains(await client.ListToolsAsync(cancellationToken: cts.Token), t => t.Name == "obdedor_get_model_info");
+            lock (log) Assert.Contains(log, l => l.Contains("No Tekla Structures 2026 installation was detected"));
+            lock (log) Assert.Contains(log, l => l.Contains("CAD host bin folder: (none) (none)."));
+        }
+
+        [Fact]
+        public async Task AnApprovedSavedToolIsItsOwnToolAndItsCallMeetsTheTerms()
+        {
+            // A user tool saved (and approved: approvals are on) by obdedor_save_tool, moved into the server's home; its
+            // review compiles it against the host's assemblies.
+            Environment.SetEnvironmentVariable("TEKLA_MCP_TEKLA_BIN_PATH", AppDomain.CurrentDomain.BaseDirectory);
+            using (var host = new ToolHost("{\"scripts\": {\"enabled\": true}}"))
+            {
+                var server = ModelContextProtocol.Server.McpServer.Create(new ModelContextProtocol.Server.StreamServerTransport(Stream.Null, Stream.Null), new ModelContextProtocol.Server.McpServerOptions());
+                var call = new ModelContextProtocol.Server.RequestContext<CallToolRequestParams>(server, new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = Tools.SavedToolTools.SaveToolName });
+                var saved = host.Tool<Tools.SavedToolTools>().SaveTool(call, "bay_area", "Bay area", "Area of a bay in m2.", "calculation", "return 6.0 * 8.0;", scope: "user");
+                Assert.True(saved.Success, saved.Message);
+                Directory.CreateDirectory(Path.Combine(_dir, "home", "tools"));
+                File.Move(saved.Location!.Path!, Path.Combine(_dir, "home", "tools", "bay_area.json"));
+            }
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            await using var client = await McpClient.CreateAsync(Transport(new Dictionary<string, string?> { [ScriptSettings.EnabledVariable] = "true" }), cancellationToken: cts.Token);
+
+            Assert.Contains(await client.ListToolsAsync(cancellationToken: cts.Token), t => t.Name == "user_bay_area");
+            CallToolResult refused = await client.CallToolAsync("user_bay_area", cancellationToken: cts.Token);
+            Assert.Contains("terms", ((TextContentBlock)refused.Content[0]).Text, StringComparison.OrdinalIgnoreCase);
+        }
+
+        [Fact]
+        public async Task TheStartLogNamesARetiredSettingAndWhereTheStartTookItsTime()
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            var log = new List<string>();
+            await using var client = await McpClient.CreateAsync(Transport(new Dictionary<string, string?> { [Config.JointLimits.RetiredApplyMaxJointsVariable] = "50" },
+                line => { lock (log) log.Add(line); }), cancellationToken: cts.Token);
+
+            await client.ListToolsAsync(cancellationToken: cts.Token);
+            lock (log) Assert.Contains(log, l => l.Contains("connections.applyMaxJoints (TEKLA_MCP_APPLY_MAX_JOINTS) is no longer used"));
+            lock (log) Assert.Contains(log, l => l.Contains("[startup] ") && l.Contains("tools built") && l.Contains("; ready "));
         }
 
         [Fact]
