@@ -633,7 +633,7 @@ namespace TeklaMcpServer.Tools
         private static IEnumerable<string> MovedToDrawingEdit()
             => new[] { typeof(DrawingEditTools), typeof(MarkFieldTools) }
                 .SelectMany(t => t.GetMethods(
-                    BindingFlags.Public | BindingFlags.Instance |
+                    BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance |
                     BindingFlags.Static | BindingFlags.DeclaredOnly))
                 .Select(m => m.GetCustomAttribute<McpServerToolAttribute>()?.Name)
                 .Where(n => !string.IsNullOrEmpty(n))
