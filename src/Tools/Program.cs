@@ -157,6 +157,9 @@ public static class DirectCallHistory
 
         string outcome = PlanSteps.Classify(result.IsError.GetValueOrDefault(), text, answer).Item1;
         if (outcome is not ("ok" or "failed")) return null;
+        // obdedor_run_script gives its commit at the answer's top, with no summary, and leaves it out when its script never
+        // reached the commit; only committed writes go into the change history, so a run that did not commit leaves no entry.
+        if (scope.Tool == ScriptTools.ToolName && PlanHistory.Bool(answer, "committed") != true) return null;
 
         List<string> ids = PlanSteps.Ids(answer);
         bool creating = PlanSteps.CreatingTools.Contains(scope.Tool);

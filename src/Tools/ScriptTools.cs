@@ -170,14 +170,14 @@ public sealed class ScriptTools
     /// <summary>
     /// The run's record over its preview, from what the host reported: what it recorded, or, when it reported no record,
     /// that the script did not run or that the host stopped before it reported. The run is in the change history while a
-    /// history capture is open for it (the call filter's for a committing call, a plan run's).
+    /// history capture is open for it (the call filter's for a committing call, a plan run's) and its commit did not fail.
     /// </summary>
     public static ScriptRecordDto? RecordAfter(ScriptRunResultDto reviewed, ScriptHostOutcome host, bool commitAsked, ModelChangeTap.Tap? tap, bool arrived)
     {
         var record = host.Result?.Record;
         if (record == null && reviewed.Record == null) return null;
         if (record != null) CheckEvents(record, host.Result!.Committed == true, tap, arrived);
-        return ScriptRecordSummary.After(reviewed.Record, record, record == null ? null : ScriptChangeRecords.Keep(record), host.ScriptStarted, HistoryCapture.Active, host.Result?.Committed, commitAsked);
+        return ScriptRecordSummary.After(reviewed.Record, record, record == null ? null : ScriptChangeRecords.Keep(record), host.ScriptStarted, HistoryCapture.Active && host.Result?.Committed != false, host.Result?.Committed, commitAsked);
     }
 
     /// <summary>The write calls the review found, for the question that asks the user to confirm a writing run.</summary>

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol;
@@ -166,7 +167,7 @@ namespace TeklaMcpServer.Tests.JobsServer
         }
 
         [Fact]
-        public async Task ACommittedRecordedRunIsInTheChangeHistoryThatUndoPlanReads()
+        public async Task ACommittedRecordedRunIsInTheChangeHistoryThatUndoPlanReadsAndAFailedRunAfterItIsNot()
         {
             var on = new ScriptSettings(true, true, Path.Combine(_host.Folder, "scripts"), Path.Combine(_host.Folder, "config.json"));
             var services = _host.Service<IServiceProvider>();
@@ -181,7 +182,7 @@ namespace TeklaMcpServer.Tests.JobsServer
             using (var session = new HostSession(request, false, false) { Recorder = new ScriptWriteRecorder(model) })
             {
                 ScriptCompiler.Compile(request.Script, ScriptCompiler.InstalledTeklaFiles(), typeof(ScriptGlobals)).Script.RunAsync(new ScriptGlobals(session, model, false)).GetAwaiter().GetResult();
-                session.Result.Committed = model.CommitChanges();
+                session.Result.Committed = reviewed.Committed = model.CommitChanges();
                 session.Result.Record = session.Recorder.Finish();
                 reviewed.Record = ScriptTools.RecordAfter(reviewed, new ScriptHostOutcome { Result = session.Result, ScriptStarted = true }, true, null, false);
             }
@@ -189,10 +190,18 @@ namespace TeklaMcpServer.Tests.JobsServer
             Assert.True(reviewed.Record!.Undoable, reviewed.Record.Note);
             string runId = DirectCallHistory.End(services, scope, new CallToolResult { Content = new List<ContentBlock> { new TextContentBlock { Text = JsonSerializer.Serialize(reviewed, ToolJson.Options) } } }, null, "test")!;
 
+            // A second run through the call filter (Program.RecordCall, as the start wires it), whose host fails: it did not run or commit, so it leaves no entry.
+            _host.Service<ToolGroupRegistry>().Initialize(new McpServerPrimitiveCollection<McpServerTool> { run }, ToolGroups.ToolNameToGroup(), new[] { "api" }, false);
+            var call = new RequestContext<CallToolRequestParams>(McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions()), new JsonRpcRequest { Method = "tools/call" },
+                new CallToolRequestParams { Name = ScriptTools.ToolName, Arguments = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(JsonSerializer.Serialize(new { script = Insert + "return 1;", allowWrites = true, confirm = true, commit = true })) }) { Services = services };
+            Func<RequestContext<CallToolRequestParams>, CancellationToken, ValueTask<CallToolResult>> next = (c, t) => run.InvokeAsync(c, t);
+            var failed = await (ValueTask<CallToolResult>)typeof(Program).GetMethod("RecordCall", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, new object?[] { call, next, null, null, CancellationToken.None })!;
+            Assert.Contains("The script did not run", ((TextContentBlock)failed.Content[0]).Text);
+
             var undo = Tool<PlanUndoTools>(new ActivityJournal(Path.Combine(_host.Folder, "activity"), false, null!));
             var tools = new McpServerPrimitiveCollection<McpServerTool> { McpServerTool.Create(typeof(PlanUndoTools).GetMethod(nameof(PlanUndoTools.UndoPlan))!, undo) };
-            string dry = await _host.Served(tools, async client => ((TextContentBlock)(await client.CallToolAsync(PlanUndoTools.ToolName, new Dictionary<string, object?> { ["runId"] = runId })).Content[0]).Text);
-            Assert.True(dry.Contains("would delete 1 object(s) the run created"), dry);
+            string dry = await _host.Served(tools, async client => ((TextContentBlock)(await client.CallToolAsync(PlanUndoTools.ToolName, new Dictionary<string, object?> { ["last"] = true })).Content[0]).Text);
+            Assert.True(dry.Contains(runId + " ") && dry.Contains("would delete 1 object(s) the run created"), dry);
         }
 
         [Fact]
