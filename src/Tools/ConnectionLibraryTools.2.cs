@@ -317,8 +317,9 @@ public sealed partial class ConnectionLibraryTools
         if (!dryRun && commit && built > 0)
             (committed, commitError) = ExecuteCommit(commitMessage ?? "MCP: apply connection " + plan.Entry!.Name);
         NoteSearchRun(plan, done, dryRun, box);
-        string message = BulkMessage(plan, done.Count, built, done.Count - built, dryRun, commit, committed, commitError, notRun, box, includeAlreadyConnected);
-        return Structured(BulkResult(plan, dryRun, done, committed, commitError, message, box, notRun, rows), isError: false);
+        var membersUsed = dryRun && plan.FromSelection ? SelectionMembers() : null;
+        string message = BulkMessage(plan, done.Count, built, done.Count - built, dryRun, commit, committed, commitError, notRun, box, includeAlreadyConnected) + membersUsed?.Hint;
+        return Structured(BulkResult(plan, dryRun, done, committed, commitError, message, box, notRun, rows) with { MembersUsed = membersUsed }, isError: false);
     }
 
     /// <summary>

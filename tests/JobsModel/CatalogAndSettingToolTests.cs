@@ -96,6 +96,25 @@ namespace TeklaMcpServer.Tests.JobsModel
         }
 
         [Fact]
+        public void ARunOfTheSelectedSeriesNumbersOnlyTheSeriesOfTheSelectedPart()
+        {
+            var frame = new StandInFrame(_host);
+            var tools = _host.Tool<PropertyExtTools>();
+            var edit = _host.Tool<ModelEditTools>();
+            edit.ModifyParts(new[] { frame.Column, frame.Column2 }, partPrefix: "C");
+            tools.RunNumbering();
+            edit.ModifyParts(new[] { frame.Column }, name: "CHANGED");
+            edit.ModifyParts(new[] { frame.Beam }, partPrefix: "R");
+            _host.Tool<SelectionTools>().SelectObjects(new[] { frame.Column });
+            var run = Assert.IsType<TeklaMcpServer.Models.NumberingResultDto>(tools.RunNumbering(selectedSeriesOnly: true, confirm: true));
+            // the changed column of the selected series C takes a new number; the rafter, moved to series R, stays as it was
+            Assert.Equal(frame.Parts.Parts[1].Id, Assert.Single(run.Renumbered!, r => r.Kind == "part").Id);
+            Assert.Equal(frame.Beam, Assert.Single(run.NotNumbered!).Guid);
+            Assert.False(run.IsUpToDate);
+            Assert.Contains("still NOT up to date", run.Message);
+        }
+
+        [Fact]
         public void AnImportedCustomComponentBringsItsDialogFieldsOutOfTheUel()
         {
             const string Dialog = "component(\"MyJoint\", \"MyJoint\")\n{\n    tab_page(\"\", \"Parameters\", 1)\n    {\n"

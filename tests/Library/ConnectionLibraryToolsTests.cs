@@ -98,6 +98,48 @@ namespace TeklaMcpServer.Tests.Library
         }
 
         [Fact]
+        public async Task ADryRunOnTheSelectionHandsBackTheMembersItUsedAndARunOnGuidsNone()
+        {
+            var library = _host.Tool<ConnectionLibraryTools>();
+            var components = _host.Tool<ComponentTools>();
+            var tools = new McpServerPrimitiveCollection<McpServerTool>
+            {
+                McpServerTool.Create(typeof(ComponentTools).GetMethod(nameof(ComponentTools.InsertComponent))!, components),
+                McpServerTool.Create(typeof(ConnectionLibraryTools).GetMethod(nameof(ConnectionLibraryTools.SaveConnection))!, library),
+                McpServerTool.Create(typeof(ConnectionLibraryTools).GetMethod(nameof(ConnectionLibraryTools.ApplyConnection))!, library),
+            };
+            _host.Service<ToolGroupRegistry>().Initialize(tools, tools.ToDictionary(t => t.ProtocolTool.Name, t => "library"), new[] { "library" }, false);
+            var members = _host.Service<TeklaModelService>().Execute("insert", model =>
+            {
+                var main = new Beam(new Point(0, 0, 3000), new Point(6000, 0, 3000)) { Profile = { ProfileString = "IPE300" } };
+                var framing = new Beam(new Point(3000, 3000, 3000), new Point(3000, 75, 3000)) { Profile = { ProfileString = "IPE200" } };
+                Assert.True(main.Insert() && framing.Insert());
+                return new[] { main, framing };
+            });
+            string[] guids = members.Select(m => m.Identifier.GUID.ToString()).ToArray();
+            Assert.True(_host.Tool<SelectionTools>().SelectObjects(guids).Selected);
+
+            await _host.Served(tools, async client =>
+            {
+                await client.CallToolAsync("obdedor_save_connection", new Dictionary<string, object?>
+                {
+                    ["name"] = "EP-SEL", ["tool"] = "obdedor_insert_component", ["primaryProfile"] = "IPE300", ["secondaryProfile"] = "IPE200",
+                    ["arguments"] = JsonDocument.Parse("{\"name\": \"End plate\", \"number\": 144}").RootElement,
+                });
+                async Task<JsonElement> DryRun(string[]? on)
+                {
+                    var answer = await client.CallToolAsync("obdedor_apply_connection", new Dictionary<string, object?> { ["name"] = "EP-SEL", ["allJoints"] = true, ["guids"] = on });
+                    return JsonDocument.Parse(answer.Content.OfType<TextContentBlock>().First().Text).RootElement;
+                }
+                var used = (await DryRun(null)).GetProperty("membersUsed");
+                Assert.Equal(members.Select(m => m.Identifier.ID), used.GetProperty("ids").EnumerateArray().Select(i => i.GetInt32()));
+                Assert.Contains("pass them as guids in the real call", used.GetProperty("hint").GetString());
+                Assert.False((await DryRun(guids)).TryGetProperty("membersUsed", out _));
+                return true;
+            });
+        }
+
+        [Fact]
         public async Task ARepeatedConnectionIsOfferedForSavingAndPicturesOffDrawNoSketch()
         {
             using var host = new ToolHost("{\"connections\": {\"pictures\": false, \"repeatSaveAfter\": 1}}");

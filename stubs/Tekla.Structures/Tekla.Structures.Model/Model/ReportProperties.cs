@@ -247,6 +247,8 @@ namespace Tekla.Structures.Model
         internal static bool Previewing;
         /// <summary>Set with <see cref="Previewing"/> for a full run, which numbers every object afresh.</summary>
         internal static bool Full;
+        /// <summary>Set with <see cref="Previewing"/> for a run of the selected series: the series it numbers ("Part b/1"); null for all.</summary>
+        internal static HashSet<string> Series;
         private static Dictionary<string, string> given = new Dictionary<string, string>();
         private static string givenFrom;
         private static (DateTime, long) givenStamp;
@@ -273,12 +275,18 @@ namespace Tekla.Structures.Model
             }
         }
 
-        private static string Mark(Identifier identifier, string prefix, Dictionary<int, string> positions)
+        internal static string SeriesOf(string kind, NumberingSeries series) => kind + " " + series.Prefix + "/" + series.StartNumber.ToString(CultureInfo.InvariantCulture);
+
+        /// <summary>Whether the run in preview numbers this series.</summary>
+        internal static bool InRun(string kind, NumberingSeries series) => Series == null || Series.Contains(SeriesOf(kind, series));
+
+        private static string Mark(Identifier identifier, NumberingSeries series, string kind, Dictionary<int, string> positions)
         {
             Refresh();
+            string prefix = series.Prefix;
             int id = ModelStore.Resolve(identifier);
             string now = positions.TryGetValue(id, out string pos) ? pos : prefix;
-            if (Previewing) return now;
+            if (Previewing && InRun(kind, series)) return now;
             if (id == 0 || !Given().TryGetValue(ModelStore.GuidOf(id).ToString(), out string mark)) return (prefix ?? string.Empty) + "0";
             string had = mark.Remove(mark.LastIndexOf('/'), 1);
             return had == now ? had : had + "(?)";
@@ -343,9 +351,9 @@ namespace Tekla.Structures.Model
             return result;
         }
 
-        public static string PartPosition(Part part) => Mark(part.Identifier, part.PartNumber.Prefix, parts);
+        public static string PartPosition(Part part) => Mark(part.Identifier, part.PartNumber, "Part", parts);
 
-        public static string AssemblyPosition(Assembly assembly) => Mark(assembly.Identifier, assembly.AssemblyNumber.Prefix, assemblies);
+        public static string AssemblyPosition(Assembly assembly) => Mark(assembly.Identifier, assembly.AssemblyNumber, "Assembly", assemblies);
     }
 
     /// <summary>The kind names the selector lists objects by.</summary>

@@ -32,11 +32,15 @@ namespace Tekla.Structures.ModelInternal
 
         /// <summary>
         /// Opens a run's preview to accept or reject: the log block of the marks it gives (equal parts share a number),
-        /// which are the marks read until it is closed; accepted, they are the objects' marks.
+        /// which are the marks read until it is closed; accepted, they are the objects' marks. With selectedSeriesOnly only the series
+        /// of the selected objects (a part's own and its assembly's) are numbered.
         /// </summary>
         public static bool RunNumberingCommandWithPreview(bool selectedSeriesOnly, bool full)
         {
             (Numbering.Previewing, Numbering.Full) = (true, full);
+            Numbering.Series = !selectedSeriesOnly ? null : new HashSet<string>(ModelStore.Selection.Select(ModelStore.Get).SelectMany(o => o is Part p
+                ? new[] { Numbering.SeriesOf("Part", p.PartNumber), p.GetAssembly() is Assembly a ? Numbering.SeriesOf("Assembly", a.AssemblyNumber) : null }
+                : o is Assembly assembly ? new[] { Numbering.SeriesOf("Assembly", assembly.AssemblyNumber) } : new string[0]));
             pending = ModelStore.Folder == null ? new List<string>() : RunBlock();
             return true;
         }
@@ -66,7 +70,7 @@ namespace Tekla.Structures.ModelInternal
 
         private static string OnOff(int value) => value != 0 ? "considered" : "ignored";
 
-        /// <summary>A run's block: header, settings, each part's and assembly's mark (series prefix/start, from, to), counts.</summary>
+        /// <summary>A run's block: header, settings, each numbered part's and assembly's mark (series prefix/start, from, to), counts.</summary>
         private static List<string> RunBlock()
         {
             var s = new dotNumberingSettingsType_t();
@@ -85,8 +89,8 @@ namespace Tekla.Structures.ModelInternal
             };
             // the marks the last accepted run gave, by guid
             var last = Numbering.Given();
-            var parts = ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>().ToList();
-            var assemblies = ModelStore.Where(t => t == typeof(Assembly)).OfType<Assembly>().ToList();
+            var parts = ModelStore.Where(t => typeof(Part).IsAssignableFrom(t)).OfType<Part>().Where(p => Numbering.InRun("Part", p.PartNumber)).ToList();
+            var assemblies = ModelStore.Where(t => t == typeof(Assembly)).OfType<Assembly>().Where(a => Numbering.InRun("Assembly", a.AssemblyNumber)).ToList();
             void Mark(string kind, Guid guid, NumberingSeries series, string position)
             {
                 string prefix = series.Prefix ?? string.Empty, mark = prefix + "/" + position.Substring(Math.Min(prefix.Length, position.Length));
