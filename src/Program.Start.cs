@@ -231,7 +231,7 @@ namespace TeklaMcpServer
             services.AddSingleton(new CustomComponentDefineSettings(Switch(CustomComponentDefineSettings.AllowDefineVariable) == true, CustomComponentDefineSettings.AllowDefineVariable));
             services.AddSingleton(new ViewAutoFitSettings(!string.Equals(EnvVars.Get(ViewAutoFitSettings.ModeVariable) ?? config.Views.AutoFitWorkArea, "off", StringComparison.OrdinalIgnoreCase), config.Views.AutoFitMargin));
             services.AddSingleton<ViewAutoFit>();
-            services.AddSingleton(new HistorySettings(Switch(HistorySettings.RecordCallsVariable) ?? true));
+            services.AddSingleton(new HistorySettings(Switch(HistorySettings.RecordCallsVariable) ?? config.History.RecordCalls));
             services.AddSingleton(OfficeCatalogSettings.Resolve(config.OfficeCatalog, state.teklaBinPath, configPath, EnvVars.Get));
             services.AddSingleton(ConnectionPluginSettings.Resolve(config.ConnectionPlugins, state.teklaBinPath, configPath, EnvVars.Get));
             services.AddSingleton<OfficeCatalogAutoEnsure>();
@@ -347,7 +347,7 @@ namespace TeklaMcpServer
             state.host = builder.Build();
             _ = ToolRegistration.PrebuildAsync(state.host.Services);
             state.startupLogger = state.host.Services.GetRequiredService<ILoggerFactory>().CreateLogger("Program");
-            foreach (string problem in new[] { configError, memoryWarning, parallelProblem, watchProblem, JointLimits.RetiredSettingWarning() }.Concat(serviceProblems).Concat(bin.Notes).Concat(promptProblems))
+            foreach (string problem in new[] { configError, memoryWarning, parallelProblem, watchProblem, JointLimits.RetiredSettingWarning(), ServerPaths.OldHomeNote }.Concat(serviceProblems).Concat(bin.Notes).Concat(promptProblems))
             {
                 if (problem != null) state.startupLogger.LogWarning("{Problem}", problem);
             }
@@ -364,7 +364,7 @@ namespace TeklaMcpServer
 
             var tools = state.host.Services.GetRequiredService<IOptions<McpServerOptions>>().Value.ToolCollection;
             StartupTimings.Mark("tools built");
-            foreach (string warning in ToolListBudget.Warnings(ToolListBudget.Measure(tools.Select(t => t.ProtocolTool)), ToolListBudget.DefaultTotalKb))
+            foreach (string warning in ToolListBudget.Warnings(ToolListBudget.Measure(tools.Select(t => t.ProtocolTool)), config.Tools.ListBudgetKb))
                 state.startupLogger.LogWarning("{Budget}", warning);
             FeatureGates.Initialize(tools);
             ToolLoadHints.Apply(tools);

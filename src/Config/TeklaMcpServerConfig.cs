@@ -44,6 +44,7 @@ namespace TeklaMcpServer.Config
         public MonitorConfig Monitor { get; set; } = new MonitorConfig();
         public UpdatesConfig Updates { get; set; } = new UpdatesConfig();
         public WritesConfig Writes { get; set; } = new WritesConfig();
+        public HistoryConfig History { get; set; } = new HistoryConfig();
 
         /// <summary>The config.json beside the program when there is one, else the one in the home folder.</summary>
         public static string ResolveConfigFilePath()
@@ -135,6 +136,7 @@ namespace TeklaMcpServer.Config
             public bool Dynamic { get; set; }
             public List<string> Groups { get; set; } = new List<string>();
             public double RestoreMaxAgeHours { get; set; } = 12;
+            public double ListBudgetKb { get; set; } = TeklaMcpServer.Tools.ToolListBudget.DefaultTotalKb;
         }
 
         public sealed class ScriptsConfig
@@ -250,6 +252,11 @@ namespace TeklaMcpServer.Config
             public string Picture { get; set; }
             public bool? OriginTag { get; set; }
             public string OriginUda { get; set; }
+        }
+
+        public sealed class HistoryConfig
+        {
+            public bool RecordCalls { get; set; } = true;
         }
 
         public sealed class UpdatesConfig

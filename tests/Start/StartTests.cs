@@ -194,16 +194,36 @@ namespace TeklaMcpServer.Tests.Start
         }
 
         [Fact]
-        public async Task TheStartLogNamesARetiredSettingAndWhereTheStartTookItsTime()
+        public async Task TheStartLogNamesARetiredSettingTheOldDataFolderAndWhereTheStartTookItsTime()
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
             var log = new List<string>();
-            await using var client = await McpClient.CreateAsync(Transport(new Dictionary<string, string?> { [Config.JointLimits.RetiredApplyMaxJointsVariable] = "50" },
-                line => { lock (log) log.Add(line); }), cancellationToken: cts.Token);
+            // The default data folder's place, with the old folder beside it.
+            Directory.CreateDirectory(Path.Combine(_dir, ServerPaths.OldHomeFolderName));
+            await using var client = await McpClient.CreateAsync(Transport(new Dictionary<string, string?>
+            {
+                [Config.JointLimits.RetiredApplyMaxJointsVariable] = "50", ["TEKLA_MCP_HOME"] = null, ["OBDEDOR_HOME"] = null, ["USERPROFILE"] = _dir,
+            }, line => { lock (log) log.Add(line); }), cancellationToken: cts.Token);
 
             await client.ListToolsAsync(cancellationToken: cts.Token);
             lock (log) Assert.Contains(log, l => l.Contains("connections.applyMaxJoints (TEKLA_MCP_APPLY_MAX_JOINTS) is no longer used"));
+            lock (log) Assert.Contains(log, l => l.Contains("Found the old data folder " + Path.Combine(_dir, ServerPaths.OldHomeFolderName) + "; rename it to "));
             lock (log) Assert.Contains(log, l => l.Contains("[startup] ") && l.Contains("tools built") && l.Contains("; ready "));
+        }
+
+        [Fact]
+        public async Task TheHistoryAndToolListBudgetSettingsOfConfigJsonAreRead()
+        {
+            const string config = "{\"history\": {\"recordCalls\": false}, \"tools\": {\"listBudgetKb\": 100}}";
+            using (var host = new ToolHost(config)) Assert.False(host.Service<Tools.HistorySettings>().RecordCalls);
+            Directory.CreateDirectory(Path.Combine(_dir, "home"));
+            File.WriteAllText(Path.Combine(_dir, "home", "config.json"), config);
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+            var log = new List<string>();
+            await using var client = await McpClient.CreateAsync(Transport(errorLines: line => { lock (log) log.Add(line); }), cancellationToken: cts.Token);
+
+            await client.ListToolsAsync(cancellationToken: cts.Token);
+            lock (log) Assert.Contains(log, l => l.Contains("over the budget of 100 KB (tools.listBudgetKb)"));
         }
 
         [Fact]
