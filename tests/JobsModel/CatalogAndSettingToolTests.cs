@@ -101,7 +101,7 @@ namespace TeklaMcpServer.Tests.JobsModel
             var frame = new StandInFrame(_host);
             var tools = _host.Tool<PropertyExtTools>();
             var edit = _host.Tool<ModelEditTools>();
-            edit.ModifyParts(new[] { frame.Column, frame.Column2 }, partPrefix: "C");
+            edit.ModifyParts(new[] { frame.Column, frame.Column2 }, partPrefix: "C", assemblyPrefix: "C");
             tools.RunNumbering();
             edit.ModifyParts(new[] { frame.Column }, name: "CHANGED");
             edit.ModifyParts(new[] { frame.Beam }, partPrefix: "R");
@@ -112,6 +112,8 @@ namespace TeklaMcpServer.Tests.JobsModel
             Assert.Equal(frame.Beam, Assert.Single(run.NotNumbered!).Guid);
             Assert.False(run.IsUpToDate);
             Assert.Contains("still NOT up to date", run.Message);
+            // the column's assembly is numbered in the assembly series its main part was given
+            Assert.Equal("C2", Assert.Single(run.Renumbered!, r => r.Kind == "assembly").After);
         }
 
         [Fact]

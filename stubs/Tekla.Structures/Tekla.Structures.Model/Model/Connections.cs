@@ -357,6 +357,9 @@ namespace Tekla.Structures.Model
 
         internal bool Contains(int partId) => partId != 0 && (MainPartId?.Identifier.ID == partId || Ids(secondaryIds).Contains(partId));
 
+        /// <summary>An assembly is numbered in its main part's assembly series: a change of it reaches the main part.</summary>
+        public override bool Modify() => base.Modify() && (!(GetMainPart() is Part main) || Part.Share(AssemblyNumber, main, main.AssemblyNumber));
+
         public ModelObject GetMainPart() => MainPartId == null ? null : ModelStore.Get(MainPartId.Identifier);
         public ModelObject GetMainObject() => GetMainPart();
 
@@ -368,6 +371,7 @@ namespace Tekla.Structures.Model
             if (old != 0 && old != part.Identifier.ID) secondaries.Add(old);
             secondaryIds = Text(secondaries);
             MainPartId = part;
+            (AssemblyNumber.Prefix, AssemblyNumber.StartNumber) = (part.AssemblyNumber.Prefix, part.AssemblyNumber.StartNumber);
             return true;
         }
 

@@ -122,6 +122,17 @@ namespace Tekla.Structures.Model
             return OwnAssembly();
         }
 
+        /// <summary>A main part's assembly series is its assembly's: a change of it reaches the assembly.</summary>
+        public override bool Modify() => base.Modify() && (!(GetAssembly() is Assembly a) || a.MainPartId?.Identifier.ID != Identifier.ID || Share(AssemblyNumber, a, a.AssemblyNumber));
+
+        /// <summary>Gives the other side of an assembly and its main part the series, and keeps it, when it differs.</summary>
+        internal static bool Share(NumberingSeries series, ModelObject other, NumberingSeries its)
+        {
+            if (its.Prefix == series.Prefix && its.StartNumber == series.StartNumber) return true;
+            (its.Prefix, its.StartNumber) = (series.Prefix, series.StartNumber);
+            return other.Modify();
+        }
+
         /// <summary>Makes the part the main part of an assembly of its own.</summary>
         internal bool OwnAssembly()
         {
