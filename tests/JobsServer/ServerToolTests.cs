@@ -135,7 +135,7 @@ namespace TeklaMcpServer.Tests.JobsServer
             var refused = Tool<ScriptTools>(strict).RunScript(Insert + "b?.Modify();\nreturn 1;", allowWrites: true, confirm: true);
             Assert.False(refused.Success);
             Assert.Contains("NOT run", refused.Message);
-            Assert.Equal(new[] { "ModelObject.Modify (line 4)" }, refused.Record!.NotRecorded);
+            Assert.Equal(new[] { "Part.Modify (line 4)" }, refused.Record!.NotRecorded);
         }
 
         [Fact]
