@@ -49,7 +49,7 @@ namespace TeklaMcpServer.Dxf
                     if (candidates.Count == 0 || Math.Abs(width - gap) > Tolerance(width))
                         continue;
 
-                    double overlap = Math.Min(a.Hi, Project(b, a, b.Hi)) - Math.Max(a.Lo, Project(b, a, b.Lo));
+                    double overlap = Math.Min(a.Hi, Math.Max(Project(b, a, b.Lo), Project(b, a, b.Hi))) - Math.Max(a.Lo, Math.Min(Project(b, a, b.Lo), Project(b, a, b.Hi)));
                     // A pair needs overlap of at least the width and at least a quarter of the
                     // shorter run, so short stubs beside a long line do not pair.
                     if (overlap < Math.Max(width, Math.Min(a.Length, b.Length) * 0.25))
@@ -187,8 +187,10 @@ namespace TeklaMcpServer.Dxf
                         {
                             // Later runs in sorted order only turn further, so once the angle
                             // differs by more than 0.05 rad nothing after this can be parallel to
-                            // a.
-                            if (Math.Atan2(b.Dir.Y, b.Dir.X) - Math.Atan2(a.Dir.Y, a.Dir.X) > 0.05)
+                            // a, unless a lies near minus half pi and wraps round to runs near
+                            // plus half pi at the end of the list.
+                            double aAngle = Math.Atan2(a.Dir.Y, a.Dir.X);
+                            if (Math.Atan2(b.Dir.Y, b.Dir.X) - aAngle > 0.05 && aAngle > -Math.PI / 2d + 0.05)
                                 break;
                             continue;
                         }
@@ -237,7 +239,7 @@ namespace TeklaMcpServer.Dxf
                     if (gap < 20d || gap > 600d)
                         continue;
 
-                    double overlap = Math.Min(a.Hi, Project(b, a, b.Hi)) - Math.Max(a.Lo, Project(b, a, b.Lo));
+                    double overlap = Math.Min(a.Hi, Math.Max(Project(b, a, b.Lo), Project(b, a, b.Hi))) - Math.Max(a.Lo, Math.Min(Project(b, a, b.Lo), Project(b, a, b.Hi)));
                     if (overlap < Math.Max(gap, Math.Min(a.Length, b.Length) * 0.5))
                         continue;
 
