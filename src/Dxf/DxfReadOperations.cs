@@ -781,7 +781,7 @@ namespace TeklaMcpServer.Dxf
                     var off = Box2.Empty;
                     off.Add(new DxfVec(box.MinX - block.Base.X, box.MinY - block.Base.Y));
                     off.Add(new DxfVec(box.MaxX - block.Base.X, box.MaxY - block.Base.Y));
-                    offset = Extents(off);
+                    offset = LocalExtents(off);
                 }
                 return new DxfBlockDto(block.Name, block.Entities.Count, entities, inserts,
                     new DxfXYDto(L(block.Base.X), L(block.Base.Y)), LocalExtents(box),
