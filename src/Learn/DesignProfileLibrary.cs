@@ -83,9 +83,9 @@ namespace TeklaMcpServer.Learn {
             // A single profile never gains parts, so a name can never hold both forms at once.
             if (isSingle)
                 throw new ArgumentException($"The library entry '{name}' is a single profile, not a set of parts. Choose another library name for the parts (or delete '{name}' in the monitor first). {consequence}");
-            // The match is exact (case-sensitive), while the file system may treat two names that
+            // The file itself is also asked for, since the file system may treat two names that
             // differ only in case as one file.
-            if (existing.Contains(part) && !replace)
+            if ((existing.Contains(part) || File.Exists(PartPath(libraryFolder, name, part))) && !replace)
                 throw new ArgumentException($"The library entry '{name}' already has the part '{part}'{Describe(PartPath(libraryFolder, name, part))} ({PartPath(libraryFolder, name, part)}). Pass replace=true to overwrite it, or choose another part name. {consequence}");
         }
 
