@@ -271,9 +271,9 @@ namespace TeklaMcpServer.Learn
             // A drawing-wide count of zero is a real zero, so the views need no further look.
             if (!drawing.Counts.TryGetValue("WeldMark", out int weldMarks) || weldMarks == 0) return 0;
             var printed = DrawingProfileBuilder.PrintedViews(drawing).ToList();
-            // A per-view total is only trusted when every printed view has its content read.
+            // A per-view total is only trusted when every printed view has its content and weld mark count read.
             // Otherwise the sum could come out too low and look like a zero.
-            if (printed.Count == 0 || !printed.All(v => v.Content != null)) return null;
+            if (printed.Count == 0 || !printed.All(v => v.Content?.WeldMarks != null)) return null;
             return printed.Sum(v => v.Content.WeldMarks.Value);
         }
 
