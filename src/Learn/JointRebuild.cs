@@ -258,20 +258,24 @@ public static class JointRebuild {
         var weldArgs = new List<Dictionary<string, object?>>();
         var loosedWelds = new List<(RecipeWeld Weld, string A, string B)>();
         var welded = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var drafted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var w in r.Welds)
             foreach (var pair in (w.Between ?? []).Where(x => x.Count == 2)) {
                 var (a, b) = (pair[0], pair[1]);
-                // A pair is recorded in a case-insensitive order, so "a|b" and "b|a" collapse into
-                // one weld. A part welded to itself is skipped.
-                if (a == b || !welded.Add(string.Join("|", new[] { a, b }.OrderBy(x => x, StringComparer.OrdinalIgnoreCase))))
+                // A pair is recorded in a case-insensitive order with the weld's type and size, so
+                // "a|b" and "b|a" of the same type and size collapse into one weld. A part welded to
+                // itself is skipped.
+                var pairKey = string.Join("|", new[] { a, b }.OrderBy(x => x, StringComparer.OrdinalIgnoreCase));
+                if (a == b || !welded.Add(pairKey + "|" + w.Type + "|" + F(w.Size)))
                     continue;
                 if (w.Size <= 0) {
                     notRebuilt.Add($"weld {a} to {b} ({w.Type}): the reference weld has no size (its environment's default); add it with a size from the drawing.");
                     continue;
                 }
                 // A weld goes into the plate builder's draft only when that draft exists, and it
-                // exists only when at least one plate was planned.
-                if (IsRecipePart(a) && IsRecipePart(b) && planned.Count > 0) {
+                // exists only when at least one plate was planned. The builder welds a pair once, so
+                // a second weld of the pair is drafted after it.
+                if (IsRecipePart(a) && IsRecipePart(b) && planned.Count > 0 && drafted.Add(pairKey)) {
                     var entry = new Dictionary<string, object?> {
                         ["between"] = new List<string> { a, b }, ["size"] = w.Size,
                         ["type"] = WeldType(w.Type, check), ["shop"] = w.Shop, ["bothSides"] = w.BothSides,
