@@ -86,8 +86,8 @@ namespace TeklaMcpServer.Learn
                 var centre = JointGeometry.V(d.Centre);
                 var work = worksOfComponent[d.ComponentId.Value].OrderBy(x => (x.Point - centre).Length).First();
                 // A distance of -1 marks a detail placed by its component rather than by the
-                // distance offers. The offer pass may overwrite it, which is why the forced loop
-                // below adds it again.
+                // distance offers. The offer pass leaves it in place, and the forced loop below
+                // adds the detail to that joint.
                 chosen[d.Id] = (work, -1.0);
                 forced.Add(d.Id);
                 // A detail that joins a joint through its own component is no longer left out,
@@ -174,11 +174,11 @@ namespace TeklaMcpServer.Learn
                 if (countedNearest < nearest - ShareTolerance)
                     continue; // a counted joint is clearly closer
                 // Every offer within ShareTolerance of the nearest is taken, so one detail can end
-                // up in several joints. chosen keeps whichever of them is met last, and WorkOf is
-                // only written where the detail was actually added.
+                // up in several joints. chosen keeps whichever of them is met last (unless its
+                // component placed it), and WorkOf is only written where the detail was actually added.
                 foreach (var o in kv.Value.Where(o => o.Value <= nearest + ShareTolerance))
                 {
-                    chosen[id] = (o.Key, o.Value);
+                    if (!forced.Contains(id)) chosen[id] = (o.Key, o.Value);
                     // A joint that already holds MaxDetailsPerJoint details takes no more. A
                     // detail turned away here is not offered to another joint and may be held by
                     // none.
@@ -504,7 +504,7 @@ namespace TeklaMcpServer.Learn
                 Bolted = bolts.Any(b => ctx.Scan.OtherSideOf(host, b.Centre) == false),
                 AnchorBolts = bolts.Any(b => b.TypeCode == 100),
                 AnchorHoles = bolts.Any(b => b.TypeCode == 101),
-                WeldedToOtherSide = other != null && ctx.WeldedTo(id).Any(p => ctx.Scan.OtherSideOf(other, ctx.Details[p].Centre)),
+                WeldedToOtherSide = other != null && ctx.WeldedTo(id).Any(p => ctx.Details.TryGetValue(p, out var pd) && ctx.Scan.OtherSideOf(other, pd.Centre)),
                 HostName = ctx.Scan.DisplayRoles.TryGetValue(host.Id, out var hn) ? hn : null,
                 OtherName = other != null && ctx.Scan.DisplayRoles.TryGetValue(other.Id, out var on) ? on : null,
             };
