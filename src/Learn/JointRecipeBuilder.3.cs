@@ -187,10 +187,8 @@ namespace TeklaMcpServer.Learn
             foreach (var g in ids.Where(i => ctx.Class[i].Role is ("web stiffener" or "diaphragm" or "base plate stiffener"))
                                  .GroupBy(i => (ctx.Class[i].Role, ctx.Class[i].Station)))
             {
-                // A group counts as both sides only when its members have more than one distinct
-                // thickness. A missing thickness counts as 0.
-                int n = g.Select(i => ctx.Details[i].Thickness ?? 0).Distinct().Count();
-                foreach (var i in g) both[i] = n > 1 ? "both sides" : "one side";
+                // A group counts as both sides when its members lie on both sides of the web.
+                Flush(ctx, both, g.ToList());
             }
             foreach (var g in ids.Where(i => ctx.Class[i].Role is ("seat plate" or "doubler plate" or "haunch flange"))
                                  .GroupBy(i => ctx.HostOf[i]))
