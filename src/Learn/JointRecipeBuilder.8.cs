@@ -45,7 +45,7 @@ namespace TeklaMcpServer.Learn
             }
             // Sizes of the same part, and else its relation to the
             // other parts.
-            foreach (var d in joint.Details.Where(d => d.Size != null))
+            foreach (var d in joint.Details.Where(d => d.Size != null || d.Relation != null))
             {
                 // Only the first recipe detail with the same key is compared; a size line wins
                 // over a relation line for the same part.
