@@ -382,7 +382,9 @@ namespace TeklaMcpServer.Monitor
         void FillStatus(SharedStatus s, SharedSnapshot snapshot)
         {
             _status.SuspendLayout();
+            Control[] old = _status.Controls.Cast<Control>().ToArray();
             _status.Controls.Clear();
+            foreach (Control c in old) c.Dispose();
             _status.RowStyles.Clear();
             _status.RowCount = 0;
 
