@@ -139,7 +139,7 @@ namespace TeklaMcpServer.SavedTools
                 {
                     // The file is read again inside the mutex rather than reusing an earlier Load,
                     // so a revocation written by another process in the meantime is respected.
-                    var all = LoadFile();
+                    var all = LoadFileOrThrow();
                     var created = new List<SavedToolApproval>();
                     var sources = new List<SavedToolEntry>();
                     foreach (var entry in entries.Where(e => e.Definition != null && !e.Location.IsCompany))
@@ -255,7 +255,7 @@ namespace TeklaMcpServer.SavedTools
 
             return Exclusive(() =>
             {
-                var all = LoadFile();
+                var all = LoadFileOrThrow();
                 // Removing every matching record also clears a revoked marker. A manual approval
                 // is therefore the one way to undo a recorded removal.
                 all.RemoveAll(a => Matches(a, entry));
@@ -282,7 +282,9 @@ namespace TeklaMcpServer.SavedTools
         {
             return Exclusive(() =>
             {
-                var all = LoadFile();
+                // Only a removal marker can be saved over a file that did not read; without one,
+                // nothing is found and nothing is saved.
+                var all = keepRevoked ? LoadFileOrThrow() : LoadFile();
                 var existing = Find(all, entry);
                 // The value returned reports whether there was a live approval. Removing only a
                 // revoked marker returns false.
@@ -445,18 +447,35 @@ namespace TeklaMcpServer.SavedTools
         }
 
         /// <summary>
-        /// A missing file, unreadable JSON or a JSON null all read as an empty list. A save made
-        /// after such a read replaces whatever the file held.
+        /// A missing file, unreadable JSON or a JSON null all read as an empty list. Writers read
+        /// through <see cref="LoadFileOrThrow"/>, so they never save over a file that did not read.
         /// </summary>
         private static List<SavedToolApproval> LoadFile()
         {
             try
             {
-                if (!File.Exists(FilePath)) return new List<SavedToolApproval>();
+                return LoadFileOrThrow();
+            }
+            catch (Exception) { return new List<SavedToolApproval>(); }
+        }
+
+        /// <summary>
+        /// Like <see cref="LoadFile"/>, but a read or parse failure is thrown rather than read as
+        /// an empty list, so a save made after it cannot replace what the file held.
+        /// </summary>
+        private static List<SavedToolApproval> LoadFileOrThrow()
+        {
+            if (!File.Exists(FilePath)) return new List<SavedToolApproval>();
+            try
+            {
                 return JsonSerializer.Deserialize<List<SavedToolApproval>>(File.ReadAllText(FilePath), SavedToolStore.Json)
                        ?? new List<SavedToolApproval>();
             }
-            catch (Exception) { return new List<SavedToolApproval>(); }
+            catch (Exception e)
+            {
+                throw new IOException("The saved-tool approvals file " + FilePath + " could not be read (" + e.Message
+                                      + "); nothing was changed. Try again, or repair or remove the file.", e);
+            }
         }
 
         private static void Save(List<SavedToolApproval> all)
