@@ -61,7 +61,7 @@ namespace TeklaMcpServer.Services
                          : (cursor is FileLoadException cannotLoad) ? cannotLoad.FileName
                          : (cursor is BadImageFormatException badImage) ? badImage.FileName
                          : null;
-                if (string.IsNullOrWhiteSpace(name))
+                if (string.IsNullOrWhiteSpace(name) && !(cursor is TypeLoadException))
                 {
                     // Fallback when FileName is empty: takes the text after "assembly '" up to the
                     // next quote or comma from the message.
