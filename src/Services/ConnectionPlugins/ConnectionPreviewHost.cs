@@ -293,11 +293,12 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
                             .GetType("BelveVio.TeklaConnections.Engine.JointRunner", throwOnError: false)
                             ?.GetProperty("CheckOnlyPreview", BindingFlags.Public | BindingFlags.Static);
                         // When the switch is missing, the preview returns before anything is
-                        // invoked. Rig members already built stay, and are neither described nor
-                        // deleted.
+                        // invoked. Rig members already built are described, and deleted when
+                        // cleanup was asked for.
                         if (checkSwitch == null)
                         {
                             outcome.Message = "This engine has no check-only run (JointRunner.CheckOnlyPreview); nothing was run.";
+                            FinishRig(model, input, rigMade, outcome);
                             return outcome;
                         }
                         checkSwitch.SetValue(null, true);
