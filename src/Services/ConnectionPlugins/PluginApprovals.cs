@@ -134,7 +134,7 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
             {
                 return Exclusive(() =>
                 {
-                    var all = LoadFile();
+                    var all = ReadFile();
                     var added = new List<PluginApproval>();
                     // Company plug-ins are approved by location and unreadable ones cannot be
                     // approved, so neither gets a record.
@@ -204,7 +204,7 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
 
             return Exclusive(() =>
             {
-                var all = LoadFile();
+                var all = ReadFile();
                 // Replaces any earlier record, revoked or not, so a manual approval also lifts a
                 // revocation.
                 all.RemoveAll(a => Matches(a, entry));
@@ -228,7 +228,9 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
         {
             return Exclusive(() =>
             {
-                var all = LoadFile();
+                // Only a revoked marker can be saved over a ledger that did not read; without one,
+                // nothing is found and nothing is saved.
+                var all = keepRevoked ? ReadFile() : LoadFile();
                 var existing = Find(all, entry);
                 var existed = existing != null && !existing.Revoked;
 
@@ -381,17 +383,30 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
         {
             try
             {
+                return ReadFile();
+            }
+            catch (Exception)
+            {
+                // An unreadable or corrupt file reads as an empty ledger here; writers read
+                // through ReadFile, which throws instead, so they do not overwrite it.
+                return new List<PluginApproval>();
+            }
+        }
+
+        private static List<PluginApproval> ReadFile()
+        {
+            try
+            {
                 var all = File.Exists(FilePath)
                     ? JsonSerializer.Deserialize<List<PluginApproval>>(File.ReadAllText(FilePath),
                         PluginDefinitionRules.Json)
                     : new List<PluginApproval>();
                 return all ?? new List<PluginApproval>();
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                // An unreadable or corrupt file reads as an empty ledger, and the next save
-                // overwrites it.
-                return new List<PluginApproval>();
+                throw new IOException("The connection plug-in approvals file " + FilePath + " could not be read ("
+                    + e.Message + "); nothing was changed. Try again, or repair or remove the file.", e);
             }
         }
 
