@@ -373,7 +373,7 @@ public sealed class DecisionScope
         {
             // The unit separator joins kind and key so that different kind/key pairs cannot
             // produce the same dictionary key. Answered builds the same composite.
-            if (_inCall.TryGetValue(Kind + "\u001F" + k, out var answered)) return answered;
+            lock (_inCall) { if (_inCall.TryGetValue(Kind + "\u001F" + k, out var answered)) return answered; }
             if (!_fileRead)
             {
                 // This is set before reading, so a failed read is not retried. The scope then
@@ -416,7 +416,7 @@ public sealed class DecisionScope
             foreach (var key in keys)
             {
                 var k = DecisionMemory.NormalizeKey(key);
-                _inCall[Kind + "\u001F" + k] = answer;
+                lock (_inCall) _inCall[Kind + "\u001F" + k] = answer;
                 // Pending asks are keyed by normalized key alone, because a scope holds one kind.
                 _pending.Remove(k);
             }
