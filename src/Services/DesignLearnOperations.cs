@@ -281,7 +281,8 @@ namespace TeklaMcpServer.Services
             if (sections.Contains("joints"))
                 sections.UnionWith(new[] { "members", "plates", "bolts", "welds", "components" });
             // the parts are read whenever a section works on them, even when no part section was asked for
-            bool needsParts = sections.Overlaps(new[] { "members", "plates", "numbering", "components", "udas", "assemblies" });
+            bool needsParts = sections.Overlaps(new[] { "members", "plates", "numbering", "components", "udas", "assemblies" })
+                || (options.Scope.IsScoped && sections.Overlaps(new[] { "bolts", "welds" }));
             var partSections = new[] { "members", "plates", "numbering" }.Where(sections.Contains).ToList();
             bool scoped = options.Scope.IsScoped;
             HashSet<int> scope = null; // the ids of the scanned parts: bolts, welds, components, assemblies are narrowed to them
