@@ -205,6 +205,7 @@ public static partial class GussetConnectionOperations
             j.Checks.Clear(); j.Warnings.Clear(); j.Problems.Clear();
             j.Checks.AddRange(search.Plan.Checks);
             j.Warnings.AddRange(search.Plan.Warnings);
+            j.Problems.AddRange(search.Plan.Problems);
         }
         else if (j.Problems.Count > 0)
         {
