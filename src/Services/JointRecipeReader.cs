@@ -240,7 +240,15 @@ internal static class JointRecipeReader
         foreach (ScanDetail d in scan.Details) rankIds.Add(d.Id);
         var wantedBolts = new HashSet<int>(input.Bolts.Where(b => b.PartIds.Any(rankIds.Contains)).Select(b => b.Id));
         // Bolts are skipped when there is nothing to read or the time is already spent.
-        if (wantedBolts.Count > 0 && !timedOut()) ReadBolts(model, wantedBolts, scan, timedOut, ref calls, logger, boltObjects);
+        if (wantedBolts.Count > 0)
+        {
+            if (!timedOut()) ReadBolts(model, wantedBolts, scan, timedOut, ref calls, logger, boltObjects);
+            else
+            {
+                scan.Complete = false;
+                scan.Notes.Add($"The time ran out before reading the layout of {wantedBolts.Count} bolt groups.");
+            }
+        }
         scan.Seconds["bolts"] = Seconds(clock);
         scan.Calls["bolts"] = calls;
 
