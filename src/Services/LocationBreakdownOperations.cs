@@ -251,6 +251,7 @@ internal static class LocationBreakdownOperations
 
             var isNew = building is null;
             building ??= new BuildingHierarchy.Building();
+            if (isNew) building.Parent = site;
             building.Name = rq.BuildingName;
             // The request's description wins, then the existing one, then an empty string, so a
             // modify without a description keeps the old text.
