@@ -567,9 +567,10 @@ namespace TeklaMcpServer.Services
             s.Checked = groups.Count;
 
             // The standard names are compared case-insensitively here, but the counter keys are
-            // case-sensitive. Two spellings that differ only in case would clash in ToDictionary.
+            // case-sensitive. Two spellings that differ only in case are merged and their counts added.
             var missing = s.Counts.Where(kv => kv.Key.StartsWith("missStd|", StringComparison.Ordinal))
-                .ToDictionary(kv => kv.Key.Substring("missStd|".Length), kv => kv.Value, StringComparer.OrdinalIgnoreCase);
+                .GroupBy(kv => kv.Key.Substring("missStd|".Length), StringComparer.OrdinalIgnoreCase)
+                .ToDictionary(g => g.Key, g => g.Sum(kv => kv.Value), StringComparer.OrdinalIgnoreCase);
             if (missing.Count > 0)
             {
                 var bin = BoltEnvironmentScan.EnvironmentsFolder(TeklaRuntimeDiagnostics.TeklaBinPath);
