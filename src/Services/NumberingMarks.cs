@@ -204,7 +204,7 @@ public static class NumberingMarks
             // Groups with mixed starts use the lowest, so a series counts as starting late only
             // when it begins above every configured start.
             int start = group.Min(e => e.StartNumber);
-            var used = group.Select(e => Number(e.Mark, e.Prefix)).OfType<int>().Distinct().OrderBy(n => n).ToList();
+            var used = group.Where(e => !IsPlaceholder(e.Mark)).Select(e => Number(e.Mark, e.Prefix)).OfType<int>().Distinct().OrderBy(n => n).ToList();
             if (used.Count == 0 || used[0] <= start) continue;
             var (missing, samples) = Gaps(used, start, MissingListed);
             lateStarts.Add(new NumberingSeriesGapDto(group.Key.Kind, group.Key.Prefix, start, used[0], used[used.Count - 1],
