@@ -102,7 +102,7 @@ public static class OfficeCatalogApprovals
         {
             return Exclusive(() =>
             {
-                var all = Load();
+                var all = LoadForWrite();
                 var recorded = new List<OfficeCatalogApproval>();
                 foreach (var entry in entries.Where(e => e.File != null && e.Scope == "office"))
                 {
@@ -276,7 +276,7 @@ public static class OfficeCatalogApprovals
         }
         return Exclusive(() =>
         {
-            var all = Load();
+            var all = LoadForWrite();
             all.RemoveAll(a => Matches(a, entry));
             var approval = NewApproval(entry, Environment.UserDomainName + "\\" + Environment.UserName, auto: false);
             all.Add(approval);
@@ -294,7 +294,9 @@ public static class OfficeCatalogApprovals
     {
         return Exclusive(() =>
         {
-            var all = Load();
+            // Only a tombstone can be saved over a list that did not read; without one, nothing is
+            // found and nothing is saved.
+            var all = keepRevoked ? LoadForWrite() : Load();
             var existing = Find(all, entry);
             // True only for a live approval; removing one that was already revoked does not count
             // as a change.
@@ -329,20 +331,38 @@ public static class OfficeCatalogApprovals
     {
         try
         {
-            if (!System.IO.File.Exists(FilePath))
-            {
-                return new List<OfficeCatalogApproval>();
-            }
-            return System.Text.Json.JsonSerializer
-                .Deserialize<List<OfficeCatalogApproval>>(
-                    System.IO.File.ReadAllText(FilePath), OfficeCatalogJson.Options)
-                ?? new List<OfficeCatalogApproval>();
+            return LoadForWrite();
         }
         catch (Exception)
         {
             // A corrupt file counts as an empty list, so every office entry goes back to Pending
             // until the file is written again.
             return new List<OfficeCatalogApproval>(); // unreadable list: nothing approved
+        }
+    }
+
+    /// <summary>
+    /// Read the approvals list for a read/modify/write section: empty when the file is missing, but a
+    /// file that cannot be read or parsed throws, so it is never overwritten.
+    /// </summary>
+    private static List<OfficeCatalogApproval> LoadForWrite()
+    {
+        if (!System.IO.File.Exists(FilePath))
+        {
+            return new List<OfficeCatalogApproval>();
+        }
+        try
+        {
+            return System.Text.Json.JsonSerializer
+                .Deserialize<List<OfficeCatalogApproval>>(
+                    System.IO.File.ReadAllText(FilePath), OfficeCatalogJson.Options)
+                ?? new List<OfficeCatalogApproval>();
+        }
+        catch (Exception e)
+        {
+            throw new IOException(
+                "The office catalog approvals file " + FilePath + " could not be read (" + e.Message
+                + "); nothing was changed. Try again, or repair or remove the file.", e);
         }
     }
 
