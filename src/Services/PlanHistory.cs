@@ -416,10 +416,21 @@ public static class PlanHistory
             // The MaxDeleted cap is shared by every step of the run. A script that runs after an
             // earlier delete gets only the room that delete left, and Max(0, …) keeps the count
             // from going negative.
-            foreach (var d in record.Deleted.Take(Math.Max(0, MaxDeleted - entry.Deleted.Count)))
+            var room = Math.Max(0, MaxDeleted - entry.Deleted.Count);
+            foreach (var d in record.Deleted.Take(room))
             {
                 d.Step = step.Id;
                 entry.Deleted.Add(d);
+            }
+
+            if (record.Deleted.Count > room)
+            {
+                entry.NotUndoable.Add(new PlanHistoryNote
+                {
+                    Step = step.Id,
+                    Tool = step.Tool,
+                    Reason = $"{record.Deleted.Count - room} deleted object(s) over the {MaxDeleted} recorded per run are not re-created by an undo",
+                });
             }
 
             // An empty list is set back to null, so a run that deleted nothing writes no "deleted"
