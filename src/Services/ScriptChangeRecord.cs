@@ -111,6 +111,9 @@ namespace TeklaMcpServer.Services
 
             /// <summary>User-defined attributes the run set, by name, with the value each had before the run.</summary>
             public Dictionary<string, string> UdaBefore { get; set; }
+
+            /// <summary>Set once the run set an attribute whose value before the run could not be read.</summary>
+            public bool UdaUnread { get; set; }
         }
 
         private readonly Dictionary<int, Item> _items = new Dictionary<int, Item>();
@@ -227,7 +230,13 @@ namespace TeklaMcpServer.Services
                 // A before-value that could not be read is not stored, and the attribute is then
                 // not restored by an undo.
                 if (!beforeRead)
+                {
+                    // A later set of an attribute whose value before is already kept was not read,
+                    // since that value is known.
+                    if (item.UdaBefore == null || !item.UdaBefore.ContainsKey(name))
+                        item.UdaUnread = true;
                     return;
+                }
                 if (item.UdaBefore == null)
                     item.UdaBefore = new Dictionary<string, string>(StringComparer.Ordinal);
                 // Keeps the first value per attribute, which is the one before the run.
@@ -283,6 +292,7 @@ namespace TeklaMcpServer.Services
                 var unread = 0;
                 var unreadAfter = 0;
                 var undiffed = 0;
+                var udaUnread = 0;
                 // Each object lands in one bucket: created and deleted cancel out, then created,
                 // then deleted, then modified.
                 foreach (var item in _order.Select(id => _items[id]))
@@ -301,9 +311,11 @@ namespace TeklaMcpServer.Services
                     {
                         Count(record.DeletedByType, item.Type);
                     }
-                    else if (item.Modified || item.UdaBefore != null)
+                    else if (item.Modified || item.UdaBefore != null || item.UdaUnread)
                     {
                         record.Modified++;
+                        if (item.UdaUnread)
+                            udaUnread++;
                         Count(record.ModifiedByType, item.Type);
                         var restored = false;
                         var udas = item.UdaBefore;
@@ -321,7 +333,10 @@ namespace TeklaMcpServer.Services
                         // With only attribute writes the object is fully restorable by the change
                         // above.
                         if (!item.Modified)
-                            record.ModifiedRestorable++;
+                        {
+                            if (!item.UdaUnread)
+                                record.ModifiedRestorable++;
+                        }
                         else if (!ScriptObjectState.IsRecordedPart(item.Type))
                             Count(notUndoable, item.Type);
                         else
@@ -366,6 +381,8 @@ namespace TeklaMcpServer.Services
                     record.NotUndoable.Add(Plural(group.Value, group.Key) + " modified: the record reads the before-values of parts only (Beam, PolyBeam, ContourPlate), so an undo does not put " + (group.Value == 1 ? "it" : "them") + " back");
                 if (unread > 0)
                     record.NotUndoable.Add(Plural(unread, "part") + " modified whose state before the run could not be read: not put back by an undo");
+                if (udaUnread > 0)
+                    record.NotUndoable.Add(Plural(udaUnread, "object") + " with a user-defined attribute set whose value before the run could not be read: that attribute is not put back by an undo");
                 if (unreadAfter > 0)
                     record.NotUndoable.Add(Plural(unreadAfter, "part") + " modified whose state after the run could not be read: not put back by an undo");
                 if (undiffed > 0)
