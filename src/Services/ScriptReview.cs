@@ -53,7 +53,7 @@ internal static class ScriptReadOnlyGuard
         var model = compilation.GetSemanticModel(tree);
         SyntaxNode root = tree.GetRoot();
         var lines = tree.GetText().Lines;
-        var targets = new Dictionary<InvocationExpressionSyntax, ScriptViolationDto>();
+        var targets = new Dictionary<ExpressionSyntax, ScriptViolationDto>();
         foreach (var w in writes)
         {
             // A line outside the script, or a write that resolves to no call of its member, makes
@@ -73,8 +73,16 @@ internal static class ScriptReadOnlyGuard
             {
                 return null;
             }
+            // A call bound through ?. or ?[ is replaced together with the whole conditional
+            // access it belongs to, so no dangling question mark is left behind.
+            ExpressionSyntax target = (ExpressionSyntax?)call.Ancestors().OfType<ConditionalAccessExpressionSyntax>()
+                .FirstOrDefault(a => a.WhenNotNull.SpanStart == call.SpanStart) ?? call;
+            while (target.Parent is ConditionalAccessExpressionSyntax outer && outer.WhenNotNull == target)
+            {
+                target = outer;
+            }
             // Two writes that reach the same call keep only the last one.
-            targets[call] = w;
+            targets[target] = w;
         }
         // Outermost calls only, last first, so a rewrite cannot move the span
         // of a call still to be rewritten.
