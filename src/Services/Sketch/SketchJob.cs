@@ -1096,7 +1096,11 @@ namespace TeklaMcpServer.Services.Sketch
 
         // --------------------------------------------------------------- layout / fit
 
-        private int DimTiers(string side) => _scene.Dimensions.Where(d => string.Equals(d.Side, side, StringComparison.OrdinalIgnoreCase))
+        private int DimTiers(string side) => _scene.Dimensions.Where(d => string.Equals(
+                                                                string.Equals(d.Direction, "vertical", StringComparison.OrdinalIgnoreCase)
+                                                                    ? (string.Equals(d.Side, "left", StringComparison.OrdinalIgnoreCase) ? "left" : "right")
+                                                                    : (string.Equals(d.Side, "top", StringComparison.OrdinalIgnoreCase) ? "top" : "bottom"),
+                                                                side, StringComparison.OrdinalIgnoreCase))
                                                             .Select(d => d.Tier + 1).DefaultIfEmpty(0).Max();
 
         /// <summary>Left/top/right/bottom margins in px: room for the title and footer, grid bubbles, level marks and each side's dimension tiers.</summary>
