@@ -175,10 +175,17 @@ internal static class TeklaChannelDiscovery
     /// </summary>
     public static bool ChannelExists(string channelName)
     {
-        if (!EventWaitHandle.TryOpenExisting(channelName + ServerEventSuffix, out var handle))
+        try
+        {
+            if (!EventWaitHandle.TryOpenExisting(channelName + ServerEventSuffix, out var handle))
+                return false;
+            handle.Dispose();
+            return true;
+        }
+        catch (UnauthorizedAccessException)
+        {
             return false;
-        handle.Dispose();
-        return true;
+        }
     }
 
     /// <summary>Splits a <c>Tekla.Structures-&lt;version&gt;-&lt;pid&gt;:&lt;suffix&gt;</c> object name into its parts; null when the name does not have that shape.</summary>
