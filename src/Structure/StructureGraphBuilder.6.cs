@@ -307,7 +307,7 @@ namespace TeklaMcpServer.Structure {
                 if (nearby.Any(o => o == null || (!StructureRoles.IsBeamLike(o.Role) && !StructureRoles.IsChord(o.Role)))) continue; // touches something other than a beam or a chord
                 // Both plan angle tests take the angle between the members to lie from 0 to 90
                 // degrees, with a margin of 2 degrees beyond BeamSkewMax.
-                bool touchesNear = nearby.Any(o => PlanAngleBetween(n, o) is double a && Math.Min(a, 90 - a) <= BeamSkewMax + 2); // along the beam
+                bool touchesNear = nearby.Any(o => PlanAngleBetween(n, o) is double a && a <= BeamSkewMax + 2); // along the beam
                 bool touchesFar = nearby.Any(o => PlanAngleBetween(n, o) is double a && 90 - a <= BeamSkewMax + 2); // across it
                 if (touchesNear && touchesFar) { n.Role = "fly brace"; done++; }
             }
