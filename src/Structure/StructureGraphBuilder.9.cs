@@ -119,6 +119,16 @@ namespace TeklaMcpServer.Structure
                 // Someone welded or bolted the end to a member near it: it is a joint with that member.
                 if (links.JointsOf(j.PrimaryId, j.End, end, j.PrimaryId).Count > 0)
                 {
+                    // A pair that already has a joint keeps it; a pair added here is recorded so the
+                    // other member's free end does not add it again.
+                    foreach (var m in shapes.Around(end).Where(q => q != j.PrimaryId && !pairPoints.ContainsKey(Pair(j.PrimaryId, q))
+                                 && links.JoinedAt(j.PrimaryId, q, JointGeometry.A(end), JoinerReach)).ToList())
+                    {
+                        var joint = NewJoint(shapes, parts, j.PrimaryId, j.End, m, end);
+                        added.Add(joint);
+                        AddPair(joint);
+                        repaired++;
+                    }
                     vetoed.Add(j);
                     joinedNear++;
                     continue;
