@@ -690,7 +690,15 @@ namespace TeklaMcpServer.Structure
             {
                 var (first, last) = (bearingPoints[0], bearingPoints[bearingPoints.Count - 1]);
                 truss.SpanMm = grid.GridSpan(first, last, SpliceGap) ?? Math.Round(Math.Abs(frame.U(last) - frame.U(first)));
-                if (grid.Bay(first, last, SpliceGap) is { } bayOn) { truss.GridLine = truss.GridLine ?? bayOn.Item1; truss.Between = bayOn.Item2; }
+                if (grid.Bay(first, last, SpliceGap) is { } bayOn && (truss.GridLine == null || Equals(truss.GridLine, bayOn.Item1)))
+                {
+                    if (truss.GridLine == null && bayOn.Item1 != null)
+                    {
+                        truss.Name = truss.Key + " on grid " + bayOn.Item1;
+                        foreach (var id in candidate.Roles.Keys) graph.Nodes[id].Truss = truss.Name;
+                    }
+                    truss.GridLine = bayOn.Item1; truss.Between = bayOn.Item2;
+                }
                 start = first;
                 truss.StartLine = grid.LineAcross(first, frame.Dx, frame.Dy, SpliceGap);
                 // Depth is remeasured between the outermost bearings, but kept from the chords if
