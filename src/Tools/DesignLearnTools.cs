@@ -522,9 +522,13 @@ namespace TeklaMcpServer.Tools {
                 // it has the same section shape as the target's primary, the secondary is the
                 // target's secondary. Otherwise the given profile is taken as the secondary's and
                 // the target's primary fills the other side. Example: target HEB300/IPE300 with
-                // primaryProfile IPE300 gives secondaryProfile HEB300.
-                secondaryProfile = SectionShape.Same(primaryProfile, target.PrimaryProfile)
-                  ? target.SecondaryProfile : target.PrimaryProfile;
+                // primaryProfile IPE300 gives primaryProfile HEB300 and secondaryProfile IPE300.
+                if (SectionShape.Same(primaryProfile, target.PrimaryProfile)) {
+                  secondaryProfile = target.SecondaryProfile;
+                } else {
+                  secondaryProfile = primaryProfile;
+                  primaryProfile = target.PrimaryProfile;
+                }
               }
             }
             (JointSuggestionDto suggestion, string header) = JointRecipeAdvisor.SuggestJoint(modelProfile,
