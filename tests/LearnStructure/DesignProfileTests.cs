@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using TeklaMcpServer.Learn;
+using TeklaMcpServer.Models;
 using Xunit;
 
 namespace TeklaMcpServer.Tests.LearnStructure
@@ -52,6 +53,26 @@ namespace TeklaMcpServer.Tests.LearnStructure
             Assert.Contains("nearest I-section there: UC254*254*73", finding.Sentence);
             // What the reference never recorded is said, not compared.
             Assert.Contains(notes, n => n.StartsWith("The reference has no bolts"));
+        }
+
+        [Fact]
+        public void RebuildDraftsBothWeldsOfAPairWeldedTwice()
+        {
+            RecipeWeld Weld(double size) => new RecipeWeld { Type = "fillet", Size = size, Between = new List<List<string>> { new List<string> { "endPlate", "secondary" } } };
+            var recipe = new JointRecipe
+            {
+                JointType = "web-side", PrimaryRole = "column", PrimaryProfile = "HEA200", SecondaryRole = "beam", SecondaryProfile = "IPE300",
+                Frame = new RecipeJointFrame { Face = "web-side", PrimaryShape = "box", SecondaryShape = "I", SecondaryEndOut = 10, SecondaryHeight = 300, SecondaryWidth = 150, SecondaryFlange = 10.7, SecondaryWeb = 7.1 },
+                Details = { new RecipeDetail { Role = "end plate", Thickness = 10, Parts = new List<RecipePart> { new RecipePart { Name = "endPlate", Kind = "plate", Normal = "out", Min = new double[] { 0, -250, -100 }, Max = new double[] { 10, -50, 100 } } } } },
+                // The flange welds and the web welds to the end plate: two sizes between the same two parts.
+                Welds = { Weld(8), Weld(5) },
+            };
+
+            RebuildPlanDto plan = JointRebuild.Plan(recipe);
+
+            // The builder welds a pair once; the other weld follows as a step of its own.
+            Assert.Equal(new[] { "obdedor_build_plate_connection", "obdedor_create_weld" }, plan.Steps.Select(s => s.Tool).ToArray());
+            Assert.Equal(JointRebuild.Ready, plan.Status);
         }
     }
 }
