@@ -97,6 +97,32 @@ namespace TeklaMcpServer.Tests.LearnStructure
         }
 
         [Fact]
+        public void DescribeStructureReadsAJointWhosePlateIsWeldedToBothMembers()
+        {
+            var service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, new TeklaGate());
+            var guids = service.Execute("insert an end plate joint", model =>
+            {
+                var column = new Beam(new Point(190000, 70000, 0), new Point(190000, 70000, 4000)) { Name = "COLUMN" };
+                column.Profile.ProfileString = "HEA200"; column.Material.MaterialString = "S355";
+                var beam = new Beam(new Point(190110, 70000, 3000), new Point(196000, 70000, 3000)) { Name = "BEAM" };
+                beam.Profile.ProfileString = "IPE300"; beam.Material.MaterialString = "S355";
+                var plate = new Beam(new Point(190100, 70000, 3000), new Point(190110, 70000, 3000)) { Name = "PLATE" };
+                plate.Profile.ProfileString = "PL10*200"; plate.Material.MaterialString = "S355";
+                Assert.True(column.Insert() && beam.Insert() && plate.Insert());
+                Assert.True(new Tekla.Structures.Model.Weld { MainObject = column, SecondaryObject = plate, SizeAbove = 6 }.Insert());
+                Assert.True(new Tekla.Structures.Model.Weld { MainObject = beam, SecondaryObject = plate, SizeAbove = 5 }.Insert());
+                model.CommitChanges();
+                return new List<string> { column.Identifier.GUID.ToString(), beam.Identifier.GUID.ToString(), plate.Identifier.GUID.ToString() };
+            });
+            var tools = new StructureTools(service, LearnSettings.From(true, 0, 0, null), NullLogger<StructureTools>.Instance);
+
+            var described = tools.DescribeStructure(guids: guids);
+
+            Assert.DoesNotContain(described.Notes, n => n.Contains("stopped part way"));
+            Assert.Contains("Connections (by hand unless a component): welded x1", described.Text);
+        }
+
+        [Fact]
         public void TheAnalysisReleasesOfTheConfigReachTheStructureScan()
         {
             using var host = new Start.ToolHost("{\"learn\": {\"enabled\": true, \"analysisReleases\": \"active\"}}");
