@@ -123,6 +123,21 @@ namespace TeklaMcpServer.Tests.LearnStructure
         }
 
         [Fact]
+        public void AScopedLearnOfTheWeldsAloneCountsOnlyTheWeldsOfTheGivenParts()
+        {
+            using var host = new Start.ToolHost();
+            var guids = InsertJoint(host.Service<TeklaModelService>());
+            InsertJoint(host.Service<TeklaModelService>());
+            var tools = host.Tool<DesignLearnTools>(LearnSettings.From(true, 0, 0, null));
+
+            var learned = tools.DesignProfileTool("learn", guids: guids, sections: new[] { "welds" }, save: false, pictures: false);
+
+            var text = Assert.IsType<TextContentBlock>(Assert.Single(learned.Content)).Text;
+            var summary = System.Text.Json.JsonDocument.Parse(text).RootElement.GetProperty("summary").EnumerateArray().Select(l => l.GetString()).ToList();
+            Assert.Contains(summary, l => l.StartsWith("Welds: ") && l.Contains("6 mm (1)"));
+        }
+
+        [Fact]
         public void TheAnalysisReleasesOfTheConfigReachTheStructureScan()
         {
             using var host = new Start.ToolHost("{\"learn\": {\"enabled\": true, \"analysisReleases\": \"active\"}}");
