@@ -138,6 +138,28 @@ namespace TeklaMcpServer.Tests.LearnStructure
         }
 
         [Fact]
+        public void SuggestJointTakesTheTargetsRolesWhenOnlyTheSecondarysProfileIsGiven()
+        {
+            using var host = new Start.ToolHost();
+            var (primary, secondary) = host.Service<TeklaModelService>().Execute("insert two beams", model =>
+            {
+                var main = new Beam(new Point(0, 0, 3000), new Point(6000, 0, 3000)) { Profile = { ProfileString = "IPE300" } };
+                var framing = new Beam(new Point(3000, 3000, 3000), new Point(3000, 75, 3000)) { Profile = { ProfileString = "IPE200" } };
+                Assert.True(main.Insert() && framing.Insert());
+                model.CommitChanges();
+                return (main.Identifier.GUID.ToString(), framing.Identifier.GUID.ToString());
+            });
+            var tools = host.Tool<DesignLearnTools>(LearnSettings.From(true, 0, 0, null));
+            tools.DesignProfileTool("learn", save: false, pictures: false);
+
+            var suggested = tools.DesignProfileTool("suggest", kind: "joint", primaryProfile: "IPE200", primary: primary, secondary: secondary);
+
+            var text = Assert.IsType<TextContentBlock>(Assert.Single(suggested.Content)).Text;
+            var joint = System.Text.Json.JsonDocument.Parse(text).RootElement.GetProperty("joint");
+            Assert.Equal(("IPE300", "IPE200"), (joint.GetProperty("primaryProfile").GetString(), joint.GetProperty("secondaryProfile").GetString()));
+        }
+
+        [Fact]
         public void TheAnalysisReleasesOfTheConfigReachTheStructureScan()
         {
             using var host = new Start.ToolHost("{\"learn\": {\"enabled\": true, \"analysisReleases\": \"active\"}}");
