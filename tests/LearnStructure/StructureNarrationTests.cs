@@ -114,6 +114,24 @@ namespace TeklaMcpServer.Tests.LearnStructure
         }
 
         [Fact]
+        public void BeamEndWeldedShortOfTheBeamItFramesIntoIsJoinedToIt()
+        {
+            var input = Levels(0, 4000);
+            input.Parts.Add(Part(101, "UC254*254*73", "I", new double[] { 6000, 0, 0 }, new double[] { 6000, 0, 4000 }, 254, 300));
+            input.Parts.Add(Part(102, "UC254*254*73", "I", new double[] { 6000, 8000, 0 }, new double[] { 6000, 8000, 4000 }, 254, 300));
+            input.Parts.Add(Part(103, "UB406*178*60", "I", new double[] { 6000, 0, 4000 }, new double[] { 6000, 8000, 4000 }, 406, 360));
+            // The secondary beam stops 480 mm short of the primary's line; a weld joins the two.
+            input.Parts.Add(Part(104, "UB305*165*40", "I", new double[] { 0, 4000, 4000 }, new double[] { 5520, 4000, 4000 }, 305, 320));
+            input.Welds.Add(new LearnWeld { Id = 901, MainId = 101, SecondaryId = 103, SizeAbove = 8 });
+            input.Welds.Add(new LearnWeld { Id = 902, MainId = 102, SecondaryId = 103, SizeAbove = 8 });
+            input.Welds.Add(new LearnWeld { Id = 903, MainId = 103, SecondaryId = 104, SizeAbove = 8 });
+
+            var f = StructureNarration.Describe(input, Grid(), "demo", "whole model", false).Structure;
+
+            Assert.Contains("Along X: 1 UB305*165*40 secondary beam into the UB406*178*60 primary beams (by hand: welded)", f.Framing.Select(r => r.Text));
+        }
+
+        [Fact]
         public void AlikeTrussesOnTwoGridLinesReadAsOneFamily()
         {
             var input = Levels(0, 6000);
