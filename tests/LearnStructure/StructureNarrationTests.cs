@@ -132,6 +132,19 @@ namespace TeklaMcpServer.Tests.LearnStructure
         }
 
         [Fact]
+        public void ShortBraceBetweenTwoBeamsThatBothCrossItIsNoFlyBrace()
+        {
+            var input = Levels(0, 4000);
+            input.Parts.Add(Part(101, "UB305*165*40", "I", new double[] { 0, 0, 4000 }, new double[] { 0, 8000, 4000 }, 305, 320));
+            input.Parts.Add(Part(102, "UB305*165*40", "I", new double[] { 1500, 0, 3600 }, new double[] { 1500, 8000, 3600 }, 305, 320));
+            input.Parts.Add(Part(103, "L50*50*5", "L", new double[] { 0, 4000, 4000 }, new double[] { 1500, 4000, 3600 }, 50, 7));
+
+            var d = StructureNarration.Describe(input, Grid(), "demo", "whole model", false);
+
+            Assert.StartsWith("'demo' (whole model): 3 members (2 other beams, 1 brace)", d.Text);
+        }
+
+        [Fact]
         public void AlikeTrussesOnTwoGridLinesReadAsOneFamily()
         {
             var input = Levels(0, 6000);
