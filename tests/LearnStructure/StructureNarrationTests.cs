@@ -179,6 +179,32 @@ namespace TeklaMcpServer.Tests.LearnStructure
         }
 
         [Fact]
+        public void TrussBesideItsGridLineTakesTheLineItsColumnsStandOn()
+        {
+            var input = Levels(0, 6000);
+            int id = 200, weld = 5000;
+            foreach (var y in new[] { 0.0, 8000 })
+                input.Parts.Add(Part(++id, "UC203*203*46", "I", new[] { 0.0, y, 0 }, new[] { 0.0, y, 5000 }, 203, 200));
+            // The truss stands 350 mm beside grid 1, its bottom chord welded to the column tops.
+            int top = ++id, bottom = ++id;
+            input.Parts.Add(Part(top, "SHS100*5", "M", new[] { 350.0, 0, 6000 }, new[] { 350.0, 8000, 6000 }, 100, 100));
+            input.Parts.Add(Part(bottom, "SHS100*5", "M", new[] { 350.0, 0, 5000 }, new[] { 350.0, 8000, 5000 }, 100, 100));
+            for (int k = 0; k <= 4; k++)
+                input.Parts.Add(Part(++id, "SHS60*4", "M", new[] { 350.0, k * 2000.0, 5000 }, new[] { 350.0, k * 2000.0, 6000 }, 60, 10));
+            for (int k = 0; k < 4; k++)
+                input.Parts.Add(Part(++id, "SHS60*4", "M", new[] { 350.0, k * 2000.0, 5000 }, new[] { 350.0, k * 2000.0 + 2000, 6000 }, 60, 15));
+            for (int web = bottom + 1; web <= id; web++)
+                foreach (var chord in new[] { top, bottom })
+                    input.Welds.Add(new LearnWeld { Id = ++weld, MainId = chord, SecondaryId = web, SizeAbove = 4 });
+            foreach (var column in new[] { 201, 202 })
+                input.Welds.Add(new LearnWeld { Id = ++weld, MainId = column, SecondaryId = bottom, SizeAbove = 4 });
+
+            var family = Assert.Single(StructureNarration.Describe(input, Grid(), "demo", "whole model", false).Structure.Trusses);
+
+            Assert.Equal(new[] { "T1 on grid 1" }, family.Trusses);
+        }
+
+        [Fact]
         public void AModelWithoutPartsStillNamesItsGrid()
         {
             var d = StructureNarration.EmptyModel(Grid(), new List<LevelInfo>(), "demo", "whole model");
