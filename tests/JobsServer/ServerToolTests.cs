@@ -261,6 +261,30 @@ namespace TeklaMcpServer.Tests.JobsServer
         }
 
         [Fact]
+        public void SavingAToolLeavesAnApprovalsFileThatDoesNotReadAsItIs()
+        {
+            using var host = new ToolHost("{\"scripts\": {\"enabled\": true}}");
+            string path = TeklaMcpServer.SavedTools.SavedToolApprovals.FilePath;
+            string? before = File.Exists(path) ? File.ReadAllText(path) : null;
+            // Caught in the middle of an edit: a removal marker is in it, but it does not read.
+            string cut = "[{\"name\": \"beam_share\", \"scope\": \"user\", \"revoked\": true},";
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, cut);
+            try
+            {
+                var server = McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions());
+                var call = new RequestContext<CallToolRequestParams>(server, new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = SavedToolTools.SaveToolName });
+                var saved = host.Tool<SavedToolTools>().SaveTool(call, "plate_share", "Plate share", "Share of the plates among the parts.", "calculation", "return 0.5;");
+                Assert.True(saved.Success, Json(saved));
+                Assert.Equal(cut, File.ReadAllText(path));
+            }
+            finally
+            {
+                if (before == null) File.Delete(path); else File.WriteAllText(path, before);
+            }
+        }
+
+        [Fact]
         public void AnAllowedSharePassesTheScriptReviewAndAnExportToAnotherShareIsRefused()
         {
             using var host = new ToolHost("{\"scripts\": {\"enabled\": true}, \"output\": {\"allowedShares\": [\"\\\\\\\\srv\\\\out\"]}}");
