@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using ModelContextProtocol;
+using TeklaMcpServer.Config;
 using TeklaMcpServer.Memory;
 using TeklaMcpServer.Services;
 using TeklaMcpServer.Tests.Start;
@@ -70,6 +71,19 @@ namespace TeklaMcpServer.Tests.Memory
             var forgotten = Tool().MemoryTool("forgetDecision", ids: new[] { record.Id.ToUpperInvariant() });
             Assert.Equal(new[] { record.Id }, forgotten.Deleted);
             Assert.Empty(Tool().MemoryTool("decisions").Decisions);
+        }
+
+        [Fact]
+        public void AnOldNameOnlyFolderWhoseHistoryNamesAnotherModelIsNotReadAsThisModels()
+        {
+            string model = Path.GetFileName(_host.Folder);
+            string legacy = Path.Combine(ServerPaths.Memory, "projects", model);
+            Directory.CreateDirectory(Path.Combine(legacy, "history"));
+            File.WriteAllText(Path.Combine(legacy, "history", "1.json"), "{ \"modelPath\": \"C:\\\\other\\\\" + model + "\" }");
+
+            string read = MemoryPaths.ProjectFolder(model, _host.Folder, false);
+            Assert.NotEqual(legacy, read);
+            Assert.Equal(MemoryPaths.ProjectFolder(model, _host.Folder), read);
         }
 
         [Fact]
