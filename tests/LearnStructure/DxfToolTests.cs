@@ -17,6 +17,9 @@ namespace TeklaMcpServer.Tests.LearnStructure
                 "10", x.ToString(), "20", y.ToString(), "10", (x + w).ToString(), "20", y.ToString(),
                 "10", (x + w).ToString(), "20", (y + h).ToString(), "10", x.ToString(), "20", (y + h).ToString());
 
+        private static string Line(double x1, double y1, double x2, double y2)
+            => string.Join("\n", "0", "LINE", "8", "STEEL", "10", x1.ToString(), "20", y1.ToString(), "11", x2.ToString(), "21", y2.ToString());
+
         [Fact]
         public void PlatesAreMeasuredAndARegionKeepsOnlyThoseItMeets()
         {
@@ -32,6 +35,22 @@ namespace TeklaMcpServer.Tests.LearnStructure
             Assert.Equal(new[] { (300.0, 200.0), (400.0, 250.0) }, all.Plates.Select(p => (Math.Max(p.Width, p.Height), Math.Min(p.Width, p.Height))).OrderBy(s => s.Item1));
             var plate = Assert.Single(near.Plates);
             Assert.Equal(400, Math.Max(plate.Width, plate.Height));
+        }
+
+        [Fact]
+        public void AColumnWhoseLinesLeanAHairEachWayIsOneMember()
+        {
+            // The left line is drawn in two pieces leaning opposite ways, the right line leans as
+            // the first piece does; a base line lies between them in angle.
+            string path = Path.Combine(Path.GetTempPath(), "ls-column-" + Guid.NewGuid().ToString("N") + ".dxf");
+            File.WriteAllText(path, string.Join("\n", "0", "SECTION", "2", "ENTITIES",
+                Line(0, 0, 0.1, 1500), Line(0.1, 1500, 0, 3000), Line(200, 0, 201, 3000), Line(-500, -100, 700, -100), "0", "ENDSEC", "0", "EOF") + "\n");
+            var tool = new DxfTools(NullLogger<DxfTools>.Instance, new TeklaModelService(NullLogger<TeklaModelService>.Instance, new TeklaGate()));
+
+            var read = tool.ReadDxf(path, what: "members", widths: new[] { 200.0 });
+
+            Assert.True(read.Success, read.Message);
+            Assert.Equal(3, Assert.Single(read.Members).SourceLines.Count);
         }
     }
 }
