@@ -9,7 +9,7 @@ using Xunit;
 
 namespace TeklaMcpServer.Tests.LearnStructure
 {
-    /// <summary>The DXF tool on a small drawing of two plates: sizes read from the file, a region keeping one.</summary>
+    /// <summary>The DXF tool on small drawings: plate sizes and a region keeping one, a column's member, a block's placement.</summary>
     public class DxfToolTests
     {
         private static string Rectangle(double x, double y, double w, double h)
@@ -51,6 +51,23 @@ namespace TeklaMcpServer.Tests.LearnStructure
 
             Assert.True(read.Success, read.Message);
             Assert.Equal(3, Assert.Single(read.Members).SourceLines.Count);
+        }
+
+        [Fact]
+        public void ABlockDrawnFarFromItsBasePointGivesItsPlacementFromTheBaseWhateverTheOrigin()
+        {
+            string path = Path.Combine(Path.GetTempPath(), "ls-block-" + Guid.NewGuid().ToString("N") + ".dxf");
+            File.WriteAllText(path, string.Join("\n", "0", "SECTION", "2", "BLOCKS",
+                "0", "BLOCK", "8", "0", "2", "FAR", "70", "0", "10", "0", "20", "0", "30", "0", "3", "FAR",
+                Line(5000, 5000, 5100, 5000), "0", "ENDBLK", "8", "0", "0", "ENDSEC",
+                "0", "SECTION", "2", "ENTITIES", Line(0, 0, 100, 0), "0", "ENDSEC", "0", "EOF") + "\n");
+            var tool = new DxfTools(NullLogger<DxfTools>.Instance, new TeklaModelService(NullLogger<TeklaModelService>.Instance, new TeklaGate()));
+
+            var read = tool.ReadDxf(path, what: "blocks", origin: new DxfPointInputDto(1000, 0), scale: 2);
+
+            Assert.True(read.Success, read.Message);
+            var placement = Assert.Single(read.Blocks).Placement;
+            Assert.Equal((5000.0, 5100.0), (placement!.Min.X, placement.Max.X));
         }
     }
 }
