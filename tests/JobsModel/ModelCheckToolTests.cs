@@ -58,6 +58,21 @@ namespace TeklaMcpServer.Tests.JobsModel
         }
 
         [Fact]
+        public void TheAuditFoldsMissingBoltStandardsThatDifferOnlyInCase()
+        {
+            var frame = new StandInFrame(_host);
+            for (int i = 0; i < 2; i++)
+                Assert.NotEqual(true, _host.Tool<DetailTools>().CreateBoltGroup(frame.Plate, frame.Column, new LocationDto(100, 200, 0), new LocationDto(300, 200, 0), 20, "100", "0", "8.8XOX").IsError);
+            var groups = new Tekla.Structures.Model.Model().GetModelObjectSelector().GetAllObjectsWithType(typeof(Tekla.Structures.Model.BoltGroup))
+                .Cast<Tekla.Structures.Model.BoltGroup>().ToList();
+            groups[0].BoltStandard = "abc-8.8";
+            groups[1].BoltStandard = "ABC-8.8";
+            Assert.True(groups[0].Modify() && groups[1].Modify());
+            var audit = _host.Tool<ModelAuditTools>().AuditModel(wholeModel: true, checks: new[] { "missingData" });
+            Assert.Contains("(2 group(s))", audit.Checks.MissingData.Note);
+        }
+
+        [Fact]
         public void TheSketchDrawsThePartsAndRefusesWhenNothingCanBeDrawn()
         {
             var frame = new StandInFrame(_host);
