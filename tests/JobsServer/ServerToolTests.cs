@@ -327,5 +327,16 @@ namespace TeklaMcpServer.Tests.JobsServer
             string plan = Json(outputs.LocationBreakdown("get"));
             Assert.DoesNotContain("\"Success\":false", plan);
         }
+
+        [Fact]
+        public void ANewBuildingIsSetUnderTheNamedSiteAlone()
+        {
+            Frame();
+            foreach (string name in new[] { "North", "South" })
+                Assert.True(new Tekla.Structures.ModelInternal.BuildingHierarchy.Site { Name = name }.Insert());
+            var set = Tool<ModelOutputTools>().LocationBreakdown("set", siteName: "South", buildingName: "Hall",
+                storeys: new[] { new LocationStoreyInputDto("Ground", 0) });
+            Assert.Equal(new[] { "North:", "South:Hall" }, set.Sites!.Select(s => s.Name + ":" + string.Join(",", s.Buildings.Select(b => b.Name))).OrderBy(x => x));
+        }
     }
 }
