@@ -138,8 +138,12 @@ namespace TeklaMcpServer.Learn
                 .ToList();
 
             // The lambda is built only when `names` exists; indexing a null `names` would throw.
-            var welds = DescribeWelds(ctx, w, geo == null ? null : (Func<int, string>)(i => names[i]));
-            var bolts = DescribeBolts(ctx, w, geo, geo == null ? null : (Func<int, string>)(i => names[i]));
+            // The joint's members are not among `names`: they are "primary" and "secondary", as
+            // the rebuild reads them, and a part outside the joint is "other".
+            Func<int, string> nameOf = geo == null ? null
+                : i => names.TryGetValue(i, out var name) ? name : i == w.P.Id ? "primary" : i == w.S?.Id ? "secondary" : "other";
+            var welds = DescribeWelds(ctx, w, nameOf);
+            var bolts = DescribeBolts(ctx, w, geo, nameOf);
 
             // Names are de-duplicated and sorted, e.g. two uses of one component give that single
             // name. Several components are joined as "A + B".
