@@ -160,6 +160,25 @@ namespace TeklaMcpServer.Tests.LearnStructure
         }
 
         [Fact]
+        public void AJointWeldedMemberToMemberIsLearnedAndRebuiltAsAWeldOfTheTargetsMembers()
+        {
+            using var host = new Start.ToolHost();
+            var guids = InsertJoint(host.Service<TeklaModelService>());
+            var target = InsertJoint(host.Service<TeklaModelService>());
+            var tools = host.Tool<DesignLearnTools>(LearnSettings.From(true, 0, 0, null));
+            tools.DesignProfileTool("learn", guids: guids, save: false, pictures: false);
+
+            var suggested = tools.DesignProfileTool("suggest", kind: "joint", primaryProfile: "HEA200", secondaryProfile: "IPE300", primary: target[0], secondary: target[1]);
+
+            // The weld reaches both members: the recipe names them, and the rebuild welds the target's.
+            var text = Assert.IsType<TextContentBlock>(Assert.Single(suggested.Content)).Text;
+            var rebuild = System.Text.Json.JsonDocument.Parse(text).RootElement.GetProperty("joint").GetProperty("recipes")[0].GetProperty("rebuild");
+            var step = Assert.Single(rebuild.GetProperty("steps").EnumerateArray());
+            Assert.Equal("obdedor_create_weld", step.GetProperty("tool").GetString());
+            Assert.Equal((target[0], target[1]), (step.GetProperty("arguments").GetProperty("mainPart").GetString(), step.GetProperty("arguments").GetProperty("secondaryPart").GetString()));
+        }
+
+        [Fact]
         public void TheAnalysisReleasesOfTheConfigReachTheStructureScan()
         {
             using var host = new Start.ToolHost("{\"learn\": {\"enabled\": true, \"analysisReleases\": \"active\"}}");
