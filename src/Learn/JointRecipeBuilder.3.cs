@@ -138,8 +138,12 @@ namespace TeklaMcpServer.Learn
                 .ToList();
 
             // The lambda is built only when `names` exists; indexing a null `names` would throw.
-            var welds = DescribeWelds(ctx, w, geo == null ? null : (Func<int, string>)(i => names[i]));
-            var bolts = DescribeBolts(ctx, w, geo, geo == null ? null : (Func<int, string>)(i => names[i]));
+            // The joint's members are not among `names`: they are "primary" and "secondary", as
+            // the rebuild reads them, and a part outside the joint is "other".
+            Func<int, string> nameOf = geo == null ? null
+                : i => names.TryGetValue(i, out var name) ? name : i == w.P.Id ? "primary" : i == w.S?.Id ? "secondary" : "other";
+            var welds = DescribeWelds(ctx, w, nameOf);
+            var bolts = DescribeBolts(ctx, w, geo, nameOf);
 
             // Names are de-duplicated and sorted, e.g. two uses of one component give that single
             // name. Several components are joined as "A + B".
@@ -187,10 +191,8 @@ namespace TeklaMcpServer.Learn
             foreach (var g in ids.Where(i => ctx.Class[i].Role is ("web stiffener" or "diaphragm" or "base plate stiffener"))
                                  .GroupBy(i => (ctx.Class[i].Role, ctx.Class[i].Station)))
             {
-                // A group counts as both sides only when its members have more than one distinct
-                // thickness. A missing thickness counts as 0.
-                int n = g.Select(i => ctx.Details[i].Thickness ?? 0).Distinct().Count();
-                foreach (var i in g) both[i] = n > 1 ? "both sides" : "one side";
+                // A group counts as both sides when its members lie on both sides of the web.
+                Flush(ctx, both, g.ToList());
             }
             foreach (var g in ids.Where(i => ctx.Class[i].Role is ("seat plate" or "doubler plate" or "haunch flange"))
                                  .GroupBy(i => ctx.HostOf[i]))

@@ -261,6 +261,30 @@ namespace TeklaMcpServer.Tests.JobsServer
         }
 
         [Fact]
+        public void SavingAToolLeavesAnApprovalsFileThatDoesNotReadAsItIs()
+        {
+            using var host = new ToolHost("{\"scripts\": {\"enabled\": true}}");
+            string path = TeklaMcpServer.SavedTools.SavedToolApprovals.FilePath;
+            string? before = File.Exists(path) ? File.ReadAllText(path) : null;
+            // Caught in the middle of an edit: a removal marker is in it, but it does not read.
+            string cut = "[{\"name\": \"beam_share\", \"scope\": \"user\", \"revoked\": true},";
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, cut);
+            try
+            {
+                var server = McpServer.Create(new StreamServerTransport(Stream.Null, Stream.Null), new McpServerOptions());
+                var call = new RequestContext<CallToolRequestParams>(server, new JsonRpcRequest { Method = "tools/call" }, new CallToolRequestParams { Name = SavedToolTools.SaveToolName });
+                var saved = host.Tool<SavedToolTools>().SaveTool(call, "plate_share", "Plate share", "Share of the plates among the parts.", "calculation", "return 0.5;");
+                Assert.True(saved.Success, Json(saved));
+                Assert.Equal(cut, File.ReadAllText(path));
+            }
+            finally
+            {
+                if (before == null) File.Delete(path); else File.WriteAllText(path, before);
+            }
+        }
+
+        [Fact]
         public void AnAllowedSharePassesTheScriptReviewAndAnExportToAnotherShareIsRefused()
         {
             using var host = new ToolHost("{\"scripts\": {\"enabled\": true}, \"output\": {\"allowedShares\": [\"\\\\\\\\srv\\\\out\"]}}");
@@ -302,6 +326,17 @@ namespace TeklaMcpServer.Tests.JobsServer
             Assert.Contains("\"InModel\":3,\"InIfc\":3,\"Missing\":0", exported);
             string plan = Json(outputs.LocationBreakdown("get"));
             Assert.DoesNotContain("\"Success\":false", plan);
+        }
+
+        [Fact]
+        public void ANewBuildingIsSetUnderTheNamedSiteAlone()
+        {
+            Frame();
+            foreach (string name in new[] { "North", "South" })
+                Assert.True(new Tekla.Structures.ModelInternal.BuildingHierarchy.Site { Name = name }.Insert());
+            var set = Tool<ModelOutputTools>().LocationBreakdown("set", siteName: "South", buildingName: "Hall",
+                storeys: new[] { new LocationStoreyInputDto("Ground", 0) });
+            Assert.Equal(new[] { "North:", "South:Hall" }, set.Sites!.Select(s => s.Name + ":" + string.Join(",", s.Buildings.Select(b => b.Name))).OrderBy(x => x));
         }
     }
 }

@@ -114,6 +114,37 @@ namespace TeklaMcpServer.Tests.LearnStructure
         }
 
         [Fact]
+        public void BeamEndWeldedShortOfTheBeamItFramesIntoIsJoinedToIt()
+        {
+            var input = Levels(0, 4000);
+            input.Parts.Add(Part(101, "UC254*254*73", "I", new double[] { 6000, 0, 0 }, new double[] { 6000, 0, 4000 }, 254, 300));
+            input.Parts.Add(Part(102, "UC254*254*73", "I", new double[] { 6000, 8000, 0 }, new double[] { 6000, 8000, 4000 }, 254, 300));
+            input.Parts.Add(Part(103, "UB406*178*60", "I", new double[] { 6000, 0, 4000 }, new double[] { 6000, 8000, 4000 }, 406, 360));
+            // The secondary beam stops 480 mm short of the primary's line; a weld joins the two.
+            input.Parts.Add(Part(104, "UB305*165*40", "I", new double[] { 0, 4000, 4000 }, new double[] { 5520, 4000, 4000 }, 305, 320));
+            input.Welds.Add(new LearnWeld { Id = 901, MainId = 101, SecondaryId = 103, SizeAbove = 8 });
+            input.Welds.Add(new LearnWeld { Id = 902, MainId = 102, SecondaryId = 103, SizeAbove = 8 });
+            input.Welds.Add(new LearnWeld { Id = 903, MainId = 103, SecondaryId = 104, SizeAbove = 8 });
+
+            var f = StructureNarration.Describe(input, Grid(), "demo", "whole model", false).Structure;
+
+            Assert.Contains("Along X: 1 UB305*165*40 secondary beam into the UB406*178*60 primary beams (by hand: welded)", f.Framing.Select(r => r.Text));
+        }
+
+        [Fact]
+        public void ShortBraceBetweenTwoBeamsThatBothCrossItIsNoFlyBrace()
+        {
+            var input = Levels(0, 4000);
+            input.Parts.Add(Part(101, "UB305*165*40", "I", new double[] { 0, 0, 4000 }, new double[] { 0, 8000, 4000 }, 305, 320));
+            input.Parts.Add(Part(102, "UB305*165*40", "I", new double[] { 1500, 0, 3600 }, new double[] { 1500, 8000, 3600 }, 305, 320));
+            input.Parts.Add(Part(103, "L50*50*5", "L", new double[] { 0, 4000, 4000 }, new double[] { 1500, 4000, 3600 }, 50, 7));
+
+            var d = StructureNarration.Describe(input, Grid(), "demo", "whole model", false);
+
+            Assert.StartsWith("'demo' (whole model): 3 members (2 other beams, 1 brace)", d.Text);
+        }
+
+        [Fact]
         public void AlikeTrussesOnTwoGridLinesReadAsOneFamily()
         {
             var input = Levels(0, 6000);
@@ -145,6 +176,32 @@ namespace TeklaMcpServer.Tests.LearnStructure
             Assert.StartsWith("2 parallel-chord trusses on grids 1-2, span 8.000 m (A-B)", family.Text);
             Assert.Contains(family.Text + ".", d.Text);
             Assert.Equal(2, d.Structure.Counts.Trusses);
+        }
+
+        [Fact]
+        public void TrussBesideItsGridLineTakesTheLineItsColumnsStandOn()
+        {
+            var input = Levels(0, 6000);
+            int id = 200, weld = 5000;
+            foreach (var y in new[] { 0.0, 8000 })
+                input.Parts.Add(Part(++id, "UC203*203*46", "I", new[] { 0.0, y, 0 }, new[] { 0.0, y, 5000 }, 203, 200));
+            // The truss stands 350 mm beside grid 1, its bottom chord welded to the column tops.
+            int top = ++id, bottom = ++id;
+            input.Parts.Add(Part(top, "SHS100*5", "M", new[] { 350.0, 0, 6000 }, new[] { 350.0, 8000, 6000 }, 100, 100));
+            input.Parts.Add(Part(bottom, "SHS100*5", "M", new[] { 350.0, 0, 5000 }, new[] { 350.0, 8000, 5000 }, 100, 100));
+            for (int k = 0; k <= 4; k++)
+                input.Parts.Add(Part(++id, "SHS60*4", "M", new[] { 350.0, k * 2000.0, 5000 }, new[] { 350.0, k * 2000.0, 6000 }, 60, 10));
+            for (int k = 0; k < 4; k++)
+                input.Parts.Add(Part(++id, "SHS60*4", "M", new[] { 350.0, k * 2000.0, 5000 }, new[] { 350.0, k * 2000.0 + 2000, 6000 }, 60, 15));
+            for (int web = bottom + 1; web <= id; web++)
+                foreach (var chord in new[] { top, bottom })
+                    input.Welds.Add(new LearnWeld { Id = ++weld, MainId = chord, SecondaryId = web, SizeAbove = 4 });
+            foreach (var column in new[] { 201, 202 })
+                input.Welds.Add(new LearnWeld { Id = ++weld, MainId = column, SecondaryId = bottom, SizeAbove = 4 });
+
+            var family = Assert.Single(StructureNarration.Describe(input, Grid(), "demo", "whole model", false).Structure.Trusses);
+
+            Assert.Equal(new[] { "T1 on grid 1" }, family.Trusses);
         }
 
         [Fact]

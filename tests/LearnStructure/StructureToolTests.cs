@@ -97,6 +97,88 @@ namespace TeklaMcpServer.Tests.LearnStructure
         }
 
         [Fact]
+        public void DescribeStructureReadsAJointWhosePlateIsWeldedToBothMembers()
+        {
+            var service = new TeklaModelService(NullLogger<TeklaModelService>.Instance, new TeklaGate());
+            var guids = service.Execute("insert an end plate joint", model =>
+            {
+                var column = new Beam(new Point(190000, 70000, 0), new Point(190000, 70000, 4000)) { Name = "COLUMN" };
+                column.Profile.ProfileString = "HEA200"; column.Material.MaterialString = "S355";
+                var beam = new Beam(new Point(190110, 70000, 3000), new Point(196000, 70000, 3000)) { Name = "BEAM" };
+                beam.Profile.ProfileString = "IPE300"; beam.Material.MaterialString = "S355";
+                var plate = new Beam(new Point(190100, 70000, 3000), new Point(190110, 70000, 3000)) { Name = "PLATE" };
+                plate.Profile.ProfileString = "PL10*200"; plate.Material.MaterialString = "S355";
+                Assert.True(column.Insert() && beam.Insert() && plate.Insert());
+                Assert.True(new Tekla.Structures.Model.Weld { MainObject = column, SecondaryObject = plate, SizeAbove = 6 }.Insert());
+                Assert.True(new Tekla.Structures.Model.Weld { MainObject = beam, SecondaryObject = plate, SizeAbove = 5 }.Insert());
+                model.CommitChanges();
+                return new List<string> { column.Identifier.GUID.ToString(), beam.Identifier.GUID.ToString(), plate.Identifier.GUID.ToString() };
+            });
+            var tools = new StructureTools(service, LearnSettings.From(true, 0, 0, null), NullLogger<StructureTools>.Instance);
+
+            var described = tools.DescribeStructure(guids: guids);
+
+            Assert.DoesNotContain(described.Notes, n => n.Contains("stopped part way"));
+            Assert.Contains("Connections (by hand unless a component): welded x1", described.Text);
+        }
+
+        [Fact]
+        public void AScopedLearnOfTheWeldsAloneCountsOnlyTheWeldsOfTheGivenParts()
+        {
+            using var host = new Start.ToolHost();
+            var guids = InsertJoint(host.Service<TeklaModelService>());
+            InsertJoint(host.Service<TeklaModelService>());
+            var tools = host.Tool<DesignLearnTools>(LearnSettings.From(true, 0, 0, null));
+
+            var learned = tools.DesignProfileTool("learn", guids: guids, sections: new[] { "welds" }, save: false, pictures: false);
+
+            var text = Assert.IsType<TextContentBlock>(Assert.Single(learned.Content)).Text;
+            var summary = System.Text.Json.JsonDocument.Parse(text).RootElement.GetProperty("summary").EnumerateArray().Select(l => l.GetString()).ToList();
+            Assert.Contains(summary, l => l.StartsWith("Welds: ") && l.Contains("6 mm (1)"));
+        }
+
+        [Fact]
+        public void SuggestJointTakesTheTargetsRolesWhenOnlyTheSecondarysProfileIsGiven()
+        {
+            using var host = new Start.ToolHost();
+            var (primary, secondary) = host.Service<TeklaModelService>().Execute("insert two beams", model =>
+            {
+                var main = new Beam(new Point(0, 0, 3000), new Point(6000, 0, 3000)) { Profile = { ProfileString = "IPE300" } };
+                var framing = new Beam(new Point(3000, 3000, 3000), new Point(3000, 75, 3000)) { Profile = { ProfileString = "IPE200" } };
+                Assert.True(main.Insert() && framing.Insert());
+                model.CommitChanges();
+                return (main.Identifier.GUID.ToString(), framing.Identifier.GUID.ToString());
+            });
+            var tools = host.Tool<DesignLearnTools>(LearnSettings.From(true, 0, 0, null));
+            tools.DesignProfileTool("learn", save: false, pictures: false);
+
+            var suggested = tools.DesignProfileTool("suggest", kind: "joint", primaryProfile: "IPE200", primary: primary, secondary: secondary);
+
+            var text = Assert.IsType<TextContentBlock>(Assert.Single(suggested.Content)).Text;
+            var joint = System.Text.Json.JsonDocument.Parse(text).RootElement.GetProperty("joint");
+            Assert.Equal(("IPE300", "IPE200"), (joint.GetProperty("primaryProfile").GetString(), joint.GetProperty("secondaryProfile").GetString()));
+        }
+
+        [Fact]
+        public void AJointWeldedMemberToMemberIsLearnedAndRebuiltAsAWeldOfTheTargetsMembers()
+        {
+            using var host = new Start.ToolHost();
+            var guids = InsertJoint(host.Service<TeklaModelService>());
+            var target = InsertJoint(host.Service<TeklaModelService>());
+            var tools = host.Tool<DesignLearnTools>(LearnSettings.From(true, 0, 0, null));
+            tools.DesignProfileTool("learn", guids: guids, save: false, pictures: false);
+
+            var suggested = tools.DesignProfileTool("suggest", kind: "joint", primaryProfile: "HEA200", secondaryProfile: "IPE300", primary: target[0], secondary: target[1]);
+
+            // The weld reaches both members: the recipe names them, and the rebuild welds the target's.
+            var text = Assert.IsType<TextContentBlock>(Assert.Single(suggested.Content)).Text;
+            var rebuild = System.Text.Json.JsonDocument.Parse(text).RootElement.GetProperty("joint").GetProperty("recipes")[0].GetProperty("rebuild");
+            var step = Assert.Single(rebuild.GetProperty("steps").EnumerateArray());
+            Assert.Equal("obdedor_create_weld", step.GetProperty("tool").GetString());
+            Assert.Equal((target[0], target[1]), (step.GetProperty("arguments").GetProperty("mainPart").GetString(), step.GetProperty("arguments").GetProperty("secondaryPart").GetString()));
+        }
+
+        [Fact]
         public void TheAnalysisReleasesOfTheConfigReachTheStructureScan()
         {
             using var host = new Start.ToolHost("{\"learn\": {\"enabled\": true, \"analysisReleases\": \"active\"}}");
