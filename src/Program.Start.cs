@@ -46,7 +46,7 @@ namespace TeklaMcpServer
             var bin = TeklaInstallLocator.Resolve(EnvVars.Get("TEKLA_MCP_TEKLA_BIN_PATH"), config.TeklaBinPath);
             state.teklaBinPath = bin.Path;
             Bind(args, state, config, bin);
-            AppDomain.CurrentDomain.AssemblyResolve += state.vso;
+            AppDomain.CurrentDomain.AssemblyResolve += state.ResolveAssembly;
             StartupTimings.Mark("resolver");
             state.logLevel = Enum.TryParse(config.Logging.Level, true, out LogLevel level) ? level : LogLevel.Debug;
             // With no mode flag, the process the client starts is the restart relay, which runs the server as its child.
@@ -71,7 +71,7 @@ namespace TeklaMcpServer
             };
             if (handOff != null) TeklaInstances.Complete(instance);
             string channel = instance?.Channel;
-            DiscoveredChannel published = state.channelDiscovery.Channels.Any(c => c.ChannelName == channel) ? state.vsn(channel) : null;
+            DiscoveredChannel published = state.channelDiscovery.Channels.Any(c => c.ChannelName == channel) ? state.ChannelNamed(channel) : null;
             state.boundChannelVersion = channel == null ? null : TeklaVersionBinding.StaleBindingTestVersion(EnvVars.Get(TeklaVersionBinding.StaleBindingTestVariable),
                 EnvVars.Get(RestartRelay.RestartsVariable)) ?? published?.Version ?? instance.ChannelVersion;
             var patch = bin.Path == null ? null
@@ -125,8 +125,8 @@ namespace TeklaMcpServer
                 Console.Error.WriteLine("Usage: " + ProgramNames.ExeFileName + " " + InstanceProbe.ChildFlag + "<session>:<version>  (the channel the probe reaches; " + child + " names none)");
                 return 2;
             }
-            var probes = new ca();
-            if (args.Any(probes.vsh)) return ParallelCallsProbe.Run(args.First(probes.vsi));
+            var probes = new ProbeFlags();
+            if (args.Any(probes.IsParallelCalls)) return ParallelCallsProbe.Run(args.First(probes.IsParallelCallsArgument));
 
             bool withModel = DesignLearnCli.ShouldRun(args) || DrawingLearnCli.ShouldRun(args)
                 || args.Any(a => a.StartsWith("--probe-", StringComparison.OrdinalIgnoreCase) || a.StartsWith(WorkPlaneSetter.Flag, StringComparison.OrdinalIgnoreCase));
@@ -139,10 +139,10 @@ namespace TeklaMcpServer
 
         /// <summary>The modes that read the model; kept apart so that the other modes start without the host's assemblies.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private static int? RunWithModel(string[] args, cc state, TeklaMcpServerConfig config, string configPath, ca probes)
+        private static int? RunWithModel(string[] args, cc state, TeklaMcpServerConfig config, string configPath, ProbeFlags probes)
         {
             var services = new ServiceCollection();
-            services.AddLogging(b => b.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace).AddFilter(state.vsp));
+            services.AddLogging(b => b.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace).AddFilter(state.IsLogged));
             AddServices(services, state, config, configPath);
             using (var provider = services.BuildServiceProvider())
             {
@@ -153,28 +153,28 @@ namespace TeklaMcpServer
                 if (DesignLearnCli.ShouldRun(args)) return DesignLearnCli.Run(args, provider.GetRequiredService<LearnSettings>(), model, logger);
                 if (DrawingLearnCli.ShouldRun(args)) return DrawingLearnCli.Run(args, provider, logger);
                 if (Starting(args, WorkPlaneSetter.Flag) is { } plane) return WorkPlaneSetter.Run(model, plane);
-                if (args.Any(probes.vqy)) return SolidGeometryProbe.Run(model, args.First(probes.vqz));
-                if (args.Any(probes.vra)) return AnalysisProbe.Run(model, args.First(probes.vrb));
-                if (args.Any(probes.vrc)) return LotsProbe.Run(model, args.First(probes.vrd));
-                if (args.Any(probes.vre)) return PartHandlesProbe.Run(model, args.First(probes.vrf));
-                if (args.Any(probes.vrg)) return CustomComponentProbe.Run(model, args.First(probes.vrh));
-                if (args.Any(probes.vri)) return UdaProbe.RunCatalog(model, udas, args.First(probes.vrj));
-                if (args.Any(probes.vrk)) return UdaProbe.RunWrite(model, udas, args.First(probes.vrl));
-                if (args.Any(probes.vrm)) return DrawingProbe.RunUdas(model, drawings, udas, args.First(probes.vrn));
-                if (args.Any(probes.vro)) return DrawingProbe.RunSelection(drawings);
-                if (args.Any(probes.vrp)) return DrawingProbe.RunContentEdit(drawings);
-                if (args.Any(probes.vrq)) return DrawingProbe.RunGeometry(drawings);
-                if (args.Any(probes.vrr)) return DrawingProbe.RunMarkEdit(drawings);
-                if (args.Any(probes.vrs)) return DrawingProbe.RunMarkMove(drawings);
-                if (args.Any(probes.vrt)) return DrawingFoundationProbe.RunCoordinates(model, drawings, args.First(probes.vru));
-                if (args.Any(probes.vrv)) return DrawingFoundationProbe.RunCommit(drawings);
-                if (args.Any(probes.vrw)) return DrawingCreateProbe.Run(model, drawings, args.First(probes.vrx));
-                if (args.Any(probes.vry)) return GaDrawingProbe.Run(model, drawings, args.First(probes.vrz));
-                if (args.Any(probes.vsa)) return PointPickProbe.Run(model, drawings);
-                if (args.Any(probes.vsb)) return ClashCheckProbe.Run(model, args.First(probes.vsc));
-                if (args.Any(probes.vsd)) return TemporaryGraphicsProbe.Run(model, args.First(probes.vse));
-                if (args.Any(probes.vsf)) return ViewSnapshotProbe.Run(model, args.First(probes.vsg));
-                if (args.Any(probes.vsj)) return DrawingImageProbe.Run(drawings, args.First(probes.vsk));
+                if (args.Any(probes.IsSolid)) return SolidGeometryProbe.Run(model, args.First(probes.IsSolidArgument));
+                if (args.Any(probes.IsAnalysis)) return AnalysisProbe.Run(model, args.First(probes.IsAnalysisArgument));
+                if (args.Any(probes.IsLots)) return LotsProbe.Run(model, args.First(probes.IsLotsArgument));
+                if (args.Any(probes.IsPartHandles)) return PartHandlesProbe.Run(model, args.First(probes.IsPartHandlesArgument));
+                if (args.Any(probes.IsCustomComponent)) return CustomComponentProbe.Run(model, args.First(probes.IsCustomComponentArgument));
+                if (args.Any(probes.IsUdas)) return UdaProbe.RunCatalog(model, udas, args.First(probes.IsUdasArgument));
+                if (args.Any(probes.IsUdaWrite)) return UdaProbe.RunWrite(model, udas, args.First(probes.IsUdaWriteArgument));
+                if (args.Any(probes.IsDrawingUdas)) return DrawingProbe.RunUdas(model, drawings, udas, args.First(probes.IsDrawingUdasArgument));
+                if (args.Any(probes.IsDrawingSelection)) return DrawingProbe.RunSelection(drawings);
+                if (args.Any(probes.IsDrawingContentEdit)) return DrawingProbe.RunContentEdit(drawings);
+                if (args.Any(probes.IsDrawingGeometry)) return DrawingProbe.RunGeometry(drawings);
+                if (args.Any(probes.IsDrawingMarkEdit)) return DrawingProbe.RunMarkEdit(drawings);
+                if (args.Any(probes.IsDrawingMarkMove)) return DrawingProbe.RunMarkMove(drawings);
+                if (args.Any(probes.IsDrawingCoordinates)) return DrawingFoundationProbe.RunCoordinates(model, drawings, args.First(probes.IsDrawingCoordinatesArgument));
+                if (args.Any(probes.IsDrawingCommit)) return DrawingFoundationProbe.RunCommit(drawings);
+                if (args.Any(probes.IsDrawingCreate)) return DrawingCreateProbe.Run(model, drawings, args.First(probes.IsDrawingCreateArgument));
+                if (args.Any(probes.IsGaDrawing)) return GaDrawingProbe.Run(model, drawings, args.First(probes.IsGaDrawingArgument));
+                if (args.Any(probes.IsPointPick)) return PointPickProbe.Run(model, drawings);
+                if (args.Any(probes.IsClashCheck)) return ClashCheckProbe.Run(model, args.First(probes.IsClashCheckArgument));
+                if (args.Any(probes.IsTempGraphics)) return TemporaryGraphicsProbe.Run(model, args.First(probes.IsTempGraphicsArgument));
+                if (args.Any(probes.IsViewSnapshot)) return ViewSnapshotProbe.Run(model, args.First(probes.IsViewSnapshotArgument));
+                if (args.Any(probes.IsDrawingImage)) return DrawingImageProbe.Run(drawings, args.First(probes.IsDrawingImageArgument));
                 if (Starting(args, WeldProbe.Flag) is { } weld) return WeldProbe.Run(model, weld);
                 if (Starting(args, SemanticProbe.AttributeFlag) is { } attributes)
                 {
@@ -248,7 +248,7 @@ namespace TeklaMcpServer
             services.AddSingleton<ComponentTypeSearchService>();
             services.AddSingleton<UdaCatalog>();
             services.AddSingleton<Warmup>();
-            services.AddSingleton(state.vsq);
+            services.AddSingleton(state.CreateMemoryService);
             services.AddSingleton<SavedToolService>();
             services.AddSingleton<SavedToolRegistry>();
             var writes = config.Writes;
@@ -265,7 +265,7 @@ namespace TeklaMcpServer
             builder.Logging.ClearProviders();
             // stdout carries the protocol, so every log line goes to stderr and the file log.
             builder.Logging.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace);
-            builder.Logging.AddFilter(state.vsp);
+            builder.Logging.AddFilter(state.IsLogged);
             FileLoggerProvider fileLog = null;
             if (config.Logging.Enabled)
             {
@@ -318,8 +318,8 @@ namespace TeklaMcpServer
 
             var mcp = builder.Services.AddMcpServer(o => o.ServerInfo = new Implementation { Name = ProgramNames.ProcessName, Version = BuildInfo.Stamp })
                 .WithStdioServerTransport()
-                .WithRequestFilters(state.vsr)
-                .WithRequestFilters(f => f.AddListToolsFilter(next => new cg { next = next }.vte));
+                .WithRequestFilters(state.AddCallToolFilter)
+                .WithRequestFilters(f => f.AddListToolsFilter(next => new ListToolsFilter { next = next }.HandleListTools));
             var grouped = ToolGroups.All();
             foreach (var register in grouped.Registrations)
             {
@@ -354,13 +354,13 @@ namespace TeklaMcpServer
             state.startupLogger.LogInformation("{Licence}", Licence.StartupLine());
             state.startupLogger.LogInformation("CAD host bin folder: {Bin} ({Source}).", state.teklaBinPath ?? "(none)", bin.Source);
             TeklaSelfRestart.Logger = state.startupLogger;
-            var otherBuilds = ServerInstances.Others(ServerPaths.Instances, InstanceGuard.RelayPid).Where(state.vsv).ToList();
+            var otherBuilds = ServerInstances.Others(ServerPaths.Instances, InstanceGuard.RelayPid).Where(state.IsServerOfOtherBuild).ToList();
             if (otherBuilds.Count > 0)
                 state.startupLogger.LogWarning("Other servers run bound to another Tekla Structures build than this one ({Version}): {Servers}.", state.boundChannelVersion,
                     string.Join(", ", otherBuilds.Select(o => "pid " + o.Pid + " (" + o.BoundTeklaVersion + ")")));
-            AppDomain.CurrentDomain.UnhandledException += state.vst;
-            TaskScheduler.UnobservedTaskException += state.vsu;
-            AppDomain.CurrentDomain.ProcessExit += state.vsy;
+            AppDomain.CurrentDomain.UnhandledException += state.LogUnhandledException;
+            TaskScheduler.UnobservedTaskException += state.LogUnobservedTaskException;
+            AppDomain.CurrentDomain.ProcessExit += state.DisposeInstanceStatus;
 
             var tools = state.host.Services.GetRequiredService<IOptions<McpServerOptions>>().Value.ToolCollection;
             StartupTimings.Mark("tools built");
@@ -376,7 +376,7 @@ namespace TeklaMcpServer
             // Each approved saved tool becomes its own tool: the folders are scanned now, then polled. With no
             // host bin folder the registry's model service does not load, and no saved tool could run.
             if (state.teklaBinPath != null) state.host.Services.GetRequiredService<SavedToolRegistry>().Start();
-            state.clientFeatures.Changed += state.vsw;
+            state.clientFeatures.Changed += state.LogClientFeatures;
             state.instanceStatus.Start();
             ApprovalRecheck.EnableForServer(state.startupLogger);
             // Project files added or changed are told to the client (resources/list_changed, resources/updated).
@@ -389,7 +389,7 @@ namespace TeklaMcpServer
             state.host.Services.GetRequiredService<MemoryService>().StartBackgroundMining(Warmup.StartAfterAtMost);
             LicenceRefresher.StartInBackground();
             state.parentWatch = ParentProcessWatch.Start(m => state.startupLogger.LogWarning("{Watch}", m));
-            if (state.parentWatch.Watching) state.parentWatch.OnGone(state.vsz);
+            if (state.parentWatch.Watching) state.parentWatch.OnGone(state.StopOnParentGone);
             else state.startupLogger.LogInformation("{Watch}", state.parentWatch.Note);
             MonitorStartup.Start(Switch(MonitorStartup.OpenVariable) ?? config.Monitor.OpenOnServerStart, Switch(MonitorStartup.ShortcutVariable) ?? config.Monitor.Shortcuts,
                 state.startupLogger, MonitorStartup.ParseOpenAt(EnvVars.Get(MonitorStartup.OpenAtVariable) ?? config.Monitor.OpenAt) == MonitorStartup.OpenAtFirstCall);
@@ -403,14 +403,14 @@ namespace TeklaMcpServer
         /// Clients of the hosted assistants run models with a large context, so the small-context
         /// advice is not given to them.
         /// </summary>
-        internal static bool fsx(string clientName)
+        internal static bool IsLargeContextClient(string clientName)
         {
             return clientName != null && (clientName.IndexOf("claude", StringComparison.OrdinalIgnoreCase) >= 0 || clientName.IndexOf("codex", StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
-        private sealed partial class cj
+        private sealed partial class CallToolFilter
         {
-            internal partial struct fhp
+            internal partial struct HandleCallToolStateMachine
             {
                 /// <summary>The call-tool filter: runs RecordCall around the next handler.</summary>
                 public void MoveNext()
@@ -419,38 +419,38 @@ namespace TeklaMcpServer
                     try
                     {
                         ConfiguredValueTaskAwaitable<CallToolResult>.ConfiguredValueTaskAwaiter awaiter;
-                        if (bcwp != 0)
+                        if (machineState != 0)
                         {
-                            awaiter = RecordCall(context, bcwr.next.Invoke, bcwr.vtf.debugRecorder, bcwr.vtf.errorLogWriter, cancellationToken).ConfigureAwait(false).GetAwaiter();
+                            awaiter = RecordCall(context, filter.next.Invoke, filter.state.debugRecorder, filter.state.errorLogWriter, cancellationToken).ConfigureAwait(false).GetAwaiter();
                             if (!awaiter.IsCompleted)
                             {
-                                bcwp = 0;
-                                bcxi = awaiter;
-                                bcwq.AwaitUnsafeOnCompleted(ref awaiter, ref this);
+                                machineState = 0;
+                                callAwaiter = awaiter;
+                                builder.AwaitUnsafeOnCompleted(ref awaiter, ref this);
                                 return;
                             }
                         }
                         else
                         {
-                            awaiter = bcxi;
-                            bcxi = default;
-                            bcwp = -1;
+                            awaiter = callAwaiter;
+                            callAwaiter = default;
+                            machineState = -1;
                         }
                         result = awaiter.GetResult();
                     }
                     catch (Exception ex)
                     {
-                        bcwp = -2;
-                        bcwq.SetException(ex);
+                        machineState = -2;
+                        builder.SetException(ex);
                         return;
                     }
-                    bcwp = -2;
-                    bcwq.SetResult(result);
+                    machineState = -2;
+                    builder.SetResult(result);
                 }
 
                 public void SetStateMachine(IAsyncStateMachine stateMachine)
                 {
-                    bcwq.SetStateMachine(stateMachine);
+                    builder.SetStateMachine(stateMachine);
                 }
             }
         }

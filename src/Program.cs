@@ -23,199 +23,199 @@ namespace TeklaMcpServer;
 
 internal partial class Program
 {
-    private sealed partial class ca
+    private sealed partial class ProbeFlags
     {
-        internal bool vqy(string a)
+        internal bool IsSolid(string a)
         {
             return a.StartsWith("--probe-solid", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vqz(string a)
+        internal bool IsSolidArgument(string a)
         {
             return a.StartsWith("--probe-solid", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vra(string a)
+        internal bool IsAnalysis(string a)
         {
             return a.StartsWith("--probe-analysis", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrb(string a)
+        internal bool IsAnalysisArgument(string a)
         {
             return a.StartsWith("--probe-analysis", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrc(string a)
+        internal bool IsLots(string a)
         {
             return a.StartsWith("--probe-lots", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrd(string a)
+        internal bool IsLotsArgument(string a)
         {
             return a.StartsWith("--probe-lots", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vre(string a)
+        internal bool IsPartHandles(string a)
         {
             return a.StartsWith("--probe-part-handles", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrf(string a)
+        internal bool IsPartHandlesArgument(string a)
         {
             return a.StartsWith("--probe-part-handles", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrg(string a)
+        internal bool IsCustomComponent(string a)
         {
             return a.StartsWith("--probe-custom-component", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrh(string a)
+        internal bool IsCustomComponentArgument(string a)
         {
             return a.StartsWith("--probe-custom-component", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vri(string a)
+        internal bool IsUdas(string a)
         {
             return a.StartsWith("--probe-udas", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrj(string a)
+        internal bool IsUdasArgument(string a)
         {
             return a.StartsWith("--probe-udas", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrk(string a)
+        internal bool IsUdaWrite(string a)
         {
             return a.StartsWith("--probe-uda-write", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrl(string a)
+        internal bool IsUdaWriteArgument(string a)
         {
             return a.StartsWith("--probe-uda-write", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrm(string a)
+        internal bool IsDrawingUdas(string a)
         {
             return a.StartsWith("--probe-drawing-udas", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrn(string a)
+        internal bool IsDrawingUdasArgument(string a)
         {
             return a.StartsWith("--probe-drawing-udas", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vro(string a)
+        internal bool IsDrawingSelection(string a)
         {
             return a.StartsWith("--probe-drawing-selection", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrp(string a)
+        internal bool IsDrawingContentEdit(string a)
         {
             return a.StartsWith("--probe-drawing-content-edit", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrq(string a)
+        internal bool IsDrawingGeometry(string a)
         {
             return a.StartsWith("--probe-drawing-geometry", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrr(string a)
+        internal bool IsDrawingMarkEdit(string a)
         {
             return a.StartsWith("--probe-drawing-mark-edit", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrs(string a)
+        internal bool IsDrawingMarkMove(string a)
         {
             return a.StartsWith("--probe-drawing-mark-move", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrt(string a)
+        internal bool IsDrawingCoordinates(string a)
         {
             return a.StartsWith("--probe-drawing-coordinates", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vru(string a)
+        internal bool IsDrawingCoordinatesArgument(string a)
         {
             return a.StartsWith("--probe-drawing-coordinates", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrv(string a)
+        internal bool IsDrawingCommit(string a)
         {
             return a.StartsWith("--probe-drawing-commit", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrw(string a)
+        internal bool IsDrawingCreate(string a)
         {
             return a.StartsWith("--probe-drawing-create", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrx(string a)
+        internal bool IsDrawingCreateArgument(string a)
         {
             return a.StartsWith("--probe-drawing-create", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vry(string a)
+        internal bool IsGaDrawing(string a)
         {
             return a.StartsWith("--probe-ga-drawing", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vrz(string a)
+        internal bool IsGaDrawingArgument(string a)
         {
             return a.StartsWith("--probe-ga-drawing", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vsa(string a)
+        internal bool IsPointPick(string a)
         {
             return a.StartsWith("--probe-point-pick", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vsb(string a)
+        internal bool IsClashCheck(string a)
         {
             return a.StartsWith("--probe-clash-check", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vsc(string a)
+        internal bool IsClashCheckArgument(string a)
         {
             return a.StartsWith("--probe-clash-check", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vsd(string a)
+        internal bool IsTempGraphics(string a)
         {
             return a.StartsWith("--probe-temp-graphics", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vse(string a)
+        internal bool IsTempGraphicsArgument(string a)
         {
             return a.StartsWith("--probe-temp-graphics", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vsf(string a)
+        internal bool IsViewSnapshot(string a)
         {
             return a.StartsWith("--probe-view-snapshot", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vsg(string a)
+        internal bool IsViewSnapshotArgument(string a)
         {
             return a.StartsWith("--probe-view-snapshot", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vsh(string a)
+        internal bool IsParallelCalls(string a)
         {
             return a.StartsWith("--probe-parallel-calls", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vsi(string a)
+        internal bool IsParallelCallsArgument(string a)
         {
             return a.StartsWith("--probe-parallel-calls", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vsj(string a)
+        internal bool IsDrawingImage(string a)
         {
             return a.StartsWith("--probe-drawing-image", StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool vsk(string a)
+        internal bool IsDrawingImageArgument(string a)
         {
             return a.StartsWith("--probe-drawing-image", StringComparison.OrdinalIgnoreCase);
         }
@@ -259,7 +259,7 @@ internal partial class Program
         {
         }
 
-        internal DiscoveredChannel vsn(string name)
+        internal DiscoveredChannel ChannelNamed(string name)
         {
             return channelDiscovery.Channels.First((DiscoveredChannel c) => c.ChannelName == name);
         }
@@ -270,7 +270,7 @@ internal partial class Program
         /// back to a DLL of that name in teklaBinPath. Returning null lets the runtime raise its
         /// usual load failure; any exception is swallowed for the same result.
         /// </summary>
-        internal Assembly vso(object a, ResolveEventArgs args)
+        internal Assembly ResolveAssembly(object a, ResolveEventArgs args)
         {
             try
             {
@@ -325,12 +325,12 @@ internal partial class Program
             }
         }
 
-        internal bool vsp(LogLevel level)
+        internal bool IsLogged(LogLevel level)
         {
             return level >= logLevel;
         }
 
-        internal MemoryService vsq(IServiceProvider services)
+        internal MemoryService CreateMemoryService(IServiceProvider services)
         {
             return new MemoryService(memorySettings, services.GetRequiredService<TextEmbedder>(), services.GetRequiredService<ILogger<MemoryService>>());
         }
@@ -339,34 +339,34 @@ internal partial class Program
         /// The filter delegate is created once and cached in callToolFilter, so repeated
         /// configuration adds the same wrapper instance.
         /// </summary>
-        internal void vsr(IMcpRequestFilterBuilder filters)
+        internal void AddCallToolFilter(IMcpRequestFilterBuilder filters)
         {
             filters.AddCallToolFilter(callToolFilter ?? (callToolFilter = wrapCallTool));
         }
 
         /// <summary>
-        /// Wraps the next call-tool handler in a cj that holds this state, so each tool call runs
-        /// through cj.vtg before reaching next.
+        /// Wraps the next call-tool handler in a CallToolFilter that holds this state, so each tool call runs
+        /// through CallToolFilter.HandleCallTool before reaching next.
         /// </summary>
         internal McpRequestHandler<CallToolRequestParams, CallToolResult> wrapCallTool(McpRequestHandler<CallToolRequestParams, CallToolResult> next)
         {
-            cj wrapper = new cj();
-            wrapper.vtf = this;
+            CallToolFilter wrapper = new CallToolFilter();
+            wrapper.state = this;
             wrapper.next = next;
-            return wrapper.vtg;
+            return wrapper.HandleCallTool;
         }
 
-        internal void vst(object a, UnhandledExceptionEventArgs e)
+        internal void LogUnhandledException(object a, UnhandledExceptionEventArgs e)
         {
             startupLogger.LogCritical(e.ExceptionObject as Exception, "Unhandled exception on a background thread (IsTerminating={IsTerminating}).", e.IsTerminating);
         }
 
-        internal void vsu(object a, UnobservedTaskExceptionEventArgs e)
+        internal void LogUnobservedTaskException(object a, UnobservedTaskExceptionEventArgs e)
         {
             startupLogger.LogError(e.Exception, "Unobserved task exception.");
         }
 
-        internal bool vsv(OtherServerDto o)
+        internal bool IsServerOfOtherBuild(OtherServerDto o)
         {
             // Picks other instances that act as servers and are bound to a different build; when
             // either version is unknown the instance is never picked.
@@ -377,21 +377,21 @@ internal partial class Program
         /// Runs when the client's declared capabilities are known: it logs how questions and
         /// pictures will be delivered and records the capabilities in the instance status.
         /// </summary>
-        internal void vsw(ClientFeatures.Snapshot snapshot)
+        internal void LogClientFeatures(ClientFeatures.Snapshot snapshot)
         {
             startupLogger.LogInformation("Client {Client} (protocol {Protocol}) declared: {Capabilities}. Questions go {Questions}; pictures go {Pictures}.", (snapshot.ClientName + " " + snapshot.ClientVersion).Trim(), snapshot.ProtocolVersion ?? "?", ClientFeatures.Describe(snapshot), clientFeatures.CanElicit ? "through elicitation" : "into the result (askUser/confirm)", clientFeatures.Images ? "as image blocks" : "as links (output.images off)");
             instanceStatus?.SetClientCapabilities(ClientFeatures.Describe(snapshot));
             // The small-context warning is logged at most once per process: Interlocked.Exchange
             // sets the flag to 1, and only the caller that saw 0 logs. It is skipped when there is
-            // no advice, when fsx accepts the client name, or when this process runs in the
+            // no advice, when IsLargeContextClient accepts the client name, or when this process runs in the
             // "model" hub role.
-            if (contextLengthAdvice != null && !Program.fsx(snapshot.ClientName) && HubChildMode.Role != "model" && Interlocked.Exchange(ref contextLengthWarned, 1) == 0)
+            if (contextLengthAdvice != null && !Program.IsLargeContextClient(snapshot.ClientName) && HubChildMode.Role != "model" && Interlocked.Exchange(ref contextLengthWarned, 1) == 0)
             {
                 startupLogger.LogWarning("Client {Client} may be a model with a small context. {Advice}", snapshot.ClientName ?? "(unknown)", contextLengthAdvice);
             }
         }
 
-        internal string vsx()
+        internal string DescribeModelAnswer()
         {
             // Throws if the model service cannot answer; the message is only built after a
             // successful call.
@@ -399,7 +399,7 @@ internal partial class Program
             return $"Tekla assemblies loaded and answered: {modelInfo}";
         }
 
-        internal void vsy(object a, EventArgs b)
+        internal void DisposeInstanceStatus(object a, EventArgs b)
         {
             instanceStatus.Dispose();
         }
@@ -408,7 +408,7 @@ internal partial class Program
         /// Runs when the parent process has ended. It first asks the host to stop gracefully, then
         /// starts a background exit thread as a backstop in case shutdown hangs.
         /// </summary>
-        internal void vsz()
+        internal void StopOnParentGone()
         {
             // Errors from logging or from stopping the host are swallowed so the backstop thread
             // below is always started.
@@ -458,11 +458,11 @@ internal partial class Program
         }
     }
 
-    private sealed class cg
+    private sealed class ListToolsFilter
     {
         public McpRequestHandler<ListToolsRequestParams, ListToolsResult> next;
 
-        public cg()
+        public ListToolsFilter()
         {
         }
 
@@ -472,7 +472,7 @@ internal partial class Program
         /// registry adapt to the client. Every service is optional, and any failure in these steps
         /// is swallowed so listing tools still works.
         /// </summary>
-        internal async ValueTask<ListToolsResult> vte(RequestContext<ListToolsRequestParams> context, CancellationToken cancellationToken)
+        internal async ValueTask<ListToolsResult> HandleListTools(RequestContext<ListToolsRequestParams> context, CancellationToken cancellationToken)
         {
             try
             {
@@ -501,80 +501,46 @@ internal partial class Program
         }
     }
 
-    private sealed partial class cj
+    private sealed partial class CallToolFilter
     {
         public McpRequestHandler<CallToolRequestParams, CallToolResult> next;
 
-        public cc vtf;
+        public cc state;
 
-        public cj()
+        public CallToolFilter()
         {
         }
 
-        [AsyncStateMachine(typeof(fhp))]
-        internal ValueTask<CallToolResult> vtg(RequestContext<CallToolRequestParams> context, CancellationToken cancellationToken)
+        [AsyncStateMachine(typeof(HandleCallToolStateMachine))]
+        internal ValueTask<CallToolResult> HandleCallTool(RequestContext<CallToolRequestParams> context, CancellationToken cancellationToken)
         {
             // Starts the call-tool wrapper's state machine; the actual per-call work is in
-            // fhp.MoveNext.
-            fhp stateMachine = default;
-            stateMachine.bcwq = AsyncValueTaskMethodBuilder<CallToolResult>.Create();
-            stateMachine.bcwr = this;
+            // HandleCallToolStateMachine.MoveNext.
+            HandleCallToolStateMachine stateMachine = default;
+            stateMachine.builder = AsyncValueTaskMethodBuilder<CallToolResult>.Create();
+            stateMachine.filter = this;
             stateMachine.context = context;
             stateMachine.cancellationToken = cancellationToken;
             // -1 marks the state machine as not yet started.
-            stateMachine.bcwp = -1;
-            stateMachine.bcwq.Start(ref stateMachine);
-            return stateMachine.bcwq.Task;
+            stateMachine.machineState = -1;
+            stateMachine.builder.Start(ref stateMachine);
+            return stateMachine.builder.Task;
         }
 
         [StructLayout(LayoutKind.Auto)]
-        internal partial struct fhp : IAsyncStateMachine
+        internal partial struct HandleCallToolStateMachine : IAsyncStateMachine
         {
-            public int bcwp;
+            public int machineState;
 
-            public AsyncValueTaskMethodBuilder<CallToolResult> bcwq;
+            public AsyncValueTaskMethodBuilder<CallToolResult> builder;
 
             public RequestContext<CallToolRequestParams> context;
 
-            public cj bcwr;
+            public CallToolFilter filter;
 
             public CancellationToken cancellationToken;
 
-            private ActivityJournal bcws;
-
-            private ActivityRecord bcwt;
-
-            private string bcwu;
-
-            private CallTiming bcwv;
-
-            private bool bcww;
-
-            private string bcwx;
-
-            private DirectCallHistory.Scope bcwy;
-
-            private PostWriteScope bcwz;
-
-            private McpServerTool bcxa;
-
-            private IDictionary<string, JsonElement> bcxb;
-
-            private ConnectionRepeatOffer.Scope bcxc;
-
-            private CallToolResult bcxd;
-
-            private CallToolResult bcxe;
-
-            private Exception bcxf;
-
-            private IDisposable bcxg;
-
-            private ConfiguredTaskAwaitable<string>.ConfiguredTaskAwaiter bcxh;
-
-            private ConfiguredValueTaskAwaitable<CallToolResult>.ConfiguredValueTaskAwaiter bcxi;
-
-            private ConfiguredTaskAwaitable<CallToolResult>.ConfiguredTaskAwaiter bcxj;
+            private ConfiguredValueTaskAwaitable<CallToolResult>.ConfiguredValueTaskAwaiter callAwaiter;
         }
     }
 }
