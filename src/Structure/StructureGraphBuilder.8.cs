@@ -257,9 +257,9 @@ namespace TeklaMcpServer.Structure
             var axes = new List<double[]>();
             if (j.Kind == "crossing" || j.Kind == "component")
                 return axes;
-            if (gnl(secondary) is { } secondaryAxis)
+            if (WorkingLineDirection(secondary) is { } secondaryAxis)
                 axes.Add(secondaryAxis);
-            if (j.Kind == "endToEnd" && gnl(primary) is { } primaryAxis)
+            if (j.Kind == "endToEnd" && WorkingLineDirection(primary) is { } primaryAxis)
                 axes.Add(primaryAxis);
             return axes;
         }

@@ -104,7 +104,7 @@ namespace TeklaMcpServer.Structure
             => point is { Length: 3 } && new[] { EndPoint(m, "start"), EndPoint(m, "end") }.Any(e => Distance(e, point) <= CrossingAwayFromEnds);
 
         /// <summary>A part's unit working-line direction, or null without both ends.</summary>
-        private static double[] gnl(LearnPart p)
+        private static double[] WorkingLineDirection(LearnPart p)
         {
             if (p?.Start is not { Length: 3 } s || p.End is not { Length: 3 } e) return null;
             double length = Distance(s, e);
