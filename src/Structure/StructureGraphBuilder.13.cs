@@ -1,5 +1,0 @@
-namespace TeklaMcpServer.Structure;
-
-public static partial class StructureGraphBuilder
-{
-}
