@@ -1229,8 +1229,8 @@ namespace TeklaMcpServer.Services
             var boltCount = views.Sum(v => v.Bolts);
             var changedCount = views.Sum(v => v.Changed);
 
-            var committed = false;
             var saved = false;
+            var reopened = false;
             int? verified = null;
             BoltReadBack readBack = null;
             DrawingCommitResult commit = null;
@@ -1242,9 +1242,9 @@ namespace TeklaMcpServer.Services
             if (!dryRun && changedCount > 0)
             {
                 commit = DrawingWrites.CommitAndSave(handler, drawing, "obdedor_drawing_display bolts", save);
-                // committed follows commit.Saved: the read-back runs only after a save.
-                committed = commit.Saved;
-                if (committed)
+                // saved follows commit.Saved: the read-back runs only after a save.
+                saved = commit.Saved;
+                if (saved)
                 {
                     try
                     {
@@ -1278,7 +1278,7 @@ namespace TeklaMcpServer.Services
                         ? string.Format("Dry run: {0} of {1} bolt(s) would change to {2}; nothing was modified. ", changedCount, boltCount, representation)
                         : string.Format("{0} of {1} bolt(s) set to {2}. ", changedCount, boltCount, representation))
                     + (!dryRun && changedCount > 0
-                        ? (committed
+                        ? (saved
                             ? "The change was committed (one undo step) and the drawing saved. " +
                               (!verified.HasValue
                                 ? (readBack != null && !readBack.Complete
@@ -1333,8 +1333,8 @@ namespace TeklaMcpServer.Services
                 representation,
                 dryRun,
                 onlySelected,
-                committed,
                 saved,
+                reopened,
                 verified,
                 boltCount,
                 changedCount,

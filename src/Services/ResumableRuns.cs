@@ -46,8 +46,8 @@ namespace TeklaMcpServer.Services;
          if (now.HandChanges != entry.HandChangesAt) return "a change was committed in Tekla since the last call (by hand or by another program)";
          // A job's own writes are allowed: one for the call that stored or last used the entry if
          // it changed the model, and one for the current call. Example: stored at 5 by a changing
-         // call, current call also changing, so 5, 6 or 7 pass, but 6 passes only because any
-         // value from 5 to 7 is accepted through the two checks.
+         // call, current call also changing, so 5 and 7 pass: each changing call counts two
+         // writes, so no job of its own ends at 6.
          var expectedOwnWrites = entry.OwnWritesAt + (entry.ChangingCall ? 1 : 0) + (currentCallChangesModel ? 1 : 0);
          // Any other count means a different tool call wrote to the model between calls.
          if (now.OwnWrites != entry.OwnWritesAt && now.OwnWrites != expectedOwnWrites) return "another tool call that can change the model ran since the last call";

@@ -408,7 +408,7 @@ namespace TeklaMcpServer.Structure
         {
             var clock = Stopwatch.StartNew();
             // Each lap records the time since the previous one and then restarts, so the phases do
-            // not overlap. A repeated phase name would make Add throw.
+            // not overlap. A repeated phase name adds to the phase's earlier time.
             void Lap(string phase) { scan.SearchPhases.Add(phase, clock.Elapsed.TotalSeconds); clock.Restart(); }
 
             // Roles first: the crossings to ask about depend on the members' roles.

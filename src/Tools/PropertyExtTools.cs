@@ -314,8 +314,8 @@ namespace TeklaMcpServer.Tools
                 OutputToolRunner.Run<object>(this.logger, SetUdasToolName, () =>
                 {
                     // Validation decides between setting and clearing before the ids are
-                    // normalised, so a call that mixes properties with clear, or lacks confirm for
-                    // clearAll, fails without reading the selection.
+                    // normalised, so a call that mixes properties with clear fails without reading
+                    // the selection; clearAll's confirm is checked when clearing (a dry run needs none).
                     bool clearing = PropertyExtValidation.ValidateSetOrClear(properties, clear, clearAll, allowUndefined, confirm);
                     List<string>? validatedGuids = ModelEditValidation.NormalizeGuidsOrSelection(guids, 2000000);
                     // When clearAll is set, a null names list passed on means every UDA set on
