@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace TeklaMcpServer.Models;
 
 /// <summary>Rich result for one vendor-lowered <c>cope_cut</c>. <b>Field-name authority:</b> named
-/// verbatim by the <c>cope_cut</c> contract (`docs/superpowers/specs/2026-05-12-agentic-designer-cope-cut-op.md` §5.4), which reuses the <c>add_*</c>
+/// verbatim by the <c>cope_cut</c> contract, which reuses the <c>add_*</c>
 /// result shape. <see cref="Summary"/> is for a single op, echoed so per-op provenance survives batch serialisation;
 /// <see cref="Problems"/> is the clash/refusal list; <see cref="Cuts"/> is the per-cut lowered realized targets.</summary>
 public sealed record AddCopeResultDto(

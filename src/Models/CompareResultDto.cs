@@ -10,7 +10,7 @@ namespace TeklaMcpServer.Models;
 /// summary field – interpreting the findings is left to the caller.
 /// </para>
 /// <para>
-/// tool.input.md section 9.4: status is one of skipped, ok, missing, error or truncated,
+/// Status is one of skipped, ok, missing, error or truncated,
 /// identical is true|false|null. MarksA and MarksB carry the begin and end model mark snapshots when
 /// the tool asked the engine to produce them.
 /// </para>
@@ -25,7 +25,7 @@ namespace TeklaMcpServer.Models;
 /// <param name="ReadErrors">Per-version read problems that did not stop the compare (for example a CIS/2 read problem), else null.</param>
 /// <param name="NumberingNote">
 /// Human readable note that the cross-model difference report is the only place where numbering
-/// synchronisation is reported (tool.input.md section 9.4).
+/// synchronisation is reported.
 /// </param>
 /// <param name="MarksA">Begin model mark snapshot { markKey -> markNumber } when the caller asked to compare marks via compareMarks, else null.</param>
 /// <param name="MarksB">End model mark snapshot { markKey -> markNumber } when the caller asked to compare marks via compareMarks, else null.</param>

@@ -9,7 +9,7 @@ namespace TeklaMcpServer.Models
     /// Result of <c>gusset_connection</c> — the conservative local gusset model.
     /// Tool output shape: summary, status flags, selected (primary, brace) pair,
     /// derived work point / eccentricity, the gusset plane normal, and the warnings
-    /// (capacity intentionally out of scope for v1, plus the §3.5.5 gusset-width check).
+    /// (capacity out of scope, plus the gusset-width check).
     /// </summary>
     public sealed record GussetConnectionResultDto(
         EditSummaryDto Summary,
@@ -45,7 +45,7 @@ namespace TeklaMcpServer.Models
         // Optional doubled-lap gusset returned on result views only; the built model is
         // still just the single slotted plate described by Slot/Parts/Welds above.
         [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] GussetKnifePlateResultDto? KnifePlate = null,
-        // v1.17.0: the resolved connection description (gusset_detail line), for the
+        // The resolved connection description (gusset_detail line), for the
         // cross-project review manifest. Workflow/QA-only, never model dataflow.
         [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] string? Detail = null,
         // Bracing-mode family (default single-brace models keep these unset, so result JSON
@@ -55,8 +55,8 @@ namespace TeklaMcpServer.Models
     {
         /// <summary>
         /// The fully resolved sketch input this model was built from, for the
-        /// <c>connection_detail_sketch</c> renderer (report auto-render). Dev-log-1 §3.2/§9.1
-        /// decision row 2c: NOT part of the MCP JSON result contract — carrying it in-process
+        /// <c>connection_detail_sketch</c> renderer (report auto-render).
+        /// NOT part of the MCP JSON result contract — carrying it in-process
         /// keeps the MCP surface untouched while still sourcing the sketch from the exact
         /// resolved model (output-only, reports still end at QA).
         /// </summary>

@@ -5,16 +5,14 @@ namespace TeklaMcpServer.Models;
 
 /// <summary>
 /// One blocking reason with whether it actually blocked in this run. A reason can be blocking at
-/// the run level while a part of selected series numbered anyway (tool.input.md section
-/// 9.3 Number series 8.6 completion).
+/// the run level while a part of selected series numbered anyway.
 /// </summary>
 /// <param name="Reason">One of the BlockingReasonNames tokens.</param>
 /// <param name="Blocking">True when the reason actually blocked at least one item in this run.</param>
 public sealed record NumberingBlockingReasonDto(string Reason, bool Blocking);
 
 /// <summary>
-/// One existing material series in the model - every element, not just the run scope
-/// (tool.input.md section 9.3 seriesOutlook, .sdd/5-spec/5.4-design.md section 7.1.2).
+/// One existing material series in the model - every element, not just the run scope.
 /// </summary>
 /// <param name="Series">The zero-padded series key (according to <c>appliedSettings.PartPrefix</c>).</param>
 /// <param name="MaxNumber">The highest persisted assembly number in this series, or null when nothing persisted.</param>
@@ -29,7 +27,7 @@ public sealed record NumberingSeriesOutlookDto(
 /// <summary>
 /// Result of a Tekla.Numbering renumber run (Autonumber checker).
 /// <para>
-/// Owns the post-numbering model commit (.sdd/5-spec/5.4-design.md section 7.1.3): a non-dry-run run commits elements whose number report is empty.
+/// Owns the post-numbering model commit: a non-dry-run run commits elements whose number report is empty.
 /// Before any command is applied the tool reads the model's own numbering settings (<see cref="Settings"/>,
 /// how the cast-unit and assembly starting numbers are actually determined from model data) and,
 /// unless the model is already up to date, collects one <see cref="NumberingMarkChangeDto"/> per
@@ -58,14 +56,14 @@ public sealed record NumberingSeriesOutlookDto(
 /// When non-null (i.e. <c>NeedsConfirmation</c> is true), a ready-made user-facing
 /// question in German explaining that the model must be saved and re-opened first as it is still in
 /// the initial state (nothing numbered yet) and Tekla would only persist a tiny fraction of
-/// the numbers otherwise (tool.input.md section 9.3). Empty otherwise. Single source of truth
-/// for the assistant (tool.input.md section 9.3).
+/// the numbers otherwise. Empty otherwise. Single source of truth
+/// for the assistant.
 /// </param>
-/// <param name="MarksNote">Set when the run involved writing back the legacy flat benutzerdefinierte Eigenschaften numbers (e.g. the model's cast-unit auto-numbering start is reported as null because the workspace's writePrivateAttributes claims both the cast-unit and the first assembly start) so the user can update stale flat attributes such as "UDA_KAA" - the native assembly/marks numbers are unaffected (tool.input.md section 9.3). Null when not applicable.</param>
+/// <param name="MarksNote">Set when the run involved writing back the legacy flat benutzerdefinierte Eigenschaften numbers (e.g. the model's cast-unit auto-numbering start is reported as null because the workspace's writePrivateAttributes claims both the cast-unit and the first assembly start) so the user can update stale flat attributes such as "UDA_KAA" - the native assembly/marks numbers are unaffected. Null when not applicable.</param>
 /// <param name="NeedsConfirmation">True when agents MUST discuss <see cref="AskUser"/> with the user before retrying (e.g. BlockingReasons / full-model start refusal with non-empty scope - only empty-model starts run without confirmation).</param>
-/// <param name="Outlook">Model-wide material series outlook and blocking reasons, independent of the run scope (tool.input.md section 9.3). Null in dry-run verdict projections (tool.input.md section 9.9).</param>
+/// <param name="Outlook">Model-wide material series outlook and blocking reasons, independent of the run scope. Null in dry-run verdict projections.</param>
 /// <param name="NotNumberedCount">Elements Autonumber reported without number (with ReportText), or null in dry-run verdict projections.</param>
-/// <param name="NotNumbered">The unnumbered elements with their verbatim report text and the three-way status - NotNumberedCount entries kept exact even when truncated (tool.input.md section 9.3 Number series), or null in dry-run verdict projections.</param>
+/// <param name="NotNumbered">The unnumbered elements with their verbatim report text and the three-way status - NotNumberedCount entries kept exact even when truncated, or null in dry-run verdict projections.</param>
 public sealed record NumberingResultDto(
     bool Full,
     bool SelectedSeriesOnly,
@@ -94,16 +92,16 @@ public sealed record NumberingResultDto(
     /// True when the element scope has items but checker readback shows unchanged marks (both readbacks empty,
     /// initial state routinely reports both zeros, or all allowed marks equal original). Solo user-facing note:
     /// AssemblyStartDecisionBitMismatch without stats (live Autonumber reports nitem!=1 on all-new scope, no standard
-    /// setting can substitute the derived item; .sdd/5-spec/5.4-design.md section 7.1.3); empty scope uses
+    /// setting can substitute the derived item); empty scope uses
     /// the Message route instead.
-    /// Dry-run "can these marks be assigned?" (.sdd/5-spec/5.4-design.md section 7.1.6).
-    /// Machine-oriented, not part of the user's question checklist (tool.input.md section 9.1.6.1).
+    /// Dry-run "can these marks be assigned?".
+    /// Machine-oriented, not part of the user's question checklist.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool NoMarksAssigned { get; init; }
 
     /// <summary>
-    /// <c>TeklaStructures.Version</c> of the installed Tekla edition. <c>tool.input.md</c> section 9.3 (<c>startingNumbers.teklaEdition</c>).
+    /// <c>TeklaStructures.Version</c> of the installed Tekla edition.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public string? TeklaEdition { get; init; }
