@@ -37,7 +37,7 @@ namespace TeklaMcpServer.Models
     ///   (<see cref="BoltSuggestionDto"/>); recommendation only.
     ///   </description></item>
     ///   <item><description>
-    ///   <c>suggest_joint</c> — v1.27: payload: <see cref="Joint"/>
+    ///   <c>suggest_joint</c> — payload: <see cref="Joint"/>
     ///   (<see cref="JointSuggestionDto"/>) carrying both the connection
     ///   and bolt grades in one call. Recommendation only.
     ///   </description></item>
@@ -46,18 +46,18 @@ namespace TeklaMcpServer.Models
     ///   <see cref="FindingCounts"/>.
     ///   </description></item>
     ///   <item><description>
-    ///   <c>diff</c> — v1.26: optional <c>against</c> path; payload:
+    ///   <c>diff</c> — optional <c>against</c> path; payload:
     ///   <see cref="Differences"/> (recursive JSON-shaped delta).
     ///   </description></item>
     ///   <item><description>
-    ///   <c>batch</c> — v1.28: resolves each entry in <c>components[]</c>
+    ///   <c>batch</c> — resolves each entry in <c>components[]</c>
     ///   through connection/bolt/library/profile intelligence; payload
     ///   <see cref="Notes"/> carries one row per component in request
     ///   order. Per-component misses surface inline rather than failing
     ///   the batch.
     ///   </description></item>
     ///   <item><description>
-    ///   <c>complete_recipe</c> — v1.32: per-family default-filling
+    ///   <c>complete_recipe</c> — per-family default-filling
     ///   walker. Accepts either inline <c>recipe_json</c> (emits
     ///   the completed recipe) or a <c>family_path</c> (writes
     ///   <see cref="WrittenFile"/> atomically when <c>write=true</c>).
@@ -67,17 +67,15 @@ namespace TeklaMcpServer.Models
     ///   preserved.
     ///   </description></item>
     ///   <item><description>
-    ///   <c>round_trip</c> — v1.33: loads the named family, builds the
-    ///   v1.16 <c>BuildRecipeJson</c> shape from its declared geometry,
-    ///   pipes through v1.32 <c>complete_recipe</c>, and diffs against
-    ///   V1.31 <c>learned-families/&lt;slug&gt;.json</c> (when present)
-    ///   via v1.27 <c>SemanticDiffer</c>. <c>write=true</c> additionally
-    ///   overwrites the family in place atomically. Convergence proof
-    ///   sub-slice closed; v1.33–v2.0 close with
-    ///   <c>project-detailing-obdedor.round_trip_agreement: 1.00</c>.
+    ///   <c>round_trip</c> — loads the named family, builds the
+    ///   <c>BuildRecipeJson</c> shape from its declared geometry,
+    ///   pipes through <c>complete_recipe</c>, and diffs against
+    ///   <c>learned-families/&lt;slug&gt;.json</c> (when present)
+    ///   via <c>SemanticDiffer</c>. <c>write=true</c> additionally
+    ///   overwrites the family in place atomically.
     ///   </description></item>
     ///   <item><description>
-    ///   <c>suggest_assembly</c> — v1.36: attaches assembly/nut-bolt grade
+    ///   <c>suggest_assembly</c> — attaches assembly/nut-bolt grade
     ///   suggestions as parent-only sibling block; existing bolt semantics
     ///   unchanged; no family auto-apply.
     ///   </description></item>

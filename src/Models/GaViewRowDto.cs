@@ -2,10 +2,10 @@ using System.Collections.Generic;
 
 namespace TeklaMcpServer.Models
 {
-    // v1.15.0 — record-aware DTO backfill. Mechanical conversion of class DTOs to C# 9
+    // Record-aware DTO backfill. Mechanical conversion of class DTOs to C# 9
     // records. Serialised shapes are unchanged: named positional parameters for
     // [JsonConstructor] round-trip + records serialise public get-only properties.
-    // v1.17.0 — fail-closed reporting (SavedAndClosed, ...) is NULLABLE on these result
+    // Fail-closed reporting (SavedAndClosed, ...) is NULLABLE on these result
     // records so a result that does not genuinely know a value reports null (unknown)
     // instead of false (a confident negative).
     // Trailing OPTIONAL params — existing construction sites stay source-compatible.
@@ -48,7 +48,7 @@ namespace TeklaMcpServer.Models
         IReadOnlyList<string> Warnings,
         string Message,
         string Orientation = null,                         // resolved (post-swap) side-view orientation
-        IReadOnlyList<GaAnnotationRowDto> Annotations = null, // v1.8.0 pours: the summaries placed (applied only)
-        string SplitValue = null,                          // v1.8.0 span pour: the mark prefix applied (null = default)
-        IReadOnlyList<GaDetailRowDto> Details = null);     // v1.10.0: projection detail views placed (applied only)
+        IReadOnlyList<GaAnnotationRowDto> Annotations = null, // pours: the summaries placed (applied only)
+        string SplitValue = null,                          // span pour: the mark prefix applied (null = default)
+        IReadOnlyList<GaDetailRowDto> Details = null);     // projection detail views placed (applied only)
 }
