@@ -10,7 +10,7 @@ using Part = Tekla.Structures.Drawing.Part;
 namespace TeklaMcpServer.Services;
 
 /// <summary>
-/// In-Tekla probe for the object-creation half of drawing-design-plan.md §8 (P-B). Everything
+/// In-Tekla probe for drawing object creation. Everything
 /// dvx_add_* will create — dimensions, marks, text, level marks and the MCP_CREATED tag — goes
 /// through the <see cref="Tekla.Structures.Drawing"/> API, which the server tests cannot cover:
 /// every suite case skips with no drawing open, so the first machine to run
@@ -42,8 +42,7 @@ public static class DrawingCreateProbe
     /// <summary>
     /// The selected part's geometry: its two ends in the VIEW plane (which the create-a-point API
     /// expects) and the same two points read in the GLOBAL model frame. The two frames differ for a
-    /// view looking along -Y (e.g. view Top 2) — see
-    /// drawing-domain-model.md §Part orientation and presentations (P-2).
+    /// view looking along -Y (e.g. view Top 2).
     /// </summary>
     private sealed record BeamPoints(
         double[] ViewStart,
@@ -528,8 +527,8 @@ public static class DrawingCreateProbe
         lines.Add($"      set id={item.Id} view={DrawingViews.TryGetViewId(set)}; Distance read back = {(read ? F(back) : "FAILED " + readNote)} "
             + $"(asked {F(distance)} paper mm; direction ({V(direction)}))");
 
-        // One dimension set holds one or several straight dimensions (dimension-query-investigation.md
-        // §6.2); list what the set itself reports, before any attribute decoding.
+        // One dimension set holds one or several straight dimensions; list what the set itself
+        // reports, before any attribute decoding.
         var children = set.GetObjects();
         var count = 0;
         while (children.MoveNext())
@@ -605,7 +604,7 @@ public static class DrawingCreateProbe
 
         DrawingWrites.TrySelect(text, out _);
 
-        // Names the view the text reports it belongs to (roadmap §10 question 4).
+        // Names the view the text reports it belongs to.
         var owner = Try(() => (text.GetView() is { } ownerView) ? DrawingViews.Describe(ownerView) : "null");
         lines.Add($"   text id={item.Id} belongs to {owner}; box {Try(() => Box(text.GetAxisAlignedBoundingBox()))}");
         lines.Add("   on the sheet: " + Try(() =>
@@ -646,8 +645,7 @@ public static class DrawingCreateProbe
             + $"BasePoint ({Try(() => P(mark.BasePoint))}) InsertionPoint ({Try(() => P(mark.InsertionPoint))})");
 
         // Compares the global Z of the base point with the beam ends' global Z, so the report shows
-        // what 'level mark at view Y' means (drawing-domain-model.md §Part orientation and
-        // presentations, P-6).
+        // what 'level mark at view Y' means.
         lines.Add("   the base point's global Z via ViewToGlobal = "
             + Try(() => F(DrawingViews.ViewToGlobal(view, basePoint).Z))
             + (points is null ? string.Empty : $"; beam ends' global Z = {F(points.GlobalStart[2])} / {F(points.GlobalEnd[2])}")
@@ -658,7 +656,7 @@ public static class DrawingCreateProbe
     /// Creates the level mark the way <c>obdedor_add_level_marks</c> does: six-argument constructor,
     /// associated with the part, with the leader drawn back to the base point. The 3-argument mark
     /// and this one are compared, so the report names what the association changes in the view —
-    /// and in the displayed level, which is P-6.
+    /// and in the displayed level.
     /// </summary>
     private static void CreateAssociatedLevelMark(
         View view,
@@ -696,8 +694,7 @@ public static class DrawingCreateProbe
     /// <summary>
     /// Creates one straight-dimension set whose clicked points are NOT collinear, which is what
     /// <c>dvx_add_dimensions</c> does when beams of one row sit at different heights, once with the
-    /// raw distance and once with the distance measured from <c>FirstPointOf</c> (roadmap P6,
-    /// dimension-query-investigation.md §4.4/Addendum 4). The set is placed ABOVE the row, away from
+    /// raw distance and once with the distance measured from <c>FirstPointOf</c>. The set is placed ABOVE the row, away from
     /// the beam, so the two lines a wrong reading would draw cannot be mistaken for part of the beam.
     /// </summary>
     private static void CreateNonCollinearDimension(
@@ -751,8 +748,7 @@ public static class DrawingCreateProbe
     /// <summary>
     /// Constructs <see cref="StraightDimensionSet.StraightDimensionSetAttributes"/> with a NULL part
     /// (association OFF) and creates a dimension through it — the construction
-    /// <c>dvx_add_dimensions</c> uses when the caller passes <c>associateWithParts=false</c>
-    /// (roadmap P5).
+    /// <c>dvx_add_dimensions</c> uses when the caller passes <c>associateWithParts=false</c>.
     /// </summary>
     private static void CreateUnassociatedDimension(View view, Point start, Point end, List<Created> created, List<string> lines)
     {

@@ -19,11 +19,11 @@ namespace TeklaMcpServer.Services
     /// <summary>
     /// Empirical checks for two open questions about drawing writes:
     ///
-    ///   §9.1 coordinate model — how a view's origin, frame, bounding box and
+    ///   Coordinate model — how a view's origin, frame, bounding box and
     ///        coordinate systems relate to the sheet, and whether a picked point
     ///        agrees with a model start point transformed into the view's
     ///        display coordinate system.
-    ///   §9.2 commit — whether `DatabaseObject.Modify()` plus
+    ///   Commit — whether `DatabaseObject.Modify()` plus
     ///        `DrawingHandler.CommitChanges()` and `SaveActiveDrawing()` keep a
     ///        write across a fresh connection without closing and reopening the
     ///        drawing.
@@ -47,7 +47,7 @@ namespace TeklaMcpServer.Services
         private const int CommitBoltCap = 20;
 
         // ------------------------------------------------------------------
-        // §9.1 — coordinate model
+        // Coordinate model
         // ------------------------------------------------------------------
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace TeklaMcpServer.Services
         }
 
         // ------------------------------------------------------------------
-        // §9.1 picking compare (one click)
+        // Picking compare (one click)
         // ------------------------------------------------------------------
 
         private static PickCheck? PickStart(DrawingHandler handler, ContainerView sheet, List<DrawingObject> selected, List<string> lines)
@@ -455,7 +455,7 @@ namespace TeklaMcpServer.Services
             });
 
         // ------------------------------------------------------------------
-        // §9.2 — commit
+        // Commit
         // ------------------------------------------------------------------
 
         private sealed record CommitProbeBolt(int Id, string Original, string Changed);

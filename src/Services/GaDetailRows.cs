@@ -8,8 +8,8 @@ using TeklaMcpServer.Structure;
 namespace TeklaMcpServer.Services
 {
     /// <summary>
-    /// The pure policy of obdedor_create_ga_drawing's detail step (drawing-design
-    /// §9): time budgets, which places a sheet's views show, where a detail's
+    /// The pure policy of obdedor_create_ga_drawing's detail step:
+    /// time budgets, which places a sheet's views show, where a detail's
     /// title goes, and what the result says about each detail. No Tekla types.
     /// </summary>
     internal static class GaDetailRows

@@ -9,14 +9,14 @@ using Tekla.Structures.Model;
 namespace TeklaMcpServer.Services
 {
     /// <summary>
-    /// <c>--probe-ga-drawing=&lt;part ID or GUID&gt;</c>: a throwaway check for
-    /// drawing-design §8, P-D. It creates a GA drawing,
+    /// <c>--probe-ga-drawing=&lt;part ID or GUID&gt;</c>: a throwaway check.
+    /// It creates a GA drawing,
     /// inserts two front views of one part (one with the global work plane, one
     /// with a rotated work plane), runs PlaceViews, saves, closes, and deletes
     /// the drawing again.
     ///
     /// <para>It answers whether a Tekla drawing view reads/sets its coordinate
-    /// systems in the model's CURRENT work plane (P-D) - the reason for the
+    /// systems in the model's CURRENT work plane - the reason for the
     /// work-plane refusal in obdedor_create_ga_drawing.</para>
     ///
     /// <para>It WRITES: a drawing is created and deleted; run it on scratch
@@ -159,7 +159,7 @@ namespace TeklaMcpServer.Services
                     });
 
                 // 3. The same front view with the work plane rotated 30 degrees
-                //    about the vertical axis - the entire test of P-D.
+                //    about the vertical axis - the entire test of the probe.
                 try
                 {
                     modelService.Execute(
@@ -197,7 +197,7 @@ namespace TeklaMcpServer.Services
                 lines.Add(string.Empty);
                 lines.Add("4. VERDICT (does View.Insert depend on the current work plane?):");
                 // A null view means its insert returned false, and one result alone cannot answer
-                // P-D.
+                // the question.
                 if (state.First == null || state.Second == null)
                 {
                     lines.Add("   Not decided: a view did not insert (see above).");

@@ -240,7 +240,7 @@ internal static class LevelMarkOperations
     }
 
     // ---------------------------------------------------------------------
-    // § 4. 落点 → 标注 → commit/save
+    // 落点 → 标注 → commit/save
     // ---------------------------------------------------------------------
 
     public static AddLevelMarksResultDto PlanOrCreate(
