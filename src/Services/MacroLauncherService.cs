@@ -5,29 +5,28 @@ namespace TeklaMcpServer.Services
 {
     /// <summary>
     /// One `;`-separated macro path from the request's `<c>macroName</c>`,
-    /// validated against `macros/` and the allow-pin (spec sections 3.2, 3.8).
+    /// validated against `macros/` and the allow-pin.
     /// </summary>
     /// <param name="MacroName">The trimmed `macroName` value, shown verbatim in audit entries.</param>
     /// <param name="Segments">The validated `;`-separated paths.</param>
     public sealed record MacroRequest(string MacroName, IReadOnlyList<string> Segments);
 
     /// <summary>
-    /// Allow-pin evaluation result: whether a content pin is present and the
-    /// ASCII-lowercase pins to match the script-half hash against (spec
-    /// section 3.8).
+    /// Allow-list evaluation result: whether the macro name is allowed and the
+    /// ASCII-lowercase pins to match the script-half hash against.
     /// </summary>
-    /// <param name="Allowed">True when `allow.sha256` holds at least one pin.</param>
+    /// <param name="Allowed">True when the name matches an allow-list entry or a "*" entry.</param>
     /// <param name="Sha256Pins">The pins, ASCII-lowercase.</param>
     public sealed record MacroAllowMatch(bool Allowed, IReadOnlyList<string> Sha256Pins);
 
     /// <summary>
-    /// The launch decision map from spec section 3.4, evaluated once by the
+    /// The launch decision map, evaluated once by the
     /// planner: launch option plus everything else the planner computed.
     /// </summary>
-    /// <param name="Option">"Model", "Drawing", "SingleRootAttribute", or "POProperties".</param>
-    /// <param name="Roots">Launch roots, original casing, macros/-containment verified.</param>
-    /// <param name="File">The chosen target file relative to its root, or null for POProperties.</param>
-    /// <param name="Argument">The ';'-joined root display names; null for POProperties.</param>
+    /// <param name="Option">The XS_MACRO_DIRECTORY value the plan was resolved against.</param>
+    /// <param name="Roots">The XS_MACRO_DIRECTORY folders, normalised, leading missing folders dropped.</param>
+    /// <param name="File">The chosen target file under the first folder.</param>
+    /// <param name="Argument">The RunMacro argument: the file's path relative to the "modeling" subfolder ("..\" first for a file outside it).</param>
     /// <param name="Sha256Pins">The declared pins, ASCII-lowercase.</param>
     public sealed record MacroRunPlan(
         string Option,
@@ -37,7 +36,7 @@ namespace TeklaMcpServer.Services
         IReadOnlyList<string> Sha256Pins);
 
     /// <summary>
-    /// The in-lock release check from spec section 3.8: the content hash, the
+    /// The in-lock release check: the content hash, the
     /// pin verdict, and the ContentLock that holds the macro lock in shared
     /// mode. The caller must Dispose it exactly once.
     /// </summary>
