@@ -9,7 +9,7 @@ namespace TeklaMcpServer.Learn
 {
     /// <summary>
     /// Walks the learned material one joint point at a time, and puts into each one the rebar it
-    /// carries (references/joint-detailing-recipe.md - the analysed joint carries its own
+    /// carries (the analysed joint carries its own
     /// reinforcement; steel put where a member meets a foundation or a masonry wall does not count).
     ///
     /// Three jobs it cannot do with a level of confidence, and so must not do silently: an anchor

@@ -277,7 +277,7 @@ namespace TeklaMcpServer.Services
                 var asSheet = DrawingViews.TryToSheetBox(sheet, view, box);
                 lines.Add($"   converter sheet box: {(asSheet == null ? "FAILED" : "(" + F(asSheet.MinX) + ", " + F(asSheet.MinY) + ") .. (" + F(asSheet.MaxX) + ", " + F(asSheet.MaxY) + ")")}");
 
-                // decision.md item 2's candidate, measured instead of asserted: if these two agree,
+                // The naive candidate, measured instead of asserted: if these two agree,
                 // the converter line buys nothing on this kind of view.
                 if (DrawingViews.TryGetScale(view) is { } scale and > 0)
                 {
@@ -290,7 +290,7 @@ namespace TeklaMcpServer.Services
                               (asSheet == null ? string.Empty : $"  diff min=({F(asSheet.MinX - naiveMinX)}, {F(asSheet.MinY - naiveMinY)})"));
                 }
 
-                // The decisive check for decision.md item 2 on this content:
+                // The decisive check on this content:
                 // does the converted box land inside the view's own paper box?
                 if (asSheet != null && !DrawingViews.IsSheet(view))
                 {

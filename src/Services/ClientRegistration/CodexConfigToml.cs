@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 namespace TeklaMcpServer.Services.ClientRegistration
 {
     /// <summary>
-    /// codex-plugin-contract.md, part D. Line-preserving edit of config.toml for the Codex
+    /// Line-preserving edit of config.toml for the Codex
     /// CLI client.
     ///
     /// Only the lines between the BEGIN/END markers are ours. Writing replaces the first of our

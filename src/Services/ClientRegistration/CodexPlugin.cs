@@ -5,7 +5,7 @@ using System.IO;
 
 namespace TeklaMcpServer.Services.ClientRegistration
 {
-    /// <summary>codex-plugin-contract.md D5/D7: the plugin part of the "Codex" client. This class only
+    /// <summary>The plugin part of the "Codex" client. This class only
     /// touches the plugin; the server entry is <see cref="CodexConfigToml"/>'s business.</summary>
     static class CodexPlugin
     {

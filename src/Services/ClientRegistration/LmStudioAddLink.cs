@@ -6,7 +6,7 @@ using System.Text.Json;
 namespace TeklaMcpServer.Services.ClientRegistration
 {
     /// <summary>
-    /// client-registration-contract.md D4.2: `lmstudio://add_mcp?name=<name>&config=<url-encoded
+    /// `lmstudio://add_mcp?name=<name>&config=<url-encoded
     /// base64 of the {command,args,env?} object>`. The base64 alphabet contains `/` and `+`, so
     /// the whole `config=` value is escaped - LM Studio decodes the raw query value as
     /// one token, an unencoded `+` would turn into a space. The object has to be exactly the chosen

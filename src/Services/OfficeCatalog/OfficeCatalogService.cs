@@ -11,7 +11,7 @@ using TeklaMcpServer.Services.Sharing;
 
 namespace TeklaMcpServer.Services.OfficeCatalog
 {
-    // The operations on the office catalog (docs/OFFICE_CATALOG.md) that more than one
+    // The operations on the office catalog that more than one
     // server tool uses and tools of their own. Returning a message instead of throwing
     // keeps a record request from failing the run that asked for it.
     //

@@ -9,7 +9,7 @@ namespace TeklaMcpServer.Services.Sharing;
 
 /// <summary>
 /// Where the shared teamwork folder is, and how often the working copy is brought up
-/// to it (Option A, designs/SHARING_AND_MCP_FEEDBACK_DESIGN.md).
+/// to it.
 ///
 /// The shared folder is the source of truth for every team item; each computer keeps a
 /// working copy. These settings say which folder the shared source is in, how far
