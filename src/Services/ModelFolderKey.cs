@@ -238,20 +238,19 @@ namespace TeklaMcpServer.Services
                 List<string> others = HashedFoldersOf(root, safe);
                 bool legacyUsed = Directory.Exists(legacy);
                 HashSet<string> historyPaths = legacyUsed ? HistoryModelPaths(legacy) : new HashSet<string>();
+                // History that names only other folders shows the legacy data belongs elsewhere;
+                // empty history gives no evidence, so a move is still allowed.
+                bool elsewhere = historyPaths.Count > 0 && !historyPaths.Contains(NormalisePath(modelFolder));
 
                 if (!migrate)
                 {
                     // Read-only callers get the legacy folder only when it is unambiguous, meaning
-                    // no other model of this name has a hashed folder and its history does not name
-                    // only other model folders; otherwise they get the key that does not exist yet.
-                    return legacyUsed && others.Count == 0
-                           && (historyPaths.Count == 0 || historyPaths.Contains(NormalisePath(modelFolder)))
-                        ? legacy : current;
+                    // no other model of this name has a hashed folder and it does not belong
+                    // elsewhere; otherwise they get the key that does not exist yet.
+                    return legacyUsed && others.Count == 0 && !elsewhere ? legacy : current;
                 }
 
-                // History that names only other folders shows the legacy data belongs elsewhere;
-                // empty history gives no evidence, so a move is still allowed.
-                if (legacyUsed && others.Count == 0 && historyPaths.Count > 0 && !historyPaths.Contains(NormalisePath(modelFolder)))
+                if (legacyUsed && others.Count == 0 && elsewhere)
                 {
                     Say(current + "|foreign", LogLevel.Information, "The old folder " + legacy + " holds the change history of model '" + safe + "' in " + string.Join(", ", historyPaths) + ", not of this one (" + modelFolder + "); it is left as it is and this model starts its own folder " + current + ".");
                     return current;
