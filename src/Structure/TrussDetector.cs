@@ -184,7 +184,7 @@ namespace TeklaMcpServer.Structure
                 // Keys run T1, T2 … in that order; the name adds the grid line or says it is off
                 // the grid.
                 t.Key = "T" + (i + 1).ToString(inv);
-                t.Name = t.Key + (t.GridLine != null ? " on grid " + t.GridLine : " off the grid lines");
+                t.Name = NameOf(t);
                 foreach (var pair in roles)
                 {
                     var node = graph.Nodes[pair.Key];
@@ -207,6 +207,9 @@ namespace TeklaMcpServer.Structure
             foreach (var t in graph.Trusses) t.Description = Describe(t);
             graph.Notes.Add(graph.Trusses.Count.ToString(inv) + " truss(es) were read from the members' plane, assemblies and joints (not their names): their members are named top chord, bottom chord, truss vertical, truss diagonal and truss end post, and the joints inside a truss are followed both ways by supports and affectedBy.");
         }
+
+        /// <summary>The truss's name: its key, and the grid line it stands on or that it is off the grid.</summary>
+        private static string NameOf(TrussInfo t) => t.Key + (t.GridLine != null ? " on grid " + t.GridLine : " off the grid lines");
 
         /// <summary>The cell of side <see cref="SpliceGap"/> a point falls in.</summary>
         internal static (long, long, long) Cell(double[] p) =>
@@ -692,12 +695,14 @@ namespace TeklaMcpServer.Structure
                 truss.SpanMm = grid.GridSpan(first, last, SpliceGap) ?? Math.Round(Math.Abs(frame.U(last) - frame.U(first)));
                 if (grid.Bay(first, last, SpliceGap) is { } bayOn && (truss.GridLine == null || Equals(truss.GridLine, bayOn.Item1)))
                 {
-                    if (truss.GridLine == null && bayOn.Item1 != null)
+                    // A truss named off the grid lines is named again on the grid line its bearings give.
+                    bool renamed = truss.GridLine == null && bayOn.Item1 != null;
+                    truss.GridLine = bayOn.Item1; truss.Between = bayOn.Item2;
+                    if (renamed)
                     {
-                        truss.Name = truss.Key + " on grid " + bayOn.Item1;
+                        truss.Name = NameOf(truss);
                         foreach (var id in candidate.Roles.Keys) graph.Nodes[id].Truss = truss.Name;
                     }
-                    truss.GridLine = bayOn.Item1; truss.Between = bayOn.Item2;
                 }
                 start = first;
                 truss.StartLine = grid.LineAcross(first, frame.Dx, frame.Dy, SpliceGap);
