@@ -311,6 +311,17 @@ namespace Office { public static class Joint { public static void Build(JointCon
             string listed = Text(tools.ConnectionPlugin("list"));
             Assert.Contains("\"scope\":\"office\",\"name\":\"JpPlateOffice\"", listed);
             Assert.Contains("\"scope\":\"project\",\"name\":\"JpPlate\",\"title\":\"End plate\",\"revision\":3", listed);
+            // A definition without an owner marker belongs to the author of its first revision, also once renamed.
+            string project = JsonDocument.Parse(Text(tools.ConnectionPlugin("get", "JpPlate"))).RootElement.GetProperty("folder").GetString()!;
+            foreach (var (file, author) in new[] { (Path.Combine(project, "plugin.json"), "OTHER\\later"), (Path.Combine(project, "revisions", "1", "plugin.json"), "OTHER\\first") })
+            {
+                var written = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(file))!.AsObject();
+                written.Remove("owner");
+                written["author"] = author;
+                File.WriteAllText(file, written.ToJsonString());
+            }
+            tools.ConnectionPlugin("rename", "JpPlate", newName: "JpPlateMoved");
+            Assert.Equal("OTHER\\first", JsonDocument.Parse(Text(tools.ConnectionPlugin("get", "JpPlateMoved"))).RootElement.GetProperty("owner").GetString());
             tools.ConnectionPlugin("delete", "JpPlateOffice", confirm: true);
             Assert.False(Directory.Exists(Path.Combine(_dir, "office-plugins", "JpPlateOffice")));
         }

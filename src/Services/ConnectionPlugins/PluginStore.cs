@@ -808,6 +808,8 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
                 // The current state is kept in revisions before the move, so it travels with the
                 // folder into the new name.
                 KeepRevision(entry.Folder, current.Revision); // the record stays retrievable under the old name too
+                // The owner is read from the revisions while they still lie at the old path.
+                Stamp(current, entry);
                 Directory.Move(entry.Folder, target);
                 if (entry.Location.Shared)
                 {
@@ -816,7 +818,6 @@ namespace TeklaMcpServer.Services.ConnectionPlugins
                     SharedWrite.TryDelete(SharedWrite.ClaimPathForEntry(target)); // the claim shelters the freed name, not the next holder
                 }
 
-                Stamp(current, entry);
                 var renamedFrom = current.RenamedFrom ?? new List<string>();
                 // Renaming back and forth never lists a name twice.
                 if (!renamedFrom.Contains(current.Name, StringComparer.Ordinal))
