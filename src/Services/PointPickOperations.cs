@@ -131,10 +131,14 @@ internal static class PointPickOperations
             + (view is null ? "." : $" in {DrawingViews.Describe(view)}.")
             + (notes.Count == 0 ? string.Empty : " " + string.Join(" ", notes));
 
+        // X, Y and Z are global model coordinates for a point in a model view; on the sheet they
+        // stay the picked point.
+        var global = view is TD.View modelView ? DrawingViews.ViewToGlobal(modelView, point) : point;
+
         // PickerInterruptedException aborts the pick, so a returned result is by definition not a cancellation.
         return new PickPointResultDto(
             Cancelled: false,
-            X: point.X, Y: point.Y, Z: point.Z,
+            X: global.X, Y: global.Y, Z: global.Z,
             ViewType: view?.GetType().Name,
             Message: message,
             ViewId: drawingId,

@@ -358,12 +358,16 @@ namespace TeklaMcpServer.Tests.JobsDrawings
             var frame = ModelView(Json(Tool<DrawingViewTools>().GetDrawingViews(drawing))).GetProperty("sheetFrame");
             Tool<DrawingManagementTools>().ActiveDrawing("open", drawing);
             File.WriteAllText(Path.Combine(_host.Folder, "picks.txt"), "1000 0 3000\n");
-            File.WriteAllText(Path.Combine(_host.Folder, "drawing-picks.txt"), "1 1\n" + (frame.GetProperty("minX").GetDouble() + frame.GetProperty("maxX").GetDouble()) / 2
-                + " " + (frame.GetProperty("minY").GetDouble() + frame.GetProperty("maxY").GetDouble()) / 2 + "\n");
+            string middle = (frame.GetProperty("minX").GetDouble() + frame.GetProperty("maxX").GetDouble()) / 2
+                + " " + (frame.GetProperty("minY").GetDouble() + frame.GetProperty("maxY").GetDouble()) / 2 + "\n";
+            File.WriteAllText(Path.Combine(_host.Folder, "drawing-picks.txt"), "1 1\n" + middle + middle);
             var picks = Tool<PointPickTools>();
 
             Assert.Equal(1000, picks.PickPointInModel().X);
             Assert.Equal(beam, picks.PickPointInDrawing(pickObject: true, objectTypes: new[] { "Part" }).PickedObject.ModelGuid);
+            // A point in a model view is given in global coordinates: the middle of the beam's axis.
+            var point = picks.PickPointInDrawing();
+            Assert.Equal(new double?[] { 3000, 0, 2855 }, new[] { point.X, point.Y, point.Z }.Select(v => (double?)Math.Round(v!.Value)));
             Assert.True(picks.PickPointInModel().Cancelled);
             Assert.True(picks.PickPointInDrawing().Cancelled);
         }
