@@ -256,7 +256,7 @@ public static class ArcDimensionPlanner
 
     /// <summary>The distance handed to Tekla for the given dimension kind: the paper-mm value
     /// unchanged, with a factor of 1.</summary>
-    public static (double ApiMm, double PaperMm) DistanceToTekla(string kind, double paperMm, double scale)
+    public static (double ApiMm, double Factor) DistanceToTekla(string kind, double paperMm, double scale)
         => (paperMm, 1.0);
 
     /// <summary>Compare the requested distance against the stored value. Returns whether the
